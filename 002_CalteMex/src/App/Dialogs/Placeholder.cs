@@ -1,0 +1,9 @@
+namespace App.Dialogs
+{
+    /// <summary>
+    /// Declares no members, so instances carry no state.
+    /// </summary>
+    internal class Placeholder
+    {
+    }
+}

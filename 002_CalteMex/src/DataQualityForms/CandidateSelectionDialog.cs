@@ -1,0 +1,10 @@
+using System.Drawing; using System.Windows.Forms; using CalteMex.Collections;
+namespace DataQualityForms {
+/// <summary>
+/// Items are added in the same order as the candidates, so a checked index maps straight back into
+/// _candidates. The count is padded to five characters so the folder paths line up. The Fill list
+/// is added before the docked label and buttons so those edges are laid out first and the list
+/// takes the remaining space.
+/// </summary>
+internal sealed class CandidateSelectionDialog : Form { private readonly IReadOnlyList<CollectionPathCandidate> _candidates; private readonly CheckedListBox _list=new CheckedListBox(); public CandidateSelectionDialog(IReadOnlyList<CollectionPathCandidate> candidates){_candidates=candidates;Text="Discover Common File Locations";StartPosition=FormStartPosition.CenterParent;Width=850;Height=540;MinimumSize=new Size(700,420);var help=new Label{Dock=DockStyle.Top,Height=58,Padding=new Padding(12,10,12,4),Text="Select the common folder roots to register. More specific folders are listed when possible; CalteMex always uses the longest matching location."};_list.Dock=DockStyle.Fill;_list.CheckOnClick=true;_list.HorizontalScrollbar=true;foreach(var candidate in candidates)_list.Items.Add($"{candidate.ReferenceCount,5} reference(s)    {candidate.Folder}",false);var buttons=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=54,Padding=new Padding(10),FlowDirection=FlowDirection.RightToLeft,WrapContents=false};var cancel=new Button{Text="Cancel",Width=105,Height=30};var ok=new Button{Text="Add selected",Width=120,Height=30};cancel.Click+=(_,_)=>{DialogResult=DialogResult.Cancel;Close();};ok.Click+=(_,_)=>{DialogResult=DialogResult.OK;Close();};buttons.Controls.Add(cancel);buttons.Controls.Add(ok);AcceptButton=ok;CancelButton=cancel;Controls.Add(_list);Controls.Add(help);Controls.Add(buttons);} public IReadOnlyList<CollectionPathCandidate> SelectedCandidates=>_list.CheckedIndices.Cast<int>().Select(i=>_candidates[i]).ToList(); }
+}
