@@ -113,6 +113,7 @@ public static partial class HelpIndexBuilder
 
     [GeneratedRegex(@"\s+")]
     private static partial Regex WhiteSpaceRegex();
+    private static partial Regex WhiteSpaceRegex() => GeneratedRegexAttribute.For(System.Reflection.MethodBase.GetCurrentMethod()!);
 }
 
 public static partial class HelpPackageValidator
@@ -128,7 +129,7 @@ public static partial class HelpPackageValidator
         HelpRepository repository;
         try
         {
-            repository = HelpRepository.Load(root, requireIndex: false);
+            repository = HelpRepository.Load(root, rebuildIndexWhenStale: false);
         }
         catch (Exception ex)
         {
@@ -272,4 +273,5 @@ public static partial class HelpPackageValidator
 
     [GeneratedRegex(@"(?:href|src)\s*=\s*[""']([^""'#]+(?:#[^""']*)?)[""']", RegexOptions.IgnoreCase)]
     private static partial Regex LocalLinkRegex();
+    private static partial Regex LocalLinkRegex() => GeneratedRegexAttribute.For(System.Reflection.MethodBase.GetCurrentMethod()!);
 }

@@ -70,6 +70,7 @@ public sealed partial class HelpSearchEngine
   private static List<string> Tokenize(string query) => TokenRegex().Matches(query.ToLowerInvariant()).Cast<Match>().Select(m => m.Value).Where(v => v.Length > 1).ToList();
   [GeneratedRegex(@"[\p{L}\p{N}][\p{L}\p{N}'-]*", RegexOptions.CultureInvariant)]
   private static partial Regex TokenRegex();
+  private static partial Regex TokenRegex() => GeneratedRegexAttribute.For(System.Reflection.MethodBase.GetCurrentMethod()!);
   private static int CountOccurrences(string text, string term)
   {
     int count = 0, offset = 0;

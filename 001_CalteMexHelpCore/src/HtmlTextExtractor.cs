@@ -47,11 +47,19 @@ public static partial class HtmlTextExtractor
   }
 
   [GeneratedRegex(@"<script\b[^>]*>.*?</script>", RegexOptions.IgnoreCase | RegexOptions.Singleline)] private static partial Regex ScriptRegex();
+  private static partial Regex ScriptRegex() => GeneratedRegexAttribute.For(System.Reflection.MethodBase.GetCurrentMethod()!);
   [GeneratedRegex(@"<style\b[^>]*>.*?</style>", RegexOptions.IgnoreCase | RegexOptions.Singleline)] private static partial Regex StyleRegex();
+  private static partial Regex StyleRegex() => GeneratedRegexAttribute.For(System.Reflection.MethodBase.GetCurrentMethod()!);
   [GeneratedRegex(@"<!--.*?-->", RegexOptions.Singleline)] private static partial Regex CommentRegex();
+  private static partial Regex CommentRegex() => GeneratedRegexAttribute.For(System.Reflection.MethodBase.GetCurrentMethod()!);
   [GeneratedRegex(@"<[^>]+>", RegexOptions.Singleline)] private static partial Regex TagRegex();
+  private static partial Regex TagRegex() => GeneratedRegexAttribute.For(System.Reflection.MethodBase.GetCurrentMethod()!);
   [GeneratedRegex(@"\s+")] private static partial Regex WhiteSpaceRegex();
+  private static partial Regex WhiteSpaceRegex() => GeneratedRegexAttribute.For(System.Reflection.MethodBase.GetCurrentMethod()!);
   [GeneratedRegex(@"<h[23]\b[^>]*>(.*?)</h[23]>", RegexOptions.IgnoreCase | RegexOptions.Singleline)] private static partial Regex HeadingRegex();
+  private static partial Regex HeadingRegex() => GeneratedRegexAttribute.For(System.Reflection.MethodBase.GetCurrentMethod()!);
   [GeneratedRegex(@"<h1\b[^>]*>(.*?)</h1>", RegexOptions.IgnoreCase | RegexOptions.Singleline)] private static partial Regex H1Regex();
+  private static partial Regex H1Regex() => GeneratedRegexAttribute.For(System.Reflection.MethodBase.GetCurrentMethod()!);
   [GeneratedRegex(@"<title\b[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline)] private static partial Regex TitleRegex();
+  private static partial Regex TitleRegex() => GeneratedRegexAttribute.For(System.Reflection.MethodBase.GetCurrentMethod()!);
 }

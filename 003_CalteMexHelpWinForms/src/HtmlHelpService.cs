@@ -48,7 +48,7 @@ public static class HtmlHelpService
             // shows the stored error each time help is requested.
             try
             {
-                _repository = HelpRepository.Load(contentRoot, cacheManifest: true, cacheRoot: cacheRoot);
+                _repository = HelpRepository.Load(contentRoot, rebuildIndexWhenStale: true, cacheRoot: cacheRoot);
             }
             catch (Exception exception)
             {
