@@ -137,9 +137,9 @@ namespace CalteMex.Licensing
             // When the feature is not available, a missing build implementation is reported ahead
             // of an edition shortfall. Either way the message names the feature's required
             // edition.
-            if (buildState.Access != FeatureAccess.Available)
+            if (buildState.Access != FeatureAccess.Allowed)
             {
-                var reason = buildState.BuildAvailability == FeatureBuildAvailability.NotIncludedInBuild
+                var reason = buildState.BuildAvailability == FeatureBuildAvailability.Absent
                     ? EntitlementDenialReason.NotIncludedInBuild
                     : EntitlementDenialReason.EditionInsufficient;
 
