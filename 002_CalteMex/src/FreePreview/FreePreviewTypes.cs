@@ -34,3 +34,26 @@ public sealed record FreeFeaturePreviewDefinition(
     CalteMexFeature Feature,
     CollectionDataArea SourceAreas,
     IReadOnlyList<string> Keywords);
+
+/// <summary>The Google overview found for a taxon, with how the lookup went.</summary>
+public sealed class AiOverviewResult
+{
+    public string TaxonName { get; init; } = string.Empty;
+    public string SearchQuery { get; init; } = string.Empty;
+    public string SearchUrl { get; init; } = string.Empty;
+    public string? OverviewText { get; init; }
+    public string? StatusMessage { get; init; }
+    public bool BlockedOrUnexpected { get; init; }
+    public bool RequiresUserVerification { get; init; }
+    public DateTimeOffset RetrievedAtUtc { get; init; }
+}
+
+/// <summary>Counts of one description enrichment run (rows, not names).</summary>
+public sealed class ImportSummary
+{
+    public int Candidates { get; init; }
+    public int DescriptionsAdded { get; init; }
+    public int ExistingDescriptionsPreserved { get; init; }
+    public int NotFound { get; init; }
+    public List<string> Warnings { get; init; } = new();
+}
