@@ -16,12 +16,15 @@ internal static class BuildIdentityValidator
     private const string ConfigurationMetadataKey = "CalteMex.Build.Configuration";
     private const string DistributionMetadataKey = "CalteMex.Build.Distribution";
 
-    public static bool TryValidateBuildIdentity(out string message)
+    public static bool TryValidateBuildIdentity(out string message) =>
+        TryValidateBuildIdentity(Assembly.GetEntryAssembly() ?? typeof(BuildIdentityValidator).Assembly, out message);
+
+    internal static bool TryValidateBuildIdentity(Assembly assembly, out string message)
     {
         message = string.Empty;
         // Keys compare ordinally, and blank keys are dropped. With a duplicate key, the last
         // attribute's value wins. A null value becomes empty.
-        IReadOnlyDictionary<string, string> metadata = (Assembly.GetEntryAssembly() ?? typeof(BuildIdentityValidator).Assembly)
+        IReadOnlyDictionary<string, string> metadata = assembly
             .GetCustomAttributes<AssemblyMetadataAttribute>()
             .Where(attribute => !string.IsNullOrWhiteSpace(attribute.Key))
             .GroupBy(attribute => attribute.Key, StringComparer.Ordinal)
