@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using CalteMex.Sites;
 
 namespace CalteMex.Entities;
 
