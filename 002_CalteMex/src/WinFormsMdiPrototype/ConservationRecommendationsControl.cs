@@ -2,8 +2,6 @@ using CalteMex.Distribution;
 using CalteMex.Collections;
 using CalteMex.Entities;
 using CalteMex.GeneralSettings2;
-using CalteMex.HelpSystem;
-using CalteMex.Interfaces;
 using CalteMex.ProfileSupport;
 using CalteMex.UI;
 using System;

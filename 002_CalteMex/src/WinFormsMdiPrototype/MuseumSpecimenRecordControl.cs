@@ -6,9 +6,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using CalteMex.Distribution;
 using CalteMex.Entities;
-using CalteMex.Workspace;
-using SharedControls.BaseClass;
-using SharedControls.Binding;
 
 namespace WinFormsMdiPrototype
 {

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Text.Json;
 using CalteMex.Distribution;
 using CalteMex.Entities;
-using WinFormsMdiPrototype.Controls.Binding;
 
 namespace WinFormsMdiPrototype
 {

@@ -1,4 +1,3 @@
-using CalteMex.Models;
 
 namespace WinFormsMdiPrototype;
 

@@ -1,5 +1,4 @@
 using CalteMex;
-using CalteMex.Services;
 using CalteMex.UI;
 using CalteMex.Entities;
 using System;

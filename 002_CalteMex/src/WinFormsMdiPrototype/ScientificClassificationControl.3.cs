@@ -12,9 +12,6 @@ using System.Windows.Forms;
 using CalteMex.Collections;
 using CalteMex.Entities;
 using CalteMex.ProfileSupport;
-using CalteMex.Serialization;
-using CalteMex.Settings;
-using CalteMex.SpecimenData;
 using CalteMex.UI;
 
 namespace WinFormsMdiPrototype

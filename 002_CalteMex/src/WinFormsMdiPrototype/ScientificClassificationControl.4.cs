@@ -6,8 +6,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using CalteMex.Entities;
 using CalteMex.Help.WinForms;
-using CalteMex.Json;
-using CalteMex.Services;
 using CalteMex.UI;
 
 namespace WinFormsMdiPrototype

@@ -5,16 +5,12 @@ using System.Windows.Forms;
 using System.ComponentModel;
 using System.Drawing;
 using CalteMex.Entities;
-using CalteMex.Services;
 using System.Text.Json;
 using System.Windows.Forms.VisualStyles;
 using CalteMex.Taxonomy;
-using CalteMex.Settings;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
-using CalteMex.Hierarchy;
-using CalteMex.Localization;
 using CalteMex.UI;
 
 namespace WinFormsMdiPrototype

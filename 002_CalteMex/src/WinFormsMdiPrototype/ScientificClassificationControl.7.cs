@@ -7,9 +7,7 @@ using System.Text.Json;
 using System.Windows.Forms;
 using CalteMex.Entities;
 using CalteMex.Help.WinForms;
-using CalteMex.Services;
 using CalteMex.UI;
-using CalteMex.Utils;
 
 namespace WinFormsMdiPrototype
 {

@@ -1,14 +1,7 @@
 #nullable enable
 
-using Entities;
-using Entities.Models;
-using UI.DataEditor;
-using CalteMex.Text;
-using WinFormsMdiPrototype.Data;
-using Repository.Interfaces;
 using System.ComponentModel;
 using System.Text.Json;
-using Control.DataEntry;
 using CalteMex;
 using CalteMex.Entities;
 using CalteMex.Option;

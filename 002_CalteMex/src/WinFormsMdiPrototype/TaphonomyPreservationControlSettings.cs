@@ -1,7 +1,5 @@
 using CalteMex.Collections;
 using CalteMex.Entities;
-using CalteMex.Interfaces;
-using CalteMex.Models.Dropdowns;
 using CalteMex.UI;
 using System;
 using System.Text.Json;

@@ -1,9 +1,5 @@
-using CalteMex.Comparers;
 using CalteMex.Collections;
-using CalteMex.Editors;
 using CalteMex.Entities;
-using CalteMex.Interfaces;
-using CalteMex.Session;
 using CalteMex.UI;
 using System;
 using System.ComponentModel;

@@ -1,7 +1,5 @@
 using System;
-using CalteMex.ModuleRouting;
 using CalteMex.ProfileSupport;
-using CalteMex.Setup;
 using CalteMex.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -11,8 +9,6 @@ using System.Text.Json;
 using CalteMex;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using CalteMex.Data;
-using Microsoft.Data.Sqlite;
 
 
 using System.Linq;

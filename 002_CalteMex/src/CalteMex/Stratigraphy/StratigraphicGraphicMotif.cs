@@ -1,8 +1,8 @@
 namespace CalteMex.Entities;
 
 /// <summary>
-/// The pattern of a bed in the graphical column. Auto (the zero value) derives it from the
-/// lithology; None draws no pattern.
+/// Pattern drawn for a bed in the graphical column. Auto derives the pattern from the bed's
+/// lithology; None draws the plain fill.
 /// </summary>
 public enum StratigraphicGraphicMotif
 {
