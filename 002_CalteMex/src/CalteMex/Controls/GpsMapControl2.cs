@@ -17,7 +17,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using WinFormsMdiPrototype;
-using Timer = System.Windows.Forms.Timer;
 
 namespace CalteMex.Controls
 {
@@ -91,7 +90,7 @@ namespace CalteMex.Controls
         private const int EnhancedButtonSpacing = 6;
         private bool _enhancedMapUiInitialized;
         private bool _isEnhancedMapFullscreen;
-        private FullscreenSession? _enhancedFullscreenSession;
+        private TaxonomyImpact.FullscreenHost? _enhancedFullscreenSession;
         private readonly Dictionary<Control, bool> _enhancedHiddenControls = new();
         private Button? _btnEnhancedFullscreen;
         private Button? _btnEnhancedPrint;
@@ -691,6 +690,19 @@ namespace CalteMex.Controls
             _mapServerPort = 0;
         }
 
+        /// <summary>
+        /// Serves the listener started by StartMapServerAsync until StopMapServer cancels it.
+        /// </summary>
+        private async Task RunMapServerAsync()
+        {
+            TcpListener? server = _mapServer;
+            CancellationTokenSource? cts = _mapServerCts;
+            if (server is null || cts is null)
+                return;
+
+            await AcceptClientsAsync(server, cts.Token).ConfigureAwait(false);
+        }
+
         private async Task WriteMapFileAsync(string filePath)
         {
             try
@@ -706,95 +718,6 @@ namespace CalteMex.Controls
             {
                 // Preview should continue even if local HTML backup fails.
             }
-        }
-
-        private async Task AcceptClientsAsync(TcpListener server, CancellationToken cancellationToken)
-        {
-            while (!cancellationToken.IsCancellationRequested)
-            {
-                TcpClient? client = null;
-
-                try
-                {
-                    // Clients are accepted and handled one at a time. A slow browser holds up the
-                    // next connection until its per-connection timeout expires.
-                    client = await server.AcceptTcpClientAsync(cancellationToken).ConfigureAwait(false);
-                    await HandleClientAsync(client, cancellationToken).ConfigureAwait(false);
-                }
-                catch (OperationCanceledException)
-                {
-                    // Only cancellation stops the loop. Any other failure is swallowed so the next
-                    // connection is still served.
-                    break;
-                }
-                catch
-                {
-                    // A failed browser connection should not terminate the preview server.
-                }
-                finally
-                {
-                    try
-                    {
-                        client?.Close();
-                    }
-                    catch
-                    {
-                        // Ignore close failures for one-shot connections.
-                    }
-                }
-            }
-        }
-
-        private async Task HandleClientAsync(TcpClient client, CancellationToken cancellationToken)
-        {
-            // Each request gets its own timeout, linked to the server token, so either a stalled
-            // client or shutdown cancels the read and write.
-            using var timeout = new CancellationTokenSource(_runtimeSettings.PreviewConnectionTimeoutMs);
-            using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
-
-            using var stream = client.GetStream();
-
-            string requestText = await ReadHttpRequestAsync(stream, linked.Token).ConfigureAwait(false);
-            // Only the first CRLF-separated line, the HTTP request line, is used. Headers and any
-            // body are ignored.
-            string requestLine = requestText.Split(new[] { "\r\n" }, StringSplitOptions.None).FirstOrDefault() ?? string.Empty;
-            string path = GetRequestPath(requestLine);
-
-            // Only "/" and the two configured routes are served, compared case-insensitively, and
-            // all of them return the same page. Anything else gets a 404.
-            if (!string.Equals(path, "/", StringComparison.OrdinalIgnoreCase) &&
-                !string.Equals(path, _runtimeSettings.PreviewDirectRoutePath, StringComparison.OrdinalIgnoreCase) &&
-                !string.Equals(path, _runtimeSettings.PreviewHtmlRoutePath, StringComparison.OrdinalIgnoreCase))
-            {
-                var body = Encoding.UTF8.GetBytes("Not found.");
-                await WriteHttpResponseAsync(
-                    stream,
-                    "404 Not Found",
-                    "text/plain; charset=utf-8",
-                    body,
-                    new Dictionary<string, string>
-                    {
-                        ["Cache-Control"] = "no-store"
-                    },
-                    linked.Token).ConfigureAwait(false);
-                return;
-            }
-
-            // The HTML is encoded at request time, so every request sees the latest generated map.
-            // Headers forbid caching so a reload never shows an older map.
-            byte[] responseBody = Encoding.UTF8.GetBytes(_currentMapHtml);
-            await WriteHttpResponseAsync(
-                stream,
-                "200 OK",
-                "text/html; charset=utf-8",
-                responseBody,
-                new Dictionary<string, string>
-                {
-                    ["Cache-Control"] = "no-store, no-cache, must-revalidate",
-                    ["Pragma"] = "no-cache",
-                    ["Expires"] = "0"
-                },
-                linked.Token).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -819,34 +742,6 @@ namespace CalteMex.Controls
             return string.IsNullOrWhiteSpace(rawPath)
                 ? "/"
                 : rawPath;
-        }
-
-        private static async Task WriteHttpResponseAsync(
-            NetworkStream stream,
-            string status,
-            string contentType,
-            byte[] body,
-            Dictionary<string, string> headers,
-            CancellationToken cancellationToken)
-        {
-            var builder = new StringBuilder();
-            builder.Append("HTTP/1.1 ").Append(status).Append("\r\n");
-            builder.Append("Content-Type: ").Append(contentType).Append("\r\n");
-            // Content-Length is the UTF-8 byte count of the body, not its character count.
-            // "Connection: close" matches the one-request-per-connection handling in the accept
-            // loop.
-            builder.Append("Content-Length: ").Append(body.Length).Append("\r\n");
-            builder.Append("Connection: close\r\n");
-
-            foreach (var header in headers)
-                builder.Append(header.Key).Append(": ").Append(header.Value).Append("\r\n");
-
-            builder.Append("\r\n");
-
-            var headerBytes = Encoding.UTF8.GetBytes(builder.ToString());
-            await stream.WriteAsync(headerBytes, 0, headerBytes.Length, cancellationToken).ConfigureAwait(false);
-            await stream.WriteAsync(body, 0, body.Length, cancellationToken).ConfigureAwait(false);
-            await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
         }
     }
 }
