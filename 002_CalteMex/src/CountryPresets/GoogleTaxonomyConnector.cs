@@ -40,7 +40,7 @@ namespace CountryPresets
                         using var response = await _httpClient.GetAsync(url, cancellationToken);
                         response.EnsureSuccessStatusCode();
 
-                        await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+                        using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
                         var payload = await JsonSerializer.DeserializeAsync<KnowledgeGraphResponse?>(stream, JsonOptions, cancellationToken);
 
                         // A name match outranks any score, and a missing score counts as 0. For
