@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CalteMex.Persistence;
 using CalteMex.Storage;
 
 namespace CalteMex.Collections;

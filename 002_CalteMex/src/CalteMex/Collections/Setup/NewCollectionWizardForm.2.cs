@@ -5,9 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using CalteMex.Collections.TaphonomySummary;
 using CalteMex.Geology.Import;
-using CalteMex.Geology.Profiles;
 using CalteMex.Help;
 
 namespace CalteMex.Collections.Setup;

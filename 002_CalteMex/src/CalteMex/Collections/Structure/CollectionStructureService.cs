@@ -7,8 +7,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using CalteMex.Pbdb.Profiles;
-using CalteMex.Geology.JsonTools;
-using CalteMex.Geology.Models;
 using CalteMex.Geology.Persistence;
 
 namespace CalteMex.Collections.Structure
