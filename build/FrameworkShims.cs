@@ -6,6 +6,7 @@ using System.Text;
 internal static class FrameworkShims
 {
     private static readonly ConditionalWeakTable<TextBox, string> Placeholders = new();
+    private static readonly ConditionalWeakTable<FolderBrowserDialog, object> DescriptionTitles = new();
 
     extension(string text)
     {
@@ -43,6 +44,39 @@ internal static class FrameworkShims
             {
                 Placeholders.Remove(textBox);
                 Placeholders.Add(textBox, value ?? string.Empty);
+            }
+        }
+    }
+
+    extension(Path)
+    {
+        /// <summary>
+        /// True for a path fixed to a drive or share ("C:\x", "\\server\x") or, where '/' is the
+        /// separator, for one that starts at the root; "C:x" and "\x" hang on the current drive.
+        /// </summary>
+        public static bool IsPathFullyQualified(string path)
+        {
+            if (path is null) throw new ArgumentNullException(nameof(path));
+            static bool IsSeparator(char c) => c == '\\' || c == '/';
+            if (path.Length >= 2 && IsSeparator(path[0]) && IsSeparator(path[1])) return true;
+            if (path.Length >= 3 && char.IsLetter(path[0]) && path[1] == ':' && IsSeparator(path[2])) return true;
+            return Path.DirectorySeparatorChar == '/' && path.StartsWith("/", StringComparison.Ordinal);
+        }
+    }
+
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>
+        /// .NET's dialog can show its Description as the window title; .NET Framework's shows the
+        /// description above the folder tree only, so the setting is kept and changes nothing.
+        /// </summary>
+        public bool UseDescriptionForTitle
+        {
+            get => DescriptionTitles.TryGetValue(dialog, out _);
+            set
+            {
+                DescriptionTitles.Remove(dialog);
+                if (value) DescriptionTitles.Add(dialog, dialog);
             }
         }
     }

@@ -1,3 +1,4 @@
+using CalteMex.Help.Core;
 using CalteMex.Help.WinForms;
 using CalteMex.UI;
 using System;

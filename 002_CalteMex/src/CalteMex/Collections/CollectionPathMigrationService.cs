@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using CalteMex.Persistence;
 using CalteMex.Storage;
 
 namespace CalteMex.Collections;

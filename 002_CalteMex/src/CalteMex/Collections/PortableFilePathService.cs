@@ -808,7 +808,7 @@ public static class PortableFilePathService
                 // itself is the target.
                 suffix = index + 1 < parts.Length
                     ? Path.Combine(
-                        parts[(index + 1)..])
+                        parts.Skip(index + 1).ToArray())
                     : string.Empty;
                 return;
             }

@@ -98,7 +98,7 @@ public sealed class CalteMexBackupService
                 TotalItems = collections.Count
             });
 
-            await using (var output = new FileStream(
+            using (var output = new FileStream(
                 temporaryFile,
                 FileMode.CreateNew,
                 FileAccess.ReadWrite,
@@ -201,7 +201,7 @@ public sealed class CalteMexBackupService
                 ZipArchiveEntry manifestEntry = archive.CreateEntry(
                     "manifest.json",
                     CompressionLevel.Optimal);
-                await using (Stream metadata = manifestEntry.Open())
+                using (Stream metadata = manifestEntry.Open())
                 {
                     await JsonSerializer.SerializeAsync(metadata, manifest, JsonOptions, cancellationToken);
                 }
@@ -607,14 +607,14 @@ public sealed class CalteMexBackupService
 
         // The share mode lets other processes keep writing or deleting the source while it is
         // read. The check after the copy is what catches such changes.
-        await using (Stream input = new FileStream(
+        using (Stream input = new FileStream(
             sourcePath,
             FileMode.Open,
             FileAccess.Read,
             FileShare.Read | FileShare.Write | FileShare.Delete,
             bufferSize: 128 * 1024,
             FileOptions.Asynchronous | FileOptions.SequentialScan))
-        await using (Stream output = entry.Open())
+        using (Stream output = entry.Open())
         {
             while (true)
             {

@@ -226,7 +226,7 @@ public sealed class CollectionRestoreService
                 ?? throw new InvalidOperationException("The replacement target is not registered.");
             originalSnapshot = CloneForRollback(liveCollection);
 
-            var access = _accessEvaluator.Evaluate(liveCollection, requireWritable: true);
+            var access = _accessEvaluator.Evaluate(liveCollection, testWriteAccess: true);
             if (!access.IsAvailable)
                 throw new IOException("The replacement collection folder is unavailable.");
             // Both the evaluator's write check and the collection's own read-only flag must allow
@@ -494,8 +494,8 @@ public sealed class CollectionRestoreService
             });
 
             string actualHash;
-            await using (var source = entry.Open())
-            await using (var destination = new FileStream(
+            using (var source = entry.Open())
+            using (var destination = new FileStream(
                 destinationPath,
                 FileMode.CreateNew,
                 FileAccess.Write,
