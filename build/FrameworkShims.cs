@@ -46,4 +46,75 @@ internal static class FrameworkShims
             }
         }
     }
+
+    extension(Math)
+    {
+        /// <summary>Inverse hyperbolic sine, which .NET Framework's Math lacks.</summary>
+        public static double Asinh(double x) => Math.Log(x + Math.Sqrt(x * x + 1.0));
+    }
+
+    extension(System.Security.Cryptography.RSA rsa)
+    {
+        /// <summary>
+        /// Imports an RSA public key from PEM text: "PUBLIC KEY" (SubjectPublicKeyInfo) or
+        /// "RSA PUBLIC KEY" (PKCS#1), as .NET's RSA.ImportFromPem does for public keys.
+        /// </summary>
+        public void ImportFromPem(string input)
+        {
+            string text = input ?? throw new ArgumentNullException(nameof(input));
+            int begin = text.IndexOf("-----BEGIN ", StringComparison.Ordinal);
+            int labelEnd = begin < 0 ? -1 : text.IndexOf("-----", begin + 11, StringComparison.Ordinal);
+            if (begin < 0 || labelEnd < 0) throw new ArgumentException("No PEM-encoded key was found.", nameof(input));
+            string label = text.Substring(begin + 11, labelEnd - begin - 11);
+            int end = text.IndexOf("-----END " + label + "-----", labelEnd, StringComparison.Ordinal);
+            if (end < 0) throw new ArgumentException("The PEM key is not terminated.", nameof(input));
+            byte[] der = Convert.FromBase64String(text.Substring(labelEnd + 5, end - labelEnd - 5));
+            int position = 0;
+            if (label == "PUBLIC KEY")
+            {
+                // SubjectPublicKeyInfo: SEQUENCE { AlgorithmIdentifier, BIT STRING { RSAPublicKey } }
+                ReadDer(der, ref position, 0x30);
+                int algorithmLength = ReadDer(der, ref position, 0x30);
+                position += algorithmLength;
+                ReadDer(der, ref position, 0x03);
+                position++; // unused-bits byte of the BIT STRING
+            }
+            else if (label != "RSA PUBLIC KEY")
+                throw new ArgumentException("Only RSA public keys are supported.", nameof(input));
+
+            // RSAPublicKey: SEQUENCE { modulus INTEGER, publicExponent INTEGER }
+            ReadDer(der, ref position, 0x30);
+            byte[] modulus = ReadDerInteger(der, ref position);
+            byte[] exponent = ReadDerInteger(der, ref position);
+            rsa.ImportParameters(new System.Security.Cryptography.RSAParameters { Modulus = modulus, Exponent = exponent });
+        }
+    }
+
+    private static int ReadDer(byte[] der, ref int position, byte expectedTag)
+    {
+        if (position >= der.Length || der[position++] != expectedTag)
+            throw new System.Security.Cryptography.CryptographicException("The key is not valid DER.");
+        int length = der[position++];
+        if (length > 0x7F)
+        {
+            int count = length & 0x7F;
+            length = 0;
+            for (int i = 0; i < count; i++) length = (length << 8) | der[position++];
+        }
+        if (length < 0 || position + length > der.Length)
+            throw new System.Security.Cryptography.CryptographicException("The key is not valid DER.");
+        return length;
+    }
+
+    private static byte[] ReadDerInteger(byte[] der, ref int position)
+    {
+        int length = ReadDer(der, ref position, 0x02);
+        int start = position;
+        position += length;
+        // A leading zero only keeps the INTEGER positive; the key parameters are unsigned.
+        while (length > 1 && der[start] == 0) { start++; length--; }
+        byte[] value = new byte[length];
+        Array.Copy(der, start, value, 0, length);
+        return value;
+    }
 }

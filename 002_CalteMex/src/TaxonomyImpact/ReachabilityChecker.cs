@@ -81,13 +81,9 @@ internal static class ReachabilityChecker
 
     private static HttpClient CreateClient()
     {
-        // Connect gives up after 2 s; pooled connections are recycled every 5 minutes so DNS
-        // changes are picked up.
-        var client = new HttpClient(new SocketsHttpHandler
-        {
-            ConnectTimeout = TimeSpan.FromSeconds(2),
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5)
-        });
+        // .NET Framework has no SocketsHttpHandler (connect timeout, pooled-connection lifetime):
+        // the 4 s request timeout below bounds the check instead.
+        var client = new HttpClient(new HttpClientHandler());
         client.Timeout = TimeSpan.FromSeconds(4);
         return client;
     }

@@ -189,13 +189,13 @@ namespace CalteMex.Integration
                 request.Timeout = _timeoutMs;
                 request.ReadWriteTimeout = _timeoutMs;
 
-            await using (var fileStream = File.OpenRead(localFilePath))
+            using (var fileStream = File.OpenRead(localFilePath))
             {
                 // The announced length comes from the local file, so the file must not change
                 // during the copy.
                 request.ContentLength = fileStream.Length;
 
-                await using (var requestStream = await request.GetRequestStreamAsync())
+                using (var requestStream = await request.GetRequestStreamAsync())
                 {
                     await fileStream.CopyToAsync(requestStream, 81920, cancellationToken);
                 }

@@ -258,11 +258,9 @@ public static class GoogleMapThumbnailRenderer
 
 	private static HttpClient CreateClient()
 	{
-		var client = new HttpClient(new SocketsHttpHandler
-		{
-			ConnectTimeout = TimeSpan.FromSeconds(4),
-			PooledConnectionLifetime = TimeSpan.FromMinutes(5)
-		});
+		// .NET Framework has no SocketsHttpHandler (connect timeout, pooled-connection lifetime):
+		// the 10 s request timeout below bounds each request instead.
+		var client = new HttpClient(new HttpClientHandler());
 
 		client.Timeout = TimeSpan.FromSeconds(10);
 

@@ -47,7 +47,7 @@ public static class UpdateManifestVerifier
             rsa.ImportFromPem(publicKeyPem);
             // The signature covers the decoded manifest bytes. The manifest is deserialized only
             // from those exact bytes after they verify, never from the envelope text.
-            if (!rsa.VerifyData(manifestBytes, signatureBytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
+            if (!RsaPssSignature.Verify(rsa, manifestBytes, signatureBytes))
             {
                 error = "The update manifest signature is invalid.";
                 return false;
