@@ -13,7 +13,6 @@ using CalteMex.UI;
 using WinFormsMdiPrototype;
 using Button = System.Windows.Forms.Button;
 using ListBox = System.Windows.Forms.ListBox;
-using Timer = System.Windows.Forms.Timer;
 using ToolTip = System.Windows.Forms.ToolTip;
 using UserControl = System.Windows.Forms.UserControl;
 using ComboBox = System.Windows.Forms.ComboBox;
