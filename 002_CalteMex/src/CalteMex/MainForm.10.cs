@@ -2,35 +2,22 @@ using System.Collections.Concurrent;
 using System.Data.Common;
 using System.Runtime.InteropServices;
 using System.Text;
-using Microsoft.Data.Sqlite;
 using CalteMex;
-using CalteMex.Administration;
 using CalteMex.Collections;
 using CalteMex.Collections.Setup;
-using CalteMex.DataEntry;
 using CalteMex.Backup;
-using CalteMex.Validation;
-using CalteMex.Microsoft.Access.Wizard;
 using CalteMex.Updates;
-using CalteMex.Paleontology;
 using CalteMex.UI;
-using CalteMex.Database;
-using CalteMex.Database.Access;
-using CalteMex.Database.FileMaker;
-using CalteMex.Database.GeologicTime;
-using CalteMex.Database.TriloBase;
-using CalteMex.Interop;
 using TaxonomyImpact;
 using WinFormsMdiPrototype;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
+using CalteMex.Help.Core;
 
 namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        [DllImport("user32.dll")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo plii);
 
         private void CreateManualRecordBackup()
         {

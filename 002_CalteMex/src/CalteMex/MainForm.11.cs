@@ -1,13 +1,7 @@
 using CalteMex.Collections;
 using CalteMex.Collections.Setup;
 using CalteMex.Distribution;
-using CalteMex.Forms;
-using CalteMex.Forms.Editors;
 using CalteMex.Help.WinForms;
-using CalteMex.IO.Files;
-using CalteMex.Models;
-using CalteMex.Persistence;
-using CalteMex.Settings;
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
@@ -27,13 +21,6 @@ namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        /// <summary>
-        /// Retrieves the time of the last input event.
-        /// </summary>
-        /// <param name="lastInputInfo">A reference to a LASTINPUTINFO structure.</param>
-        /// <returns>True if the function succeeds; false otherwise.</returns>
-        [DllImport("user32.dll")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo lastInputInfo);
 
         /// <summary>
         /// Gets a value indicating whether the specified path points to a JSON document with taxonomic rank properties.

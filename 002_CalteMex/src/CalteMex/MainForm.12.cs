@@ -20,10 +20,6 @@ namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        /// <summary>
-        /// Win32 requires the structure's size field to be set before the call, otherwise it fails.
-        /// </summary>
-        [DllImport("user32.dll", EntryPoint = "GetLastInputInfo")] private static extern bool GetLastInputInfo(ref LastInputInfo plii);
 
         private static string CreateUniqueRecordPath(string folder)
         {

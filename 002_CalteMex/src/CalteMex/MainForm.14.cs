@@ -11,17 +11,13 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CalteMex.Collections;
-using CalteMex.Collections.Models;
 using CalteMex.Help.Core;
-using CalteMex.Services;
 using CalteMex.UI;
 
 namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        [DllImport("user32.dll", EntryPoint = "GetLastInputInfo")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo plii);
         string FindPromoImagePath()
         {
             string[] pathKeys =

@@ -14,8 +14,6 @@ namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        [DllImport("user32.dll")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo lastInputInfo);
 
         /// <summary>
         /// Walks the JSON by property names. When the current value is an array, the next name is
@@ -954,9 +952,12 @@ namespace CalteMex
             {
                 cbSize = (uint)Marshal.SizeOf<LastInputInfo>()
             };
-            if (!GetLastInputInfo(ref lastInputInfo))
+            bool known;
+            try { known = GetLastInputInfo(ref lastInputInfo); }
+            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException) { known = false; }
+            if (!known)
             {
-                // A failed call reports zero idle time, which reads as the user being active.
+                // A failed or unavailable call (no user32 under Mono) reports zero idle time, which reads as the user being active.
                 return 0;
             }
             // Both values are 32-bit millisecond tick counts. Unchecked int subtraction still

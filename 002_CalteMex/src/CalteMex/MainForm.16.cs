@@ -75,9 +75,6 @@ namespace CalteMex
             public DateTime LastWriteTimeUtc { get; set; } = DateTime.MinValue;
         }
 
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo lastInputInfo);
-
         private void AddSortMenuItem(string text, SortMode mode)
         {
             // Tag carries the mode that OnSortToggle reads back. Items without a SortMode tag are

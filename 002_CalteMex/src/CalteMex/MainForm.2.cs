@@ -12,16 +12,12 @@ using WinFormsMdiPrototype;
 using CalteMex.Collections;
 using CalteMex.Search;
 using CalteMex.SpecimenStructures;
+using CalteMex.Help.Core;
 
 namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        /// <summary>
-        /// Win32 call that reports the tick count of the last user input.
-        /// </summary>
-        [DllImport("user32.dll")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo plii);
 
         private void RefreshFileInIndex(string path)
         {

@@ -46,6 +46,54 @@ public partial class MainForm : Form
 
 
     /// <summary>
+    /// Yields the *.json files below the taxonomy root, all subfolders included, skipping names
+    /// that start with "~" (as EnumerateTaxonomyJsonFiles does).
+    /// </summary>
+    private sealed partial class JsonFileEnumerator
+    {
+        private int State;
+        private int ThreadId;
+        private string taxonomyRoot;
+        public string RootPath;
+        private IEnumerator<string>? fileEnumerator;
+
+        public JsonFileEnumerator(int initialState)
+        {
+            State = initialState;
+            ThreadId = Environment.CurrentManagedThreadId;
+        }
+
+        public string Current { get; private set; }
+
+        public bool MoveNext()
+        {
+            if (State == 0)
+            {
+                State = 1;
+                fileEnumerator = Directory.EnumerateFiles(taxonomyRoot, "*.json", SearchOption.AllDirectories).GetEnumerator();
+            }
+            if (State != 1) return false;
+            while (fileEnumerator!.MoveNext())
+            {
+                string file = fileEnumerator.Current;
+                if (Path.GetFileName(file).StartsWith("~", StringComparison.OrdinalIgnoreCase)) continue;
+                Current = file;
+                return true;
+            }
+            Dispose();
+            State = -1;
+            return false;
+        }
+
+        public void Dispose()
+        {
+            fileEnumerator?.Dispose();
+            fileEnumerator = null;
+            State = -2;
+        }
+    }
+
+    /// <summary>
     /// Yields possible full paths for a file name: the name alone if it is fully qualified,
     /// otherwise the name joined to each site path. Null or blank input yields nothing.
     /// </summary>
@@ -1223,6 +1271,33 @@ public partial class MainForm : Form
             {
                 rootEnumerator.Dispose();
             }
+        }
+
+        string System.Collections.Generic.IEnumerator<string>.Current => current;
+
+        void System.Collections.IEnumerator.Reset() => throw new NotSupportedException();
+
+        object? System.Collections.IEnumerator.Current => current;
+
+        System.Collections.Generic.IEnumerator<string> System.Collections.Generic.IEnumerable<string>.GetEnumerator()
+        {
+            AncestorDirectoryEnumerable enumerator;
+            if (state == -2 && threadId == Environment.CurrentManagedThreadId)
+            {
+                state = 0;
+                enumerator = this;
+            }
+            else
+            {
+                enumerator = new AncestorDirectoryEnumerable(0);
+                enumerator.Owner = Owner;
+            }
+            return enumerator;
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return ((IEnumerable<string>)this).GetEnumerator();
         }
     }
 }

@@ -94,22 +94,17 @@ public partial class MainForm : Form
     }
 
     /// <summary>
+    /// One line of the recovery prompt: the record's file name and why it was recovered.
+    /// </summary>
+    private static string ToRecoveryLine(RecordRecoveryAction action)
+        => $"• {System.IO.Path.GetFileName(action.SourcePath)} — {action.Reason}";
+
+    /// <summary>
     /// This yields one folder, or none when the setting is blank.
     /// </summary>
     private static IEnumerable<string> EnumerateTaxonomyFolders()
     {
         string folder = CollectionDataPathProvider.TaxonomyFolder;
         if (!string.IsNullOrWhiteSpace(folder)) yield return folder;
-    }
-
-    private sealed class RecoveryCollector
-    {
-        public string? specimensRoot;
-        public string? sitesRoot;
-
-        /// <summary>
-        /// Both roots must be set before this runs.
-        /// </summary>
-        internal List<RecordRecoveryAction> CollectRecoveryActions() { TimeSpan freshness = OdsSafeSaveService.AllowedReplacementRaceFreshness; return RecordVersionService.ProcessRecordRecovery(specimensRoot!, sitesRoot!, freshness); }
     }
 }

@@ -48,6 +48,42 @@ namespace CalteMex
             public uint dwTime;
         }
 
+        /// <summary>
+        /// Cached delegates shared by the LINQ queries of the main window, so each query passes
+        /// one instance rather than allocating a lambda per call.
+        /// </summary>
+        private sealed class DelegateCache2
+        {
+            public static readonly DelegateCache2 Instance = new DelegateCache2();
+
+            internal bool HasText3(string value) => !string.IsNullOrWhiteSpace(value);
+            internal bool HasText4(string value) => !string.IsNullOrWhiteSpace(value);
+            internal bool HasText12(string value) => !string.IsNullOrWhiteSpace(value);
+            internal bool HasText13(string value) => !string.IsNullOrWhiteSpace(value);
+            internal bool HasText14(string value) => !string.IsNullOrWhiteSpace(value);
+            internal bool HasText15(string value) => !string.IsNullOrWhiteSpace(value);
+            internal string TrimText3(string value) => value.Trim();
+            internal string TrimText4(string value) => value.Trim();
+            internal string TrimText5(string value) => value.Trim();
+            internal string TrimText11(string value) => value.Trim();
+            internal string TrimText12(string value) => value.Trim();
+            internal string Identity5(string value) => value;
+            internal string Identity6(string value) => value;
+            internal string Identity10(string value) => value;
+            internal string Identity11(string value) => value;
+            internal string ToBulletText2(string value) => "• " + value;
+            internal string GetRecoverySourcePath(CalteMex.Backup.RecordRecoveryAction action) => action.SourcePath;
+            internal CalteMex.Backup.RecordRecoveryAction GetFirstRecoveryAction(IGrouping<string, CalteMex.Backup.RecordRecoveryAction> group) => group.First();
+            internal bool IsPbdbGenerationEnabled(CalteMex.Collections.Setup.SiteSetupDefinition site) => site.PbdbGeneration?.IsEnabled == true;
+            internal bool IsPbdbGenerationEnabled2(CalteMex.Collections.Setup.SiteSetupDefinition site) => site.PbdbGeneration?.IsEnabled == true;
+        }
+
+        private enum FossilMobileTransferMode
+        {
+            WebService,
+            Ftp
+        }
+
         private enum SortMode
         {
             SpecimenInventoryAsc = 0,

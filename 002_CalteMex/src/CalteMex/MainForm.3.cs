@@ -9,29 +9,16 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using WinFormsMdiPrototype;
-using CalteMex.Exports;
-using CalteMex.Rendering;
-using CalteMex.Autocomplete;
-using CalteMex.Gbif;
-using CalteMex.Localization;
 using CalteMex.Storage;
-using CalteMex.Api.Supabase;
 
 using CalteMex.UI;
 using CalteMex.Entities;
-using CalteMex.CollectionExplorer;
 using CalteMex.FieldSessions;
 
 namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        /// <summary>
-        /// GetLastInputInfo fills the struct with the tick count of the last user input. The
-        /// struct's size field must be set before the call, or the call fails.
-        /// </summary>
-        [DllImport("user32.dll")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo p);
         private void OpenFieldCollectingSessionManager()
         {
             if (!RequireWritableCollection("manage field collecting sessions"))

@@ -11,8 +11,6 @@ namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        [DllImport("user32.dll", EntryPoint = "GetLastInputInfo")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo info);
 
         /// <summary>
         /// Opens or focuses the single Collection Explorer for the active collection. The

@@ -9,13 +9,12 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using WinFormsMdiPrototype;
+using CalteMex.Help.Core;
 
 namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        [DllImport("user32.dll")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo p_Info);
 
         private void RunAdvancedSearch(bool useProPreview = false)
         {

@@ -15,8 +15,6 @@ namespace CalteMex;
 
 public partial class MainForm : Form
 {
-    [DllImport("user32.dll")]
-    private static extern bool GetLastInputInfo(ref LastInputInfo p0);
 
     private void CreateNewCollection()
     {

@@ -7,6 +7,7 @@ using System.IO.Compression;
 
 
 using System.Windows.Forms;
+using CalteMex.Help.Core;
 
 namespace CalteMex
 {
@@ -22,6 +23,8 @@ namespace CalteMex
             // is created first because it is appended as the last top-level item, after Help, once
             // all menus exist. Its visibility is set only after it is in the strip.
             MenuStrip menu = new MenuStrip();
+            // Each command is joined to the handler in AsyncStateHolder that does what its text says.
+            AsyncStateHolder handlers = new AsyncStateHolder { Owner = this };
             InitializeComparisonScrollControl();
 
             // File is created first but filled only after its Import, Export and Print submenus
@@ -36,7 +39,7 @@ namespace CalteMex
             _miNewRecordMenu = new ToolStripMenuItem(
                 "New specimen record...",
                 RenderGlyph("+"),
-                miNewRecord_Click)
+                handlers.RefreshCatalog)
             {
                 ShortcutKeys = Keys.Control | Keys.N,
                 ShowShortcutKeys = true
@@ -48,7 +51,7 @@ namespace CalteMex
                 "NewFromSelected",
                 "New specimen from this one...",
                 "+",
-                miNewFromSelected_Click);
+                handlers.ResetWorkspace);
             _miAddFromExistingMenu.ShortcutKeys = Keys.Control | Keys.Shift | Keys.N;
             _miAddFromExistingMenu.ShowShortcutKeys = true;
 
@@ -56,7 +59,7 @@ namespace CalteMex
                 "ExportWord",
                 "Export selected to Word...",
                 "⇩",
-                miExportWord_Click);
+                handlers.OpenAzPanel);
             _miExportWordMenu.ShortcutKeys = Keys.Control | Keys.E;
             _miExportWordMenu.ShowShortcutKeys = true;
 
@@ -67,7 +70,7 @@ namespace CalteMex
                 "DarwinCoreReadiness",
                 "Darwin Core readiness...",
                 "Dc",
-                miDarwinCoreReadiness_Click);
+                handlers.OpenDarwinCoreReadiness);
             // MarkMenuItem ties the entry to a licence feature. Commands without this call, such
             // as Word export, the images catalogue, label printing, the file commands and Delete,
             // carry no edition mark.
@@ -77,21 +80,21 @@ namespace CalteMex
                 "DarwinCoreExport",
                 "Export Darwin Core...",
                 "Dc",
-                miDarwinCoreExport_Click);
+                handlers.ExportDarwinCore);
             FeatureUiManager.MarkMenuItem(_miDarwinCoreExportMenu, CalteMexFeature.DarwinCoreExport);
 
             _miDarwinCoreArchiveMenu = CreateMenuCommand(
                 "DarwinCoreArchive",
                 "Export Darwin Core Archive (DwC-A)...",
                 "Da",
-                miDarwinCoreArchive_Click);
+                handlers.ArchiveDarwinCore);
             FeatureUiManager.MarkMenuItem(_miDarwinCoreArchiveMenu, CalteMexFeature.DarwinCoreArchive);
 
             _miInstitutionalDarwinCorePublishingMenu = CreateMenuCommand(
                 "InstitutionalDarwinCorePublishing",
                 "Institutional Publishing / DwC Data Package...",
                 "Dp",
-                miInstitutionalDarwinCorePublishing_Click);
+                handlers.PublishDarwinCore);
             FeatureUiManager.MarkMenuItem(_miInstitutionalDarwinCorePublishingMenu, CalteMexFeature.InstitutionalDarwinCorePublishing);
 
             // The field, the key string and the handler use different names here (composite,
@@ -100,20 +103,20 @@ namespace CalteMex
                 "Catalogue",
                 "Create Specimen Images Catalogue...",
                 "▦",
-                miBuildCatalogue_Click);
+                handlers.ShowSummaryPanel);
 
             _miSendToMobileMenu = CreateMenuCommand(
                "SendMobile",
                "Send selected to Fossils Mobile...",
                "⇢",
-               miSendToMobile_Click);
+               handlers.LoadDataAsync);
             FeatureUiManager.MarkMenuItem(_miSendToMobileMenu, CalteMexFeature.FossilsMobileTransfer);
 
             _miPrintLabelMenu = CreateMenuCommand(
                 "PrintLabels",
                 "Print specimen labels...",
                 "P",
-                miPrintLabel_Click);
+                handlers.ShowBpPanel);
             _miPrintLabelMenu.ShortcutKeys = Keys.Control | Keys.P;
             _miPrintLabelMenu.ShowShortcutKeys = true;
 
@@ -122,23 +125,23 @@ namespace CalteMex
                 "OpenJson",
                 "Open selected JSON",
                 null,
-                miOpenJson_Click);
+                handlers.ShowBpDetails);
             _miRevealMenu = CreateMenuCommand(
                 "Reveal",
                 "Show in Explorer",
                 null,
-                miReveal_Click);
+                handlers.ShowBwPanel);
             _miCopyPathMenu = CreateMenuCommand(
                 "CopyPath",
                 "Copy selected path",
                 null,
-                miCopyPath_Click);
+                handlers.OpenBxView);
             // Delete gets no shortcut key, so it can only be reached through the menu.
             _miDeleteRecordMenu = CreateMenuCommand(
                 "Delete",
                 "Delete selected record(s)",
                 "×",
-                miDeleteRecord_Click);
+                handlers.OpenBlView);
 
             // Display order of Export / Share: Word, the Darwin Core exports, readiness, the
             // catalogue, then a separator before the mobile transfer.
@@ -157,11 +160,11 @@ namespace CalteMex
             // Print QR stickers shares the QrBarcodeTracking feature with camera find,
             // scan-to-location and the phone scanner. A change to that feature's edition affects
             // all four entries together.
-            ToolStripMenuItem miPrintQrStickers = new ToolStripMenuItem("Print QR specimen stickers...", RenderGlyph("▣"), miPrintQrStickers_Click);
+            ToolStripMenuItem miPrintQrStickers = new ToolStripMenuItem("Print QR specimen stickers...", RenderGlyph("▣"), handlers.OpenBoView);
             FeatureUiManager.MarkMenuItem(miPrintQrStickers, CalteMexFeature.QrBarcodeTracking);
             _miPrintRoot.DropDownItems.Add(miPrintQrStickers);
             // Label Library is marked separately from plain label printing, which stays unmarked.
-            ToolStripMenuItem miLabelLibrary = new ToolStripMenuItem("Label Library / Avery Catalogue...", RenderGlyph("▦"), miLabelLibrary_Click);
+            ToolStripMenuItem miLabelLibrary = new ToolStripMenuItem("Label Library / Avery Catalogue...", RenderGlyph("▦"), handlers.OpenAdvancedLabels);
             FeatureUiManager.MarkMenuItem(miLabelLibrary, CalteMexFeature.AdvancedLabels);
             _miPrintRoot.DropDownItems.Add(miLabelLibrary);
 
@@ -179,7 +182,7 @@ namespace CalteMex
                 new ToolStripMenuItem(
                     "Advanced FileMaker Migration (Files / Server)...",
                     RenderGlyph("⇩"),
-                    miImportFileMaker_Click)
+                    handlers.ImportFromFileMaker)
                 {
                     ToolTipText = ToolTipTextFormatter.Wrap(
                         "Import FileMaker CSV/TSV/XLSX exports in PRO/Institutional, plus XML and direct FileMaker Server migration in Institutional.",
@@ -196,7 +199,7 @@ namespace CalteMex
                 new ToolStripMenuItem(
                     "Advanced Microsoft Access Migration (.accdb / .mdb)...",
                     RenderGlyph("⇩"),
-                    miImportAccess_Click)
+                    handlers.ImportFromMicrosoftAccess)
                 {
                     ToolTipText = ToolTipTextFormatter.Wrap(
                         "Advanced Microsoft Access migration in PRO/Institutional, plus relational multi-table reconstruction in Institutional.",
@@ -213,7 +216,7 @@ namespace CalteMex
                 new ToolStripMenuItem(
                     "TriloBase Fossil Import (.fdb)...",
                     RenderGlyph("⇩"),
-                    miImportTriloBase_Click)
+                    handlers.ImportFromTriloBase)
                 {
                     ToolTipText = ToolTipTextFormatter.Wrap(
                         "Import native TriloBase fossils with Sites, Storage, Images and Bibliography using schema detection, mapping, validation, duplicate protection and legacy-ID traceability.",
@@ -232,7 +235,7 @@ namespace CalteMex
                 new ToolStripMenuItem(
                     "Full Relational TriloBase Migration (Institutional)...",
                     RenderGlyph("⇩"),
-                    miImportTriloBaseFull_Click)
+                    handlers.MigrateTriloBaseRelational)
                 {
                     ToolTipText = ToolTipTextFormatter.Wrap(
                         "Institutional full relational TriloBase migration with Groups, complete image preservation, source lineage, fingerprints and audited run history.",
@@ -264,34 +267,32 @@ namespace CalteMex
             _miSelectCollection = new ToolStripMenuItem("Select collection");
             // The collection list is refreshed every time the submenu opens, so collections added
             // or removed since start-up appear.
-            _miSelectCollection.DropDownOpening += miSelectCollection_DropDownOpening;
+            _miSelectCollection.DropDownOpening += handlers.OpenStorageIndex;
             // The submenu is also filled once now, so it already holds entries before it is first
             // opened.
             RebuildCollectionMenu();
-            _miNewCollectionWizard = new ToolStripMenuItem("New Collection Wizard...", RenderGlyph("✦"), miNewCollectionWizard_Click) { ToolTipText = ToolTipTextFormatter.Wrap("Create a new collection, its initial sites, and reusable Dropdown, Geology, and Taxonomy profiles in one guided workflow.", 72) };
-            _miModifyCollection = new ToolStripMenuItem("Modify Collection...", RenderGlyph("✎"), miModifyCollection_Click) { ToolTipText = ToolTipTextFormatter.Wrap("Modify the active collection in a guided workflow: edit Sites and formations, refine or refresh PBDB profiles, rename profiles, and review all changes before Apply.", 72) };
-            _miCollectionManager = new ToolStripMenuItem("Collection Manager...", RenderGlyph("▣"), miCollectionManager_Click);
-            _miCollectionStructureManager = new ToolStripMenuItem("Collection Structure Manager...", RenderGlyph("⌘"), miCollectionStructureManager_Click) { ToolTipText = ToolTipTextFormatter.Wrap("View and maintain the active collection hierarchy: sites, Dropdown/Geology/Taxonomy profile assignments, shared profile usage, PBDB setup, and archived structure items.", 72) };
+            _miNewCollectionWizard = new ToolStripMenuItem("New Collection Wizard...", RenderGlyph("✦"), handlers.OpenAiView) { ToolTipText = ToolTipTextFormatter.Wrap("Create a new collection, its initial sites, and reusable Dropdown, Geology, and Taxonomy profiles in one guided workflow.", 72) };
+            _miModifyCollection = new ToolStripMenuItem("Modify Collection...", RenderGlyph("✎"), handlers.OpenAjView) { ToolTipText = ToolTipTextFormatter.Wrap("Modify the active collection in a guided workflow: edit Sites and formations, refine or refresh PBDB profiles, rename profiles, and review all changes before Apply.", 72) };
+            _miCollectionManager = new ToolStripMenuItem("Collection Manager...", RenderGlyph("▣"), handlers.OpenAkView);
+            _miCollectionStructureManager = new ToolStripMenuItem("Collection Structure Manager...", RenderGlyph("⌘"), handlers.OpenAlternateView) { ToolTipText = ToolTipTextFormatter.Wrap("View and maintain the active collection hierarchy: sites, Dropdown/Geology/Taxonomy profile assignments, shared profile usage, PBDB setup, and archived structure items.", 72) };
 
 
             // With CheckOnClick off, a click does not flip Checked by itself. The Click handlers
-            // below call SetRepositoryViewMode instead. Specimens starts checked and Sites
+            // below call ApplyApplicationMode instead. Specimens starts checked and Sites
             // unchecked, so exactly one of the pair is checked at start.
             _miModeSpecimens = new ToolStripMenuItem("Specimens"){CheckOnClick=false, Checked=true, ToolTipText = ToolTipTextFormatter.Wrap("Show the specimen records in the active Collection. Use this view to create, open, search, compare, print, and export fossils.", 72)};
             _miModeSites = new ToolStripMenuItem("Sites"){CheckOnClick=false, Checked=false, ToolTipText = ToolTipTextFormatter.Wrap("Show collecting Site records in the active Collection. Use Sites to maintain locality, geology, maps, images, visits, and profile assignments shared by specimens.", 72)};
-            _miModeSpecimens.Click += delegate { SetRepositoryViewMode(RepositoryViewMode.Specimens, true); };
-            // The Sites entry maps to RepositoryViewMode.Localities. The menu text and the enum
-            // name differ.
-            _miModeSites.Click += delegate { SetRepositoryViewMode(RepositoryViewMode.Localities, true); };
-            _miSearchRepository = new ToolStripMenuItem("Filter by collection subfolder...", null, miSearchRepository_Click);
+            _miModeSpecimens.Click += handlers.ShowSpecimensList;
+            _miModeSites.Click += handlers.ShowSitesList;
+            _miSearchRepository = new ToolStripMenuItem("Filter by collection subfolder...", null, handlers.OpenBxPanel);
             // F5 resets the index view. Keep this key free of other commands.
-            _miResetIndex = new ToolStripMenuItem("Reset index view", null, miResetIndex_Click) { ShortcutKeys = Keys.F5, ShowShortcutKeys = true, Enabled = true };
+            _miResetIndex = new ToolStripMenuItem("Reset index view", null, handlers.OpenAePanel) { ShortcutKeys = Keys.F5, ShowShortcutKeys = true, Enabled = true };
             _miSearchRepository.Enabled = true;
             // The root is assigned before BuildSortMenu runs, so that call finds it already set.
             _miSortRoot = new ToolStripMenuItem("Sort index");
             BuildSortMenu();
-            _miBackupCollection = new ToolStripMenuItem("Backup current collection...", RenderGlyph("↑"), miBackupCollection_Click);
-            _miRestoreCollection = new ToolStripMenuItem("Restore collection...", RenderGlyph("↓"), miRestoreCollection_Click);
+            _miBackupCollection = new ToolStripMenuItem("Backup current collection...", RenderGlyph("↑"), handlers.OpenAlPanel);
+            _miRestoreCollection = new ToolStripMenuItem("Restore collection...", RenderGlyph("↓"), handlers.OpenAmPanel);
             // ToolStrip text treats a single & as a mnemonic marker. A doubled && shows one
             // literal ampersand. The same rule applies to the other "&&" labels here.
             ToolStripMenuItem miBackupRestore = new ToolStripMenuItem("Backup && Restore");
@@ -316,16 +317,16 @@ namespace CalteMex
             ToolStripMenuItem mnuSearch = new ToolStripMenuItem("&Search");
             // Ctrl+F opens the marked advanced search. Full-text search below carries no edition
             // mark.
-            ToolStripMenuItem miSearchCollection = new ToolStripMenuItem("Search collection...", RenderGlyph("⌕"), miSearchCollection_Click)
+            ToolStripMenuItem miSearchCollection = new ToolStripMenuItem("Search collection...", RenderGlyph("⌕"), handlers.ToggleRecordFilters)
             {
                 ShortcutKeys = Keys.Control | Keys.F,
                 ShowShortcutKeys = true
             };
             FeatureUiManager.MarkMenuItem(miSearchCollection, CalteMexFeature.AdvancedSearch);
-            _miSearchEngine = new ToolStripMenuItem("Full-text search...", null, miSearchEngine_Click);
+            _miSearchEngine = new ToolStripMenuItem("Full-text search...", null, handlers.OpenAeDetail);
             // Ctrl+Shift+Q opens camera scanning. It is marked with QrBarcodeTracking like the
             // other scanner entries.
-            ToolStripMenuItem miFindByBarcode = new ToolStripMenuItem("Find specimen by QR / Barcode (Camera)...", RenderGlyph("▣"), miFindByBarcode_Click)
+            ToolStripMenuItem miFindByBarcode = new ToolStripMenuItem("Find specimen by QR / Barcode (Camera)...", RenderGlyph("▣"), handlers.OpenQrBarcodeTracking)
             {
                 ShortcutKeys = Keys.Control | Keys.Shift | Keys.Q,
                 ShowShortcutKeys = true,
@@ -342,31 +343,31 @@ namespace CalteMex
             // already set.
             _miSectionsRoot = new ToolStripMenuItem("Profile");
             RebuildSectionsMenu();
-            _miThemeSelector = new ToolStripMenuItem("Choose theme...", null, miThemeSelector_Click)
+            _miThemeSelector = new ToolStripMenuItem("Choose theme...", null, handlers.OpenBjView)
             {
                 ToolTipText = ToolTipTextFormatter.Wrap("Browse CalteMex themes visually and preview them before applying one.", 72)
             };
-            _miThemeDesigner = new ToolStripMenuItem("Create or edit themes...", null, miThemeDesigner_Click)
+            _miThemeDesigner = new ToolStripMenuItem("Create or edit themes...", null, handlers.OpenBkView)
             {
                 ToolTipText = ToolTipTextFormatter.Wrap("Create a custom theme or edit one of your existing themes.", 72)
             };
             ToolStripMenuItem miAppearance = new ToolStripMenuItem("Appearance");
             miAppearance.DropDownItems.Add(_miThemeSelector);
             miAppearance.DropDownItems.Add(_miThemeDesigner);
-            _miClassificationViewMenu = new ToolStripMenuItem("Classification view", null, miClassificationView_Click);
-            ToolStripMenuItem miMap = new ToolStripMenuItem("Collection map...", null, miMap_Click);
-            ToolStripMenuItem miGallery = new ToolStripMenuItem("Mosaic gallery...", null, miGallery_Click);
-            ToolStripMenuItem miExplorer = new ToolStripMenuItem("Collection Explorer...", RenderGlyph("▦"), miCollectionExplorer_Click) { ToolTipText = ToolTipTextFormatter.Wrap("Browse the collection visually by taxonomy, geological time, formation, locality, site, or acquisition year.", 72) };
-            ToolStripMenuItem miMatrix = new ToolStripMenuItem("Collection Matrix...", RenderGlyph("▦"), miCollectionMatrix_Click) { ToolTipText = ToolTipTextFormatter.Wrap("Compare geological and taxonomic dimensions in a two-way specimen-count matrix.", 72) };
-            ToolStripMenuItem miSpecimenStructure = new ToolStripMenuItem("Specimen Structure Manager...", RenderGlyph("≡"), miSpecimenStructure_Click) { ToolTipText = ToolTipTextFormatter.Wrap("Browse and maintain main/sub-specimen hierarchies, bulk-create components, move components, and audit hierarchy integrity.", 72) };
-            ToolStripMenuItem miGraphicalCollection = new ToolStripMenuItem("Graphical Collection...", RenderGlyph("◇"), miGraphicalCollection_Click) { ToolTipText = ToolTipTextFormatter.Wrap("Explore the active collection as an interactive taxonomy, geological-time, stratigraphy, or locality tree.", 72) };
-            ToolStripMenuItem miProfileWorkDashboard = new ToolStripMenuItem("Profile Work Dashboard...", RenderGlyph("▤"), miProfileWorkDashboard_Click) { ToolTipText = ToolTipTextFormatter.Wrap("Plan collection work with profile-specific priorities such as loans, exhibitions, inventory progress, imaging, preparation, conservation, and assigned work items.", 72) };
-            ToolStripMenuItem miAnalytics = new ToolStripMenuItem("Collection Analytics && Health...", RenderGlyph("▥"), miAnalytics_Click) { ToolTipText = ToolTipTextFormatter.Wrap("Analyze collection coverage, taxonomy, geology, provenance, and record-health issues.", 72) };
-            ToolStripMenuItem miDataQualityRules = new ToolStripMenuItem("Advanced Data Quality Rules...", RenderGlyph("✓"), miDataQualityRules_Click) { ToolTipText = ToolTipTextFormatter.Wrap("Define non-destructive IF/THEN validation rules and review violations in Analytics & Health.", 72) };
+            _miClassificationViewMenu = new ToolStripMenuItem("Classification view", null, handlers.OpenBwDialog);
+            ToolStripMenuItem miMap = new ToolStripMenuItem("Collection map...", null, handlers.OpenYView);
+            ToolStripMenuItem miGallery = new ToolStripMenuItem("Mosaic gallery...", null, handlers.OpenBkDialog);
+            ToolStripMenuItem miExplorer = new ToolStripMenuItem("Collection Explorer...", RenderGlyph("▦"), handlers.OpenVView) { ToolTipText = ToolTipTextFormatter.Wrap("Browse the collection visually by taxonomy, geological time, formation, locality, site, or acquisition year.", 72) };
+            ToolStripMenuItem miMatrix = new ToolStripMenuItem("Collection Matrix...", RenderGlyph("▦"), handlers.OpenCollectionMatrix) { ToolTipText = ToolTipTextFormatter.Wrap("Compare geological and taxonomic dimensions in a two-way specimen-count matrix.", 72) };
+            ToolStripMenuItem miSpecimenStructure = new ToolStripMenuItem("Specimen Structure Manager...", RenderGlyph("≡"), handlers.OpenSpecimenStructure) { ToolTipText = ToolTipTextFormatter.Wrap("Browse and maintain main/sub-specimen hierarchies, bulk-create components, move components, and audit hierarchy integrity.", 72) };
+            ToolStripMenuItem miGraphicalCollection = new ToolStripMenuItem("Graphical Collection...", RenderGlyph("◇"), handlers.ToggleSpecimenStructureView) { ToolTipText = ToolTipTextFormatter.Wrap("Explore the active collection as an interactive taxonomy, geological-time, stratigraphy, or locality tree.", 72) };
+            ToolStripMenuItem miProfileWorkDashboard = new ToolStripMenuItem("Profile Work Dashboard...", RenderGlyph("▤"), handlers.OpenAoView) { ToolTipText = ToolTipTextFormatter.Wrap("Plan collection work with profile-specific priorities such as loans, exhibitions, inventory progress, imaging, preparation, conservation, and assigned work items.", 72) };
+            ToolStripMenuItem miAnalytics = new ToolStripMenuItem("Collection Analytics && Health...", RenderGlyph("▥"), handlers.OpenCollectionAnalytics) { ToolTipText = ToolTipTextFormatter.Wrap("Analyze collection coverage, taxonomy, geology, provenance, and record-health issues.", 72) };
+            ToolStripMenuItem miDataQualityRules = new ToolStripMenuItem("Advanced Data Quality Rules...", RenderGlyph("✓"), handlers.ToggleCollectionAnalytics) { ToolTipText = ToolTipTextFormatter.Wrap("Define non-destructive IF/THEN validation rules and review violations in Analytics & Health.", 72) };
 
             // The entry is visible but starts disabled, so users see it greyed out. It is not
             // enabled anywhere in this method.
-            _miAnatomyMorphologyMenu = new ToolStripMenuItem("Anatomy and morphology", null, miAnatomyMorphology_Click)
+            _miAnatomyMorphologyMenu = new ToolStripMenuItem("Anatomy and morphology", null, handlers.OpenZView)
             {
                 Visible = true,
                 Enabled = false,
@@ -377,7 +378,7 @@ namespace CalteMex
                 "Compare",
                 "Compare selected specimens...",
                 null,
-                miCompareSelectedMenu_Click);
+                handlers.OpenKView);
             // The View items are marked in one group after they are all created. Map, gallery,
             // Explorer, dashboard, classification view and Anatomy stay unmarked.
             FeatureUiManager.MarkMenuItem(miMatrix, CalteMexFeature.CollectionMatrix);
@@ -405,22 +406,22 @@ namespace CalteMex
             mnuView.DropDownItems.Add(_miCompareSelectedMenu);
 
             ToolStripMenuItem mnuTools = new ToolStripMenuItem("&Tools");
-            _miOptions = new ToolStripMenuItem("Options...", RenderGlyph("⚙"), miOptions_Click){Enabled=true,ToolTipText=ToolTipTextFormatter.Wrap("Application, panel, appearance, recovery, file-location and administrator options.",72)};
-            _miTaxonomyManager = new ToolStripMenuItem("Taxonomy Manager...", null, miTaxaMgr_Click);
-            _miTaxonKeyBuilder = new ToolStripMenuItem("Taxon Key Builder (PBDB)...", null, miTaxonKeyBuilder_Click);
-            _miDropdownManager = new ToolStripMenuItem("Dropdown Manager...", null, miDropdownMgr_Click);
-            _miGeologyManager = new ToolStripMenuItem("Geological Information Manager...", null, miFormationsMgr_Click);
-            _miExhibitionManager = new ToolStripMenuItem("Exhibition Manager...", null, miExhibitionMgr_Click);
-            _miFieldSessionManager = new ToolStripMenuItem("Field Collecting Sessions...", RenderGlyph("⌖"), miFieldSessionManager_Click) { ToolTipText = ToolTipTextFormatter.Wrap("Plan field trips, capture shared field context, and create or link specimens from a collecting session.", 72) };
+            _miOptions = new ToolStripMenuItem("Options...", RenderGlyph("⚙"), handlers.OpenBjPanel){Enabled=true,ToolTipText=ToolTipTextFormatter.Wrap("Application, panel, appearance, recovery, file-location and administrator options.",72)};
+            _miTaxonomyManager = new ToolStripMenuItem("Taxonomy Manager...", null, handlers.OpenUView);
+            _miTaxonKeyBuilder = new ToolStripMenuItem("Taxon Key Builder (PBDB)...", null, handlers.OpenTaxonKeyBuilder);
+            _miDropdownManager = new ToolStripMenuItem("Dropdown Manager...", null, handlers.OpenBhView);
+            _miGeologyManager = new ToolStripMenuItem("Geological Information Manager...", null, handlers.OpenBiView);
+            _miExhibitionManager = new ToolStripMenuItem("Exhibition Manager...", null, handlers.OpenExhibitionManager);
+            _miFieldSessionManager = new ToolStripMenuItem("Field Collecting Sessions...", RenderGlyph("⌖"), handlers.OpenFieldCollectingSessions) { ToolTipText = ToolTipTextFormatter.Wrap("Plan field trips, capture shared field context, and create or link specimens from a collecting session.", 72) };
 
             // Inventory Manager is a local item, not a field, so it is reachable after this method
             // only through the menu tree.
-            ToolStripMenuItem miInventoryManager = new ToolStripMenuItem("Inventory Manager...", RenderGlyph("✓"), miInventoryManager_Click) { ToolTipText = ToolTipTextFormatter.Wrap("Create resumable inventory sessions with a frozen specimen baseline, manual verification, and progress tracking.", 72) };
+            ToolStripMenuItem miInventoryManager = new ToolStripMenuItem("Inventory Manager...", RenderGlyph("✓"), handlers.ToggleDashboardPanel) { ToolTipText = ToolTipTextFormatter.Wrap("Create resumable inventory sessions with a frozen specimen baseline, manual verification, and progress tracking.", 72) };
             FeatureUiManager.MarkMenuItem(miInventoryManager, CalteMexFeature.InventoryManagement);
             _miCollectionLocationManager = new ToolStripMenuItem(
                 "Collection Location Manager...",
                 RenderGlyph("⌂"),
-                miCollectionLocationManager_Click)
+                handlers.OpenAPView)
             {
                 ToolTipText = ToolTipTextFormatter.Wrap("Create and maintain the physical Building → Room → Cabinet → Drawer → Tray hierarchy used by specimen location tracking.", 72)
             };
@@ -428,7 +429,7 @@ namespace CalteMex
             _miCollectionReorganization = new ToolStripMenuItem(
                 "Mass Move / Collection Reorganization...",
                 RenderGlyph("⇄"),
-                miCollectionReorganization_Click)
+                handlers.OpenMassCollectionReorganization)
             {
                 ToolTipText = ToolTipTextFormatter.Wrap("Preview and execute grouped specimen moves, old-to-new storage mappings, and auditable collection reorganizations.", 72)
             };
@@ -436,7 +437,7 @@ namespace CalteMex
             _miLocationScanMove = new ToolStripMenuItem(
                 "Scan Specimen → Scan Location...",
                 RenderGlyph("▣"),
-                miLocationScanMove_Click)
+                handlers.EditQrBarcodeTracking)
             {
                 ToolTipText = ToolTipTextFormatter.Wrap("Use QR/barcode scanner input to identify a specimen and its destination and record an audited movement.", 72)
             };
@@ -444,7 +445,7 @@ namespace CalteMex
             _miPhoneScanner = new ToolStripMenuItem(
                 "Phone Scanner — Find Specimen...",
                 RenderGlyph("⌁"),
-                miPhoneScanner_Click)
+                handlers.OpenQrBarcodeHistory)
             {
                 ToolTipText = ToolTipTextFormatter.Wrap("Pair a phone browser over the local Wi-Fi/network, scan a CalteMex specimen QR/barcode with the phone camera, and open the matching specimen on this workstation.", 72)
             };
@@ -452,7 +453,7 @@ namespace CalteMex
             _miLocationAnalytics = new ToolStripMenuItem(
                 "Location Analytics && Health...",
                 RenderGlyph("▥"),
-                miLocationAnalytics_Click)
+                handlers.OpenLocationAnalytics)
             {
                 ToolTipText = ToolTipTextFormatter.Wrap("Review location status, overdue returns, exceptions and specimen counts by physical location.", 72)
             };
@@ -460,7 +461,7 @@ namespace CalteMex
             _miLocationAuditHistory = new ToolStripMenuItem(
                 "Location Audit History...",
                 RenderGlyph("✓"),
-                miLocationAuditHistory_Click)
+                handlers.OpenLocationAudits)
             {
                 ToolTipText = ToolTipTextFormatter.Wrap("Review completed physical location audits, missing specimens and unexpected finds.", 72)
             };
@@ -498,7 +499,7 @@ namespace CalteMex
                 new ToolStripMenuItem(
                     "Monetary Value Spreadsheet...",
                     null,
-                    miMonetaryValueSpreadsheet_Click);
+                    handlers.OpenTPanel);
 
             FeatureUiManager.MarkMenuItem(
                 miLedger,
@@ -515,13 +516,13 @@ namespace CalteMex
                 "RecordBackup",
                 "Create backup of selected record now",
                 "↑",
-                miRecordBackupNow_Click);
+                handlers.OpenBaView);
 
             _miRecordRestoreMenu = CreateMenuCommand(
                 "RecordRestore",
                 "Restore selected record version...",
                 "↓",
-                miRecordRestoreVersion_Click);
+                handlers.OpenBBView);
 
             ToolStripMenuItem mnuRecordHistory =
                 new ToolStripMenuItem("Record History");
@@ -532,7 +533,7 @@ namespace CalteMex
             mnuRecordHistory.DropDownItems.Add(new ToolStripMenuItem(
                 "Open Recovery Center...",
                 null,
-                miOpenRecoveryCenter_Click));
+                handlers.OpenBbView));
 
             mnuTools.DropDownItems.Add(mnuDataManagers);
             mnuTools.DropDownItems.Add(mnuAnalysis);
@@ -550,7 +551,7 @@ namespace CalteMex
                 _miUserAdministration = new ToolStripMenuItem(
                     "User Administration...",
                     null,
-                    miUserAdministration_Click)
+                    handlers.OpenMultiUserAdministration)
                 {
                     ToolTipText = ToolTipTextFormatter.Wrap(
                         "Add, edit, or remove CalteMex user accounts and passwords.",
@@ -560,7 +561,7 @@ namespace CalteMex
                 _miStorageLocations = new ToolStripMenuItem(
                     "Storage Locations...",
                     null,
-                    miStorageLocations_Click)
+                    handlers.OpenSharedStorageAdministration)
                 {
                     ToolTipText = ToolTipTextFormatter.Wrap(
                         "Configure and validate shared CalteMex storage locations.",
@@ -570,7 +571,7 @@ namespace CalteMex
                 _miBackupRestoreManager = new ToolStripMenuItem(
                     "Backup && Restore Manager...",
                     null,
-                    miEnvironmentBackupRestore_Click)
+                    handlers.OpenEnvironmentBackupRestore)
                 {
                     ToolTipText = ToolTipTextFormatter.Wrap(
                         "Back up the complete CalteMex environment, all or selected collections, or shared configuration/security.",
@@ -580,7 +581,7 @@ namespace CalteMex
                 _miStorageMigration = new ToolStripMenuItem(
                     "Legacy Storage Migration...",
                     null,
-                    miStorageMigration_Click)
+                    handlers.OpenStorageMigration)
                 {
                     ToolTipText = ToolTipTextFormatter.Wrap(
                         "Review the Phase 6 non-destructive migration from older CalteMex storage layouts.",
@@ -609,7 +610,8 @@ namespace CalteMex
             // Resources is refilled each time it opens and filled once now, so it has entries
             // before it is first opened.
             ToolStripMenuItem resources = new ToolStripMenuItem("&Resources") { ToolTipText = ToolTipTextFormatter.Wrap("Open useful external paleontology, taxonomy, geology, literature, community, and CalteMex resources.",72) };
-            resources.DropDownOpening += buildResourcesMenu;
+            handlers.resources = resources;
+            resources.DropDownOpening += handlers.ShowMdiWindowMenu;
             PopulateResourcesMenu(resources);
 
             ToolStripMenuItem mnuWindow = new ToolStripMenuItem("&Window");
@@ -626,28 +628,28 @@ namespace CalteMex
             ToolStripMenuItem mnuHelp = new ToolStripMenuItem("&Help");
             // ShortcutKeyDisplayString only displays "F1" beside the entry and binds no key. F1
             // has to be handled outside this menu item.
-            ToolStripMenuItem miHelpContents = new ToolStripMenuItem("&CalteMex Help", null, miHelpContents_Click) { ShortcutKeyDisplayString = "F1", ShowShortcutKeys = true, ToolTipText = ToolTipTextFormatter.Wrap("Open the built-in CalteMex Help viewer with Contents, Index, Search, and contextual F1 navigation.", 72) };
-            ToolStripMenuItem miStarterGuide = new ToolStripMenuItem("&Starter Guide (PDF)", null, miStarterGuide_Click) { ToolTipText = ToolTipTextFormatter.Wrap("Open the printable CalteMex Starter Guide in the default PDF viewer.", 72) };
-            ToolStripMenuItem miComparison = new ToolStripMenuItem("Compare Free / Pro features...", null, miEditionComparison_Click) { ToolTipText = ToolTipTextFormatter.Wrap("Compare CalteMex Free, Pro, and Institutional capabilities and open help for any feature.", 72) };
+            ToolStripMenuItem miHelpContents = new ToolStripMenuItem("&CalteMex Help", null, handlers.OpenBrView) { ShortcutKeyDisplayString = "F1", ShowShortcutKeys = true, ToolTipText = ToolTipTextFormatter.Wrap("Open the built-in CalteMex Help viewer with Contents, Index, Search, and contextual F1 navigation.", 72) };
+            ToolStripMenuItem miStarterGuide = new ToolStripMenuItem("&Starter Guide (PDF)", null, handlers.OpenBsView) { ToolTipText = ToolTipTextFormatter.Wrap("Open the printable CalteMex Starter Guide in the default PDF viewer.", 72) };
+            ToolStripMenuItem miComparison = new ToolStripMenuItem("Compare Free / Pro features...", null, handlers.ShowProEditionInformation) { ToolTipText = ToolTipTextFormatter.Wrap("Compare CalteMex Free, Pro, and Institutional capabilities and open help for any feature.", 72) };
             // The reset commands clear guided-assistance state at three scopes: the current
             // collection, global, and everything. Reset all sits below a separator, apart from the
             // two narrower resets.
             ToolStripMenuItem miGuide = new ToolStripMenuItem("CalteMex &Guide") { ToolTipText = ToolTipTextFormatter.Wrap("Manage CalteMex guided-assistance state. The reset commands are intended for testing onboarding and milestone messages.", 72) };
-            miGuide.DropDownItems.Add(new ToolStripMenuItem("Reset guidance for current collection", null, miResetGuidanceCollection_Click));
-            miGuide.DropDownItems.Add(new ToolStripMenuItem("Reset global guidance", null, miResetGuidanceGlobal_Click));
+            miGuide.DropDownItems.Add(new ToolStripMenuItem("Reset guidance for current collection", null, handlers.OpenAuView));
+            miGuide.DropDownItems.Add(new ToolStripMenuItem("Reset global guidance", null, handlers.OpenAvView));
             miGuide.DropDownItems.Add(new ToolStripSeparator());
-            miGuide.DropDownItems.Add(new ToolStripMenuItem("Reset all guidance", null, miResetGuidanceAll_Click));
+            miGuide.DropDownItems.Add(new ToolStripMenuItem("Reset all guidance", null, handlers.OpenAvPanel));
 
             mnuHelp.DropDownItems.Add(miHelpContents);
             mnuHelp.DropDownItems.Add(miStarterGuide);
             mnuHelp.DropDownItems.Add(miComparison);
             mnuHelp.DropDownItems.Add(miGuide);
             mnuHelp.DropDownItems.Add(new ToolStripSeparator());
-            mnuHelp.DropDownItems.Add(new ToolStripMenuItem("Optional FREE registration...", null, miFreeRegistration_Click));
-            mnuHelp.DropDownItems.Add(new ToolStripMenuItem("Create safe support bundle...", null, miSupportBundle_Click));
-            mnuHelp.DropDownItems.Add(new ToolStripMenuItem("Check for signed updates...", null, miManualUpdate_Click));
+            mnuHelp.DropDownItems.Add(new ToolStripMenuItem("Optional FREE registration...", null, handlers.ShowFreeRegistration));
+            mnuHelp.DropDownItems.Add(new ToolStripMenuItem("Create safe support bundle...", null, handlers.OpenBtView));
+            mnuHelp.DropDownItems.Add(new ToolStripMenuItem("Check for signed updates...", null, handlers.RefreshAsync));
             mnuHelp.DropDownItems.Add(new ToolStripSeparator());
-            mnuHelp.DropDownItems.Add(new ToolStripMenuItem("&About", null, miAbout_Click));
+            mnuHelp.DropDownItems.Add(new ToolStripMenuItem("&About", null, handlers.OpenBsPanel));
 
             // Top-level order is File, Collection, Search, View, Tools, Resources, Window, Help.
             // The comparison scroll host comes last so it sits after Help.

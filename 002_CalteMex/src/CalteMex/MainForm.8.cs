@@ -1,12 +1,5 @@
 using CalteMex.Collections;
-using CalteMex.DataEntry.Geography;
 using CalteMex.Entities;
-using CalteMex.Forms.Dialogs;
-using CalteMex.Modules;
-using CalteMex.Modules.Museum;
-using CalteMex.Modules.Museum.UserControls;
-using CalteMex.Paleontology;
-using CalteMex.Specimen;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
@@ -15,8 +8,6 @@ namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        [DllImport("user32.dll")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo plii);
 
         /// <summary>
         /// Adds up to three messages for one file, each prefixed with the file name only. Empty

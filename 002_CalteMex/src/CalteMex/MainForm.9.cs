@@ -19,8 +19,6 @@ namespace CalteMex
     {
 
 
-        [DllImport("user32.dll")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo p);
 private void PublishInstitutionalDarwinCore()
 {
     if (_currentKind != CollectionKind.Specimens)

@@ -1,7 +1,6 @@
 using CalteMex.Collections;
 using CalteMex.Entities;
 using CalteMex.Help.WinForms;
-using CalteMex.Persistence;
 using CalteMex.UI;
 using System;
 using System.Collections.Generic;
@@ -12,6 +11,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using CalteMex.Help.Core;
 
 
 namespace CalteMex

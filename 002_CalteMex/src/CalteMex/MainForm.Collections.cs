@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Forms;
 using CalteMex.Collections;
 using CalteMex.Licensing;
-using CalteMex.Persistence;
 using CalteMex.SpecimenStructures;
 using CalteMex.UI;
 
@@ -400,7 +399,7 @@ namespace CalteMex
         {
             var pending = MdiChildren
                 .OfType<ICollectionSwitchAwareDocument>()
-                .Where(static document => document.HasPendingChanges)
+                .Where(static document => document.HasUnsavedChanges)
                 .ToList();
 
             if (pending.Count == 0)

@@ -8,12 +8,10 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Microsoft.Extensions.Logging;
 using PhoneScanner;
 using CalteMex;
 using CalteMex.Collections;
 using CalteMex.Licensing;
-using CalteMex.Persistence;
 using Control = System.Windows.Forms.Control;
 
 namespace CalteMex

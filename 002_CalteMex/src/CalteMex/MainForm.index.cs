@@ -17,7 +17,6 @@ namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        [DllImport("user32.dll", EntryPoint = "GetLastInputInfo")] private static extern bool GetLastInputInfo(ref LastInputInfo p);
         /// <summary>
         /// The flag rejects a nested open while one is running. A request whose kind no longer
         /// matches the current mode is dropped. The finally block always clears the flag and the

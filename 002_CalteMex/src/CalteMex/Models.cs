@@ -8,7 +8,6 @@ using CalteMex.Entities;
 using CalteMex.Backup;
 using CalteMex.Collections;
 using CalteMex.Licensing;
-using CalteMex.Persistence;
 using CalteMex.ProfileSupport;
 using CalteMex.Storage;
 
