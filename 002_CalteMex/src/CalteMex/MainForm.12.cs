@@ -564,7 +564,7 @@ namespace CalteMex
         var tag = GetSelectedIndexEntry();
         if (tag == null) return;
 
-        if (tag.Kind == EntryKind.WindowsSpecimenChild && tag.Child != null)
+        if (tag.Kind == EntryKind.OpenDoc && tag.Child != null)
         {
             tag.Child.Activate();
             return;
@@ -669,7 +669,7 @@ namespace CalteMex
         var tag = GetSelectedIndexEntry();
         if (tag == null) return;
 
-        if (tag.Kind == EntryKind.WindowsSpecimenChild && tag.Child != null)
+        if (tag.Kind == EntryKind.OpenDoc && tag.Child != null)
         {
             tag.Child.Activate();
             SetStatus("Actif: " + tag.Child.Text);

@@ -207,9 +207,7 @@ namespace CalteMex
             }
 
             // Refresh list to apply new sort
-            RebuildIndexModelFromSnapshot();
-            // The model is rebuilt first so RefreshUi draws the list in the new order.
-            RefreshUi();
+            RefreshIndexList(true);
         }
 
         internal static void PopulateComboBox(ComboBox comboBox, IEnumerable<string?> candidates, string? preferredValue)

@@ -343,7 +343,7 @@ namespace CalteMex
                 if (string.IsNullOrWhiteSpace(matcher.requested))
                     return null;
 
-                foreach (string folder in Owner.GetDistinctPaths(Owner.GetSelectedPaths()))
+                foreach (string folder in Owner.GetDistinctPaths(EnumerateTaxonomyFolders()))
                 {
                     string candidate = Path.Combine(folder, matcher.requested + ".json");
                     if (File.Exists(candidate) && IsCandidateFile(candidate))

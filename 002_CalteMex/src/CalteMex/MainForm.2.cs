@@ -635,17 +635,17 @@ namespace CalteMex
 
         private void NormalizeSortMode()
         {
-            // Modes valid in both kinds are kept; only modes of the other kind fall back, Site
-            // modes to SpecimenInventoryAsc and specimen modes to SiteNameAsc.
+            // Only modes of the other kind fall back: Site modes to SpecimenInventoryAsc and
+            // specimen modes to SiteNameAsc.
             if (_currentKind == CollectionKind.Specimens)
             {
                 switch (_currentSortMode)
                 {
                     case SortMode.SiteNameAsc:
-                    case SortMode.SiteNameDesc:
-                    case SortMode.CreatedOlderFirst:
-                    case SortMode.CreatedNewerFirst:
-                    case SortMode.LastModifiedRecentFirst:
+                    case SortMode.SiteStratigraphyAsc:
+                    case SortMode.SiteFileNameAsc:
+                    case SortMode.SiteLastModifiedDesc:
+                    case SortMode.SiteLastModifiedAsc:
                         _currentSortMode = SortMode.SpecimenInventoryAsc;
                         break;
                 }
@@ -654,12 +654,11 @@ namespace CalteMex
             {
                 switch (_currentSortMode)
                 {
-                    case SortMode.InventoryAsc:
-                    case SortMode.InventoryDesc:
-                    case SortMode.TaxonomyAsc:
-                    case SortMode.TaxonomyDesc:
                     case SortMode.SpecimenInventoryAsc:
-                    case SortMode.SpecimenInventoryDesc:
+                    case SortMode.SpecimenTaxonAsc:
+                    case SortMode.SpecimenFileNameAsc:
+                    case SortMode.SpecimenLastModifiedDesc:
+                    case SortMode.SpecimenLastModifiedAsc:
                         _currentSortMode = SortMode.SiteNameAsc;
                         break;
                 }

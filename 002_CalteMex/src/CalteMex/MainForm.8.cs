@@ -34,7 +34,7 @@ namespace CalteMex
         {
             // Readiness rules apply only to specimen records, so other kinds get an explanation
             // instead of an empty result.
-            if (_currentKind != CollectionKind.SpecimenRecord)
+            if (_currentKind != CollectionKind.Specimens)
             {
                 MessageBox.Show(this,
                     "Darwin Core readiness is available for specimen records.",
@@ -112,7 +112,7 @@ namespace CalteMex
 
         private void ExportDarwinCore()
         {
-            if (_currentKind != CollectionKind.SpecimenRecord)
+            if (_currentKind != CollectionKind.Specimens)
             {
                 MessageBox.Show(this,
                     "Darwin Core export is available for specimen records.",
@@ -295,7 +295,7 @@ namespace CalteMex
 
         private void ExportDarwinCoreArchive()
         {
-            if (_currentKind != CollectionKind.SpecimenRecord)
+            if (_currentKind != CollectionKind.Specimens)
             {
                 MessageBox.Show(this,
                     "Darwin Core Archive export is available for specimen records.",

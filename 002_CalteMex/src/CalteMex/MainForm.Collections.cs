@@ -31,7 +31,7 @@ namespace CalteMex
             _geologyRepositoryRoot = paths.GeologyFolder;
             // The current root follows the mode: specimen mode reads the fossils folder, and any
             // other kind reads the sites folder.
-            _currentRepositoryRoot = _currentKind == CollectionKind.Specimen
+            _currentRepositoryRoot = _currentKind == CollectionKind.Specimens
                 ? _specimensRepositoryRoot
                 : _sitesRepositoryRoot;
 
@@ -616,7 +616,7 @@ namespace CalteMex
 
             // Derived again from the roots so it matches _currentKind even if the mode changed
             // after the paths were applied.
-            _currentRepositoryRoot = _currentKind == CollectionKind.Specimen
+            _currentRepositoryRoot = _currentKind == CollectionKind.Specimens
                 ? _specimensRepositoryRoot
                 : _sitesRepositoryRoot;
 
@@ -777,7 +777,7 @@ namespace CalteMex
                 string activeName = targetCollection?.DisplayName ?? "none";
                 // For example, "Active collection: Main — Specimens — Read-only".
                 string access = _activeCollectionAccess.IsReadOnly ? " — Read-only" : string.Empty;
-                SetStatus("Active collection: " + activeName + " — " + (_currentKind == CollectionKind.Specimen ? "Specimens" : "Sites") + access);
+                SetStatus("Active collection: " + activeName + " — " + (_currentKind == CollectionKind.Specimens ? "Specimens" : "Sites") + access);
                 return true;
             }
             catch (Exception ex)

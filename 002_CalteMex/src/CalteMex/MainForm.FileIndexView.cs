@@ -106,7 +106,7 @@ namespace CalteMex
         /// </summary>
         private void StartNeighborWarmup(string currentPath)
         {
-            if (_currentKind != CollectionKind.Specimen ||
+            if (_currentKind != CollectionKind.Specimens ||
                 string.IsNullOrWhiteSpace(currentPath) ||
                 _indexList.SelectedIndices.Count == 0)
             {
@@ -223,7 +223,7 @@ namespace CalteMex
         /// </summary>
         private void ShowLoadingStatus()
         {
-            if (_currentKind != CollectionKind.Specimen ||
+            if (_currentKind != CollectionKind.Specimens ||
                 _statusLabel is null)
             {
                 return;
@@ -286,7 +286,7 @@ namespace CalteMex
 
         private void PausePendingDisplay()
         {
-            if (_currentKind != CollectionKind.Specimen ||
+            if (_currentKind != CollectionKind.Specimens ||
                 _classificationView is null ||
                 _classificationView.IsDisposed)
             {
@@ -298,7 +298,7 @@ namespace CalteMex
 
         private void ResumePendingDisplay()
         {
-            if (_currentKind != CollectionKind.Specimen ||
+            if (_currentKind != CollectionKind.Specimens ||
                 _classificationView is null ||
                 _classificationView.IsDisposed)
             {
@@ -314,7 +314,7 @@ namespace CalteMex
         /// </summary>
         private void CancelStaleRecordDisplay(string? currentPath = null)
         {
-            if (_currentKind != CollectionKind.Specimen ||
+            if (_currentKind != CollectionKind.Specimens ||
                 _classificationView is null ||
                 _classificationView.IsDisposed)
             {
