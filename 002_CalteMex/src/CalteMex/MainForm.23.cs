@@ -1,5 +1,10 @@
 using System.Text.Json;
 using CalteMex.Distribution;
+using CalteMex.Licensing;
+using CalteMex.LocationTracking;
+using CalteMex.UI;
+using DataQualityForms;
+using CalteMex.Help.Core;
 
 namespace CalteMex
 {
@@ -202,6 +207,245 @@ namespace CalteMex
             if (!string.IsNullOrWhiteSpace(path))
                 SetStatus(path);
             UpdateRecordActions(null, true);
+        }
+
+        #endregion
+        #region Collection windows and location tools
+
+        /// <summary>Mass moves need their feature and a writable collection.</summary>
+        private bool CanBulkMoveLocations()
+            => FeatureManager.IsAvailable(CalteMexFeature.MassCollectionReorganization) && CanModifyActiveCollection;
+
+        private static bool IsQrBarcodeAvailable()
+            => FeatureManager.IsAvailable(CalteMexFeature.QrBarcodeTracking);
+
+        /// <summary>
+        /// Returns the active collection's paths, or null after telling the user that an available
+        /// collection is needed.
+        /// </summary>
+        private Collections.CollectionPaths? GetAvailableCollectionPaths(string title)
+        {
+            RefreshActiveCollection();
+            Collections.CollectionPaths? paths = _collectionContext.Paths;
+            if (paths == null || !IsActiveCollectionAvailable)
+            {
+                MessageBox.Show(this, "Select an available collection before opening " + title + ".", title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return null;
+            }
+            return paths;
+        }
+
+        private void PrintQrStickers(IEnumerable<string> paths, IWin32Window owner)
+        {
+            using var form = new global::DataQualityForms.QrStickerForm(paths.ToList(), _collectionContext.ActiveCollection);
+            form.ShowDialog(owner ?? this);
+        }
+
+        /// <summary>
+        /// Opens the reorganization workflow, seeded with the given specimens when there are any.
+        /// Specimen metadata is re-indexed afterwards, since moves change it.
+        /// </summary>
+        private void ReorganizeSpecimenLocations(IEnumerable<string>? specimenPaths, IWin32Window? owner)
+        {
+            Collections.CollectionPaths? paths = GetAvailableCollectionPaths("Collection Reorganization");
+            if (paths == null)
+                return;
+
+            using var form = new CollectionReorganizationForm(paths, IsActiveCollectionReadOnly || !CalteMexLicenseSession.Current.CanModify, specimenPaths);
+            form.ShowDialog(owner ?? this);
+            _searchMetaByPath.Clear();
+            IndexRepositoryMetadata();
+        }
+
+        /// <summary>The Pro Preview of the reorganization workflow: read-only.</summary>
+        private void OpenCollectionReorganization()
+        {
+            Collections.CollectionPaths? paths = GetAvailableCollectionPaths("Collection Reorganization");
+            if (paths == null)
+                return;
+
+            using var form = new CollectionReorganizationForm(paths, true);
+            form.ShowDialog(this);
+        }
+
+        private void OpenCollectionLocations()
+        {
+            Collections.CollectionPaths? paths = GetAvailableCollectionPaths("Collection Location Manager");
+            if (paths == null)
+                return;
+
+            using var form = new CollectionLocationManagerForm(paths, IsActiveCollectionReadOnly || !CalteMexLicenseSession.Current.CanModify);
+            form.ShowDialog(this);
+        }
+
+        /// <summary>The preview opens the inventory manager read-only.</summary>
+        private void OpenInventoryManager(bool proPreview)
+        {
+            Collections.CollectionPaths? paths = GetAvailableCollectionPaths("Inventory Manager");
+            if (paths == null)
+                return;
+
+            using var form = new CalteMex.Inventory.InventoryManagerForm(paths, proPreview || IsActiveCollectionReadOnly || !CalteMexLicenseSession.Current.CanModify, LoadFileIfExists);
+            form.ShowDialog(this);
+        }
+
+        private void OpenLoanManager()
+        {
+            Collections.CollectionPaths? paths = GetAvailableCollectionPaths("Loan Manager");
+            if (paths == null)
+                return;
+
+            using var form = new LoanManagerForm(paths, new CollectionLocationStore(paths).Load(), null, null, IsActiveCollectionReadOnly || !CalteMexLicenseSession.Current.CanModify);
+            form.ShowDialog(this);
+        }
+
+        /// <summary>
+        /// Opens (or focuses) the work dashboard of the user's profile; its shortcuts lead to the
+        /// loans, exhibitions, inventory, locations, analytics and explorer windows.
+        /// </summary>
+        private void OpenWorkDashboard()
+        {
+            Collections.CollectionPaths? paths = GetAvailableCollectionPaths("Profile Work Dashboard");
+            if (paths == null)
+                return;
+
+            if (_profileWorkDashboard != null && !_profileWorkDashboard.IsDisposed)
+            {
+                _profileWorkDashboard.BringToFront();
+                _profileWorkDashboard.Activate();
+                return;
+            }
+
+            UserPreferences prefs = PreferencesStore.LoadOrDefault();
+            ProfileDefinition profile = ProfileCatalog.FindBuiltIn(prefs.ProfileId) ?? ProfileCatalog.GetBuiltIn(prefs.Profile);
+            var handlers = new DashboardHandlers { Owner = this };
+            var actions = new global::DataQualityForms.NavigationActions
+            {
+                OpenLoans = handlers.RunAoAction,
+                OpenExhibitions = handlers.ShowExhibitionManager,
+                OpenInventory = handlers.ToggleDashboardView,
+                OpenLocations = OpenCollectionLocations,
+                OpenAnalytics = handlers.ShowCollectionAnalytics,
+                OpenCollectionExplorer = OpenCollectionExplorer
+            };
+            handlers.dashboard = new WorkDashboardForm(paths, profile, actions, IsActiveCollectionReadOnly || !CalteMexLicenseSession.Current.CanModify);
+            _profileWorkDashboard = handlers.dashboard;
+            handlers.dashboard.FormClosed += handlers.ClearProfileDashboardOnClose;
+            handlers.dashboard.Show(this);
+        }
+
+        private sealed class CollectionExplorerHandler
+        {
+            public MainForm owner;
+            public CalteMex.Explorer.CollectionExplorerForm explorer;
+
+            internal void OpenCollectionPath(string path) => owner.LoadFileIfExists(path);
+
+            internal void OnExplorerClosed(object? sender, FormClosedEventArgs e)
+            {
+                if (owner._collectionExplorer == explorer)
+                    owner._collectionExplorer = null;
+            }
+        }
+
+        private sealed class CollectionExplorerFormHandler
+        {
+            public MainForm owner;
+            public CalteMex.Explorer.CollectionExplorerForm explorer;
+
+            internal void OpenCollectionPath(string path) => owner.LoadFileIfExists(path);
+
+            internal void OnExplorerFormClosed(object? sender, FormClosedEventArgs e)
+            {
+                if (owner._collectionExplorer == explorer)
+                    owner._collectionExplorer = null;
+            }
+        }
+
+        private sealed class CollectionMatrixHandler
+        {
+            public MainForm owner;
+            public CalteMex.Explorer.CollectionMatrixForm matrix;
+
+            internal void OpenCollectionPath(string path) => owner.LoadFileIfExists(path);
+
+            /// <summary>A matrix cell's specimens shown in the Collection Explorer.</summary>
+            internal void OpenMatrixSelection(IReadOnlyList<string> rows, string statusText) => owner.ShowExplorerForMatrixSelection(rows, statusText);
+
+            /// <summary>A matrix cell's specimens shown in the Collection search.</summary>
+            internal void OpenMatrixSelectionAlternate(IReadOnlyList<string> rows, string statusText) => owner.ShowSearchForMatrixSelection(rows, statusText);
+
+            internal void OnMatrixClosed(object? sender, FormClosedEventArgs e)
+            {
+                if (owner._collectionMatrix == matrix)
+                    owner._collectionMatrix = null;
+            }
+        }
+
+        private sealed class ManagerOpenContext
+        {
+            public MainForm owner;
+            public CalteMex.SpecimenStructures.SpecimenStructureManagerForm manager;
+
+            internal void OpenSpecimenFromFeature(string path) => owner.LoadFileIfExists(path);
+
+            internal void OnManagerClosed(object? sender, FormClosedEventArgs e)
+            {
+                if (owner._specimenStructureManager == manager)
+                    owner._specimenStructureManager = null;
+            }
+        }
+
+        private sealed class MatrixSearchContext
+        {
+            public MainForm owner;
+            public HashSet<string> pathSet;
+
+            internal bool IsInPathSet(CalteMex.Search.FossilSearchMeta meta) => pathSet.Contains(NormalizePath(meta.Path));
+
+            internal void OpenPath(string path) => owner.OpenFile(path);
+
+            /// <summary>Mass move of the selected specimens.</summary>
+            internal void ShowPathsDialog(IReadOnlyList<string> paths, IWin32Window window) => owner.ReorganizeSpecimenLocations(paths, window);
+
+            /// <summary>QR stickers for the selected specimens.</summary>
+            internal void ShowPathsDialogAlternate(IReadOnlyList<string> paths, IWin32Window window) => owner.PrintQrStickers(paths, window);
+        }
+
+        private sealed class GraphicalCollectionContext
+        {
+            public MainForm owner;
+            public CalteMex.GraphicalCollection.GraphicalCollectionForm graphical;
+
+            internal void OpenPath(string path) => owner.LoadFileIfExists(path);
+
+            internal void ComparePaths(IReadOnlyList<string> paths) => owner.OpenComparisonViews(paths);
+
+            internal void ShowPreviewDisabledNotice(string path)
+                => MessageBox.Show(graphical, "Opening specimen records is disabled in the Graphical Collection Pro Preview.", "Graphical Collection — Pro Preview", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+            internal void ShowCompareDisabledNotice(IReadOnlyList<string> paths)
+                => MessageBox.Show(graphical, "Comparing specimens is disabled in the Graphical Collection Pro Preview.", "Graphical Collection — Pro Preview", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+            internal void OnGraphicalClosed(object? sender, FormClosedEventArgs e)
+            {
+                if (owner._graphicalCollection == graphical)
+                    owner._graphicalCollection = null;
+            }
+        }
+
+        private sealed class AnalyticsDashboardContext
+        {
+            public MainForm owner;
+            public CalteMex.Analytics.CollectionAnalyticsDashboardForm dashboard;
+
+            internal void OpenCollectionPath(string path) => owner.LoadFileIfExists(path);
+
+            internal void OnDashboardClosed(object? sender, FormClosedEventArgs e)
+            {
+                if (owner._analyticsDashboard == dashboard)
+                    owner._analyticsDashboard = null;
+            }
         }
 
         #endregion
