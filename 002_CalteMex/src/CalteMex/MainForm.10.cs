@@ -338,7 +338,7 @@ namespace CalteMex
                     // BeginInvoke queues the collection manager dialog on the message loop, so it
                     // opens only after this handler returns and the new specimen window from
                     // OpenFile is shown.
-                    _ = BeginInvoke(new Action(() => ShowCollectionManagerDialog(activeCollection)));
+                    _ = BeginInvoke(new Action(OpenCollectionManager));
                 }
 
                 SetStatus("New specimen record created: " + specimenLabel);

@@ -15,6 +15,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
+using CalteMex.Persistence;
 using Text = System.Text.Json;
 
 namespace CalteMex

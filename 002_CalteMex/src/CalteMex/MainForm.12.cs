@@ -15,6 +15,7 @@ using CalteMex.SpecimenStructures;
 using CalteMex.Storage;
 using CalteMex.Stratigraphy;
 using WinFormsMdiPrototype;
+using CalteMex.Persistence;
 
 namespace CalteMex
 {
@@ -782,7 +783,7 @@ namespace CalteMex
             // stays consistent with what it shows.
             var activeChild = base.MdiChildren
                 .OfType<WinFormsMdiPrototype.ScientificClassificationViewForm>()
-                .FirstOrDefault(child => PathsReferToSameFile(child._filePath, full));
+                .FirstOrDefault(child => PathsReferToSameFile(child.LoadedPath, full));
 
             if (activeChild != null)
             {
@@ -837,7 +838,7 @@ namespace CalteMex
 
         var existingSiteChild = base.MdiChildren
             .OfType<WinFormsMdiPrototype.FossilSiteViewForm>()
-            .FirstOrDefault(child => PathsReferToSameFile(child._filePath, sitePath));
+            .FirstOrDefault(child => PathsReferToSameFile(child.LoadedPath, sitePath));
 
         var siteChild = existingSiteChild ?? OpenSiteView(
             Path.GetFileName(sitePath),

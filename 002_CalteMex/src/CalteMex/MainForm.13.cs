@@ -19,6 +19,7 @@ using System.Text;
 using System.Windows.Forms;
 using TaxonomyImpact;
 using WinFormsMdiPrototype;
+using CalteMex.Persistence;
 
 namespace CalteMex
 {

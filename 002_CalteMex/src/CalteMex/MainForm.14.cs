@@ -81,7 +81,7 @@ namespace CalteMex
             if (_settings.Remembertoken != session.Token)
             {
                 _settings.Remembertoken = session.Token;
-                AppSettingManager.Save(_settings);
+                AppSettingsStore.Save(_settings, AppSettingsSaveOptions.PersistOnly);
             }
         }
         string GetUserName()

@@ -441,10 +441,10 @@ namespace CalteMex
                 this.CancelStaleRecordDisplay(pendingPath);
                 Stopwatch openStopwatch = Stopwatch.StartNew();
                 this.OpenIndexItem(pendingPath, pendingKind);
-                this.TraceNavigation($"Committed selection OpenIndexItemInMainReusableView={FormatElapsed(openStopwatch)} path='{Path.GetFileName(pendingPath)}'");
+                TraceNavigation($"Committed selection OpenIndexItemInMainReusableView={FormatElapsed(openStopwatch)} path='{Path.GetFileName(pendingPath)}'");
                 Stopwatch updateStopwatch = Stopwatch.StartNew();
                 this.UpdateRecordActions(default(int?), false);
-                this.TraceNavigation("Committed selection UpdateDeleteCommandsEnabledState=" + FormatElapsed(updateStopwatch));
+                TraceNavigation("Committed selection UpdateDeleteCommandsEnabledState=" + FormatElapsed(updateStopwatch));
                 var nextTurnSw = Stopwatch.StartNew();
                 // Only measures how long the UI queue takes to reach the next turn, for the trace.
                 // A failed BeginInvoke costs only this trace line.
@@ -453,7 +453,7 @@ namespace CalteMex
                     this.BeginInvoke((Action)delegate
                     {
                         nextTurnSw.Stop();
-                        this.TraceNavigation($"Committed selection BeginInvoke queue latency={nextTurnSw.ElapsedMilliseconds} ms");
+                        TraceNavigation($"Committed selection BeginInvoke queue latency={nextTurnSw.ElapsedMilliseconds} ms");
                     });
                 }
                 catch
@@ -724,12 +724,12 @@ namespace CalteMex
 
         private bool IsSpecimenInRepository(FossilSearchMeta meta)
         {
-            return this.IsPathWithinRoot(meta.Path, this._specimensRepositoryRoot);
+            return IsPathWithinRoot(meta.Path, this._specimensRepositoryRoot);
         }
 
         private bool IsSearchMetaInRepository(FossilSearchMeta meta)
         {
-            return this.IsPathWithinRoot(meta.Path, this._specimensRepositoryRoot);
+            return IsPathWithinRoot(meta.Path, this._specimensRepositoryRoot);
         }
 
         private bool CanCompareView(WinFormsMdiPrototype.ScientificClassificationViewForm view)

@@ -145,7 +145,7 @@ namespace CalteMex
             // Every selected path must lie under the active Fossils folder. A blank folder setting
             // rejects the whole selection.
             if (string.IsNullOrWhiteSpace(activeFossilsFolder) ||
-                selectedJsonPaths.Any(jsonPath => !IsPathOnOrUnder(jsonPath, activeFossilsFolder)))
+                selectedJsonPaths.Any(jsonPath => !IsPathWithinRoot(jsonPath, activeFossilsFolder)))
             {
                 MessageBox.Show(this, "The selected records are not all inside the active collection's Fossils folder.", "Fossils Mobile", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;

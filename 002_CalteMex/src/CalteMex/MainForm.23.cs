@@ -5,6 +5,8 @@ using CalteMex.LocationTracking;
 using CalteMex.UI;
 using DataQualityForms;
 using CalteMex.Help.Core;
+using CalteMex.Collections;
+using TaxonomyImpact;
 
 namespace CalteMex
 {
@@ -445,6 +447,258 @@ namespace CalteMex
             {
                 if (owner._analyticsDashboard == dashboard)
                     owner._analyticsDashboard = null;
+            }
+        }
+
+        #endregion
+        #region Dialog states and matchers
+
+        /// <summary>State of the "Select site" dialog: the search box filters the list as typed.</summary>
+        private sealed class ChoiceSearchDialogState
+        {
+            public List<ChoiceItem> choices;
+            public Form dlg;
+            public TextBox txtSearch;
+            public ListBox lst;
+
+            /// <summary>Shows the choices whose text contains the filter, ignoring case; the first is selected.</summary>
+            internal void ApplyFilter(string filter)
+            {
+                string text = (filter ?? string.Empty).Trim();
+                lst.BeginUpdate();
+                try
+                {
+                    lst.Items.Clear();
+                    foreach (ChoiceItem choice in choices)
+                    {
+                        if (text.Length == 0 || choice.DisplayText.IndexOf(text, StringComparison.CurrentCultureIgnoreCase) >= 0)
+                            lst.Items.Add(choice);
+                    }
+                    if (lst.Items.Count > 0)
+                        lst.SelectedIndex = 0;
+                }
+                finally
+                {
+                    lst.EndUpdate();
+                }
+            }
+
+            internal void OnSearchTextChanged(object sender, EventArgs e) => ApplyFilter(txtSearch.Text);
+
+            internal void OnItemChosen(object sender, EventArgs e)
+            {
+                if (lst.SelectedItem is ChoiceItem)
+                {
+                    dlg.DialogResult = DialogResult.OK;
+                    dlg.Close();
+                }
+            }
+        }
+
+        /// <summary>OK keeps the dialog open until a non-blank inventory number is entered.</summary>
+        private sealed class InventoryNumberDialogState
+        {
+            public Form dlg;
+            public TextBox txt;
+            public string result;
+
+            internal void OnOkClicked(object sender, EventArgs e)
+            {
+                string value = (txt.Text ?? string.Empty).Trim();
+                if (string.IsNullOrWhiteSpace(value))
+                {
+                    MessageBox.Show(dlg, "Please enter an inventory number.", dlg.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    txt.Focus();
+                    return;
+                }
+                result = value;
+                dlg.DialogResult = DialogResult.OK;
+                dlg.Close();
+            }
+        }
+
+        /// <summary>OK keeps the dialog open, showing emptyMessage, until a non-blank text is entered.</summary>
+        private sealed class RequiredTextDialogState
+        {
+            public Form dlg;
+            public TextBox txt;
+            public string emptyMessage;
+            public string result;
+
+            internal void OnOkClicked(object sender, EventArgs e)
+            {
+                string value = (txt.Text ?? string.Empty).Trim();
+                if (string.IsNullOrWhiteSpace(value))
+                {
+                    MessageBox.Show(dlg, emptyMessage, dlg.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    txt.Focus();
+                    return;
+                }
+                result = value;
+                dlg.DialogResult = DialogResult.OK;
+                dlg.Close();
+            }
+        }
+
+        /// <summary>A root property is a rank list when its name is a rank name and its value an array.</summary>
+        private sealed class RankArrayPropertyMatcher
+        {
+            public string[] rankNames;
+
+            internal bool IsArrayRankProperty(JsonProperty property)
+                => property.Value.ValueKind == JsonValueKind.Array
+                   && rankNames.Any(rank => rank.Equals(property.Name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>Matches dropdown profile names against the formation typed for a site.</summary>
+        private sealed class FormationMatcher
+        {
+            public string formation;
+
+            internal bool IsFormationEqual(string profile)
+                => string.Equals(profile?.Trim(), formation, StringComparison.CurrentCultureIgnoreCase);
+
+            /// <summary>Either name contains the other, ignoring case.</summary>
+            internal bool IsFormationRelated(string profile)
+                => !string.IsNullOrWhiteSpace(profile)
+                   && (profile.IndexOf(formation, StringComparison.CurrentCultureIgnoreCase) >= 0
+                       || formation.IndexOf(profile.Trim(), StringComparison.CurrentCultureIgnoreCase) >= 0);
+        }
+
+        private sealed class ProfileSelectionMatcher
+        {
+            public string selectedDropdownProfile;
+            public string selectedGeologyProfile;
+
+            internal bool MatchesDropdownProfile(string profile)
+                => string.Equals(profile?.Trim(), selectedDropdownProfile, StringComparison.CurrentCultureIgnoreCase);
+
+            internal bool MatchesGeologyProfile(CalteMex.Geology.Persistence.GeologyProfileFileInfo profile)
+                => string.Equals(profile.ProfileName, selectedGeologyProfile, StringComparison.CurrentCultureIgnoreCase);
+        }
+
+        #endregion
+        #region Deferred startup and catalogue builders
+
+        /// <summary>
+        /// The startup work that waits until the main window is shown: the collection state
+        /// prompt, the deferred indexing summary, the recovery check, the demo guidance and the
+        /// automatic update check.
+        /// </summary>
+        private sealed class DeferredRefresh
+        {
+            public MainForm owner;
+            public object refreshResult;
+
+            internal void RunDeferredRefresh()
+            {
+                if (owner.IsDisposed || owner.Disposing)
+                    return;
+
+                owner.HandleStartupCollectionState();
+                owner.ShowDeferredIndexSummary();
+                owner.CheckRecordRecoveryOnStartup();
+                owner.StartDemoGuidanceTimer();
+                _ = owner.RunAutomaticUpdateCheckAsync();
+            }
+        }
+
+        /// <summary>Builds the image catalogue pages for the captured selection.</summary>
+        private sealed class PathsOptionsBuilder
+        {
+            public IReadOnlyList<string> paths;
+            public CompositeOptions options;
+
+            internal SpecimenCompositeBuildResult BuildPathsOptions() => CatalogueComposer.SaveCatalogue(paths, options);
+        }
+
+        /// <summary>Builds the Word catalogue made of rendered pages.</summary>
+        private sealed class ExternalPathsBuilder
+        {
+            public IReadOnlyList<string> paths;
+            public CompositeOptions options;
+
+            internal SpecimenCompositeBuildResult BuildExternalPaths() => global::PhoneScanner.CatalogueRenderer.RenderCatalogueDocument(paths, options);
+        }
+
+        /// <summary>Builds the editable Word catalogue document.</summary>
+        private sealed class EditableWordCatalogueState
+        {
+            public IReadOnlyList<string> paths;
+            public CompositeOptions options;
+
+            internal SpecimenCompositeBuildResult BuildExternalPathsS() => global::PhoneScanner.SpecimenCatalogueWriter.BuildWordCatalogue(paths, options);
+        }
+
+        #endregion
+        #region Collection restore
+
+        /// <summary>
+        /// Before a restore (or any operation that replaces collection files) the open documents
+        /// are saved or discarded and every collection window is closed. False cancels it.
+        /// </summary>
+        private bool CanProceedWithRestore(string actionDescription)
+            => ConfirmPendingChangesBeforeSwitch(actionDescription) && CloseCollectionWindows();
+
+        /// <summary>
+        /// A registered collection of that name may be replaced only after its windows are
+        /// released, when it is the active one.
+        /// </summary>
+        private bool CanReplaceCollectionByName(string collectionName)
+        {
+            CollectionDefinition? active = _collectionContext.ActiveCollection;
+            if (active == null || !string.Equals(active.DisplayName, collectionName, StringComparison.CurrentCultureIgnoreCase))
+                return true;
+            return CanProceedWithRestore("replacing the collection '" + collectionName + "'");
+        }
+
+        /// <summary>Replacing the active collection first releases its open windows.</summary>
+        private bool CanReplaceActiveCollection(CollectionDefinition collection)
+        {
+            CollectionDefinition? active = _collectionContext.ActiveCollection;
+            if (active == null || collection == null || active.Id != collection.Id)
+                return true;
+            return CanProceedWithRestore("replacing the active collection");
+        }
+
+        private void RestoreCollectionBackup()
+        {
+            if (!RequireModifyLicense("restore a collection backup"))
+                return;
+
+            Guid? previousActiveId = _collectionCatalog.ActiveCollectionId;
+            try
+            {
+                using var form = new CalteMex.Collections.Backup.CollectionRestoreForm(_collectionCatalog, _collectionStore, _collectionContext, _collectionContext.ActiveCollection, CanProceedWithRestore, CanReplaceActiveCollection);
+                form.ShowDialog(this);
+                if (form.Result != null)
+                {
+                    ApplyRestoreResult(form.Result, previousActiveId);
+                    SetStatus("Collection restored: " + form.Result.RestoredCollection?.DisplayName);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "The collection could not be restored." + Environment.NewLine + Environment.NewLine + ex.Message, "Restore Collection", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        /// <summary>
+        /// After a restore the collection menu is rebuilt. When the active collection changed or
+        /// its data were replaced, the window switches to it again so every view reloads.
+        /// </summary>
+        private void ApplyRestoreResult(CalteMex.Collections.Backup.CollectionRestoreResult? result, Guid? previousActiveCollectionId)
+        {
+            RebuildCollectionMenu();
+            CollectionDefinition? active = _collectionCatalog.ActiveCollection;
+            bool activeReplaced = result != null && active != null && result.ReplacedExistingCollection && result.RestoredCollectionId == active.Id;
+            if (active?.Id != previousActiveCollectionId || activeReplaced)
+            {
+                SwitchActiveCollection(active, null, true);
+            }
+            else
+            {
+                RefreshCollectionView();
             }
         }
 

@@ -14,6 +14,7 @@ using CalteMex.Storage;
 using CalteMex.UI;
 using CalteMex.Entities;
 using CalteMex.FieldSessions;
+using CalteMex.Persistence;
 
 namespace CalteMex
 {
@@ -75,7 +76,7 @@ namespace CalteMex
                 // create call from this window shares and updates this one set.
                 HashSet<string> knownInventoryNumbers = new HashSet<string>(
                     LoadScanEntries(paths)
-                        .Select(entry => entry.SpecimenId)
+                        .Select(entry => entry.Record?.RecordIdentity?.InventoryNumber)
                         .Where(id => !string.IsNullOrWhiteSpace(id))
                         .Select(id => id.Trim()),
                     StringComparer.OrdinalIgnoreCase);

@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CalteMex.Help.Core;
+using CalteMex.Persistence;
 
 
 namespace CalteMex
@@ -677,7 +678,7 @@ namespace CalteMex
                 LayoutMdiClient();
                 // The stored width is read back after layout, so it reflects what the panel
                 // actually accepted.
-                _defaultIndexWidth = _indexPanel.Width;
+                _indexWidth = _indexPanel.Width;
                 ScheduleSettingsSave();
             };
 

@@ -8,6 +8,7 @@ using CalteMex.Collections;
 using CalteMex.Licensing;
 using CalteMex.SpecimenStructures;
 using CalteMex.UI;
+using CalteMex.Persistence;
 
 namespace CalteMex
 {

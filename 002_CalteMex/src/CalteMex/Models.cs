@@ -10,6 +10,7 @@ using CalteMex.Collections;
 using CalteMex.Licensing;
 using CalteMex.ProfileSupport;
 using CalteMex.Storage;
+using CalteMex.Persistence;
 
 namespace CalteMex
 {
