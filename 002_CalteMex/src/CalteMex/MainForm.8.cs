@@ -1,12 +1,5 @@
 using CalteMex.Collections;
-using CalteMex.DataEntry.Geography;
 using CalteMex.Entities;
-using CalteMex.Forms.Dialogs;
-using CalteMex.Modules;
-using CalteMex.Modules.Museum;
-using CalteMex.Modules.Museum.UserControls;
-using CalteMex.Paleontology;
-using CalteMex.Specimen;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
@@ -15,8 +8,6 @@ namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        [DllImport("user32.dll")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo plii);
 
         /// <summary>
         /// Adds up to three messages for one file, each prefixed with the file name only. Empty
@@ -43,7 +34,7 @@ namespace CalteMex
         {
             // Readiness rules apply only to specimen records, so other kinds get an explanation
             // instead of an empty result.
-            if (_currentKind != CollectionKind.SpecimenRecord)
+            if (_currentKind != CollectionKind.Specimens)
             {
                 MessageBox.Show(this,
                     "Darwin Core readiness is available for specimen records.",
@@ -121,7 +112,7 @@ namespace CalteMex
 
         private void ExportDarwinCore()
         {
-            if (_currentKind != CollectionKind.SpecimenRecord)
+            if (_currentKind != CollectionKind.Specimens)
             {
                 MessageBox.Show(this,
                     "Darwin Core export is available for specimen records.",
@@ -304,7 +295,7 @@ namespace CalteMex
 
         private void ExportDarwinCoreArchive()
         {
-            if (_currentKind != CollectionKind.SpecimenRecord)
+            if (_currentKind != CollectionKind.Specimens)
             {
                 MessageBox.Show(this,
                     "Darwin Core Archive export is available for specimen records.",

@@ -8,9 +8,9 @@ using CalteMex.Entities;
 using CalteMex.Backup;
 using CalteMex.Collections;
 using CalteMex.Licensing;
-using CalteMex.Persistence;
 using CalteMex.ProfileSupport;
 using CalteMex.Storage;
+using CalteMex.Persistence;
 
 namespace CalteMex
 {
