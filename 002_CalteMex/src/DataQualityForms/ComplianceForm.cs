@@ -35,7 +35,7 @@ internal sealed class ComplianceForm : Form
 
         var footer = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 50, Padding = new Padding(10, 8, 10, 6), WrapContents = false };
         footer.Controls.Add(_refresh);
-        footer.Controls.Add(HelpButtonFactory.CreateHelpButton(this, HelpContentIds.InstitutionCompliance, "Institution-wide Data Quality Compliance help"));
+        footer.Controls.Add(HelpButtonFactory.CreateHelpButton(this, CalteMex.Help.WinForms.HelpContextIds.InstitutionalPolicyCompliance, "Institution-wide Data Quality Compliance help"));
         footer.Controls.Add(_status);
         // The grid is added before the top-docked footer so that the Fill grid gets only the space
         // the footer leaves.

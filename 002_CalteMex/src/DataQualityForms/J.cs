@@ -52,7 +52,7 @@ internal sealed class InstitutionalPolicyForm : Form
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Modified", HeaderText = "Last modified", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, MinimumWidth = 220 });
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 58, Padding = new Padding(10, 8, 10, 8), WrapContents = false };
         buttons.Controls.AddRange([_new, _edit, _toggle, _delete, _audit, _compliance]); buttons.Controls.Add(new Label { Width = 20 });
-        buttons.Controls.Add(HelpButtonFactory.CreateHelpButton(this, CalteMexHelpContextId.InstitutionalPolicyManager, "Institutional Data Quality Policy help"));
+        buttons.Controls.Add(HelpButtonFactory.CreateHelpButton(this, CalteMex.Help.WinForms.HelpContextIds.InstitutionalDataQualityPolicy, "Institutional Data Quality Policy help"));
         var close = new Button { Text = "Close", AutoSize = true, DialogResult = DialogResult.Cancel }; buttons.Controls.Add(close);
         // This is only the initial state. UpdateSelection sets the enabled state again on every
         // selection change.
@@ -212,7 +212,7 @@ internal sealed class PolicyScopeForm : Form
         var ok = new Button { Text = "OK", AutoSize = true };
         buttons.Controls.Add(cancel);
         buttons.Controls.Add(ok);
-        buttons.Controls.Add(HelpButtonFactory.CreateHelpButton(this, CalteMexHelpContextId.PolicyScope, "Institutional Policy Scope help"));
+        buttons.Controls.Add(HelpButtonFactory.CreateHelpButton(this, CalteMex.Help.WinForms.HelpContextIds.InstitutionalPolicyScope, "Institutional Policy Scope help"));
         layout.Controls.Add(buttons, 0, 5);
         Controls.Add(layout);
 

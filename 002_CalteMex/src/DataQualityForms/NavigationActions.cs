@@ -11,5 +11,5 @@ internal sealed class NavigationActions
     public Action? OpenLocations { get; init; }
     public Action? OpenAnalytics { get; init; }
     public Action? OpenCollectionExplorer { get; init; }
-    public Action<NavigationItem>? OpenWorkItem { get; init; }
+    public Action<WorkItem>? OpenWorkItem { get; init; }
 }

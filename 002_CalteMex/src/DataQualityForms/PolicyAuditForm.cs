@@ -54,7 +54,7 @@ internal sealed class PolicyAuditForm : Form
         // With right-to-left flow, the first control added sits at the far right, so Close ends up
         // right of the help button.
         footer.Controls.Add(close);
-        footer.Controls.Add(HelpButtonFactory.CreateHelpButton(this, HelpContentIds.PolicyAudit, "Institutional Policy Audit History help"));
+        footer.Controls.Add(HelpButtonFactory.CreateHelpButton(this, CalteMex.Help.WinForms.HelpContextIds.InstitutionalPolicyAudit, "Institutional Policy Audit History help"));
 
         Controls.Add(grid);
         Controls.Add(footer);

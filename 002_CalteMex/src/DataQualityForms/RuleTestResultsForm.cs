@@ -46,7 +46,7 @@ internal sealed class RuleTestResultsForm : Form
         // With right-to-left flow the first control added sits at the right edge, so Close ends up
         // rightmost with help to its left.
         buttonPanel.Controls.Add(closeButton);
-        buttonPanel.Controls.Add(HelpButtonFactory.CreateHelpButton(this, PolicyWorkspaceView.TestResults, "Rule Test Results help"));
+        buttonPanel.Controls.Add(HelpButtonFactory.CreateHelpButton(this, CalteMex.Help.WinForms.HelpContextIds.DataQualityRuleTestResults, "Rule Test Results help"));
         // The Fill grid is added before the edge-docked panels so it takes only the space the
         // header and button panel leave.
         Controls.Add(grid);

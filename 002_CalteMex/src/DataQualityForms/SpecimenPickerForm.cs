@@ -5,7 +5,7 @@ namespace DataQualityForms;
 internal sealed class SpecimenPickerForm : System.Windows.Forms.Form
 {
     private const int PageSize = 72;
-    private readonly System.Collections.Generic.IReadOnlyList<CalteMex.Models.RecordEntry> _entries;
+    private readonly System.Collections.Generic.IReadOnlyList<global::RecordEntry> _entries;
     private readonly System.Collections.Generic.HashSet<string> _alreadyAssigned;
     private readonly System.Windows.Forms.TextBox _search = new();
     private readonly System.Windows.Forms.ComboBox _browseBy = new() { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList, Width = 150 };
@@ -18,14 +18,14 @@ internal sealed class SpecimenPickerForm : System.Windows.Forms.Form
     private readonly System.Collections.Generic.List<PickerInfo> _infos = new();
     private int _pageIndex;
 
-    public System.Collections.Generic.IReadOnlyList<CalteMex.Models.RecordEntry> SelectedEntries { get; private set; } = System.Array.Empty<CalteMex.Models.RecordEntry>();
+    public System.Collections.Generic.IReadOnlyList<global::RecordEntry> SelectedEntries { get; private set; } = System.Array.Empty<global::RecordEntry>();
 
     public SpecimenPickerForm(
-        System.Collections.Generic.IReadOnlyList<global::CalteMex.Models.RecordEntry> entries,
+        System.Collections.Generic.IReadOnlyList<global::RecordEntry> entries,
         System.Collections.Generic.HashSet<string> alreadyAssigned)
     {
         // A null list becomes empty, giving one empty page.
-        _entries = entries ?? System.Array.Empty<global::CalteMex.Models.RecordEntry>();
+        _entries = entries ?? System.Array.Empty<global::RecordEntry>();
         // The fallback set compares paths ordinally, ignoring case.
         _alreadyAssigned = alreadyAssigned ?? new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         Text = "Add specimens to exhibition";
@@ -129,7 +129,7 @@ internal sealed class SpecimenPickerForm : System.Windows.Forms.Form
     }
     private void LoadInfos()
     {
-        foreach (global::CalteMex.Models.RecordEntry entry in _entries)
+        foreach (global::RecordEntry entry in _entries)
         {
             // Assignment is checked against this full path, so the caller's set must hold paths in
             // the same full form. If GetFullPath throws, the raw path is kept.
@@ -332,7 +332,7 @@ internal sealed class SpecimenPickerForm : System.Windows.Forms.Form
     /// Takes the first non-blank of the extracted, original and primary file names, then resolves
     /// it against the record's folder, the images and data folders, and the app directory.
     /// </summary>
-    private static string? ResolveImagePath(CalteMex.Models.RecordEntry entry)
+    private static string? ResolveImagePath(global::RecordEntry entry)
     {
         var imageFile = FirstNonBlank(
             ReadValue(entry.Record, "SourceAndAssets", "Images", "ExtractedFile"),
@@ -420,7 +420,7 @@ internal sealed class SpecimenPickerForm : System.Windows.Forms.Form
         }
     }
     private bool IsSelectable(PickerInfo? info) => info is not null && !_alreadyAssigned.Contains(info.Path);
-    private sealed record PickerInfo(global::CalteMex.Models.RecordEntry Entry, string Path, string Inventory, string Name, string Genus, string Formation, string Locality, string Year, string? ImagePath)
+    private sealed record PickerInfo(global::RecordEntry Entry, string Path, string Inventory, string Name, string Genus, string Formation, string Locality, string Year, string? ImagePath)
     {
         /// <summary>
         /// Fields are joined with spaces, so a search term can match across the boundary of two

@@ -295,7 +295,7 @@ internal static class SpecimenWorkItemButton
 
         // Overrides win over inferred values. "Other" passes an empty title, which is not null, so
         // BuildTitle is skipped and the title starts empty.
-        WorkItemEntry entry = new WorkItemEntry
+        WorkItemSeed entry = new WorkItemSeed
         {
             Category = categoryOverride ?? InferCategory(section.Name),
             Title = titleOverride ?? BuildTitle(section.Name, section.Tag),
@@ -317,7 +317,7 @@ internal static class SpecimenWorkItemButton
             try
             {
                 WorkItemService store = new WorkItemService(paths);
-                store.Save(editor.Result);
+                store.AddItem(editor.Result);
                 MessageBox.Show(
                     panel.FindForm(),
                     "The work item was added to the Work Dashboard.",

@@ -17,7 +17,7 @@ internal sealed class WorkDashboardForm : Form
     private readonly WorkItemService _workItemService;
     private TableLayoutPanel? _rootLayout;
     private bool _analyticsExpanded;
-    private Func<NavigationItem, bool>? _workFilter;
+    private Func<WorkItem, bool>? _workFilter;
     private string? _filterDescription;
     private string? _selectedChartKey;
     private ChartControl? _selectedChart;
@@ -25,7 +25,7 @@ internal sealed class WorkDashboardForm : Form
     /// Used both for the initial row height and when expanding again. Changing it resizes both.
     /// </summary>
     private const float AnalyticsExpandedHeight = 292F;
-    private WorkItemCollection _workItems = new();
+    private WorkQueueData _workItems = new();
     private readonly FlowLayoutPanel _cards = new();
     private readonly DataGridView _workGrid = new();
     private readonly Label _summary = new();
@@ -296,15 +296,15 @@ internal sealed class WorkDashboardForm : Form
         _workGrid.MultiSelect = false;
         _workGrid.RowHeadersVisible = false;
         _workGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
-        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Priority", DataPropertyName = nameof(NavigationItem.Priority), FillWeight = 10F });
-        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Category", DataPropertyName = nameof(NavigationItem.Category), FillWeight = 13F });
-        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Task", DataPropertyName = nameof(NavigationItem.Title), FillWeight = 28F });
-        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Specimen", DataPropertyName = nameof(NavigationItem.SpecimenInventoryNumber), FillWeight = 13F });
-        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Source panel", DataPropertyName = nameof(NavigationItem.PanelDisplayName), FillWeight = 18F });
-        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Field / section", DataPropertyName = nameof(NavigationItem.FieldOrSection), FillWeight = 15F });
-        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Assigned to", DataPropertyName = nameof(NavigationItem.AssignedTo), FillWeight = 13F });
-        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Due", DataPropertyName = nameof(NavigationItem.DueDate), FillWeight = 11F, DefaultCellStyle = new DataGridViewCellStyle { Format = "yyyy-MM-dd" } });
-        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Status", DataPropertyName = nameof(NavigationItem.Status), FillWeight = 12F });
+        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Priority", DataPropertyName = nameof(WorkItem.Priority), FillWeight = 10F });
+        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Category", DataPropertyName = nameof(WorkItem.Category), FillWeight = 13F });
+        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Task", DataPropertyName = nameof(WorkItem.Title), FillWeight = 28F });
+        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Specimen", DataPropertyName = nameof(WorkItem.SpecimenInventoryNumber), FillWeight = 13F });
+        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Source panel", DataPropertyName = nameof(WorkItem.PanelDisplayName), FillWeight = 18F });
+        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Field / section", DataPropertyName = nameof(WorkItem.FieldOrSection), FillWeight = 15F });
+        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Assigned to", DataPropertyName = nameof(WorkItem.AssignedTo), FillWeight = 13F });
+        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Due", DataPropertyName = nameof(WorkItem.DueDate), FillWeight = 11F, DefaultCellStyle = new DataGridViewCellStyle { Format = "yyyy-MM-dd" } });
+        _workGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Status", DataPropertyName = nameof(WorkItem.Status), FillWeight = 12F });
         _workGrid.CellDoubleClick += delegate
         {
             OpenSelectedWorkItem();
@@ -421,12 +421,12 @@ internal sealed class WorkDashboardForm : Form
     private void UpdateAnalyticsCharts()
     {
         // Materialised once because the KPIs and charts below enumerate it several times.
-        IReadOnlyList<NavigationItem> open = _workItems.Items.Where(delegate (NavigationItem work)
+        IReadOnlyList<WorkItem> open = _workItems.Items.Where(delegate (WorkItem work)
         {
             return !IsCompleted(work);
         }).ToList();
         DateTime today = DateTime.Today;
-        int overdue = open.Count(delegate (NavigationItem work)
+        int overdue = open.Count(delegate (WorkItem work)
         {
             // A null DueDate makes the lifted comparison false, so undated items are never counted
             // as overdue.
@@ -435,12 +435,12 @@ internal sealed class WorkDashboardForm : Form
         // This KPI includes items due today plus the next seven days. The due chart splits these
         // into "Today" and "Next 7 days", so with today Monday, a task due next Monday (+7) is
         // counted here and in the "7days" slice.
-        int dueWeek = open.Count(delegate (NavigationItem work)
+        int dueWeek = open.Count(delegate (WorkItem work)
         {
             // The && short-circuits on a null DueDate, so .Value is only read when a date exists.
             return work.DueDate?.Date >= today && work.DueDate.Value.Date <= today.AddDays(7);
         });
-        int unassigned = open.Count(delegate (NavigationItem work)
+        int unassigned = open.Count(delegate (WorkItem work)
         {
             return string.IsNullOrWhiteSpace(work.AssignedTo);
         });
@@ -542,7 +542,7 @@ internal sealed class WorkDashboardForm : Form
         _kpis.Controls.Add(panel);
     }
 
-    private static bool IsCompleted(NavigationItem work)
+    private static bool IsCompleted(WorkItem work)
     {
         return string.Equals(work.Status, "Completed", StringComparison.OrdinalIgnoreCase);
     }
@@ -557,7 +557,7 @@ internal sealed class WorkDashboardForm : Form
     /// +1 to +7 days is "7days", +8 to +30 is "30days", and anything later is "later". Time of day
     /// is dropped first.
     /// </summary>
-    private static string GetDueKey(NavigationItem work)
+    private static string GetDueKey(WorkItem work)
     {
         if (!work.DueDate.HasValue)
         {
@@ -584,7 +584,7 @@ internal sealed class WorkDashboardForm : Form
         return "later";
     }
 
-    private void ApplyDashboardFilter(string description, Func<NavigationItem, bool> filter, ChartControl? chart = null, string? selectedKey = null)
+    private void ApplyDashboardFilter(string description, Func<WorkItem, bool> filter, ChartControl? chart = null, string? selectedKey = null)
     {
         _workFilter = filter;
         _filterDescription = description;
@@ -823,12 +823,12 @@ internal sealed class WorkDashboardForm : Form
 
     private void RefreshView()
     {
-        IEnumerable<NavigationItem> visibleItems = _workItems.Items;
+        IEnumerable<WorkItem> visibleItems = _workItems.Items;
         if (_workFilter != null)
             visibleItems = visibleItems.Where(_workFilter);
         // Open items sort before completed ones (false before true). Within each group, undated
         // items go last via DateTime.MaxValue, then items are ordered by category and title.
-        List<NavigationItem> items = visibleItems.OrderBy(work => string.Equals(work.Status, "Completed", StringComparison.OrdinalIgnoreCase))
+        List<WorkItem> items = visibleItems.OrderBy(work => string.Equals(work.Status, "Completed", StringComparison.OrdinalIgnoreCase))
             .ThenBy(work => work.DueDate ?? DateTime.MaxValue)
             .ThenBy(work => work.Category, StringComparer.CurrentCultureIgnoreCase)
             .ThenBy(work => work.Title, StringComparer.CurrentCultureIgnoreCase)
@@ -856,10 +856,10 @@ internal sealed class WorkDashboardForm : Form
     }
 
     /// <summary>
-    /// MultiSelect is off, so at most one row is selected. DataBoundItem is the NavigationItem
+    /// MultiSelect is off, so at most one row is selected. DataBoundItem is the WorkItem
     /// object from the bound list.
     /// </summary>
-    private NavigationItem? SelectedWorkItem => _workGrid.SelectedRows.Count == 0 ? null : _workGrid.SelectedRows[0].DataBoundItem as NavigationItem;
+    private WorkItem? SelectedWorkItem => _workGrid.SelectedRows.Count == 0 ? null : _workGrid.SelectedRows[0].DataBoundItem as WorkItem;
 
     private void UpdateCommandState()
     {

@@ -42,11 +42,11 @@ internal sealed class WorkItemService
     }
 
     /// <summary>Returns items related to the supplied museum specimen.</summary>
-    public IReadOnlyList<NavigationItem> FindItemsForSpecimen(MuseumSpecimenRecord? specimen)
+    public IReadOnlyList<WorkItem> FindItemsForSpecimen(MuseumSpecimenRecord? specimen)
     {
         if (specimen is null)
         {
-            return Array.Empty<NavigationItem>();
+            return Array.Empty<WorkItem>();
         }
 
         var uniqueId = specimen.RecordIdentity?.UniqueId;
@@ -63,7 +63,7 @@ internal sealed class WorkItemService
     }
 
     /// <summary>Adds one work item record.</summary>
-    public void AddItem(NavigationItem item)
+    public void AddItem(WorkItem item)
     {
         ArgumentNullException.ThrowIfNull(item, nameof(item));
         var data = Load();
@@ -75,7 +75,7 @@ internal sealed class WorkItemService
     }
 
     /// <summary>Updates an existing work item record by stable identifier.</summary>
-    public void UpdateItem(NavigationItem item)
+    public void UpdateItem(WorkItem item)
     {
         ArgumentNullException.ThrowIfNull(item, nameof(item));
         var data = Load();
@@ -143,7 +143,7 @@ internal sealed class WorkItemService
         ItemsChanged?.Invoke(this, new DataFolderEventArgs(_dataFolder));
     }
 
-    private static bool MatchesSpecimen(NavigationItem item, Guid? uniqueId, string? inventory)
+    private static bool MatchesSpecimen(WorkItem item, Guid? uniqueId, string? inventory)
     {
         // A unique id decides the match only when both the specimen and the item carry a non-empty
         // Guid; otherwise matching falls back to the trimmed inventory number, compared ignoring
@@ -158,7 +158,7 @@ internal sealed class WorkItemService
             && string.Equals(item.SpecimenInventoryNumber.Trim(), inventory.Trim(), StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool IsCompleted(NavigationItem item)
+    private static bool IsCompleted(WorkItem item)
     {
         return string.Equals(item.Status, "Completed", StringComparison.OrdinalIgnoreCase);
     }

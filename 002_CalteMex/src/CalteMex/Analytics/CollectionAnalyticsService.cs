@@ -544,7 +544,7 @@ public static class CollectionAnalyticsService
             var institutionalStore = new InstitutionalDataQualityPolicyStore();
             foreach (var policy in institutionalStore.LoadApplicable(collection))
             {
-                var rule = policy.Rule.Clone(preserveId: false);
+                var rule = policy.Rule.Clone(newIdentity: false);
                 // A policy rule is enabled only when both the policy and its own rule are enabled.
                 rule.Enabled = policy.Enabled && rule.Enabled;
                 rule.IsInstitutionalPolicy = true;

@@ -28,6 +28,12 @@ public sealed class DataQualityExceptionStore
     }
 
 
+    /// <summary>The collection's own exceptions file, beside its rules file.</summary>
+    public DataQualityExceptionStore(Collections.CollectionPaths paths)
+        : this(paths.DataQualityExceptionsFile)
+    {
+    }
+
     public string Path => _path;
 
     public DataQualityExceptionSet Load()

@@ -125,7 +125,7 @@ namespace CalteMex.DataQuality
             // Testing is offered in read-only mode too, because it changes neither the rule nor
             // any specimen record.
             buttons.Controls.Add(_testButton);
-            buttons.Controls.Add(DataQualityForms.HelpButtonFactory.CreateHelpButton(this, DataQualityForms.PolicyWorkspaceView.RuleEditor, "Data Quality Rule Editor help"));
+            buttons.Controls.Add(DataQualityForms.HelpButtonFactory.CreateHelpButton(this, CalteMex.Help.WinForms.HelpContextIds.DataQualityRuleEditor, "Data Quality Rule Editor help"));
             root.Controls.Add(buttons, 0, 6);
 
             Controls.Add(root);
