@@ -5,7 +5,6 @@ using CalteMex.Geology.Persistence;
 using CalteMex.Pbdb.Profiles;
 using CalteMex.Storage;
 using FreePreview;
-using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 

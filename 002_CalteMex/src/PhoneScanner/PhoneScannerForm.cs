@@ -515,7 +515,7 @@ internal sealed class PhoneScannerForm : Form
         if (calteMexId == Guid.Empty ||
             _server is null ||
             !_server.IsRunning ||
-            _server.Session.HasExpired(DateTimeOffset.Now))
+            _server.Session.IsExpiredAt(DateTimeOffset.Now))
             return false;
 
         if (_networkAddress.SelectedItem is not NetworkAddressChoice choice ||
@@ -545,7 +545,7 @@ internal sealed class PhoneScannerForm : Form
 
         // Unlike TryGetSpecimenLink, this starts a fresh session when none is usable. That
         // replaces any pairing link already shown.
-        if (_server is null || !_server.IsRunning || _server.Session.HasExpired(DateTimeOffset.Now))
+        if (_server is null || !_server.IsRunning || _server.Session.IsExpiredAt(DateTimeOffset.Now))
             StartScanner();
 
         if (_server is null || !_server.IsRunning)

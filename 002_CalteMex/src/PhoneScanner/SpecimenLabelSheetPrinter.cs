@@ -147,7 +147,7 @@ internal sealed class SpecimenLabelSheetPrinter : IDisposable
         float padding = Math.Max(2.5f, Math.Min(bounds.Width, bounds.Height) * 0.035f);
         float qrSize = Math.Max(20f, Math.Min(bounds.Height - padding * 2, bounds.Width * 0.43f));
         var qrBounds = new RectangleF(bounds.X + padding, bounds.Y + padding, qrSize, qrSize);
-        using (Bitmap qr = LabelImageFactory.Create(payload, 10))
+        using (Bitmap qr = LabelImageFactory.CreateQrBitmap(payload, 10))
         {
             InterpolationMode oldInterpolation = graphics.InterpolationMode;
             PixelOffsetMode oldPixelOffset = graphics.PixelOffsetMode;

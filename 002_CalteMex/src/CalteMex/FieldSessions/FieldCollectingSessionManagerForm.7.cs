@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using WinFormsMdiPrototype.Models;
 using CalteMex.Entities;
 using CalteMex.Storage;
 using System.Text.Json;
@@ -102,7 +101,7 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
     }
 
     private static IEnumerable<string> ReadRecordValues(
-        MuseumSpecimenRecord record,
+        MuseumSpecimenRecord? record,
         params string[] keys)
     {
         foreach (string key in keys)
@@ -125,36 +124,6 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
                 yield break;
             }
         }
-    }
-
-    private IEnumerable<Control> EnumerateStationControls()
-    {
-        yield return _stationCode;
-        yield return _stationName;
-        yield return _stationLatitude;
-        yield return _stationLongitude;
-        yield return _stationDatum;
-        yield return _stationPrecision;
-        yield return _stationElevation;
-        yield return _stationGroup;
-        yield return _stationFormation;
-        yield return _stationMember;
-        yield return _stationBed;
-        yield return _stationEnvironment;
-        yield return _stationLithology;
-        yield return _stationLithologyCertainty;
-        yield return _stationPeriod;
-        yield return _stationEpoch;
-        yield return _stationStage;
-        yield return _stationRegionalStage;
-        yield return _stationAgeCertainty;
-        yield return _stationStratPosition;
-        yield return _stationPositionInBed;
-        yield return _stationChooseMeasuredPosition;
-        yield return _stationClearMeasuredPosition;
-        yield return _stationCollectionContext;
-        yield return _stationExposureType;
-        yield return _stationNotes;
     }
 }
 

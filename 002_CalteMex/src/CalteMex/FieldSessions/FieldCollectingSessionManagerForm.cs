@@ -24,7 +24,6 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
     private readonly Action<string, string> _detachExisting;
     public string SessionsPath => _sessionsPath;
 
-    private FieldCollectingSessionsFile _data = new();
     private FieldCollectingSessionDefinition? _current;
     private Dictionary<string, RecordEntry>? _entryLookupCache;
     private bool _loading;
@@ -34,86 +33,6 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
     private Rectangle _ownerBoundsBeforeArrange;
     private FormWindowState _ownerWindowStateBeforeArrange;
 
-    private readonly ListBox _sessionList = new() { Dock = DockStyle.Left, Width = 265 };
-    private readonly Label _summary = new() { Dock = DockStyle.Top, Height = 78, Padding = new Padding(10, 8, 10, 0) };
-    private readonly Label _sessionMetrics = new() { AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(0, 7, 0, 0) };
-    private readonly TextBox _name = new();
-    private readonly ComboBox _status = new();
-    private readonly ComboBox _site = new();
-    /// <summary>
-    /// The date check boxes start unchecked, so a new form shows both dates as unset rather than
-    /// today's date.
-    /// </summary>
-    private readonly DateTimePicker _startDate = new() { Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false };
-    private readonly DateTimePicker _endDate = new() { Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false };
-    private readonly ComboBox _collector = new();
-    private readonly ComboBox _method = new();
-    private readonly ComboBox _legalStatus = new();
-    private readonly TextBox _participants = new() { Multiline = true, Height = 48 };
-    private readonly TextBox _participantsSummary = new() { AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(0, 7, 0, 0) };
-    private readonly Button _participantsButton = new() { Text = "Choose from Personnel...", Height = 30 };
-    private readonly ComboBox _weather = new();
-    private readonly TextBox _latitude = new();
-    private readonly TextBox _longitude = new();
-    private readonly ComboBox _datum = new();
-    private readonly TextBox _precision = new();
-    private readonly TextBox _fieldNotes = new();
-    /// <summary>
-    /// NumericUpDown always holds a value within -80..80 with one decimal. _temperatureKnown is the
-    /// only control here that can say no reading was taken.
-    /// </summary>
-    private readonly NumericUpDown _temperature = new() { DecimalPlaces = 1, Minimum = -80, Maximum = 80 };
-    private readonly CheckBox _temperatureKnown = new();
-    private readonly ComboBox _groundCondition = new();
-    private readonly CheckBox _recentRain = new();
-    private readonly CheckBox _autoSyncSiteVisit = new();
-    private readonly RichTextBox _siteSummaryBox = new() { Dock = DockStyle.Fill, ReadOnly = true, DetectUrls = false, BackColor = SystemColors.Control };
-    private readonly ListBox _stationList = new() { Dock = DockStyle.Fill, HorizontalScrollbar = true };
-    private readonly Label _stationInheritedHint = new();
-
-    private readonly TextBox _stationCode = new();
-    private readonly TextBox _stationName = new();
-    private readonly TextBox _stationLatitude = new();
-    private readonly TextBox _stationLongitude = new();
-    private readonly ComboBox _stationDatum = new();
-    private readonly TextBox _stationPrecision = new();
-    private readonly TextBox _stationElevation = new();
-    private readonly ComboBox _stationGroup = new();
-    private readonly ComboBox _stationFormation = new();
-    private readonly ComboBox _stationMember = new();
-    private readonly ComboBox _stationBed = new();
-    private readonly ComboBox _stationEnvironment = new();
-    private readonly ComboBox _stationLithology = new();
-    private readonly ComboBox _stationLithologyCertainty = new();
-    private readonly ComboBox _stationPeriod = new();
-    private readonly ComboBox _stationEpoch = new();
-    private readonly ComboBox _stationStage = new();
-    private readonly ComboBox _stationRegionalStage = new();
-    private readonly ComboBox _stationAgeCertainty = new();
-    private readonly TextBox _stationStratPosition = new();
-    private readonly Label _stationMeasuredStratigraphy = new();
-    private readonly Button _stationChooseMeasuredPosition = new() { Text = "Choose measured bed...", Height = 32 };
-    private readonly Button _stationClearMeasuredPosition = new() { Text = "Clear", Height = 32 };
-    private readonly TextBox _stationPositionInBed = new();
-    private readonly ComboBox _stationCollectionContext = new();
-    private readonly ComboBox _stationExposureType = new();
-    private readonly TextBox _stationNotes = new() { Multiline = true, Height = 78 };
-    private readonly Label _defaultStationLabel = new() { AutoSize = true, Margin = new Padding(12, 8, 0, 0), ForeColor = Color.DarkGreen };
-    private readonly ListView _mediaList = new();
-    private readonly Label _mediaSummary = new() { AutoSize = true, Margin = new Padding(12, 8, 0, 0), ForeColor = Color.FromArgb(80, 80, 80) };
-    private readonly Label _completionSummary = new() { AutoSize = true, Margin = new Padding(12, 8, 0, 0), ForeColor = Color.FromArgb(80, 80, 80) };
-    private readonly TabControl _tabs = new() { Dock = DockStyle.Fill };
-    private readonly ToolTip _tabHelpToolTip = new() { AutoPopDelay = 10000, InitialDelay = 500, ReshowDelay = 150, ShowAlways = true };
-    private readonly ListView _specimenGallery = new();
-    private readonly ImageList _galleryImages = new() { ColorDepth = ColorDepth.Depth32Bit, ImageSize = new Size(112, 112) };
-    private readonly TextBox _fieldNumber = new();
-    private readonly TextBox _specimenNote = new();
-    private readonly Label _specimenDetailsTitle = new() { AutoSize = true, Margin = new Padding(0, 0, 0, 4), Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold) };
-    private readonly TextBox _bagNumber = new();
-    private readonly TextBox _lotNumber = new();
-    private readonly CheckBox _followSelectedSpecimen = new() { Text = "Link new specimens to selected site", AutoSize = true, Margin = new Padding(0, 6, 0, 0) };
-    private readonly ComboBox _selectedSpecimenStation = new();
-    private readonly DataGridView _checklist = new();
 
     /// <summary>
     /// _siteRecordCache and _siteRecordCachePath form one pair. LoadSiteRecord sets them together
@@ -387,25 +306,6 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         FillComboBox(_legalStatus, ReadRecordValues(site, "LegalStatus"));
         SyncParticipantsSummary();
         LoadGeologyDropdowns(site);
-    }
-
-    /// <summary>
-    /// A lazy iterator that yields nothing for a null record and skips keys that are absent or
-    /// blank. Values follow the order of the keys and are not deduplicated here.
-    /// </summary>
-    private static IEnumerable<string> ReadRecordValues(MuseumSpecimenRecord? record, params string[] keys)
-    {
-        if (record is null) yield break;
-        foreach (string key in keys)
-        {
-            if (!record.Fields.TryGetValue(key, out string? value) || string.IsNullOrWhiteSpace(value)) continue;
-            // The split uses ';', ':' and '|' alike, so "Smith; Jones|Lee" yields Smith, Jones and
-            // Lee. A single name containing a colon is also split apart.
-            foreach (string part in value.Split([';', ':', '|'], StringSplitOptions.TrimEntries))
-            {
-                if (!string.IsNullOrWhiteSpace(part)) yield return part;
-            }
-        }
     }
 
     private static void FillComboBox(System.Windows.Forms.ComboBox combo, IEnumerable<string> values)

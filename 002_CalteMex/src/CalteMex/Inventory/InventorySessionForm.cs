@@ -4,7 +4,6 @@ using CalteMex.Entities;
 using CalteMex.Licensing;
 using CalteMex.LocationTracking;
 using CalteMex.Security;
-using CalteMex.Services;
 using CalteMex.UI;
 using PhoneScanner;
 using System.Windows.Forms;

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using CalteMex.Collections;
 using CalteMex.Entities;
 
 namespace CalteMex.LocationTracking;
@@ -11,6 +12,8 @@ public sealed class CollectionLocationStore
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, PropertyNamingPolicy = null };
     private readonly string _path;
+
+    public CollectionLocationStore(CollectionPaths paths) : this(paths.LocationsFile) { }
 
     public CollectionLocationStore(string path)
     {

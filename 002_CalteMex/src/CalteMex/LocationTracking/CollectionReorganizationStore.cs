@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using CalteMex.Collections;
 using CalteMex.Entities;
 using CalteMex.Storage;
 
@@ -17,6 +18,8 @@ public sealed class CollectionReorganizationStore
         PropertyNamingPolicy = null,
     };
     private readonly string _path;
+
+    public CollectionReorganizationStore(CollectionPaths paths) : this(paths.CollectionReorganizationsFile) { }
 
     public CollectionReorganizationStore(string path)
     {

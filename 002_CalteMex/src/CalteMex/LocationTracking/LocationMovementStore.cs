@@ -1,4 +1,5 @@
 using System.Text.Json;
+using CalteMex.Collections;
 using CalteMex.Entities;
 using CalteMex.Licensing;
 using CalteMex.Storage;
@@ -18,6 +19,8 @@ public sealed class LocationMovementStore
     };
 
     private readonly string _path;
+
+    public LocationMovementStore(CollectionPaths paths) : this(paths.LocationMovementsFile) { }
 
     public LocationMovementStore(string path)
     {

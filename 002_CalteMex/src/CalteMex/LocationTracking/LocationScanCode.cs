@@ -8,3 +8,11 @@ public sealed record LocationScanCode(
     LocationScanCodeKind Kind,
     Guid Id,
     string CanonicalText);
+
+/// <summary>What a scan code identifies; Unknown is never returned by a successful parse.</summary>
+public enum LocationScanCodeKind
+{
+    Unknown,
+    Specimen,
+    Location
+}

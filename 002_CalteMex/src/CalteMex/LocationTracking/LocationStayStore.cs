@@ -1,4 +1,5 @@
 using System.Text.Json;
+using CalteMex.Collections;
 using CalteMex.Entities;
 using CalteMex.Storage;
 
@@ -17,6 +18,8 @@ public sealed class LocationStayStore
     };
 
     private readonly string _path;
+
+    public LocationStayStore(CollectionPaths paths) : this(paths.LocationStaysFile) { }
 
     public LocationStayStore(string path)
     {
