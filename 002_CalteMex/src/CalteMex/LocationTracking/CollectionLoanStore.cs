@@ -32,7 +32,7 @@ public sealed class CollectionLoanStore
     public CollectionLoanCatalog Load()
     {
         // A missing, unreadable or blank file gives an empty catalog instead of an error.
-        if (!SharedJsonFileStore.TryReadText(_path, out string json, keepBackup: true) || string.IsNullOrWhiteSpace(json))
+        if (!SharedJsonFileStore.TryReadText(_path, out string json) || string.IsNullOrWhiteSpace(json))
             return new CollectionLoanCatalog();
 
         var catalog = JsonSerializer.Deserialize<CollectionLoanCatalog>(json, JsonOptions)
@@ -63,7 +63,7 @@ public sealed class CollectionLoanStore
         if (!string.IsNullOrWhiteSpace(directory))
             Directory.CreateDirectory(directory);
 
-        SharedJsonFileStore.WriteJsonText(_path, JsonSerializer.Serialize(catalog, JsonOptions), keepBackup: true);
+        SharedJsonFileStore.WriteJsonText(_path, JsonSerializer.Serialize(catalog, JsonOptions));
     }
 
     /// <summary>

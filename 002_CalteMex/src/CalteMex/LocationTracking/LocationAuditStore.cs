@@ -32,7 +32,7 @@ public sealed class LocationAuditStore
 
     public LocationAuditCatalog Load()
     {
-        if (!SharedJsonFileStore.TryReadText(_path, out string json, keepBackup: true) || string.IsNullOrWhiteSpace(json))
+        if (!SharedJsonFileStore.TryReadText(_path, out string json) || string.IsNullOrWhiteSpace(json))
             return new LocationAuditCatalog();
 
         var catalog = JsonSerializer.Deserialize<LocationAuditCatalog>(json, JsonOptions)
@@ -60,7 +60,7 @@ public sealed class LocationAuditStore
         if (!string.IsNullOrWhiteSpace(directory))
             Directory.CreateDirectory(directory);
 
-        SharedJsonFileStore.WriteJsonText(_path, JsonSerializer.Serialize(catalog, JsonOptions), keepBackup: true);
+        SharedJsonFileStore.WriteJsonText(_path, JsonSerializer.Serialize(catalog, JsonOptions));
     }
 
     /// <summary>
