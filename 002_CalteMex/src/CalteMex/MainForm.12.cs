@@ -15,15 +15,12 @@ using CalteMex.SpecimenStructures;
 using CalteMex.Storage;
 using CalteMex.Stratigraphy;
 using WinFormsMdiPrototype;
+using CalteMex.Persistence;
 
 namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        /// <summary>
-        /// Win32 requires the structure's size field to be set before the call, otherwise it fails.
-        /// </summary>
-        [DllImport("user32.dll", EntryPoint = "GetLastInputInfo")] private static extern bool GetLastInputInfo(ref LastInputInfo plii);
 
         private static string CreateUniqueRecordPath(string folder)
         {
@@ -568,7 +565,7 @@ namespace CalteMex
         var tag = GetSelectedIndexEntry();
         if (tag == null) return;
 
-        if (tag.Kind == EntryKind.WindowsSpecimenChild && tag.Child != null)
+        if (tag.Kind == EntryKind.OpenDoc && tag.Child != null)
         {
             tag.Child.Activate();
             return;
@@ -673,7 +670,7 @@ namespace CalteMex
         var tag = GetSelectedIndexEntry();
         if (tag == null) return;
 
-        if (tag.Kind == EntryKind.WindowsSpecimenChild && tag.Child != null)
+        if (tag.Kind == EntryKind.OpenDoc && tag.Child != null)
         {
             tag.Child.Activate();
             SetStatus("Actif: " + tag.Child.Text);
@@ -786,7 +783,7 @@ namespace CalteMex
             // stays consistent with what it shows.
             var activeChild = base.MdiChildren
                 .OfType<WinFormsMdiPrototype.ScientificClassificationViewForm>()
-                .FirstOrDefault(child => PathsReferToSameFile(child._filePath, full));
+                .FirstOrDefault(child => PathsReferToSameFile(child.LoadedPath, full));
 
             if (activeChild != null)
             {
@@ -841,7 +838,7 @@ namespace CalteMex
 
         var existingSiteChild = base.MdiChildren
             .OfType<WinFormsMdiPrototype.FossilSiteViewForm>()
-            .FirstOrDefault(child => PathsReferToSameFile(child._filePath, sitePath));
+            .FirstOrDefault(child => PathsReferToSameFile(child.LoadedPath, sitePath));
 
         var siteChild = existingSiteChild ?? OpenSiteView(
             Path.GetFileName(sitePath),

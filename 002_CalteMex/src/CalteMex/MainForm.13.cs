@@ -1,20 +1,9 @@
 using App.Dialogs;
-using CalteMex.Common.Validation;
-using CalteMex.DataAccessLayer.Repository;
 using CalteMex.Storage;
 using CalteMex.UI;
-using CalteMex.Logs;
-using CalteMex.Database;
-using CalteMex.Models;
-using CalteMex.Settings;
-using CalteMex.Services;
-using CalteMex.Importers;
-using CalteMex.SiteComponents;
 using CalteMex.Theming;
 using CalteMex.Licensing;
-using CalteMex.Support;
 using CalteMex.Updates;
-using CalteMex.Validation;
 using CalteMex.Help.WinForms;
 using QRCoder;
 using System;
@@ -30,6 +19,7 @@ using System.Text;
 using System.Windows.Forms;
 using TaxonomyImpact;
 using WinFormsMdiPrototype;
+using CalteMex.Persistence;
 
 namespace CalteMex
 {

@@ -9,29 +9,17 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using WinFormsMdiPrototype;
-using CalteMex.Exports;
-using CalteMex.Rendering;
-using CalteMex.Autocomplete;
-using CalteMex.Gbif;
-using CalteMex.Localization;
 using CalteMex.Storage;
-using CalteMex.Api.Supabase;
 
 using CalteMex.UI;
 using CalteMex.Entities;
-using CalteMex.CollectionExplorer;
 using CalteMex.FieldSessions;
+using CalteMex.Persistence;
 
 namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        /// <summary>
-        /// GetLastInputInfo fills the struct with the tick count of the last user input. The
-        /// struct's size field must be set before the call, or the call fails.
-        /// </summary>
-        [DllImport("user32.dll")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo p);
         private void OpenFieldCollectingSessionManager()
         {
             if (!RequireWritableCollection("manage field collecting sessions"))
@@ -88,7 +76,7 @@ namespace CalteMex
                 // create call from this window shares and updates this one set.
                 HashSet<string> knownInventoryNumbers = new HashSet<string>(
                     LoadScanEntries(paths)
-                        .Select(entry => entry.SpecimenId)
+                        .Select(entry => entry.Record?.RecordIdentity?.InventoryNumber)
                         .Where(id => !string.IsNullOrWhiteSpace(id))
                         .Select(id => id.Trim()),
                     StringComparer.OrdinalIgnoreCase);
