@@ -149,7 +149,7 @@ internal sealed class TaxonDescriptionEnricher
                 // Cancellation is checked again because the wait for the gate may have been long.
                 cancellationToken.ThrowIfCancellationRequested();
                 WebLookupResult result = await wikipediaClient
-                    .LookupTaxonAsync(taxonName, EnrichmentSource.Wikipedia, cancellationToken)
+                    .LookupTaxonAsync(taxonName, TaxonInfoSourceKind.Wikipedia, cancellationToken)
                     .ConfigureAwait(false);
 
                 // Tasks run concurrently, so the counters, the warnings list and the shared

@@ -29,7 +29,7 @@ internal static class PaleoDatabaseImporter
 
         // Opening this connection string creates the file when it is missing, which it always is
         // after the delete above.
-        await using var connection =
+        using var connection =
             new SqliteConnection(
                 $"Data Source={sqlitePath}");
 
@@ -146,7 +146,7 @@ CREATE TABLE ImportEvidence
         var boundingBox =
             options.BoundingBox?.ToString();
 
-        await using var command =
+        using var command =
             connection.CreateCommand();
 
         command.CommandText = @"
@@ -219,7 +219,7 @@ VALUES
         SqliteConnection connection,
         TaxonNode taxon)
     {
-        await using var command =
+        using var command =
             connection.CreateCommand();
 
         command.CommandText = @"
@@ -271,7 +271,7 @@ VALUES
         SqliteConnection connection,
         OtherTaxon other)
     {
-        await using var command =
+        using var command =
             connection.CreateCommand();
 
         command.CommandText = @"
@@ -311,7 +311,7 @@ VALUES
         SqliteConnection connection,
         OccurrenceRecord evidence)
     {
-        await using var command =
+        using var command =
             connection.CreateCommand();
 
         command.CommandText = @"
@@ -403,7 +403,7 @@ VALUES
         SqliteConnection connection,
         string sql)
     {
-        await using var command =
+        using var command =
             connection.CreateCommand();
 
         command.CommandText = sql;
