@@ -242,7 +242,7 @@ internal static class FreeCollectionUpgrader
             SharedJsonFileStore.WriteJsonText(
                 freeRegistryPath,
                 freeServer.ToJsonString(OutputOptions),
-                createBackup: true);
+                backupExisting: true);
         }
 
         calteMexUserState.ActiveCollectionId = selectedFreeCollectionId;

@@ -57,3 +57,6 @@ public sealed class ImportSummary
     public int NotFound { get; init; }
     public List<string> Warnings { get; init; } = new();
 }
+
+/// <summary>A value together with its normalized form, compared on the one and returned as the other.</summary>
+internal readonly record struct NormalizedPair<TOriginal, TNormalized>(TOriginal Original, TNormalized Normalized);

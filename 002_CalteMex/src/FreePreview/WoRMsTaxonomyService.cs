@@ -212,7 +212,7 @@ internal sealed class WormsClient : IDisposable
         // classification yields no nodes, instead of a parse error.
         if (response.StatusCode == HttpStatusCode.NoContent)
             return JsonDocument.Parse("[]");
-        if (response.StatusCode == HttpStatusCode.TooManyRequests)
+        if (response.StatusCode == (HttpStatusCode)429)
             throw new InvalidOperationException("WoRMS is temporarily rate-limiting requests. Wait a moment and try again.");
         if (!response.IsSuccessStatusCode)
         {
@@ -236,7 +236,7 @@ internal sealed class WormsClient : IDisposable
             throw new InvalidOperationException($"WoRMS returned HTTP {(int)response.StatusCode} ({response.ReasonPhrase}).{detail}");
         }
 
-        await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+        using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
         // The caller owns the returned document and must dispose it.
         return await JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken).ConfigureAwait(false);
     }
