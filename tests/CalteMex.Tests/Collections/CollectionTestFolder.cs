@@ -1,0 +1,36 @@
+using CalteMex.Distribution;
+using CalteMex.Storage;
+
+namespace CalteMex.Tests.Collections;
+
+/// <summary>
+/// A temporary CalteMex data folder: the shared layout (registry, backups, temp) and the record
+/// history are pointed at it for the test's length, then it is deleted.
+/// </summary>
+internal sealed class CollectionTestFolder : IDisposable
+{
+    public CollectionTestFolder()
+    {
+        Root = Path.Combine(Path.GetTempPath(), "caltemex-collections-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Root);
+        CalteMexPaths.DataRoot = Root;
+        CalteMexStoragePaths.Reload();
+    }
+
+    public string Root { get; }
+
+    public string Combine(params string[] parts) => Path.Combine(new[] { Root }.Concat(parts).ToArray());
+
+    public static void WriteFile(string path, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+    }
+
+    public void Dispose()
+    {
+        CalteMexPaths.DataRoot = null!;
+        CalteMexStoragePaths.Reload();
+        try { Directory.Delete(Root, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
