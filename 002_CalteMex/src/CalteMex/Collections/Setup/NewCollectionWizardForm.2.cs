@@ -95,7 +95,7 @@ public sealed partial class NewCollectionWizardForm : Form
             bool loaded = await RunWithBusyStatusAsync(
                 $"Please wait — Loading provinces/states for {country.Name}...",
                 async cancellationToken => await LookupCountryAsync(row, country, cancellationToken),
-                allowCancel: true);
+                restoreStatusAfterwards: true);
 
             // If the province load fails or is cancelled, formations are not requested.
             if (!loaded)
@@ -110,7 +110,7 @@ public sealed partial class NewCollectionWizardForm : Form
             await RunWithBusyStatusAsync(
                 $"Please wait — Loading formations for {row.ProvinceState}, {country.Name}...",
                 async cancellationToken => await LookupProvinceAsync(row, country, row.ProvinceState, cancellationToken),
-                allowCancel: true);
+                restoreStatusAfterwards: true);
         }
     }
 
@@ -123,7 +123,7 @@ public sealed partial class NewCollectionWizardForm : Form
             bool loaded = await RunWithBusyStatusAsync(
                 "Please wait — Loading countries available in PBDB...",
                 async cancellationToken => await PrepareSiteProfilesAsync(cancellationToken),
-                allowCancel: true);
+                restoreStatusAfterwards: true);
 
             if (!loaded)
                 return;
@@ -184,7 +184,7 @@ public sealed partial class NewCollectionWizardForm : Form
         await RunWithBusyStatusAsync(
             $"Please wait — Loading provinces/states for {country.Name}...",
             async cancellationToken => await LookupCountryAsync(row, country, cancellationToken),
-            allowCancel: true);
+            restoreStatusAfterwards: true);
     }
 
     private async Task UpdateFormationChoicesForStateChangeAsync(SiteRow row)
@@ -211,7 +211,7 @@ public sealed partial class NewCollectionWizardForm : Form
         await RunWithBusyStatusAsync(
             $"Please wait — Loading formations for {row.ProvinceState}, {country.Name}...",
             async cancellationToken => await LookupProvinceAsync(row, country, row.ProvinceState, cancellationToken),
-            allowCancel: true);
+            restoreStatusAfterwards: true);
     }
 
     private async Task LookupCountryAsync(

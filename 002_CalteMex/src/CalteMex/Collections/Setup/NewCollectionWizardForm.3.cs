@@ -21,7 +21,7 @@ namespace CalteMex.Collections.Setup
                 }
 
                 ShowPage(1);
-                await RunSetupAsync();
+                await LoadAvailableCountriesAsync();
                 return;
             }
 
@@ -32,7 +32,7 @@ namespace CalteMex.Collections.Setup
                     return;
                 }
 
-                if (!await CheckSitesReadyAsync())
+                if (!await RunPbdbPreviewPipelineAsync())
                 {
                     return;
                 }
@@ -145,11 +145,11 @@ namespace CalteMex.Collections.Setup
             string columnName = _sitesGrid.Columns[e.ColumnIndex].Name;
             if (columnName == "Country")
             {
-                await RefreshSiteAsync(row);
+                await UpdateStateChoicesForCountryChangeAsync(row);
             }
             else if (columnName == "ProvinceState")
             {
-                await LookupSiteAsync(row);
+                await UpdateFormationChoicesForStateChangeAsync(row);
             }
             else if (columnName == "Formation")
             {

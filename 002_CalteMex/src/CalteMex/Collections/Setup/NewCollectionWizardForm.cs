@@ -126,9 +126,9 @@ public sealed partial class NewCollectionWizardForm
         // Stops the grid from throwing or showing its default error dialog when a bound value
         // cannot be displayed or parsed, such as a value missing from a combo box's items.
         _sitesGrid.DataError += (_, e) => { e.ThrowException = false; e.Cancel = true; };
-        _sitesGrid.SelectionChanged += OnRefreshSummary;
+        _sitesGrid.SelectionChanged += async (_, _) => await RefreshSelectedSitePbdbListsAsync();
         _sitesGrid.CurrentCellDirtyStateChanged += OnSitesGridDirtyChanged;
-        _sitesGrid.CellValueChanged += OnSiteCellClickAsync;
+        _sitesGrid.CellValueChanged += async (_, e) => await OnCellValueChangedAsync(e);
         _sitesGrid.CellEndEdit += OnSiteCellValueChanged;
         _sitesGrid.DataBindingComplete += OnSitesDataBindingComplete;
 
@@ -197,12 +197,12 @@ public sealed partial class NewCollectionWizardForm
 
     private void WireEvents()
     {
-        _backButton.Click += OnLookupsRequested;
-        _nextButton.Click += OnWizardShownAsync;
-        _finishButton.Click += OnHelpShortcutRequested;
+        _backButton.Click += (_, _) => GoBack();
+        _nextButton.Click += async (_, _) => await AdvanceWizardAsync();
+        _finishButton.Click += (_, _) => FinishWizard();
         _cancelButton.Click += OnCancelClick;
         _helpButton.Click += OnHelpClick;
-        _collectionName.TextChanged += OnCollectionNameChanged;
+        _collectionName.TextChanged += (_, _) => { SuggestDataFolder(); OnCollectionNameChanged(); };
         _dataFolder.TextChanged += OnDataFolderEdited;
         FormClosing += OnFormClosing;
         FormClosed += OnFormClosed;
@@ -531,7 +531,7 @@ public sealed partial class NewCollectionWizardForm
         // the one mode that leaves Country and Province filled.
         if (_pages.SelectedIndex == 1 && _siteCountriesLoaded
             && selectedQuery.LocationMode == PbdbProfileLocationMode.PoliticalRegion)
-            BeginInvoke(new Action(async () => await RefreshSiteAsync(row)));
+            BeginInvoke(new Action(async () => await LookupSiteAsync2(row)));
     }
 
     /// <summary>

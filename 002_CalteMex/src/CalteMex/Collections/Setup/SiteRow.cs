@@ -58,6 +58,24 @@ public sealed class SiteRow
     /// occurrences.
     /// </summary>
     public int ExpectedPbdbRecordCount => PbdbGeologyCollections + PbdbTaxonomyOccurrences;
+
+    /// <summary>
+    /// The Sites grid's "Geology &amp; Taxonomy" column: a running lookup, the check's failure or
+    /// counts, else whether a PBDB search is set.
+    /// </summary>
+    public string GeologyTaxonomyStatus
+    {
+        get
+        {
+            if (!string.IsNullOrWhiteSpace(LookupStatus))
+                return LookupStatus;
+            if (!string.IsNullOrWhiteSpace(PbdbPreviewError))
+                return "Check failed: " + PbdbPreviewError;
+            if (PbdbPreviewReady)
+                return $"{PbdbGeologyCollections:N0} geology / {PbdbTaxonomyOccurrences:N0} taxonomy records";
+            return PbdbProfileQuery is null ? "Not set" : "Ready to check";
+        }
+    }
 }
 
 /// <summary>
