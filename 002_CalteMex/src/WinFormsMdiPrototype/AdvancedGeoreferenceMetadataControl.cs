@@ -465,7 +465,7 @@ public sealed class AdvancedGeoreferenceMetadataControl :
         // Sync before queuing the save so the copied radius is already in the model when the save
         // runs.
         SyncCustomUiStateToSection();
-        QueueAutoSave(showStatus: false);
+        QueueAutoSave();
     }
 
     private bool TryGetLegacyPrecisionMeters(out double meters)
@@ -550,7 +550,7 @@ public sealed class AdvancedGeoreferenceMetadataControl :
                     Model.Provenance.AdvancedGeoreference = null;
                 }
 
-                QueueAutoSave(showStatus: false);
+                QueueAutoSave();
                 // Refreshing shows the emptied controls. The refresh flag keeps that from syncing
                 // anything back.
                 RefreshEditorUiFromModel();

@@ -306,7 +306,7 @@ namespace WinFormsMdiPrototype
             // arrow goes 4, 8, 10.
             _referenceCount = Math.Max(_runtimeSettings.MinimumReferenceCount, Math.Min((int)nudCount.Value, _runtimeSettings.MaximumReferenceCount));
             UpdateVisibility();
-            QueueAutoSave(captureUiState: true);
+            QueueAutoSave();
         }
 
         private void UpdateVisibility()

@@ -437,8 +437,8 @@ namespace WinFormsMdiPrototype
         protected override TextBoxBinder<MuseumSpecimenRecord, ImageAsset> CreateBinder()
         {
             return new TextBoxBinder<MuseumSpecimenRecord, ImageAsset>(
-                get: m => m.GeologyAndContext?.FormationDrawing,
-                set: (m, s) =>
+                m => m.GeologyAndContext?.FormationDrawing,
+                (m, s) =>
                 {
                     m.GeologyAndContext ??= new GeologyAndContext();
                     m.GeologyAndContext.FormationDrawing = s;

@@ -14,6 +14,6 @@ namespace CalteMex.UI
 
         void SetSectionCollapsed(bool collapsed, bool persist = true);
 
-        void SetExternalCollapseHost(bool active);
+        void SetExternalCollapseHost(bool externalHost);
     }
 }

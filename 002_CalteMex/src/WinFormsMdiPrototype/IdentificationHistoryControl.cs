@@ -358,7 +358,7 @@ public sealed class IdentificationHistoryControl : SectionEditorControlBase<Muse
         history.Entries.Add(entry);
         if (entry.IsCurrent) history.SetCurrent(entry.Id);
         history.NormalizeCurrentEntry();
-        QueueAutoSave(raiseCollectionChanged: false);
+        QueueAutoSave();
         RefreshEditorUiFromModel();
         // The refresh restores the old selection, so the new entry has to be selected afterwards.
         SelectEntry(entry.Id);
@@ -389,7 +389,7 @@ public sealed class IdentificationHistoryControl : SectionEditorControlBase<Muse
             history.Entries[0].IsCurrent = true;
         }
         history.NormalizeCurrentEntry();
-        QueueAutoSave(raiseCollectionChanged: false);
+        QueueAutoSave();
         RefreshEditorUiFromModel();
         SelectEntry(edited.Id);
     }
@@ -437,7 +437,7 @@ public sealed class IdentificationHistoryControl : SectionEditorControlBase<Muse
             }
         }
 
-        QueueAutoSave(raiseCollectionChanged: false);
+        QueueAutoSave();
         RefreshEditorUiFromModel();
     }
 
@@ -450,7 +450,7 @@ public sealed class IdentificationHistoryControl : SectionEditorControlBase<Muse
         if (selected == null || history == null || selected.IsCurrent) return;
 
         history.SetCurrent(selected.Id);
-        QueueAutoSave(raiseCollectionChanged: false);
+        QueueAutoSave();
         RefreshEditorUiFromModel();
         SelectEntry(selected.Id);
     }

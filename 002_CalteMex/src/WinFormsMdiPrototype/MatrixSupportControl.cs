@@ -648,7 +648,7 @@ namespace WinFormsMdiPrototype
 
             hiddenTextBox.Text = resolved?.Label ?? string.Empty;
             // The value changed, so an autosave is forced.
-            QueueAutoSave(force: true);
+            QueueAutoSave();
         }
 
         /// <summary>

@@ -47,8 +47,8 @@ namespace WinFormsMdiPrototype
         /// </summary>
         protected override TextBoxBinder<MuseumSpecimenRecord, PaleoecologicalInterpretation> CreateBinder() =>
             new TextBoxBinder<MuseumSpecimenRecord, PaleoecologicalInterpretation>(
-                get: specimen => specimen?.TaphonomyAndPaleoecology?.PaleoecologicalInterpretation!,
-                set: (specimen, section) => (specimen.TaphonomyAndPaleoecology ??= new TaphonomyAndPaleoecology()).PaleoecologicalInterpretation = section
+                specimen => specimen?.TaphonomyAndPaleoecology?.PaleoecologicalInterpretation!,
+                (specimen, section) => (specimen.TaphonomyAndPaleoecology ??= new TaphonomyAndPaleoecology()).PaleoecologicalInterpretation = section
             );
 
         protected override void ConfigureBindings(TextBoxBinder<MuseumSpecimenRecord, PaleoecologicalInterpretation> binder)

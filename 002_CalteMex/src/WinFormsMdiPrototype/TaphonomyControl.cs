@@ -183,7 +183,7 @@ namespace WinFormsMdiPrototype
         {
             return new TextBoxBinder<MuseumSpecimenRecord, Taphonomy>(
                 getSection: model => model.TaphonomyAndPaleoecology?.Taphonomy,
-                setSection: (model, section) =>
+                setSectionIfMissing: (model, section) =>
                 {
                     // Creates the parent container on demand so the summary can be written into a
                     // record that has none.

@@ -131,8 +131,8 @@ public class TaphonomyPreservationControl : SectionEditorControlBase<CalteMex.En
     protected override TextBoxBinder<CalteMex.Entities.MuseumSpecimenRecord, CalteMex.Entities.Taphonomy> CreateBinder()
     {
         return new TextBoxBinder<CalteMex.Entities.MuseumSpecimenRecord, CalteMex.Entities.Taphonomy>(
-            getChild: e => e.TaphonomyAndPaleoecology?.Taphonomy,
-            setChild: (e, v) =>
+            e => e.TaphonomyAndPaleoecology?.Taphonomy,
+            (e, v) =>
             {
                 e.TaphonomyAndPaleoecology ??= new CalteMex.Entities.TaphonomyAndPaleoecology();
                 e.TaphonomyAndPaleoecology.Taphonomy = v;

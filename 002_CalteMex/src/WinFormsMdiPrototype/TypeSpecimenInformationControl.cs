@@ -419,7 +419,7 @@ public sealed class TypeSpecimenInformationControl
         // The order matters: clear the model, queue the save, then refresh. The refresh holds
         // _refreshingUi, so emptying the controls does not trigger a sync of its own.
         Model.TypeSpecimenInformation = null;
-        QueueAutoSave(immediate: false);
+        QueueAutoSave();
         RefreshEditorUiFromModel();
     }
 

@@ -300,7 +300,7 @@ public sealed class VerbatimOriginalLabelInformationControl : SectionEditorContr
       // The model is cleared and saved first; the refresh then empties the boxes without writing
       // them back.
       Model.VerbatimOriginalLabelInformation = null;
-      QueueAutoSave(isCritical: false);
+      QueueAutoSave();
       RefreshEditorUiFromModel();
    }
 
