@@ -6,9 +6,9 @@ using System.Linq;
 using System.Windows.Forms;
 using CalteMex.Collections;
 using CalteMex.Licensing;
-using CalteMex.Persistence;
 using CalteMex.SpecimenStructures;
 using CalteMex.UI;
+using CalteMex.Persistence;
 
 namespace CalteMex
 {
@@ -32,7 +32,7 @@ namespace CalteMex
             _geologyRepositoryRoot = paths.GeologyFolder;
             // The current root follows the mode: specimen mode reads the fossils folder, and any
             // other kind reads the sites folder.
-            _currentRepositoryRoot = _currentKind == CollectionKind.Specimen
+            _currentRepositoryRoot = _currentKind == CollectionKind.Specimens
                 ? _specimensRepositoryRoot
                 : _sitesRepositoryRoot;
 
@@ -400,7 +400,7 @@ namespace CalteMex
         {
             var pending = MdiChildren
                 .OfType<ICollectionSwitchAwareDocument>()
-                .Where(static document => document.HasPendingChanges)
+                .Where(static document => document.HasUnsavedChanges)
                 .ToList();
 
             if (pending.Count == 0)
@@ -617,7 +617,7 @@ namespace CalteMex
 
             // Derived again from the roots so it matches _currentKind even if the mode changed
             // after the paths were applied.
-            _currentRepositoryRoot = _currentKind == CollectionKind.Specimen
+            _currentRepositoryRoot = _currentKind == CollectionKind.Specimens
                 ? _specimensRepositoryRoot
                 : _sitesRepositoryRoot;
 
@@ -778,7 +778,7 @@ namespace CalteMex
                 string activeName = targetCollection?.DisplayName ?? "none";
                 // For example, "Active collection: Main — Specimens — Read-only".
                 string access = _activeCollectionAccess.IsReadOnly ? " — Read-only" : string.Empty;
-                SetStatus("Active collection: " + activeName + " — " + (_currentKind == CollectionKind.Specimen ? "Specimens" : "Sites") + access);
+                SetStatus("Active collection: " + activeName + " — " + (_currentKind == CollectionKind.Specimens ? "Specimens" : "Sites") + access);
                 return true;
             }
             catch (Exception ex)
