@@ -10,8 +10,7 @@ namespace WinFormsMdiPrototype;
 
 /// <summary>
 /// The list of a specimen's additional ranks, clades and informal groups. Rows are edited one at a
-/// time in TaxonomicAssignmentDialog; the record's own list is replaced by the edited rows only
-/// when GetAssignments is called after ValidateAssignments passes.
+/// time in TaxonomicAssignmentDialog; GetAssignments hands the edited rows back as copies.
 /// </summary>
 public sealed class AdditionalTaxonomicAssignmentsControl : UserControl
 {
@@ -31,7 +30,6 @@ public sealed class AdditionalTaxonomicAssignmentsControl : UserControl
     private readonly Button _lineageButton = new() { Text = "Add from lineage", AutoSize = true };
 
     private readonly List<TaxonomicAssignment> _rows = new();
-    private List<TaxonomicAssignment>? _target;
     private List<TaxonomicRankDefinition> _ranks = new();
     private List<TaxonItem> _taxa = new();
     private List<TaxonItem> _suggestedLineage = new();
@@ -75,10 +73,7 @@ public sealed class AdditionalTaxonomicAssignmentsControl : UserControl
 
     private int SelectedIndex => _list.SelectedIndices.Count == 0 ? -1 : _list.SelectedIndices[0];
 
-    /// <summary>
-    /// Loads working copies of the assignments. When they come as a list, that list is the one
-    /// GetAssignments later updates.
-    /// </summary>
+    /// <summary>Loads working copies of the assignments; the caller's list is never changed here.</summary>
     public void SetData(
         IEnumerable<TaxonomicAssignment> assignments,
         IEnumerable<TaxonomicRankDefinition> ranks,
@@ -86,7 +81,6 @@ public sealed class AdditionalTaxonomicAssignmentsControl : UserControl
         IEnumerable<TaxonItem> suggestedLineage,
         bool readOnly)
     {
-        _target = assignments as List<TaxonomicAssignment>;
         _rows.Clear();
         _rows.AddRange((assignments ?? Enumerable.Empty<TaxonomicAssignment>()).Where(a => a != null).Select(a => a.Clone()));
         _ranks = (ranks ?? Enumerable.Empty<TaxonomicRankDefinition>()).ToList();
@@ -139,18 +133,8 @@ public sealed class AdditionalTaxonomicAssignmentsControl : UserControl
         return true;
     }
 
-    /// <summary>The edited rows, in order; the list handed to SetData is updated to match.</summary>
-    public IReadOnlyList<TaxonomicAssignment> GetAssignments()
-    {
-        var result = _rows.Select(r => r.Clone()).ToList();
-        if (_target != null)
-        {
-            _target.Clear();
-            _target.AddRange(result.Select(r => r.Clone()));
-        }
-
-        return result;
-    }
+    /// <summary>The edited rows, in order, as copies.</summary>
+    public IReadOnlyList<TaxonomicAssignment> GetAssignments() => _rows.Select(r => r.Clone()).ToList();
 
     private void EditRow(int index)
     {

@@ -36,15 +36,15 @@ namespace WinFormsMdiPrototype
             this._updatingHierarchy = true;
             try
             {
-                Populate(val_Phylum, FilterByParentKey(_phyla, GetSelectedKey(val_Kingdom)));
+                ConfigureTaxonDropdown(val_Phylum, FilterByParentKey(_phyla, SelectedTaxonKeyOrNull(val_Kingdom)));
                 // Lower ranks are emptied because their parent selection no longer applies; each
                 // fills again when its parent is picked.
-                Populate(val_Class, Enumerable.Empty<TaxonItem>());
-                Populate(val_Order, Enumerable.Empty<TaxonItem>());
-                Populate(val_Family, Enumerable.Empty<TaxonItem>());
-                Populate(val_Genus, Enumerable.Empty<TaxonItem>());
-                Populate(val_Species, Enumerable.Empty<TaxonItem>());
-                RefreshTaxonomyAutocomplete();
+                ConfigureTaxonDropdown(val_Class, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Order, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Family, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Genus, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Species, Enumerable.Empty<TaxonItem>());
+                ApplyAutoCompleteValues();
             }
             finally
             {
@@ -57,12 +57,12 @@ namespace WinFormsMdiPrototype
             this._updatingHierarchy = true;
             try
             {
-                Populate(val_Class, FilterByParentKey(_classes, GetSelectedKey(val_Phylum)));
-                Populate(val_Order, Enumerable.Empty<TaxonItem>());
-                Populate(val_Family, Enumerable.Empty<TaxonItem>());
-                Populate(val_Genus, Enumerable.Empty<TaxonItem>());
-                Populate(val_Species, Enumerable.Empty<TaxonItem>());
-                RefreshTaxonomyAutocomplete();
+                ConfigureTaxonDropdown(val_Class, FilterByParentKey(_classes, SelectedTaxonKeyOrNull(val_Phylum)));
+                ConfigureTaxonDropdown(val_Order, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Family, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Genus, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Species, Enumerable.Empty<TaxonItem>());
+                ApplyAutoCompleteValues();
             }
             finally
             {
@@ -75,11 +75,11 @@ namespace WinFormsMdiPrototype
             this._updatingHierarchy = true;
             try
             {
-                Populate(val_Order, FilterByParentKey(_orders, GetSelectedKey(val_Class)));
-                Populate(val_Family, Enumerable.Empty<TaxonItem>());
-                Populate(val_Genus, Enumerable.Empty<TaxonItem>());
-                Populate(val_Species, Enumerable.Empty<TaxonItem>());
-                RefreshTaxonomyAutocomplete();
+                ConfigureTaxonDropdown(val_Order, FilterByParentKey(_orders, SelectedTaxonKeyOrNull(val_Class)));
+                ConfigureTaxonDropdown(val_Family, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Genus, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Species, Enumerable.Empty<TaxonItem>());
+                ApplyAutoCompleteValues();
             }
             finally
             {
@@ -92,10 +92,10 @@ namespace WinFormsMdiPrototype
             this._updatingHierarchy = true;
             try
             {
-                Populate(val_Family, FilterByParentKey(_families, GetSelectedKey(val_Order)));
-                Populate(val_Genus, Enumerable.Empty<TaxonItem>());
-                Populate(val_Species, Enumerable.Empty<TaxonItem>());
-                RefreshTaxonomyAutocomplete();
+                ConfigureTaxonDropdown(val_Family, FilterByParentKey(_families, SelectedTaxonKeyOrNull(val_Order)));
+                ConfigureTaxonDropdown(val_Genus, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Species, Enumerable.Empty<TaxonItem>());
+                ApplyAutoCompleteValues();
             }
             finally
             {
@@ -108,9 +108,9 @@ namespace WinFormsMdiPrototype
             this._updatingHierarchy = true;
             try
             {
-                Populate(val_Genus, FilterByParentKey(_genera, GetSelectedKey(val_Family)));
-                Populate(val_Species, Enumerable.Empty<TaxonItem>());
-                RefreshTaxonomyAutocomplete();
+                ConfigureTaxonDropdown(val_Genus, FilterByParentKey(_genera, SelectedTaxonKeyOrNull(val_Family)));
+                ConfigureTaxonDropdown(val_Species, Enumerable.Empty<TaxonItem>());
+                ApplyAutoCompleteValues();
             }
             finally
             {
@@ -123,8 +123,8 @@ namespace WinFormsMdiPrototype
             this._updatingHierarchy = true;
             try
             {
-                Populate(val_Species, FilterByParentKey(_species, GetSelectedKey(val_Genus)));
-                RefreshTaxonomyAutocomplete();
+                ConfigureTaxonDropdown(val_Species, FilterByParentKey(_species, SelectedTaxonKeyOrNull(val_Genus)));
+                ApplyAutoCompleteValues();
             }
             finally
             {

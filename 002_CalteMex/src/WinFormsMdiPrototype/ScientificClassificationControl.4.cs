@@ -111,38 +111,38 @@ namespace WinFormsMdiPrototype
             _updatingHierarchy = true;
             try
             {
-                PopulateCombo(val_Kingdom, _kingdoms);
+                ConfigureTaxonDropdown(val_Kingdom, _kingdoms);
                 // Levels are filled top-down: each combo's list is filtered by the key chosen one
                 // level above. A rank missing from the lineage passes a null parent key to the
                 // next GetChildren call.
-                var kingdom = SelectCombo(val_Kingdom, byRank.TryGetValue(TaxonRank.Kingdom, out var k) ? k.Key : null);
+                var kingdom = SelectTaxonByKey(val_Kingdom, byRank.TryGetValue(TaxonRank.Kingdom, out var k) ? k.Key : null);
 
                 var allPhyla = _phyla;
-                var phyla = GetChildren(allPhyla, kingdom?.Key);
-                PopulateCombo(val_Phylum, phyla);
-                var phylum = SelectCombo(val_Phylum, byRank.TryGetValue(TaxonRank.Phylum, out var p) ? p.Key : null);
+                var phyla = FilterByParentKey(allPhyla, kingdom?.Key);
+                ConfigureTaxonDropdown(val_Phylum, phyla);
+                var phylum = SelectTaxonByKey(val_Phylum, byRank.TryGetValue(TaxonRank.Phylum, out var p) ? p.Key : null);
 
                 var allClasses = _classes;
-                var classes = GetChildren(allClasses, phylum?.Key);
-                PopulateCombo(val_Class, classes);
-                var className = SelectCombo(val_Class, byRank.TryGetValue(TaxonRank.Class, out var c) ? c.Key : null);
+                var classes = FilterByParentKey(allClasses, phylum?.Key);
+                ConfigureTaxonDropdown(val_Class, classes);
+                var className = SelectTaxonByKey(val_Class, byRank.TryGetValue(TaxonRank.Class, out var c) ? c.Key : null);
 
                 var allOrders = _orders;
-                var orders = GetChildren(allOrders, className?.Key);
-                PopulateCombo(val_Order, orders);
-                var order = SelectCombo(val_Order, byRank.TryGetValue(TaxonRank.Order, out var o) ? o.Key : null);
+                var orders = FilterByParentKey(allOrders, className?.Key);
+                ConfigureTaxonDropdown(val_Order, orders);
+                var order = SelectTaxonByKey(val_Order, byRank.TryGetValue(TaxonRank.Order, out var o) ? o.Key : null);
 
-                var families = GetChildren(_families, order?.Key);
-                PopulateCombo(val_Family, families);
-                var family = SelectCombo(val_Family, byRank.TryGetValue(TaxonRank.Family, out var f) ? f.Key : null);
+                var families = FilterByParentKey(_families, order?.Key);
+                ConfigureTaxonDropdown(val_Family, families);
+                var family = SelectTaxonByKey(val_Family, byRank.TryGetValue(TaxonRank.Family, out var f) ? f.Key : null);
 
-                var genera = GetChildren(_genera, family?.Key);
-                PopulateCombo(val_Genus, genera);
-                var genus = SelectCombo(val_Genus, byRank.TryGetValue(TaxonRank.Genus, out var g) ? g.Key : null);
+                var genera = FilterByParentKey(_genera, family?.Key);
+                ConfigureTaxonDropdown(val_Genus, genera);
+                var genus = SelectTaxonByKey(val_Genus, byRank.TryGetValue(TaxonRank.Genus, out var g) ? g.Key : null);
 
-                var species = GetChildren(_species, genus?.Key);
-                PopulateCombo(val_Species, species);
-                SelectCombo(val_Species, byRank.TryGetValue(TaxonRank.Species, out var s) ? s.Key : null);
+                var species = FilterByParentKey(_species, genus?.Key);
+                ConfigureTaxonDropdown(val_Species, species);
+                SelectTaxonByKey(val_Species, byRank.TryGetValue(TaxonRank.Species, out var s) ? s.Key : null);
 
                 ApplyRequiredMarkers();
             }
@@ -225,7 +225,7 @@ namespace WinFormsMdiPrototype
 
         private void SaveCertaintyField(System.Windows.Forms.ComboBox source)
         {
-            var model = GetEffectiveSection();
+            var model = GetScientificClassification();
             if (model == null)
                 return;
 
@@ -244,7 +244,7 @@ namespace WinFormsMdiPrototype
 
             // This method only ever clears the field; a combo not among the seven rank combos
             // yields no name and nothing is written.
-            SetCertaintyValueForLevel(model, propertyName!, null);
+            SetCertaintyValue(model, propertyName!, null);
         }
 
         // RefreshCertaintyState
@@ -258,14 +258,14 @@ namespace WinFormsMdiPrototype
             bool hasValue;
             if (_isFreeTextMode)
             {
-                var tb = GetFreeTextBox(combo);
+                var tb = GetFreeTextControlForDropdown(combo);
                 hasValue = tb != null && !string.IsNullOrWhiteSpace(tb.Text);
             }
             else
             {
                 // In combo mode, a disabled combo counts as empty even if it still shows a
                 // selection.
-                hasValue = combo.Enabled && !string.IsNullOrWhiteSpace(GetSelectedValue(combo));
+                hasValue = combo.Enabled && !string.IsNullOrWhiteSpace(SelectedTaxonNameOrNull(combo));
             }
 
             if (!hasValue)
@@ -441,9 +441,8 @@ namespace WinFormsMdiPrototype
                 return;
 
             RefreshTaxonomyProfileControls();
-            var section = EnsureSection();
-            // The list is created if missing, because the editor receives this same list instance
-            // rather than a copy made here.
+            var section = EnsureScientificClassification();
+            // The list is created if missing, so the editor always starts from a list.
             section.AdditionalTaxonomicAssignments ??= new List<TaxonomicAssignment>();
             var selectedLineage = ResolvePreferredLineage();
             using var editor = new TaxonomicLineageEditorForm(
@@ -451,8 +450,10 @@ namespace WinFormsMdiPrototype
                 _taxonomyDocument,
                 selectedLineage,
                 IsCollectionReadOnly);
-            // The summary is refreshed on each Applied event, not only when the dialog closes.
-            editor.Applied += (_, _) => RefreshAdditionalTaxaSummary();
+            // Each Applied event stores the accepted rows, refreshes the summary and queues a
+            // save, not only when the dialog closes.
+            var context = new AdditionalTaxaEditorContext { section = section, editor = editor, Owner = this };
+            editor.Applied += context.OnAssignmentsAccepted;
             editor.ShowDialog(FindForm());
         }
 
@@ -461,7 +462,7 @@ namespace WinFormsMdiPrototype
             // Normalize runs before the taxa are read, so the lookup works on the normalized
             // document.
             _taxonomyDocument.Normalize();
-            var section = GetEffectiveSection();
+            var section = GetScientificClassification();
             if (section == null)
                 return Array.Empty<TaxonItem>();
 
@@ -497,12 +498,12 @@ namespace WinFormsMdiPrototype
 
         private void RefreshAdditionalTaxaSummary()
         {
-            var section = GetEffectiveSection();
-            // Rows with a blank Name are left out of both the summary and the count.
+            var section = GetScientificClassification();
+            // Rows with a blank taxon name are left out of both the summary and the count.
             var rows = (section?.AdditionalTaxonomicAssignments ?? new List<TaxonomicAssignment>())
-                .Where(item => !string.IsNullOrWhiteSpace(item.Name))
-                .OrderBy(item => item.Code)
-                .ThenBy(item => item.Name, StringComparer.OrdinalIgnoreCase)
+                .Where(item => !string.IsNullOrWhiteSpace(item.TaxonName))
+                .OrderBy(item => item.SortOrder)
+                .ThenBy(item => item.TaxonName, StringComparer.OrdinalIgnoreCase)
                 .ToList();
             if (rows.Count == 0)
             {
@@ -513,14 +514,14 @@ namespace WinFormsMdiPrototype
             }
             else
             {
-                // Up to three codes are shown, then a count. For example, five rows give "A · B ·
-                // C · 2 more...", while the tooltip lists all five codes.
-                var preview = rows.Take(3).Select(item => item.Code).ToArray();
+                // Up to three assignments are shown, then a count. For example, five rows give "A · B ·
+                // C · 2 more...", while the tooltip lists all five.
+                var preview = rows.Take(3).Select(item => item.DisplayText).ToArray();
                 var suffix = rows.Count > 3 ? $" · {rows.Count - 3} more..." : string.Empty;
                 val_AdditionalTaxaSummary.Text = string.Join(" · ", preview) + suffix;
                 _tip.SetToolTip(
                     val_AdditionalTaxaSummary,
-                    ToolTipTextFormatter.Wrap(string.Join(Environment.NewLine, rows.Select(item => item.Code)), 72));
+                    ToolTipTextFormatter.Wrap(string.Join(Environment.NewLine, rows.Select(item => item.DisplayText)), 72));
             }
 
             btn_AdditionalTaxa.Text = IsCollectionReadOnly

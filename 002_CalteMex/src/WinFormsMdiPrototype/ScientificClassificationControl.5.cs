@@ -140,7 +140,7 @@ namespace WinFormsMdiPrototype
             chk_FreeTextMode.TabIndex = 2;
             chk_FreeTextMode.UseVisualStyleBackColor = true;
             _tip.SetToolTip(chk_FreeTextMode, ToolTipTextFormatter.Wrap(_runtimeSettings.FreeTextCheckboxToolTip, 72));
-            chk_FreeTextMode.CheckedChanged += Chk_FreeTextMode_CheckedChanged;
+            chk_FreeTextMode.CheckedChanged += FreeTextModeChanged;
             _tip.SetToolTip(btnTaxonSearch, ToolTipTextFormatter.Wrap("Search taxonomy and auto-fill hierarchy", 72));
 
             layout.xLabel = x_Label_Position + _runtimeSettings.LabelOffsetX;
@@ -400,37 +400,37 @@ namespace WinFormsMdiPrototype
 
         private void OnKingdomCertaintyChanged(object? sender, EventArgs e)
         {
-            HandleCertaintyChanged();
+            TaxonFreeTextChanged();
         }
 
         private void OnPhylumCertaintyChanged(object? sender, EventArgs e)
         {
-            HandleCertaintyChanged();
+            TaxonFreeTextChanged();
         }
 
         private void OnClassCertaintyChanged(object? sender, EventArgs e)
         {
-            HandleCertaintyChanged();
+            TaxonFreeTextChanged();
         }
 
         private void OnOrderCertaintyChanged(object? sender, EventArgs e)
         {
-            HandleCertaintyChanged();
+            TaxonFreeTextChanged();
         }
 
         private void OnFamilyCertaintyChanged(object? sender, EventArgs e)
         {
-            HandleCertaintyChanged();
+            TaxonFreeTextChanged();
         }
 
         private void OnGenusCertaintyChanged(object? sender, EventArgs e)
         {
-            HandleCertaintyChanged();
+            TaxonFreeTextChanged();
         }
 
         private void OnSpeciesCertaintyChanged(object? sender, EventArgs e)
         {
-            HandleCertaintyChanged();
+            TaxonFreeTextChanged();
         }
 
         private void OnKingdomPercentChanged(object? sender, EventArgs e)

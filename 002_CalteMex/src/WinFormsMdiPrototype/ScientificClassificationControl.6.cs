@@ -176,6 +176,30 @@ namespace WinFormsMdiPrototype
 
             public string RankName => Rank.ToString();
 
+            /// <summary>The text the quick search scores: the name, then the display with author.</summary>
+            public string SearchText => $"{Item.Name} {Item.Display}";
+
+            /// <summary>The distinct names offered to autocomplete: the name and the display.</summary>
+            public IEnumerable<string> SearchTerms => new[] { Item.Name, Item.Display }.Distinct(StringComparer.OrdinalIgnoreCase);
+
+            /// <summary>An exact match of the name or the display, ignoring case and outer spaces.</summary>
+            public bool Matches(string query)
+            {
+                string value = query?.Trim() ?? string.Empty;
+                return value.Length > 0
+                    && (string.Equals(Item.Name?.Trim(), value, StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(Item.Display?.Trim(), value, StringComparison.OrdinalIgnoreCase));
+            }
+
+            /// <summary>The name or the display contains the query, ignoring case.</summary>
+            public bool Contains(string query)
+            {
+                string value = query?.Trim() ?? string.Empty;
+                return value.Length > 0
+                    && ((Item.Name ?? string.Empty).Contains(value, StringComparison.OrdinalIgnoreCase)
+                        || (Item.Display ?? string.Empty).Contains(value, StringComparison.OrdinalIgnoreCase));
+            }
+
             public string DescriptionText =>
                 string.IsNullOrWhiteSpace(Item.Description)
                     ? "No description available."

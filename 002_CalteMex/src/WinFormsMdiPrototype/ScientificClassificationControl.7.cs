@@ -357,7 +357,7 @@ namespace WinFormsMdiPrototype
                     // whose Display is blank are dropped.
                     rows = choice.Item.Reference
                         .Where(r => r != null && !string.IsNullOrWhiteSpace(r.Display))
-                        .Select(url => new ReferenceRow(url.Display))
+                        .Select(url => new ReferenceRow(url))
                         .ToList();
                 }
 
@@ -461,9 +461,8 @@ namespace WinFormsMdiPrototype
                 bool hasSearchText = normalized.Length >= 2;
                 bool hasKingdomFilter = !string.IsNullOrWhiteSpace(kingdomKey);
                 List<TaxonRow2> rows = new List<TaxonRow2>();
-                // Only choices whose Item.Rank is null are candidates. A kingdom filter with no
-                // search text lists every such candidate, up to the cap.
-                IEnumerable<TaxonChoice> candidates = _allChoices.Where(x => x.Item.Rank == null);
+                // A kingdom filter with no search text lists every candidate, up to the cap.
+                IEnumerable<TaxonChoice> candidates = _allChoices.Where(x => x.Item != null);
                 if (hasSearchText)
                 {
                     candidates = candidates.Where(x => MatchesSearch(x, normalized));

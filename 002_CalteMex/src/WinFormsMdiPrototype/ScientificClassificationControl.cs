@@ -227,8 +227,8 @@ namespace WinFormsMdiPrototype
         protected override TextBoxBinder<MuseumSpecimenRecord, ScientificClassification> CreateBinder()
         {
             // The setter uses "as", so a value that is not a ScientificClassification is stored as
-            // null.
-            return new TextBoxBinder<MuseumSpecimenRecord, ScientificClassification>(r => r.ScientificClassification, (r, v) => r.ScientificClassification = v as ScientificClassification);
+            // null. The section lives under taxonomy_and_identification, created on demand.
+            return new TextBoxBinder<MuseumSpecimenRecord, ScientificClassification>(r => r.TaxonomyAndIdentification?.ScientificClassification, (r, v) => (r.TaxonomyAndIdentification ??= new TaxonomyAndIdentification()).ScientificClassification = v as ScientificClassification);
         }
 
         protected override void ConfigureBindings(TextBoxBinder<MuseumSpecimenRecord, ScientificClassification> binder)
@@ -247,7 +247,7 @@ namespace WinFormsMdiPrototype
             // the file, profile and stamp comparison decides.
             LoadTaxonomyForRecord(model, CurrentRecordSourceChanges.TaxonomySourceChanged);
             InitializeQuickSearchIfNeeded();
-            UpdateHierarchyEditability();
+            ApplyTaxonomyEditMode();
             RestoreStructuredHierarchyUi();
             ScheduleUiRestore();
             RefreshAdditionalTaxaSummary();
@@ -419,7 +419,7 @@ namespace WinFormsMdiPrototype
             CaptureBeforeReload();
             LoadTaxonomyForRecord(record, true);
             InitializeQuickSearchIfNeeded();
-            ReRenderCurrentUiAfterReload();
+            RefreshUiFromModel();
             // Passing default change info keeps the reload from claiming a source change on the
             // record.
             QueueSearchChoicesPreparation(record, default);
@@ -444,11 +444,11 @@ namespace WinFormsMdiPrototype
 
             if (_isFreeTextMode)
             {
-                SaveFreeTextControlsToModel();
+                SyncFreeTextFields();
             }
             else
             {
-                SaveHierarchyControlsToModel();
+                PopulateCheckBoxesFromCombos();
             }
 
             PersistCertaintyValuesToModel();
@@ -510,15 +510,15 @@ namespace WinFormsMdiPrototype
 
             try
             {
-                PopulateDropdown(val_Kingdom, _kingdoms);
+                ConfigureTaxonDropdown(val_Kingdom, _kingdoms);
                 // Lower ranks start empty because their choices depend on the selection above
                 // them.
-                PopulateDropdown(val_Phylum, Enumerable.Empty<TaxonItem>());
-                PopulateDropdown(val_Class, Enumerable.Empty<TaxonItem>());
-                PopulateDropdown(val_Order, Enumerable.Empty<TaxonItem>());
-                PopulateDropdown(val_Family, Enumerable.Empty<TaxonItem>());
-                PopulateDropdown(val_Genus, Enumerable.Empty<TaxonItem>());
-                PopulateDropdown(val_Species, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Phylum, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Class, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Order, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Family, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Genus, Enumerable.Empty<TaxonItem>());
+                ConfigureTaxonDropdown(val_Species, Enumerable.Empty<TaxonItem>());
                 EnsureFallbackCertaintyValuesForSelectedTaxa();
             }
             finally

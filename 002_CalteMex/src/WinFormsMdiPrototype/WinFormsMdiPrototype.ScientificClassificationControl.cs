@@ -23,7 +23,7 @@ public partial class ScientificClassificationControl
             // Ignores changes made while the hierarchy or UI is being filled, and all changes in
             // free-text mode.
             if (Owner._updatingHierarchy || Owner._loadingUi || Owner._isFreeTextMode) return;
-            Owner.RefreshHierarchyWarnings();
+            Owner.UpdateWarningIndicators();
             Owner.RefreshQuickSearchText();
             Owner.Generic_TextBox_TextChanged(combo, System.EventArgs.Empty);
         }
@@ -64,7 +64,7 @@ public partial class ScientificClassificationControl
         }
         internal void OnAssignmentsAccepted(object sender, System.EventArgs e)
         {
-            section.AdditionalTaxonomicAssignments = editor.Assignments.Select(SearchDelegateCache.Instance.CloneAssignment).ToList();
+            section.AdditionalTaxonomicAssignments = editor.Assignments.Select(assignment => assignment.Clone()).ToList();
             Owner.RefreshAdditionalTaxaSummary();
             Owner.QueueAutoSave(false);
         }
@@ -226,7 +226,7 @@ public partial class ScientificClassificationControl
             {
                 ApplyTaxonomySnapshot(data, source, true);
                 RestoreRankSelections();
-                RefreshCertaintyDisplay();
+                RefreshCertaintyControlsFromModel();
             }
         }
 
@@ -241,7 +241,7 @@ public partial class ScientificClassificationControl
         // Full paths are de-duplicated without regard to case. Entries that cannot be resolved are
         // skipped.
         var seenPaths = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
-        foreach (string path in new SelectedPathSequence { selected = selected }.EnumeratePaths())
+        foreach (string path in EnumerateCandidateFiles(selected))
         {
             string currentPath;
             try
