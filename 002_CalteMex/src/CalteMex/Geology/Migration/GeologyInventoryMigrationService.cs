@@ -4,10 +4,7 @@ using System.Text.Json;
 using CalteMex.Geology.Domain;
 using CalteMex.Geology.Persistence;
 using CalteMex.Licensing;
-using CalteMex.Models.Dropdowns;
-using CalteMex.Repositories;
 using CalteMex.Storage;
-using CalteMex.Utilities;
 
 /// <summary>
 /// Options for geology migration.

@@ -120,7 +120,7 @@ public sealed class JsonGeologyCatalogStore : IGeologyCatalogStore
         {
             // A failed read is reported as a missing file with a default catalog, and IsValidJson
             // stays true.
-            if (!SharedJsonFileStore.TryReadText(profileJsonPath, out string? json, validateJson: true))
+            if (!SharedJsonFileStore.TryReadText(profileJsonPath, out string? json))
             {
                 var emptyCatalog = CreateDefaultCatalog(profileName);
                 return new GeologyCatalogLoadResult
@@ -207,7 +207,7 @@ public sealed class JsonGeologyCatalogStore : IGeologyCatalogStore
         string json = JsonSerializer.Serialize(catalog, SerializerOptions);
         // The dated copy below is made only when a ".bak" file sits beside the target after this
         // write.
-        SharedJsonFileStore.WriteJsonText(fullPath, json, createBackup: true, preservePreviousVersion: true);
+        SharedJsonFileStore.WriteJsonText(fullPath, json, false, true);
 
         if (createBackup && !string.IsNullOrWhiteSpace(directory))
         {
