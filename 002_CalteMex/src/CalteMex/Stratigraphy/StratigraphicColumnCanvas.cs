@@ -27,7 +27,7 @@ public sealed class StratigraphicColumnCanvas : UserControl
     /// Keys are compared by reference, so lookups must use the very model instances placed in the
     /// layout. A copy of a bed or horizon is not found.
     /// </summary>
-    private readonly Dictionary<object, RectangleF> _objectBounds = new(ReferenceEqualityComparer.Instance);
+    private readonly Dictionary<object, RectangleF> _objectBounds = new();
     private readonly ToolTip _toolTip = new();
 
     private StratigraphicSectionDefinition? _section;
