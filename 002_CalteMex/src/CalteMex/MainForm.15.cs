@@ -14,8 +14,6 @@ namespace CalteMex
 {
     public partial class MainForm : Form
     {
-        [DllImport("user32.dll")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo lastInputInfo);
 
         /// <summary>
         /// Walks the JSON by property names. When the current value is an array, the next name is
@@ -443,10 +441,10 @@ namespace CalteMex
                 this.CancelStaleRecordDisplay(pendingPath);
                 Stopwatch openStopwatch = Stopwatch.StartNew();
                 this.OpenIndexItem(pendingPath, pendingKind);
-                this.TraceNavigation($"Committed selection OpenIndexItemInMainReusableView={FormatElapsed(openStopwatch)} path='{Path.GetFileName(pendingPath)}'");
+                TraceNavigation($"Committed selection OpenIndexItemInMainReusableView={FormatElapsed(openStopwatch)} path='{Path.GetFileName(pendingPath)}'");
                 Stopwatch updateStopwatch = Stopwatch.StartNew();
                 this.UpdateRecordActions(default(int?), false);
-                this.TraceNavigation("Committed selection UpdateDeleteCommandsEnabledState=" + FormatElapsed(updateStopwatch));
+                TraceNavigation("Committed selection UpdateDeleteCommandsEnabledState=" + FormatElapsed(updateStopwatch));
                 var nextTurnSw = Stopwatch.StartNew();
                 // Only measures how long the UI queue takes to reach the next turn, for the trace.
                 // A failed BeginInvoke costs only this trace line.
@@ -455,7 +453,7 @@ namespace CalteMex
                     this.BeginInvoke((Action)delegate
                     {
                         nextTurnSw.Stop();
-                        this.TraceNavigation($"Committed selection BeginInvoke queue latency={nextTurnSw.ElapsedMilliseconds} ms");
+                        TraceNavigation($"Committed selection BeginInvoke queue latency={nextTurnSw.ElapsedMilliseconds} ms");
                     });
                 }
                 catch
@@ -726,12 +724,12 @@ namespace CalteMex
 
         private bool IsSpecimenInRepository(FossilSearchMeta meta)
         {
-            return this.IsPathWithinRoot(meta.Path, this._specimensRepositoryRoot);
+            return IsPathWithinRoot(meta.Path, this._specimensRepositoryRoot);
         }
 
         private bool IsSearchMetaInRepository(FossilSearchMeta meta)
         {
-            return this.IsPathWithinRoot(meta.Path, this._specimensRepositoryRoot);
+            return IsPathWithinRoot(meta.Path, this._specimensRepositoryRoot);
         }
 
         private bool CanCompareView(WinFormsMdiPrototype.ScientificClassificationViewForm view)
@@ -954,9 +952,12 @@ namespace CalteMex
             {
                 cbSize = (uint)Marshal.SizeOf<LastInputInfo>()
             };
-            if (!GetLastInputInfo(ref lastInputInfo))
+            bool known;
+            try { known = GetLastInputInfo(ref lastInputInfo); }
+            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException) { known = false; }
+            if (!known)
             {
-                // A failed call reports zero idle time, which reads as the user being active.
+                // A failed or unavailable call (no user32 under Mono) reports zero idle time, which reads as the user being active.
                 return 0;
             }
             // Both values are 32-bit millisecond tick counts. Unchecked int subtraction still
