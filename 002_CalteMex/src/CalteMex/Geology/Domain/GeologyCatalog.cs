@@ -8,6 +8,8 @@ public sealed class GeologyProfileMetadata
     public string Name { get; set; } = string.Empty;
 
     public string? Description { get; set; }
+
+    public DateTimeOffset? ModifiedAtUtc { get; set; }
 }
 
 /// <summary>

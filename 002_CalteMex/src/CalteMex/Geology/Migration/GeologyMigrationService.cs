@@ -6,9 +6,10 @@ using System.Text.RegularExpressions;
 using CalteMex.Geology.Domain;
 using CalteMex.Geology.Persistence;
 using CalteMex.Geology.Services;
-using CalteMex.UI.Dropdowns;
 
 namespace CalteMex.Geology.Migration;
+
+using CalteMex.UI.Dropdowns;
 
 /// <summary>
 /// Conservatively migrates legacy CalteMex dropdown geology catalogs into the typed geology catalog.
