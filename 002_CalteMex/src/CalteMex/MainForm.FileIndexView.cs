@@ -8,12 +8,10 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Microsoft.Extensions.Logging;
 using PhoneScanner;
 using CalteMex;
 using CalteMex.Collections;
 using CalteMex.Licensing;
-using CalteMex.Persistence;
 using Control = System.Windows.Forms.Control;
 
 namespace CalteMex
@@ -108,7 +106,7 @@ namespace CalteMex
         /// </summary>
         private void StartNeighborWarmup(string currentPath)
         {
-            if (_currentKind != CollectionKind.Specimen ||
+            if (_currentKind != CollectionKind.Specimens ||
                 string.IsNullOrWhiteSpace(currentPath) ||
                 _indexList.SelectedIndices.Count == 0)
             {
@@ -225,7 +223,7 @@ namespace CalteMex
         /// </summary>
         private void ShowLoadingStatus()
         {
-            if (_currentKind != CollectionKind.Specimen ||
+            if (_currentKind != CollectionKind.Specimens ||
                 _statusLabel is null)
             {
                 return;
@@ -288,7 +286,7 @@ namespace CalteMex
 
         private void PausePendingDisplay()
         {
-            if (_currentKind != CollectionKind.Specimen ||
+            if (_currentKind != CollectionKind.Specimens ||
                 _classificationView is null ||
                 _classificationView.IsDisposed)
             {
@@ -300,7 +298,7 @@ namespace CalteMex
 
         private void ResumePendingDisplay()
         {
-            if (_currentKind != CollectionKind.Specimen ||
+            if (_currentKind != CollectionKind.Specimens ||
                 _classificationView is null ||
                 _classificationView.IsDisposed)
             {
@@ -316,7 +314,7 @@ namespace CalteMex
         /// </summary>
         private void CancelStaleRecordDisplay(string? currentPath = null)
         {
-            if (_currentKind != CollectionKind.Specimen ||
+            if (_currentKind != CollectionKind.Specimens ||
                 _classificationView is null ||
                 _classificationView.IsDisposed)
             {
