@@ -1,5 +1,6 @@
 using System.Text.Json;
 using CalteMex.Collections;
+using CalteMex.Entities;
 
 namespace DataQualityForms;
 
@@ -26,7 +27,10 @@ internal sealed class DashboardSummary
     public int InventoryOpenExceptions { get; set; }
 }
 
-/// <summary>Computes the dashboard summary from the collection's records and work queue.</summary>
+/// <summary>
+/// Computes the dashboard summary from the collection's records, work queue, loans, inventory
+/// sessions and exhibitions. A part that cannot be read leaves its counts at zero.
+/// </summary>
 internal static class CollectionAnalytics
 {
     public static DashboardSummary GetDashboardSummary(CollectionPaths paths, WorkQueueData workItems)
@@ -64,6 +68,52 @@ internal static class CollectionAnalytics
                     // An unreadable record is counted as a specimen but not as a gap.
                 }
             }
+        }
+
+        DateTime today = DateTime.Today;
+        try
+        {
+            List<CollectionLoan> active = new CalteMex.LocationTracking.CollectionLoanStore(paths).Load().Loans
+                .Where(loan => string.Equals(loan.Status, "Active", StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            summary.ActiveLoans = active.Count;
+            summary.OverdueLoans = active.Count(loan => loan.ExpectedReturnDate.HasValue && loan.ExpectedReturnDate.Value.Date < today);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
+        {
+        }
+
+        try
+        {
+            List<InventorySessionIndexEntry> sessions = new CalteMex.Inventory.InventorySessionStore(paths).LoadIndex().Sessions
+                .Where(session => session.Status is "InProgress" or "Paused")
+                .ToList();
+            summary.ActiveInventories = sessions.Count;
+            int expected = sessions.Sum(session => session.ExpectedCount);
+            summary.InventoryProgressPercent = expected == 0 ? 0 : Math.Round(sessions.Sum(session => session.ResolvedCount) * 100.0 / expected, 1);
+            summary.InventoryOpenExceptions = sessions.Sum(session => session.OpenExceptionCount);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
+        {
+        }
+
+        try
+        {
+            // An exhibition is upcoming until it opens; one without a start date counts while it
+            // has not ended.
+            List<CalteMex.UI.ExhibitionDefinition> upcoming = CalteMex.UI.ExhibitionsStore.Load(paths.ExhibitionsFile).Exhibitions
+                .Where(exhibition => exhibition.StartDate.HasValue
+                    ? exhibition.StartDate.Value.Date >= today
+                    : !exhibition.EndDate.HasValue || exhibition.EndDate.Value.Date >= today)
+                .ToList();
+            summary.UpcomingExhibitions = upcoming.Count;
+            summary.ExhibitionSpecimensNotLabelReady = upcoming
+                .SelectMany(exhibition => exhibition.Sections ?? [])
+                .SelectMany(section => section.Specimens ?? [])
+                .Count(specimen => !specimen.LabelReady);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
+        {
         }
 
         return summary;
