@@ -123,6 +123,26 @@ internal static class FrameworkShims
         }
     }
 
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>
+        /// .NET's folder the dialog opens in. .NET Framework's dialog opens at its SelectedPath,
+        /// so the value is kept there.
+        /// </summary>
+        public string InitialDirectory
+        {
+            get => dialog.SelectedPath;
+            set => dialog.SelectedPath = value;
+        }
+    }
+
+    extension(System.Drawing.Graphics graphics)
+    {
+        /// <summary>.NET's FillPie overload for a RectangleF, which .NET Framework lacks.</summary>
+        public void FillPie(System.Drawing.Brush brush, System.Drawing.RectangleF rect, float startAngle, float sweepAngle)
+            => graphics.FillPie(brush, rect.X, rect.Y, rect.Width, rect.Height, startAngle, sweepAngle);
+    }
+
     private static int ReadDer(byte[] der, ref int position, byte expectedTag)
     {
         if (position >= der.Length || der[position++] != expectedTag)

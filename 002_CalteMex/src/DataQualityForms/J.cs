@@ -94,7 +94,7 @@ internal sealed class InstitutionalPolicyForm : Form
         var rule = new DataQualityRule { Name = "New institutional data quality policy", Severity = DataQualitySeverity.Warning };
         rule.Conditions = [new DataQualityRuleCondition { FieldId = "Geology.Formation", Operator = DataQualityOperator.Equals }];
         rule.Requirements = [new DataQualityRuleCondition { FieldId = "Geology.Period", Operator = DataQualityOperator.Equals }];
-        using var editor = new DataQualityRuleEditorDialog(rule, _fossilsFolder);
+        using var editor = new DataQualityRuleEditorDialog(rule, _fossilsFolder, readOnly: false);
         if (editor.ShowDialog(this) != DialogResult.OK || editor.ResultRule == null) return;
         var policy = new InstitutionalDataQualityPolicy { Rule = editor.ResultRule, CreatedBy = InstitutionalDataQualityPolicyStore.CurrentActor(), ModifiedBy = InstitutionalDataQualityPolicyStore.CurrentActor(), CreatedUtc = DateTime.UtcNow, ModifiedUtc = DateTime.UtcNow };
         // PolicyScopeForm writes scope and governance straight into the new policy. The policy

@@ -119,7 +119,7 @@ public static class CollectionAnalyticsService
             try
             {
                 document = JsonDocument.Parse(
-                    SharedJsonFileStore.ReadText(file, createEmptyIfMissing: false),
+                    SharedJsonFileStore.ReadText(file, false),
                     new JsonDocumentOptions
                     {
                         AllowTrailingCommas = true,

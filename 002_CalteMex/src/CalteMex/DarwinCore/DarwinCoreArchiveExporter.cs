@@ -343,7 +343,7 @@ public static class DarwinCoreArchiveExporter
             if (words.Length > 1)
             {
                 surname = words[^1];
-                givenName = string.Join(" ", words[..^1]);
+                givenName = string.Join(" ", words, 0, words.Length - 1);
             }
         }
 
@@ -387,7 +387,7 @@ public static class DarwinCoreArchiveExporter
         writer.WriteLine("- meta.xml — Darwin Core Text descriptor and column-to-term mappings");
         writer.WriteLine("- eml.xml — dataset-level EML metadata");
         writer.WriteLine("- caltemex_export_report.txt — this report");
-        if (options.License == DarwinCoreDatasetLicense.AllRightsReserved)
+        if (options.License == DarwinCoreArchiveLicense.None)
         {
             writer.WriteLine();
             writer.WriteLine("LICENCE WARNING: No dataset licence was selected. The archive can be used for private/internal exchange, but choose an explicit licence before public GBIF/IPT publication.");

@@ -11,7 +11,7 @@ public enum DarwinCoreExportScope
 /// <summary>The dataset licence; the order matches the export dialog's list.</summary>
 public enum DarwinCoreArchiveLicense
 {
-    NotSpecified,
+    None,
     Cc0_1_0,
     CcBy_4_0,
     CcByNc_4_0

@@ -339,7 +339,7 @@ namespace CalteMex.DataQuality
                 current.Cells["Operator"].Value = op.ToString();
             }
 
-            bool unary = op is DataQualityOperator.IsBlank or DataQualityOperator.IsNotBlank;
+            bool unary = op is DataQualityOperator.IsEmpty or DataQualityOperator.IsNotEmpty;
             bool between = op == DataQualityOperator.BetweenInclusive;
             Enum.TryParse(current.Cells["Comparison"].Value?.ToString() ?? DataQualityComparisonSource.Literal.ToString(), out DataQualityComparisonSource comparisonSource);
             // A between test needs two literal bounds, so comparing to another field is switched

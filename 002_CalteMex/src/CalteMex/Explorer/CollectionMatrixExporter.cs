@@ -3,6 +3,7 @@ using System.Text;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using Font = DocumentFormat.OpenXml.Spreadsheet.Font;
 
 namespace CalteMex.Explorer;
 
