@@ -7,13 +7,13 @@ namespace PhoneScanner
     /// location_tracking state.
     /// </summary>
     internal sealed record SpecimenRecord(
-        string FilePath,
+        string Path,
         Guid SpecimenId,
         string InventoryNumber,
         string RecordTitle,
         Guid? HomeLocationId,
         Guid? CurrentLocationId,
-        string Status,
+        string LocationStatus,
         DateTimeOffset? LocationSince,
         DateTimeOffset? ExpectedReturnDate);
 }

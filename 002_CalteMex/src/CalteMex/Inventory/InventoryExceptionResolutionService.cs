@@ -2,6 +2,7 @@ using System;
 using CalteMex.Collections;
 using CalteMex.Entities;
 using CalteMex.LocationTracking;
+using CalteMex.Persistence;
 using PhoneScanner;
 
 namespace CalteMex.Inventory
