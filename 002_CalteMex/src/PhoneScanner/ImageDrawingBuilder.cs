@@ -399,12 +399,12 @@ namespace PhoneScanner
                                         new A.AdjustValueList())
                                     {
                                         Preset = A.ShapeTypeValues.Rectangle
-                                    }))
+                                    })))
                             {
                                 // This URI marks the graphic data as a picture and must match the
                                 // Pic.Picture content.
                                 Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture"
-                            })))
+                            }))
                 {
                     DistanceFromTop = 0u,
                     DistanceFromBottom = 0u,

@@ -45,8 +45,8 @@ internal sealed class PhoneScannerForm : Form
         // depends on mobileAccessOnly.
         EntitlementAuthorization.Demand(
             mobileAccessOnly
-                ? CalteMexFeature.MobileAccess
-                : CalteMexFeature.MacroPhotography,
+                ? CalteMexFeature.MobileSpecimenAccess
+                : CalteMexFeature.QrBarcodeTracking,
             EntitlementOperation.View);
         _inventoryMode = inventoryMode;
         _hideAfterSuccess = hideAfterSuccess;

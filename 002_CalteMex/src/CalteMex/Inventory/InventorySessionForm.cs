@@ -76,26 +76,26 @@ public sealed class InventorySessionForm : Form
         _openSpecimen = openSpecimen;
 
         Text = "Inventory Session";
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, CalteMex.Help.HelpMap.InventorySession);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, CalteMex.Help.WinForms.HelpContextIds.InventorySession);
         StartPosition = FormStartPosition.CenterParent;
         Size = new Size(1400, 820);
         MinimumSize = new Size(1040, 650);
 
         BuildUi();
 
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_scanInput, CalteMex.Help.HelpMap.InventorySessionScanning);
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_scanProcess, CalteMex.Help.HelpMap.InventorySessionScanning);
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_scanCamera, CalteMex.Help.HelpMap.InventorySessionScanning);
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_scanPhone, CalteMex.Help.HelpMap.InventorySessionScanning);
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_scanStatus, CalteMex.Help.HelpMap.InventorySessionScanning);
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_observedLocation, CalteMex.Help.HelpMap.InventorySessionFoundLocation);
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_foundAtLabel, CalteMex.Help.HelpMap.InventorySessionFoundLocation);
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_recordFound, CalteMex.Help.HelpMap.InventorySessionRecordFound);
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_markMissing, CalteMex.Help.HelpMap.InventorySessionFoundLocation);
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_resolveException, CalteMex.Help.HelpMap.InventorySessionResolveException);
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_history, CalteMex.Help.HelpMap.InventorySessionHistory);
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_export, CalteMex.Help.HelpMap.InventorySessionExport);
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_team, CalteMex.Help.HelpMap.InventorySessionTeam);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_scanInput, CalteMex.Help.WinForms.HelpContextIds.InventoryQrBarcodeScanning);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_scanProcess, CalteMex.Help.WinForms.HelpContextIds.InventoryQrBarcodeScanning);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_scanCamera, CalteMex.Help.WinForms.HelpContextIds.InventoryQrBarcodeScanning);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_scanPhone, CalteMex.Help.WinForms.HelpContextIds.InventoryQrBarcodeScanning);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_scanStatus, CalteMex.Help.WinForms.HelpContextIds.InventoryQrBarcodeScanning);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_observedLocation, CalteMex.Help.WinForms.HelpContextIds.LocationInventory);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_foundAtLabel, CalteMex.Help.WinForms.HelpContextIds.LocationInventory);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_recordFound, CalteMex.Help.WinForms.HelpContextIds.RecordObservedInventorySpecimen);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_markMissing, CalteMex.Help.WinForms.HelpContextIds.LocationInventory);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_resolveException, CalteMex.Help.WinForms.HelpContextIds.InventoryExceptionResolution);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_history, CalteMex.Help.WinForms.HelpContextIds.SpecimenInventoryHistory);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_export, CalteMex.Help.WinForms.HelpContextIds.InventoryReports);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_team, CalteMex.Help.WinForms.HelpContextIds.InventoryTeam);
         _institutionalRefreshTimer.Tick += RefreshInstitutionalInventoryIfChanged;
         // The timer runs only with the institutional feature. The tick handler checks the feature
         // again each time.
@@ -843,9 +843,8 @@ public sealed class InventorySessionForm : Form
             // The phone accepts specimen scans only. In a location inventory, the location must be
             // chosen in "Found at" on this computer.
             _inventoryPhoneScanner = new PhoneScannerForm(
-                acceptSpecimenScans: true,
-                acceptLocationScans: false,
-                mapSpecimensToLocations: false);
+                inventoryMode: true,
+                hideAfterSuccess: false);
             _inventoryPhoneScanner.SpecimenScanReceived += InventoryPhoneScanner_SpecimenScanReceived;
             _inventoryPhoneScanner.FormClosed += InventoryPhoneScannerClosed;
             _inventoryPhoneScanner.Show(this);

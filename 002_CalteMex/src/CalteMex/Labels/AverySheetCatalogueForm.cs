@@ -38,7 +38,7 @@ public sealed class AverySheetCatalogueForm : Form
         // KeyPreview lets the form see F1, F5 and Enter before the focused child control handles
         // them.
         KeyPreview = true;
-        HtmlHelpService.SetContext(this, HtmlHelpService.Context.AdvancedLabelLibrary);
+        HtmlHelpService.SetContext(this, HelpContextIds.AdvancedLabelLibraryAveryCatalogue);
         BuildChrome();
         HookEvents();
         Reload(preferredSheetId);
@@ -103,8 +103,8 @@ public sealed class AverySheetCatalogueForm : Form
             Dock = DockStyle.Fill
         };
         var help = new Button { Text = "?", Width = 42, Height = 32, TabStop = false, AccessibleName = "Avery catalogue help" };
-        help.Click += (_, _) => HtmlHelpService.ShowContext(this, HtmlHelpService.Context.AdvancedLabelLibrary);
-        HtmlHelpService.SetContext(help, HtmlHelpService.Context.AdvancedLabelLibrary);
+        help.Click += (_, _) => HtmlHelpService.ShowContext(this, HelpContextIds.AdvancedLabelLibraryAveryCatalogue);
+        HtmlHelpService.SetContext(help, HelpContextIds.AdvancedLabelLibraryAveryCatalogue);
         var close = new Button { Text = "Close", AutoSize = true, DialogResult = DialogResult.Cancel };
         headerButtons.Controls.Add(help);
         headerButtons.Controls.Add(close);
@@ -258,7 +258,7 @@ public sealed class AverySheetCatalogueForm : Form
         {
             if (e.KeyCode == Keys.F1)
             {
-                HtmlHelpService.ShowContext(this, HtmlHelpService.Context.AdvancedLabelLibrary);
+                HtmlHelpService.ShowContext(this, HelpContextIds.AdvancedLabelLibraryAveryCatalogue);
                 e.Handled = true;
                 return;
             }
