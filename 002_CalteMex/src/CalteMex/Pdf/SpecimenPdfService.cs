@@ -48,6 +48,8 @@ public sealed class SpecimenPdfService
 
         options ??= new SpecimenPdfOptions();
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
+        // PDFsharp draws only with fonts a resolver hands it; this one finds them on the machine.
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new SpecimenPdfFontResolver();
 
         var phase = "preparing specimen data";
 

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
-using CalteMex.Assets;
 using CalteMex.Collections;
 using CalteMex.Privacy;
 
