@@ -75,9 +75,6 @@ namespace CalteMex
             public DateTime LastWriteTimeUtc { get; set; } = DateTime.MinValue;
         }
 
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern bool GetLastInputInfo(ref LastInputInfo lastInputInfo);
-
         private void AddSortMenuItem(string text, SortMode mode)
         {
             // Tag carries the mode that OnSortToggle reads back. Items without a SortMode tag are
@@ -210,9 +207,7 @@ namespace CalteMex
             }
 
             // Refresh list to apply new sort
-            RebuildIndexModelFromSnapshot();
-            // The model is rebuilt first so RefreshUi draws the list in the new order.
-            RefreshUi();
+            RefreshIndexList(true);
         }
 
         internal static void PopulateComboBox(ComboBox comboBox, IEnumerable<string?> candidates, string? preferredValue)
