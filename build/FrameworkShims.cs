@@ -86,6 +86,29 @@ internal static class FrameworkShims
         public static double Asinh(double x) => Math.Log(x + Math.Sqrt(x * x + 1.0));
     }
 
+    extension(System.Net.Sockets.TcpListener listener)
+    {
+        /// <summary>
+        /// Accepts a connection until the token is cancelled. .NET Framework's accept takes no token,
+        /// so cancelling stops the listener, which ends the pending accept.
+        /// </summary>
+        public async ValueTask<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            using (cancellationToken.Register(listener.Stop))
+            {
+                try
+                {
+                    return await listener.AcceptTcpClientAsync().ConfigureAwait(false);
+                }
+                catch (Exception ex) when (cancellationToken.IsCancellationRequested && ex is not OperationCanceledException)
+                {
+                    throw new OperationCanceledException(cancellationToken);
+                }
+            }
+        }
+    }
+
     extension(System.Security.Cryptography.RSA rsa)
     {
         /// <summary>

@@ -316,6 +316,16 @@ public sealed class SpecimenPdfService
         "DefaultImageMigrationApplied"
     };
 
+    /// <summary>
+    /// Identity comparison for the visited set (.NET Framework has no ReferenceEqualityComparer).
+    /// </summary>
+    private sealed class ReferenceEqualityComparer : IEqualityComparer<object>
+    {
+        public static readonly ReferenceEqualityComparer Instance = new();
+        public new bool Equals(object? x, object? y) => ReferenceEquals(x, y);
+        public int GetHashCode(object obj) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
+    }
+
     private static List<(string Label, string Value)> DescribeSection(object? value, int maxDepth)
     {
         var rows = new List<(string, string)>();
@@ -669,7 +679,7 @@ public sealed class SpecimenPdfService
             if (identity is { } specimenId && specimenId != Guid.Empty)
             {
                 var scanCode = LocationScanCodeService.ForSpecimen(specimenId);
-                using var scanBitmap = LabelImageFactory.CreateQrCode(scanCode, 6);
+                using var scanBitmap = LabelImageFactory.CreateQrBitmap(scanCode, 6);
                 using var pngStream = new MemoryStream();
                 scanBitmap.Save(pngStream, ImageFormat.Png);
                 // The stream is rewound so XImage reads the PNG from its first byte.

@@ -816,7 +816,7 @@ namespace CalteMex.SpecimenStructures
             /// Hashes the code without case so that it agrees with Equals.
             /// </summary>
             public int GetHashCode((Guid Parent, string Code) obj)
-                => HashCode.Combine(obj.Parent, StringComparer.OrdinalIgnoreCase.GetHashCode(obj.Code));
+                => (obj.Parent.GetHashCode() * 397) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(obj.Code);
         }
 
         /// <summary>

@@ -1104,7 +1104,7 @@ namespace CalteMex.UI
                 return null;
 
             return index != parts.Length - 1
-                ? Path.Combine(parts[(index + 1)..])
+                ? Path.Combine(parts.Skip(index + 1).ToArray())
                 : string.Empty;
         }
 
