@@ -48,7 +48,7 @@ namespace CalteMex.UI
             string runtimeSafeJson = PortableFilePathService.NormalizeJsonPathsForStorage(
                 root.ToJsonString(WriteOptions),
                 jsonFilePath,
-                makePortable: true);
+                true);
 
             File.WriteAllText(jsonFilePath, runtimeSafeJson);
             return id;
@@ -191,7 +191,7 @@ namespace CalteMex.UI
             string runtimeSafeJson = PortableFilePathService.NormalizeJsonPathsForStorage(
                 selected.ToJsonString(WriteOptions),
                 outFile,
-                makePortable: true);
+                true);
 
             File.WriteAllText(outFile, runtimeSafeJson);
             return outFile;

@@ -46,7 +46,7 @@ public static class PreferencesStore
             StringComparer.OrdinalIgnoreCase);
 
         string json = JsonSerializer.Serialize(prefs, new JsonSerializerOptions { WriteIndented = true });
-        SharedJsonFileStore.WriteJsonText(path, json, createdByDevice: true, devicePrivate: true);
+        SharedJsonFileStore.WriteJsonText(path, json);
     }
 
     public static UserPreferences LoadOrDefault(string? path = null)

@@ -34,7 +34,7 @@ public static class ProfileStore
         path ??= DefaultPath;
         try
         {
-            if (!Storage.SharedJsonFileStore.TryReadText(path, out string? json, preferNetwork: true))
+            if (!Storage.SharedJsonFileStore.TryReadText(path, out string? json))
                 return new List<ProfileDefinition>();
             json ??= string.Empty;
             var file = JsonSerializer.Deserialize<ProfileFile>(json, JsonOptions) ?? new ProfileFile();

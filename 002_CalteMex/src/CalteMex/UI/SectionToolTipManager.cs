@@ -51,11 +51,11 @@ public static class SectionToolTipManager
                 ShowAlways = settings.hiddenSettings.TooltipShowAlways
             };
             // Settings are re-read at every popup, so a display-mode change takes effect without
-            // re-attaching. The tip text is still set in every mode, but it only pops up in
-            // BalloonFloatingWindow mode.
+            // re-attaching. The tip text is still set in every mode, but these floating tips only
+            // pop up in Small mode; Large mode shows the sections' rich tooltips instead.
             _toolTip.Popup += static (_, e) =>
             {
-                if (AppSettingsStore.Load().Tooltip.DisplayMode != TooltipDisplayMode.BalloonFloatingWindow)
+                if (AppSettingsStore.Load().Tooltip.DisplayMode != SectionToolTipDisplayMode.Small)
                 {
                     e.Cancel = true;
                 }

@@ -170,7 +170,7 @@ public sealed class DropdownCatalogStore
         json = PortableFilePathService.NormalizeJsonPathsForStorage(
             json,
             siteJsonPath,
-            makePortableWhenWithinRoot: true);
+            true);
 
         var directory = Path.GetDirectoryName(siteJsonPath);
 
@@ -242,7 +242,7 @@ public sealed class DropdownCatalogStore
         output = PortableFilePathService.NormalizeJsonPathsForStorage(
             output,
             siteJsonPath,
-            makePortableWhenWithinRoot: true);
+            true);
 
         var directory = Path.GetDirectoryName(siteJsonPath);
 
