@@ -664,100 +664,28 @@ namespace CalteMex
                 cboGeologyProfile.Text = legacyGeologyProfile;
             }
 
-            btnCreateProfile.Click += (s, e) =>
+            // The profile buttons, the formation box and OK are handled by ProfileSetupController,
+            // which creates or imports profiles with this collection's setup service.
+            var controller = new ProfileSetupController
             {
-                try
-                {
-                    var requestedName = PromptForTaxonomyProfileName(dlg);
-                    if (string.IsNullOrWhiteSpace(requestedName))
-                    {
-                        return;
-                    }
-
-                    // Only letters, digits, underscore and hyphen are kept, so "Late Cambrian!"
-                    // becomes "LateCambrian". A name made only of other characters ends up empty
-                    // and is rejected.
-                    var cleanedName = string.Concat((requestedName ?? string.Empty)
-                        .Where(ch => char.IsLetterOrDigit(ch) || ch == '_' || ch == '-'));
-                    if (string.IsNullOrWhiteSpace(cleanedName))
-                    {
-                        MessageBox.Show(this, $"Enter a valid name using letters, numbers, underscore, or hyphen.", $"{AppWindowTitles.TaxonomyImporterSimple}", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                        return;
-                    }
-
-                    // From here on the name returned by CreateProfile is used, not the cleaned
-                    // input.
-                    cleanedName = TaxonomyProfileSetupService.CreateProfile(cleanedName);
-
-                    // The new profile is registered as shared and manual, and as neither default
-                    // nor active.
-                    Taxonomy.Api.SimpleTaxonomyProfileService.Upsert(new Taxonomy.Models.SimpleTaxonomyProfileSettings
-                    {
-                        Name = cleanedName,
-                        Scope = "shared",
-                        Source = "manual",
-                        IsDefault = false,
-                        Active = false
-                    });
-
-                    using var importer = new CalteMex.Taxonomy.ImporterForm(cleanedName);
-                    // If the importer is cancelled, the combo is not refreshed, although the
-                    // profile created above already exists.
-                    if (importer.ShowDialog(dlg) == DialogResult.OK)
-                    {
-                        // The refreshed list leaves out names that SpecimenImporterService reports
-                        // as simple taxonomy profiles, and then selects the new profile.
-                        PopulateComboBox(cboTaxonomyProfile,
-                            GetTaxonomyProfileNames()
-                                .Where(profile => !SpecimenImporterService.IsSimpleTaxonomyProfileName(profile))
-                                .Distinct(StringComparer.CurrentCultureIgnoreCase)
-                                .OrderBy(profile => profile, StringComparer.CurrentCultureIgnoreCase),
-                            cleanedName);
-
-                        SetStatus("Taxonomy profile saved: " + cleanedName);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    MessageBox.Show(this, "Taxonomy profile could not be saved." + Environment.NewLine + Environment.NewLine + ex.Message,
-                        AppWindowTitles.TaxonomyImporterSimple, MessageBoxButtons.OK, MessageBoxIcon.Error);
-                }
+                Owner = this,
+                dlg = dlg,
+                title = title,
+                txtSiteName = txtSiteName,
+                txtFormation = txtFormation,
+                lblDropdownProfile = lblDropdownProfile,
+                cboTaxonomyProfile = cboTaxonomyProfile,
+                cboDropdownProfile = cboDropdownProfile,
+                cboGeologyProfile = cboGeologyProfile,
+                taxonomyProfiles = taxonomyProfiles,
+                dropdownProfiles = dropdownProfiles,
+                geologyProfiles = geologyProfiles
             };
-
-            btnCreateDropdownProfile.Click += (s, e) =>
-            {
-                try
-                {
-                    var requestedName = PromptForDropdownProfileName(dlg);
-                    if (string.IsNullOrWhiteSpace(requestedName))
-                    {
-                        return;
-                    }
-
-                    var cleanedName = CreateDropdownProfile(requestedName);
-                    // The returned value may be a bare name or a file path, so it is reduced to a
-                    // bare name. Both "C:\p\Marine.json" and "Marine" give "Marine".
-                    var selectedProfileName = cleanedName.EndsWith(".json", StringComparison.OrdinalIgnoreCase)
-                        ? Path.GetFileNameWithoutExtension(cleanedName)
-                        : Path.GetFileName(cleanedName);
-
-                    using var manager = new CalteMex.DataEntry.DropdownOptionManagerForm(selectedProfileName, this);
-                    if (manager.ShowDialog(dlg) == DialogResult.OK)
-                    {
-                        var updatedDropdownProfiles = GetDropdownProfileNames()
-                            .Distinct(StringComparer.CurrentCultureIgnoreCase)
-                            .OrderBy(profile => profile, StringComparer.CurrentCultureIgnoreCase)
-                            .ToList();
-                        PopulateComboBox(cboDropdownProfile, updatedDropdownProfiles, selectedProfileName);
-                        SetStatus("Dropdown profile saved: " + selectedProfileName);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    MessageBox.Show(this, "Dropdown profile could not be saved." + Environment.NewLine + Environment.NewLine + ex.Message,
-                        "Dropdown profile", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                }
-            };
+            btnCreateProfile.Click += controller.OpenDropdownManager;
+            btnCreateDropdownProfile.Click += controller.OnCreateDropdown;
+            btnImportPbdbGeologyProfile.Click += controller.OpenGeologyImport;
+            txtFormation.TextChanged += controller.OnFormationChanged;
+            cboDropdownProfile.SelectedIndexChanged += controller.SelectFirstGeologyProfile;
 
             // Tooltip text is wrapped at 72 characters per line.
             toolTips.SetToolTip(btnCreateProfile, ToolTipTextFormatter.Wrap("Ask for a new taxonomy profile name, create it, and open the Simple PBDB Taxonomy Importer.", 72));
@@ -795,6 +723,7 @@ namespace CalteMex
             // Enter confirms and Escape cancels through these buttons' DialogResult values.
             dlg.AcceptButton = btnOk;
             dlg.CancelButton = btnCancel;
+            btnOk.Click += controller.ValidateSiteInputs;
 
             dlg.Controls.Add(lblHelp);
             dlg.Controls.Add(lblSite);

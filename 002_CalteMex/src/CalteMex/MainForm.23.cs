@@ -703,5 +703,236 @@ namespace CalteMex
         }
 
         #endregion
+        #region Licence, help menu and scanners
+
+        /// <summary>
+        /// The licence agreement of this build (the FREE edition), shown at first start and from
+        /// the About box.
+        /// </summary>
+        internal static string LicenseText()
+        {
+            return string.Join(Environment.NewLine, new[]
+            {
+                "CalteMex FREE — Licence Agreement (version " + CurrentLicenseVersion + ")",
+                string.Empty,
+                "1. Use. You may install and use CalteMex FREE on any number of computers for personal, educational and non-commercial collection management.",
+                "2. Your data. Collection records, images and documents you create remain yours. CalteMex stores them as files in the folders you choose.",
+                "3. Editions. Features marked PRO or Institutional are not licensed in the FREE edition. Their previews are read-only.",
+                "4. Restrictions. You may not sell, rent or sublicense CalteMex, nor remove its notices.",
+                "5. No warranty. CalteMex is provided \"as is\", without warranty of any kind. Keep backups of your collection data.",
+                "6. Liability. In no event shall the authors be liable for any loss of data or other damage arising from the use of CalteMex.",
+                string.Empty,
+                "By choosing Accept you agree to these terms."
+            });
+        }
+
+        /// <summary>
+        /// Shows an agreement text. With acceptance required the buttons are Accept (OK) and
+        /// Decline (Cancel); otherwise a single Close.
+        /// </summary>
+        private DialogResult ShowAgreementDialog(string text, bool requireAcceptance)
+        {
+            using var dialog = new Form
+            {
+                Text = "CalteMex — Licence Agreement",
+                StartPosition = FormStartPosition.CenterParent,
+                FormBorderStyle = FormBorderStyle.Sizable,
+                MinimizeBox = false,
+                ShowInTaskbar = false,
+                ClientSize = new Size(640, 480)
+            };
+            var textBox = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = text };
+            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
+            if (requireAcceptance)
+            {
+                var decline = new Button { Text = "Decline", AutoSize = true, DialogResult = DialogResult.Cancel };
+                var accept = new Button { Text = "Accept", AutoSize = true, DialogResult = DialogResult.OK };
+                buttons.Controls.Add(decline);
+                buttons.Controls.Add(accept);
+                dialog.CancelButton = decline;
+            }
+            else
+            {
+                var close = new Button { Text = "Close", AutoSize = true, DialogResult = DialogResult.OK };
+                buttons.Controls.Add(close);
+                dialog.AcceptButton = close;
+                dialog.CancelButton = close;
+            }
+            dialog.Controls.Add(textBox);
+            dialog.Controls.Add(buttons);
+            return dialog.ShowDialog(this);
+        }
+
+        private void ShowLicenseAgreement() => ShowAgreementDialog(LicenseText(), false);
+
+        /// <summary>
+        /// Refills the Resources menu from the saved resource links, grouped by category, followed
+        /// by the command that opens the resources manager.
+        /// </summary>
+        private void PopulateResourcesMenu(ToolStripMenuItem resources)
+        {
+            resources.DropDownItems.Clear();
+            IReadOnlyList<CalteMex.OnlineResources.OnlineResourceLink> links;
+            try
+            {
+                links = global::PhoneScanner.OnlineResourceStore.LoadLinks();
+            }
+            catch
+            {
+                links = global::PhoneScanner.OnlineResourceStore.DefaultLinks();
+            }
+
+            foreach (var category in links.Where(link => link.Enabled)
+                         .OrderBy(link => link.SortOrder)
+                         .GroupBy(link => string.IsNullOrWhiteSpace(link.Category) ? "Other" : link.Category.Trim(), StringComparer.CurrentCultureIgnoreCase))
+            {
+                var categoryItem = new ToolStripMenuItem(category.Key);
+                foreach (var link in category)
+                {
+                    var context = new LinkMenuContext { Owner = this, link = link };
+                    categoryItem.DropDownItems.Add(new ToolStripMenuItem(link.Name, null, context.OpenLink) { ToolTipText = ToolTipTextFormatter.Wrap(link.Description, 72) });
+                }
+                resources.DropDownItems.Add(categoryItem);
+            }
+
+            if (resources.DropDownItems.Count > 0)
+                resources.DropDownItems.Add(new ToolStripSeparator());
+            var handler = new MenuItemHandler { Owner = this, root = resources };
+            resources.DropDownItems.Add(new ToolStripMenuItem("Manage resources...", null, handler.OnMenuItemClick));
+        }
+
+        /// <summary>The resources manager; the menu is rebuilt after it closes.</summary>
+        private void OpenResourcesManager(ToolStripMenuItem root)
+        {
+            using var form = new CalteMex.OnlineResources.OnlineResourcesManagerForm();
+            form.ShowDialog(this);
+            PopulateResourcesMenu(root);
+        }
+
+        /// <summary>Forgets the milestones already shown for the active collection.</summary>
+        private void ResetCollectionGuidance()
+        {
+            Guid? id = _collectionContext.ActiveCollection?.Id;
+            if (id == null)
+            {
+                MessageBox.Show(this, "Select a collection first.", "CalteMex Guide", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            string key = id.Value.ToString();
+            foreach (List<string> ids in GuidanceLists(_settings.Guidance))
+                ids.RemoveAll(value => string.Equals(value, key, StringComparison.OrdinalIgnoreCase));
+            AppSettingsStore.Save(_settings, AppSettingsSaveOptions.PersistOnly);
+            SetStatus("Guidance reset for the current collection");
+        }
+
+        /// <summary>Shows the panel tour and the demo prompt again.</summary>
+        private void ResetGlobalGuidance()
+        {
+            GuidanceSettings guidance = _settings.Guidance ??= new GuidanceSettings();
+            guidance.CommonPanelControlsTourCompleted = false;
+            guidance.CommonPanelControlsTourDismissed = false;
+            guidance.DemoCreateCollectionPromptDismissed = false;
+            AppSettingsStore.Save(_settings, AppSettingsSaveOptions.PersistOnly);
+            SetStatus("Global guidance reset");
+        }
+
+        private void ResetAllGuidance()
+        {
+            _settings.Guidance = new GuidanceSettings();
+            AppSettingsStore.Save(_settings, AppSettingsSaveOptions.PersistOnly);
+            SetStatus("All guidance reset");
+        }
+
+        private static IEnumerable<List<string>> GuidanceLists(GuidanceSettings? guidance)
+        {
+            if (guidance == null)
+                yield break;
+            yield return guidance.FirstSpecimenOfferCollectionIds;
+            yield return guidance.FirstSpecimenWelcomeCollectionIds;
+            yield return guidance.FirstSpecimenSavedCollectionIds;
+            yield return guidance.ImageGuidanceCollectionIds;
+            yield return guidance.IdentificationGuidanceCollectionIds;
+            yield return guidance.ExplorerMilestoneCollectionIds;
+            yield return guidance.DataQualityMilestoneCollectionIds;
+            yield return guidance.BackupMilestoneCollectionIds;
+            yield return guidance.HundredSpecimenMilestoneCollectionIds;
+        }
+
+        /// <summary>Scans a specimen code with the PC camera and opens the specimen.</summary>
+        private void SearchSpecimenByCamera()
+        {
+            using var scanner = new SpecimenScanDialog(
+                "Find Specimen by QR / Barcode Camera",
+                "Point the laptop/PC camera at a CalteMex specimen QR code or barcode.");
+            if (scanner.ShowDialog(this) != DialogResult.OK || scanner.ScannedSpecimenId is not Guid specimenId)
+                return;
+
+            if (!TryOpenSpecimenFromCode(specimenId, out string descriptor, out string? failureMessage))
+            {
+                MessageBox.Show(this, failureMessage ?? "The scanned specimen was not found in the active collection.", "Find Specimen", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            SetStatus("Specimen found: " + descriptor);
+        }
+
+        /// <summary>
+        /// Opens the phone scanner (one at a time); a specimen scanned on the phone opens here.
+        /// </summary>
+        private void StartPhoneScanner()
+        {
+            if (_phoneScannerForm != null && !_phoneScannerForm.IsDisposed)
+            {
+                _phoneScannerForm.WindowState = FormWindowState.Normal;
+                _phoneScannerForm.BringToFront();
+                _phoneScannerForm.Activate();
+                return;
+            }
+
+            var context = new PhoneScannerContext { Owner = this };
+            context.form = new global::PhoneScanner.PhoneScannerForm(false, false, false);
+            _phoneScannerForm = context.form;
+            context.form.SpecimenScanReceived += HandleSpecimenScanReceived;
+            context.form.MobileSpecimenRequested += HandleMobileSpecimenRequested;
+            context.form.FormClosed += context.OnPhoneScannerClosed;
+            context.form.Show(this);
+        }
+
+        #endregion
+
+        #region Small helpers
+
+        /// <summary>Two paths name the same file when their full forms match, ignoring case.</summary>
+        private static bool PathsReferToSameFile(string? first, string? second)
+        {
+            if (string.IsNullOrWhiteSpace(first) || string.IsNullOrWhiteSpace(second))
+                return false;
+            try
+            {
+                return string.Equals(Path.GetFullPath(first), Path.GetFullPath(second), StringComparison.OrdinalIgnoreCase);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>The specimen records of the collection, for the field session manager.</summary>
+        private IReadOnlyList<RecordEntry> LoadScanEntries(Collections.CollectionPaths paths)
+            => Directory.Exists(paths.FossilsFolder) ? LoadEntries(paths.FossilsFolder, null) : new List<RecordEntry>();
+
+        /// <summary>A template with {{placeholder}} tokens is placeholder-based; any other is section-based.</summary>
+        private static ExportMode DetectTemplateKind(string templatePath)
+        {
+            using var document = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(templatePath, false);
+            var body = document.MainDocumentPart?.Document?.Body;
+            return body != null && ContainsPlaceholderTokens(body.Descendants<DocumentFormat.OpenXml.Wordprocessing.Paragraph>())
+                ? ExportMode.PlaceholderBased
+                : ExportMode.SectionBased;
+        }
+
+        private static string TemplateKindName(ExportMode mode)
+            => mode == ExportMode.PlaceholderBased ? "placeholder" : "section";
+
+        #endregion
     }
 }

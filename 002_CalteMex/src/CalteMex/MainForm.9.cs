@@ -376,11 +376,12 @@ private void PublishInstitutionalDarwinCore()
             // entering the per-file loop below.
             if (selectedTemplateKind == WordTemplateSelectionKind.RenderedCatalogue)
             {
+                var catalogueHandler = new ImportPathsHandler { Owner = this, paths = selectedPaths.ToList() };
                 CalteMex.UI.FeatureUiManager.Execute(
                     this,
                     CalteMex.Licensing.CalteMexFeature.RenderedWordCatalogue,
-                    ExportSelectedSpecimenCatalogueFromTemplate,
-                    ExportSelectedCompleteSpecimenTransferTemplate,
+                    catalogueHandler.ImportPaths,
+                    catalogueHandler.ImportPathsAsync,
                     CalteMex.Licensing.EntitlementOperation.View);
                 return;
             }
@@ -420,7 +421,7 @@ private void PublishInstitutionalDarwinCore()
 
             // Only legacy templates need a section choice, and it starts from the Full preset.
             // Placeholder templates keep the Custom preset with no sections.
-            if (templateKind == ExportMode.LegacyDocx)
+            if (templateKind == ExportMode.SectionBased)
             {
                 using var picker = new CalteMex.WordExport.WordSectionPickerForm();
                 picker.SetInitialSelection(CalteMex.WordExport.WordExportPreset.Full,

@@ -1,5 +1,4 @@
 using System;
-using EntryClass = CalteMex.RecordEntry;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -133,7 +132,7 @@ namespace CalteMex
             _neighborSpecimenWarmupCts = cts;
             var token = cts.Token;
 
-            // The token is checked once before the work starts, and once R.CreateRecord is running
+            // The token is checked once before the work starts, and once the preload is running
             // it is not interrupted. The result is discarded and errors are swallowed.
             _ = Task.Run(() =>
             {
@@ -144,7 +143,7 @@ namespace CalteMex
 
                 try
                 {
-                    R.CreateRecord(neighborPaths[0]);
+                    CalteMex.Persistence.MuseumRecordCache.Preload(neighborPaths[0], out _);
                 }
                 catch
                 {
