@@ -477,7 +477,7 @@ namespace CalteMex
     {
         try
         {
-            using var form = new AverySheetCatalogueForm(sitesOnly: false);
+            using var form = new AverySheetCatalogueForm(selectionMode: false);
             form.ShowDialog(this);
         }
         catch (Exception ex)

@@ -934,5 +934,11 @@ namespace CalteMex
             => mode == ExportMode.PlaceholderBased ? "placeholder" : "section";
 
         #endregion
+        private sealed partial class GeologyImportState
+        {
+            /// <summary>The unique-name check of the geology import: a discovered profile of that name exists.</summary>
+            internal bool HasProfileNamed(string profileName)
+                => existingProfiles.Any(profile => string.Equals(profile.ProfileName, profileName?.Trim(), StringComparison.CurrentCultureIgnoreCase));
+        }
     }
 }

@@ -98,7 +98,7 @@ namespace CalteMex
         {
             // Paths compare case-insensitively, so duplicate paths collapse. The status count is
             // items.Count and can exceed the number of listed records.
-            _currentViewPaths = new HashSet<string>(items.Select(i => i.SourcePath), StringComparer.OrdinalIgnoreCase);
+            _currentViewPaths = new HashSet<string>(items.Select(i => i.Path), StringComparer.OrdinalIgnoreCase);
             RefreshIndexList(true);
             _statusLabel.Text = $"Advanced search results: {items.Count} record(s)";
         }

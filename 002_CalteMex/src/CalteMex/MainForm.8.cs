@@ -97,7 +97,7 @@ namespace CalteMex
                     // loaded. Ids match case-insensitively, and if several sessions share an id
                     // the first one wins.
                     if (!string.IsNullOrWhiteSpace(sessionId) && sessionsFile is not null)
-                        session = sessionsFile.Sessions.FirstOrDefault(s => string.Equals(s.SessionId, sessionId, StringComparison.OrdinalIgnoreCase));
+                        session = sessionsFile.Sessions.FirstOrDefault(s => string.Equals(s.Id, sessionId, StringComparison.OrdinalIgnoreCase));
 
                     results.Add(CalteMex.DarwinCore.DarwinCoreReadinessService.Evaluate(record, activeCollection, session, filePath));
                 }

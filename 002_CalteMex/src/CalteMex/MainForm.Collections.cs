@@ -230,7 +230,7 @@ namespace CalteMex
             CollectionDefinition? activeCollection = _collectionContext.ActiveCollection;
             CollectionAccessResult expectedAccess = _collectionAccessEvaluator.Evaluate(
                 activeCollection,
-                createFolders: true);
+                testWriteAccess: true);
 
             // Two results without paths compare equal here, and folders are compared
             // case-insensitively.
@@ -674,7 +674,7 @@ namespace CalteMex
 
                 targetAccess = _collectionAccessEvaluator.Evaluate(
                     targetCollection,
-                    createFolders: true);
+                    testWriteAccess: true);
 
                 if (!targetAccess.IsAvailable)
                 {
@@ -831,7 +831,7 @@ namespace CalteMex
                     _collectionContext.SelectCollection(restoredCollection);
                     _activeCollectionAccess = _collectionAccessEvaluator.Evaluate(
                         restoredCollection,
-                        createFolders: true);
+                        testWriteAccess: true);
 
                     if (_activeCollectionAccess.IsAvailable && _activeCollectionAccess.Paths is not null)
                     {
@@ -890,7 +890,7 @@ namespace CalteMex
                     _collectionContext.SelectCollection(recoveryCollection);
                     _activeCollectionAccess = _collectionAccessEvaluator.Evaluate(
                         recoveryCollection,
-                        createFolders: true);
+                        testWriteAccess: true);
 
                     if (_activeCollectionAccess.IsAvailable && _activeCollectionAccess.Paths is not null)
                     {
