@@ -12,7 +12,6 @@ using TaxonomyImpact;
 using WinFormsMdiPrototype;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
-using CalteMex.Help.Core;
 
 namespace CalteMex
 {

@@ -15,7 +15,6 @@ using CalteMex.SpecimenStructures;
 using CalteMex.Storage;
 using CalteMex.Stratigraphy;
 using WinFormsMdiPrototype;
-using CalteMex.Persistence;
 
 namespace CalteMex
 {
@@ -698,7 +697,7 @@ namespace CalteMex
                 return;
             }
 
-            var json = SharedJsonFileStore.ReadText(path, normalize: true);
+            var json = SharedJsonFileStore.ReadText(path);
 
             var doc = OpenDocumentChild(Path.GetFileName(path), json, path);
 
@@ -724,7 +723,7 @@ namespace CalteMex
 
             if (refreshIndex)
             {
-                var updatedJson = SharedJsonFileStore.ReadText(filePath, normalize: true);
+                var updatedJson = SharedJsonFileStore.ReadText(filePath);
                 UpdateSearchIndexForFile(filePath, updatedJson);
                 // The list is rebuilt only in Specimens mode; the search index is updated in any
                 // mode.
@@ -754,7 +753,7 @@ namespace CalteMex
             // ensure loaded
             LoadRecordIntoForm(child, filePath);
 
-            var json = SharedJsonFileStore.ReadText(filePath, normalize: true);
+            var json = SharedJsonFileStore.ReadText(filePath);
             RefreshIndexInfo(filePath, json);
             SetStatus("Open specimen: " + Path.GetFileName(filePath));
         }
@@ -791,7 +790,7 @@ namespace CalteMex
                 // A blank return means success; only then is the file re-read and re-indexed.
                 if (string.IsNullOrWhiteSpace(childFailure))
                 {
-                    var refreshedChildJson = SharedJsonFileStore.ReadText(full, normalize: true);
+                    var refreshedChildJson = SharedJsonFileStore.ReadText(full);
                     UpdateSearchIndexForFile(full, refreshedChildJson);
                 }
 
@@ -801,7 +800,7 @@ namespace CalteMex
             var failure = StratigraphicSpecimenLinkService.PersistPosition(full, position);
             if (string.IsNullOrWhiteSpace(failure))
             {
-                var updatedJson = SharedJsonFileStore.ReadText(full, normalize: true);
+                var updatedJson = SharedJsonFileStore.ReadText(full);
                 UpdateSearchIndexForFile(full, updatedJson);
             }
 

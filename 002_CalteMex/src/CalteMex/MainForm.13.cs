@@ -19,7 +19,6 @@ using System.Text;
 using System.Windows.Forms;
 using TaxonomyImpact;
 using WinFormsMdiPrototype;
-using CalteMex.Persistence;
 
 namespace CalteMex
 {

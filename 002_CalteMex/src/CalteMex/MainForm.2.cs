@@ -12,7 +12,6 @@ using WinFormsMdiPrototype;
 using CalteMex.Collections;
 using CalteMex.Search;
 using CalteMex.SpecimenStructures;
-using CalteMex.Help.Core;
 
 namespace CalteMex
 {
@@ -752,7 +751,7 @@ namespace CalteMex
             // The icon and tooltip are reset first, so a record that lost its links shows no stale
             // icon.
             item.ImageIndex = -1;
-            item.ToolTipText = ToolTipTextFormatter.Wrap(string.Empty, 72);
+            item.ToolTipText = UI.ToolTipTextFormatter.Wrap(string.Empty, 72);
 
             if (info.Kind != CollectionKind.Specimens)
                 return;
@@ -777,7 +776,7 @@ namespace CalteMex
                         ? branchCount
                         : 0;
 
-                item.ToolTipText = ToolTipTextFormatter.Wrap(
+                item.ToolTipText = UI.ToolTipTextFormatter.Wrap(
                     childCount == 1
                         ? "Sub-specimen that is also a parent (1 child)."
                         : $"Sub-specimen that is also a parent ({childCount} children).",
@@ -788,7 +787,7 @@ namespace CalteMex
             if (isSub)
             {
                 item.ImageKey = "structure-sub";
-                item.ToolTipText = ToolTipTextFormatter.Wrap(
+                item.ToolTipText = UI.ToolTipTextFormatter.Wrap(
                     "Sub-specimen / component of a main specimen.",
                     72);
                 return;
@@ -803,7 +802,7 @@ namespace CalteMex
                         ? mainCount
                         : 0;
 
-                item.ToolTipText = ToolTipTextFormatter.Wrap(
+                item.ToolTipText = UI.ToolTipTextFormatter.Wrap(
                     childCount == 1
                         ? "Main specimen (1 direct sub-specimen)."
                         : $"Main specimen ({childCount} direct sub-specimens).",

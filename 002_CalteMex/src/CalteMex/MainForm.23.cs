@@ -4,7 +4,6 @@ using CalteMex.Licensing;
 using CalteMex.LocationTracking;
 using CalteMex.UI;
 using DataQualityForms;
-using CalteMex.Help.Core;
 using CalteMex.Collections;
 using TaxonomyImpact;
 

@@ -14,7 +14,6 @@ using CalteMex.Storage;
 using CalteMex.UI;
 using CalteMex.Entities;
 using CalteMex.FieldSessions;
-using CalteMex.Persistence;
 
 namespace CalteMex
 {

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using WinFormsMdiPrototype;
-using CalteMex.Help.Core;
 
 namespace CalteMex
 {

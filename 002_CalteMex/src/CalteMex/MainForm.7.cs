@@ -7,7 +7,6 @@ using System.IO.Compression;
 
 
 using System.Windows.Forms;
-using CalteMex.Help.Core;
 
 namespace CalteMex
 {

@@ -11,7 +11,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using CalteMex.Help.Core;
 using CalteMex.Persistence;
 
 
@@ -41,7 +40,7 @@ namespace CalteMex
             {
                 _miNewRecordMenu.Text = specimens ? "New specimen record..." : "New site record...";
                 // Tooltips are wrapped at 72 characters.
-                _miNewRecordMenu.ToolTipText = ToolTipTextFormatter.Wrap(canModify ? $"Create a new {noun} record." : "The active collection is unavailable or read-only.", 72);
+                _miNewRecordMenu.ToolTipText = CalteMex.UI.ToolTipTextFormatter.Wrap(canModify ? $"Create a new {noun} record." : "The active collection is unavailable or read-only.", 72);
                 _miNewRecordMenu.Enabled = canModify;
             }
             string newFromText = specimens ? "New specimen from this one..." : "New site from this one...";
@@ -86,7 +85,7 @@ namespace CalteMex
             {
                 _miClassificationViewMenu.Visible = true;
                 _miClassificationViewMenu.Enabled = specimens && single && available;
-                _miClassificationViewMenu.ToolTipText = ToolTipTextFormatter.Wrap(specimens ? (single ? "Open the selected specimen and focus its scientific classification." : "Select exactly one specimen first.") : "Classification view is available in Specimens mode.", 72);
+                _miClassificationViewMenu.ToolTipText = CalteMex.UI.ToolTipTextFormatter.Wrap(specimens ? (single ? "Open the selected specimen and focus its scientific classification." : "Select exactly one specimen first.") : "Classification view is available in Specimens mode.", 72);
             }
             if (_miSectionsRoot != null) { _miSectionsRoot.Visible = true; _miSectionsRoot.Enabled = true; }
             if (_miSearchRepository != null) { _miSearchRepository.Visible = specimens; _miSearchRepository.Enabled = specimens; }
@@ -146,7 +145,7 @@ namespace CalteMex
             {
                 _miAnatomyMorphologyMenu.Visible = true;
                 _miAnatomyMorphologyMenu.Enabled = available;
-                _miAnatomyMorphologyMenu.ToolTipText = ToolTipTextFormatter.Wrap(available
+                _miAnatomyMorphologyMenu.ToolTipText = CalteMex.UI.ToolTipTextFormatter.Wrap(available
                     ? "Open anatomy and morphology image for " + _currentAnatomyMorphologyTaxonLabel
                     : "No anatomy and morphology reference image is available for the selected specimen.", 72);
             }
@@ -155,7 +154,7 @@ namespace CalteMex
             {
                 _miAnatomyMorphologyCtx.Visible = _currentKind == CollectionKind.Specimens;
                 _miAnatomyMorphologyCtx.Enabled = available;
-                _miAnatomyMorphologyCtx.ToolTipText = ToolTipTextFormatter.Wrap(available
+                _miAnatomyMorphologyCtx.ToolTipText = CalteMex.UI.ToolTipTextFormatter.Wrap(available
                     ? "Open anatomy and morphology image for " + _currentAnatomyMorphologyTaxonLabel
                     : "No anatomy and morphology reference image is available for the selected specimen.", 72);
             }
