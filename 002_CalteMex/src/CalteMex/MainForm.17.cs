@@ -296,7 +296,7 @@ namespace CalteMex
                 // instances. The first opens the inventory manager with false and the second with
                 // true.
                 MainForm mainForm = Owner;
-                CalteMexFeature featureKind = CalteMexFeature.InventoryManager;
+                CalteMexFeature featureKind = CalteMexFeature.InventoryManagement;
                 object obj = CollapseAction;
                 if (obj == null)
                 {
@@ -707,7 +707,7 @@ namespace CalteMex
             internal void ToggleRecordFilters(object sender, EventArgs e)
             {
                 MainForm mainForm = Owner;
-                CalteMexFeature featureKind = CalteMexFeature.NewSpecimenCatalogingWorkspace;
+                CalteMexFeature featureKind = CalteMexFeature.AdvancedSearch;
                 object obj = CloseSectionAction;
                 if (obj == null)
                 {
@@ -794,7 +794,7 @@ namespace CalteMex
             internal void ToggleSpecimenStructureView(object sender, EventArgs e)
             {
                 MainForm mainForm = Owner;
-                CalteMexFeature featureKind = CalteMexFeature.RepositoryWideVisualInventory;
+                CalteMexFeature featureKind = CalteMexFeature.GraphicalCollectionExplorer;
                 object obj = CloseSpecimenAction;
                 if (obj == null)
                 {
@@ -841,7 +841,7 @@ namespace CalteMex
             internal void ToggleCollectionAnalytics(object sender, EventArgs e)
             {
                 MainForm mainForm = Owner;
-                CalteMexFeature featureKind = CalteMexFeature.TaxonImagesTool;
+                CalteMexFeature featureKind = CalteMexFeature.AdvancedDataQualityRules;
                 object obj = CloseCollectionAction;
                 if (obj == null)
                 {
@@ -923,7 +923,7 @@ namespace CalteMex
             internal void ToggleDashboardPanel(object sender, EventArgs e)
             {
                 MainForm mainForm = Owner;
-                CalteMexFeature featureKind = CalteMexFeature.InventoryManager;
+                CalteMexFeature featureKind = CalteMexFeature.InventoryManagement;
                 object obj = CollapseAction;
                 if (obj == null)
                 {
