@@ -207,5 +207,25 @@ internal static class FrameworkShims
     {
         /// <summary>True when the task ran to completion (not faulted, not cancelled).</summary>
         public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    extension(Application)
+    {
+        /// <summary>
+        /// .NET Framework takes the DPI mode from the application manifest, not at run time, so this
+        /// applies nothing and answers false, as .NET does when the mode cannot be set.
+        /// </summary>
+        public static bool SetHighDpiMode(System.Windows.Forms.HighDpiMode highDpiMode) => false;
+    }
+}
+
+namespace System.Windows.Forms
+{
+    /// <summary>The DPI modes of .NET's Windows Forms, for Application.SetHighDpiMode above.</summary>
+    internal enum HighDpiMode
+    {
+        DpiUnaware,
+        SystemAware,
+        PerMonitor,
+        PerMonitorV2,
+        DpiUnawareGdiScaled
     }
 }

@@ -12,7 +12,6 @@ using WinFormsMdiPrototype;
 using CalteMex.Collections;
 using CalteMex.Search;
 using CalteMex.SpecimenStructures;
-using CalteMex.Help.Core;
 
 namespace CalteMex
 {
