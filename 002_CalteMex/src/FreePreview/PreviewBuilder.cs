@@ -461,6 +461,6 @@ internal static class PreviewBuilder
         var parts = path.Split('.', StringSplitOptions.RemoveEmptyEntries);
         // Keeps the last three dotted segments, so "a.b.c.d" becomes "b.c.d". Array indexes stay
         // attached to their segment.
-        return parts.Length <= 3 ? path : string.Join(".", parts[^3..]);
+        return parts.Length <= 3 ? path : string.Join(".", parts.Skip(parts.Length - 3));
     }
 }

@@ -327,8 +327,8 @@ internal static class ThumbnailCache
 
         return PortableFilePathService.Resolve(
             path,
-            imagesRoot: null,
-            additionalRoots: new[]
+            documentPath: null,
+            preferredFolders: new[]
             {
                 CollectionDataPathProvider.ImagesFolder,
                 CollectionDataPathProvider.DataFolder
@@ -518,7 +518,7 @@ internal static class ThumbnailCache
                 return "COLLECTION:" + NormalizeVariantSourceText(relative);
             }
 
-            var portable = PortableFilePathService.NormalizeForStorage(resolvedSourcePath, imagesRoot: null);
+            var portable = PortableFilePathService.NormalizeForStorage(resolvedSourcePath, documentPath: null);
             if (!string.IsNullOrWhiteSpace(portable))
             {
                 return "PORTABLE:" + NormalizeVariantSourceText(portable);

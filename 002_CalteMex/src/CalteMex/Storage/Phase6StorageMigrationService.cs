@@ -932,7 +932,7 @@ namespace CalteMex.Storage
             {
                 // A file the store declines to read is treated like no state at all, which allows
                 // a new preparation.
-                if (!SharedJsonFileStore.TryReadText(StateFilePath, out string? json, isRequired: false))
+                if (!SharedJsonFileStore.TryReadText(StateFilePath, out string? json))
                 {
                     return null;
                 }
@@ -1006,7 +1006,7 @@ namespace CalteMex.Storage
             SharedJsonFileStore.WriteJsonText(
                 StateFilePath,
                 JsonSerializer.Serialize(state, JsonOptions),
-                isRequired: false,
+                false,
                 backupExisting: true);
         }
 

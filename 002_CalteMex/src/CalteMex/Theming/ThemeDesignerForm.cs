@@ -362,7 +362,7 @@ namespace CalteMex.Theming
 
             // CopyImages then replaces the cloned paths with copies stored under the new id. If a
             // copy fails, the cloned path still points at the source theme's file.
-            var copy = selectedTemplate.Profile.Clone(cloneImagePaths: true);
+            var copy = selectedTemplate.Profile.Clone(createNewIdentity: true);
             // Examples: built-in "CalteMex Slate" gives "My Slate Theme", built-in "Midnight"
             // gives "My Midnight Theme", and custom "Ocean" gives "Ocean Copy". MakeUniqueName
             // then adds a number if the name is taken.
@@ -414,7 +414,7 @@ namespace CalteMex.Theming
             if (current is null)
                 return;
 
-            var copy = current.Clone(cloneImagePaths: true);
+            var copy = current.Clone(createNewIdentity: true);
             copy.Name = MakeUniqueName(current.Name + " Copy");
             CopyImages(current, copy);
 

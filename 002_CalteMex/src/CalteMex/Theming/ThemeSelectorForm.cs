@@ -342,7 +342,7 @@ namespace CalteMex.Theming
                 items.Add(new ThemeSelectionItem(
                     CalteMexTheme.Custom,
                     custom.Id,
-                    custom.Clone(ensureId: false),
+                    custom.Clone(createNewIdentity: false),
                     "My custom theme"));
             }
 
@@ -523,7 +523,7 @@ namespace CalteMex.Theming
                 _preview.Dock = DockStyle.Fill;
                 _preview.Margin = new Padding(0, 0, 0, 4);
                 _preview.MinimumSize = new Size(200, 145);
-                _preview.Profile = item.Profile.Clone(ensureId: false);
+                _preview.Profile = item.Profile.Clone(createNewIdentity: false);
                 _preview.ShowThemeName = true;
                 _preview.Cursor = Cursors.Hand;
 
