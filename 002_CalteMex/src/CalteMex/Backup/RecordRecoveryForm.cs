@@ -1,4 +1,3 @@
-using CalteMex.Help.Core;
 using CalteMex.Help.WinForms;
 using CalteMex.UI;
 using System;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using CalteMex.Help.Core;
 using CalteMex.Help.WinForms;
 using CalteMex.Storage;
 using CalteMex.UI;

@@ -70,7 +70,7 @@ public sealed partial class NewCollectionWizardForm
         _helpButton.TabStop = false;
         _helpButton.AccessibleName = "Help for the current New Collection Wizard step";
         var helpToolTip = new ToolTip();
-        helpToolTip.SetToolTip(_helpButton, CalteMex.Help.Core.ToolTipTextFormatter.Wrap(
+        helpToolTip.SetToolTip(_helpButton, CalteMex.UI.ToolTipTextFormatter.Wrap(
             _helpButton.AccessibleName, 72));
         // The tooltip has no owning container, so it is disposed together with the button.
         _helpButton.Disposed += (_, _) => helpToolTip.Dispose();
