@@ -27,7 +27,7 @@ public sealed class CollectionPathMigrationService
             try
             {
                 JsonNode? root = JsonNode.Parse(
-                    SharedJsonFileStore.ReadText(file, rejectReparsePoints: true));
+                    ReadTextRejectingReparsePoints(file));
 
                 // Each alias in a path property counts once per occurrence. Skipped files lower
                 // the totals without any error being reported.
@@ -52,7 +52,7 @@ public sealed class CollectionPathMigrationService
             try
             {
                 JsonNode? root = JsonNode.Parse(
-                    SharedJsonFileStore.ReadText(file, rejectReparsePoints: true));
+                    ReadTextRejectingReparsePoints(file));
                 if (root == null)
                     continue;
 
@@ -129,7 +129,7 @@ public sealed class CollectionPathMigrationService
             try
             {
                 JsonNode? root = JsonNode.Parse(
-                    SharedJsonFileStore.ReadText(file, rejectReparsePoints: true));
+                    ReadTextRejectingReparsePoints(file));
                 if (root == null)
                     continue;
 
@@ -206,7 +206,7 @@ public sealed class CollectionPathMigrationService
             try
             {
                 JsonNode? node = JsonNode.Parse(
-                    SharedJsonFileStore.ReadText(file, rejectReparsePoints: true));
+                    ReadTextRejectingReparsePoints(file));
                 if (node == null)
                     continue;
 
@@ -543,4 +543,16 @@ public sealed class CollectionPathMigrationService
         "poster_image_path",
         "url_or_path"
     };
+
+    /// <summary>
+    /// A file that is a link (reparse point) is not read, so a pass never follows one out of the
+    /// collection.
+    /// </summary>
+    private static string ReadTextRejectingReparsePoints(string file)
+    {
+        if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) != 0)
+            throw new IOException("The file is a link and is not read: " + file);
+
+        return SharedJsonFileStore.ReadText(file);
+    }
 }
