@@ -151,15 +151,6 @@ internal static class FrameworkShims
         return value;
     }
 
-    extension(Control control)
-    {
-        /// <summary>
-        /// .NET's Windows Forms takes an Action here, so an anonymous method binds; .NET Framework's
-        /// takes only a Delegate.
-        /// </summary>
-        public IAsyncResult BeginInvoke(Action method) => control.BeginInvoke((Delegate)method);
-    }
-
     extension(Task task)
     {
         /// <summary>True when the task ran to completion (not faulted, not cancelled).</summary>

@@ -33,7 +33,7 @@ namespace WinFormsMdiPrototype
         /// <summary>
         /// Reloads combo items only when the visible set truly changes.
         /// </summary>
-        public static void ReloadComboItems( ComboBox cbo, IEnumerable<DropdownItem2> items )
+        public static void ReloadComboItems( this ComboBox cbo, IEnumerable<DropdownItem2> items )
         {
             if ( cbo == null ) throw new ArgumentNullException( nameof( cbo ) );
             if ( items == null ) throw new ArgumentNullException( nameof( items ) );
@@ -111,7 +111,7 @@ namespace WinFormsMdiPrototype
                 firstItem.IsMissing == secondItem.IsMissing;
         }
 
-        public static DropdownValue2 GetSelectedDropdownValue( ComboBox cbo )
+        public static DropdownValue2 GetSelectedDropdownValue( this ComboBox cbo )
         {
             if ( cbo == null ) throw new ArgumentNullException( nameof( cbo ) );
 
@@ -159,7 +159,7 @@ namespace WinFormsMdiPrototype
             };
         }
 
-        public static void SyncComboFromDropdownValue( ComboBox cbo, PictureBox picWarn, DropdownValue2 value, int fullWidth, int warningSpacing, int warningWidth )
+        public static void SyncComboFromDropdownValue( this ComboBox cbo, PictureBox picWarn, DropdownValue2 value, int fullWidth, int warningSpacing, int warningWidth )
         {
             if ( cbo == null ) throw new ArgumentNullException( nameof( cbo ) );
 

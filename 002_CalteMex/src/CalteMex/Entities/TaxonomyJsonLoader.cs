@@ -30,7 +30,7 @@ public static class TaxonomyJsonLoader
         if (string.IsNullOrWhiteSpace(path) || !CollectionDataPathProvider.IsWithinTaxonomyFolder(path))
             return new UnifiedTaxonomyDocument();
 
-        if (!SharedJsonFileStore.TryReadText(path, out var json, treatUtf8NoBomLikeUtf8: true))
+        if (!SharedJsonFileStore.TryReadText(path, out var json))
             return new UnifiedTaxonomyDocument();
 
         json ??= string.Empty;
@@ -116,7 +116,7 @@ public static class TaxonomyJsonLoader
         if (string.IsNullOrWhiteSpace(path) || !CollectionDataPathProvider.IsWithinTaxonomyFolder(path))
             return new List<TaxonItem>();
 
-        if (!SharedJsonFileStore.TryReadText(path, out var json, treatUtf8NoBomLikeUtf8: true))
+        if (!SharedJsonFileStore.TryReadText(path, out var json))
             return new List<TaxonItem>();
 
         json ??= string.Empty;
@@ -157,9 +157,9 @@ public static class TaxonomyJsonLoader
         // Serialize first, then write the whole text at once.
         var json = JsonSerializer.Serialize(items, Options);
         // Paths are stored relative to the file's folder so that the collection can be moved.
-        json = PortableFilePathService.NormalizeJsonPathsForStorage(json, path, makeRelativeToBaseFolder: true);
+        json = PortableFilePathService.NormalizeJsonPathsForStorage(json, path);
 
-        SharedJsonFileStore.WriteJsonText(path, json, writeBom: true, createBackup: true);
+        SharedJsonFileStore.WriteJsonText(path, json, backupExisting: true);
     }
 
     internal static string ToIdentifier(string value)
