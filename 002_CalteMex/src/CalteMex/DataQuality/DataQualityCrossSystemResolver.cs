@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using CalteMex.Collections;
-using CalteMex.Entities;
-using CalteMex.LocationTracking;
 
 namespace CalteMex.DataQuality;
 
@@ -16,12 +14,9 @@ namespace CalteMex.DataQuality;
 /// (parent exists, parent inventory number, has sub-specimens); they need the specimen index that
 /// <see cref="PrepareSpecimenIndex"/> builds from every record before any record is enriched.
 /// </summary>
-public sealed class DataQualityCrossSystemResolver
+public sealed partial class DataQualityCrossSystemResolver
 {
     private readonly DataQualityCrossSystemScope _scope;
-    private readonly Dictionary<Guid, CollectionLocation> _locations = new();
-    private readonly Dictionary<Guid, CollectionLoan> _loans = new();
-    private readonly Dictionary<Guid, (bool OpenException, DateTimeOffset? LastVerified)> _inventory = new();
     private readonly Dictionary<Guid, string> _siteFilesById = new();
     private readonly Dictionary<string, JsonElement?> _siteSections = new(StringComparer.OrdinalIgnoreCase);
     private string _sitesFolder = string.Empty;
@@ -41,23 +36,10 @@ public sealed class DataQualityCrossSystemResolver
         ArgumentNullException.ThrowIfNull(collectionPaths);
         cancellationToken.ThrowIfCancellationRequested();
         var resolver = new DataQualityCrossSystemResolver(scope);
-        // Locations are needed by the loan destination check as well.
-        if ((scope & (DataQualityCrossSystemScope.Locations | DataQualityCrossSystemScope.Loans)) != 0)
-        {
-            foreach (CollectionLocation location in new CollectionLocationStore(collectionPaths).Load().Locations)
-                resolver._locations[location.Id] = location;
-        }
-
+        resolver.LoadLocationsAndLoans(collectionPaths, cancellationToken);
         cancellationToken.ThrowIfCancellationRequested();
-        if ((scope & DataQualityCrossSystemScope.Loans) != 0)
-        {
-            foreach (CollectionLoan loan in new CollectionLoanStore(collectionPaths).Load().Loans)
-                resolver._loans[loan.LoanId] = loan;
-        }
-
-        if ((scope & DataQualityCrossSystemScope.Inventory) != 0)
-            resolver.LoadInventory(collectionPaths, cancellationToken);
-
+        resolver.LoadInventory(collectionPaths, cancellationToken);
+        cancellationToken.ThrowIfCancellationRequested();
         if ((scope & DataQualityCrossSystemScope.Stratigraphy) != 0)
             resolver.IndexSites(collectionPaths.SitesFolder, cancellationToken);
 
@@ -83,49 +65,23 @@ public sealed class DataQualityCrossSystemResolver
     public void Enrich(DataQualityRecordContext context)
     {
         ArgumentNullException.ThrowIfNull(context);
-        if ((_scope & DataQualityCrossSystemScope.Locations) != 0)
-        {
-            context.SetValue("Location.CurrentReferenceStatus", LocationStatus(context.GetValue("Location.CurrentLocationId")));
-            context.SetValue("Location.HomeReferenceStatus", LocationStatus(context.GetValue("Location.HomeLocationId")));
-        }
-        if ((_scope & DataQualityCrossSystemScope.Loans) != 0)
-            EnrichLoan(context);
+        EnrichLocationsAndLoans(context);
         if ((_scope & DataQualityCrossSystemScope.Structure) != 0)
             EnrichStructure(context);
-        if ((_scope & DataQualityCrossSystemScope.Inventory) != 0)
-            EnrichInventory(context);
+        EnrichInventory(context);
         if ((_scope & DataQualityCrossSystemScope.Stratigraphy) != 0)
             EnrichStratigraphy(context);
     }
 
-    private void LoadInventory(CollectionPaths paths, CancellationToken cancellationToken)
-    {
-        var store = new Inventory.InventorySessionStore(paths);
-        foreach (InventorySessionIndexEntry entry in store.LoadIndex().Sessions)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            InventorySession? session = store.Load(entry.SessionId);
-            if (session is null)
-                continue;
-            foreach (InventorySessionItem item in session.Items)
-            {
-                _inventory.TryGetValue(item.SpecimenId, out var known);
-                DateTimeOffset? verified = known.LastVerified;
-                if (item.VerifiedAt.HasValue && (!verified.HasValue || item.VerifiedAt.Value > verified.Value))
-                    verified = item.VerifiedAt;
-                _inventory[item.SpecimenId] = (known.OpenException || (item.HasException && !item.IsExceptionResolved), verified);
-            }
-        }
-    }
+    // Locations and loans (DataQualityCrossSystemResolver.Locations.cs) and inventory
+    // (DataQualityCrossSystemResolver.Inventory.cs) each load and fill their own fields.
+    partial void LoadLocationsAndLoans(CollectionPaths paths, CancellationToken cancellationToken);
 
-    private void EnrichInventory(DataQualityRecordContext context)
-    {
-        bool listed = context.UniqueId is { } id && _inventory.ContainsKey(id);
-        var entry = listed ? _inventory[context.UniqueId!.Value] : default;
-        context.SetValue("Inventory.HasHistory", listed ? "Yes" : "No");
-        context.SetValue("Inventory.HasOpenException", entry.OpenException ? "Yes" : "No");
-        context.SetValue("Inventory.LastVerifiedAt", entry.LastVerified?.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
-    }
+    partial void EnrichLocationsAndLoans(DataQualityRecordContext context);
+
+    partial void LoadInventory(CollectionPaths paths, CancellationToken cancellationToken);
+
+    partial void EnrichInventory(DataQualityRecordContext context);
 
     private void IndexSites(string sitesFolder, CancellationToken cancellationToken)
     {
@@ -230,43 +186,6 @@ public sealed class DataQualityCrossSystemResolver
         => sectionValue.Length == 0 || string.IsNullOrWhiteSpace(specimenValue)
             ? string.Empty
             : string.Equals(sectionValue, specimenValue.Trim(), StringComparison.CurrentCultureIgnoreCase) ? "Yes" : "No";
-
-    /// <summary>An empty ID gives an empty status, so rules about unassigned records do not apply.</summary>
-    private string LocationStatus(string idText)
-    {
-        if (string.IsNullOrWhiteSpace(idText))
-            return string.Empty;
-        if (!Guid.TryParse(idText, out Guid id) || !_locations.TryGetValue(id, out CollectionLocation? location))
-            return "Missing";
-        return location.Active ? "Valid" : "Inactive";
-    }
-
-    private void EnrichLoan(DataQualityRecordContext context)
-    {
-        string loanText = context.GetValue("Location.ActiveLoanId");
-        if (string.IsNullOrWhiteSpace(loanText))
-            return;
-        if (!Guid.TryParse(loanText, out Guid loanId) || !_loans.TryGetValue(loanId, out CollectionLoan? loan))
-        {
-            context.SetValue("Loan.Exists", "No");
-            return;
-        }
-
-        context.SetValue("Loan.Exists", "Yes");
-        context.SetValue("Loan.Status", loan.Status);
-        context.SetValue("Loan.ContainsSpecimen", context.UniqueId is { } id && loan.SpecimenIds.Contains(id) ? "Yes" : "No");
-        context.SetValue("Loan.Destination", loan.DestinationLocationId.HasValue
-            ? (_locations.TryGetValue(loan.DestinationLocationId.Value, out CollectionLocation? destination) ? destination.Name : loan.DestinationPathSnapshot)
-            : loan.DestinationPathSnapshot);
-        context.SetValue("Loan.DestinationMatchesCurrentLocation",
-            loan.DestinationLocationId.HasValue && Guid.TryParse(context.GetValue("Location.CurrentLocationId"), out Guid current)
-                ? (current == loan.DestinationLocationId.Value ? "Yes" : "No")
-                : string.Empty);
-        context.SetValue("Loan.ResponsiblePerson", loan.ResponsiblePerson);
-        context.SetValue("Loan.SentDate", loan.SentDate?.ToString("yyyy-MM-dd"));
-        context.SetValue("Loan.ExpectedReturnDate", loan.ExpectedReturnDate?.ToString("yyyy-MM-dd"));
-        context.SetValue("Loan.ReturnedDate", loan.ReturnedDate?.ToString("yyyy-MM-dd"));
-    }
 
     private void EnrichStructure(DataQualityRecordContext context)
     {
