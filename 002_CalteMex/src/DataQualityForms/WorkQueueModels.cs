@@ -66,7 +66,7 @@ internal static class WorkItemStatuses
     public static readonly IReadOnlyList<string> All = new[] { "Planned", "In Progress", "On Hold", "Completed" };
 }
 
-/// <summary>Reads and writes the work queue file in the collection's data folder.</summary>
+/// <summary>Reads and writes the work queue file in the collection's data folder (shared storage).</summary>
 internal sealed class WorkQueueStore
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
@@ -81,10 +81,10 @@ internal sealed class WorkQueueStore
 
     public WorkQueueData Load()
     {
-        if (!File.Exists(FilePath))
+        if (!CalteMex.Storage.SharedJsonFileStore.TryReadText(FilePath, out string? json) || string.IsNullOrWhiteSpace(json))
             return new WorkQueueData();
 
-        WorkQueueData data = JsonSerializer.Deserialize<WorkQueueData>(File.ReadAllText(FilePath), JsonOptions) ?? new WorkQueueData();
+        WorkQueueData data = JsonSerializer.Deserialize<WorkQueueData>(json!, JsonOptions) ?? new WorkQueueData();
         data.Items ??= [];
         data.Items.RemoveAll(item => item is null);
         return data;
@@ -93,7 +93,6 @@ internal sealed class WorkQueueStore
     public void Save(WorkQueueData data)
     {
         ArgumentNullException.ThrowIfNull(data);
-        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(data, JsonOptions));
+        CalteMex.Storage.SharedJsonFileStore.WriteJsonText(FilePath, JsonSerializer.Serialize(data, JsonOptions));
     }
 }
