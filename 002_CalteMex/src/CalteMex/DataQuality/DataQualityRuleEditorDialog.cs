@@ -317,7 +317,7 @@ namespace CalteMex.DataQuality
         /// <summary>
         /// This keeps a row consistent. The operator must be allowed for the field's type, or it
         /// falls back to Equals. An unknown field id leaves the operator as it is. Example:
-        /// choosing IsBlank clears and locks Value, Value2 and Compare to.
+        /// choosing IsEmpty clears and locks Value, Value2 and Compare to.
         /// </summary>
         private void RefreshConditionRow(DataGridView grid, int row)
         {
