@@ -86,6 +86,29 @@ internal static class FrameworkShims
         public static double Asinh(double x) => Math.Log(x + Math.Sqrt(x * x + 1.0));
     }
 
+    extension(System.Net.Sockets.TcpListener listener)
+    {
+        /// <summary>
+        /// Accepts a connection until the token is cancelled. .NET Framework's accept takes no token,
+        /// so cancelling stops the listener, which ends the pending accept.
+        /// </summary>
+        public async ValueTask<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            using (cancellationToken.Register(listener.Stop))
+            {
+                try
+                {
+                    return await listener.AcceptTcpClientAsync().ConfigureAwait(false);
+                }
+                catch (Exception ex) when (cancellationToken.IsCancellationRequested && ex is not OperationCanceledException)
+                {
+                    throw new OperationCanceledException(cancellationToken);
+                }
+            }
+        }
+    }
+
     extension(System.Security.Cryptography.RSA rsa)
     {
         /// <summary>
@@ -123,6 +146,26 @@ internal static class FrameworkShims
         }
     }
 
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>
+        /// .NET's folder the dialog opens in. .NET Framework's dialog opens at its SelectedPath,
+        /// so the value is kept there.
+        /// </summary>
+        public string InitialDirectory
+        {
+            get => dialog.SelectedPath;
+            set => dialog.SelectedPath = value;
+        }
+    }
+
+    extension(System.Drawing.Graphics graphics)
+    {
+        /// <summary>.NET's FillPie overload for a RectangleF, which .NET Framework lacks.</summary>
+        public void FillPie(System.Drawing.Brush brush, System.Drawing.RectangleF rect, float startAngle, float sweepAngle)
+            => graphics.FillPie(brush, rect.X, rect.Y, rect.Width, rect.Height, startAngle, sweepAngle);
+    }
+
     private static int ReadDer(byte[] der, ref int position, byte expectedTag)
     {
         if (position >= der.Length || der[position++] != expectedTag)
@@ -149,5 +192,40 @@ internal static class FrameworkShims
         byte[] value = new byte[length];
         Array.Copy(der, start, value, 0, length);
         return value;
+    }
+
+    extension(Control control)
+    {
+        /// <summary>
+        /// .NET's Windows Forms takes an Action here, so an anonymous method binds; .NET Framework's
+        /// takes only a Delegate.
+        /// </summary>
+        public IAsyncResult BeginInvoke(Action method) => control.BeginInvoke((Delegate)method);
+    }
+
+    extension(Task task)
+    {
+        /// <summary>True when the task ran to completion (not faulted, not cancelled).</summary>
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    extension(Application)
+    {
+        /// <summary>
+        /// .NET Framework takes the DPI mode from the application manifest, not at run time, so this
+        /// applies nothing and answers false, as .NET does when the mode cannot be set.
+        /// </summary>
+        public static bool SetHighDpiMode(System.Windows.Forms.HighDpiMode highDpiMode) => false;
+    }
+}
+
+namespace System.Windows.Forms
+{
+    /// <summary>The DPI modes of .NET's Windows Forms, for Application.SetHighDpiMode above.</summary>
+    internal enum HighDpiMode
+    {
+        DpiUnaware,
+        SystemAware,
+        PerMonitor,
+        PerMonitorV2,
+        DpiUnawareGdiScaled
     }
 }

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
-using CalteMex.Assets;
 using CalteMex.Collections;
 using CalteMex.Privacy;
 
@@ -49,7 +48,7 @@ namespace CalteMex.UI
             string runtimeSafeJson = PortableFilePathService.NormalizeJsonPathsForStorage(
                 root.ToJsonString(WriteOptions),
                 jsonFilePath,
-                makePortable: true);
+                true);
 
             File.WriteAllText(jsonFilePath, runtimeSafeJson);
             return id;
@@ -192,7 +191,7 @@ namespace CalteMex.UI
             string runtimeSafeJson = PortableFilePathService.NormalizeJsonPathsForStorage(
                 selected.ToJsonString(WriteOptions),
                 outFile,
-                makePortable: true);
+                true);
 
             File.WriteAllText(outFile, runtimeSafeJson);
             return outFile;
