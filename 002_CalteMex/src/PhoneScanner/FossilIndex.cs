@@ -46,7 +46,7 @@ namespace PhoneScanner
             {
                 try
                 {
-                    string json = SharedJsonFileStore.ReadText(filePath, logTransientRetries: true);
+                    string json = SharedJsonFileStore.ReadText(filePath);
 
                     // Trailing commas and comments are accepted, so hand-edited files still parse.
                     JsonDocumentOptions options = new JsonDocumentOptions

@@ -1150,13 +1150,11 @@ public sealed class InventorySessionForm : Form
             if (selectedId.HasValue)
                 SelectSpecimen(selectedId.Value);
         }
-        catch (Storage.SharedFileLockedException)
-        {
-            // The owner is saving. The next 30-second check will load the completed shared file.
-        }
         catch (Storage.SharedStorageUnavailableException)
         {
-            // Do not disrupt an active scan or verification dialog for a transient share error.
+            // The owner is saving (the file is locked) or the share is briefly unreachable. Do not
+            // disrupt an active scan or verification dialog; the next 30-second check will load
+            // the completed shared file.
         }
         catch (Exception ex)
         {

@@ -27,7 +27,7 @@ public sealed class InventorySessionStore
     {
         EnsureStorage();
 
-        if (!SharedJsonFileStore.TryReadText(_paths.InventoryIndexFile, out string data, requireCurrentVersion: true) ||
+        if (!SharedJsonFileStore.TryReadText(_paths.InventoryIndexFile, out string data, trackVersion: true) ||
             string.IsNullOrWhiteSpace(data))
         {
             return new InventorySessionIndex();
@@ -82,7 +82,7 @@ public sealed class InventorySessionStore
 
         EnsureStorage();
         string file = GetSessionFile(sessionId);
-        if (!SharedJsonFileStore.TryReadText(file, out string data, requireCurrentVersion: true) || string.IsNullOrWhiteSpace(data))
+        if (!SharedJsonFileStore.TryReadText(file, out string data, trackVersion: true) || string.IsNullOrWhiteSpace(data))
         {
             return null;
         }

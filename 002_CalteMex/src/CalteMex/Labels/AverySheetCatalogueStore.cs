@@ -104,10 +104,10 @@ public static class AverySheetCatalogueStore
             // definition while creating missing files.
             try
             {
-                // overwriteExisting is false, so another computer that created the file first
-                // makes this write fail. That IOException is ignored only when the file now
-                // exists; any other IOException is rethrown.
-                SharedJsonFileStore.WriteJsonText(path, json, overwriteExisting: false, backup: false);
+                // Another computer may create the same default at the same moment; both write the
+                // same built-in content. An IOException is ignored only when the file now exists;
+                // any other IOException is rethrown.
+                SharedJsonFileStore.WriteJsonText(path, json, backupExisting: false);
             }
             catch (IOException)
             {
@@ -139,7 +139,7 @@ public static class AverySheetCatalogueStore
             : Path.GetFullPath(definition.SourcePath);
         string json = JsonSerializer.Serialize(saved, JsonOptions);
         // A backup is requested only when an existing file is being replaced.
-        SharedJsonFileStore.WriteJsonText(path, json, overwriteExisting: File.Exists(path), backup: File.Exists(path));
+        SharedJsonFileStore.WriteJsonText(path, json, backupExisting: File.Exists(path));
         return path;
     }
 

@@ -40,7 +40,7 @@ public sealed class CollectionReorganizationStore
         }
 
         // A missing, unreadable or blank ledger gives an empty catalog rather than an error.
-        if (!SharedJsonFileStore.TryReadText(_path, out string json, keepBackup: true) || string.IsNullOrWhiteSpace(json))
+        if (!SharedJsonFileStore.TryReadText(_path, out string json, trackVersion: true) || string.IsNullOrWhiteSpace(json))
         {
             return new CollectionReorganizationCatalog();
         }
@@ -91,7 +91,7 @@ public sealed class CollectionReorganizationStore
             Directory.CreateDirectory(folder);
         }
 
-        SharedJsonFileStore.WriteJsonText(_path, JsonSerializer.Serialize(catalog, JsonOptions), keepBackup: true);
+        SharedJsonFileStore.WriteJsonText(_path, JsonSerializer.Serialize(catalog, JsonOptions), backupExisting: true);
     }
 
     public string CreateNextOperationCode(DateTimeOffset when)

@@ -116,7 +116,7 @@ public sealed class ContainerRelocationService
         {
             foreach (SpecimenPatch patch in patches)
             {
-                SharedJsonFileStore.WriteJsonText(patch.Path, patch.Json, keepBackup: false);
+                SharedJsonFileStore.WriteJsonText(patch.Path, patch.Json, backupExisting: false);
             }
         }
         catch (Exception ex)
