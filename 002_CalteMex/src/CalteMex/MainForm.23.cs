@@ -725,40 +725,10 @@ namespace CalteMex
             });
         }
 
-        /// <summary>
-        /// Shows an agreement text. With acceptance required the buttons are Accept (OK) and
-        /// Decline (Cancel); otherwise a single Close.
-        /// </summary>
+        /// <summary>Shows an agreement text; with acceptance required OK means accepted.</summary>
         private DialogResult ShowAgreementDialog(string text, bool requireAcceptance)
         {
-            using var dialog = new Form
-            {
-                Text = "CalteMex — Licence Agreement",
-                StartPosition = FormStartPosition.CenterParent,
-                FormBorderStyle = FormBorderStyle.Sizable,
-                MinimizeBox = false,
-                ShowInTaskbar = false,
-                ClientSize = new Size(640, 480)
-            };
-            var textBox = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = text };
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
-            if (requireAcceptance)
-            {
-                var decline = new Button { Text = "Decline", AutoSize = true, DialogResult = DialogResult.Cancel };
-                var accept = new Button { Text = "Accept", AutoSize = true, DialogResult = DialogResult.OK };
-                buttons.Controls.Add(decline);
-                buttons.Controls.Add(accept);
-                dialog.CancelButton = decline;
-            }
-            else
-            {
-                var close = new Button { Text = "Close", AutoSize = true, DialogResult = DialogResult.OK };
-                buttons.Controls.Add(close);
-                dialog.AcceptButton = close;
-                dialog.CancelButton = close;
-            }
-            dialog.Controls.Add(textBox);
-            dialog.Controls.Add(buttons);
+            using var dialog = new global::App.Dialogs.LicenseAcceptanceForm(text, requireAcceptance);
             return dialog.ShowDialog(this);
         }
 

@@ -720,7 +720,14 @@ namespace App.Dialogs
 
         private void UpdateLayeredBitmap(Bitmap bitmap)
         {
-            var screenDC = GetDC(IntPtr.Zero);
+            IntPtr screenDC;
+            try { screenDC = GetDC(IntPtr.Zero); }
+            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
+            {
+                // Without user32 (Mono) there are no layered windows: the frame is drawn on the form.
+                DrawFrameWithoutLayering(bitmap);
+                return;
+            }
             var memoryDC = CreateCompatibleDC(screenDC);
             var hBitmap = IntPtr.Zero;
             var oldBitmap = IntPtr.Zero;
@@ -761,6 +768,14 @@ namespace App.Dialogs
                 if (screenDC != IntPtr.Zero)
                     ReleaseDC(IntPtr.Zero, screenDC);
             }
+        }
+
+        private void DrawFrameWithoutLayering(Bitmap bitmap)
+        {
+            var workArea = Screen.FromPoint(Cursor.Position).WorkingArea;
+            Location = new Point(workArea.Left + ((workArea.Width - SplashWidth) / 2), workArea.Top + ((workArea.Height - SplashHeight) / 2));
+            using var graphics = CreateGraphics();
+            graphics.DrawImage(bitmap, 0, 0);
         }
 
         protected override void Dispose(bool disposing)
