@@ -48,6 +48,8 @@ public sealed class SpecimenPdfService
 
         options ??= new SpecimenPdfOptions();
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
+        // PDFsharp draws only with fonts a resolver hands it; this one finds them on the machine.
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new SpecimenPdfFontResolver();
 
         var phase = "preparing specimen data";
 
@@ -313,6 +315,16 @@ public sealed class SpecimenPdfService
         "WasLoadedFromLegacySingleImage",
         "DefaultImageMigrationApplied"
     };
+
+    /// <summary>
+    /// Identity comparison for the visited set (.NET Framework has no ReferenceEqualityComparer).
+    /// </summary>
+    private sealed class ReferenceEqualityComparer : IEqualityComparer<object>
+    {
+        public static readonly ReferenceEqualityComparer Instance = new();
+        public new bool Equals(object? x, object? y) => ReferenceEquals(x, y);
+        public int GetHashCode(object obj) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
+    }
 
     private static List<(string Label, string Value)> DescribeSection(object? value, int maxDepth)
     {
@@ -667,7 +679,7 @@ public sealed class SpecimenPdfService
             if (identity is { } specimenId && specimenId != Guid.Empty)
             {
                 var scanCode = LocationScanCodeService.ForSpecimen(specimenId);
-                using var scanBitmap = LabelImageFactory.CreateQrCode(scanCode, 6);
+                using var scanBitmap = LabelImageFactory.CreateQrBitmap(scanCode, 6);
                 using var pngStream = new MemoryStream();
                 scanBitmap.Save(pngStream, ImageFormat.Png);
                 // The stream is rewound so XImage reads the PNG from its first byte.
