@@ -207,6 +207,8 @@ internal static class FrameworkShims
     {
         /// <summary>True when the task ran to completion (not faulted, not cancelled).</summary>
         public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    }
+
     extension(Application)
     {
         /// <summary>

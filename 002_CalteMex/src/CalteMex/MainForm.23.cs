@@ -725,10 +725,33 @@ namespace CalteMex
             });
         }
 
-        /// <summary>Shows an agreement text; with acceptance required OK means accepted.</summary>
+        /// <summary>
+        /// Shows an agreement text. Acceptance goes through the licence acceptance window (OK means
+        /// accepted); otherwise the text is shown with a single Close.
+        /// </summary>
         private DialogResult ShowAgreementDialog(string text, bool requireAcceptance)
         {
-            using var dialog = new global::App.Dialogs.LicenseAcceptanceForm(text, requireAcceptance);
+            if (requireAcceptance)
+            {
+                using var acceptance = new global::App.Dialogs.LicenseAcceptanceForm(text);
+                return acceptance.ShowDialog(this);
+            }
+
+            using var dialog = new Form
+            {
+                Text = "CalteMex — Licence Agreement",
+                StartPosition = FormStartPosition.CenterParent,
+                MinimizeBox = false,
+                ShowInTaskbar = false,
+                ClientSize = new Size(640, 480)
+            };
+            var close = new Button { Text = "Close", AutoSize = true, DialogResult = DialogResult.OK };
+            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
+            buttons.Controls.Add(close);
+            dialog.Controls.Add(new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = text });
+            dialog.Controls.Add(buttons);
+            dialog.AcceptButton = close;
+            dialog.CancelButton = close;
             return dialog.ShowDialog(this);
         }
 
