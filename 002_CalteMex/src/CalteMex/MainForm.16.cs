@@ -73,6 +73,9 @@ namespace CalteMex
             public string DisplayLine1 { get; set; } = "";
             public string DisplayLine2 { get; set; } = "";
             public DateTime LastWriteTimeUtc { get; set; } = DateTime.MinValue;
+
+            /// <summary>The text the index filter searches: the three columns shown.</summary>
+            public string SearchBlob => DisplayLine1 + " " + DisplayLine2 + " " + FileName;
         }
 
         private void AddSortMenuItem(string text, SortMode mode)

@@ -853,7 +853,7 @@ namespace CalteMex
         /// <summary>Scans a specimen code with the PC camera and opens the specimen.</summary>
         private void SearchSpecimenByCamera()
         {
-            using var scanner = new SpecimenScanDialog(
+            using var scanner = new CalteMex.Inventory.SpecimenScanDialog(
                 "Find Specimen by QR / Barcode Camera",
                 "Point the laptop/PC camera at a CalteMex specimen QR code or barcode.");
             if (scanner.ShowDialog(this) != DialogResult.OK || scanner.ScannedSpecimenId is not Guid specimenId)
