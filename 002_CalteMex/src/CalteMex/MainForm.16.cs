@@ -158,7 +158,7 @@ namespace CalteMex
 
         private async void OnBzMenuClickedAsync(object? sender, EventArgs e)
         {
-            await RunInBackgroundAsync();
+            await SendSelectedToFossilsMobileAsync();
         }
 
         private void OnBoMenuClicked(object? sender, EventArgs e) => PrintQrStickers();

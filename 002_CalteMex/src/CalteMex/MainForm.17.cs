@@ -580,7 +580,7 @@ namespace CalteMex
             /// </summary>
             internal async void LoadDataAsync(object sender, EventArgs e)
             {
-                await Owner.RunInBackgroundAsync();
+                await Owner.SendSelectedToFossilsMobileAsync();
             }
 
             internal void ShowBpPanel(object sender, EventArgs e)
