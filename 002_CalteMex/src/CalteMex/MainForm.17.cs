@@ -352,7 +352,7 @@ namespace CalteMex
 
             public string targetPath;
 
-            public NavigationItem item;
+            public WorkItem item;
 
             internal void ActivateTargetForm()
             {

@@ -327,12 +327,31 @@ namespace CalteMex
                 OpenInventory = handlers.ToggleDashboardView,
                 OpenLocations = OpenCollectionLocations,
                 OpenAnalytics = handlers.ShowCollectionAnalytics,
-                OpenCollectionExplorer = OpenCollectionExplorer
+                OpenCollectionExplorer = OpenCollectionExplorer,
+                OpenWorkItem = OpenWorkItemRecord
             };
             handlers.dashboard = new WorkDashboardForm(paths, profile, actions, IsActiveCollectionReadOnly || !CalteMexLicenseSession.Current.CanModify);
             _profileWorkDashboard = handlers.dashboard;
             handlers.dashboard.FormClosed += handlers.ClearProfileDashboardOnClose;
             handlers.dashboard.Show(this);
+        }
+
+        /// <summary>
+        /// Opens the record of a work item and, once its window is shown, moves to the item's
+        /// panel (TargetPathActivator).
+        /// </summary>
+        private void OpenWorkItemRecord(WorkItem item)
+        {
+            string? path = item?.SourceRecordPath;
+            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
+            {
+                MessageBox.Show(this, "The record of this work item could not be found.", "Profile Work Dashboard", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+
+            LoadFileIfExists(path);
+            var activator = new TargetPathActivator { Owner = this, targetPath = Path.GetFullPath(path), item = item };
+            BeginInvoke(new Action(activator.ActivateTargetForm));
         }
 
         private sealed class CollectionExplorerHandler

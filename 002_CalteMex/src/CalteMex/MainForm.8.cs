@@ -182,7 +182,7 @@ namespace CalteMex
                 readinessDialog.ShowDialog(this);
             }
 
-            int ready = results.Count(r => r.CanExport);
+            int ready = results.Count(r => r.IsReady);
             // Every result that cannot be exported counts as blocked. For example, 10 results with
             // 7 ready give 3 blocked.
             int blocked = results.Count - ready;
@@ -358,7 +358,7 @@ namespace CalteMex
                 readinessDialog.ShowDialog(this);
             }
 
-            int ready = results.Count(r => r.CanExport);
+            int ready = results.Count(r => r.IsReady);
             int blocked = results.Count - ready;
             int warnings = results.Where(r => r.WarningCount > 0).Sum(r => r.WarningCount);
 
@@ -395,7 +395,7 @@ namespace CalteMex
 
             // Choosing no licence is allowed but needs its own confirmation, asked after the
             // readiness prompt and before a file location is chosen.
-            if (options.License == CalteMex.DarwinCore.DarwinCoreDatasetLicense.None)
+            if (options.License == CalteMex.DarwinCore.DarwinCoreArchiveLicense.None)
             {
                 // A no-licence publication is acceptable for internal work, but risky for public data.
                 var noLicense = MessageBox.Show(this,

@@ -111,7 +111,7 @@ private void PublishInstitutionalDarwinCore()
         $"Evaluating {sourcePaths.Count:N0} specimen(s) for institutional Darwin Core publishing...");
 
     // Readiness covers every source path, and the full result list, blocked records included, goes
-    // to the exporter. The exporter writes only CanExport records and reports the rest as blocked.
+    // to the exporter. The exporter writes only ready (IsReady) records and reports the rest as blocked.
     List<DarwinCoreReadinessResult> readinessResults =
         EvaluateReadiness(sourcePaths);
 
@@ -123,13 +123,13 @@ private void PublishInstitutionalDarwinCore()
         }
     }
 
-    int ready = readinessResults.Count(result => result.CanExport);
+    int ready = readinessResults.Count(result => result.IsReady);
     int blocked = readinessResults.Count - ready;
     // Warnings are summed only over publishable records, because blocked records are skipped
     // anyway. For example, with 10 results, 7 ready and 3 blocked, only the warnings of the 7
     // appear in the confirmation.
     int warnings = readinessResults
-        .Where(result => result.CanExport)
+        .Where(result => result.IsReady)
         .Sum(result => result.WarningCount);
 
     if (ready == 0)
@@ -174,7 +174,7 @@ private void PublishInstitutionalDarwinCore()
 
     // With no licence, No is the default button, so pressing Enter cancels rather than producing
     // an unlicensed package.
-    if (options.License == DarwinCoreDatasetLicense.None)
+    if (options.License == DarwinCoreArchiveLicense.None)
     {
         DialogResult licenseConfirmation = MessageBox.Show(
             this,
