@@ -282,7 +282,16 @@ namespace WinFormsMdiPrototype
                 ? new HashSet<string>(prefs.EnabledSectionKeys, StringComparer.OrdinalIgnoreCase)
                 : SectionCatalog.DefaultSetOrBeginner(prefs.Profile);
 
-            Type[] types = typeof(ScientificClassificationViewForm).Assembly.GetTypes();
+            Type[] types;
+            try
+            {
+                types = typeof(ScientificClassificationViewForm).Assembly.GetTypes();
+            }
+            catch (System.Reflection.ReflectionTypeLoadException ex)
+            {
+                // Types that cannot load (a missing optional dependency) are skipped.
+                types = ex.Types.Where(type => type != null).ToArray()!;
+            }
             int sectionWidth = 500;
             int sectionHeight = Math.Max(220, _settings.hiddenSettings.SectionHeight);
 
