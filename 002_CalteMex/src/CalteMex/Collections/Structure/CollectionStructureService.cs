@@ -80,7 +80,7 @@ namespace CalteMex.Collections.Structure
             }
 
             var json = _siteService.CreateEmptySiteRecordJson(site);
-            JsonStore.SaveRawJson(filePath, json, toolName: "Collection Structure Manager site creation");
+            JsonStore.SaveRawJson(filePath, json, reason: "Collection Structure Manager site creation");
             return filePath;
         }
 
@@ -101,7 +101,7 @@ namespace CalteMex.Collections.Structure
 
             var sourceJson = File.ReadAllText(sourcePath);
             var preparedJson = _siteService.PrepareClonedSiteJson(sourceJson, targetSite);
-            JsonStore.SaveRawJson(targetPath, preparedJson, toolName: "Collection Structure Manager site clone");
+            JsonStore.SaveRawJson(targetPath, preparedJson, reason: "Collection Structure Manager site clone");
             return targetPath;
         }
 
@@ -154,7 +154,7 @@ namespace CalteMex.Collections.Structure
                 JsonStore.SaveRawJson(
                     destinationPath,
                     root.ToJsonString(IndentedJson),
-                    toolName: "Collection Structure Manager site rename");
+                    reason: "Collection Structure Manager site rename");
                 return destinationPath;
             }
             catch
@@ -191,7 +191,7 @@ namespace CalteMex.Collections.Structure
             JsonStore.SaveRawJson(
                 sitePath,
                 root.ToJsonString(IndentedJson),
-                toolName: "Collection Structure Manager profile reassignment");
+                reason: "Collection Structure Manager profile reassignment");
         }
 
         public void UpdateSitePbdbSetup(
@@ -230,7 +230,7 @@ namespace CalteMex.Collections.Structure
             JsonStore.SaveRawJson(
                 sitePath,
                 root.ToJsonString(IndentedJson),
-                toolName: "Collection Structure Manager PBDB setup update");
+                reason: "Collection Structure Manager PBDB setup update");
         }
 
         public string CreateProfile(CollectionPaths paths, CollectionProfileKind kind, string requestedName)
@@ -396,7 +396,7 @@ namespace CalteMex.Collections.Structure
                 {
                     try
                     {
-                        JsonStore.SaveRawJson(original.Key, original.Value, toolName: "Collection Structure Manager rename rollback");
+                        JsonStore.SaveRawJson(original.Key, original.Value, reason: "Collection Structure Manager rename rollback");
                     }
                     catch
                     {
@@ -724,7 +724,7 @@ namespace CalteMex.Collections.Structure
             load.Catalog.Profile.Name = name;
             load.Catalog.Profile.ModifiedAtUtc = DateTimeOffset.UtcNow;
             load.Catalog.Normalize(name);
-            store.Save(path, load.Catalog, makeBackup: false);
+            store.Save(path, load.Catalog, createBackup: false);
         }
 
         /// <summary>
