@@ -106,6 +106,7 @@ public sealed class CollectionModificationExecutionService
                         if (!SamePath(modification.OriginalFilePath, target))
                         {
                             File.Delete(modification.OriginalFilePath);
+                            SharedJsonFileStore.ForgetTrackedVersion(modification.OriginalFilePath);
                             if (!original.ContainsKey(Path.GetFullPath(target)))
                                 created.Add(target);
                         }
@@ -255,6 +256,7 @@ public sealed class CollectionModificationExecutionService
             {
                 if (File.Exists(file))
                     File.Delete(file);
+                SharedJsonFileStore.ForgetTrackedVersion(file);
             }
             catch
             {
@@ -276,6 +278,9 @@ public sealed class CollectionModificationExecutionService
                 }
 
                 Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+                // The file was deleted or rewritten by this modification itself, so the version
+                // read before it no longer stands in the way of putting the captured text back.
+                SharedJsonFileStore.ForgetTrackedVersion(file);
                 JsonStore.SaveRawJson(file, content, "Modify Collection rollback");
             }
             catch
