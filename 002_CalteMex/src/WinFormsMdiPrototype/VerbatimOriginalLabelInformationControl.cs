@@ -358,5 +358,5 @@ public sealed class VerbatimOriginalLabelInformationControl : SectionEditorContr
    private static string? Normalize(string? value) => string.IsNullOrWhiteSpace(value) ? null : value!.Trim();
 
    private void OnClearButtonClick(object? sender, EventArgs e) =>
-      FeatureUiManager.Execute(this, CalteMexFeature.VerbatimOriginalLabelInformation, ClearSection, entitlementOperation: EntitlementOperation.Delete);
+      FeatureUiManager.Execute(this, CalteMexFeature.VerbatimOriginalLabelInformation, ClearSection, operation: EntitlementOperation.Delete);
 }
