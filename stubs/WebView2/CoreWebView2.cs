@@ -83,6 +83,11 @@ public sealed class CoreWebView2
         });
     }
 
+    /// <summary>No page is loaded, so no script receives the message.</summary>
+    public void PostWebMessageAsString(string webMessageAsString)
+    {
+    }
+
     public Task<string> ExecuteScriptAsync(string javaScript)
     {
         return Task.FromResult("null");

@@ -12,7 +12,6 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using CalteMex.Entities;
-using CalteMex.Services;
 using WinFormsMdiPrototype;
 
 namespace CalteMex.Controls

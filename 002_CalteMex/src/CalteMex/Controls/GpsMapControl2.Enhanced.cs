@@ -726,15 +726,15 @@ namespace CalteMex.Controls
                 HookHoverHandlers(child);
             }
 
-            MouseEnter += OnActivateInteractiveMap;
-            MouseLeave += OnRefreshTimerTick;
+            MouseEnter += OnHoverEntered;
+            MouseLeave += OnHoverExited;
             _hoverCheckTimer.Tick += OnHoverCheckTick;
         }
 
         private void HookHoverHandlers(Control control)
         {
-            control.MouseEnter += OnHoverExited;
-            control.MouseLeave += OnMapRefreshRequested;
+            control.MouseEnter += OnHoverEntered;
+            control.MouseLeave += OnHoverExited;
 
             foreach (Control child in control.Controls)
             {

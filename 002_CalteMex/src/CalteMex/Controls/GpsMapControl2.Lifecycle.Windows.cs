@@ -12,7 +12,7 @@ using CalteMex.UI;
 
 namespace CalteMex.Controls
 {
-    public partial class GpsMapControl2 : WinFormsMdiPrototype.SectionEditorControlBase<CalteMex.Entities.MuseumSpecimenRecord, CalteMex.Entities.GpsCoordinates>, WinFormsMdiPrototype.ISaveRequestingEditor<CalteMex.Entities.MuseumSpecimenRecord>, WinFormsMdiPrototype.IJsonSectionEditor<CalteMex.Entities.MuseumSpecimenRecord>
+    public partial class GpsMapControl2 : WinFormsMdiPrototype.SectionEditorControlBase<CalteMex.Entities.MuseumSpecimenRecord, CalteMex.Entities.GpsCoordinates>, ISaveRequestingEditor<CalteMex.Entities.MuseumSpecimenRecord>, IJsonSectionEditor<CalteMex.Entities.MuseumSpecimenRecord>
     {
         // 1. Define the class at the class level
         private class GenerationContext
@@ -57,7 +57,7 @@ namespace CalteMex.Controls
                         if (!string.IsNullOrWhiteSpace(thumbPath))
                         {
                             ctx.gps.ThumbnailFile = thumbPath;
-                            QueueAutoSave(showStatus: false);
+                            QueueAutoSave(false);
                             PublishGpsMapThumbnailChanged(ctx.sourceMapPath);
                             ShowNoMapSelectedMessage();
                             lbl_Status.Text = "Google Map thumbnail generated in the background.";
@@ -140,7 +140,7 @@ namespace CalteMex.Controls
 
                         ctx.gps.ThumbnailFile = thumbPath;
 
-                        QueueAutoSave(showStatus: false);
+                        QueueAutoSave(false);
                         ShowNoMapSelectedMessage();
 
                         // Display the high-res image we used for rendering, not the compact copy.

@@ -1,4 +1,3 @@
-using CalteMex.ControlManagement;
 using CalteMex.Entities;
 using CalteMex.UI;
 using Microsoft.Web.WebView2.WinForms;
@@ -101,7 +100,7 @@ namespace CalteMex.Controls
             btn_Layer.FlatStyle = FlatStyle.System;
             btn_Layer.Visible = false;
             btn_Layer.TabStop = false;
-            btn_Layer.Click += OnSaveRequestedAsync2;
+            btn_Layer.Click += OnLayerSwitchAsync;
 
             btn_OpenBrowser.Text = _runtimeSettings.BrowserButtonText;
             btn_OpenBrowser.FlatStyle = FlatStyle.System;
@@ -113,7 +112,7 @@ namespace CalteMex.Controls
             btn_EditCoordinates.FlatStyle = FlatStyle.System;
             btn_EditCoordinates.Visible = true;
             btn_EditCoordinates.TabStop = false;
-            btn_EditCoordinates.Click += OnMapRefreshClickedAsync;
+            btn_EditCoordinates.Click += OnEditCoordinatesClickAsync;
 
             val_MapImage = new TextBox { Visible = false, TabStop = false };
 
@@ -191,7 +190,7 @@ namespace CalteMex.Controls
             lbl_TitleOverlay.Visible = true;
 
             _btnEnhancedFullscreen = UI.UserControlHeaderButtonStyleManager.CreateFullScreenButton("btnGpsMapFullscreen", "Full-screen Google Map");
-            _btnEnhancedFullscreen.Click += OnSaveRequestedAsync;
+            _btnEnhancedFullscreen.Click += OnFullscreenClickAsync;
             _enhancedMapToolTip.SetToolTip(_btnEnhancedFullscreen, UI.ToolTipTextFormatter.Wrap("Enter or leave full-screen Google Map mode.", 72));
 
             _btnEnhancedPrint = new Button
@@ -204,7 +203,7 @@ namespace CalteMex.Controls
                 TabStop = false,
                 Visible = false
             };
-            _btnEnhancedPrint.Click += OnLayerSwitchAsync;
+            _btnEnhancedPrint.Click += OnPrintClickAsync;
             _enhancedMapToolTip.SetToolTip(_btnEnhancedPrint, UI.ToolTipTextFormatter.Wrap("Print the cached map image or the currently displayed interactive map.", 72));
 
             _btnEnhancedClear = new Button
@@ -233,7 +232,7 @@ namespace CalteMex.Controls
                 Visible = false,
                 AllowDrop = true
             };
-            _lblEnhancedNoImage.Click += OnClearMapAsync;
+            _lblEnhancedNoImage.Click += OnSelectCoordinateClickAsync;
             _lblEnhancedNoImage.DragEnter += OnMapDragOver;
             _lblEnhancedNoImage.DragDrop += OnMapDragDrop;
 

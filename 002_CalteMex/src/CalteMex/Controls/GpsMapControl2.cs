@@ -376,7 +376,7 @@ namespace CalteMex.Controls
             }
 
             lbl_Status.Text = statusText;
-            QueueAutoSave(immediate: true);
+            QueueAutoSave();
             // Layout is deferred until the current message has finished being handled.
             _ = BeginInvoke(new Action(ApplyLayoutMetrics));
         }
@@ -389,7 +389,7 @@ namespace CalteMex.Controls
                 return;
 
             if (_pendingAutoSave)
-                QueueAutoSave(immediate: true);
+                QueueAutoSave();
         }
 
         private void SetCoordinateEditing(bool editing)
