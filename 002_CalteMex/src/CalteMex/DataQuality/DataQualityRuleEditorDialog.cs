@@ -317,7 +317,7 @@ namespace CalteMex.DataQuality
         /// <summary>
         /// This keeps a row consistent. The operator must be allowed for the field's type, or it
         /// falls back to Equals. An unknown field id leaves the operator as it is. Example:
-        /// choosing IsBlank clears and locks Value, Value2 and Compare to.
+        /// choosing IsEmpty clears and locks Value, Value2 and Compare to.
         /// </summary>
         private void RefreshConditionRow(DataGridView grid, int row)
         {
@@ -339,7 +339,7 @@ namespace CalteMex.DataQuality
                 current.Cells["Operator"].Value = op.ToString();
             }
 
-            bool unary = op is DataQualityOperator.IsBlank or DataQualityOperator.IsNotBlank;
+            bool unary = op is DataQualityOperator.IsEmpty or DataQualityOperator.IsNotEmpty;
             bool between = op == DataQualityOperator.BetweenInclusive;
             Enum.TryParse(current.Cells["Comparison"].Value?.ToString() ?? DataQualityComparisonSource.Literal.ToString(), out DataQualityComparisonSource comparisonSource);
             // A between test needs two literal bounds, so comparing to another field is switched
