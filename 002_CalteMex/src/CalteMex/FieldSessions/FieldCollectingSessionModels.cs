@@ -388,7 +388,7 @@ public static class FieldCollectingSessionsStore
         // yields the same base for path conversion.
         path = Path.GetFullPath(path);
         // An unreadable or absent file loads as an empty sessions file rather than an error.
-        if (!SharedJsonFileStore.TryReadText(path, out string json, strictSharing: true))
+        if (!SharedJsonFileStore.TryReadText(path, out string json, trackVersion: true))
         {
             return new FieldCollectingSessionsFile();
         }
@@ -494,6 +494,6 @@ public static class FieldCollectingSessionsStore
         // objects. The in-memory sessions keep their runtime paths.
         json = PortableFilePathService.NormalizeJsonPathsForStorage(json, path, true);
         // The existing file is backed up before it is replaced.
-        SharedJsonFileStore.WriteJsonText(path, json, exclusive: true, backupExisting: true);
+        SharedJsonFileStore.WriteJsonText(path, json, safeWrite: true, backupExisting: true);
     }
 }
