@@ -126,12 +126,3 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         }
     }
 }
-
-public sealed class FieldCollectingSessionsFile
-{
-    /// <summary>
-    /// A file without a "sessions" key keeps this empty list.
-    /// </summary>
-    [JsonPropertyName("sessions")]
-    public List<FieldCollectingSessionDefinition> Sessions { get; set; } = new();
-}

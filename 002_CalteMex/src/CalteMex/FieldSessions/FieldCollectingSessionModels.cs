@@ -359,6 +359,15 @@ public sealed class FieldSessionApplyOptions
     public bool FillEmptyOnly { get; init; } = true;
 }
 
+public sealed class FieldCollectingSessionsFile
+{
+    /// <summary>
+    /// A file without a "sessions" key keeps this empty list.
+    /// </summary>
+    [JsonPropertyName("sessions")]
+    public List<FieldCollectingSessionDefinition> Sessions { get; set; } = new();
+}
+
 /// <summary>
 /// Loads and saves all field-collecting sessions as one JSON document.
 /// </summary>
