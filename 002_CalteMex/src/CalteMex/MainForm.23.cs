@@ -327,12 +327,31 @@ namespace CalteMex
                 OpenInventory = handlers.ToggleDashboardView,
                 OpenLocations = OpenCollectionLocations,
                 OpenAnalytics = handlers.ShowCollectionAnalytics,
-                OpenCollectionExplorer = OpenCollectionExplorer
+                OpenCollectionExplorer = OpenCollectionExplorer,
+                OpenWorkItem = OpenWorkItemRecord
             };
             handlers.dashboard = new WorkDashboardForm(paths, profile, actions, IsActiveCollectionReadOnly || !CalteMexLicenseSession.Current.CanModify);
             _profileWorkDashboard = handlers.dashboard;
             handlers.dashboard.FormClosed += handlers.ClearProfileDashboardOnClose;
             handlers.dashboard.Show(this);
+        }
+
+        /// <summary>
+        /// Opens the record of a work item and, once its window is shown, moves to the item's
+        /// panel (TargetPathActivator).
+        /// </summary>
+        private void OpenWorkItemRecord(WorkItem item)
+        {
+            string? path = item?.SourceRecordPath;
+            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
+            {
+                MessageBox.Show(this, "The record of this work item could not be found.", "Profile Work Dashboard", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+
+            LoadFileIfExists(path);
+            var activator = new TargetPathActivator { Owner = this, targetPath = Path.GetFullPath(path), item = item };
+            BeginInvoke(new Action(activator.ActivateTargetForm));
         }
 
         private sealed class CollectionExplorerHandler
@@ -726,39 +745,32 @@ namespace CalteMex
         }
 
         /// <summary>
-        /// Shows an agreement text. With acceptance required the buttons are Accept (OK) and
-        /// Decline (Cancel); otherwise a single Close.
+        /// Shows an agreement text. Acceptance goes through the licence acceptance window (OK means
+        /// accepted); otherwise the text is shown with a single Close.
         /// </summary>
         private DialogResult ShowAgreementDialog(string text, bool requireAcceptance)
         {
+            if (requireAcceptance)
+            {
+                using var acceptance = new global::App.Dialogs.LicenseAcceptanceForm(text);
+                return acceptance.ShowDialog(this);
+            }
+
             using var dialog = new Form
             {
                 Text = "CalteMex — Licence Agreement",
                 StartPosition = FormStartPosition.CenterParent,
-                FormBorderStyle = FormBorderStyle.Sizable,
                 MinimizeBox = false,
                 ShowInTaskbar = false,
                 ClientSize = new Size(640, 480)
             };
-            var textBox = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = text };
+            var close = new Button { Text = "Close", AutoSize = true, DialogResult = DialogResult.OK };
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
-            if (requireAcceptance)
-            {
-                var decline = new Button { Text = "Decline", AutoSize = true, DialogResult = DialogResult.Cancel };
-                var accept = new Button { Text = "Accept", AutoSize = true, DialogResult = DialogResult.OK };
-                buttons.Controls.Add(decline);
-                buttons.Controls.Add(accept);
-                dialog.CancelButton = decline;
-            }
-            else
-            {
-                var close = new Button { Text = "Close", AutoSize = true, DialogResult = DialogResult.OK };
-                buttons.Controls.Add(close);
-                dialog.AcceptButton = close;
-                dialog.CancelButton = close;
-            }
-            dialog.Controls.Add(textBox);
+            buttons.Controls.Add(close);
+            dialog.Controls.Add(new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = text });
             dialog.Controls.Add(buttons);
+            dialog.AcceptButton = close;
+            dialog.CancelButton = close;
             return dialog.ShowDialog(this);
         }
 
@@ -860,7 +872,7 @@ namespace CalteMex
         /// <summary>Scans a specimen code with the PC camera and opens the specimen.</summary>
         private void SearchSpecimenByCamera()
         {
-            using var scanner = new SpecimenScanDialog(
+            using var scanner = new CalteMex.Inventory.SpecimenScanDialog(
                 "Find Specimen by QR / Barcode Camera",
                 "Point the laptop/PC camera at a CalteMex specimen QR code or barcode.");
             if (scanner.ShowDialog(this) != DialogResult.OK || scanner.ScannedSpecimenId is not Guid specimenId)
