@@ -615,13 +615,14 @@ namespace CalteMex
 
             ToolStripMenuItem mnuWindow = new ToolStripMenuItem("&Window");
             // The Window commands arrange this form's MDI children through LayoutMdi. Close all
-            // keeps closing whichever child is active until none is active.
+            // closes every document window (CloseAllDocuments); a window that refuses to close
+            // stays open.
             mnuWindow.DropDownItems.AddRange(new ToolStripItem[] {
         new ToolStripMenuItem("&Cascade", null, (_, __) => LayoutMdi(MdiLayout.Cascade)),
         new ToolStripMenuItem("Tile &Horizontal", null, (_, __) => LayoutMdi(MdiLayout.TileHorizontal)),
         new ToolStripMenuItem("Tile &Vertical", null, (_, __) => LayoutMdi(MdiLayout.TileVertical)),
         new ToolStripSeparator(),
-        new ToolStripMenuItem("C&lose all", null, (_, __) => { while (ActiveMdiChild != null) ActiveMdiChild.Close(); })
+        new ToolStripMenuItem("C&lose all", null, handlers.OpenBqView)
     });
 
             ToolStripMenuItem mnuHelp = new ToolStripMenuItem("&Help");
