@@ -308,7 +308,26 @@ namespace WinFormsMdiPrototype
                     if (controlType == null)
                         continue;
 
-                    var editor = (IJsonSectionEditor<MuseumSpecimenRecord>)Activator.CreateInstance(controlType, _record)!;
+                    IJsonSectionEditor<MuseumSpecimenRecord> editor;
+                    try
+                    {
+                        editor = (IJsonSectionEditor<MuseumSpecimenRecord>)Activator.CreateInstance(controlType, _record)!;
+                    }
+                    catch (System.Reflection.TargetInvocationException ex)
+                    {
+                        // One section that cannot be built must not keep the record from opening;
+                        // its place says why.
+                        _sectionsPanel.Controls.Add(new Label
+                        {
+                            Name = option.Key,
+                            Width = sectionWidth,
+                            Height = 60,
+                            Margin = new Padding(4),
+                            ForeColor = SystemColors.GrayText,
+                            Text = option.DisplayName + ": this section could not be shown (" + (ex.InnerException ?? ex).Message + ")"
+                        });
+                        continue;
+                    }
                     var control = (UserControl)editor;
                     control.Name = option.Key;
                     control.Tag = option.Tag;
