@@ -224,7 +224,7 @@ public sealed partial class NewCollectionWizardForm : Form
         string selected = row.ProvinceState?.Trim() ?? string.Empty;
         IReadOnlyList<PbdbLookupOption> options = await _siteLookupService.GetStateProvincesAsync(
             country.Code,
-            refreshCache: false,
+            forceRefresh: false,
             progress: new Progress<string>(SetPleaseWaitStatus),
             cancellationToken: cancellationToken);
 
@@ -254,7 +254,7 @@ public sealed partial class NewCollectionWizardForm : Form
 
         IReadOnlyList<PbdbLookupOption> options = await _siteLookupService.GetFormationsAsync(
             query,
-            refreshCache: false,
+            forceRefresh: false,
             progress: new Progress<string>(SetPleaseWaitStatus),
             cancellationToken: cancellationToken);
 
