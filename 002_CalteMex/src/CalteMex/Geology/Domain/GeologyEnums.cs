@@ -57,5 +57,6 @@ public enum GeologySourceType
     GeoSciML,
     Wfs,
     Macrostrat,
+    Pbdb,
     Other
 }
