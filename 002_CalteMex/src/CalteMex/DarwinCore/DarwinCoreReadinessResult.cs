@@ -3,10 +3,10 @@ namespace CalteMex.DarwinCore;
 public sealed class DarwinCoreReadinessResult
 {
     public string SourcePath { get; init; }
-    public string InventoryNumber { get; init; } = string.Empty;
-    public string RecordTitle { get; init; } = string.Empty;
-    public int Score { get; init; }
-    public bool SensitiveLocalityProtected { get; init; }
+    public string InventoryNumber { get; set; } = string.Empty;
+    public string RecordTitle { get; set; } = string.Empty;
+    public int Score { get; set; }
+    public bool SensitiveLocalityProtected { get; set; }
     public List<DarwinCoreMappedTerm> Terms { get; } = new();
     public List<DarwinCoreReadinessIssue> Issues { get; } = new();
     public int ErrorCount => Issues.Count(d => d.Severity == DarwinCoreReadinessSeverity.Error);

@@ -147,7 +147,7 @@ public static class DarwinCoreReadinessService
             var previousIdentifications = string.Join(" | ", entries
                 .Where(x => x is not null && !x.IsCurrent)
                 .OrderBy(x => x.IdentificationDate)
-                .Select(x => DisplayIdentification(x.DisplayIdentification))
+                .Select(x => Clean(x.DisplayIdentification))
                 .Where(x => !string.IsNullOrWhiteSpace(x)));
             AddRecommended(result, "Identification", "previousIdentifications", previousIdentifications,
                 "Identification History");
@@ -826,6 +826,8 @@ public static class DarwinCoreReadinessService
     {
         return Clean(value?.Label);
     }
+
+    private static string? Clean(DropdownValue2? value) => Clean(value?.Label);
 
     private static string? Clean(string? value)
     {
