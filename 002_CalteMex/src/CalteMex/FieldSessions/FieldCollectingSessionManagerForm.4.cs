@@ -33,8 +33,8 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         int missingField = _current.Specimens.Count(l => string.IsNullOrWhiteSpace(l.FieldNumber));
         // A station code is only required once the session defines stations. A session with no
         // stations reports no missing assignments.
-        int missingStation = _current.Stations.Count == 0 ? 0 : _current.Specimens.Count(l => string.IsNullOrWhiteSpace(l.StationCode));
-        int missingMedia = _current.Specimens.Count(l => !DataIntegrity.HasUsableMedia(FindRecordForLink(l, entries)?.Record.RecordJsonPath));
+        int missingStation = _current.Stations.Count == 0 ? 0 : _current.Specimens.Count(l => string.IsNullOrWhiteSpace(l.StationId));
+        int missingMedia = _current.Specimens.Count(l => !(FindRecordForLink(l, entries) is { } linkedEntry && ResolveImagePath(linkedEntry) is { } linkedImage && File.Exists(linkedImage)));
         if (unavailable > 0) issues.Add($"{unavailable} specimen record(s) are unavailable.");
         if (missingField > 0) issues.Add($"{missingField} specimen(s) have no field number.");
         if (missingStation > 0) issues.Add($"{missingStation} specimen(s) have no station/horizon assignment.");
@@ -46,7 +46,6 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         // Only stations that carry a section id or a measured position are checked. Stations with
         // none of these have no measured-section link to resolve.
         foreach (var station in _current.Stations.Where(s => !string.IsNullOrWhiteSpace(s.StratigraphicSectionId)
-            || s.PositionAboveSectionBaseM.HasValue
             || s.PositionAboveBedBaseM.HasValue))
         {
             if (!FieldSessionStratigraphicLinkService.TryResolveContext(

@@ -639,16 +639,16 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
                 var rows = existing.Where(r =>
                     string.IsNullOrWhiteSpace(term)
                     || Contains(r.Record.RecordIdentity?.InventoryNumber, term)
-                    || Contains(TaxonHierarchyDisplay.FormatSpecimenTaxonLabel(r.Record), term)
+                    || Contains(DescribeTaxon(r.Record), term)
                     || Contains(r.FilePath, term));
-                foreach (RecordEntry entry in rows.OrderBy(r => TaxonHierarchyDisplay.FormatSpecimenTaxonLabel(r.Record), StringComparer.CurrentCultureIgnoreCase)
+                foreach (RecordEntry entry in rows.OrderBy(r => DescribeTaxon(r.Record), StringComparer.CurrentCultureIgnoreCase)
                     .ThenBy(r => r.Record.RecordIdentity?.InventoryNumber, StringComparer.CurrentCultureIgnoreCase))
                 {
                     var item = new ListViewItem(FirstNonEmpty(new[] { entry.Record.RecordIdentity?.InventoryNumber, Path.GetFileNameWithoutExtension(entry.FilePath) }) ?? string.Empty);
-                    item.SubItems.Add(TaxonHierarchyDisplay.FormatSpecimenTaxonLabel(entry.Record));
+                    item.SubItems.Add(DescribeTaxon(entry.Record));
                     item.SubItems.Add(entry.FilePath);
                     item.Tag = entry;
-                    item.ToolTipText = CalteMex.UI.ToolTipTextFormatter.Wrap(entry.FilePath + Environment.NewLine + TaxonHierarchyDisplay.FormatSpecimenTaxonLabel(entry.Record));
+                    item.ToolTipText = CalteMex.UI.ToolTipTextFormatter.Wrap(entry.FilePath + Environment.NewLine + DescribeTaxon(entry.Record));
                     list.Items.Add(item);
                 }
             }
