@@ -439,6 +439,7 @@ public static class FieldCollectingSessionsStore
             {
                 session.ParticipantNames = session.Participants
                     .Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                    .Select(static name => name.Trim())
                     .Where(static name => !string.IsNullOrWhiteSpace(name))
                     .Distinct(StringComparer.CurrentCultureIgnoreCase)
                     .ToList();
