@@ -359,6 +359,15 @@ public sealed class FieldSessionApplyOptions
     public bool FillEmptyOnly { get; init; } = true;
 }
 
+public sealed class FieldCollectingSessionsFile
+{
+    /// <summary>
+    /// A file without a "sessions" key keeps this empty list.
+    /// </summary>
+    [JsonPropertyName("sessions")]
+    public List<FieldCollectingSessionDefinition> Sessions { get; set; } = new();
+}
+
 /// <summary>
 /// Loads and saves all field-collecting sessions as one JSON document.
 /// </summary>
@@ -388,7 +397,7 @@ public static class FieldCollectingSessionsStore
         // yields the same base for path conversion.
         path = Path.GetFullPath(path);
         // An unreadable or absent file loads as an empty sessions file rather than an error.
-        if (!SharedJsonFileStore.TryReadText(path, out string json, strictSharing: true))
+        if (!SharedJsonFileStore.TryReadText(path, out string json, trackVersion: true))
         {
             return new FieldCollectingSessionsFile();
         }
@@ -494,6 +503,6 @@ public static class FieldCollectingSessionsStore
         // objects. The in-memory sessions keep their runtime paths.
         json = PortableFilePathService.NormalizeJsonPathsForStorage(json, path, true);
         // The existing file is backed up before it is replaced.
-        SharedJsonFileStore.WriteJsonText(path, json, exclusive: true, backupExisting: true);
+        SharedJsonFileStore.WriteJsonText(path, json, safeWrite: true, backupExisting: true);
     }
 }
