@@ -145,6 +145,7 @@ public sealed class WritableLayoutTests : IDisposable
     {
         string path = Path.Combine(_root, "shared.json");
         SharedJsonFileStore.WriteJsonText(path, "{\"v\":1}");
+        Assert.False(File.Exists(path + ".lock"));
         Assert.Equal("{\"v\":1}", SharedJsonFileStore.ReadText(path, true));
 
         File.WriteAllText(path, "{\"v\":2,\"other\":\"workstation\"}");
