@@ -75,6 +75,9 @@ public sealed class CollectionManagerForm : Form
     /// <summary>True once the active collection was changed, removed, or restored over.</summary>
     public bool ActiveCollectionChanged { get; private set; }
 
+    /// <summary>True once the collection list was saved with a change.</summary>
+    public bool RegistryChanged { get; private set; }
+
     private CollectionDefinition? Selected => _list.SelectedItems.Count == 1 ? _list.SelectedItems[0].Tag as CollectionDefinition : null;
 
     private void BuildUi()
@@ -347,6 +350,7 @@ public sealed class CollectionManagerForm : Form
         if (form.Result is null)
             return;
 
+        RegistryChanged |= form.RegistryChanged;
         ActiveCollectionChanged |= form.ActiveCollectionChanged ||
             (form.Result.ReplacedExistingCollection && form.Result.RestoredCollectionId == _catalog.ActiveCollectionId);
         LoadList(form.Result.RestoredCollectionId);
@@ -370,6 +374,7 @@ public sealed class CollectionManagerForm : Form
         try
         {
             _store.Save(_catalog);
+            RegistryChanged = true;
             return true;
         }
         catch (Exception ex) when (ex is CollectionStoreException or UnauthorizedAccessException or IOException)
