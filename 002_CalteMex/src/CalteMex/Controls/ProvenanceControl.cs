@@ -881,11 +881,11 @@ namespace CalteMex.Controls
 
             if (_isFreeTextMode)
             {
-                provenance.Country = ToFreeTextDropdownValue(_textCache.CountryText);
-                provenance.ProvinceState = ToFreeTextDropdownValue(_textCache.ProvinceStateText);
-                provenance.SiteType = ToFreeTextDropdownValue(_textCache.SiteTypeText);
-                provenance.Region = ToFreeTextDropdownValue(_textCache.RegionText);
-                provenance.Locality = ToFreeTextDropdownValue(_textCache.LocalityText);
+                provenance.Country = DropdownUiHelper2.ToFreeTextDropdownValue(_textCache.CountryText);
+                provenance.ProvinceState = DropdownUiHelper2.ToFreeTextDropdownValue(_textCache.ProvinceStateText);
+                provenance.SiteType = DropdownUiHelper2.ToFreeTextDropdownValue(_textCache.SiteTypeText);
+                provenance.Region = DropdownUiHelper2.ToFreeTextDropdownValue(_textCache.RegionText);
+                provenance.Locality = DropdownUiHelper2.ToFreeTextDropdownValue(_textCache.LocalityText);
             }
             else
             {
@@ -937,15 +937,15 @@ namespace CalteMex.Controls
                     FieldsPropertyName = _runtimeSettings.FieldsPropertyName
                 });
 
-            // Region lists geology localities including descendants, while Locality lists only
-            // direct ones. The key match ignores case.
+            // Region lists the geology regions, while Locality lists the other localities. The key
+            // match ignores case.
             if (string.Equals(key, _runtimeSettings.DropdownKeyRegion, StringComparison.OrdinalIgnoreCase))
             {
-                MergeGeologyDropdownItems(items, GeologyProfileResolver.LoadLocalities(Model, includeDescendants: true));
+                MergeGeologyDropdownItems(items, GeologyProfileResolver.LoadLocalities(Model, regionsOnly: true));
             }
             else if (string.Equals(key, _runtimeSettings.DropdownKeyLocality, StringComparison.OrdinalIgnoreCase))
             {
-                MergeGeologyDropdownItems(items, GeologyProfileResolver.LoadLocalities(Model, includeDescendants: false));
+                MergeGeologyDropdownItems(items, GeologyProfileResolver.LoadLocalities(Model, regionsOnly: false));
             }
 
             return items;
