@@ -101,7 +101,7 @@ internal static class TaxonomyImporter
 
         TaxonomyBuilder builder = new TaxonomyBuilder(options);
 
-        TaxonomyResult result = builder.Build(occurrences);
+        TaxonomyResult result = builder.Resolve(occurrences);
 
         progress?.Report("Enriching generated taxonomy with PBDB taxon attribution and data-service reference URLs...");
 
