@@ -1297,7 +1297,7 @@ namespace WinFormsMdiPrototype
             };
         }
 
-        protected static DropdownValue2 ToFreeTextDropdownValue(string text, int temp)
+        protected static DropdownValue2 ToFreeTextDropdownValue(string text)
         {
             if (string.IsNullOrWhiteSpace(text))
                 return null;
