@@ -3,6 +3,11 @@ using CalteMex.UI.Dropdowns;
 
 namespace DataQualityForms;
 
+// The global DropdownDefinition and DropdownItem (WinFormsMdiPrototype.cs) would otherwise win over
+// the imported ones.
+using DropdownDefinition = CalteMex.UI.Dropdowns.DropdownDefinition;
+using DropdownItem = CalteMex.UI.Dropdowns.DropdownItem;
+
 /// <summary>
 /// Builds the preset pick-lists, each stored under its own key in the catalog root.
 /// </summary>
