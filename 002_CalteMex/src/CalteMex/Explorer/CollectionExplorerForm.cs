@@ -43,6 +43,7 @@ public sealed class CollectionExplorerForm : Form
     private readonly Button _refresh = new() { Text = "Refresh", AutoSize = true };
     private readonly TreeView _groups = new() { Dock = DockStyle.Fill, HideSelection = false };
     private readonly ListView _records = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false };
+    private readonly SplitContainer _split = new() { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1 };
     private readonly Label _status = new() { Dock = DockStyle.Bottom, Height = 24, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 8, 0) };
     private IReadOnlyList<AnalyticsRecordSummary> _all = Array.Empty<AnalyticsRecordSummary>();
 
@@ -68,7 +69,12 @@ public sealed class CollectionExplorerForm : Form
         BuildLayout();
         _status.Text = string.IsNullOrWhiteSpace(statusText) ? "Loading collection..." : statusText;
         HtmlHelpService.SetContext(this, HelpContextIds.CollectionExplorer);
-        Load += async (_, _) => await ReloadAsync();
+        Load += async (_, _) =>
+        {
+            // Set once the form has its size; a distance beyond the default width would be refused.
+            _split.SplitterDistance = 300;
+            await ReloadAsync();
+        };
         ApplicationThemeManager.Register(this);
     }
 
@@ -94,11 +100,10 @@ public sealed class CollectionExplorerForm : Form
         _records.Columns.Add("Site", 90);
         _records.Columns.Add("Year", 60);
 
-        var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 300 };
-        split.Panel1.Controls.Add(_groups);
-        split.Panel2.Controls.Add(_records);
+        _split.Panel1.Controls.Add(_groups);
+        _split.Panel2.Controls.Add(_records);
 
-        Controls.Add(split);
+        Controls.Add(_split);
         Controls.Add(toolbar);
         Controls.Add(_status);
 
