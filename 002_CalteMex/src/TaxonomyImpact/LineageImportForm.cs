@@ -109,7 +109,7 @@ internal sealed class LineageImportForm : Form
     {
         // The normalised path is both the import target and the source of the fallback display
         // name.
-        _profilePath = LineageImportService.NormaliseProfilePath(profilePath);
+        _profilePath = LineageImportService.NormalizeProfilePath(profilePath);
         _readOnlyPreview = readOnlyPreview;
         // A blank profile name falls back to the file name without its extension.
         _profileName = string.IsNullOrWhiteSpace(profileName)
@@ -465,7 +465,7 @@ internal sealed class LineageImportForm : Form
 
             // The original search record is passed even when the accepted taxon is previewed. The
             // plan therefore keeps that record's URL and status alongside the effective ID.
-            _preview = _importService.BuildPreview(
+            _preview = _importService.Preview(
                 _profilePath,
                 selected,
                 lineage,

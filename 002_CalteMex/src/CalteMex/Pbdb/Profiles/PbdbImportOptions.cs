@@ -29,5 +29,42 @@ namespace FreePreview
         public string? Interval { get; set; }
 
         public string? BaseTaxon { get; set; }
+
+        public string DisplayName => ToGeologyQuery().DisplayName;
+
+        public IReadOnlyList<string> GetValidationErrors() => ToGeologyQuery().Validate();
+
+        /// <summary>The same filters as an occurrence-list request of the command-line importer.</summary>
+        internal App.Dialogs.PbdbQuery BuildCommand()
+        {
+            bool box = Mode == PbdbImportMode.BoundingBox;
+            return new App.Dialogs.PbdbQuery
+            {
+                CountryOrContinentCode = box ? null : CountryCode,
+                StateOrProvince = box ? null : StateProvince,
+                BoundingBox = box
+                    ? string.Join(",", new[] { LongitudeMinimum, LatitudeMinimum, LongitudeMaximum, LatitudeMaximum }
+                        .Select(value => value?.ToString(System.Globalization.CultureInfo.InvariantCulture)))
+                    : null,
+                StratigraphicName = Formation,
+                Interval = Interval,
+                BaseName = BaseTaxon
+            };
+        }
+
+        private PbdbImportQuery ToGeologyQuery() => new()
+        {
+            Mode = Mode,
+            CountryCode = CountryCode,
+            CountryName = CountryName,
+            StateProvince = StateProvince,
+            LatitudeMinimum = LatitudeMinimum,
+            LatitudeMaximum = LatitudeMaximum,
+            LongitudeMinimum = LongitudeMinimum,
+            LongitudeMaximum = LongitudeMaximum,
+            Formation = Formation,
+            Interval = Interval,
+            BaseTaxon = BaseTaxon
+        };
     }
 }
