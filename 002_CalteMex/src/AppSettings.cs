@@ -272,6 +272,10 @@ public sealed class HiddenSettings
     [JsonPropertyName("last_site_map_zoom")]
     public int? LastSiteMapZoom { get; set; } = null;
 
+    // The Fossils Mobile session token of the last login, saved only when it changes.
+    [JsonPropertyName("remember_token")]
+    public string? Remembertoken { get; set; }
+
     // Whether export batches overwrite an existing fossil with the same
     // accession_number -- true = new data wins, false = keep existing.
     // The user's choice is remembered here.

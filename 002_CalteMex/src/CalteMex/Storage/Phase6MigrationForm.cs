@@ -7,6 +7,9 @@ namespace CalteMex.Storage;
 /// </summary>
 public sealed class Phase6MigrationForm : Form
 {
+    /// <summary>True once the administrator ran the current user's migration step from this window.</summary>
+    public bool MigrationRun { get; private set; }
+
     public Phase6MigrationForm()
     {
         Text = "CalteMex Storage Migration Summary";
@@ -55,9 +58,24 @@ public sealed class Phase6MigrationForm : Form
         var close = new Button { Text = "Close", Dock = DockStyle.Bottom, Height = 30, DialogResult = DialogResult.OK };
         CancelButton = close;
         AcceptButton = close;
+        var run = new Button { Text = "Run Migration", Dock = DockStyle.Bottom, Height = 30 };
+        run.Click += (_, _) =>
+        {
+            try
+            {
+                Phase6StorageMigrationService.RunForCurrentUser();
+                MigrationRun = true;
+                DialogResult = DialogResult.OK;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        };
 
         Controls.Add(list);
         Controls.Add(summary);
+        Controls.Add(run);
         Controls.Add(close);
     }
 
