@@ -69,6 +69,11 @@ public sealed class AppSettings
     [JsonPropertyName("ExternalTaxonSearches")]
     public ExternalTaxonSearchSettings ExternalTaxonSearches { get; set; } = ExternalTaxonSearchSettings.CreateDefault();
 
+    // The Fossils Mobile session token of the last login, saved only when it changes.
+    [Browsable(false)]
+    [JsonPropertyName("remember_token")]
+    public string? Remembertoken { get; set; }
+
     // ============================================================
     // Hidden settings
     // internal app config
@@ -271,10 +276,6 @@ public sealed class HiddenSettings
 
     [JsonPropertyName("last_site_map_zoom")]
     public int? LastSiteMapZoom { get; set; } = null;
-
-    // The Fossils Mobile session token of the last login, saved only when it changes.
-    [JsonPropertyName("remember_token")]
-    public string? Remembertoken { get; set; }
 
     // Whether export batches overwrite an existing fossil with the same
     // accession_number -- true = new data wins, false = keep existing.
