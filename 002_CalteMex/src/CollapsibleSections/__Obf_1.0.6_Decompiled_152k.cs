@@ -310,7 +310,7 @@ internal sealed class CollapsibleSectionPanel : UserControl, ISaveRequestingEdit
 		}
 		try
 		{
-			BeginInvoke(delegate
+			BeginInvoke((MethodInvoker)delegate
 			{
 				// The callback runs later, so disposal is checked again. With no saved entry the
 				// current state is left unchanged.
@@ -448,7 +448,7 @@ internal sealed class CollapsibleSectionPanel : UserControl, ISaveRequestingEdit
 		{
 			// Posting lets the parent lay out after the current pass finishes. If the handle is
 			// gone, InvalidOperationException is ignored.
-			BeginInvoke(delegate
+			BeginInvoke((MethodInvoker)delegate
 			{
 				if (!base.IsDisposed && !parent.IsDisposed)
 				{
