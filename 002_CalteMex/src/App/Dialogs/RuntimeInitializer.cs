@@ -52,8 +52,10 @@ namespace App.Dialogs
             }
 
             // Must run before the first form is created, because SetCompatibleTextRenderingDefault
-            // throws after that.
-            ApplicationSetup.ApplyDisplayDefaults();
+            // throws after that. The self-test opens no window, and under Mono these calls need a
+            // display, so they are left out for it.
+            if (!silentCli)
+                ApplicationSetup.ApplyDisplayDefaults();
 
             if (!BuildIdentityValidator.TryValidateBuildIdentity(out var licenseEnvironmentError))
             {
