@@ -39,7 +39,7 @@ public sealed class MainWindowTests : IDisposable
         var menus = form.MainMenuStrip.Items.OfType<ToolStripMenuItem>().ToDictionary(item => item.Text.Replace("&", string.Empty));
 
         Assert.Equal(new[] { "File", "Collection", "Search", "View", "Tools", "Resources", "Window", "Help" }, menus.Keys);
-        AssertHolds(menus["File"], "New specimen record...", "Import", "Export / Share", "Print", "Open selected JSON", "Delete selected record(s)", "Exit");
+        AssertHolds(menus["File"], "New specimen record...", "Import", "Export / Share", "Print", "Open selected JSON", "Show in Explorer", "Exit");
         AssertHolds(menus["Collection"], "Select collection", "New Collection Wizard...", "Modify Collection...", "Collection Manager...", "Specimens", "Sites", "Sort index", "Backup & Restore");
         AssertHolds(menus["Search"], "Search collection...", "Full-text search...", "Find specimen by QR / Barcode (Camera)...");
         AssertHolds(menus["View"], "Profile", "Appearance", "Classification view", "Collection map...", "Collection Explorer...", "Collection Analytics & Health...");
@@ -57,7 +57,10 @@ public sealed class MainWindowTests : IDisposable
 
     private static void AssertHolds(ToolStripMenuItem menu, params string[] texts)
     {
-        string[] present = menu.DropDownItems.OfType<ToolStripMenuItem>().Select(item => item.Text.Replace("&&", "&").Replace("&", string.Empty)).ToArray();
+        // Edition marks such as "   [PRO]" follow the text of licensed commands.
+        string[] present = menu.DropDownItems.OfType<ToolStripMenuItem>()
+            .Select(item => System.Text.RegularExpressions.Regex.Replace(item.Text.Replace("&", string.Empty), @"\s+\[[^\]]*\]$", string.Empty))
+            .ToArray();
         foreach (string text in texts)
             Assert.Contains(text.Replace("&", string.Empty), present);
     }
