@@ -78,9 +78,9 @@ namespace CalteMex
 
             // The settings file is written only when the token changed, so a repeated login with
             // the same token doesn't save again.
-            if (_settings.Remembertoken != session.Token)
+            if (_settings.hiddenSettings.Remembertoken != session.Token)
             {
-                _settings.Remembertoken = session.Token;
+                _settings.hiddenSettings.Remembertoken = session.Token;
                 AppSettingsStore.Save(_settings, AppSettingsSaveOptions.PersistOnly);
             }
         }
