@@ -1,4 +1,5 @@
 using CalteMex.Collections;
+using CalteMex.Collections.Setup;
 using CalteMex.Collections.Structure;
 using CalteMex.Collections.Structure.Restructuring;
 
@@ -11,27 +12,30 @@ public class CollectionRestructuringTests
     public void An_unused_profile_the_audit_reports_is_archived_by_its_plan_and_a_stale_plan_is_refused()
     {
         using var folder = new CollectionTestFolder();
-        var collection = new CollectionDefinition { Name = "Coast", DataFolder = folder.Combine("Coast"), OwnershipCategory = CollectionOwnershipCategory.Personal };
-        var paths = new CollectionPaths(collection.DataFolder);
-        string used = Path.Combine(paths.GeologyFolder, "Charmouth Geology.json");
-        string spare = Path.Combine(paths.GeologyFolder, "Spare Geology.json");
-        CollectionTestFolder.WriteFile(used, "{\"profile\":\"used\"}");
-        CollectionTestFolder.WriteFile(spare, "{\"profile\":\"spare\"}");
-        var snapshot = new CollectionStructureSnapshot { Collection = collection, Paths = paths };
-        snapshot.Profiles.Add(new CollectionStructureProfile { Kind = CollectionProfileKind.Geology, Name = "Charmouth Geology", FilePath = used, SiteReferenceCount = 1 });
-        snapshot.Profiles.Add(new CollectionStructureProfile { Kind = CollectionProfileKind.Geology, Name = "Spare Geology", FilePath = spare });
+        var plan = new CollectionSetupPlan
+        {
+            Collection = new CollectionDefinition { Name = "Coast", DataFolder = folder.Combine("Coast"), OwnershipCategory = CollectionOwnershipCategory.Personal },
+            Sites = { new SiteSetupDefinition { SiteName = "Charmouth", GeologyProfile = "Charmouth Geology", TaxonomyProfile = "Charmouth Taxonomy" } }
+        };
+        new CollectionSetupExecutionService().Execute(plan);
+        var structure = new CollectionStructureService(null, null);
+        var paths = new CollectionPaths(plan.Collection.DataFolder);
+        string spare = structure.CreateProfile(paths, CollectionProfileKind.Geology, "Spare Geology");
         var service = new CollectionRestructuringService();
 
-        Assert.Equal("Spare Geology", Assert.Single(service.Audit(snapshot).UnusedProfiles).ProfileName);
-        CollectionRestructuringPlan plan = service.BuildArchiveUnusedProfilesPlan(snapshot);
-        CollectionRestructuringExecutionResult result = service.Execute(snapshot, plan);
+        CollectionStructureSnapshot before = structure.Load(plan.Collection);
+        Assert.Equal("Spare Geology", Assert.Single(service.Audit(before).UnusedProfiles, p => p.Kind == CollectionProfileKind.Geology).ProfileName);
+        CollectionRestructuringPlan archive = service.BuildArchiveUnusedProfilesPlan(before);
+        CollectionRestructuringExecutionResult result = service.Execute(before, archive);
 
         Assert.True(result.Success, result.Message);
         Assert.False(File.Exists(spare));
-        Assert.Equal("{\"profile\":\"spare\"}", File.ReadAllText(Path.Combine(paths.GeologyFolder, "_Archive", "Spare Geology.json.archived")));
-        Assert.True(File.Exists(used));
+        Assert.True(File.Exists(Path.Combine(paths.GeologyFolder, "_Archive", "Spare Geology.json.archived")));
         Assert.True(File.Exists(result.ReportPath));
+        CollectionStructureSnapshot after = structure.Load(plan.Collection);
+        Assert.Empty(service.Audit(after).UnusedProfiles);
+        Assert.Contains(after.Profiles, p => p.Name == "Charmouth Geology" && p.Exists);
         // The preview no longer matches the disk, so nothing is applied a second time.
-        Assert.ThrowsAny<InvalidOperationException>(() => service.Execute(snapshot, plan));
+        Assert.ThrowsAny<InvalidOperationException>(() => service.Execute(before, archive));
     }
 }
