@@ -69,6 +69,11 @@ public sealed class AppSettings
     [JsonPropertyName("ExternalTaxonSearches")]
     public ExternalTaxonSearchSettings ExternalTaxonSearches { get; set; } = ExternalTaxonSearchSettings.CreateDefault();
 
+    // The Fossils Mobile session token of the last login, saved only when it changes.
+    [Browsable(false)]
+    [JsonPropertyName("remember_token")]
+    public string? Remembertoken { get; set; }
+
     // ============================================================
     // Hidden settings
     // internal app config
