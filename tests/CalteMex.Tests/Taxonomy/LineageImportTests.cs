@@ -3,6 +3,8 @@ using FreePreview;
 
 namespace CalteMex.Tests.Taxonomy;
 
+// Shares the process-wide collection paths and record cache with the other data-folder tests.
+[Collection("CalteMex data folder")]
 public class LineageImportTests
 {
     [Fact]

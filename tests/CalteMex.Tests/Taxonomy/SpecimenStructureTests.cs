@@ -3,6 +3,8 @@ using CalteMex.SpecimenStructures;
 
 namespace CalteMex.Tests.Taxonomy;
 
+// Shares the process-wide collection paths and record cache with the other data-folder tests.
+[Collection("CalteMex data folder")]
 public class SpecimenStructureTests
 {
     private static readonly Guid MainId = new("11111111-1111-1111-1111-111111111111");

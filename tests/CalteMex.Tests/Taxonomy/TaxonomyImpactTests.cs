@@ -4,6 +4,8 @@ using TaxonomyImpact;
 
 namespace CalteMex.Tests.Taxonomy;
 
+// Shares the process-wide collection paths and record cache with the other data-folder tests.
+[Collection("CalteMex data folder")]
 public class TaxonomyImpactTests
 {
     private const string Profile =
