@@ -29,13 +29,7 @@ public sealed class MainWindowTests : IDisposable
     [Fact]
     public void Each_top_menu_holds_its_items_and_every_command_has_a_handler()
     {
-        // MainForm joins every part, so it comes into the build last; it is reached by name so this
-        // test builds before that and runs as soon as MainForm is in the build.
-        Type? mainFormType = typeof(CalteMexPaths).Assembly.GetType("CalteMex.MainForm");
-        if (mainFormType == null)
-            return;
-
-        using var form = (Form)Activator.CreateInstance(mainFormType)!;
+        using var form = new CalteMex.MainForm();
         var menus = form.MainMenuStrip.Items.OfType<ToolStripMenuItem>().ToDictionary(item => item.Text.Replace("&", string.Empty));
 
         Assert.Equal(new[] { "File", "Collection", "Search", "View", "Tools", "Resources", "Window", "Help" }, menus.Keys);
