@@ -89,7 +89,7 @@ internal sealed class TaxonomyManagerForm : Form
                 return;
             }
 
-            List<TaxonItem> items = TaxonomyJsonLoader.Load(path);
+            List<TaxonItem> items = TaxonomyJsonLoader.LoadDocument(path).GetAllTaxa().ToList();
             var nodes = new Dictionary<string, TreeNode>(StringComparer.OrdinalIgnoreCase);
             foreach (TaxonItem item in items)
             {
