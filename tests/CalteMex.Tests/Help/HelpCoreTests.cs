@@ -80,4 +80,15 @@ public class HelpCoreTests
         Assert.Contains("loans.htm", issue.Message);
         Assert.False(report.IsValid);
     }
+
+    [Fact]
+    public void The_help_package_shipped_beside_the_program_is_found_and_valid()
+    {
+        string root = HelpContentLocator.Locate();
+
+        HelpValidationReport report = HelpPackageValidator.Validate(root);
+
+        Assert.True(report.IsValid, string.Join("; ", report.Issues.Select(i => i.Message)));
+        Assert.Equal("index.htm", HelpRepository.Load(root, rebuildIndexWhenStale: false).Package.DefaultTopic);
+    }
 }
