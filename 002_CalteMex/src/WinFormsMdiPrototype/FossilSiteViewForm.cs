@@ -151,7 +151,6 @@ namespace WinFormsMdiPrototype
             Height = 450;
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.SizableToolWindow;
-            Dock = DockStyle.Fill;
 
             // Ensure the custom data model is initialized before UI setup
             _record = _data;

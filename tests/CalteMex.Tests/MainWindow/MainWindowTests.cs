@@ -1,6 +1,10 @@
 using System.Reflection;
+using CalteMex.Collections;
+using CalteMex.Collections.Setup;
+using CalteMex.Collections.Structure;
 using CalteMex.Distribution;
 using CalteMex.Storage;
+using WinFormsMdiPrototype;
 
 namespace CalteMex.Tests.MainWindow;
 
@@ -48,6 +52,77 @@ public sealed class MainWindowTests : IDisposable
             foreach (ToolStripMenuItem leaf in Leaves(top))
                 Assert.True(HasClickHandler(leaf), "No handler for " + top.Text + " > " + leaf.Text);
     }
+
+    [Fact]
+    public void A_site_opened_in_the_main_window_fills_it_with_its_record_and_saves_an_edit()
+    {
+        var plan = new CollectionSetupPlan
+        {
+            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = Path.Combine(_root, "JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
+            Sites = { new SiteSetupDefinition { SiteName = "Charmouth", GeologyProfile = "Charmouth Geology", TaxonomyProfile = "Charmouth Taxonomy" } }
+        };
+        new CollectionSetupExecutionService().Execute(plan, null, new List<CollectionDefinition>());
+        string sitePath = new CollectionStructureService(null, null).Load(plan.Collection).Sites[0].FilePath;
+        // The user ticked "Do not show this again" in the panel tour.
+        AppSettings settings = AppSettingsStore.Reload();
+        settings.Guidance.CommonPanelControlsTourDismissed = true;
+        AppSettingsStore.Save(settings, AppSettingsSaveOptions.PersistOnly);
+
+        using var form = new CalteMex.MainForm();
+        using var answer = new Timer { Interval = 100 };
+        answer.Tick += (_, _) => AnswerDialogs(form);
+        answer.Start();
+        form.Show();
+        Pump(TimeSpan.FromSeconds(1));
+
+        // As the index does: open the site window, then load the record into it.
+        var site = (FossilSiteViewForm)typeof(CalteMex.MainForm).GetMethod("OpenSiteView", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(form, new object?[] { "Charmouth.json", sitePath })!;
+        site.LoadRecord(sitePath);
+        Pump(TimeSpan.FromSeconds(1));
+
+        Assert.Equal(FormWindowState.Maximized, site.WindowState);
+        Assert.Contains(site, form.MdiChildren);
+        RecordIdentityControl identity = All(site).OfType<RecordIdentityControl>().Single();
+        var designation = (TextBox)typeof(RecordIdentityControl).GetField("val_Designation", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(identity)!;
+        Assert.Equal("Charmouth", designation.Text);
+
+        designation.Text = "Charmouth cliffs";
+        Pump(TimeSpan.FromSeconds(3)); // the window saves two seconds after the last change
+        Assert.Contains("\"Charmouth cliffs\"", File.ReadAllText(sitePath));
+        site.Close();
+    }
+
+    /// <summary>Accepts the licence agreement as the user does and closes the information boxes.</summary>
+    private static void AnswerDialogs(Form main)
+    {
+        foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != main && f.Modal).ToList())
+        {
+            if (dialog is global::App.Dialogs.LicenseAcceptanceForm)
+            {
+                foreach (CheckBox box in All(dialog).OfType<CheckBox>())
+                    box.Checked = true;
+                All(dialog).OfType<Button>().Single(button => button.Text == "Accept").PerformClick();
+            }
+            else
+            {
+                dialog.Close();
+            }
+        }
+    }
+
+    private static void Pump(TimeSpan time)
+    {
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        while (watch.Elapsed < time)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+
+    private static IEnumerable<Control> All(Control parent)
+        => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
 
     private static void AssertHolds(ToolStripMenuItem menu, params string[] texts)
     {
