@@ -93,6 +93,16 @@ public sealed class MainWindowTests : IDisposable
         site.Close();
     }
 
+    [Fact]
+    public void The_starter_guide_that_the_Help_menu_opens_ships_beside_the_program()
+    {
+        // MainForm.OpenStarterGuide opens Help/CalteMex Starter Guide.pdf from the program's folder.
+        string guide = Path.Combine(AppContext.BaseDirectory, "Help", "CalteMex Starter Guide.pdf");
+
+        Assert.True(File.Exists(guide), guide);
+        Assert.StartsWith("%PDF-", File.ReadAllText(guide));
+    }
+
     /// <summary>Accepts the licence agreement as the user does and closes the information boxes.</summary>
     private static void AnswerDialogs(Form main)
     {
