@@ -911,7 +911,7 @@ namespace WinFormsMdiPrototype
 
             foreach (var child in GetPanelMenuChildren())
             {
-                string label = child.Tag as string ?? child.Name ?? child.GetType().Name;
+                string label = (child.Tag as string)?.Split(';')[0] ?? child.Name ?? child.GetType().Name;
 
                 var item = new ToolStripMenuItem(label)
                 {
