@@ -455,6 +455,10 @@ namespace WinFormsMdiPrototype
             var context = new AdditionalTaxaEditorContext { section = section, editor = editor, Owner = this };
             editor.Applied += context.OnAssignmentsAccepted;
             editor.ShowDialog(FindForm());
+            // Under Mono the window is disabled while the dialog is open, so the save queued by
+            // Applied was dropped; it is queued again now that the window is enabled.
+            if (context.applied)
+                QueueAutoSave(false);
         }
 
         private IReadOnlyList<TaxonItem> ResolvePreferredLineage()

@@ -59,12 +59,14 @@ public partial class ScientificClassificationControl
         public ScientificClassification section;
         public TaxonomicLineageEditorForm editor;
         public ScientificClassificationControl Owner;
+        public bool applied;
         public AdditionalTaxaEditorContext()
         {
         }
         internal void OnAssignmentsAccepted(object sender, System.EventArgs e)
         {
             section.AdditionalTaxonomicAssignments = editor.Assignments.Select(assignment => assignment.Clone()).ToList();
+            applied = true;
             Owner.RefreshAdditionalTaxaSummary();
             Owner.QueueAutoSave(false);
         }

@@ -26,6 +26,56 @@ public class RecordWindowTests
         Assert.DoesNotContain(names, name => name.Contains(';'));
     }
 
+    [Fact]
+    public void A_rank_added_in_the_additional_ranks_dialog_is_saved_to_the_specimen_file()
+    {
+        using var folder = new CollectionTestFolder();
+        string path = folder.Combine("Fossils", "JC-1.json");
+        CollectionTestFolder.WriteFile(path, """{ "record_identity": { "inventory_number": "JC-1" }, "taxonomy_and_identification": { "scientific_classification": { "genus": "Dactylioceras" } } }""");
+
+        using var form = new ScientificClassificationViewForm(path);
+        form.Show();
+        // The user presses Add..., enters a superfamily, then OK in both dialogs.
+        bool added = false;
+        using var answer = new System.Windows.Forms.Timer { Interval = 100 };
+        answer.Tick += (_, _) =>
+        {
+            foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+            {
+                if (dialog is TaxonomicLineageEditorForm lineage && !added)
+                {
+                    added = true;
+                    lineage.BeginInvoke(new Action(() => Button(lineage, "Add...").PerformClick()));
+                }
+                else if (dialog is TaxonomicLineageEditorForm done)
+                {
+                    done.BeginInvoke(new Action(() => Button(done, "OK").PerformClick()));
+                }
+                else if (dialog.Text == "Add taxonomic assignment")
+                {
+                    ComboBox[] combos = All(dialog).OfType<ComboBox>().ToArray();
+                    File.AppendAllText("/work/tmp/r1/dbg.txt", "enabled=" + form.Enabled + "\n");
+                    combos[1].Text = "Superfamily";
+                    combos[2].Text = "Eoderoceratoidea";
+                    dialog.BeginInvoke(new Action(() => Button(dialog, "OK").PerformClick()));
+                }
+            }
+        };
+        answer.Start();
+
+        Pump(TimeSpan.FromSeconds(3)); // the record's new unique id is written first
+        Button(form, "View or edit...").PerformClick();
+        Pump(TimeSpan.FromSeconds(3)); // the window saves two seconds after the last change
+
+        Assert.Contains("\"Eoderoceratoidea\"", File.ReadAllText(path));
+        form.Close();
+    }
+
+    private static Button Button(Control parent, string text) => All(parent).OfType<Button>().First(button => button.Text == text);
+
+    private static IEnumerable<Control> All(Control parent)
+        => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
+
     internal static void DismissPanelTour()
     {
         AppSettings settings = AppSettingsStore.Reload();
