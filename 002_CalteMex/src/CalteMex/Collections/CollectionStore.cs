@@ -206,7 +206,7 @@ public sealed class CollectionStore : CalteMex.Collections.Backup.ICollectionCat
             var json = JsonSerializer.Serialize(registry, SerializerOptions);
             // Paths are converted to their stored form after serialization, so the in-memory
             // catalog keeps resolved paths.
-            json = PortableFilePathService.NormalizeJsonPathsForStorage(json);
+            json = PortableFilePathService.NormalizeJsonPathsForStorage(json, null, false);
             SharedJsonFileStore.WriteJsonText(RegistryFilePath, json, true, true);
         }
         catch (CollectionStoreException)
@@ -508,7 +508,7 @@ public sealed class CollectionStore : CalteMex.Collections.Backup.ICollectionCat
     {
         var registry = new CollectionRegistryDocument { Collections = catalog.Collections };
         var json = JsonSerializer.Serialize(registry, SerializerOptions);
-        json = PortableFilePathService.NormalizeJsonPathsForStorage(json);
+        json = PortableFilePathService.NormalizeJsonPathsForStorage(json, null, false);
 
         using var stream = new FileStream(
             path,
