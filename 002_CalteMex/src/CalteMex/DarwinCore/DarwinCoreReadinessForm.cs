@@ -94,7 +94,9 @@ public sealed class DarwinCoreReadinessForm : Form
         bottom.Controls.Add(_help);
         _close.Click += (_, _) => Close();
         _help.Click += (_, _) => HtmlHelpService.ShowContext(this, 9915);
-        _specimens.SelectionChanged += (_, _) => ShowSelectedRecord();
+        // Mono's DataGridView clears its selection while the form is disposed, after the detail
+        // grids have lost their columns; the details are not refreshed then.
+        _specimens.SelectionChanged += (_, _) => { if (!Disposing) ShowSelectedRecord(); };
         // Docking runs in reverse order of adding. The split fills the space the bars leave, and
         // _summary, added last, sits above the banner.
         Controls.Add(split);
