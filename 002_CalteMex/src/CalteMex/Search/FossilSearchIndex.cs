@@ -36,6 +36,18 @@ namespace CalteMex.Search
 
         public int DocumentCount => _docs.Count;
 
+        /// <summary>
+        /// Empties the index. The main window calls it by name before it reads the collection's
+        /// records again, so deleted records and another collection's records are not found.
+        /// </summary>
+        public void Clear()
+        {
+            _postings.Clear();
+            _docs.Clear();
+            _idByPath.Clear();
+            _df.Clear();
+        }
+
         public bool ContainsPath(string fullPath)
         {
             return _idByPath.ContainsKey(fullPath);
