@@ -1,0 +1,108 @@
+using CalteMex.Tests.Collections;
+using WinFormsMdiPrototype;
+
+namespace CalteMex.Tests.Records;
+
+/// <summary>The record windows as the user works in them: their menus and dialogs.</summary>
+[Collection("CalteMex data folder")]
+public class RecordWindowTests
+{
+    [Fact]
+    public void The_site_window_panels_menu_names_each_panel_by_its_title()
+    {
+        using var folder = new CollectionTestFolder();
+        string path = folder.Combine("Sites", "Charmouth.json");
+        CollectionTestFolder.WriteFile(path, """{ "record_identity": { "inventory_number": "Charmouth" } }""");
+        DismissPanelTour();
+
+        using var form = new FossilSiteViewForm(path);
+        using var answer = AnswerDialogs(form);
+        form.Show();
+        Pump(TimeSpan.FromMilliseconds(500));
+
+        var panels = form.ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == "Panels");
+        string[] names = panels.DropDownItems.OfType<ToolStripMenuItem>().Select(item => item.Text).ToArray();
+        Assert.Contains("Record Identity", names);
+        Assert.DoesNotContain(names, name => name.Contains(';'));
+    }
+
+    [Fact]
+    public void A_rank_added_in_the_additional_ranks_dialog_is_saved_to_the_specimen_file()
+    {
+        using var folder = new CollectionTestFolder();
+        string path = folder.Combine("Fossils", "JC-1.json");
+        CollectionTestFolder.WriteFile(path, """{ "record_identity": { "inventory_number": "JC-1" }, "taxonomy_and_identification": { "scientific_classification": { "genus": "Dactylioceras" } } }""");
+
+        using var form = new ScientificClassificationViewForm(path);
+        form.Show();
+        // The user presses Add..., enters a superfamily, then OK in both dialogs.
+        bool added = false;
+        using var answer = new System.Windows.Forms.Timer { Interval = 100 };
+        answer.Tick += (_, _) =>
+        {
+            foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+            {
+                if (dialog is TaxonomicLineageEditorForm lineage && !added)
+                {
+                    added = true;
+                    lineage.BeginInvoke(new Action(() => Button(lineage, "Add...").PerformClick()));
+                }
+                else if (dialog is TaxonomicLineageEditorForm done)
+                {
+                    done.BeginInvoke(new Action(() => Button(done, "OK").PerformClick()));
+                }
+                else if (dialog.Text == "Add taxonomic assignment")
+                {
+                    ComboBox[] combos = All(dialog).OfType<ComboBox>().ToArray();
+                    File.AppendAllText("/work/tmp/r1/dbg.txt", "enabled=" + form.Enabled + "\n");
+                    combos[1].Text = "Superfamily";
+                    combos[2].Text = "Eoderoceratoidea";
+                    dialog.BeginInvoke(new Action(() => Button(dialog, "OK").PerformClick()));
+                }
+            }
+        };
+        answer.Start();
+
+        Pump(TimeSpan.FromSeconds(3)); // the record's new unique id is written first
+        Button(form, "View or edit...").PerformClick();
+        Pump(TimeSpan.FromSeconds(3)); // the window saves two seconds after the last change
+
+        Assert.Contains("\"Eoderoceratoidea\"", File.ReadAllText(path));
+        form.Close();
+    }
+
+    private static Button Button(Control parent, string text) => All(parent).OfType<Button>().First(button => button.Text == text);
+
+    private static IEnumerable<Control> All(Control parent)
+        => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
+
+    internal static void DismissPanelTour()
+    {
+        AppSettings settings = AppSettingsStore.Reload();
+        settings.Guidance.CommonPanelControlsTourDismissed = true;
+        AppSettingsStore.Save(settings, AppSettingsSaveOptions.PersistOnly);
+    }
+
+    /// <summary>Closes any modal box the window opens, so a test never waits on one.</summary>
+    internal static System.Windows.Forms.Timer AnswerDialogs(Form owner)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != owner && f.Modal).ToList())
+                dialog.Close();
+        };
+        timer.Start();
+        return timer;
+    }
+
+    internal static void Pump(TimeSpan time)
+    {
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        while (watch.Elapsed < time)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+}
