@@ -860,7 +860,7 @@ namespace WinFormsMdiPrototype
 
             if (cbo_Locality != null && !cbo_Locality.IsDisposed)
             {
-                cbo_Locality.Enabled = !siteIsLocked;
+                cbo_Locality.Enabled = !siteIsLocked && !IsCollectionReadOnly;
 
                 warningToolTip.SetToolTip(
                     cbo_Locality,

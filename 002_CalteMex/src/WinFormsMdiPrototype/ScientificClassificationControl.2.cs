@@ -832,7 +832,8 @@ namespace WinFormsMdiPrototype
 
         private void UpdateChildDropdownState()
         {
-            if (_isFreeTextMode)
+            // A read-only collection keeps the dropdowns locked as CollectionReadOnlyUi left them.
+            if (_isFreeTextMode || IsCollectionReadOnly)
             {
                 val_Kingdom.Enabled = false;
                 val_Phylum.Enabled = false;

@@ -71,6 +71,33 @@ public class RecordWindowTests
         form.Close();
     }
 
+    [Fact]
+    public void The_taxonomy_and_locality_dropdowns_stay_locked_in_a_read_only_collection()
+    {
+        using var folder = new CollectionTestFolder();
+        string path = folder.Combine("Fossils", "JC-1.json");
+        CollectionTestFolder.WriteFile(path, """
+            {
+              "record_identity": { "inventory_number": "JC-1" },
+              "taxonomy_and_identification": { "scientific_classification": { "kingdom": "Animalia", "species": "commune" } },
+              "geology_and_context": { "lithostratigraphy": { "locality": { "Label": "Charmouth" } } }
+            }
+            """);
+        var prefs = new CalteMex.UI.UserPreferences();
+        prefs.EnabledSectionKeys.UnionWith(new[] { "ScientificClassification", "Lithostratigraphic" });
+        CalteMex.UI.PreferencesStore.Save(prefs);
+
+        // As the main window opens a record of a read-only collection.
+        using var form = new ScientificClassificationViewForm(path);
+        form.SetCollectionReadOnly(true);
+        form.Show();
+        form.LoadRecord(path);
+        Pump(TimeSpan.FromSeconds(1.5));
+
+        Assert.Empty(All(form).OfType<ComboBox>().Where(combo => combo.Visible && combo.Enabled));
+        form.Close();
+    }
+
     private static Button Button(Control parent, string text) => All(parent).OfType<Button>().First(button => button.Text == text);
 
     private static IEnumerable<Control> All(Control parent)
