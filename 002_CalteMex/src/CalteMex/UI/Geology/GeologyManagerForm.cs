@@ -102,7 +102,7 @@ namespace CalteMex.UI.Geology
         };
         private readonly Label _sectionDescription = new() { Dock = DockStyle.Top, Height = 34, Padding = new Padding(8, 8, 8, 4), AutoEllipsis = true };
         private readonly ToolStripStatusLabel _statusLabel = new("Ready");
-        private readonly Button _okButton = new() { Text = "OK", DialogResult = DialogResult.OK };
+        private readonly Button _okButton = new() { Text = "OK" };
         private readonly Button _cancelButton = new() { Text = "Cancel", DialogResult = DialogResult.Cancel };
         private readonly Button _applyButton = new() { Text = "Apply", Enabled = false };
 
@@ -240,8 +240,9 @@ namespace CalteMex.UI.Geology
             };
             _searchBox.TextChanged += (_, _) => RefreshCurrentSection();
             _applyButton.Click += (_, _) => SaveCurrent();
-            // The button's DialogResult has already been copied to the form before this handler
-            // runs. Setting None keeps the dialog open when saving is refused or fails.
+            // The button carries no DialogResult: under Mono a button's DialogResult closes the
+            // form (and runs the closing prompt) before this handler saves. The dialog stays open
+            // when saving is refused or fails.
             _okButton.Click += (_, _) =>
             {
                 if (!SaveCurrent())

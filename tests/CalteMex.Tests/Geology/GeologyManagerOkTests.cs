@@ -1,0 +1,93 @@
+using CalteMex.Collections;
+using CalteMex.Collections.Setup;
+using CalteMex.Distribution;
+using CalteMex.Geology.Persistence;
+using CalteMex.Storage;
+using CalteMex.UI.Geology;
+
+namespace CalteMex.Tests.Geology;
+
+/// <summary>Tools > Data Managers > Geological Information Manager, used as the user does.</summary>
+[Collection("CalteMex data folder")]
+public sealed class GeologyManagerOkTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "caltemex-geoman-" + Guid.NewGuid().ToString("N"));
+
+    public GeologyManagerOkTests()
+    {
+        CalteMexPaths.DataRoot = Path.Combine(_root, "CalteMexData");
+        CalteMexStoragePaths.Reload();
+        Assert.True(CalteMexPaths.TryEnsureWritableLayout(out string error), error);
+        CalteMexStoragePaths.EnsureFreeLocalStorageReady();
+    }
+
+    public void Dispose()
+    {
+        CollectionDataPathProvider.Clear();
+        CalteMexPaths.DataRoot = null!;
+        CalteMexStoragePaths.Reload();
+        if (Directory.Exists(_root))
+            Directory.Delete(_root, true);
+    }
+
+    [Fact]
+    public void Ok_saves_a_new_unit_without_asking_to_save_it()
+    {
+        var plan = new CollectionSetupPlan
+        {
+            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = Path.Combine(_root, "JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
+            Sites = { new SiteSetupDefinition { SiteName = "Charmouth", GeologyProfile = "Charmouth Geology", TaxonomyProfile = "Charmouth Taxonomy" } }
+        };
+        new CollectionSetupExecutionService().Execute(plan, null, new List<CollectionDefinition>());
+        CollectionDataPathProvider.SetPaths(new CollectionPaths(plan.Collection.DataFolder));
+        string folder = CollectionDataPathProvider.GeologyFolder;
+
+        var shown = new List<string>();
+        using var dialog = new GeologyManagerForm(folder);
+        using var user = new Timer { Interval = 200 };
+        int step = 0;
+        user.Tick += (_, _) =>
+        {
+            step++;
+            Form? top = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Visible);
+            if (step > 50)
+            {
+                // Never wait forever on a dialog left open.
+                shown.Add("still open: " + top?.Text);
+                foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToList())
+                    form.Close();
+            }
+            else if (top is DynamicForm unit)
+            {
+                // Add geological unit: a name, then OK.
+                All(unit).OfType<TextBox>().First().Text = "Charmouth Mudstone";
+                All(unit).OfType<Button>().Single(button => button.Text == "OK").PerformClick();
+            }
+            else if (top != null && top != dialog)
+            {
+                shown.Add(top.Text);
+                top.Close();
+            }
+            else if (step == 3)
+            {
+                // Clicked after the tick returns: the timer does not tick again while a handler waits in a dialog.
+                dialog.BeginInvoke(new Action(All(dialog).OfType<ToolStrip>().SelectMany(strip => strip.Items.OfType<ToolStripButton>()).First(item => item.Text == "Add").PerformClick));
+            }
+            else if (step == 12)
+            {
+                dialog.BeginInvoke(new Action(All(dialog).OfType<Button>().Single(button => button.Text == "OK").PerformClick));
+            }
+        };
+        user.Start();
+        DialogResult result = dialog.ShowDialog();
+        user.Stop();
+
+        Assert.Empty(shown);
+        Assert.Equal(DialogResult.OK, result);
+        string file = new JsonGeologyCatalogStore().DiscoverProfiles(folder).Single().FilePath;
+        Assert.Contains("Charmouth Mudstone", File.ReadAllText(file));
+    }
+
+    private static IEnumerable<Control> All(Control parent)
+        => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
+}
