@@ -116,8 +116,10 @@ internal sealed class TaxonomyManagerForm : Form
 
     private void ImportProfile(bool lineage)
     {
-        // Only letters, digits, underscore and hyphen are kept in the profile file name.
-        string name = string.Concat(_profileName.Text.Trim().Where(ch => char.IsLetterOrDigit(ch) || ch == '_' || ch == '-'));
+        // A listed profile is imported into as named (setup names may hold spaces). For a new
+        // profile only letters, digits, underscore and hyphen are kept in the file name.
+        string name = _profiles.Items.Contains(_profileName.Text.Trim()) ? _profileName.Text.Trim()
+            : string.Concat(_profileName.Text.Trim().Where(ch => char.IsLetterOrDigit(ch) || ch == '_' || ch == '-'));
         if (string.IsNullOrWhiteSpace(name))
         {
             MessageBox.Show(this, "Enter a profile name using letters, numbers, underscore, or hyphen.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
