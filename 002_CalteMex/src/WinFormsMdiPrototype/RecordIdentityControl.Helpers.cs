@@ -190,6 +190,10 @@ namespace WinFormsMdiPrototype
                 string resolved = Path.IsPathFullyQualified(trimmed)
                     ? Path.GetFullPath(trimmed)
                     : Path.GetFullPath(Path.Combine(_taxonomyFolder, trimmed));
+                // A site or a new specimen stores the profile name without ".json", as the
+                // collection setup writes it.
+                if (!File.Exists(resolved) && File.Exists(resolved + ".json"))
+                    resolved += ".json";
 
                 return CollectionDataPathProvider.IsWithinFolder(resolved, _taxonomyFolder)
                     ? resolved

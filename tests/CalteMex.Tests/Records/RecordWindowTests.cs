@@ -98,6 +98,31 @@ public class RecordWindowTests
         form.Close();
     }
 
+    [Fact]
+    public void A_site_shows_its_taxonomy_profile_named_as_the_collection_setup_stores_it()
+    {
+        using var folder = new CollectionTestFolder();
+        var paths = new CalteMex.Collections.CollectionPaths(folder.Combine("JC"));
+        CollectionTestFolder.WriteFile(Path.Combine(paths.TaxonomyFolder, "Charmouth Taxonomy.json"), """{ "Kingdoms": [] }""");
+        string path = Path.Combine(paths.SitesFolder, "Charmouth.json");
+        CollectionTestFolder.WriteFile(path, """{ "record_identity": { "inventory_number": "Charmouth", "taxonomy_profile": "Charmouth Taxonomy" } }""");
+        CalteMex.Collections.CollectionDataPathProvider.SetPaths(paths);
+        DismissPanelTour();
+        try
+        {
+            using var form = new FossilSiteViewForm(path);
+            using var answer = AnswerDialogs(form);
+            form.Show();
+            Pump(TimeSpan.FromMilliseconds(500));
+
+            Assert.Contains(All(form).OfType<ComboBox>(), combo => combo.Text == "Charmouth Taxonomy.json");
+        }
+        finally
+        {
+            CalteMex.Collections.CollectionDataPathProvider.Clear();
+        }
+    }
+
     private static Button Button(Control parent, string text) => All(parent).OfType<Button>().First(button => button.Text == text);
 
     private static IEnumerable<Control> All(Control parent)
