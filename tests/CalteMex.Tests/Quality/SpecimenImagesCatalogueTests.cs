@@ -28,7 +28,7 @@ public sealed class SpecimenImagesCatalogueTests : IDisposable
     }
 
     [Fact]
-    public void The_catalogue_of_two_selected_specimens_is_written_as_a_png_page()
+    public void The_catalogue_of_two_selected_specimens_is_written_as_a_png_page_and_its_folder_button_answers()
     {
         string dataFolder = Path.Combine(_root, "JC");
         var collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = dataFolder, OwnershipCategory = CollectionOwnershipCategory.Personal };
@@ -44,7 +44,9 @@ public sealed class SpecimenImagesCatalogueTests : IDisposable
 
         using var form = new CalteMex.MainForm();
         using var answer = new Timer { Interval = 100 };
-        answer.Tick += (_, _) => AnswerDialogs(form);
+        var failures = new List<Exception>();
+        bool folderPressed = false;
+        answer.Tick += (_, _) => folderPressed = AnswerDialogs(form, failures, folderPressed);
         answer.Start();
         form.Show();
         Pump(TimeSpan.FromSeconds(2));
@@ -56,6 +58,10 @@ public sealed class SpecimenImagesCatalogueTests : IDisposable
         ToolStripMenuItem export = Item(Item(form.MainMenuStrip.Items, "File").DropDownItems, "Export / Share");
         Item(export.DropDownItems, "Create Specimen Images Catalogue").PerformClick();
         answer.Stop();
+
+        // Open Folder in the result box: where the shell cannot open folders the box says so.
+        Assert.True(folderPressed);
+        Assert.Empty(failures);
 
         string[] written = Directory.GetFiles(Path.Combine(dataFolder, "Images", "SpecimenImagesCatalogue"));
         string page = Assert.Single(written);
@@ -75,8 +81,11 @@ public sealed class SpecimenImagesCatalogueTests : IDisposable
             "\"source_and_assets\":{\"source\":{},\"images\":{\"extracted_file\":\"" + picture + "\"}}}");
     }
 
-    /// <summary>Accepts the licence, presses Create in the catalogue options, and closes the information boxes.</summary>
-    private static void AnswerDialogs(Form main)
+    /// <summary>
+    /// Accepts the licence, presses Create in the catalogue options, presses Open Folder in the
+    /// result box once, and closes the information boxes.
+    /// </summary>
+    private static bool AnswerDialogs(Form main, List<Exception> failures, bool folderPressed)
     {
         foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != main && f.Modal && f.Visible).ToList())
         {
@@ -88,9 +97,20 @@ public sealed class SpecimenImagesCatalogueTests : IDisposable
             }
             else if (dialog.GetType().Name == "CatalogueOptionsForm")
                 All(dialog).OfType<Button>().Single(button => button.Text == "Create").PerformClick();
+            else if (!folderPressed && All(dialog).OfType<Button>().FirstOrDefault(button => button.Text == "Open Folder") is Button openFolder)
+            {
+                folderPressed = true;
+                // Pressed from the message loop, so the box it may show is answered by the next ticks.
+                main.BeginInvoke(new Action(() =>
+                {
+                    try { openFolder.PerformClick(); }
+                    catch (Exception error) { failures.Add(error); }
+                }));
+            }
             else if (dialog.Text != "Please wait")
                 dialog.Close();
         }
+        return folderPressed;
     }
 
     private static ToolStripMenuItem Item(ToolStripItemCollection items, string text)
