@@ -196,7 +196,7 @@ public static class CollectionAnalyticsService
                 var collector = First(root, "provenance.acquisition_details.collector", "administration_and_value.acquisition.collector");
                 var acquisitionDate = First(root, "provenance.acquisition_details.date", "administration_and_value.acquisition.date");
                 var acquisitionYear = ExtractYear(acquisitionDate);
-                var siteCode = First(root, "ai_extensions.decoded_filename_fields.SiteCode", "ai_extensions.decoded_filename_fields.site_code", "provenance.site_code");
+                var siteCode = First(root, "ai_extensions.decoded_filename_fields.SiteCode", "ai_extensions.decoded_filename_fields.site_code", "provenance.site_code", "provenance.site_reference.site_name");
                 var latitude = First(root, "provenance.gps_coordinates.latitude");
                 var longitude = First(root, "provenance.gps_coordinates.longitude");
                 var hasGps = !string.IsNullOrWhiteSpace(latitude) && !string.IsNullOrWhiteSpace(longitude);
