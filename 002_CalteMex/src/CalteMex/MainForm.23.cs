@@ -368,20 +368,6 @@ namespace CalteMex
             }
         }
 
-        private sealed class CollectionExplorerFormHandler
-        {
-            public MainForm owner;
-            public CalteMex.Explorer.CollectionExplorerForm explorer;
-
-            internal void OpenCollectionPath(string path) => owner.LoadFileIfExists(path);
-
-            internal void OnExplorerFormClosed(object? sender, FormClosedEventArgs e)
-            {
-                if (owner._collectionExplorer == explorer)
-                    owner._collectionExplorer = null;
-            }
-        }
-
         private sealed class CollectionMatrixHandler
         {
             public MainForm owner;
@@ -514,29 +500,13 @@ namespace CalteMex
         }
 
         /// <summary>OK keeps the dialog open until a non-blank inventory number is entered.</summary>
-        private sealed class InventoryNumberDialogState
+        private sealed class InventoryNumberDialogState : RequiredTextDialogState
         {
-            public Form dlg;
-            public TextBox txt;
-            public string result;
-
-            internal void OnOkClicked(object sender, EventArgs e)
-            {
-                string value = (txt.Text ?? string.Empty).Trim();
-                if (string.IsNullOrWhiteSpace(value))
-                {
-                    MessageBox.Show(dlg, "Please enter an inventory number.", dlg.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    txt.Focus();
-                    return;
-                }
-                result = value;
-                dlg.DialogResult = DialogResult.OK;
-                dlg.Close();
-            }
+            public InventoryNumberDialogState() => emptyMessage = "Please enter an inventory number.";
         }
 
         /// <summary>OK keeps the dialog open, showing emptyMessage, until a non-blank text is entered.</summary>
-        private sealed class RequiredTextDialogState
+        private class RequiredTextDialogState
         {
             public Form dlg;
             public TextBox txt;

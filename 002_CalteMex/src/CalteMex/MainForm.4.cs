@@ -187,7 +187,7 @@ namespace CalteMex
         /// </summary>
         private void ShowExplorerForMatrixSelection(IReadOnlyList<string> rows, string statusText)
         {
-            CollectionExplorerFormHandler handler = new CollectionExplorerFormHandler();
+            CollectionExplorerHandler handler = new CollectionExplorerHandler();
             handler.owner = this;
             CalteMex.Collections.CollectionDefinition activeCollection = _collectionContext.ActiveCollection;
             string fossilsFolder = CalteMex.Collections.CollectionDataPathProvider.FossilsFolder;
@@ -198,7 +198,7 @@ namespace CalteMex
             if (_collectionExplorer != null && !_collectionExplorer.IsDisposed) { _collectionExplorer.Close(); _collectionExplorer = null; }
             handler.explorer = new CalteMex.Explorer.CollectionExplorerForm(activeCollection, fossilsFolder, sitesFolder, new Action<string>(handler.OpenCollectionPath), rows, statusText);
             _collectionExplorer = handler.explorer;
-            handler.explorer.FormClosed += handler.OnExplorerFormClosed;
+            handler.explorer.FormClosed += handler.OnExplorerClosed;
             handler.explorer.Show(this);
             SetStatus($"Collection Explorer opened for Matrix selection: {rows.Count:N0} specimens");
         }
