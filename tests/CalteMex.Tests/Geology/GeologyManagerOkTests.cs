@@ -5,6 +5,8 @@ using CalteMex.Geology.Persistence;
 using CalteMex.Storage;
 using CalteMex.UI.Geology;
 
+using static CalteMex.Tests.WindowTestSupport;
+
 namespace CalteMex.Tests.Geology;
 
 /// <summary>Tools > Data Managers > Geological Information Manager, used as the user does.</summary>
@@ -87,7 +89,4 @@ public sealed class GeologyManagerOkTests : IDisposable
         string file = new JsonGeologyCatalogStore().DiscoverProfiles(folder).Single().FilePath;
         Assert.Contains("Charmouth Mudstone", File.ReadAllText(file));
     }
-
-    private static IEnumerable<Control> All(Control parent)
-        => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
 }

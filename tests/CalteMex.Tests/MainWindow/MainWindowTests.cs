@@ -6,6 +6,8 @@ using CalteMex.Distribution;
 using CalteMex.Storage;
 using WinFormsMdiPrototype;
 
+using static CalteMex.Tests.WindowTestSupport;
+
 namespace CalteMex.Tests.MainWindow;
 
 /// <summary>The main window started on a temp data folder, like the portable program on first start.</summary>
@@ -63,10 +65,7 @@ public sealed class MainWindowTests : IDisposable
         };
         new CollectionSetupExecutionService().Execute(plan, null, new List<CollectionDefinition>());
         string sitePath = new CollectionStructureService(null, null).Load(plan.Collection).Sites[0].FilePath;
-        // The user ticked "Do not show this again" in the panel tour.
-        AppSettings settings = AppSettingsStore.Reload();
-        settings.Guidance.CommonPanelControlsTourDismissed = true;
-        AppSettingsStore.Save(settings, AppSettingsSaveOptions.PersistOnly);
+        DismissPanelTour();
 
         using var form = new CalteMex.MainForm();
         using var answer = new Timer { Interval = 100 };
@@ -120,19 +119,6 @@ public sealed class MainWindowTests : IDisposable
             }
         }
     }
-
-    private static void Pump(TimeSpan time)
-    {
-        var watch = System.Diagnostics.Stopwatch.StartNew();
-        while (watch.Elapsed < time)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-    }
-
-    private static IEnumerable<Control> All(Control parent)
-        => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
 
     private static void AssertHolds(ToolStripMenuItem menu, params string[] texts)
     {

@@ -1,5 +1,7 @@
 using CalteMex.DarwinCore;
 
+using static CalteMex.Tests.WindowTestSupport;
+
 namespace CalteMex.Tests.Quality;
 
 public class DarwinCoreReadinessWindowTests
@@ -22,7 +24,4 @@ public class DarwinCoreReadinessWindowTests
         }
         Assert.NotNull(shown);
     }
-
-    private static IEnumerable<Control> All(Control parent)
-        => new[] { parent }.Concat(parent.Controls.Cast<Control>().SelectMany(All));
 }

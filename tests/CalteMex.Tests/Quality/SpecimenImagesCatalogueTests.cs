@@ -4,6 +4,8 @@ using CalteMex.Collections;
 using CalteMex.Distribution;
 using CalteMex.Storage;
 
+using static CalteMex.Tests.WindowTestSupport;
+
 namespace CalteMex.Tests.Quality;
 
 /// <summary>File &gt; Export / Share &gt; Create Specimen Images Catalogue in the main window of a FREE copy.</summary>
@@ -115,17 +117,4 @@ public sealed class SpecimenImagesCatalogueTests : IDisposable
 
     private static ToolStripMenuItem Item(ToolStripItemCollection items, string text)
         => items.OfType<ToolStripMenuItem>().First(item => item.Text.Replace("&", string.Empty).StartsWith(text, StringComparison.Ordinal));
-
-    private static void Pump(TimeSpan time)
-    {
-        var watch = System.Diagnostics.Stopwatch.StartNew();
-        while (watch.Elapsed < time)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-    }
-
-    private static IEnumerable<Control> All(Control parent)
-        => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
 }

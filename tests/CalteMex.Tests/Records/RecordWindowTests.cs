@@ -1,6 +1,8 @@
 using CalteMex.Tests.Collections;
 using WinFormsMdiPrototype;
 
+using static CalteMex.Tests.WindowTestSupport;
+
 namespace CalteMex.Tests.Records;
 
 /// <summary>The record windows as the user works in them: their menus and dialogs.</summary>
@@ -125,16 +127,6 @@ public class RecordWindowTests
 
     private static Button Button(Control parent, string text) => All(parent).OfType<Button>().First(button => button.Text == text);
 
-    private static IEnumerable<Control> All(Control parent)
-        => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
-
-    internal static void DismissPanelTour()
-    {
-        AppSettings settings = AppSettingsStore.Reload();
-        settings.Guidance.CommonPanelControlsTourDismissed = true;
-        AppSettingsStore.Save(settings, AppSettingsSaveOptions.PersistOnly);
-    }
-
     /// <summary>Closes any modal box the window opens, so a test never waits on one.</summary>
     internal static System.Windows.Forms.Timer AnswerDialogs(Form owner)
     {
@@ -146,15 +138,5 @@ public class RecordWindowTests
         };
         timer.Start();
         return timer;
-    }
-
-    internal static void Pump(TimeSpan time)
-    {
-        var watch = System.Diagnostics.Stopwatch.StartNew();
-        while (watch.Elapsed < time)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
     }
 }

@@ -1,3 +1,5 @@
+using static CalteMex.Tests.WindowTestSupport;
+
 namespace CalteMex.Tests.Taxonomy;
 
 /// <summary>Tools > Data Managers > Taxonomy Manager, used as the user does.</summary>
@@ -44,7 +46,4 @@ public sealed class TaxonomyManagerImportTargetTests : IDisposable
 
         Assert.Equal("Target taxonomy profile: Charmouth Taxonomy", target);
     }
-
-    private static IEnumerable<Control> All(Control parent)
-        => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
 }
