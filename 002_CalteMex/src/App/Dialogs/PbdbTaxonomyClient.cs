@@ -64,7 +64,7 @@ internal sealed class PbdbTaxonomyClient
     public async Task<List<OccurrenceRecord2>> FetchTaxaAsync(PbdbQuery options, CancellationToken cancellationToken)
     {
         using JsonDocument document = await GetJsonAsync(BuildOccurrencesListUrl(options), cancellationToken).ConfigureAwait(false);
-        return Records(document).Select(OccurrenceRecord2.FromJson).ToList();
+        return CalteMex.Geology.Import.PbdbGeologyImportService.Records(document).Select(OccurrenceRecord2.FromJson).ToList();
     }
 
     /// <summary>
@@ -93,7 +93,7 @@ internal sealed class PbdbTaxonomyClient
             try
             {
                 using JsonDocument document = await GetJsonAsync(ServiceRoot + "taxa/list.json?id=" + ids + "&show=attr&vocab=pbdb", cancellationToken).ConfigureAwait(false);
-                foreach (JsonElement record in Records(document))
+                foreach (JsonElement record in CalteMex.Geology.Import.PbdbGeologyImportService.Records(document))
                 {
                     long? number = JsonPropertyReader.GetFirstLong(record, "taxon_no", "orig_no");
                     string? attribution = JsonPropertyReader.GetString(record, "taxon_attr");
@@ -121,13 +121,6 @@ internal sealed class PbdbTaxonomyClient
             throw new HttpRequestException($"PBDB answered {(int)response.StatusCode} {response.ReasonPhrase}: {body.Trim()}");
         return JsonDocument.Parse(body);
     }
-
-    private static IEnumerable<JsonElement> Records(JsonDocument document) =>
-        document.RootElement.ValueKind == JsonValueKind.Object &&
-        document.RootElement.TryGetProperty("records", out JsonElement records) &&
-        records.ValueKind == JsonValueKind.Array
-            ? records.EnumerateArray()
-            : Enumerable.Empty<JsonElement>();
 
     private static HttpClient CreateClient()
     {

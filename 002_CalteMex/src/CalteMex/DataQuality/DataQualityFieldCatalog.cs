@@ -1,4 +1,5 @@
 using System.Text.Json;
+using PhoneScanner;
 
 namespace CalteMex.DataQuality;
 
@@ -130,14 +131,14 @@ public static class DataQualityFieldCatalog
                 JsonElement first = default;
                 foreach (JsonElement item in value.EnumerateArray())
                 {
-                    if (item.ValueKind != JsonValueKind.Object || !TryGetProperty(item, segment, out JsonElement candidate))
+                    if (item.ValueKind != JsonValueKind.Object || !JsonFieldReader.TryGetPropertyIgnoreCase(item, segment, out JsonElement candidate))
                         continue;
                     if (!found)
                     {
                         first = candidate;
                         found = true;
                     }
-                    if (TryGetProperty(item, "is_default", out JsonElement isDefault) && isDefault.ValueKind == JsonValueKind.True)
+                    if (JsonFieldReader.TryGetPropertyIgnoreCase(item, "is_default", out JsonElement isDefault) && isDefault.ValueKind == JsonValueKind.True)
                     {
                         first = candidate;
                         break;
@@ -148,7 +149,7 @@ public static class DataQualityFieldCatalog
                     return false;
                 value = first;
             }
-            else if (value.ValueKind != JsonValueKind.Object || !TryGetProperty(value, segment, out JsonElement child))
+            else if (value.ValueKind != JsonValueKind.Object || !JsonFieldReader.TryGetPropertyIgnoreCase(value, segment, out JsonElement child))
             {
                 return false;
             }
@@ -159,24 +160,6 @@ public static class DataQualityFieldCatalog
         }
 
         return true;
-    }
-
-    private static bool TryGetProperty(JsonElement element, string name, out JsonElement value)
-    {
-        if (element.TryGetProperty(name, out value))
-            return true;
-
-        foreach (JsonProperty property in element.EnumerateObject())
-        {
-            if (string.Equals(property.Name, name, StringComparison.OrdinalIgnoreCase))
-            {
-                value = property.Value;
-                return true;
-            }
-        }
-
-        value = default;
-        return false;
     }
 
     private static string ReadText(JsonElement value) => value.ValueKind switch
@@ -193,7 +176,7 @@ public static class DataQualityFieldCatalog
     {
         foreach (string name in new[] { "value", "name", "label", "text" })
         {
-            if (TryGetProperty(value, name, out JsonElement item))
+            if (JsonFieldReader.TryGetPropertyIgnoreCase(value, name, out JsonElement item))
             {
                 string text = ReadText(item);
                 if (!string.IsNullOrWhiteSpace(text))

@@ -334,7 +334,8 @@ public sealed class PbdbGeologyImportService : IDisposable
         return text;
     }
 
-    private static IEnumerable<JsonElement> Records(JsonDocument document) =>
+    /// <summary>The "records" array of a PBDB answer; empty when it has none.</summary>
+    internal static IEnumerable<JsonElement> Records(JsonDocument document) =>
         document.RootElement.ValueKind == JsonValueKind.Object &&
         document.RootElement.TryGetProperty("records", out JsonElement records) &&
         records.ValueKind == JsonValueKind.Array
