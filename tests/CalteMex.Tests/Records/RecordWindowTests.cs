@@ -56,7 +56,6 @@ public class RecordWindowTests
                 else if (dialog.Text == "Add taxonomic assignment")
                 {
                     ComboBox[] combos = All(dialog).OfType<ComboBox>().ToArray();
-                    File.AppendAllText("/work/tmp/r1/dbg.txt", "enabled=" + form.Enabled + "\n");
                     combos[1].Text = "Superfamily";
                     combos[2].Text = "Eoderoceratoidea";
                     dialog.BeginInvoke(new Action(() => Button(dialog, "OK").PerformClick()));
