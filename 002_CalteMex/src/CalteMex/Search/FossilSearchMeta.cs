@@ -180,6 +180,7 @@ namespace CalteMex.Search
             }
 
             string site = NormalizeSpaces(GetTextAtPath(root, "ai_extensions", "decoded_filename_fields", "SiteCode"));
+            if (string.IsNullOrWhiteSpace(site)) site = NormalizeSpaces(GetTextAtPath(root, "provenance", "site_reference", "site_name"));
             string aestheticAppeal = NormalizeSpaces(GetTextAtPath(root, "administration_and_value", "museum_exhibition_value", "aesthetic_appeal"));
             string exhibitionNames = GetExhibitTitles(root);
             string secondaryFossils = GetSecondaryFossilNames(root);

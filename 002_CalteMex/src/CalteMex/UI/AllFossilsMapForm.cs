@@ -736,7 +736,7 @@ namespace CalteMex.UI
                         GetString(r, "record_identity", "inventory_number") ??
                         Path.GetFileNameWithoutExtension(file);
 
-                    // Site comes from the first of three locations holding a string; the same
+                    // Site comes from the first of four locations holding a string; the same
                     // chain is used in ExistingSiteCodes.
                     var site =
                         GetString(
@@ -744,6 +744,7 @@ namespace CalteMex.UI
                             "ai_extensions",
                             "decoded_filename_fields",
                             "SiteCode") ??
+                        GetString(r, "provenance", "site_reference", "site_name") ??
                         GetString(
                             r,
                             "geology_and_context",
@@ -858,6 +859,7 @@ namespace CalteMex.UI
                             "ai_extensions",
                             "decoded_filename_fields",
                             "SiteCode") ??
+                        GetString(doc.RootElement, "provenance", "site_reference", "site_name") ??
                         GetString(
                             doc.RootElement,
                             "geology_and_context",
