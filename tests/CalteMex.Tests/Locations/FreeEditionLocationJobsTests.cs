@@ -2,6 +2,7 @@ using CalteMex.Collections;
 using CalteMex.Entities;
 using CalteMex.Inventory;
 using CalteMex.LocationTracking;
+using static CalteMex.Tests.WindowTestSupport;
 
 namespace CalteMex.Tests.Locations;
 
@@ -79,5 +80,27 @@ public class FreeEditionLocationJobsTests : IDisposable
         Assert.False(scanner.TryResolveLocationCode(session, LocationScanCodeService.ForSpecimen(_specimenId), out _, out _, out _));
         Assert.Throws<UnauthorizedAccessException>(() => scanner.RecordSpecimenScan(session, LocationScanCodeService.ForSpecimen(_specimenId), _drawer.Id, "PcScanner"));
         Assert.Throws<UnauthorizedAccessException>(() => new InventorySessionStore(_paths).CreateEntireCollectionBaseline("Spring check", string.Empty));
+    }
+
+    [Fact]
+    public void Location_manager_and_loans_preview_show_their_lists_buttons_and_details_pane_whole()
+    {
+        using var manager = new CollectionLocationManagerForm(_paths);
+        // What Loans... > Preview opens.
+        using var loans = new LoanManagerForm(_paths, new CollectionLocationStore(_paths).Load(), null, null, true);
+        foreach (Form form in new Form[] { manager, loans })
+        {
+            form.Show();
+            Pump(TimeSpan.FromMilliseconds(300));
+
+            foreach (Control fill in All(form).Where(control => control.Dock == DockStyle.Fill && control.Visible))
+                foreach (Control strip in fill.Parent!.Controls.Cast<Control>().Where(control => control != fill && control.Visible))
+                    Assert.False(fill.Bounds.IntersectsWith(strip.Bounds), $"{form.Text}: the {fill.GetType().Name} lies under the {strip.GetType().Name} '{strip.Text}'");
+            foreach (Button button in All(form).OfType<Button>().Where(button => button.Visible))
+                Assert.True(button.Parent!.ClientRectangle.Contains(button.Bounds), $"{form.Text}: the button '{button.Text}' is cut off");
+            SplitContainer split = All(form).OfType<SplitContainer>().Single();
+            Assert.True(split.Panel2.Width > 200, $"{form.Text}: the details pane is {split.Panel2.Width} px wide");
+            form.Close();
+        }
     }
 }

@@ -101,11 +101,14 @@ public sealed class CollectionLocationManagerForm : Form
         btnClose.Click += (_, _) => Close();
         footer.Controls.Add(btnClose);
 
-        var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 670, FixedPanel = FixedPanel.Panel2 };
+        var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel2 };
         // Docking is resolved from the back of the z-order forward. Bringing the split to the
         // front makes it fill only the space the header, banner and footer leave.
         Controls.Add(split);
         split.BringToFront();
+        // Set once the split is docked to the form's width; set earlier it is clamped to the
+        // split's default width and the fixed Panel2 keeps that sliver as the form grows.
+        split.SplitterDistance = 670;
 
         _tree.Dock = DockStyle.Fill;
         _tree.HideSelection = false;
@@ -114,7 +117,7 @@ public sealed class CollectionLocationManagerForm : Form
         _tree.NodeMouseDoubleClick += (_, _) => EditSelected();
         split.Panel1.Controls.Add(_tree);
 
-        var toolbar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 118, Padding = new Padding(4), FlowDirection = FlowDirection.LeftToRight, WrapContents = true };
+        var toolbar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4), FlowDirection = FlowDirection.LeftToRight, WrapContents = true };
         _btnAddRoot.Text = "Add Root";
         _btnAddChild.Text = "Add Child";
         _btnEdit.Text = "Edit";
@@ -148,9 +151,9 @@ public sealed class CollectionLocationManagerForm : Form
         }
 
         split.Panel1.Controls.Add(toolbar);
-        // The toolbar is brought to the front so the fill-docked tree takes the space below it
-        // instead of running underneath it.
-        toolbar.BringToFront();
+        // The tree is brought to the front so it docks after the toolbar and takes the space below
+        // it instead of running underneath it.
+        _tree.BringToFront();
         _btnAddRoot.Click += (_, _) => AddLocation(null);
         _btnAddChild.Click += (_, _) =>
         {
@@ -186,6 +189,8 @@ public sealed class CollectionLocationManagerForm : Form
         _lblDetails.Dock = DockStyle.Fill;
         _lblDetails.Padding = new Padding(0, 8, 0, 0);
         details.Controls.Add(_lblDetails);
+        // In front of both, so the details fill the space below the path instead of under it.
+        _lblDetails.BringToFront();
         details.Controls.Add(new Label
         {
             Dock = DockStyle.Bottom,

@@ -84,11 +84,13 @@ public sealed class LoanManagerForm : Form
         close.Click += (_, _) => Close();
         footer.Controls.Add(close);
 
-        var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 690, FixedPanel = FixedPanel.Panel2 };
+        var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel2 };
         Controls.Add(split);
         // WinForms docks controls in reverse z-order. Bringing the Fill split to the front makes
         // it dock last, so it takes only the space left by the header and footer.
         split.BringToFront();
+        // Set once the split is docked to the form's width, so it is not clamped to the default.
+        split.SplitterDistance = 690;
 
         _list.Dock = DockStyle.Fill;
         _list.View = View.Details; _list.FullRowSelect = true; _list.HideSelection = false; _list.MultiSelect = false;
@@ -101,7 +103,7 @@ public sealed class LoanManagerForm : Form
         _btnAdd.Text = "Add Loan"; _btnEdit.Text = "Edit"; _btnAttach.Text = "Attach Specimen"; _btnDetach.Text = "Detach Specimen";
         foreach (var button in new[] { _btnAdd, _btnEdit, _btnAttach, _btnDetach }) { button.AutoSize = true; toolbar.Controls.Add(button); }
         split.Panel1.Controls.Add(toolbar);
-        toolbar.BringToFront();
+        _list.BringToFront();
         _btnAdd.Click += (_, _) => AddLoan();
         _btnEdit.Click += (_, _) => EditLoan();
         _btnAttach.Click += (_, _) => AttachSpecimen();
@@ -112,6 +114,7 @@ public sealed class LoanManagerForm : Form
         details.Controls.Add(new Label { Text = "Selected Loan", Font = new Font("Segoe UI", 11F, FontStyle.Bold), Dock = DockStyle.Top, Height = 32 });
         _lblDetails.Dock = DockStyle.Fill; _lblDetails.Padding = new Padding(0, 10, 0, 0);
         details.Controls.Add(_lblDetails);
+        _lblDetails.BringToFront();
     }
 
     private void LoadCatalog(Guid? selectedLoanId = null)
