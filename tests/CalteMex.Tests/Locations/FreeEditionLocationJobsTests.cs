@@ -103,4 +103,36 @@ public class FreeEditionLocationJobsTests : IDisposable
             form.Close();
         }
     }
+
+    [Fact]
+    public void Audit_history_preview_opens_the_audit_history_window()
+    {
+        bool opened = false;
+        using var manager = new CollectionLocationManagerForm(_paths);
+        using var user = new Timer { Interval = 200 };
+        int step = 0;
+        user.Tick += (_, _) =>
+        {
+            step++;
+            Form? top = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Visible);
+            if (top is LocationAuditHistoryForm history)
+            {
+                opened = true;
+                history.Close();
+            }
+            else if (top != manager && top != null && All(top).OfType<Button>().FirstOrDefault(button => button.Text == "Preview") is Button preview)
+                preview.PerformClick();
+            else if (step == 3)
+                // Clicked after the tick returns: the timer does not tick again while a handler waits in a dialog.
+                manager.BeginInvoke(new Action(All(manager).OfType<Button>().Single(button => button.Text.StartsWith("Audit History...")).PerformClick));
+            else if (opened || step > 50)
+                foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToList())
+                    form.Close();
+        };
+        user.Start();
+        manager.ShowDialog();
+        user.Stop();
+
+        Assert.True(opened);
+    }
 }

@@ -615,7 +615,6 @@ public sealed class CollectionLocationManagerForm : Form
 
     private void OpenAuditHistory()
     {
-        if (!_configuration.EnableLocationAudits) return;
         using var dialog = new LocationAuditHistoryForm(_paths);
         dialog.ShowDialog(this);
     }
