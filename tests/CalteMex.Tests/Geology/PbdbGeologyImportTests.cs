@@ -1,6 +1,8 @@
+using CalteMex.Collections.Setup;
 using CalteMex.Geology.Domain;
 using CalteMex.Geology.Import;
 using CalteMex.Geology.Services;
+using CalteMex.Pbdb.Profiles;
 
 namespace CalteMex.Tests.Geology;
 
@@ -48,6 +50,35 @@ public class PbdbGeologyImportTests
         Assert.Equal(0, second.AddedCount);
         Assert.Single(catalog.References);
         Assert.DoesNotContain(new GeologyCatalogValidator().Validate(catalog), issue => issue.Severity == GeologyValidationSeverity.Error);
+    }
+
+    [Fact]
+    public void A_sites_region_or_gps_box_reaches_the_collections_and_occurrences_requests()
+    {
+        var region = PbdbProfileQuery.FromSite(new SiteSetupDefinition
+        {
+            FormationName = "Horseshoe Canyon Formation",
+            Location = new SiteLocationSetup { Country = "Canada", ProvinceState = "Alberta" }
+        });
+        var gps = PbdbProfileQuery.FromSite(new SiteSetupDefinition
+        {
+            FormationName = "Horseshoe Canyon Formation",
+            Location = new SiteLocationSetup { Latitude = 51.45, Longitude = -112.7 }
+        });
+
+        string regionCollections = region.ToGeologyQuery().BuildUri(PbdbGeologyImportService.DefaultServiceRoot).Query;
+        string regionOccurrences = App.Dialogs.PbdbTaxonomyClient.BuildOccurrencesListUrl(region.ToProfileQuery().BuildCommand());
+        string gpsCollections = gps.ToGeologyQuery().BuildUri(PbdbGeologyImportService.DefaultServiceRoot).Query;
+        string gpsOccurrences = App.Dialogs.PbdbTaxonomyClient.BuildOccurrencesListUrl(gps.ToProfileQuery().BuildCommand());
+
+        foreach (string request in new[] { regionCollections, regionOccurrences })
+        {
+            Assert.Contains("cc=CA", request);
+            Assert.Contains("state=Alberta", request);
+        }
+        foreach (string request in new[] { gpsCollections, gpsOccurrences })
+            foreach (string bound in new[] { "latmin=51.2254", "latmax=51.6745", "lngmin=-113.06", "lngmax=-112.33" })
+                Assert.Contains(bound, request);
     }
 
     private static PbdbCollectionRecord Collection(string id, string name, bool paleo) => new()

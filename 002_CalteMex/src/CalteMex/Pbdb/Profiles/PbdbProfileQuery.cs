@@ -163,13 +163,13 @@ namespace CalteMex.Pbdb.Profiles
             EnsureValid();
 
             var bounds = GetEffectiveBoundingBox();
-            // Both GPS radius and bounding box map to the radius mode; the area is sent only as
-            // the bounds, which are all null for a political region.
+            // Both GPS radius and bounding box map to the bounding-box mode, which sends the
+            // bounds; a political region sends its country and state, and its bounds are all null.
             return new PbdbImportQuery
             {
                 Mode = LocationMode == PbdbProfileLocationMode.PoliticalRegion
-                    ? PbdbImportMode.SiteLocation
-                    : PbdbImportMode.RadiusAroundLocation,
+                    ? PbdbImportMode.PoliticalRegion
+                    : PbdbImportMode.BoundingBox,
                 CountryCode = NormaliseOptional(ResolvedCountryCode),
                 CountryName = NormaliseOptional(CountryName),
                 StateProvince = NormaliseOptional(StateProvince),
