@@ -64,8 +64,8 @@ public sealed class HelpViewerForm : Form
 		PopulateContents();
 		PopulateIndex();
 		RefreshFavorites();
-		// Runs after every builder has added its control. The dock layout depends on these child
-		// indexes.
+		// Runs after every builder has added its control. Docking runs from the highest child index
+		// down, so the menu, tool and status strips take their edges before the split fills the rest.
 		ArrangeDockOrder();
 
 		// The default topic is opened only if a caller hasn't already opened one, for example
@@ -113,12 +113,12 @@ public sealed class HelpViewerForm : Form
 	{
 		if (MainMenuStrip is not null)
 		{
-			Controls.SetChildIndex(MainMenuStrip, 0);
+			Controls.SetChildIndex(MainMenuStrip, 3);
 		}
 
-		Controls.SetChildIndex(_toolStrip, 1);
-		Controls.SetChildIndex(_statusStrip, 2);
-		Controls.SetChildIndex(_split, 3);
+		Controls.SetChildIndex(_toolStrip, 2);
+		Controls.SetChildIndex(_statusStrip, 1);
+		Controls.SetChildIndex(_split, 0);
 	}
 
 	private void BuildMenu()
@@ -177,6 +177,8 @@ public sealed class HelpViewerForm : Form
 
 		_quickSearch.AutoSize = false;
 		_quickSearch.Width = 260;
+		// Mono lays a tool strip text box out at the width of its text, none while it is empty.
+		_quickSearch.TextBox.MinimumSize = new Size(_quickSearch.Width, 0);
 		_quickSearch.ToolTipText = ToolTipTextFormatter.Wrap("Search all CalteMex Help topics");
 		_quickSearch.KeyDown += (_, e) =>
 		{
