@@ -367,16 +367,17 @@ namespace WinFormsMdiPrototype
                 Name = "txtImageFile",
                 ReadOnly = true,
                 Location = new Point(8, 388),
-                Size = new Size(300, 27),
+                Size = new Size(280, 27),
                 Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
                 Visible = _controlSettings.Appearance.ShowExtractedFileRow
             };
 
-            _browse = new Button { Name = "btnBrowseImage", Text = "Browse…", Size = new Size(80, 28), Location = new Point(314, 387), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            _browse = new Button { Name = "btnBrowseImage", Text = "Browse…", Size = new Size(80, 28), Location = new Point(294, 387), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             _browse.Click += (_, _) => BrowseForFile();
-            _clear = new Button { Name = "btnClearImage", Text = "Clear", Size = new Size(60, 28), Location = new Point(398, 387), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            _clear = new Button { Name = "btnClearImage", Text = "Clear", Size = new Size(60, 28), Location = new Point(378, 387), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             _clear.Click += (_, _) => ClearSlot();
-            _isDefault = new CheckBox { Name = "chkDefaultImage", Text = "Default", AutoSize = true, Location = new Point(462, 392), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            // Mono sizes an auto-sized box anchored right from the right edge of its given size (x 512).
+            _isDefault = new CheckBox { Name = "chkDefaultImage", Text = "Default", AutoSize = true, Size = new Size(70, 24), Location = new Point(442, 389), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             _isDefault.CheckedChanged += (_, _) => MakeDefault();
 
             Controls.Add(_magnifier);
@@ -387,13 +388,16 @@ namespace WinFormsMdiPrototype
             Controls.Add(_isDefault);
 
             Name = nameof(ImageSelectionControl);
-            Size = new Size(520, _fix_Height ? _Height : 424);
+            // The positions above are for 424 px. The anchors take their distances at that height, so
+            // the final height set after the layout moves the bottom row up with the bottom edge.
+            Size = new Size(520, 424);
             MinimumSize = new Size(440, 300);
 
             CalteMex.UI.UserControlHeaderLayoutManager.Normalize(this, SectionTitle);
 
             ResumeLayout(false);
             PerformLayout();
+            Size = new Size(520, _fix_Height ? _Height : 424);
         }
     }
 }

@@ -124,6 +124,29 @@ public class RecordWindowTests
         }
     }
 
+    [Fact]
+    public void The_image_panel_shows_its_browse_clear_and_default_controls()
+    {
+        using var folder = new CollectionTestFolder();
+        string path = folder.Combine("Fossils", "JC-1.json");
+        CollectionTestFolder.WriteFile(path, """{ "record_identity": { "inventory_number": "JC-1" } }""");
+        var prefs = new CalteMex.UI.UserPreferences();
+        prefs.EnabledSectionKeys.Add("ImageSelection");
+        CalteMex.UI.PreferencesStore.Save(prefs);
+        DismissPanelTour();
+
+        using var form = new ScientificClassificationViewForm(path);
+        using var answer = AnswerDialogs(form);
+        form.Show();
+        form.LoadRecord(path);
+        Pump(TimeSpan.FromSeconds(1));
+
+        ImageSelectionControl panel = All(form).OfType<ImageSelectionControl>().Single();
+        foreach (string name in new[] { "btnBrowseImage", "btnClearImage", "chkDefaultImage" })
+            Assert.True(panel.ClientRectangle.Contains(panel.Controls[name]!.Bounds), $"{name} {panel.Controls[name]!.Bounds} outside {panel.ClientRectangle}");
+        form.Close();
+    }
+
     private static Button Button(Control parent, string text) => All(parent).OfType<Button>().First(button => button.Text == text);
 
     /// <summary>Closes any modal box the window opens, so a test never waits on one.</summary>
