@@ -69,7 +69,8 @@ public sealed class CollectionManagerForm : Form
         MinimumSize = new Size(860, 520);
         ShowIcon = false;
         BuildUi();
-        LoadList(_catalog.ActiveCollectionId);
+        // Filled once the list's window exists: under Mono a selection made before that reads as empty.
+        Load += (_, _) => LoadList(_catalog.ActiveCollectionId);
     }
 
     /// <summary>True once the active collection was changed, removed, or restored over.</summary>
