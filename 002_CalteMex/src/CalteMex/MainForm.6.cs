@@ -511,8 +511,9 @@ public partial class MainForm : Form
             var id = _collectionCatalog.ActiveCollection;
             bool tb;
             // A full switch is needed when the manager reports a change, the active Id differs,
-            // the data folder differs, or the read-only flag differs. Otherwise the view only
-            // needs a refresh.
+            // the data folder differs, or the read-only flag differs. Otherwise the session takes
+            // the catalog's entry (the manager saves an edit as a new object) and the view is
+            // refreshed.
             if (!ex.ActiveCollectionChanged && _guid == id?.Id && AreSameDataFolder(by, id))
             {
                 var _bool = by?.IsReadOnly;
@@ -539,6 +540,8 @@ public partial class MainForm : Form
             }
             else
             {
+                if (id != null)
+                    _collectionContext.SelectCollection(id);
                 RefreshCollectionView();
             }
             if (ex.RegistryChanged)
