@@ -700,7 +700,6 @@ namespace CalteMex
             var btnOk = new Button
             {
                 Text = "OK",
-                DialogResult = DialogResult.OK,
                 Width = 100,
                 Height = 30,
                 Left = 615,
@@ -719,7 +718,7 @@ namespace CalteMex
                 Anchor = AnchorStyles.Right | AnchorStyles.Bottom
             };
 
-            // Enter confirms and Escape cancels through these buttons' DialogResult values.
+            // Enter confirms through OK's checks, Escape cancels through Cancel's DialogResult.
             dlg.AcceptButton = btnOk;
             dlg.CancelButton = btnCancel;
             btnOk.Click += controller.ValidateSiteInputs;

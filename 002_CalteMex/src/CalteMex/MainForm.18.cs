@@ -574,8 +574,9 @@ namespace CalteMex
 
             /// <summary>
             /// Fields are checked in order: site name, taxonomy, dropdown, then geology. Only the
-            /// first problem is reported, and its control gets the focus. Setting DialogResult to
-            /// None keeps the dialog open.
+            /// first problem is reported, its control gets the focus and the dialog stays open. OK
+            /// carries no DialogResult (under Mono it would close the dialog before these checks);
+            /// the result is set here once every check passes.
             /// </summary>
             internal void ValidateSiteInputs(object sender, EventArgs e)
             {
@@ -631,6 +632,8 @@ namespace CalteMex
                     dlg.DialogResult = DialogResult.None;
                     return;
                 }
+
+                dlg.DialogResult = DialogResult.OK;
             }
         }
 
