@@ -93,6 +93,63 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [Fact]
+    public void The_new_site_dialog_refuses_an_empty_site_name_and_stays_open_for_a_good_one()
+    {
+        var plan = new CollectionSetupPlan
+        {
+            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = Path.Combine(_root, "JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
+            Sites = { new SiteSetupDefinition { SiteName = "Charmouth", DropdownProfile = "Dorset", GeologyProfile = "Dorset Geology" } }
+        };
+        new CollectionSetupExecutionService().Execute(plan, null, new List<CollectionDefinition>());
+        var catalog = new CollectionCatalog { ActiveCollectionId = plan.Collection.Id };
+        catalog.Collections.Add(plan.Collection);
+        new CollectionStore().Save(catalog);
+
+        using var form = new CalteMex.MainForm();
+        var refusals = new List<string>();
+        int step = 0;
+        using var answer = new Timer { Interval = 200 };
+        answer.Tick += (_, _) =>
+        {
+            Form? top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
+            Form? site = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == "New site record" && All(f).OfType<TextBox>().Any());
+            if (site is null)
+            {
+                AnswerDialogs(form);
+            }
+            else if (top != site)
+            {
+                // A message over the dialog: noted and closed.
+                refusals.Add(top!.Text);
+                top.Close();
+            }
+            else if (++step > 50)
+            {
+                // Never wait forever on a dialog left open.
+                site.Close();
+            }
+            else if (step == 3 || step == 10)
+            {
+                // Clicked after the tick returns: the timer does not tick again while a handler waits in a dialog.
+                if (step == 10)
+                    All(site).OfType<TextBox>().First(box => box.Visible).Text = "Lyme Regis";
+                site.BeginInvoke(new Action(All(site).OfType<Button>().Single(button => button.Text == "OK").PerformClick));
+            }
+        };
+        answer.Start();
+        form.Show();
+        Pump(TimeSpan.FromSeconds(1));
+
+        // File > New site record... asks for the site through this dialog.
+        var setup = (SiteSetupDefinition?)typeof(CalteMex.MainForm).GetMethod("PromptSiteSetup", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(form, new object?[] { "New site record", string.Empty });
+
+        // One message for the empty name; the dialog stayed open and took the good one.
+        Assert.Single(refusals);
+        Assert.Equal("Lyme Regis", setup?.SiteName);
+    }
+
+    [Fact]
     public void The_starter_guide_that_the_Help_menu_opens_ships_beside_the_program()
     {
         // MainForm.OpenStarterGuide opens Help/CalteMex Starter Guide.pdf from the program's folder.
