@@ -44,6 +44,8 @@ public sealed class CollectionManagerTests : IDisposable
         ListView list = All(form).OfType<ListView>().Single();
         Assert.Equal(new[] { _active }, list.SelectedItems.Cast<ListViewItem>().Select(item => item.Tag));
         Assert.Equal("Jurassic Coast", Field<TextBox>(form, "_name").Text);
+        // The details pane keeps the width it is given, not the sliver left by a clamped splitter.
+        Assert.True(All(form).OfType<SplitContainer>().Single().Panel2.Width > 400);
         form.Close();
     }
 

@@ -83,7 +83,7 @@ public sealed class CollectionManagerForm : Form
 
     private void BuildUi()
     {
-        var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 520 };
+        var split = new SplitContainer { Dock = DockStyle.Fill };
         _list.Columns.Add("Collection", 190);
         _list.Columns.Add("Code", 70);
         _list.Columns.Add("Ownership", 90);
@@ -135,6 +135,8 @@ public sealed class CollectionManagerForm : Form
         CancelButton = _closeButton;
 
         Controls.Add(split);
+        // Set once the split is docked to the form's width; set earlier it is clamped to the default width.
+        split.SplitterDistance = 520;
         Controls.Add(bottom);
     }
 
