@@ -127,7 +127,8 @@ internal sealed class ImportResult
 /// </summary>
 internal sealed class WormsClient : IDisposable
 {
-    private const string BaseUrl = "https://www.marinespecies.org/rest/";
+    // CALTEMEX_WORMS_URL, where it is set, stands for the public WoRMS REST root.
+    private static string BaseUrl => (Environment.GetEnvironmentVariable("CALTEMEX_WORMS_URL") ?? "https://www.marinespecies.org/rest").TrimEnd('/') + "/";
     private readonly HttpClient _httpClient;
 
     public WormsClient()

@@ -10,7 +10,7 @@ namespace App.Dialogs;
 /// </summary>
 internal sealed class PbdbTaxonomyClient
 {
-    private const string ServiceRoot = "https://paleobiodb.org/data1.2/";
+    private static string ServiceRoot => CalteMex.Geology.Import.PbdbGeologyImportService.DefaultServiceRoot + "/";
     private const string TaxonPageRoot = "https://paleobiodb.org/classic/basicTaxonInfo?taxon_no=";
 
     private static readonly HttpClient SharedClient = CreateClient();

@@ -14,7 +14,8 @@ namespace CalteMex.Geology.Import;
 /// </summary>
 public sealed class PbdbGeologyImportService : IDisposable
 {
-    public const string DefaultServiceRoot = "https://paleobiodb.org/data1.2";
+    /// <summary>The PBDB data service root: CALTEMEX_PBDB_URL where it is set, else the public service.</summary>
+    public static string DefaultServiceRoot => (Environment.GetEnvironmentVariable("CALTEMEX_PBDB_URL") ?? "https://paleobiodb.org/data1.2").TrimEnd('/');
 
     private const string SourceId = "pbdb-collections";
 
@@ -23,7 +24,7 @@ public sealed class PbdbGeologyImportService : IDisposable
     private readonly string _serviceRoot;
     private readonly Dictionary<string, object> _lookupCache = new(StringComparer.OrdinalIgnoreCase);
 
-    public PbdbGeologyImportService(HttpClient? httpClient, string serviceRoot = DefaultServiceRoot)
+    public PbdbGeologyImportService(HttpClient? httpClient, string? serviceRoot = null)
     {
         _ownsHttpClient = httpClient is null;
         _httpClient = httpClient ?? new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
