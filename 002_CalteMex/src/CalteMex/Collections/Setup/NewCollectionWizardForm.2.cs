@@ -189,6 +189,9 @@ public sealed partial class NewCollectionWizardForm : Form
 
     private async Task UpdateFormationChoicesForStateChangeAsync(SiteRow row)
     {
+        // Mono's combo cell stores the chosen item's display text ("England (4)"), not its value.
+        if (_siteStateOptions.TryGetValue(row, out var states) && states.FirstOrDefault(option => option.DisplayText == row.ProvinceState) is { } chosen)
+            row.ProvinceState = chosen.Value;
         // The stored code is preferred here, since the country itself has not changed.
         PbdbCountryOption? country = FindCountryOption(row.CountryCode, row.Country);
         if (country is null || string.IsNullOrWhiteSpace(row.ProvinceState))
