@@ -179,10 +179,12 @@ namespace WinFormsMdiPrototype
                 .ThenByDescending(x => x.Rank)
                 .Take(12)
                 .ToList();
+            // Cleared before BeginUpdate: Mono's ListBox keeps its scrolled top row through a clear
+            // inside an update and then paints past the end of a shorter list.
+            _taxonSuggestionList.Items.Clear();
             _taxonSuggestionList.BeginUpdate();
             try
             {
-                _taxonSuggestionList.Items.Clear();
                 foreach (TaxonChoice match in matches)
                 {
                     _ = _taxonSuggestionList.Items.Add(match);
