@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using App.Dialogs;
+using CalteMex.Collections;
+using CalteMex.Collections.Setup;
 using CalteMex.Geology.Import;
 using FreePreview;
 
@@ -12,28 +15,11 @@ public class PbdbServiceRootTests
     [Fact]
     public async Task PbdbAndWormsClientsAskTheRootsSetByTheEnvironment()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        string root = $"http://127.0.0.1:{port}/";
         var paths = new List<string>();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(root);
-        listener.Start();
-        Task server = Task.Run(async () =>
+        using HttpListener listener = Serve(out string root, request =>
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                string path = context.Request.Url!.AbsolutePath;
-                lock (paths) paths.Add(path);
-                byte[] body = Encoding.UTF8.GetBytes(path.StartsWith("/rest/") ? "[]" : "{\"records\":[]}");
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            }
+            lock (paths) paths.Add(request.Url!.AbsolutePath);
+            return request.Url.AbsolutePath.StartsWith("/rest/") ? "[]" : "{\"records\":[]}";
         });
         Environment.SetEnvironmentVariable("CALTEMEX_PBDB_URL", root + "pbdb/data1.2/");
         Environment.SetEnvironmentVariable("CALTEMEX_WORMS_URL", root + "worms/rest");
@@ -49,10 +35,89 @@ public class PbdbServiceRootTests
         {
             Environment.SetEnvironmentVariable("CALTEMEX_PBDB_URL", null);
             Environment.SetEnvironmentVariable("CALTEMEX_WORMS_URL", null);
-            listener.Stop();
         }
 
         Assert.Equal(new[] { "/pbdb/data1.2/config.json", "/pbdb/data1.2/occs/list.json", "/worms/rest/AphiaRecordsByName/Hildoceras" }, paths);
         Assert.Equal("https://paleobiodb.org/data1.2", PbdbGeologyImportService.DefaultServiceRoot);
+    }
+
+    [Fact]
+    public void NewCollectionWizardAsksFormationsOfTheChosenStateByItsPbdbValue()
+    {
+        var formationStates = new List<string?>();
+        using HttpListener listener = Serve(out string root, request =>
+        {
+            if (request.Url!.AbsolutePath.EndsWith("config.json"))
+                return "{\"records\":[{\"country_code\":\"GB\",\"country_name\":\"United Kingdom\"}]}";
+            if (request.QueryString["show"] == "loc")
+                return "{\"records\":[{\"state\":\"England\"},{\"state\":\"England\"}]}";
+            lock (formationStates) formationStates.Add(request.QueryString["state"]);
+            return "{\"records\":[{\"formation\":\"Blue Lias\"}]}";
+        });
+        Environment.SetEnvironmentVariable("CALTEMEX_PBDB_URL", root + "data1.2/");
+        string folder = Path.Combine(Path.GetTempPath(), "caltemex-wizard-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using var wizard = new NewCollectionWizardForm(Array.Empty<CollectionDefinition>(), folder);
+            wizard.Show();
+            Field<TextBox>(wizard, "_collectionName").Text = "Lias Ammonites";
+            WindowTestSupport.All(wizard).OfType<Button>().Single(button => button.Text == "Next >").PerformClick();
+            WindowTestSupport.Pump(TimeSpan.FromSeconds(2));
+            DataGridView grid = Field<DataGridView>(wizard, "_sitesGrid");
+
+            Choose(grid, "Country", "United Kingdom");
+            WindowTestSupport.Pump(TimeSpan.FromSeconds(2));
+            Choose(grid, "ProvinceState", "England (2)");
+            WindowTestSupport.Pump(TimeSpan.FromSeconds(2));
+
+            Assert.Equal(new[] { "England" }, formationStates);
+            Assert.Equal("England", ((SiteRow)grid.Rows[0].DataBoundItem).ProvinceState);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("CALTEMEX_PBDB_URL", null);
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+        }
+    }
+
+    /// <summary>The user opens the cell's drop-down and picks the item shown with that text.</summary>
+    private static void Choose(DataGridView grid, string column, string shown)
+    {
+        grid.CurrentCell = grid.Rows[0].Cells[column];
+        grid.BeginEdit(true);
+        var combo = (ComboBox)grid.EditingControl;
+        combo.SelectedIndex = combo.FindStringExact(shown);
+        grid.NotifyCurrentCellDirty(true);
+        grid.EndEdit();
+    }
+
+    private static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
+
+    /// <summary>A local HTTP server on a free port that answers every request with the given text.</summary>
+    private static HttpListener Serve(out string root, Func<HttpListenerRequest, string> answer)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        root = $"http://127.0.0.1:{port}/";
+        var listener = new HttpListener();
+        listener.Prefixes.Add(root);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch (Exception) { return; }
+                byte[] body = Encoding.UTF8.GetBytes(answer(context.Request));
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+        });
+        return listener;
     }
 }
