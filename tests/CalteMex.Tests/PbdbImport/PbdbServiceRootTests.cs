@@ -55,6 +55,10 @@ public class PbdbServiceRootTests
             return "{\"records\":[{\"formation\":\"Blue Lias\"}]}";
         });
         Environment.SetEnvironmentVariable("CALTEMEX_PBDB_URL", root + "data1.2/");
+        // Mono posts Windows Forms continuations to the first thread that used Windows Forms in
+        // the process, which may be another test's; the wizard's lookups resume here instead.
+        SynchronizationContext? context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(Resumptions);
         string folder = Path.Combine(Path.GetTempPath(), "caltemex-wizard-" + Guid.NewGuid().ToString("N"));
         try
         {
@@ -62,13 +66,11 @@ public class PbdbServiceRootTests
             wizard.Show();
             Field<TextBox>(wizard, "_collectionName").Text = "Lias Ammonites";
             WindowTestSupport.All(wizard).OfType<Button>().Single(button => button.Text == "Next >").PerformClick();
-            WindowTestSupport.Pump(TimeSpan.FromSeconds(2));
             DataGridView grid = Field<DataGridView>(wizard, "_sitesGrid");
 
             Choose(grid, "Country", "United Kingdom");
-            WindowTestSupport.Pump(TimeSpan.FromSeconds(2));
             Choose(grid, "ProvinceState", "England (2)");
-            WindowTestSupport.Pump(TimeSpan.FromSeconds(2));
+            PumpUntil(() => formationStates.Count > 0);
 
             Assert.Equal(new[] { "England" }, formationStates);
             Assert.Equal("England", ((SiteRow)grid.Rows[0].DataBoundItem).ProvinceState);
@@ -76,6 +78,7 @@ public class PbdbServiceRootTests
         finally
         {
             Environment.SetEnvironmentVariable("CALTEMEX_PBDB_URL", null);
+            SynchronizationContext.SetSynchronizationContext(context);
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
         }
@@ -84,12 +87,34 @@ public class PbdbServiceRootTests
     /// <summary>The user opens the cell's drop-down and picks the item shown with that text.</summary>
     private static void Choose(DataGridView grid, string column, string shown)
     {
+        PumpUntil(() => grid.Enabled && ((grid.Rows[0].Cells[column] as DataGridViewComboBoxCell)?.DataSource as System.Collections.IList)?.Count > 0);
         grid.CurrentCell = grid.Rows[0].Cells[column];
         grid.BeginEdit(true);
         var combo = (ComboBox)grid.EditingControl;
         combo.SelectedIndex = combo.FindStringExact(shown);
         grid.NotifyCurrentCellDirty(true);
         grid.EndEdit();
+    }
+
+    private static void PumpUntil(Func<bool> done)
+    {
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && watch.Elapsed < TimeSpan.FromSeconds(20))
+        {
+            while (Resumptions.Queue.TryDequeue(out (SendOrPostCallback Callback, object? State) next))
+                next.Callback(next.State);
+            WindowTestSupport.Pump(TimeSpan.FromMilliseconds(100));
+        }
+    }
+
+    private static readonly QueuedContext Resumptions = new();
+
+    /// <summary>Holds posted continuations until PumpUntil runs them on the test's thread.</summary>
+    private sealed class QueuedContext : SynchronizationContext
+    {
+        internal readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> Queue = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => Queue.Enqueue((d, state));
     }
 
     private static T Field<T>(object owner, string name) =>
