@@ -55,15 +55,13 @@ public class PbdbServiceRootTests
             return "{\"records\":[{\"formation\":\"Blue Lias\"}]}";
         });
         Environment.SetEnvironmentVariable("CALTEMEX_PBDB_URL", root + "data1.2/");
-        // Mono posts Windows Forms continuations to the first thread that used Windows Forms in
-        // the process, which may be another test's; the wizard's lookups resume here instead.
         SynchronizationContext? context = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(Resumptions);
         string folder = Path.Combine(Path.GetTempPath(), "caltemex-wizard-" + Guid.NewGuid().ToString("N"));
         try
         {
             using var wizard = new NewCollectionWizardForm(Array.Empty<CollectionDefinition>(), folder);
             wizard.Show();
+            ResumeHere();
             Field<TextBox>(wizard, "_collectionName").Text = "Lias Ammonites";
             WindowTestSupport.All(wizard).OfType<Button>().Single(button => button.Text == "Next >").PerformClick();
             DataGridView grid = Field<DataGridView>(wizard, "_sitesGrid");
@@ -90,6 +88,7 @@ public class PbdbServiceRootTests
         PumpUntil(() => grid.Enabled && ((grid.Rows[0].Cells[column] as DataGridViewComboBoxCell)?.DataSource as System.Collections.IList)?.Count > 0);
         grid.CurrentCell = grid.Rows[0].Cells[column];
         grid.BeginEdit(true);
+        ResumeHere();
         var combo = (ComboBox)grid.EditingControl;
         combo.SelectedIndex = combo.FindStringExact(shown);
         grid.NotifyCurrentCellDirty(true);
@@ -101,6 +100,7 @@ public class PbdbServiceRootTests
         var watch = System.Diagnostics.Stopwatch.StartNew();
         while (!done() && watch.Elapsed < TimeSpan.FromSeconds(20))
         {
+            ResumeHere();
             while (Resumptions.Queue.TryDequeue(out (SendOrPostCallback Callback, object? State) next))
                 next.Callback(next.State);
             WindowTestSupport.Pump(TimeSpan.FromMilliseconds(100));
@@ -108,6 +108,13 @@ public class PbdbServiceRootTests
     }
 
     private static readonly QueuedContext Resumptions = new();
+
+    /// <summary>
+    /// Mono posts Windows Forms continuations to the first thread that used Windows Forms in the
+    /// process, which may be another test's, and each new control installs that context again;
+    /// so before each step that starts a lookup, the lookups are made to resume here instead.
+    /// </summary>
+    private static void ResumeHere() => SynchronizationContext.SetSynchronizationContext(Resumptions);
 
     /// <summary>Holds posted continuations until PumpUntil runs them on the test's thread.</summary>
     private sealed class QueuedContext : SynchronizationContext
