@@ -4,6 +4,7 @@ using CalteMex.Distribution;
 using CalteMex.Geology.Persistence;
 using CalteMex.Storage;
 using CalteMex.UI.Geology;
+using CalteMex.Tests.Collections;
 
 using static CalteMex.Tests.WindowTestSupport;
 
@@ -13,12 +14,10 @@ namespace CalteMex.Tests.Geology;
 [Collection("CalteMex data folder")]
 public sealed class GeologyManagerOkTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "caltemex-geoman-" + Guid.NewGuid().ToString("N"));
+    private readonly CollectionTestFolder _folder = new();
 
     public GeologyManagerOkTests()
     {
-        CalteMexPaths.DataRoot = Path.Combine(_root, "CalteMexData");
-        CalteMexStoragePaths.Reload();
         Assert.True(CalteMexPaths.TryEnsureWritableLayout(out string error), error);
         CalteMexStoragePaths.EnsureFreeLocalStorageReady();
     }
@@ -26,10 +25,7 @@ public sealed class GeologyManagerOkTests : IDisposable
     public void Dispose()
     {
         CollectionDataPathProvider.Clear();
-        CalteMexPaths.DataRoot = null!;
-        CalteMexStoragePaths.Reload();
-        if (Directory.Exists(_root))
-            Directory.Delete(_root, true);
+        _folder.Dispose();
     }
 
     [Fact]
@@ -37,7 +33,7 @@ public sealed class GeologyManagerOkTests : IDisposable
     {
         var plan = new CollectionSetupPlan
         {
-            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = Path.Combine(_root, "JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
+            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = _folder.Combine("JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
             Sites = { new SiteSetupDefinition { SiteName = "Charmouth", GeologyProfile = "Charmouth Geology", TaxonomyProfile = "Charmouth Taxonomy" } }
         };
         new CollectionSetupExecutionService().Execute(plan, null, new List<CollectionDefinition>());

@@ -5,6 +5,7 @@ using CalteMex.Collections.Structure;
 using CalteMex.Distribution;
 using CalteMex.Storage;
 using WinFormsMdiPrototype;
+using CalteMex.Tests.Collections;
 
 using static CalteMex.Tests.WindowTestSupport;
 
@@ -14,22 +15,17 @@ namespace CalteMex.Tests.MainWindow;
 [Collection("CalteMex data folder")]
 public sealed class MainWindowTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "caltemex-main-" + Guid.NewGuid().ToString("N"));
+    private readonly CollectionTestFolder _folder = new();
 
     public MainWindowTests()
     {
-        CalteMexPaths.DataRoot = Path.Combine(_root, "CalteMexData");
-        CalteMexStoragePaths.Reload();
         Assert.True(CalteMexPaths.TryEnsureWritableLayout(out string error), error);
         CalteMexStoragePaths.EnsureFreeLocalStorageReady();
     }
 
     public void Dispose()
     {
-        CalteMexPaths.DataRoot = null!;
-        CalteMexStoragePaths.Reload();
-        if (Directory.Exists(_root))
-            Directory.Delete(_root, true);
+        _folder.Dispose();
     }
 
     [Fact]
@@ -60,7 +56,7 @@ public sealed class MainWindowTests : IDisposable
     {
         var plan = new CollectionSetupPlan
         {
-            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = Path.Combine(_root, "JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
+            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = _folder.Combine("JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
             Sites = { new SiteSetupDefinition { SiteName = "Charmouth", GeologyProfile = "Charmouth Geology", TaxonomyProfile = "Charmouth Taxonomy" } }
         };
         new CollectionSetupExecutionService().Execute(plan, null, new List<CollectionDefinition>());
@@ -97,7 +93,7 @@ public sealed class MainWindowTests : IDisposable
     {
         var plan = new CollectionSetupPlan
         {
-            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = Path.Combine(_root, "JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
+            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = _folder.Combine("JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
             Sites = { new SiteSetupDefinition { SiteName = "Charmouth", DropdownProfile = "Dorset", GeologyProfile = "Dorset Geology" } }
         };
         new CollectionSetupExecutionService().Execute(plan, null, new List<CollectionDefinition>());

@@ -3,6 +3,7 @@ using System.Drawing.Imaging;
 using CalteMex.Collections;
 using CalteMex.Distribution;
 using CalteMex.Storage;
+using CalteMex.Tests.Collections;
 
 using static CalteMex.Tests.WindowTestSupport;
 
@@ -12,27 +13,23 @@ namespace CalteMex.Tests.Quality;
 [Collection("CalteMex data folder")]
 public sealed class SpecimenImagesCatalogueTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "caltemex-catalogue-" + Guid.NewGuid().ToString("N"));
+    private readonly CollectionTestFolder _folder = new();
 
     public SpecimenImagesCatalogueTests()
     {
-        CalteMexPaths.DataRoot = Path.Combine(_root, "CalteMexData");
-        CalteMexStoragePaths.Reload();
         Assert.True(CalteMexPaths.TryEnsureWritableLayout(out string error), error);
         CalteMexStoragePaths.EnsureFreeLocalStorageReady();
     }
 
     public void Dispose()
     {
-        CalteMexPaths.DataRoot = null!;
-        CalteMexStoragePaths.Reload();
-        try { Directory.Delete(_root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        _folder.Dispose();
     }
 
     [Fact]
     public void The_catalogue_of_two_selected_specimens_is_written_as_a_png_page_and_its_folder_button_answers()
     {
-        string dataFolder = Path.Combine(_root, "JC");
+        string dataFolder = _folder.Combine("JC");
         var collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = dataFolder, OwnershipCategory = CollectionOwnershipCategory.Personal };
         var store = new CollectionStore();
         CollectionCatalog catalog = store.Load();
