@@ -65,15 +65,18 @@ namespace WinFormsMdiPrototype
             return Model.SourceAndAssets ??= new SourceAndAssets();
         }
 
+        protected override void OnAfterModelLoaded()
+        {
+            // A new record opens on its default image.
+            _slot = GetSectionOrNull()?.Images?.GetDefaultImageSlot() ?? 1;
+        }
+
         protected override void RefreshEditorUiFromModel()
         {
             _refreshingUi = true;
             try
             {
-                // A new record opens on its default image.
                 ImageAssetCollection images = GetSectionOrNull()?.Images;
-                if (!(images?.HasImage(_slot) ?? false))
-                    _slot = images?.GetDefaultImageSlot() ?? 1;
 
                 for (int index = 0; index < _slotButtons.Length; index++)
                 {
