@@ -45,6 +45,7 @@ namespace WinFormsMdiPrototype
                 ConfigureTaxonDropdown(val_Genus, Enumerable.Empty<TaxonItem>());
                 ConfigureTaxonDropdown(val_Species, Enumerable.Empty<TaxonItem>());
                 ApplyAutoCompleteValues();
+                ApplyRequiredMarkers();
             }
             finally
             {
@@ -63,6 +64,7 @@ namespace WinFormsMdiPrototype
                 ConfigureTaxonDropdown(val_Genus, Enumerable.Empty<TaxonItem>());
                 ConfigureTaxonDropdown(val_Species, Enumerable.Empty<TaxonItem>());
                 ApplyAutoCompleteValues();
+                ApplyRequiredMarkers();
             }
             finally
             {
@@ -80,6 +82,7 @@ namespace WinFormsMdiPrototype
                 ConfigureTaxonDropdown(val_Genus, Enumerable.Empty<TaxonItem>());
                 ConfigureTaxonDropdown(val_Species, Enumerable.Empty<TaxonItem>());
                 ApplyAutoCompleteValues();
+                ApplyRequiredMarkers();
             }
             finally
             {
@@ -96,6 +99,7 @@ namespace WinFormsMdiPrototype
                 ConfigureTaxonDropdown(val_Genus, Enumerable.Empty<TaxonItem>());
                 ConfigureTaxonDropdown(val_Species, Enumerable.Empty<TaxonItem>());
                 ApplyAutoCompleteValues();
+                ApplyRequiredMarkers();
             }
             finally
             {
@@ -111,6 +115,7 @@ namespace WinFormsMdiPrototype
                 ConfigureTaxonDropdown(val_Genus, FilterByParentKey(_genera, SelectedTaxonKeyOrNull(val_Family)));
                 ConfigureTaxonDropdown(val_Species, Enumerable.Empty<TaxonItem>());
                 ApplyAutoCompleteValues();
+                ApplyRequiredMarkers();
             }
             finally
             {
@@ -125,6 +130,7 @@ namespace WinFormsMdiPrototype
             {
                 ConfigureTaxonDropdown(val_Species, FilterByParentKey(_species, SelectedTaxonKeyOrNull(val_Genus)));
                 ApplyAutoCompleteValues();
+                ApplyRequiredMarkers();
             }
             finally
             {
