@@ -192,7 +192,8 @@ namespace WinFormsMdiPrototype
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            CommonPanelTour.ShowIfNeeded(this);
+            // Posted, so the tour opens once the opener has loaded the record (Mono raises Shown inside Show).
+            BeginInvoke(new Action(() => CommonPanelTour.ShowIfNeeded(this)));
         }
         #endregion INITIALIZATION
 
