@@ -659,12 +659,12 @@ namespace WinFormsMdiPrototype
             }
 
             /// <summary>
-            /// Ignored during RefreshEditorUiFromModel, so only user edits to the inventory number
-            /// reach the lithostratigraphic editor.
+            /// Ignored while the record loads and during RefreshEditorUiFromModel, so only user edits
+            /// to the inventory number reach the lithostratigraphic editor.
             /// </summary>
             public void OnSiteIdentityChanged(object sender, EventArgs e)
             {
-                if (Owner._refreshingIdentityUi) return;
+                if (Owner._refreshingIdentityUi || Owner.Loading) return;
 
                 Owner.RefreshEnclosingSiteIdentityControls();
             }

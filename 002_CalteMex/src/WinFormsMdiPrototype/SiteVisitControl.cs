@@ -117,6 +117,8 @@ namespace WinFormsMdiPrototype
             if (disposing)
                 components?.Dispose();
 
+            // The grid removes its rows as it is disposed; that is no edit.
+            _refreshingUi = true;
             base.Dispose(disposing);
         }
 
@@ -172,7 +174,9 @@ namespace WinFormsMdiPrototype
                     _grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
             };
             _grid.CellValueChanged += (s, e) => GridChanged(s, e);
-            _grid.RowsRemoved += (s, e) => GridChanged(s, e);
+            // Mono raises no UserDeletedRow and removes its new row when the grid binds or gets its handle,
+            // so only a removal made while the user is in the grid is an edit.
+            _grid.RowsRemoved += (s, e) => { if (_grid.ContainsFocus) GridChanged(s, e); };
             Controls.Add(_grid);
 
             Name = nameof(SiteVisitControl);

@@ -41,9 +41,9 @@ public sealed class SiteWindowTourTests : IDisposable
         new CollectionSetupExecutionService().Execute(plan, null, new List<CollectionDefinition>());
         string sitePath = new CollectionStructureService(null, null).Load(plan.Collection).Sites[0].FilePath;
         string created = File.ReadAllText(sitePath);
-        // The site visit panel's first fill starts the window's two second save timer.
+        // Panels whose first fill once started the window's two second save timer.
         var prefs = new CalteMex.UI.UserPreferences();
-        prefs.EnabledSectionKeys.UnionWith(new[] { "RecordIdentity", "SiteVisit" });
+        prefs.EnabledSectionKeys.UnionWith(new[] { "RecordIdentity", "SiteVisit", "Lithostratigraphic" });
         CalteMex.UI.PreferencesStore.Save(prefs);
         CommonPanelTour.ResetSession();
 
@@ -90,10 +90,6 @@ public sealed class SiteWindowTourTests : IDisposable
         Assert.Equal("Charmouth", designationAtTour);
         Assert.Empty(messages);
         Assert.Equal(created, File.ReadAllText(sitePath));
-
-        // Disposing the site window makes its site visit grid queue one more save; it runs before the temp folder goes.
-        form.Dispose();
-        Pump(TimeSpan.FromSeconds(3));
     }
 
     private static TextBox Designation(FossilSiteViewForm site)
