@@ -54,13 +54,7 @@ public sealed class MainWindowTests : IDisposable
     [Fact]
     public void A_site_opened_in_the_main_window_fills_it_with_its_record_and_saves_an_edit()
     {
-        var plan = new CollectionSetupPlan
-        {
-            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = _folder.Combine("JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
-            Sites = { new SiteSetupDefinition { SiteName = "Charmouth", GeologyProfile = "Charmouth Geology", TaxonomyProfile = "Charmouth Taxonomy" } }
-        };
-        new CollectionSetupExecutionService().Execute(plan, null, new List<CollectionDefinition>());
-        string sitePath = new CollectionStructureService(null, null).Load(plan.Collection).Sites[0].FilePath;
+        string sitePath = CreateCharmouthSite();
         DismissPanelTour();
 
         using var form = new CalteMex.MainForm();
@@ -70,22 +64,59 @@ public sealed class MainWindowTests : IDisposable
         form.Show();
         Pump(TimeSpan.FromSeconds(1));
 
-        // As the index does: open the site window, then load the record into it.
-        var site = (FossilSiteViewForm)typeof(CalteMex.MainForm).GetMethod("OpenSiteView", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .Invoke(form, new object?[] { "Charmouth.json", sitePath })!;
-        site.LoadRecord(sitePath);
+        FossilSiteViewForm site = OpenSite(form, sitePath);
         Pump(TimeSpan.FromSeconds(1));
 
         Assert.Equal(FormWindowState.Maximized, site.WindowState);
         Assert.Contains(site, form.MdiChildren);
-        RecordIdentityControl identity = All(site).OfType<RecordIdentityControl>().Single();
-        var designation = (TextBox)typeof(RecordIdentityControl).GetField("val_Designation", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(identity)!;
+        TextBox designation = Designation(site);
         Assert.Equal("Charmouth", designation.Text);
 
         designation.Text = "Charmouth cliffs";
         Pump(TimeSpan.FromSeconds(3)); // the window saves two seconds after the last change
         Assert.Contains("\"Charmouth cliffs\"", File.ReadAllText(sitePath));
         site.Close();
+    }
+
+    [Fact]
+    public void The_panel_tour_of_the_first_site_window_opens_over_the_loaded_record_and_nothing_is_saved()
+    {
+        string sitePath = CreateCharmouthSite();
+        string created = File.ReadAllText(sitePath);
+        // Panels whose first fill once started the window's two second save timer.
+        var prefs = new CalteMex.UI.UserPreferences();
+        prefs.EnabledSectionKeys.UnionWith(new[] { "RecordIdentity", "SiteVisit", "Lithostratigraphic" });
+        CalteMex.UI.PreferencesStore.Save(prefs);
+        TaxonomyImpact.CommonPanelTour.ResetSession();
+
+        using var form = new CalteMex.MainForm();
+        string? designationAtTour = null;
+        int tourTicks = 0;
+        var messages = new List<string>();
+        using var answer = new Timer { Interval = 100 };
+        answer.Tick += (_, _) =>
+        {
+            // The tour stays up past the window's two second save timer; what the site window shows under it is noted.
+            if (Application.OpenForms.OfType<CalteMex.AppInfrastructure.ControlsTourForm>().Any() && ++tourTicks < 30)
+            {
+                designationAtTour ??= Designation(form.MdiChildren.OfType<FossilSiteViewForm>().Single()).Text;
+                return;
+            }
+            // Once the site window is open, any box but the tour is a message to the user.
+            if (form.MdiChildren.Length > 0)
+                messages.AddRange(Application.OpenForms.Cast<Form>().Where(f => f != form && f.Modal && f is not CalteMex.AppInfrastructure.ControlsTourForm).Select(f => f.Text));
+            AnswerDialogs(form);
+        };
+        answer.Start();
+        form.Show();
+        Pump(TimeSpan.FromSeconds(1));
+
+        OpenSite(form, sitePath);
+        Pump(TimeSpan.FromSeconds(4));
+
+        Assert.Equal("Charmouth", designationAtTour);
+        Assert.Empty(messages);
+        Assert.Equal(created, File.ReadAllText(sitePath));
     }
 
     [Fact]
@@ -154,6 +185,30 @@ public sealed class MainWindowTests : IDisposable
         Assert.True(File.Exists(guide), guide);
         Assert.StartsWith("%PDF-", File.ReadAllText(guide));
     }
+
+    private string CreateCharmouthSite()
+    {
+        var plan = new CollectionSetupPlan
+        {
+            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = _folder.Combine("JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
+            Sites = { new SiteSetupDefinition { SiteName = "Charmouth", GeologyProfile = "Charmouth Geology", TaxonomyProfile = "Charmouth Taxonomy" } }
+        };
+        new CollectionSetupExecutionService().Execute(plan, null, new List<CollectionDefinition>());
+        return new CollectionStructureService(null, null).Load(plan.Collection).Sites[0].FilePath;
+    }
+
+    /// <summary>As the index does: opens the site window, then loads the record into it.</summary>
+    private static FossilSiteViewForm OpenSite(CalteMex.MainForm form, string sitePath)
+    {
+        var site = (FossilSiteViewForm)typeof(CalteMex.MainForm).GetMethod("OpenSiteView", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(form, new object?[] { "Charmouth.json", sitePath })!;
+        site.LoadRecord(sitePath);
+        return site;
+    }
+
+    private static TextBox Designation(FossilSiteViewForm site)
+        => (TextBox)typeof(RecordIdentityControl).GetField("val_Designation", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .GetValue(All(site).OfType<RecordIdentityControl>().Single())!;
 
     /// <summary>Accepts the licence agreement as the user does and closes the information boxes.</summary>
     private static void AnswerDialogs(Form main)
