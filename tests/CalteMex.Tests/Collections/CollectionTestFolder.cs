@@ -1,3 +1,5 @@
+using CalteMex.Collections;
+using CalteMex.Collections.Setup;
 using CalteMex.Distribution;
 using CalteMex.Storage;
 
@@ -25,6 +27,18 @@ internal sealed class CollectionTestFolder : IDisposable
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, text);
+    }
+
+    /// <summary>Sets up the collection Jurassic Coast (JC) in this folder, with its site Charmouth and that site's profiles.</summary>
+    public CollectionSetupPlan CreateJurassicCoast()
+    {
+        var plan = new CollectionSetupPlan
+        {
+            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = Combine("JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
+            Sites = { new SiteSetupDefinition { SiteName = "Charmouth", GeologyProfile = "Charmouth Geology", TaxonomyProfile = "Charmouth Taxonomy" } }
+        };
+        new CollectionSetupExecutionService().Execute(plan, null, new List<CollectionDefinition>());
+        return plan;
     }
 
     public void Dispose()

@@ -31,12 +31,7 @@ public sealed class GeologyManagerOkTests : IDisposable
     [Fact]
     public void Ok_saves_a_new_unit_without_asking_to_save_it()
     {
-        var plan = new CollectionSetupPlan
-        {
-            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = _folder.Combine("JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
-            Sites = { new SiteSetupDefinition { SiteName = "Charmouth", GeologyProfile = "Charmouth Geology", TaxonomyProfile = "Charmouth Taxonomy" } }
-        };
-        new CollectionSetupExecutionService().Execute(plan, null, new List<CollectionDefinition>());
+        CollectionSetupPlan plan = _folder.CreateJurassicCoast();
         CollectionDataPathProvider.SetPaths(new CollectionPaths(plan.Collection.DataFolder));
         string folder = CollectionDataPathProvider.GeologyFolder;
 

@@ -187,15 +187,7 @@ public sealed class MainWindowTests : IDisposable
     }
 
     private string CreateCharmouthSite()
-    {
-        var plan = new CollectionSetupPlan
-        {
-            Collection = new CollectionDefinition { Name = "Jurassic Coast", CollectionCode = "JC", DataFolder = _folder.Combine("JC"), OwnershipCategory = CollectionOwnershipCategory.Personal },
-            Sites = { new SiteSetupDefinition { SiteName = "Charmouth", GeologyProfile = "Charmouth Geology", TaxonomyProfile = "Charmouth Taxonomy" } }
-        };
-        new CollectionSetupExecutionService().Execute(plan, null, new List<CollectionDefinition>());
-        return new CollectionStructureService(null, null).Load(plan.Collection).Sites[0].FilePath;
-    }
+        => new CollectionStructureService(null, null).Load(_folder.CreateJurassicCoast().Collection).Sites[0].FilePath;
 
     /// <summary>As the index does: opens the site window, then loads the record into it.</summary>
     private static FossilSiteViewForm OpenSite(CalteMex.MainForm form, string sitePath)
