@@ -697,12 +697,12 @@ namespace WinFormsMdiPrototype
                 // In dropdown mode a disabled rank counts as unselected, so a child whose parent
                 // was cleared writes no certainty. Free-text mode cannot use this test, because
                 // all dropdowns are disabled there.
-                hasTaxonSelection = dropdown.Enabled && !string.IsNullOrWhiteSpace(SelectedTaxonNameOrNull(dropdown));
+                hasTaxonSelection = IsOwnEnabled(dropdown) && !string.IsNullOrWhiteSpace(SelectedTaxonNameOrNull(dropdown));
             }
 
             // Certainty is stored only while its rank has a value and its box is enabled.
             // Otherwise null is written, clearing any stored certainty.
-            decimal? certainty = hasTaxonSelection && numeric.Enabled ? numeric.NullableValue : null;
+            decimal? certainty = hasTaxonSelection && IsOwnEnabled(numeric) ? numeric.NullableValue : null;
             SetCertaintyValue(section, certaintyPropertyName, certainty);
         }
 

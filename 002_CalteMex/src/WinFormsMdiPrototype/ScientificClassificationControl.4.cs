@@ -265,7 +265,7 @@ namespace WinFormsMdiPrototype
             {
                 // In combo mode, a disabled combo counts as empty even if it still shows a
                 // selection.
-                hasValue = combo.Enabled && !string.IsNullOrWhiteSpace(SelectedTaxonNameOrNull(combo));
+                hasValue = IsOwnEnabled(combo) && !string.IsNullOrWhiteSpace(SelectedTaxonNameOrNull(combo));
             }
 
             if (!hasValue)

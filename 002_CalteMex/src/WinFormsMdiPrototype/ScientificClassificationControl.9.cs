@@ -60,6 +60,17 @@ namespace WinFormsMdiPrototype
             UpdateWarningIndicators();
         }
 
+        private static readonly System.Reflection.FieldInfo OwnEnabledField =
+            typeof(Control).GetField("is_enabled", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
+        /// <summary>
+        /// Whether a rank's dropdown or certainty box is itself enabled (not locked). Under Mono a
+        /// modal dialog disables the other windows, and Enabled then reads false for every control
+        /// in them, which .NET does not do; Mono keeps the control's own flag in is_enabled.
+        /// </summary>
+        private static bool IsOwnEnabled(Control control) =>
+            OwnEnabledField?.GetValue(control) is bool own ? own : control.Enabled;
+
         /// <summary>Copies the dropdown selections into the caches and writes them to the model.</summary>
         private void PopulateCheckBoxesFromCombos()
         {
