@@ -105,10 +105,17 @@ internal sealed class TaxonomicAssignmentDialog : Form
         _typeCombo.SelectedItem = assignment.AssignmentType;
         var rankKey = UnifiedTaxonomyDocument.NormalizeRankKey(assignment.RankKey);
         var rank = _rankDefinitions.FirstOrDefault(r => string.Equals(UnifiedTaxonomyDocument.NormalizeRankKey(r.Key), rankKey, StringComparison.OrdinalIgnoreCase));
-        if (rank != null)
-            _rankCombo.SelectedItem = _rankCombo.Items.Cast<TaxonomicRankDefinition>().FirstOrDefault(r => string.Equals(r.Key, rank.Key, StringComparison.OrdinalIgnoreCase));
-        else if (!string.IsNullOrWhiteSpace(assignment.RankLabel))
-            _rankCombo.Text = assignment.RankLabel;
+        var rankItem = rank == null ? null : _rankCombo.Items.Cast<TaxonomicRankDefinition>().FirstOrDefault(r => string.Equals(r.Key, rank.Key, StringComparison.OrdinalIgnoreCase));
+        var rankText = string.IsNullOrWhiteSpace(assignment.RankLabel) ? rank?.DisplayLabel : assignment.RankLabel;
+        if (rankItem != null)
+            _rankCombo.SelectedItem = rankItem;
+        else if (!string.IsNullOrWhiteSpace(rankText))
+        {
+            // A stored rank that is not listed is kept as text with no item selected; otherwise
+            // the first listed rank would stay selected and be saved in its place.
+            _rankCombo.SelectedIndex = -1;
+            _rankCombo.Text = rankText;
+        }
         // Filter the taxon list to the loaded rank before choosing the stored taxon.
         UpdateTaxaForSelectedRank();
         var taxon = _taxa.FirstOrDefault(t => !string.IsNullOrWhiteSpace(assignment.TaxonKey) && string.Equals(t.Key, assignment.TaxonKey, StringComparison.OrdinalIgnoreCase));
