@@ -1037,8 +1037,7 @@ public sealed class CollectionAnalyticsDashboardForm : Form
             var exceptions = new DataQualityExceptionStore(new CollectionPaths(_collection.DataFolder));
             InstitutionalDataQualityPolicy? policy = null;
             // Policy lookup happens only when the institutional policy feature is available. On an
-            // IO, access or format error the exception is added as if no policy applied, so it
-            // carries no approval requirement and no policy id.
+            // IO, access or format error the error is reported and no exception is added.
             try
             {
                 if (FeatureManager.IsAvailable(CalteMexFeature.InstitutionalDataQualityPolicy))
@@ -1049,7 +1048,7 @@ public sealed class CollectionAnalyticsDashboardForm : Form
             }
             catch (Exception policyEx) when (policyEx is IOException or UnauthorizedAccessException or InvalidDataException)
             {
-                policy = null;
+                throw;
             }
             var exception = exceptions.Add(
                 issue.RuleId.Value,
