@@ -31,4 +31,21 @@ public class RecordVersionTests
         Assert.ThrowsAny<Exception>(() => RecordVersionService.WriteJsonText(record, "{\"genus\":"));
         Assert.Contains("Harpoceras", File.ReadAllText(record));
     }
+
+    [Fact]
+    public void A_record_recovered_at_start_can_be_saved_again()
+    {
+        using var folder = new CollectionTestFolder();
+        string record = folder.Combine("Fossils", "AM-3.json");
+        RecordVersionService.WriteJsonText(record, "{\"genus\":\"Harpoceras\"}");
+        // A save that was cut off after its temporary file was complete.
+        string leftover = record + ".caltemex-writing-" + Guid.NewGuid().ToString("N") + ".tmp";
+        File.WriteAllText(leftover, "{\"genus\":\"Hildoceras\"}");
+        File.SetLastWriteTimeUtc(leftover, DateTime.UtcNow.AddMinutes(1));
+
+        Assert.NotEmpty(RecordVersionService.RecoverRepository(folder.Combine("Fossils"), false));
+        Assert.Contains("Hildoceras", File.ReadAllText(record));
+        RecordVersionService.WriteJsonText(record, "{\"genus\":\"Dactylioceras\"}");
+        Assert.Contains("Dactylioceras", File.ReadAllText(record));
+    }
 }

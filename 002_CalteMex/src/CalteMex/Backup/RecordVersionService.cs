@@ -468,7 +468,7 @@ public static class RecordVersionService
 
             foreach (string record in records)
             {
-                if (TryRecoverInterruptedSaveCore(record, out RecordRecoveryAction? action, recoverDamagedExistingRecords) && action != null)
+                if (TryRecoverInterruptedSave(record, out RecordRecoveryAction? action, recoverDamagedExistingRecords) && action != null)
                 {
                     actions.Add(action);
                 }
