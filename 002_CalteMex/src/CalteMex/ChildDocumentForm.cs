@@ -51,6 +51,7 @@ public class ChildDocumentForm : Form, ICollectionSwitchAwareDocument, ICollecti
             if (!_isLoadingText)
             {
                 _hasUnsavedChanges = true;
+                _discardPendingChangesOnClose = false;
             }
         };
 
