@@ -30,4 +30,20 @@ public class CollectionRegistryTests
         // The next start reads the registry with no active collection yet.
         Assert.Equal(Path.GetFullPath(dataFolder), Path.GetFullPath(new CollectionStore(store.RegistryFilePath).Load().Find(collection.Id)!.DataFolder));
     }
+
+    [Fact]
+    public void A_file_of_a_collection_kept_at_the_root_of_a_drive_is_stored_relative_to_it()
+    {
+        using var folder = new CollectionTestFolder();
+        string driveRoot = Path.GetPathRoot(folder.Root)!;
+        CollectionDataPathProvider.SetPaths(new CollectionPaths(driveRoot));
+        try
+        {
+            Assert.Equal(Path.Combine("Images", "AM-1.jpg"), CollectionDataPathProvider.NormalizeForStorage(Path.Combine(driveRoot, "Images", "AM-1.jpg")));
+        }
+        finally
+        {
+            CollectionDataPathProvider.Clear();
+        }
+    }
 }

@@ -459,8 +459,9 @@ public static class CollectionDataPathProvider
                 return true;
             }
 
-            var folderPrefix =
-                fullFolder + Path.DirectorySeparatorChar;
+            var folderPrefix = Path.EndsInDirectorySeparator(fullFolder)
+                ? fullFolder
+                : fullFolder + Path.DirectorySeparatorChar;
 
             return fullPath.StartsWith(
                 folderPrefix,
