@@ -77,4 +77,18 @@ public class CollectionSetupTests
         service.Rollback(result);
         Assert.Equal("Charmouth", Assert.Single(structure.Load(collection).Sites).Name);
     }
+
+    [Fact]
+    public void A_new_dropdown_profile_under_the_name_of_an_existing_one_keeps_its_edited_entries()
+    {
+        using var folder = new CollectionTestFolder();
+        var service = new CollectionProfileSetupService();
+        string profile = service.CreateGenericDropdownProfile(folder.Combine("Dropdown"), "Coast Dropdown");
+        string edited = File.ReadAllText(profile).Replace("\"Volunteer\"", "\"Dorset Volunteer\"");
+        File.WriteAllText(profile, edited);
+
+        // "Coast Dropdown." is stored under the same file name.
+        Assert.Equal(profile, service.CreateGenericDropdownProfile(folder.Combine("Dropdown"), "Coast Dropdown."));
+        Assert.Contains("Dorset Volunteer", File.ReadAllText(profile));
+    }
 }

@@ -56,7 +56,8 @@ public sealed class CollectionProfileSetupService
 
         var catalog = BuildGenericPaleontologyDropdownCatalog(siteLocations);
 
-        store.Save(filePath, catalog);
+        if (!File.Exists(filePath))
+            store.Save(filePath, catalog);
 
         return filePath;
     }
