@@ -38,4 +38,20 @@ public class CollectionRestructuringTests
         // The preview no longer matches the disk, so nothing is applied a second time.
         Assert.ThrowsAny<InvalidOperationException>(() => service.Execute(before, archive));
     }
+
+    [Fact]
+    public void A_profile_still_used_by_specimens_left_out_of_a_migration_is_not_renamed_away()
+    {
+        using var folder = new CollectionTestFolder();
+        CollectionSetupPlan setup = folder.CreateJurassicCoast();
+        var paths = new CollectionPaths(setup.Collection.DataFolder);
+        CollectionTestFolder.WriteFile(Path.Combine(paths.FossilsFolder, "JC-1.json"), "{\"record_identity\":{\"geology_profile\":\"Charmouth Geology\"}}");
+        CollectionStructureSnapshot snapshot = new CollectionStructureService(null, null).Load(setup.Collection);
+        string source = snapshot.Profiles.Single(p => p.Kind == CollectionProfileKind.Geology && p.Name == "Charmouth Geology").FilePath;
+
+        // Only the sites move to the new name; the specimen keeps "Charmouth Geology".
+        var request = new ProfileReferenceMigrationRequest { Kind = CollectionProfileKind.Geology, SourceProfileName = "Charmouth Geology", TargetProfileName = "Dorset Geology", UpdateSpecimens = false };
+        Assert.ThrowsAny<InvalidOperationException>(() => new CollectionRestructuringService().BuildProfileMigrationPlan(snapshot, request));
+        Assert.True(File.Exists(source));
+    }
 }

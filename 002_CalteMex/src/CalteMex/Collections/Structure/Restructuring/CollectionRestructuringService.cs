@@ -121,7 +121,9 @@ public sealed class CollectionRestructuringService
         // that no target file already exists.
         var sourceFileExists = sourceProfile?.Exists == true && File.Exists(sourceProfile.FilePath);
         var targetFileExists = targetProfile?.Exists == true && File.Exists(targetProfile.FilePath);
-        var renameSourceProfile = request.RenameProfileFileWhenPossible && sourceFileExists && !targetFileExists;
+        var renameSourceProfile = request.RenameProfileFileWhenPossible && sourceFileExists && !targetFileExists
+            && (request.UpdateSites || sourceProfile!.SiteReferenceCount == 0)
+            && (request.UpdateSpecimens || sourceProfile!.SpecimenReferenceCount == 0);
 
         if (!targetFileExists && !renameSourceProfile)
         {
