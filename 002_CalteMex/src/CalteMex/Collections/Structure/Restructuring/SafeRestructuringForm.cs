@@ -286,6 +286,7 @@ public sealed class SafeRestructuringForm : Form
             // Reloads from disk because every plan was built against the old snapshot, and later
             // previews must see the written state.
             _snapshot = _structureService.Load(_collection);
+            _archivePlan = null; _archiveApplyButton.Enabled = false;
             // Called without arguments, this resets the Site to the first sorted entry. The
             // profile kind is kept, and the previous source is reselected by name when it still
             // exists.
