@@ -41,6 +41,7 @@ namespace CalteMex.Controls {
         private bool _loadingUi = false;
         private bool _dynamicSourcesLoaded = false;
         private string? _lastDropdownJsonPath;
+        private string? _unshownStoredDate;
 
         public override bool IsEditorEnabled => base.IsEditorEnabled;
 
@@ -120,17 +121,24 @@ namespace CalteMex.Controls {
                 // TryParseExact tries the formats in order, so "03/04/2001" matches MM/dd/yyyy
                 // first and reads as 4 March, while "13/04/2001" fails that format and falls
                 // through to dd/MM/yyyy as 13 April. "1987" parses as 1 January 1987.
-                if (!string.IsNullOrWhiteSpace(section?.Date) &&
+                DateTime parsedDate = default;
+                bool parsed = !string.IsNullOrWhiteSpace(section?.Date) &&
                     DateTime.TryParseExact(section.Date,
                         _runtimeSettings.AcceptedDateFormats,
                         CultureInfo.InvariantCulture,
                         DateTimeStyles.None,
-                        out var parsedDate)) {
+                        out parsedDate);
+                // A date outside the picker's range (before 1753) cannot be shown, so its stored
+                // text is kept and written back unchanged while the picker stays unchecked.
+                _unshownStoredDate = parsed && (parsedDate < dtp_Date.MinDate || parsedDate > dtp_Date.MaxDate)
+                    ? section!.Date
+                    : null;
+                if (parsed && _unshownStoredDate == null) {
                     dtp_Date.Checked = true;
                     dtp_Date.Value = parsedDate;
                 }
                 else {
-                    // An empty or unparseable date leaves the picker unchecked. Today is only a
+                    // An empty, unparseable or out-of-range date leaves the picker unchecked. Today is only a
                     // display value and is not saved while unchecked.
                     dtp_Date.Checked = false;
                     dtp_Date.Value = DateTime.Today;
@@ -154,10 +162,10 @@ namespace CalteMex.Controls {
             section.LegalStatus = DropdownUiHelper2.GetSelectedDropdownValue(cbo_LegalStatus);
 
             // A checked picker is written in StorageDateFormat, so a stored "1987" comes back as
-            // "1987-01-01". An unchecked picker stores null.
+            // "1987-01-01". An unchecked picker stores null, or the kept out-of-range date.
             section.Date = dtp_Date.Checked
                 ? dtp_Date.Value.ToString(_runtimeSettings.StorageDateFormat, CultureInfo.InvariantCulture)
-                : null;
+                : _unshownStoredDate;
 
             section.Notes = val_Notes.Text;
         }
@@ -294,6 +302,8 @@ namespace CalteMex.Controls {
                 if (_loadingUi)
                     return;
 
+                // A date the user picks or clears replaces the kept out-of-range date.
+                _unshownStoredDate = null;
                 QueueAutoSave(true);
             };
 
