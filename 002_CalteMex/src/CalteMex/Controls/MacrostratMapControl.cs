@@ -665,11 +665,14 @@ public sealed class MacrostratMapControl : UserControl
             _webView.CoreWebView2.Settings.AreDevToolsEnabled = false;
             _webView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = true;
             _webView.CoreWebView2.Settings.IsStatusBarEnabled = false;
-            // Windows the page tries to open go to the default browser instead of a WebView popup.
-            // Launch failures are ignored.
+            // Web (http/https) windows the page tries to open go to the default browser instead of
+            // a WebView popup. Other targets are not opened. Launch failures are ignored.
             _webView.CoreWebView2.NewWindowRequested += static (_, newWindowArgs) =>
             {
                 newWindowArgs.Handled = true;
+                if (!Uri.TryCreate(newWindowArgs.Uri, UriKind.Absolute, out Uri? target)
+                    || (target.Scheme != Uri.UriSchemeHttp && target.Scheme != Uri.UriSchemeHttps))
+                    return;
                 try
                 {
                     System.Diagnostics.Process.Start(new ProcessStartInfo(newWindowArgs.Uri)
