@@ -100,6 +100,25 @@ public class ClassificationRankPickTests
         }
     }
 
+    [Fact]
+    public void A_taxon_whose_reference_is_null_loads_with_no_references()
+    {
+        using var folder = new CollectionTestFolder();
+        var paths = new CalteMex.Collections.CollectionPaths(folder.Combine("JC"));
+        string profile = Path.Combine(paths.TaxonomyFolder, "Whitby Taxonomy.json");
+        CollectionTestFolder.WriteFile(profile, """{ "Genera": [{ "Key": "G", "Name": "Hildoceras", "Reference": null }] }""");
+        CalteMex.Collections.CollectionDataPathProvider.SetPaths(paths);
+        try
+        {
+            CalteMex.Entities.TaxonItem genus = Assert.Single(CalteMex.Entities.TaxonomyJsonLoader.LoadRank(profile, "genus"));
+            Assert.Equal("", genus.ReferenceSummary);
+        }
+        finally
+        {
+            CalteMex.Collections.CollectionDataPathProvider.Clear();
+        }
+    }
+
     /// <summary>
     /// Writes the Whitby taxonomy and the record JC-1 (its identity, then the given sections) into
     /// the collection JC, whose paths become the active ones. Returns the record's path.

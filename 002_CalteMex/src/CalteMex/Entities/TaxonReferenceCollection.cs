@@ -73,6 +73,8 @@ namespace CalteMex.Entities
 
     public sealed class TaxonReferenceCollectionJsonConverter : JsonConverter<TaxonReferenceCollection>
     {
+        public override bool HandleNull => true;
+
         public override TaxonReferenceCollection Read(
             ref Utf8JsonReader reader,
             Type typeToConvert,
@@ -151,8 +153,14 @@ namespace CalteMex.Entities
             TaxonReferenceCollection value,
             JsonSerializerOptions options)
         {
-            // Always writes an array, even for zero or one entry, so the string and single-object
-            // forms are only ever read.
+            if (value is null)
+            {
+                writer.WriteNullValue();
+                return;
+            }
+
+            // Writes an array for any collection, even for zero or one entry, so the string and
+            // single-object forms are only ever read.
             writer.WriteStartArray();
 
             foreach (var item in value)
