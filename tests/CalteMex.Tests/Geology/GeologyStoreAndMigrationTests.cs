@@ -109,6 +109,25 @@ public sealed class GeologyStoreAndMigrationTests : IDisposable
     }
 
     [Fact]
+    public void Migrating_a_profile_again_keeps_one_age_for_an_unmatched_legacy_epoch()
+    {
+        string dropdownPath = Path.Combine(_root, "Dropdowns", "Cliffs.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(dropdownPath)!);
+        File.WriteAllText(dropdownPath, """
+        { "CalteMex": { "Dropdowns": { "GeologicalEpoch": { "Items": [ { "Id": "ep1", "Label": "Blue Lias beds" } ] } } } }
+        """);
+        string geologyPath = Path.Combine(_root, "Geology", "Cliffs.json");
+        var service = new GeologyMigrationService();
+
+        service.MigrateProfile(dropdownPath, geologyPath);
+        GeologyMigrationProfileReport second = service.MigrateProfile(dropdownPath, geologyPath);
+
+        Assert.True(second.Succeeded, second.ErrorMessage);
+        StratigraphicAge age = Assert.Single(new JsonGeologyCatalogStore().Load(geologyPath).Catalog.StratigraphicAges);
+        Assert.Equal("ep1", age.Id);
+    }
+
+    [Fact]
     public void Migration_refuses_to_drop_legacy_lists_and_reports_a_source_without_dropdowns()
     {
         string notDropdowns = Path.Combine(_root, "Other.json");

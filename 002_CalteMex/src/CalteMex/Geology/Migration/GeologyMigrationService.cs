@@ -534,7 +534,7 @@ public sealed class GeologyMigrationService
 
             // Matching is by name and synonym before id, so an item always lands on the canonical
             // age with that name, even when its id belongs to a different record.
-            var age = AgeByName(catalog.StratigraphicAges, label, fixedRank);
+            var age = AgeByName(catalog.StratigraphicAges, label, fixedRank) ?? FindById(catalog.StratigraphicAges, item.Id);
             MigrationAction action;
             if (age is null)
             {
