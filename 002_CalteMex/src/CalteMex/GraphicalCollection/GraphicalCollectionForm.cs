@@ -182,7 +182,8 @@ public sealed class GraphicalCollectionForm : Form
         Controls.Add(tools);
         Controls.Add(head);
         RebuildLegend();
-        // Enter triggers Refresh, and Escape triggers Close, whose Cancel result closes the form.
+        // Enter outside the search box triggers Refresh, and Escape triggers Close, whose Cancel
+        // result closes the form.
         AcceptButton = _refresh;
         CancelButton = close;
     }
@@ -209,6 +210,10 @@ public sealed class GraphicalCollectionForm : Form
     private void WireEvents()
     {
         _refresh.Click += async (_, _) => await RefreshDataAsync();
+        _search.PreviewKeyDown += delegate(object? _, PreviewKeyDownEventArgs e)
+        {
+            if (e.KeyCode == Keys.Enter) e.IsInputKey = true;
+        };
         _search.KeyDown += delegate(object? _, KeyEventArgs e)
         {
             if (e.KeyCode != Keys.Enter) return;
