@@ -1180,7 +1180,7 @@ public sealed class InventorySessionForm : Form
 
     private void PauseResumeInventory()
     {
-        if (IsEffectiveReadOnly || _session.Status == "Completed")
+        if (IsEffectiveReadOnly || _session.Status == "Completed" || _session.Status == "Cancelled")
             return;
 
         // This is a toggle: Paused goes back to InProgress, and any other editable status becomes
