@@ -103,7 +103,8 @@ public static class SpecimenLabelRenderer
             for (var candidate = maximumSize; candidate >= minimumSize; candidate -= 0.35f)
             {
                 using var probeFont = BuildFont(element.FontFamily, candidate, fontStyle);
-                var measured = graphics.MeasureString(text, probeFont, rect.Size, format);
+                // A zero extent leaves that direction unbounded, so the measured size can exceed the rectangle.
+                var measured = graphics.MeasureString(text, probeFont, new SizeF(element.SingleLine ? 0f : rect.Width, 0f), format);
                 // A slack of 0.75 units is allowed on each side of the fit.
                 if (measured.Height <= rect.Height + 0.75f && measured.Width <= rect.Width + 0.75f)
                 {
