@@ -994,10 +994,11 @@ namespace CalteMex
             }
             catch (Exception ex)
             {
-                // Enumeration errors, such as a missing root folder, end up here. The method still
-                // returns true.
+                // Enumeration errors, such as a missing root folder, end up here. The method then
+                // returns false.
                 MessageBox.Show(this, ex.Message, "Error during search", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 SetStatus("Error during search");
+                return false;
             }
 
             return true;
