@@ -415,6 +415,9 @@ namespace CalteMex
             // announce is false because this method sets its own status line at the end.
             ApplyApplicationMode(CollectionKind.Sites, false);
 
+            if (_currentKind != CollectionKind.Sites)
+                return;
+
             string filePath = fileToSelect;
 
             if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
