@@ -455,9 +455,10 @@ namespace CalteMex
                     _allFossilsMap.FormClosed += OnAllFossilsMapClosed;
                 }
 
-                // Show also applies to an already visible map, so the same three calls cover both
-                // a new map and a reused one.
-                _allFossilsMap.Show(this);
+                // Show is called only for a map that is not yet visible; the remaining calls cover
+                // both a new map and a reused one.
+                if (!_allFossilsMap.Visible)
+                    _allFossilsMap.Show(this);
                 _allFossilsMap.BringToFront();
                 _allFossilsMap.Activate();
                 SetStatus("Map form opened.");
