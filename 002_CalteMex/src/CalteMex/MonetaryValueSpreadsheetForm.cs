@@ -637,10 +637,10 @@ namespace CalteMex
 
         /// <summary>
         /// JSON numbers are read directly. Strings are parsed with NumberStyles.Any, so currency
-        /// symbols, group separators and parentheses are accepted. The current culture is tried
-        /// before the invariant one, so under a culture with a comma decimal "1.234" reads as 1234
-        /// and never reaches the invariant parse. Anything else, including a missing value, gives
-        /// null.
+        /// symbols, group separators and parentheses are accepted. A plain number with a dot
+        /// decimal and no group separators is read invariantly first, so "1.234" reads as 1.234
+        /// under any culture. Otherwise the current culture is tried before the invariant one.
+        /// Anything else, including a missing value, gives null.
         /// </summary>
         private double? GetNumber(JsonElement root, string paths)
         {
@@ -657,6 +657,11 @@ namespace CalteMex
             if (element.ValueKind == JsonValueKind.String)
             {
                 string text = element.GetString();
+
+                if (double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double plainNumber))
+                {
+                    return plainNumber;
+                }
 
                 if (double.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out double localNumber))
                 {

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Reflection;
 using CalteMex.Analytics;
 
 namespace CalteMex.Tests.Quality;
@@ -29,6 +31,30 @@ public class AnalyticsTests
         IReadOnlyList<AnalyticsDistributionItem> phyla = snapshot.TaxonomyDistributions["Phylum"];
         Assert.Equal(new[] { "Arthropoda", "Bryozoa" }, phyla.Select(item => item.Value));
         Assert.Equal(new[] { 2, 1 }, phyla.Select(item => item.Count));
+    }
+
+    [Fact]
+    public void The_monetary_value_spreadsheet_reads_a_dot_decimal_amount_stored_as_text_under_a_comma_culture()
+    {
+        using var collection = new TempCollection();
+        File.WriteAllText(Path.Combine(collection.Paths.FossilsFolder, "A.json"),
+            "{\"administration_and_value\":{\"estimated_monetary_value\":{\"amount\":\"1.234\"}}}");
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            // The rows load when the window is shown.
+            using var form = new CalteMex.MonetaryValueSpreadsheetForm(collection.Paths.FossilsFolder);
+            form.Show();
+            var rows = (System.Collections.IList)typeof(CalteMex.MonetaryValueSpreadsheetForm).GetField("_allRows", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
+            object row = Assert.Single(rows.Cast<object>());
+            Assert.Equal(1.234, (double?)row.GetType().GetProperty("Amount")!.GetValue(row));
+            form.Close();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     private static AnalyticsHealthIssue Issue(CollectionAnalyticsSnapshot snapshot, string key)
