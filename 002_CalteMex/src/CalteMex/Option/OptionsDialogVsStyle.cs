@@ -229,9 +229,8 @@ public sealed class OptionsDialogVsStyle : Form
         BuildSplitControl();
         BuildTreePane();
         BuildPagePane();
-        BuildBottomPanel();
-
         Controls.Add(_split);
+        BuildBottomPanel();
     }
 
     private void BuildSplitControl()
@@ -1123,7 +1122,7 @@ public sealed class OptionsDialogVsStyle : Form
         // Parsing uses the invariant culture, so "1.5" is accepted and "1,5" is ignored.
         tb.TextChanged += delegate
         {
-            Type type = accessor.GetValueType();
+            Type type = Nullable.GetUnderlyingType(accessor.GetValueType()) ?? accessor.GetValueType();
             if (type == typeof(double) && double.TryParse(tb.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double doubleValue))
             {
                 accessor.SetValue(doubleValue);
