@@ -460,6 +460,7 @@ namespace CalteMex.Pbdb.Profiles
             // new one loads, so provinces of the previous country cannot stay selected.
             _lastSuccessfulPreviewQuery = null;
             ClearStates();
+            ClearFormationItems(false);
             SetLookupBusy(true);
             await RunManagedLookupAsync("Loading provinces/states for " + country.Name + "...",
                 token => LoadStatesAsync(country.Code, string.Empty, token));
@@ -682,7 +683,7 @@ namespace CalteMex.Pbdb.Profiles
 
         private void ClearFormationItems(bool preserveText)
         {
-            string text = preserveText ? string.Empty : _formation.Text;
+            string text = preserveText ? _formation.Text : string.Empty;
             _formation.BeginUpdate();
             try
             {
