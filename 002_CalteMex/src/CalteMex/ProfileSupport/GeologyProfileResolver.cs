@@ -499,10 +499,14 @@ public static class GeologyProfileResolver
         foreach (var item in selected.ToList())
         {
             var current = item;
+            var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { item.Id };
             while (!string.IsNullOrWhiteSpace(current?.ParentUnitId))
             {
                 current = FindById(catalog.GeologicalUnits, current.ParentUnitId);
-                if (current is not null && selected.All(existing => !NamesMatch(existing.Id, current.Id)))
+                if (current is null || !visited.Add(current.Id))
+                    break;
+
+                if (selected.All(existing => !NamesMatch(existing.Id, current.Id)))
                     selected.Add(current);
             }
         }
