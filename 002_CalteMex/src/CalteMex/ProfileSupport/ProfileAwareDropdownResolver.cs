@@ -274,12 +274,22 @@ public static class ProfileAwareDropdownResolver
         }
 
         JsonNode? root;
+        var text = string.Empty;
         try
         {
-            // Read and parse failures both give an empty list. With default parse options,
-            // comments or trailing commas fail the parse. A file holding only JSON null yields an
-            // empty list through ResolveDropdownNode.
-            root = JsonNode.Parse(File.ReadAllText(dropdownProfileFile));
+            // Read failures give an empty list, as do parse failures except in .txt files, which
+            // are then read as one value per line. Comments and trailing commas are accepted.
+            // A file holding only JSON null yields an empty list through ResolveDropdownNode.
+            text = File.ReadAllText(dropdownProfileFile);
+            root = JsonNode.Parse(text, documentOptions: new JsonDocumentOptions
+            {
+                CommentHandling = JsonCommentHandling.Skip,
+                AllowTrailingCommas = true
+            });
+        }
+        catch (JsonException) when (Path.GetExtension(dropdownProfileFile).Equals(".txt", StringComparison.OrdinalIgnoreCase))
+        {
+            root = new JsonArray(text.Split('\n').Select(line => (JsonNode?)JsonValue.Create(line.Trim())).ToArray());
         }
         catch
         {
