@@ -393,7 +393,7 @@ namespace CalteMex.Search
             string s = GetText(cur);
             // Invariant culture is tried first and the machine culture second, so text the
             // invariant parse rejects can give different results on different machines.
-            if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double d))
+            if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
                 return d;
             if (double.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out double d2))
                 return d2;
@@ -529,7 +529,7 @@ namespace CalteMex.Search
             // "Ma" is stripped in any casing, along with "~". For example, "~145.5 Ma" becomes
             // 145.5.
             value = value.Replace("Ma", "", StringComparison.OrdinalIgnoreCase).Replace("~", "").Trim();
-            if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out double vDouble))
+            if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double vDouble))
                 return vDouble;
             if (double.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out double vDouble2))
                 return vDouble2;
