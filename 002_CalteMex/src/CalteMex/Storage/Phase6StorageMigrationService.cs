@@ -168,7 +168,7 @@ namespace CalteMex.Storage
                 // repeated preparations do not create a new zip each time.
                 if ((string.IsNullOrWhiteSpace(state.RecoveryArchivePath) ||
                      !File.Exists(state.RecoveryArchivePath) ||
-                     force))
+                     force) && discovered.Any(i => i.FileCount > 0))
                 {
                     // This throws when a critical source cannot be archived. That happens before
                     // the Phase 2 imports and before the state is saved, so nothing is imported
