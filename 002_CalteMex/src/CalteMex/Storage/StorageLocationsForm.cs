@@ -394,8 +394,11 @@ public sealed class StorageLocationsForm : Form
             // Keep the System data folder independent of Shared data root once
             // it has an explicit location. Only collection/security/content
             // defaults follow the Shared data root by default.
+            string? customSystemRoot = _customizedKeys.Contains(SystemDataRootKey)
+                ? ResolveEditorPath(SystemDataRootKey, _editors[SystemDataRootKey].Text)
+                : null;
             StoragePathSnapshot newDefaults =
-                CalteMexStoragePaths.GetDefaults(sharedRoot, null);
+                CalteMexStoragePaths.GetDefaults(sharedRoot, customSystemRoot);
 
             _updatingDerivedPaths = true;
             UpdateDerivedEditor(SystemDataRootKey,
@@ -753,8 +756,25 @@ public sealed class StorageLocationsForm : Form
         {
             root = StorageBootstrapService.DefaultSharedDataRoot;
         }
+        StoragePathSnapshot defaults = CalteMexStoragePaths.GetDefaults(root, null);
+        _updatingDerivedPaths = true;
+        try
+        {
+            _editors[SharedDataRootKey].Text = DisplayPathForKey(SharedDataRootKey, defaults.SharedDataRoot, root);
+            _editors[SystemDataRootKey].Text = DisplayPathForKey(SystemDataRootKey, defaults.SystemDataRoot, root);
+            _editors[CollectionsRootKey].Text = DisplayPathForKey(CollectionsRootKey, defaults.CollectionsRoot, root);
+            _editors[SecurityRootKey].Text = DisplayPathForKey(SecurityRootKey, defaults.SecurityRoot, root);
+            _editors[TemplatesRootKey].Text = DisplayPathForKey(TemplatesRootKey, defaults.TemplatesRoot, root);
+            _editors[BackupRootKey].Text = DisplayPathForKey(BackupRootKey, defaults.BackupRoot, root);
+            _editors[ExportRootKey].Text = DisplayPathForKey(ExportRootKey, defaults.ExportRoot, root);
+            _editors[ImportRootKey].Text = DisplayPathForKey(ImportRootKey, defaults.ImportRoot, root);
+        }
+        finally
+        {
+            _updatingDerivedPaths = false;
+        }
         _customizedKeys.Clear();
-        LoadFrom(CalteMexStoragePaths.GetDefaults(root, null));
+        _lastDerivedDefaults = defaults;
     }
 
     /// <summary>
