@@ -391,6 +391,7 @@ namespace CalteMex.UI
                     if (item.Tag is MapPoint p &&
                         string.Equals(p.Id, id, StringComparison.OrdinalIgnoreCase))
                     {
+                        lvResults.SelectedItems.Clear();
                         item.Selected = true;
                         item.Focused = true;
                         item.EnsureVisible();
