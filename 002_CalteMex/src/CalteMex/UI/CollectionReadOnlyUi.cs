@@ -121,12 +121,12 @@ namespace CalteMex.UI
         }
 
         private static void ApplyReadOnly(Control control, bool rootChangesOwnState) {
-            if (rootChangesOwnState) {
-                SetControlReadOnly(control);
-            }
-
             foreach (Control child in control.Controls) {
                 ApplyReadOnly(child, rootChangesOwnState: true);
+            }
+
+            if (rootChangesOwnState) {
+                SetControlReadOnly(control);
             }
         }
 
@@ -335,6 +335,7 @@ namespace CalteMex.UI
                 || identity.Contains("print", StringComparison.Ordinal)
                 || identity.Contains("fullscreen", StringComparison.Ordinal)
                 || identity.Contains("zoom", StringComparison.Ordinal)
+                || identity.Contains("browser", StringComparison.Ordinal)
                 || identity.Contains("layer", StringComparison.Ordinal)) {
                 return true;
             }
@@ -367,6 +368,7 @@ namespace CalteMex.UI
                     || identity.Contains("copy", StringComparison.Ordinal)
                     || identity.Contains("print", StringComparison.Ordinal)
                     || identity.Contains("zoom", StringComparison.Ordinal)
+                    || identity.Contains("browser", StringComparison.Ordinal)
                     || (!EditingButtonKeywords.Any(keyword => identity.Contains(keyword, StringComparison.Ordinal))
                         && ViewOnlyButtonKeywords.Any(keyword => identity.Contains(keyword, StringComparison.Ordinal)));
                 // This only disables an item. Each item's enabled state was captured in the
