@@ -604,10 +604,6 @@ namespace CalteMex.UI
             // saving, Cancel keeps the form open.
             FormClosing += (_, e) =>
             {
-                _cardResizeTimer.Stop();
-                _thumbnailLoadCancellation.Cancel();
-                ClearSectionPosterPreview();
-
                 if (_isReadOnlyPreview)
                 {
                     _dirty = false;
@@ -625,6 +621,13 @@ namespace CalteMex.UI
 
                 if (res == DialogResult.Cancel) e.Cancel = true;
                 else if (res == DialogResult.Yes) Save();
+            };
+
+            FormClosed += (_, _) =>
+            {
+                _cardResizeTimer.Stop();
+                _thumbnailLoadCancellation.Cancel();
+                ClearSectionPosterPreview();
             };
         }
 
@@ -1035,6 +1038,7 @@ namespace CalteMex.UI
             // The selection stays at the same position, clamped. Example: deleting index 3 of 4
             // selects index 2.
             _list.SelectedIndex = Math.Max(0, Math.Min(idx, _data.Exhibitions.Count - 1));
+            if (!ReferenceEquals(_editingExhibition, Selected)) LoadExhibitionToEditor();
             UpdateTitle();
         }
 
@@ -1088,7 +1092,10 @@ namespace CalteMex.UI
 
             // Same clamping as for exhibitions. With no exhibits left, the editor is cleared.
             if (ex.Sections.Count > 0)
+            {
                 _sections.SelectedIndex = Math.Max(0, Math.Min(idx, ex.Sections.Count - 1));
+                OnSectionSelect();
+            }
             else
                 ClearSectionEditor();
 
@@ -1454,7 +1461,7 @@ namespace CalteMex.UI
             _cardsPanel.SuspendLayout();
             try
             {
-                _cardsPanel.Controls.Clear();
+                ClearCardsPanelControls();
                 _cardsPanel.ColumnStyles.Clear();
                 _cardsPanel.RowStyles.Clear();
                 _cardsPanel.ColumnCount = 1;
@@ -1471,6 +1478,25 @@ namespace CalteMex.UI
             finally
             {
                 _cardsPanel.ResumeLayout();
+            }
+        }
+
+        private void ClearCardsPanelControls()
+        {
+            var oldControls = _cardsPanel.Controls.Cast<Control>().ToList();
+            var ownFonts = new List<Font>();
+            CollectOwnFonts(_cardsPanel, ownFonts);
+            _cardsPanel.Controls.Clear();
+            foreach (var control in oldControls) control.Dispose();
+            foreach (var font in ownFonts) font.Dispose();
+        }
+
+        private static void CollectOwnFonts(Control parent, List<Font> fonts)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                if (!ReferenceEquals(child.Font, parent.Font)) fonts.Add(child.Font);
+                CollectOwnFonts(child, fonts);
             }
         }
 
@@ -1761,7 +1787,7 @@ namespace CalteMex.UI
 
             try
             {
-                _cardsPanel.Controls.Clear();
+                ClearCardsPanelControls();
                 _cardsPanel.ColumnStyles.Clear();
                 _cardsPanel.RowStyles.Clear();
                 _cardsPanel.ColumnCount = 1;
@@ -2293,6 +2319,7 @@ namespace CalteMex.UI
                     .ToList();
 
                 PreviewOrPrintPages("Poster print preview", printPages, paperSize: paper.PaperSize);
+                foreach (var bitmap in printPages) bitmap.Dispose();
             };
 
             btnPrint.Click += (_, _) => dlg.Close();
@@ -2487,6 +2514,7 @@ namespace CalteMex.UI
                     .ToList();
 
                 PreviewOrPrintPages("Card print preview", printPages, paperSize: format.PaperSize, landscape: format.ForceLandscape);
+                foreach (var bitmap in printPages) bitmap.Dispose();
             };
 
             btnPrint.Click += (_, _) => dlg.Close();
