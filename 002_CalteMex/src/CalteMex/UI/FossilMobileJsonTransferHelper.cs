@@ -783,7 +783,9 @@ namespace CalteMex.UI
                 ConservationState = _chkConservationState.Checked,
                 MuseumExhibitionValue = _chkMuseumExhibitionValue.Checked,
                 ScientificValue = _chkScientificValue.Checked,
-                PublicExhibitText = _chkPublicExhibitText.Checked
+                PublicExhibitText = _chkPublicExhibitText.Checked,
+                GeologicalAge = SelectedSections.GeologicalAge,
+                PaleocoordinateAndReferences = SelectedSections.PaleocoordinateAndReferences
             };
         }
     }
