@@ -80,4 +80,56 @@ public sealed class GeologyManagerOkTests : IDisposable
         string file = new JsonGeologyCatalogStore().DiscoverProfiles(folder).Single().FilePath;
         Assert.Contains("Charmouth Mudstone", File.ReadAllText(file));
     }
+
+    [Fact]
+    public void Rename_leaves_a_profile_file_that_could_not_be_parsed_on_disk()
+    {
+        CollectionSetupPlan plan = _folder.CreateJurassicCoast();
+        CollectionDataPathProvider.SetPaths(new CollectionPaths(plan.Collection.DataFolder));
+        string folder = CollectionDataPathProvider.GeologyFolder;
+        string file = new JsonGeologyCatalogStore().DiscoverProfiles(folder).Single().FilePath;
+        File.WriteAllText(file, "{ \"Profile\": ");
+
+        GeologyManagerForm? dialog = null;
+        using var user = new Timer { Interval = 200 };
+        int step = 0;
+        user.Tick += (_, _) =>
+        {
+            step++;
+            Form? top = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Visible);
+            if (step > 50)
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToList())
+                    form.Close();
+            }
+            else if (top != null && top != dialog)
+            {
+                // The rename prompt gets a new name and OK; the load warning and any other message are closed.
+                TextBox? name = All(top).OfType<TextBox>().FirstOrDefault();
+                if (name == null)
+                    top.Close();
+                else
+                {
+                    name.Text = "Renamed";
+                    All(top).OfType<Button>().Single(button => button.Text == "OK").PerformClick();
+                }
+            }
+            else if (step == 5)
+            {
+                dialog!.BeginInvoke(new Action(All(dialog).OfType<ToolStrip>().SelectMany(strip => strip.Items.OfType<ToolStripButton>()).First(item => item.Text == "Rename").PerformClick));
+            }
+            else if (step == 15)
+            {
+                dialog!.Close();
+            }
+        };
+        user.Start();
+        // The load warning opens while the window is built, so the timer runs first.
+        dialog = new GeologyManagerForm(folder);
+        dialog.ShowDialog();
+        user.Stop();
+        dialog.Dispose();
+
+        Assert.Equal("{ \"Profile\": ", File.ReadAllText(file));
+    }
 }

@@ -115,6 +115,10 @@ namespace CalteMex.UI.Geology
         private bool _dirty;
         private bool _switchingProfile;
         /// <summary>
+        /// True once the Cancel button has been pressed, so closing discards edits without asking.
+        /// </summary>
+        private bool _cancelClicked;
+        /// <summary>
         /// True while the catalog is a placeholder for a file that could not be parsed. Cleared
         /// only by a successful save.
         /// </summary>
@@ -240,6 +244,7 @@ namespace CalteMex.UI.Geology
             };
             _searchBox.TextChanged += (_, _) => RefreshCurrentSection();
             _applyButton.Click += (_, _) => SaveCurrent();
+            _cancelButton.Click += (_, _) => _cancelClicked = true;
             // The button carries no DialogResult: under Mono a button's DialogResult closes the
             // form (and runs the closing prompt) before this handler saves. The dialog stays open
             // when saving is refused or fails.
@@ -258,7 +263,7 @@ namespace CalteMex.UI.Geology
                 // Cancel discards edits without asking. An OK that saved successfully has also
                 // cleared _dirty, so only other ways of closing with unsaved changes reach the
                 // prompt.
-                if (DialogResult == DialogResult.Cancel || !_dirty) return;
+                if (_cancelClicked || !_dirty) return;
                 var result = MessageBox.Show(this, "Save changes to the current geology profile?", "CalteMex", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                 if (result == DialogResult.Cancel)
                     e.Cancel = true;
@@ -1523,20 +1528,22 @@ namespace CalteMex.UI.Geology
             };
             using var dialog = new DynamicForm(create ? "Add geology source" : "Edit geology source", fields);
             if (dialog.ShowDialog(this) != DialogResult.OK) return false;
+            // Blank text clears the timestamp. Text without an offset is read as UTC because of
+            // AssumeUniversal, and text with an offset is converted: a value at +02:00 is stored
+            // two hours earlier. Text that does not parse throws FormatException, which the Add
+            // and Edit handlers show as "Invalid value".
+            var retrieved = dialog.GetOptionalText("Retrieved");
+            DateTimeOffset parsed = default;
+            if (!string.IsNullOrWhiteSpace(retrieved) && !DateTimeOffset.TryParse(retrieved, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out parsed))
+                throw new FormatException("Retrieved at UTC must be a valid ISO 8601 date/time.");
             item.Name = dialog.GetText("Name");
             item.Provider = dialog.GetOptionalText("Provider");
             item.SourceType = Enum.Parse<GeologySourceType>(dialog.GetText("Type"));
             item.ServiceUrl = dialog.GetOptionalText("Url");
             item.License = dialog.GetOptionalText("License");
             item.DatasetVersion = dialog.GetOptionalText("Version");
-            // Blank text clears the timestamp. Text without an offset is read as UTC because of
-            // AssumeUniversal, and text with an offset is converted: a value at +02:00 is stored
-            // two hours earlier. Text that does not parse throws FormatException, which the Add
-            // and Edit handlers show as "Invalid value".
-            var retrieved = dialog.GetOptionalText("Retrieved");
             if (string.IsNullOrWhiteSpace(retrieved)) item.RetrievedAtUtc = null;
-            else if (DateTimeOffset.TryParse(retrieved, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var parsed)) item.RetrievedAtUtc = parsed.ToUniversalTime();
-            else throw new FormatException("Retrieved at UTC must be a valid ISO 8601 date/time.");
+            else item.RetrievedAtUtc = parsed.ToUniversalTime();
             item.Notes = dialog.GetOptionalText("Notes");
             return true;
         }
@@ -2063,6 +2070,12 @@ namespace CalteMex.UI.Geology
         private void RenameProfile()
         {
             if (_currentProfileFile == null) return;
+            if (_loadHadErrors)
+            {
+                MessageBox.Show(this, "The current geology profile could not be parsed. Repair the JSON file before renaming the profile.",
+                    "Rename geology profile", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             var name = Prompt("New profile name", "Rename geology profile", _currentProfileFile.ProfileName);
             if (string.IsNullOrWhiteSpace(name)) return;
             var newPath = _store.BuildProfileFilePath(_pathOrDirectory, name.Trim());
