@@ -192,7 +192,7 @@ public static class GoogleMapThumbnailRenderer
 
 			return await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
 		}
-		catch (OperationCanceledException)
+		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 		{
 			// Rethrown so the caller's cancellation stops the render. Every other failure yields a
 			// missing tile.
