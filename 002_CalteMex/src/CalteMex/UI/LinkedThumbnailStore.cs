@@ -124,6 +124,11 @@ public static class LinkedThumbnailStore
             return null;
         }
 
+        if (requireCurrentSource && !IsCurrentForSource(path, sourcePath))
+        {
+            return null;
+        }
+
         Bitmap? cachedClone = null;
         DateTime now = DateTime.UtcNow;
         DateTime lastDiskValidationUtc = DateTime.MinValue;
