@@ -312,6 +312,13 @@ namespace CalteMex.UI
                             else if (fullPath == "record_identity.record_title") titleFallback = reader.GetString();
                         }
                     }
+                    else if ((reader.TokenType == JsonTokenType.StartObject ||
+                              reader.TokenType == JsonTokenType.StartArray) && stack.Count > 0)
+                    {
+                        // A container inside an array has no property name; a placeholder keeps
+                        // its matching end from popping an outer name.
+                        stack.Add("[]");
+                    }
                     else if (reader.TokenType == JsonTokenType.EndObject ||
                              reader.TokenType == JsonTokenType.EndArray)
                     {
