@@ -55,7 +55,7 @@ namespace CalteMex.UI
             _split.SplitterWidth = 6;
             // With FixedPanel set to Panel1, the navigation side keeps this width while the window
             // resizes and only the content side grows.
-            _split.SplitterDistance = 280;
+            Load += (_, __) => _split.SplitterDistance = 280;
 
             // Left
             var leftHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10) };
@@ -118,7 +118,7 @@ namespace CalteMex.UI
             {
                 if (SaveAll())
                 {
-                    Persist();
+                    if (!TryPersist()) return;
                     // The Apply button is disabled only after both the pages and the store have
                     // accepted the changes.
                     MarkClean();
@@ -131,7 +131,7 @@ namespace CalteMex.UI
             {
                 // On failure the dialog stays open; SaveAll has already shown the error.
                 if (!SaveAll()) return;
-                Persist();
+                if (!TryPersist()) return;
                 DialogResult = DialogResult.OK;
                 Close();
             };
@@ -310,6 +310,21 @@ namespace CalteMex.UI
             if (save == null) return;
 
             save.Invoke(null, new object[] { _settings });
+        }
+
+        private bool TryPersist()
+        {
+            try
+            {
+                Persist();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                var msg = (ex as System.Reflection.TargetInvocationException)?.InnerException?.Message ?? ex.Message;
+                MessageBox.Show(this, msg, "Save failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
+            }
         }
 
         private void MarkDirty()
