@@ -438,7 +438,7 @@ namespace CalteMex.UI
             {
                 _num.Minimum = item.Min;
                 _num.Maximum = item.Max;
-                _num.Value = item.ReadInt();
+                _num.Value = Math.Max(item.Min, Math.Min(item.Max, item.ReadInt()));
                 _valueHost.Controls.Add(_num);
             }
             else
