@@ -51,4 +51,26 @@ public class ProfileStoreTests
             Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public void TruncatedPreferencesFileLoadsAsBeginnerDefaults()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "p7-prof-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        string path = Path.Combine(folder, "user-preferences.json");
+        try
+        {
+            // As an interrupted write leaves it.
+            File.WriteAllText(path, "{\"Profile\":2,\"EnabledSectionKeys\":[\"GpsForm\"");
+
+            UserPreferences prefs = PreferencesStore.LoadOrDefault(path);
+
+            Assert.Equal(UserProfile.Beginner, prefs.Profile);
+            Assert.Equal(PreferencesStore.CurrentSectionSetVersion, prefs.SectionSetVersion);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
 }

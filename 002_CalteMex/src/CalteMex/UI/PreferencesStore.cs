@@ -69,7 +69,21 @@ public static class PreferencesStore
         // whatever deserialization leaves in ProfileId. Such a file gets the built-in id for its
         // legacy Profile instead.
         bool hasExplicitProfileId = json.Contains("\"ProfileId\"", StringComparison.OrdinalIgnoreCase);
-        UserPreferences? loaded = JsonSerializer.Deserialize<UserPreferences>(json);
+        UserPreferences? loaded;
+        try
+        {
+            loaded = JsonSerializer.Deserialize<UserPreferences>(json);
+        }
+        catch (JsonException)
+        {
+            // Empty, whitespace-only or incomplete text is treated like a file that cannot be read.
+            return new UserPreferences
+            {
+                Profile = UserProfile.Beginner,
+                EnabledSectionKeys = SectionCatalog.DefaultSet(UserProfile.Beginner),
+                SectionSetVersion = CurrentSectionSetVersion
+            };
+        }
         // A JSON literal null deserializes to null; a fresh instance lets the rest of the method
         // run on default values.
         UserPreferences prefs = loaded ?? new UserPreferences();
