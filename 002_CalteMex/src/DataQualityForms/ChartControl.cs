@@ -16,6 +16,7 @@ internal sealed class ChartControl : Control
     /// matches wins.
     /// </summary>
     private readonly List<(RectangleF Area, ChartSlice Slice)> _hitAreas = new();
+    private readonly List<(RectangleF Pie, float Start, float Sweep, ChartSlice Slice)> _pieWedges = new();
     private readonly Color[] _palette =
     {
         Color.FromArgb(66, 133, 244), Color.FromArgb(52, 168, 83), Color.FromArgb(251, 188, 4),
@@ -64,6 +65,7 @@ internal sealed class ChartControl : Control
         // Cleared before the early returns, so a chart that is too small or empty has nothing to
         // click.
         _hitAreas.Clear();
+        _pieWedges.Clear();
         var area = ClientRectangle;
         area.Inflate(-7, -7);
         // The 7-pixel inset leaves at least 40×40 pixels to draw in; anything smaller is left
@@ -116,9 +118,10 @@ internal sealed class ChartControl : Control
             graphics.DrawPie(pen, pieRect, start, sweep);
             using var pathHitTest = new GraphicsPath();
             pathHitTest.AddPie(Rectangle.Round(pieRect), start, sweep);
-            // The click area is the slice's bounding box, not the wedge. Where boxes overlap, the
-            // slice listed earlier takes the click.
+            // Clicks inside the circle are matched to the wedge first. The slice's bounding box
+            // catches the rest, and where boxes overlap, the slice listed earlier takes the click.
             var bounds = pathHitTest.GetBounds();
+            _pieWedges.Add((pieRect, start, sweep, point));
             _hitAreas.Add((bounds, point));
             start += sweep;
         }
@@ -192,7 +195,15 @@ internal sealed class ChartControl : Control
     protected override void OnMouseClick(MouseEventArgs e)
     {
         base.OnMouseClick(e);
-        // In pie mode the slice boxes are tested before the legend rows.
+        // In pie mode the wedges are tested first, then the slice boxes, then the legend rows.
+        foreach (var wedge in _pieWedges)
+        {
+            if (WedgeContains(wedge.Pie, wedge.Start, wedge.Sweep, e.Location))
+            {
+                PointClicked?.Invoke(wedge.Slice);
+                return;
+            }
+        }
         foreach (var (area, point) in _hitAreas)
         {
             if (area.Contains(e.Location))
@@ -201,5 +212,16 @@ internal sealed class ChartControl : Control
                 return;
             }
         }
+    }
+
+    private static bool WedgeContains(RectangleF pie, float start, float sweep, PointF location)
+    {
+        var radius = pie.Width / 2f;
+        var dx = location.X - (pie.Left + radius);
+        var dy = location.Y - (pie.Top + pie.Height / 2f);
+        if (dx * dx + dy * dy > radius * radius) return false;
+        var angle = (float)(Math.Atan2(dy, dx) * 180 / Math.PI);
+        var offset = ((angle - start) % 360 + 720) % 360;
+        return offset <= sweep;
     }
 }
