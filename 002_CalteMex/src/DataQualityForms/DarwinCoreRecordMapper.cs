@@ -523,6 +523,12 @@ namespace DataQualityForms
             }
 
             value = value.Trim();
+            // A year and month without a day keeps its month precision, e.g. "2020-05".
+            if (DateTime.TryParseExact(value, new[] { "yyyy-MM", "yyyy/MM", "MMMM yyyy", "MMM yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var yearMonth))
+            {
+                return yearMonth.ToString("yyyy-MM", CultureInfo.InvariantCulture);
+            }
+
             if (DateOnly.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var date))
             {
                 return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);

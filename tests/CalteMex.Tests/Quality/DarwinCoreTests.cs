@@ -42,6 +42,18 @@ public class DarwinCoreTests
         Assert.DoesNotContain(occurrences, line => line.Contains("\"C-3\""));
     }
 
+    [Fact]
+    public void A_year_and_month_event_date_keeps_its_month_precision()
+    {
+        using var collection = new TempCollection();
+        string file = Path.Combine(collection.Paths.FossilsFolder, "M-1.json");
+        File.WriteAllText(file, "{\"record_identity\":{\"inventory_number\":\"M-1\"},\"provenance\":{\"acquisition_details\":{\"date\":\"2020-05\"}}}");
+
+        DarwinCoreMappedRecord mapped = DataQualityForms.DarwinCoreRecordMapper.MapDarwinCoreRecord(file, collection.Definition, SensitiveLocalityPublishingMode.Publish);
+
+        Assert.Equal("2020-05", mapped.EventDate);
+    }
+
     /// <summary>The test project has no reference to System.IO.Compression, so the archive is unpacked through it by name.</summary>
     private static void ExtractZip(string archive, string folder)
     {
