@@ -57,6 +57,7 @@ public static class DocxExporter
             // The kind check is needed because EnumerateArray throws on anything that is not an
             // array.
             if (
+                section2.ValueKind == JsonValueKind.Object &&
                 section2.TryGetProperty("determinations", out JsonElement determinations) &&
                 determinations.ValueKind == JsonValueKind.Array
             )
@@ -105,7 +106,10 @@ public static class DocxExporter
                 2
             ));
 
-            if (section2.TryGetProperty("taxonomie_structuree", out JsonElement taxonomie))
+            if (
+                section2.ValueKind == JsonValueKind.Object &&
+                section2.TryGetProperty("taxonomie_structuree", out JsonElement taxonomie)
+            )
             {
                 body.Append(Heading(
                     "Échinoderme principal",
@@ -113,6 +117,7 @@ public static class DocxExporter
                 ));
 
                 if (
+                    taxonomie.ValueKind == JsonValueKind.Object &&
                     taxonomie.TryGetProperty("echinoderme_principal", out JsonElement ech) &&
                     ech.ValueKind == JsonValueKind.Object
                 )
@@ -142,6 +147,7 @@ public static class DocxExporter
                 ));
 
                 if (
+                    taxonomie.ValueKind == JsonValueKind.Object &&
                     taxonomie.TryGetProperty("brachiopode_associe", out JsonElement braq) &&
                     braq.ValueKind == JsonValueKind.Object
                 )
@@ -196,6 +202,7 @@ public static class DocxExporter
 
         if (
             root.TryGetProperty("11_niveau_de_certitude_global", out JsonElement section11) &&
+            section11.ValueKind == JsonValueKind.Object &&
             section11.TryGetProperty("resume", out JsonElement resume)
         )
         {
@@ -237,6 +244,7 @@ public static class DocxExporter
         // falls back to "Non renseigné" on its own.
         if (
             root.TryGetProperty("_extensions_IA", out JsonElement ext) &&
+            ext.ValueKind == JsonValueKind.Object &&
             ext.TryGetProperty("interpretations_paleoecologiques", out JsonElement interpretation) &&
             interpretation.ValueKind == JsonValueKind.Object
         )
@@ -262,6 +270,7 @@ public static class DocxExporter
 
         if (
             root.TryGetProperty("_extensions_IA", out JsonElement ext2) &&
+            ext2.ValueKind == JsonValueKind.Object &&
             ext2.TryGetProperty("pistes_d_identification_plus_fines", out JsonElement pistes) &&
             pistes.ValueKind == JsonValueKind.Array
         )

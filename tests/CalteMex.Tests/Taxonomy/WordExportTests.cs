@@ -47,6 +47,27 @@ public class WordExportTests
         }
     }
 
+    [Fact]
+    public void IdentificationReportWritesTheFallbackForANullSection()
+    {
+        string folder = NewFolder();
+        try
+        {
+            string json = Path.Combine(folder, "A-17.json");
+            File.WriteAllText(json, "{\"2_identification_et_classification\":null,\"11_niveau_de_certitude_global\":\"élevé\"}");
+            string output = Path.Combine(folder, "A-17.docx");
+
+            DocxExporter.ExportIdentificationEtPaleoecologie(json, output);
+
+            using var document = WordprocessingDocument.Open(output, false);
+            Assert.Contains("Non renseigné", document.MainDocumentPart!.Document.Body!.InnerText);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
     private static string NewFolder()
     {
         string folder = Path.Combine(Path.GetTempPath(), "p7-export-" + Guid.NewGuid().ToString("N"));
