@@ -533,10 +533,13 @@ internal sealed class ThemePreviewControl : Control
                 break;
 
             case ThemeImageLayout.Center:
+                GraphicsState centerState = graphics.Save();
+                graphics.IntersectClip(bounds);
                 graphics.DrawImageUnscaled(
                     image,
                     bounds.Left + (bounds.Width - image.Width) / 2,
                     bounds.Top + (bounds.Height - image.Height) / 2);
+                graphics.Restore(centerState);
                 break;
 
             case ThemeImageLayout.Stretch:
