@@ -175,7 +175,16 @@ internal sealed class FreePreviewPanel : UserControl
 
         try
         {
+            Control[] oldControls = _rows.Controls.Cast<Control>().ToArray();
+            Font[] oldFonts = oldControls
+                .Where(c => _rows.GetColumn(c) == 0)
+                .Select(c => c.Font)
+                .ToArray();
             _rows.Controls.Clear();
+            foreach (Control control in oldControls)
+                control.Dispose();
+            foreach (Font font in oldFonts)
+                font.Dispose();
             _rows.RowStyles.Clear();
             // One AutoSize row style is added per row, so the RowStyles count matches RowCount.
             _rows.RowCount = rows.Count;
