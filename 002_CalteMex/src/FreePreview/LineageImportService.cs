@@ -462,8 +462,9 @@ internal sealed class LineageImportService
         string normalizedRank,
         string scientificName)
     {
-        // A stored AphiaId match takes priority over everything else. Otherwise the first row with
-        // the same normalised rank and a case-insensitive name match is used.
+        // A stored AphiaId match takes priority over everything else. Otherwise the first row
+        // without a stored AphiaId, with the same normalised rank and a case-insensitive name
+        // match is used.
         foreach (TaxonRow row in store.EnumerateAllTaxa())
         {
             if (TryGetWormsAphiaId(row) == aphiaId)
@@ -475,7 +476,8 @@ internal sealed class LineageImportService
         string rankKey = UnifiedTaxonomyDocument.NormalizeRankKey(normalizedRank);
 
         return store.EnumerateAllTaxa().FirstOrDefault(row =>
-            UnifiedTaxonomyDocument.NormalizeRankKey(row.RankKey)
+            TryGetWormsAphiaId(row) is null
+            && UnifiedTaxonomyDocument.NormalizeRankKey(row.RankKey)
                 .Equals(rankKey, StringComparison.OrdinalIgnoreCase)
             && string.Equals(row.Name, scientificName, StringComparison.CurrentCultureIgnoreCase));
     }

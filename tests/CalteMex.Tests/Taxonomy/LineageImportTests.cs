@@ -58,4 +58,34 @@ public class LineageImportTests
             Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public void A_homonym_already_tagged_with_another_AphiaId_is_not_taken_over()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "p7-lin-" + Guid.NewGuid().ToString("N"));
+        string profile = Path.Combine(folder, "Taxonomy", "Marine.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(profile)!);
+        try
+        {
+            File.WriteAllText(profile, "{\"Kingdoms\":[{\"Key\":\"ANIMALIA\",\"Name\":\"Animalia\",\"WoRmsAphiaId\":2}],"
+                + "\"Genera\":[{\"Key\":\"NAUTILUS\",\"Name\":\"Nautilus\",\"ParentKey\":\"ANIMALIA\",\"WoRmsAphiaId\":111}]}");
+            var lineage = new[]
+            {
+                new ClassificationNode { AphiaId = 2, ScientificName = "Animalia", Rank = "Kingdom" },
+                new ClassificationNode { AphiaId = 222, ScientificName = "Nautilus", Rank = "Genus" }
+            };
+            var searchResult = new AphiaRecord { AphiaId = 222, ScientificName = "Nautilus", Rank = "Genus", Status = "accepted" };
+            var service = new LineageImportService();
+
+            service.Apply(service.Preview(profile, searchResult, lineage, "https://example.org/classification/222", 222, "Nautilus", null, false));
+
+            var store = new TaxonomyStore();
+            store.LoadFromPath(profile);
+            Assert.Equal(new[] { "111", "222" }, store.GetAll(TaxonomyLevel.Genus).Select(row => row.ExtraJsonFields!["WoRmsAphiaId"].ToString()).OrderBy(id => id));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
 }
