@@ -233,21 +233,21 @@ namespace FreePreview
             return root;
         }
 
-        private void ComponentType_SelectionChangeCommitted(object? sender, EventArgs e) => HandleComponentTypeChanged();
+        private void ComponentType_SelectionChangeCommitted(object? sender, EventArgs e) => HandleComponentTypeChanged(_componentType.SelectedItem?.ToString());
 
-        private void ComponentType_Leave(object? sender, EventArgs e) => HandleComponentTypeChanged();
+        private void ComponentType_Leave(object? sender, EventArgs e) => HandleComponentTypeChanged(null);
 
         /// <summary>
         /// This runs on both SelectionChangeCommitted and Leave. After a committed selection,
         /// _lastComponentType already holds the new type, so the Leave that follows matches it and
         /// returns without prompting twice.
         /// </summary>
-        private void HandleComponentTypeChanged()
+        private void HandleComponentTypeChanged(string? committedType)
         {
             if (_applyingTypeContext)
                 return;
 
-            var newType = _componentType.Text.Trim();
+            var newType = (committedType ?? _componentType.Text).Trim();
             if (string.Equals(newType, _lastComponentType, StringComparison.OrdinalIgnoreCase))
                 return;
 
@@ -345,7 +345,10 @@ namespace FreePreview
                 return;
 
             var current = _anatomicalElement.Text;
-            var items = SpecimenStructureVocabulary.GetDetails(_componentType.Text, _elementCategory.Text);
+            var category = clearIncompatible
+                ? _elementCategory.SelectedItem?.ToString() ?? _elementCategory.Text
+                : _elementCategory.Text;
+            var items = SpecimenStructureVocabulary.GetDetails(_componentType.Text, category);
             // Only a committed category selection drops a detail that is not in the new list.
             // Leaving the category box keeps whatever detail was typed.
             if (clearIncompatible && !SpecimenStructureVocabulary.ContainsValue(items, current))
@@ -368,10 +371,12 @@ namespace FreePreview
                 return;
             }
 
-            var inferred = SpecimenStructureVocabulary.InferElementCategory(_anatomicalElement.Text);
+            var detail = _anatomicalElement.SelectedItem?.ToString() ?? _anatomicalElement.Text;
+            var inferred = SpecimenStructureVocabulary.InferElementCategory(detail);
             if (!string.IsNullOrWhiteSpace(inferred))
             {
                 _elementCategory.Text = inferred;
+                _anatomicalElement.Text = detail;
                 // This refresh does not clear anything, so the detail just picked survives even if
                 // the inferred category's list lacks it.
                 RefreshDetailItems();
