@@ -52,7 +52,11 @@ namespace FreePreview
             // Any deletion failure is swallowed.
             try
             {
-                string folder = Path.Combine(RootFolder, Sanitize(themeName));
+                string safeThemeName = Sanitize(themeName);
+                if (safeThemeName.Trim('.').Length == 0)
+                    return;
+
+                string folder = Path.Combine(RootFolder, safeThemeName);
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, recursive: true);
             }
