@@ -58,6 +58,7 @@ internal sealed class ResourceEditForm : Form
     {
         Dock = DockStyle.Fill,
         Multiline = true,
+        AcceptsReturn = true,
         ScrollBars = ScrollBars.Vertical,
         Height = 78
     };
@@ -137,8 +138,8 @@ internal sealed class ResourceEditForm : Form
         AttachEvents();
         UpdateTargetUi();
 
-        // Enter runs SaveAndClose. _ok has no DialogResult of its own, so the dialog closes only
-        // after validation passes.
+        // Enter runs SaveAndClose, except in the description box, where it starts a new line. _ok
+        // has no DialogResult of its own, so the dialog closes only after validation passes.
         AcceptButton = _ok;
         CancelButton = _cancel;
 
