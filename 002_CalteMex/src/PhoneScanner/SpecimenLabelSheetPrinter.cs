@@ -89,6 +89,8 @@ internal sealed class SpecimenLabelSheetPrinter : IDisposable
             // On a printer the Display unit is a hundredth of an inch, which is the unit
             // GetLabelBounds and the size arithmetic below produce.
             e.Graphics!.PageUnit = GraphicsUnit.Display;
+            // Move the origin from the printable area to the physical paper edge.
+            e.Graphics.TranslateTransform(-e.PageSettings.HardMarginX, -e.PageSettings.HardMarginY);
             // Only the first page begins at the requested position; later pages fill from position
             // 0.
             int firstPosition = _firstPage ? _startPosition : 0;
