@@ -72,7 +72,7 @@ public sealed class RichToolTip : IDisposable
 
             // Stops a hide still pending from an earlier show, so it cannot close the new popup.
             _hideTimer.Stop();
-            _showTimer.Interval = Math.Max(0, ShowDelayMs);
+            _showTimer.Interval = Math.Max(1, ShowDelayMs);
             _showTimer.Start();
         };
 
