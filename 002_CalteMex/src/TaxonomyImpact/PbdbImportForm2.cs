@@ -126,7 +126,7 @@ if(_suppressLookupEvents) return;
 CancelLookupRequest(); _coordinateDebounceTimer.Stop(); ClearPreview(); ClearFormationCombo(); UpdateCriteriaState(); UpdateRequestText();
 // Countries are fetched lazily when switching back to political mode, if the initial load did not
 // complete.
-if(CurrentMode==CalteMex.Geology.Import.PbdbImportMode.PoliticalRegion) { if(!_countryListLoaded) await LoadCountryListAsync(false); _status.Text="Select a country and then a state or province."; }
+if(CurrentMode==CalteMex.Geology.Import.PbdbImportMode.PoliticalRegion) { if(!_countryListLoaded) await LoadCountryListAsync(false); if(CurrentStateProvince is not null) await LoadFormationsAsync(false); else _status.Text="Select a country and then a state or province."; }
 else ScheduleFormationLoad();
 }
 private async void CountryChanged(object? sender,EventArgs e) {
