@@ -70,7 +70,7 @@ internal static class ReachabilityChecker
         {
             available = false;
         }
-        catch
+        catch when (!cancellationToken.IsCancellationRequested)
         {
             available = false;
         }
