@@ -184,8 +184,8 @@ internal static class TaxonomyImpactAnalyzer
                     MuseumRecordCache.GetOrLoad(item.SpecimenPath, out _);
 
                 var current = IdentificationRevisionTrackingService.Capture(specimen);
-                // Only the seven ranks are compared; IdentifiedBy and Confidence edits made since
-                // the preview do not block the update.
+                // The seven ranks, IdentifiedBy and Confidence are compared, so edits made since
+                // the preview block the update.
                 if (!AreEquivalent(current, item.Before))
                 {
                     skipped++;
@@ -472,7 +472,9 @@ internal static class TaxonomyImpactAnalyzer
             && SameValue(first.Order, second.Order)
             && SameValue(first.Family, second.Family)
             && SameValue(first.Genus, second.Genus)
-            && SameValue(first.Species, second.Species);
+            && SameValue(first.Species, second.Species)
+            && Equals(first.IdentifiedBy, second.IdentifiedBy)
+            && Equals(first.Confidence, second.Confidence);
     }
 
     /// <summary>

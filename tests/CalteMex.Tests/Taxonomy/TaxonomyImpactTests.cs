@@ -62,6 +62,39 @@ public class TaxonomyImpactTests
         }
     }
 
+    [Fact]
+    public void IdentifiedByEditedAfterThePreviewIsNotOverwritten()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "p7-impact-" + Guid.NewGuid().ToString("N"));
+        var paths = new CollectionPaths(root);
+        Directory.CreateDirectory(paths.FossilsFolder);
+        Directory.CreateDirectory(paths.TaxonomyFolder);
+        string profile = Path.Combine(paths.TaxonomyFolder, "Marine.json");
+        File.WriteAllText(profile, Profile);
+        string record = WriteRecord(paths, "A-1", "Dactylioceratidae", "Dactylioceras");
+        string edited = TaxonomyImpactAnalyzer.CreateTempCopy(profile);
+        try
+        {
+            var store = new TaxonomyStore();
+            store.LoadFromPath(edited);
+            store.GetAll(TaxonomyLevel.Family).Single(row => row.Key == "F1").Name = "Dactylioceratinae";
+            store.SaveToPath(edited);
+            ImpactAnalysis scan = TaxonomyImpactAnalyzer.BuildImpactPreview(profile, edited, new ImpactOptions());
+
+            // The curator names the identifier while the preview is open.
+            File.WriteAllText(record, File.ReadAllText(record).Replace("\"genus\":", "\"identified_by\":\"M. Arkell\",\"genus\":"));
+            ApplyResult applied = TaxonomyImpactAnalyzer.ApplyPreview(scan);
+
+            Assert.Equal(0, applied.Updated);
+            Assert.Contains("M. Arkell", File.ReadAllText(record));
+        }
+        finally
+        {
+            TaxonomyImpactAnalyzer.DeleteTempCopy(edited);
+            Directory.Delete(root, true);
+        }
+    }
+
     private static string WriteRecord(CollectionPaths paths, string inventory, string family, string genus)
     {
         string path = Path.Combine(paths.FossilsFolder, inventory + ".json");
