@@ -630,13 +630,23 @@ public sealed class TextBoxBinder<TRoot, TSection> where TRoot : class where TSe
             System.Globalization.NumberStyles.AllowThousands |
             System.Globalization.NumberStyles.AllowExponent;
 
-        // The current culture comes first, then the invariant culture. For example, with a culture
-        // whose decimal separator is a comma, "1,5" is read as 1.5.
-        if (double.TryParse(s, styles, System.Globalization.CultureInfo.CurrentCulture, out var a))
+        const System.Globalization.NumberStyles noGroups =
+            styles & ~System.Globalization.NumberStyles.AllowThousands;
+
+        // The current culture comes first, then the invariant culture, both without group
+        // separators; grouped input is tried last. For example, with a culture whose decimal
+        // separator is a comma, "1,5" is read as 1.5.
+        if (double.TryParse(s, noGroups, System.Globalization.CultureInfo.CurrentCulture, out var a))
             return a;
 
-        if (double.TryParse(s, styles, System.Globalization.CultureInfo.InvariantCulture, out var b))
+        if (double.TryParse(s, noGroups, System.Globalization.CultureInfo.InvariantCulture, out var b))
             return b;
+
+        if (double.TryParse(s, styles, System.Globalization.CultureInfo.CurrentCulture, out var c))
+            return c;
+
+        if (double.TryParse(s, styles, System.Globalization.CultureInfo.InvariantCulture, out var d))
+            return d;
 
         return null;
     }
