@@ -462,8 +462,12 @@ namespace WinFormsMdiPrototype
 
         public override void SetModel(MuseumSpecimenRecord model)
         {
-            // _currentIndex is not reset when a new model arrives. The new list is padded with
-            // blank entries until that index exists, so the base class always finds a section.
+            // _currentIndex returns to the first entry when a different model arrives. The list is
+            // padded with blank entries until that index exists, so the base class always finds a section.
+            if (!ReferenceEquals(model, Model))
+            {
+                _currentIndex = 0;
+            }
             EnsureListExists(model, _currentIndex);
 
             string newDropdownJsonPath = ResolveDropdownJsonPath(model);
