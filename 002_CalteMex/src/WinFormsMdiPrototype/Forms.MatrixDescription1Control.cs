@@ -482,9 +482,11 @@ namespace WinFormsMdiPrototype
                     }
 
                     var selected = DropdownUiHelper2.GetSelectedDropdownValue(cboField);
+                    var previousLabel = cacheGetter(_dropdownCache)?.Label;
                     cacheSetter(_dropdownCache, Clone(selected));
 
-                    if (String.IsNullOrWhiteSpace(textGetter(_textCache)))
+                    if (String.IsNullOrWhiteSpace(textGetter(_textCache)) ||
+                        String.Equals(textGetter(_textCache), previousLabel, StringComparison.Ordinal))
                     {
                         textSetter(_textCache, selected?.Label);
                     }
