@@ -504,11 +504,11 @@ namespace WinFormsMdiPrototype
             // IJsonSectionEditor throws InvalidCastException here.
             ConnectEditorEvents((IJsonSectionEditor<MuseumSpecimenRecord>)editor);
 
-            // Every newly created section reloads the whole record from LoadedPath. That replaces
-            // _data and _record, clears the unsaved and discard flags, and pushes the fresh model
-            // to every section already in the wrap, so in-memory edits not yet saved are replaced
-            // by the file's contents.
-            if (!string.IsNullOrWhiteSpace(LoadedPath))
+            // A newly created section reloads the whole record from LoadedPath only when no edits
+            // are pending. That replaces _data and _record, clears the unsaved and discard flags,
+            // and pushes the fresh model to every section already in the wrap. With pending edits
+            // the new section keeps the in-memory model it was given above.
+            if (!string.IsNullOrWhiteSpace(LoadedPath) && !HasUnsavedChanges)
                 LoadRecord(LoadedPath);
 
             return editor;
