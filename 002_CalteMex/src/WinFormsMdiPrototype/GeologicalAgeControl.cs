@@ -578,9 +578,11 @@ namespace WinFormsMdiPrototype
                         return;
 
                     DropdownValue2 selected = DropdownUiHelper2.GetSelectedDropdownValue(cbo);
+                    string previousLabel = cacheGetter(_dropdownCache)?.Label;
                     cacheSetter(_dropdownCache, CloneValue(selected));
 
-                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)))
+                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)) ||
+                        string.Equals(textGetter(_textCache), previousLabel, StringComparison.Ordinal))
                         textSetter(_textCache, selected?.Label);
 
                     picWarn.Visible = cbo.SelectedItem is DropdownItem2 missingItem && missingItem.IsMissing;
@@ -876,15 +878,18 @@ namespace WinFormsMdiPrototype
             _textCache.AgeMinimumText = section.AgeMinimum?.ToString();
             _textCache.AgeMaximumText = section.AgeMaximum?.ToString();
 
-            // The mode is not stored with the record. It is re-derived here on every load.
+            // The mode is not stored with the record. It is re-derived here on every load: free-text
+            // mode saves every field without a dropdown id, so one id means dropdown mode.
             _isFreeTextMode =
-                IsFreeTextOnly(_dropdownCache.Eon, _textCache.EonText) ||
+                (IsFreeTextOnly(_dropdownCache.Eon, _textCache.EonText) ||
                 IsFreeTextOnly(_dropdownCache.Era, _textCache.EraText) ||
                 IsFreeTextOnly(_dropdownCache.Period, _textCache.PeriodText) ||
                 IsFreeTextOnly(_dropdownCache.Epoch, _textCache.EpochText) ||
                 IsFreeTextOnly(_dropdownCache.AgeStage, _textCache.AgeStageText) ||
                 IsFreeTextOnly(_dropdownCache.RegionalStage, _textCache.RegionalStageText) ||
-                IsFreeTextOnly(_dropdownCache.StratigraphicAgeCertainty, _textCache.StratigraphicAgeCertaintyText);
+                IsFreeTextOnly(_dropdownCache.StratigraphicAgeCertainty, _textCache.StratigraphicAgeCertaintyText)) &&
+                new[] { section.Eon, section.Era, section.Period, section.Epoch, section.AgeStage, section.RegionalStage, section.StratigraphicAgeCertainty }
+                    .All(value => value?.Id == null);
         }
 
         private void RefreshUiFromCaches()
@@ -1185,11 +1190,11 @@ namespace WinFormsMdiPrototype
         }
 
         /// <summary>
-        /// True when a field has text but no dropdown value.
+        /// True when a field has text but no dropdown id.
         /// </summary>
         private static bool IsFreeTextOnly(DropdownValue2 value, string text)
         {
-            return value == null && !string.IsNullOrWhiteSpace(text);
+            return value?.Id == null && !string.IsNullOrWhiteSpace(text);
         }
     }
 }
