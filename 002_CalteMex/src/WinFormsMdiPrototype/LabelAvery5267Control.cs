@@ -369,19 +369,19 @@ namespace WinFormsMdiPrototype
 
             combo.SelectionChangeCommitted += (_, _) =>
             {
-                SyncHiddenFromCombo();
+                SyncHiddenFromCombo(combo.SelectedItem as string ?? combo.Text);
             };
 
             combo.TextChanged += (_, _) =>
             {
-                SyncHiddenFromCombo();
+                SyncHiddenFromCombo(combo.Text);
             };
 
             // This initial sync shows whatever value the hidden box already holds.
             SyncComboFromText(combo, hidden.Text);
             return;
 
-            void SyncHiddenFromCombo()
+            void SyncHiddenFromCombo(string value)
             {
                 if (getSyncFlag())
                 {
@@ -391,9 +391,9 @@ namespace WinFormsMdiPrototype
                 try
                 {
                     setSyncFlag(true);
-                    // SelectedItem is null when the text was typed and matches no item, so the
-                    // typed text is used.
-                    var current = combo.SelectedItem as string ?? combo.Text ?? string.Empty;
+                    // A committed pick passes the selected item, as the text is not yet updated;
+                    // typing passes the text, as an earlier selection may still be set.
+                    var current = value ?? string.Empty;
                     hidden.Text = current;
                 }
                 finally
