@@ -113,6 +113,11 @@ namespace WinFormsMdiPrototype
                 _cachesInitialized = false; 
             }
 
+            if (!ReferenceEquals(model, Model))
+            {
+                _cachesInitialized = false;
+            }
+
             base.SetModel(model ?? new CalteMex.Entities.MuseumSpecimenRecord());
 
             UpdateSiteIdentityLock();
@@ -412,9 +417,11 @@ namespace WinFormsMdiPrototype
                     }
 
                     var sel = DropdownUiHelper2.GetSelectedDropdownValue(combo);
+                    var previousLabel = cacheGetter(_dropdownCache)?.Label;
                     cacheSetter(_dropdownCache, Clone(sel));
 
-                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)))
+                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)) ||
+                        string.Equals(textGetter(_textCache), previousLabel, StringComparison.Ordinal))
                     {
                         textSetter(_textCache, sel?.Label);
                     }
@@ -466,8 +473,14 @@ namespace WinFormsMdiPrototype
                 _dropdownCache.Locality = Clone(sel);
                 _textCache.LocalityText = sel?.Label;
 
-                ReloadCachedDynamicTaxonomicCombos(clearLinkedSelections: true);
+                var lit = GetOrCreateSection();
+                if (lit != null)
+                {
+                    lit.Locality = Clone(sel);
+                }
+
                 ApplyTaxonomyProfileAsDropdownProfile(sel);
+                ReloadCachedDynamicTaxonomicCombos(clearLinkedSelections: true);
                 RefreshDynamicControlsIfProfileChanged();
 
                 QueueAutoSave(true);
