@@ -653,7 +653,7 @@ namespace WinFormsMdiPrototype
 
         /// <summary>
         /// A selected item wins over typed text. A missing item keeps its OriginalId, so saving a
-        /// flagged value does not replace its stored Id. Without a selection, the hidden box text
+        /// flagged value does not replace its stored Id. Without a selection, the combo text
         /// becomes a value with a null Id. For example, "  Plaster jacket " gives Label "Plaster
         /// jacket", and whitespace gives null, which clears the field.
         /// </summary>
@@ -668,7 +668,7 @@ namespace WinFormsMdiPrototype
                 };
             }
 
-            string text = hiddenTextBox.Text?.Trim() ?? string.Empty;
+            string text = combo.Text?.Trim() ?? string.Empty;
             if (string.IsNullOrWhiteSpace(text))
                 return null;
 
