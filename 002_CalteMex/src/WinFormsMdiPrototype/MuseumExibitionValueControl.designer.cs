@@ -269,7 +269,7 @@ public class MuseumExibitionValueControl : SectionEditorControlBase<MuseumSpecim
     {
         try
         {
-            var jsonPath = _lastResolvedDropdownJsonPath ?? (_lastResolvedDropdownJsonPath = ResolveCurrentDropdownJsonPath());
+            var jsonPath = _lastResolvedDropdownJsonPath = ResolveCurrentDropdownJsonPath();
             if (string.IsNullOrWhiteSpace(jsonPath) || !File.Exists(jsonPath)) return new List<DropdownItem2>();
             string key = jsonPath + "||" + dropdownSourceKey; lock (_dropdownCacheLock) { if (_dropdownItemsCache.TryGetValue(key, out List<DropdownItem2>? c)) return new List<DropdownItem2>(c); }
             var items = CalteMex.UI.GenericDropdownLoader.LoadDropdownItems(jsonPath, dropdownSourceKey, new CalteMex.UI.DropdownDataSourceOptions { DropdownsPropertyName = "Dropdowns", ItemsPropertyName = "Items", IdPropertyName = "Id", LabelPropertyName = "Label", DescriptionPropertyName = "Description", FieldsPropertyName = "Fields" }); lock (_dropdownCacheLock) { _dropdownItemsCache[key] = new List<DropdownItem2>(items); }
