@@ -874,7 +874,7 @@ namespace WinFormsMdiPrototype
             PopulatePhylaForKingdom(kingdomKey);
 
             // 2) Phylum
-            var phylumKey = ResolveKeyByName(_phylumByKey, sc.Phylum);
+            var phylumKey = ResolveChildKeyByName(_phylumByKingdom, kingdomKey, sc.Phylum);
             if (string.IsNullOrWhiteSpace(phylumKey))
             {
                 ResetDependentCombos(TaxonomicRank.Phylum);
@@ -885,7 +885,7 @@ namespace WinFormsMdiPrototype
             PopulateClassesForPhylum(phylumKey);
 
             // 3) Class
-            var classKey = ResolveKeyByName(_classByKey, sc.Class);
+            var classKey = ResolveChildKeyByName(_classByPhylum, phylumKey, sc.Class);
             if (string.IsNullOrWhiteSpace(classKey))
             {
                 ResetDependentCombos(TaxonomicRank.Class);
@@ -896,7 +896,7 @@ namespace WinFormsMdiPrototype
             PopulateOrdersForClass(classKey);
 
             // 4) Order
-            var orderKey = ResolveKeyByName(_orderByKey, sc.Order);
+            var orderKey = ResolveChildKeyByName(_orderByClass, classKey, sc.Order);
             if (string.IsNullOrWhiteSpace(orderKey))
             {
                 ResetDependentCombos(TaxonomicRank.Order);
@@ -907,7 +907,7 @@ namespace WinFormsMdiPrototype
             PopulateFamiliesForOrder(orderKey);
 
             // 5) Family
-            var familyKey = ResolveKeyByName(_familyByKey, sc.Family);
+            var familyKey = ResolveChildKeyByName(_familyByOrder, orderKey, sc.Family);
             if (string.IsNullOrWhiteSpace(familyKey))
             {
                 ResetDependentCombos(TaxonomicRank.Family);
@@ -918,7 +918,7 @@ namespace WinFormsMdiPrototype
             PopulateGenusForFamily(familyKey);
 
             // 6) Genus
-            var genusKey = ResolveKeyByName(_genusByKey, sc.Genus);
+            var genusKey = ResolveChildKeyByName(_genusByFamily, familyKey, sc.Genus);
             if (string.IsNullOrWhiteSpace(genusKey))
             {
                 ResetDependentCombos(TaxonomicRank.Genus);
@@ -929,7 +929,7 @@ namespace WinFormsMdiPrototype
             PopulateSpeciesForGenus(genusKey);
 
             // 7) Species
-            var speciesKey = ResolveKeyByName(_speciesByKey, sc.Species);
+            var speciesKey = ResolveChildKeyByName(_speciesByGenus, genusKey, sc.Species);
             // A species name that is null, blank or unresolved gives a null key, which clears the
             // species selection.
             SetComboByKey(cboSpecies, speciesKey);
@@ -947,13 +947,32 @@ namespace WinFormsMdiPrototype
                 return null;
 
             var normalized = desiredName.Trim();
-            // When two entries share a name, for example the same species name under two genera,
-            // whichever the dictionary yields first is used. If that entry is not in the list just
-            // filled for its parent, SetComboByKey leaves the combo with no selection.
+            // When two entries share a name, whichever the dictionary yields first is used. Only
+            // kingdoms, which have no parent, are resolved here; the lower ranks go through
+            // ResolveChildKeyByName, so the same species name under two genera finds the right one.
             return byKey.Values
                 .FirstOrDefault(n => string.Equals(n.Name, normalized, StringComparison.OrdinalIgnoreCase))
                 ?.Key;
         }
+        /// <summary>
+        /// Matches on the display Name among the children of parentKey only, ignoring case and
+        /// surrounding spaces.
+        /// </summary>
+        private static string ResolveChildKeyByName(
+            Dictionary<string, List<TaxonEntry>> byParent,
+            string parentKey,
+            string desiredName)
+        {
+            if (string.IsNullOrWhiteSpace(desiredName) || string.IsNullOrWhiteSpace(parentKey) ||
+                !byParent.TryGetValue(parentKey, out var list))
+                return null;
+
+            var normalized = desiredName.Trim();
+            return list
+                .FirstOrDefault(n => string.Equals(n.Name, normalized, StringComparison.OrdinalIgnoreCase))
+                ?.Key;
+        }
+
         /// <summary>
         /// Guarantees the objects that SetModelFromUi and BindTaxonomyUiFromModel dereference are
         /// non-null.
@@ -1155,7 +1174,8 @@ namespace WinFormsMdiPrototype
                     "Taxonomy file is unavailable in the active collection: " + filePath,
                     filePath);
             }
-            using var doc = JsonDocument.Parse(File.ReadAllText(filePath));
+            using var doc = JsonDocument.Parse(File.ReadAllText(filePath),
+                new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
             if (!doc.RootElement.TryGetProperty(sectionName, out var arr) ||
                 arr.ValueKind != JsonValueKind.Array)
                 return;
