@@ -53,6 +53,30 @@ namespace WinFormsMdiPrototype
         public void ApplySettings(TaxonomicIdentificationControlSettings settings)
         {
             ApplyControlSettings(settings);
+            RefreshLayoutFromSettings();
+        }
+
+        private void RefreshLayoutFromSettings()
+        {
+            SuspendLayout();
+            SectionTitle.Font = new System.Drawing.Font(_controlSettings.SectionTitleFontFamily, _controlSettings.SectionTitleFontSize);
+            SectionTitle.Location = new System.Drawing.Point(x_Label_Position + _controlSettings.SectionTitleOffsetX, _controlSettings.SectionTitleY);
+            SectionTitle.Name = _controlSettings.SectionTitleName;
+            SectionTitle.Text = _controlSettings.SectionTitleText;
+            LayoutCursor sLayout;
+            sLayout.xLabel = x_Label_Position;
+            sLayout.xValue = _controlSettings.ValueLeftOffsetFromLabel + x_Label_Position;
+            sLayout.y = _controlSettings.StartY;
+            sLayout.row = _controlSettings.RowHeight;
+            sLayout.valueSize = new System.Drawing.Size(_controlSettings.ValueWidth, _controlSettings.ValueHeight);
+            AddFieldRow(lbl_Text, val_Text, _controlSettings.TextLabel, 1, true, _controlSettings.TextHeight, ref sLayout);
+            AddFieldRow(lbl_AttributionSupportedBy, val_AttributionSupportedBy, _controlSettings.AttributionSupportedByLabel, 2, true, _controlSettings.AttributionSupportedByHeight, ref sLayout);
+            AddFieldRow(lbl_SpeciesLevelRequires, val_SpeciesLevelRequires, _controlSettings.SpeciesLevelRequiresLabel, 3, true, _controlSettings.SpeciesLevelRequiresHeight, ref sLayout);
+            Name = _controlSettings.ControlName;
+            Size = new System.Drawing.Size(_controlSettings.ControlWidth, _fix_Height ? _Height : sLayout.y + _controlSettings.ControlBottomPadding);
+            UserControlHeaderLayoutManager.Normalize(this, SectionTitle);
+            ResumeLayout(false);
+            PerformLayout();
         }
 
         protected override TextBoxBinder<MuseumSpecimenRecord, TaxonomicIdentification> CreateBinder() =>
@@ -234,6 +258,7 @@ namespace WinFormsMdiPrototype
             valueControl.TabIndex = tabIndex;
             valueControl.Multiline = multiline;
             valueControl.ScrollBars = _controlSettings.TextBoxScrollBars;
+            valueControl.TextChanged -= Generic_TextBox_TextChanged;
             valueControl.TextChanged += Generic_TextBox_TextChanged;
             Controls.Add(label);
             Controls.Add(valueControl);
