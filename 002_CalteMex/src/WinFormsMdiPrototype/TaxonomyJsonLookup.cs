@@ -66,7 +66,12 @@ namespace WinFormsMdiPrototype
                 return;
             }
 
-            using (var doc = JsonDocument.Parse(File.ReadAllText(path)))
+            var docOpts = new JsonDocumentOptions
+            {
+                CommentHandling = JsonCommentHandling.Skip,
+                AllowTrailingCommas = true
+            };
+            using (var doc = JsonDocument.Parse(File.ReadAllText(path), docOpts))
             {
                 LoadArray(doc.RootElement, "Kingdoms", _kingdomByKey, _kingdomKeyByName);
                 LoadArray(doc.RootElement, "Phyla", _phylumByKey, _phylumKeyByName);
