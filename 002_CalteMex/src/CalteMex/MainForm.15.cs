@@ -713,10 +713,14 @@ namespace CalteMex
                 return;
             }
             // The mode switches to Specimens first, so the path is then selected in the specimens
-            // index.
+            // index. If the switch is refused, nothing is opened.
             if (this._currentKind != CollectionKind.Specimens)
             {
                 this.ApplyApplicationMode(CollectionKind.Specimens, false);
+                if (this._currentKind != CollectionKind.Specimens)
+                {
+                    return;
+                }
             }
             this.OpenFile(path);
             this.SelectIndexItemByPath(path);
@@ -935,7 +939,8 @@ namespace CalteMex
                     this._mosaic.OpenRecordPath = new Action<string>(this.LoadFileIfExists);
                     this._mosaic.FormClosed += new FormClosedEventHandler(this.OnMosaicFormClosed);
                 }
-                this._mosaic.Show(this);
+                if (!this._mosaic.Visible)
+                    this._mosaic.Show(this);
                 this._mosaic.BringToFront();
                 this._mosaic.Activate();
                 this.SetStatus("Mosaic gallery opened.");

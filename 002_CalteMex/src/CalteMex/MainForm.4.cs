@@ -213,8 +213,9 @@ namespace CalteMex
             context.owner = this;
             if (rows.Count == 0) return;
             // Specimens mode is applied before indexing, so the search opens under that mode
-            // whatever mode was active.
+            // whatever mode was active; if the switch is refused, no search opens.
             if (_currentKind != CollectionKind.Specimens) ApplyApplicationMode(CollectionKind.Specimens, false);
+            if (_currentKind != CollectionKind.Specimens) return;
             // IndexRepositoryMetadata throws when the repository root is blank or missing. Its
             // message is shown and no search opens.
             try { IndexRepositoryMetadata(); }
