@@ -380,6 +380,7 @@ namespace WinFormsMdiPrototype
             if (_isCollectionReadOnly)
                 return;
             _hasUnsavedChanges = true;
+            _discardPendingChangesOnClose = false;
             _debounce.Stop();
             _debounce.Start();
         }

@@ -763,6 +763,7 @@ namespace WinFormsMdiPrototype
         private void MarkUnsavedChangesAndDebounce()
         {
             _hasUnsavedChanges = true;
+            _discardPendingChangesOnClose = false;
 
             // Keep saving silent. Restart the timer after each change.
             _debounce.Stop();
@@ -1348,8 +1349,8 @@ namespace WinFormsMdiPrototype
         public void DiscardPendingChangesForCollectionSwitch()
         {
             _debounce.Stop();
-            // The next close skips saving. A later successful save or a reload clears this
-            // request.
+            // The next close skips saving. A later edit, a successful save or a reload clears
+            // this request.
             _discardPendingChangesOnClose = true;
             _hasUnsavedChanges = false;
         }
