@@ -372,10 +372,10 @@ namespace CalteMex.LocationTracking
             {
                 // The stored path is relative to the data folder and is resolved again here. The
                 // separator is part of the prefix test, so a sibling folder with a longer name,
-                // such as "Data2" next to "Data", does not count as inside.
+                // such as "Data2" next to "Data", does not count as inside; a data folder at a
+                // drive root already ends in one.
                 var path = Path.GetFullPath(Path.Combine(_paths.DataFolder, change.RelativeFilePath));
-                if (!path.StartsWith(_paths.DataFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
-                    !string.Equals(path, _paths.DataFolder, StringComparison.OrdinalIgnoreCase))
+                if (!CollectionDataPathProvider.IsWithinFolder(path, _paths.DataFolder))
                 {
                     blockers.Add((change.InventoryNumberSnapshot ?? change.SpecimenId.ToString()) + ": stored file path is outside the active collection.");
                     continue;

@@ -1328,9 +1328,9 @@ public sealed class CollectionRestructuringService
     {
         var rootPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
         var fullPath = Path.GetFullPath(path);
-        // The trailing separator keeps a sibling such as "Data2" from counting as inside "Data".
-        // Outside paths are flattened under "_external".
-        return fullPath.StartsWith(rootPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+        // The trailing separator keeps a sibling such as "Data2" from counting as inside "Data";
+        // a drive root already ends in one. Outside paths are flattened under "_external".
+        return fullPath.StartsWith(Path.EndsInDirectorySeparator(rootPath) ? rootPath : rootPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
             ? Path.GetRelativePath(rootPath, fullPath)
             : "_external" + Path.DirectorySeparatorChar + SanitizeFileName(fullPath);
     }
