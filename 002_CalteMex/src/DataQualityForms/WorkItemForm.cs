@@ -35,8 +35,8 @@ internal sealed class WorkItemForm : Form
         _assignedTo = new TextBox();
         _due = new DateTimePicker { ShowCheckBox = true };
         _status = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        _description = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical };
-        _notes = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical };
+        _description = new TextBox { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical };
+        _notes = new TextBox { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical };
         _existing = existing;
         // An explicit seed takes precedence over the item being edited. Status, due date,
         // description and notes are always read from the existing item, never from the seed.

@@ -207,6 +207,7 @@ namespace FreePreview
             AddRow(root, "Physical object", _physicalObject, row++);
 
             _notes.Multiline = true;
+            _notes.AcceptsReturn = true;
             _notes.ScrollBars = ScrollBars.Vertical;
             _notes.Height = 70;
             // The notes row is given 78 instead of the default 36 to fit the 70-pixel multiline

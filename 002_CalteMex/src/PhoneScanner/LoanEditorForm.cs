@@ -34,7 +34,7 @@ internal sealed class LoanEditorForm : Form
         // their display path.
         foreach (CollectionLocation x in _locations.Locations.Where(x=>x.Active && string.Equals(x.Scope,"External",StringComparison.OrdinalIgnoreCase)).OrderBy(LocationPath,StringComparer.CurrentCultureIgnoreCase))
             _cmbDestination.Items.Add(new LocationItem(x, CollectionLocationStore.GetDisplayPath(_locations,x.Id," › ")));
-        Date(_dtSent); Date(_dtDue); Date(_dtReturned); _txtNotes.Multiline=true; _txtNotes.ScrollBars=ScrollBars.Vertical; _txtNotes.Height=88;
+        Date(_dtSent); Date(_dtDue); Date(_dtReturned); _txtNotes.Multiline=true; _txtNotes.AcceptsReturn=true; _txtNotes.ScrollBars=ScrollBars.Vertical; _txtNotes.Height=88;
         Row(main,0,"Loan number *",_txtNumber); Row(main,1,"Status",_cmbStatus); Row(main,2,"Purpose",_txtPurpose); Row(main,3,"Destination",_cmbDestination);
         Row(main,4,"Responsible person",_txtResponsible); Row(main,5,"Email",_txtEmail); Row(main,6,"Phone",_txtPhone); Row(main,7,"Sent date",_dtSent);
         Row(main,8,"Expected return",_dtDue); Row(main,9,"Returned date",_dtReturned); Row(main,10,"Notes",_txtNotes);

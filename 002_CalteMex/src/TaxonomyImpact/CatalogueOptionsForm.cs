@@ -30,7 +30,7 @@ namespace TaxonomyImpact
         private readonly NumericUpDown _columns = new NumericUpDown { Minimum = 1, Maximum = 6, Value = 3, Width = 70, TextAlign = HorizontalAlignment.Center };
         private readonly CheckBox _addLeftBinderMargin = new CheckBox { Text = "Add left margin", AutoSize = true };
         private readonly NumericUpDown _leftBinderMargin = new NumericUpDown { Minimum = .25M, Maximum = 2.00M, DecimalPlaces = 2, Increment = .25M, Value = .50M, Width = 70, TextAlign = HorizontalAlignment.Center, Enabled = false };
-        private readonly TextBox _customText = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, Height = 72 };
+        private readonly TextBox _customText = new TextBox { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Height = 72 };
         /// <summary>
         /// Null until Create succeeds. Callers should read it only after an OK result.
         /// </summary>

@@ -25,7 +25,7 @@ public sealed class IdentificationHistoryDialog : Form
     private readonly TextBox _species = new();
     private readonly TextBox _identifiedBy = new();
     private readonly TextBox _confidence = new();
-    private readonly TextBox _reason = new() { Multiline = true, Height = 48, ScrollBars = ScrollBars.Vertical };
+    private readonly TextBox _reason = new() { Multiline = true, AcceptsReturn = true, Height = 48, ScrollBars = ScrollBars.Vertical };
     private readonly TextBox _reference = new();
     private readonly TextBox _source = new();
     private readonly TextBox _externalId = new();

@@ -32,7 +32,7 @@ internal sealed class TaxonomicAssignmentDialog : Form
         _taxonCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDown };
         _certaintySpecified = new CheckBox { Text = "Specify certainty" };
         _certainty = new NumericUpDown { Minimum = 0, Maximum = 100, Value = 100 };
-        _notes = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical };
+        _notes = new TextBox { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical };
         // DialogResult stays None so a failed check in Accept leaves the dialog open; Accept sets
         // OK itself only after every check passes.
         _okButton = new Button { Text = "OK", DialogResult = DialogResult.None, AutoSize = true };

@@ -111,6 +111,7 @@ namespace CalteMex.DarwinCore
             {
                 Dock = DockStyle.Fill,
                 Multiline = true,
+                AcceptsReturn = true,
                 ScrollBars = ScrollBars.Vertical,
                 Text = string.IsNullOrWhiteSpace(collection?.Description)
                     ? "Paleontological specimen occurrence dataset exported from CalteMex."

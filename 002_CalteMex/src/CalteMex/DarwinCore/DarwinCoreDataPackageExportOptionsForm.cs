@@ -153,6 +153,7 @@ public sealed class DarwinCoreDataPackageExportOptionsForm : Form
         _title.Text = collection?.DisplayName ?? "CalteMex collection";
         _description.Dock = DockStyle.Fill;
         _description.Multiline = true;
+        _description.AcceptsReturn = true;
         _description.ScrollBars = ScrollBars.Vertical;
         // A blank or whitespace-only description falls back to the generic text. Otherwise it is
         // trimmed.
@@ -233,7 +234,7 @@ public sealed class DarwinCoreDataPackageExportOptionsForm : Form
         Controls.Add(content);
         Controls.Add(intro);
         Controls.Add(buttons);
-        // Enter runs Commit via the export button, and Escape cancels.
+        // Enter outside the description box runs Commit via the export button, and Escape cancels.
         AcceptButton = export;
         CancelButton = cancel;
         HtmlHelpService.SetContext(this, 9918);

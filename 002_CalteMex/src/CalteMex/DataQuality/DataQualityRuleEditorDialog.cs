@@ -15,7 +15,7 @@ namespace CalteMex.DataQuality
         private readonly TextBox _name = new();
         private readonly CheckBox _enabled = new() { Text = "Enabled", AutoSize = true };
         private readonly ComboBox _severity = new() { DropDownStyle = ComboBoxStyle.DropDownList };
-        private readonly TextBox _message = new() { Multiline = true, Height = 58, ScrollBars = ScrollBars.Vertical };
+        private readonly TextBox _message = new() { Multiline = true, AcceptsReturn = true, Height = 58, ScrollBars = ScrollBars.Vertical };
         private readonly ComboBox _conditionMatch = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 90 };
         private readonly ComboBox _requirementMatch = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 90 };
         private readonly DataGridView _conditions = new();

@@ -107,6 +107,7 @@ namespace CalteMex.Inventory
             root.Controls.Add(new Label { Text = "Resolution note", Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.BottomLeft }, 0, 4);
             _note.Dock = DockStyle.Fill;
             _note.Multiline = true;
+            _note.AcceptsReturn = true;
             _note.ScrollBars = ScrollBars.Vertical;
             _note.Text = item.ExceptionResolutionNote ?? string.Empty;
             root.Controls.Add(_note, 0, 5);

@@ -242,7 +242,7 @@ namespace CalteMex.UI.Geology
                     return list;
                 }
                 case CustomFieldKind.Multiline:
-                    return new TextBox { Multiline = true, Height = 80, ScrollBars = ScrollBars.Vertical, Text = Convert.ToString(field.Value, CultureInfo.InvariantCulture) ?? string.Empty };
+                    return new TextBox { Multiline = true, AcceptsReturn = true, Height = 80, ScrollBars = ScrollBars.Vertical, Text = Convert.ToString(field.Value, CultureInfo.InvariantCulture) ?? string.Empty };
                 case CustomFieldKind.Decimal:
                     return new TextBox { Text = field.Value is decimal number ? number.ToString("0.########", CultureInfo.InvariantCulture) : string.Empty };
                 case CustomFieldKind.Integer:
