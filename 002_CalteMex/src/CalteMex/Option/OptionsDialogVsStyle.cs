@@ -239,7 +239,7 @@ public sealed class OptionsDialogVsStyle : Form
         // The tree pane keeps its width when the window is resized, and the page pane absorbs the
         // change.
         _split.FixedPanel = FixedPanel.Panel1;
-        _split.SplitterDistance = 300;
+        Load += (_, _) => _split.SplitterDistance = 300;
         _split.SplitterWidth = 6;
     }
 
@@ -1543,13 +1543,14 @@ public sealed class OptionsDialogVsStyle : Form
 
     private void Apply_Click(object? sender, EventArgs e)
     {
-        SaveSettings();
+        if (!TrySaveSettings()) return;
         MarkClean();
     }
 
     private void Ok_Click(object? sender, EventArgs e)
     {
-        SaveSettings();
+        // A failed save is reported and the dialog stays open.
+        if (!TrySaveSettings()) return;
         // DialogResult must be OK before Close runs, so the closing handler does not roll back the
         // theme that was just saved.
         DialogResult = DialogResult.OK;
@@ -1560,6 +1561,20 @@ public sealed class OptionsDialogVsStyle : Form
     {
         DialogResult = DialogResult.Cancel;
         Close();
+    }
+
+    private bool TrySaveSettings()
+    {
+        try
+        {
+            SaveSettings();
+            return true;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, "Save failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return false;
+        }
     }
 
     private void ManageStorageLocations_Click(object? sender, EventArgs e)

@@ -157,7 +157,7 @@ namespace CalteMex.UI
         {
             _split.Dock = DockStyle.Fill;
             _split.FixedPanel = FixedPanel.Panel1;
-            _split.SplitterDistance = 280;
+            Load += (_, __) => _split.SplitterDistance = 280;
             _split.SplitterWidth = 6;
 
             Panel treePanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10) };
@@ -510,6 +510,21 @@ namespace CalteMex.UI
             save.Invoke(null, new object[] { _settings });
         }
 
+        private bool TrySaveSettings()
+        {
+            try
+            {
+                SaveSettings();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                string message = (ex as TargetInvocationException)?.InnerException?.Message ?? ex.Message;
+                MessageBox.Show(this, message, "Save failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
+            }
+        }
+
         #endregion
 
         #region Reflection helpers
@@ -601,7 +616,8 @@ namespace CalteMex.UI
             if (CommitCurrentEditorToItem() == false)
                 return;
 
-            SaveSettings();
+            if (!TrySaveSettings())
+                return;
             ClearDirty();
 
             MessageBox.Show(this, "Settings saved.", "CalteMex", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -612,7 +628,8 @@ namespace CalteMex.UI
             if (CommitCurrentEditorToItem() == false)
                 return;
 
-            SaveSettings();
+            if (!TrySaveSettings())
+                return;
 
             DialogResult = DialogResult.OK;
             Close();
