@@ -1340,11 +1340,14 @@ namespace CalteMex.UI.Geology
             };
             using var dialog = new DynamicForm(create ? "Add stratigraphic age" : "Edit stratigraphic age", fields);
             if (dialog.ShowDialog(this) != DialogResult.OK) return false;
+            // Numbers are read first: one that does not parse throws before any field is written.
+            var older = dialog.GetDecimal("Older");
+            var younger = dialog.GetDecimal("Younger");
             item.Name = dialog.GetText("Name");
             item.Rank = Enum.Parse<StratigraphicAgeRank>(dialog.GetText("Rank"));
             item.ParentAgeId = dialog.GetOptionalText("Parent");
-            item.OlderBoundaryMa = dialog.GetDecimal("Older");
-            item.YoungerBoundaryMa = dialog.GetDecimal("Younger");
+            item.OlderBoundaryMa = older;
+            item.YoungerBoundaryMa = younger;
             item.IsRegional = dialog.GetBoolean("Regional");
             item.Synonyms = Split(dialog.GetText("Synonyms"));
             item.ReferenceIds = dialog.GetSelectedIds("References").ToList();
@@ -1430,15 +1433,19 @@ namespace CalteMex.UI.Geology
             };
             using var dialog = new DynamicForm(create ? "Add geological locality" : "Edit geological locality", fields);
             if (dialog.ShowDialog(this) != DialogResult.OK) return false;
+            // Numbers are read first: one that does not parse throws before any field is written.
+            var latitude = dialog.GetDecimal("Latitude");
+            var longitude = dialog.GetDecimal("Longitude");
+            var uncertainty = dialog.GetDecimal("Uncertainty");
             item.Kind = Enum.Parse<GeologicalLocalityKind>(dialog.GetText("Kind"));
             item.Name = dialog.GetText("Name");
             item.SiteCode = dialog.GetOptionalText("SiteCode");
             item.CountryCode = dialog.GetOptionalText("Country");
             item.ProvinceStateCode = dialog.GetOptionalText("Province");
             item.Region = dialog.GetOptionalText("Region");
-            item.Latitude = dialog.GetDecimal("Latitude");
-            item.Longitude = dialog.GetDecimal("Longitude");
-            item.CoordinateUncertaintyM = dialog.GetDecimal("Uncertainty");
+            item.Latitude = latitude;
+            item.Longitude = longitude;
+            item.CoordinateUncertaintyM = uncertainty;
             item.GeologicalUnitIds = dialog.GetSelectedIds("Units").ToList();
             item.StratigraphicAgeIds = dialog.GetSelectedIds("Ages").ToList();
             item.LithologyIds = dialog.GetSelectedIds("Lithologies").ToList();
@@ -1469,13 +1476,17 @@ namespace CalteMex.UI.Geology
             };
             using var dialog = new DynamicForm(create ? "Add paleocoordinate" : "Edit paleocoordinate", fields);
             if (dialog.ShowDialog(this) != DialogResult.OK) return false;
+            // Numbers are read first: one that does not parse throws before any field is written.
+            var paleolatitude = dialog.GetDecimal("Latitude");
+            var paleolongitude = dialog.GetDecimal("Longitude");
+            var uncertaintyDegrees = dialog.GetDecimal("Uncertainty");
             item.LocalityId = dialog.GetText("Locality");
             item.StratigraphicAgeId = dialog.GetText("Age");
-            item.Paleolatitude = dialog.GetDecimal("Latitude");
-            item.Paleolongitude = dialog.GetDecimal("Longitude");
+            item.Paleolatitude = paleolatitude;
+            item.Paleolongitude = paleolongitude;
             item.ReconstructionModel = dialog.GetText("Model");
             item.PlateId = dialog.GetOptionalText("Plate");
-            item.UncertaintyDegrees = dialog.GetDecimal("Uncertainty");
+            item.UncertaintyDegrees = uncertaintyDegrees;
             item.ReferenceIds = dialog.GetSelectedIds("References").ToList();
             item.Notes = dialog.GetOptionalText("Notes");
             return true;
@@ -1498,8 +1509,10 @@ namespace CalteMex.UI.Geology
             };
             using var dialog = new DynamicForm(create ? "Add geological reference" : "Edit geological reference", fields);
             if (dialog.ShowDialog(this) != DialogResult.OK) return false;
+            // The year is read first: one that does not parse throws before any field is written.
+            var year = dialog.GetInt("Year");
             item.Authors = dialog.GetText("Authors");
-            item.Year = dialog.GetInt("Year");
+            item.Year = year;
             item.Title = dialog.GetText("Title");
             item.Publication = dialog.GetOptionalText("Publication");
             item.Volume = dialog.GetOptionalText("Volume");
