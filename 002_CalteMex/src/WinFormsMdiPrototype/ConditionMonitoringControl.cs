@@ -1308,7 +1308,7 @@ namespace WinFormsMdiPrototype
                     return new List<DropdownItem2>();
                 }
 
-                using JsonDocument document = JsonDocument.Parse(File.ReadAllText(jsonPath));
+                using JsonDocument document = JsonDocument.Parse(File.ReadAllText(jsonPath), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
                 JsonElement root = document.RootElement;
 
                 if (!root.TryGetProperty(_runtimeSettings.DropdownsRootPropertyName, out JsonElement dropdownsElement))

@@ -543,7 +543,7 @@ namespace WinFormsMdiPrototype
                 if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
                     return new List<DropdownItem2>();
 
-                using var doc = JsonDocument.Parse(File.ReadAllText(path));
+                using var doc = JsonDocument.Parse(File.ReadAllText(path), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
                 var root = doc.RootElement;
 
                 if (!root.TryGetProperty(_runtimeSettings.DropdownsRootPropertyName, out var dropdownsElement))

@@ -434,7 +434,7 @@ namespace WinFormsMdiPrototype
                 if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
                     return new List<DropdownItem2>();
 
-                using var doc = JsonDocument.Parse(File.ReadAllText(path));
+                using var doc = JsonDocument.Parse(File.ReadAllText(path), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
                 if (!doc.RootElement.TryGetProperty(_runtimeSettings.DropdownsRootPropertyName, out var dropdowns))
                     return new List<DropdownItem2>();
 

@@ -645,7 +645,7 @@ namespace WinFormsMdiPrototype
                 if (string.IsNullOrWhiteSpace(dropdownJsonPath) || !File.Exists(dropdownJsonPath))
                     return new List<DropdownItem2>();
 
-                using var doc = JsonDocument.Parse(File.ReadAllText(dropdownJsonPath));
+                using var doc = JsonDocument.Parse(File.ReadAllText(dropdownJsonPath), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
                 var root = doc.RootElement;
 
                 if (!root.TryGetProperty(_runtimeSettings.DropdownsRootPropertyName, out var dropdowns))

@@ -960,7 +960,7 @@ namespace WinFormsMdiPrototype
                     return new List<DropdownItem2>();
                 }
 
-                using JsonDocument document = JsonDocument.Parse(File.ReadAllText(jsonPath));
+                using JsonDocument document = JsonDocument.Parse(File.ReadAllText(jsonPath), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
 
                 if (!document.RootElement.TryGetProperty(_runtimeSettings.DropdownsRootPropertyName, out JsonElement dropdowns))
                 {

@@ -405,7 +405,7 @@ namespace WinFormsMdiPrototype
                 if (!string.IsNullOrWhiteSpace(jsonPath) && File.Exists(jsonPath))
                 {
                     string json = File.ReadAllText(jsonPath);
-                    using JsonDocument document = JsonDocument.Parse(json);
+                    using JsonDocument document = JsonDocument.Parse(json, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
                     JsonElement root = document.RootElement;
 
                     // Items are found at Dropdowns.<key>.Items and must be an array. If any step

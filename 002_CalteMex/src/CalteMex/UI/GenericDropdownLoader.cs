@@ -211,7 +211,7 @@ namespace CalteMex.UI
             }
 
             var json = File.ReadAllText(dropdownJsonPath);
-            using var doc = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
             // The clone outlives the disposed document; the original element would not.
             var clonedRoot = doc.RootElement.Clone();
 
