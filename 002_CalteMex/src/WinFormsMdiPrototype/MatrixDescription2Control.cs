@@ -466,8 +466,10 @@ namespace WinFormsMdiPrototype
                     if (_loadingUi || _isFreeTextMode) return;
 
                     DropdownValue2? newValue = DropdownUiHelper2.GetSelectedDropdownValue(cbo);
+                    string? previousLabel = cacheGetter(_dropdownCache)?.Label;
                     cacheSetter(_dropdownCache, Clone(newValue));
-                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)))
+                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)) ||
+                        string.Equals(textGetter(_textCache), previousLabel, StringComparison.Ordinal))
                     {
                         textSetter(_textCache, newValue?.Label);
                     }
@@ -568,8 +570,10 @@ namespace WinFormsMdiPrototype
                     if (_loadingUi || _isFreeTextMode) return;
 
                     DropdownValue2? newValue = DropdownUiHelper2.GetSelectedDropdownValue(rightCombo);
+                    string? previousLabel = cacheGetter(_dropdownCache)?.Label;
                     cacheSetter(_dropdownCache, Clone(newValue));
-                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)))
+                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)) ||
+                        string.Equals(textGetter(_textCache), previousLabel, StringComparison.Ordinal))
                     {
                         textSetter(_textCache, newValue?.Label);
                     }

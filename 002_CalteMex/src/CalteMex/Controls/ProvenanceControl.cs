@@ -449,9 +449,11 @@ namespace CalteMex.Controls
                     }
 
                     DropdownValue2 selected = DropdownUiHelper2.GetSelectedDropdownValue(combo);
+                    string previousLabel = cacheGetter(_dropdownCache)?.Label;
                     cacheSetter(_dropdownCache, CloneDropdownValue(selected));
 
-                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)))
+                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)) ||
+                        string.Equals(textGetter(_textCache), previousLabel, StringComparison.Ordinal))
                     {
                         textSetter(_textCache, selected?.Label);
                     }
