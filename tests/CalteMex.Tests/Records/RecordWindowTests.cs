@@ -29,6 +29,33 @@ public class RecordWindowTests
     }
 
     [Fact]
+    public void An_edit_not_yet_saved_survives_a_panel_turned_on_in_the_site_window()
+    {
+        using var folder = new CollectionTestFolder();
+        string path = folder.Combine("Sites", "Charmouth.json");
+        CollectionTestFolder.WriteFile(path, """{ "record_identity": { "inventory_number": "Charmouth" }, "administration_and_value": { "catalogue_metadata": {} } }""");
+        var prefs = new CalteMex.UI.UserPreferences();
+        prefs.EnabledSectionKeys.Add("Lithostratigraphic");
+        CalteMex.UI.PreferencesStore.Save(prefs);
+        DismissPanelTour();
+
+        using var form = new FossilSiteViewForm(path);
+        using var answer = AnswerDialogs(form);
+        form.Show();
+        Pump(TimeSpan.FromMilliseconds(500));
+        LithostratigraphicControl section = All(form).OfType<LithostratigraphicControl>().Single();
+        section.Controls.OfType<TextBox>().Single(box => box.Visible).Text = "Blue Lias";
+        // Within the two seconds before the save, the user turns on another panel in the preferences.
+        prefs.EnabledSectionKeys.Add("SiteVisit");
+        CalteMex.UI.PreferencesStore.Save(prefs);
+        form.ReloadSectionsFromPreferences();
+        Pump(TimeSpan.FromSeconds(3)); // the window saves two seconds after the last change
+
+        Assert.Contains("\"Blue Lias\"", File.ReadAllText(path));
+        form.Close();
+    }
+
+    [Fact]
     public void A_rank_added_in_the_additional_ranks_dialog_is_saved_to_the_specimen_file()
     {
         using var folder = new CollectionTestFolder();
@@ -145,6 +172,24 @@ public class RecordWindowTests
         foreach (string name in new[] { "btnBrowseImage", "btnClearImage", "chkDefaultImage" })
             Assert.True(panel.ClientRectangle.Contains(panel.Controls[name]!.Bounds), $"{name} {panel.Controls[name]!.Bounds} outside {panel.ClientRectangle}");
         form.Close();
+    }
+
+    [Fact]
+    public void An_assignment_whose_rank_is_switched_off_keeps_that_rank_when_edited()
+    {
+        var ranks = new[]
+        {
+            new CalteMex.Entities.TaxonomicRankDefinition { Key = "tribe", Label = "Tribe", SortOrder = 10 },
+            new CalteMex.Entities.TaxonomicRankDefinition { Key = "superfamily", Label = "Superfamily", SortOrder = 5, IsEnabled = false }
+        };
+        var stored = new CalteMex.Entities.TaxonomicAssignment { RankKey = "superfamily", RankLabel = "Superfamily", TaxonName = "Eoderoceratoidea" };
+        using var dialog = new App.Dialogs.TaxonomicAssignmentDialog(stored, ranks, Array.Empty<CalteMex.Entities.TaxonItem>(), Array.Empty<string>());
+        using var answer = AnswerDialogs(dialog);
+        dialog.Show();
+
+        Button(dialog, "OK").PerformClick();
+
+        Assert.Equal("superfamily", dialog.Assignment?.RankKey);
     }
 
     private static Button Button(Control parent, string text) => All(parent).OfType<Button>().First(button => button.Text == text);
