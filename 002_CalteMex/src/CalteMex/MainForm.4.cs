@@ -213,8 +213,9 @@ namespace CalteMex
             context.owner = this;
             if (rows.Count == 0) return;
             // Specimens mode is applied before indexing, so the search opens under that mode
-            // whatever mode was active.
+            // whatever mode was active; if the switch is refused, no search opens.
             if (_currentKind != CollectionKind.Specimens) ApplyApplicationMode(CollectionKind.Specimens, false);
+            if (_currentKind != CollectionKind.Specimens) return;
             // IndexRepositoryMetadata throws when the repository root is blank or missing. Its
             // message is shown and no search opens.
             try { IndexRepositoryMetadata(); }
@@ -455,9 +456,10 @@ namespace CalteMex
                     _allFossilsMap.FormClosed += OnAllFossilsMapClosed;
                 }
 
-                // Show also applies to an already visible map, so the same three calls cover both
-                // a new map and a reused one.
-                _allFossilsMap.Show(this);
+                // Show is called only for a map that is not yet visible; the remaining calls cover
+                // both a new map and a reused one.
+                if (!_allFossilsMap.Visible)
+                    _allFossilsMap.Show(this);
                 _allFossilsMap.BringToFront();
                 _allFossilsMap.Activate();
                 SetStatus("Map form opened.");

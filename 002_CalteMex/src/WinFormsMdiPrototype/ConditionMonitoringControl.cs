@@ -462,8 +462,12 @@ namespace WinFormsMdiPrototype
 
         public override void SetModel(MuseumSpecimenRecord model)
         {
-            // _currentIndex is not reset when a new model arrives. The new list is padded with
-            // blank entries until that index exists, so the base class always finds a section.
+            // _currentIndex returns to the first entry when a different model arrives. The list is
+            // padded with blank entries until that index exists, so the base class always finds a section.
+            if (!ReferenceEquals(model, Model))
+            {
+                _currentIndex = 0;
+            }
             EnsureListExists(model, _currentIndex);
 
             string newDropdownJsonPath = ResolveDropdownJsonPath(model);
@@ -1304,7 +1308,7 @@ namespace WinFormsMdiPrototype
                     return new List<DropdownItem2>();
                 }
 
-                using JsonDocument document = JsonDocument.Parse(File.ReadAllText(jsonPath));
+                using JsonDocument document = JsonDocument.Parse(File.ReadAllText(jsonPath), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
                 JsonElement root = document.RootElement;
 
                 if (!root.TryGetProperty(_runtimeSettings.DropdownsRootPropertyName, out JsonElement dropdownsElement))

@@ -466,8 +466,10 @@ namespace WinFormsMdiPrototype
                     if (_loadingUi || _isFreeTextMode) return;
 
                     DropdownValue2? newValue = DropdownUiHelper2.GetSelectedDropdownValue(cbo);
+                    string? previousLabel = cacheGetter(_dropdownCache)?.Label;
                     cacheSetter(_dropdownCache, Clone(newValue));
-                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)))
+                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)) ||
+                        string.Equals(textGetter(_textCache), previousLabel, StringComparison.Ordinal))
                     {
                         textSetter(_textCache, newValue?.Label);
                     }
@@ -568,8 +570,10 @@ namespace WinFormsMdiPrototype
                     if (_loadingUi || _isFreeTextMode) return;
 
                     DropdownValue2? newValue = DropdownUiHelper2.GetSelectedDropdownValue(rightCombo);
+                    string? previousLabel = cacheGetter(_dropdownCache)?.Label;
                     cacheSetter(_dropdownCache, Clone(newValue));
-                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)))
+                    if (string.IsNullOrWhiteSpace(textGetter(_textCache)) ||
+                        string.Equals(textGetter(_textCache), previousLabel, StringComparison.Ordinal))
                     {
                         textSetter(_textCache, newValue?.Label);
                     }
@@ -960,7 +964,7 @@ namespace WinFormsMdiPrototype
                     return new List<DropdownItem2>();
                 }
 
-                using JsonDocument document = JsonDocument.Parse(File.ReadAllText(jsonPath));
+                using JsonDocument document = JsonDocument.Parse(File.ReadAllText(jsonPath), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
 
                 if (!document.RootElement.TryGetProperty(_runtimeSettings.DropdownsRootPropertyName, out JsonElement dropdowns))
                 {

@@ -157,7 +157,7 @@ namespace CalteMex.UI
         {
             _split.Dock = DockStyle.Fill;
             _split.FixedPanel = FixedPanel.Panel1;
-            _split.SplitterDistance = 280;
+            Load += (_, __) => _split.SplitterDistance = 280;
             _split.SplitterWidth = 6;
 
             Panel treePanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10) };
@@ -438,7 +438,7 @@ namespace CalteMex.UI
             {
                 _num.Minimum = item.Min;
                 _num.Maximum = item.Max;
-                _num.Value = item.ReadInt();
+                _num.Value = Math.Max(item.Min, Math.Min(item.Max, item.ReadInt()));
                 _valueHost.Controls.Add(_num);
             }
             else
@@ -508,6 +508,21 @@ namespace CalteMex.UI
                 return;
 
             save.Invoke(null, new object[] { _settings });
+        }
+
+        private bool TrySaveSettings()
+        {
+            try
+            {
+                SaveSettings();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                string message = (ex as TargetInvocationException)?.InnerException?.Message ?? ex.Message;
+                MessageBox.Show(this, message, "Save failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
+            }
         }
 
         #endregion
@@ -601,7 +616,8 @@ namespace CalteMex.UI
             if (CommitCurrentEditorToItem() == false)
                 return;
 
-            SaveSettings();
+            if (!TrySaveSettings())
+                return;
             ClearDirty();
 
             MessageBox.Show(this, "Settings saved.", "CalteMex", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -612,7 +628,8 @@ namespace CalteMex.UI
             if (CommitCurrentEditorToItem() == false)
                 return;
 
-            SaveSettings();
+            if (!TrySaveSettings())
+                return;
 
             DialogResult = DialogResult.OK;
             Close();

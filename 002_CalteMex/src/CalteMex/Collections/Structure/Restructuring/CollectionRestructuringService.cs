@@ -121,7 +121,9 @@ public sealed class CollectionRestructuringService
         // that no target file already exists.
         var sourceFileExists = sourceProfile?.Exists == true && File.Exists(sourceProfile.FilePath);
         var targetFileExists = targetProfile?.Exists == true && File.Exists(targetProfile.FilePath);
-        var renameSourceProfile = request.RenameProfileFileWhenPossible && sourceFileExists && !targetFileExists;
+        var renameSourceProfile = request.RenameProfileFileWhenPossible && sourceFileExists && !targetFileExists
+            && (request.UpdateSites || sourceProfile!.SiteReferenceCount == 0)
+            && (request.UpdateSpecimens || sourceProfile!.SpecimenReferenceCount == 0);
 
         if (!targetFileExists && !renameSourceProfile)
         {
@@ -1326,9 +1328,9 @@ public sealed class CollectionRestructuringService
     {
         var rootPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
         var fullPath = Path.GetFullPath(path);
-        // The trailing separator keeps a sibling such as "Data2" from counting as inside "Data".
-        // Outside paths are flattened under "_external".
-        return fullPath.StartsWith(rootPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+        // The trailing separator keeps a sibling such as "Data2" from counting as inside "Data";
+        // a drive root already ends in one. Outside paths are flattened under "_external".
+        return fullPath.StartsWith(Path.EndsInDirectorySeparator(rootPath) ? rootPath : rootPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
             ? Path.GetRelativePath(rootPath, fullPath)
             : "_external" + Path.DirectorySeparatorChar + SanitizeFileName(fullPath);
     }
