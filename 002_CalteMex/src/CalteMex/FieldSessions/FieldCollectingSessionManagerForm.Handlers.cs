@@ -325,21 +325,21 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
     /// </summary>
     private static string SafeFileName(string value) { var safe = value; foreach (var invalid in Path.GetInvalidFileNameChars()) safe = safe.Replace(invalid, '_'); return string.IsNullOrWhiteSpace(safe) ? "field_session" : safe.Trim(); }
 
-    private void HandleCommandOne(object? sender, EventArgs e) => ShowParticipantPicker();
-    private void HandleCommandTwo(object? sender, EventArgs e) => AddStation();
-    private void HandleCommandThree(object? sender, EventArgs e) => CopyStation();
-    private void HandleCommandFour(object? sender, EventArgs e) => DeleteStation();
-    private void HandleCommandFive(object? sender, EventArgs e) => SetDefaultStation();
-    private void HandleCommandSix(object? sender, EventArgs e) => OpenSelectedSiteRecord();
-    private void HandleCommandSeven(object? sender, EventArgs e) => LoadStationDetails();
-    private void HandleCommandEight(object? sender, EventArgs e) => AssignMeasuredPosition();
-    private void HandleCommandNine(object? sender, EventArgs e) => ClearMeasuredPosition();
+    private void OnParticipantsClick(object? sender, EventArgs e) => ShowParticipantPicker();
+    private void OnAddStationClick(object? sender, EventArgs e) => AddStation();
+    private void OnDuplicateStationClick(object? sender, EventArgs e) => CopyStation();
+    private void OnDeleteStationClick(object? sender, EventArgs e) => DeleteStation();
+    private void OnDefaultStationClick(object? sender, EventArgs e) => SetDefaultStation();
+    private void OnOpenSiteClick(object? sender, EventArgs e) => OpenSelectedSiteRecord();
+    private void OnStationSelectionChanged(object? sender, EventArgs e) => LoadStationDetails();
+    private void OnChooseMeasuredPositionClick(object? sender, EventArgs e) => AssignMeasuredPosition();
+    private void OnClearMeasuredPositionClick(object? sender, EventArgs e) => ClearMeasuredPosition();
     private void AddPhotoMedia(object? sender, EventArgs e) => AddMediaFiles("Photo");
     private void AddDocumentMedia(object? sender, EventArgs e) => AddMediaFiles("Document");
-    private void HandleCommandTen(object? sender, EventArgs e) => EditSelectedMedia();
-    private void HandleCommandEleven(object? sender, EventArgs e) => OpenSelectedMedia();
-    private void HandleCommandTwelve(object? sender, EventArgs e) => RemoveSelectedMedia();
-    private void HandleCommandThirteen(object? sender, EventArgs e) => OpenSelectedMedia();
+    private void OnEditMediaClick(object? sender, EventArgs e) => EditSelectedMedia();
+    private void OnOpenMediaClick(object? sender, EventArgs e) => OpenSelectedMedia();
+    private void OnRemoveMediaClick(object? sender, EventArgs e) => RemoveSelectedMedia();
+    private void OnMediaListDoubleClick(object? sender, EventArgs e) => OpenSelectedMedia();
     private void EnableEditing(object? sender, EventArgs e) => ValidateSession(true);
 
     private void SaveSession(object? sender, EventArgs e)
@@ -352,7 +352,7 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         }
     }
 
-    private void HandleCommandFourteen(object? sender, EventArgs e) => OnDetailsChanged();
+    private void OnDetailsComboTextChanged(object? sender, EventArgs e) => OnDetailsChanged();
 
     /// <summary>
     /// Reselecting the old site raises this handler again, so both loading flags are checked here
@@ -398,18 +398,18 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         UpdateSummary();
     }
 
-    private void HandleCommandFifteen(object? sender, EventArgs e) => OnFieldValueChanged();
-    private void HandleCommandSixteen(object? sender, EventArgs e) => OnFieldValueChanged();
-    private void HandleCommandSeventeen(object? sender, EventArgs e) => OnFieldValueChanged();
-    private void HandleCommandEighteen(object? sender, EventArgs e) => OnFieldValueChanged();
-    private void HandleCommandNineteen(object? sender, EventArgs e) => OnFieldValueChanged();
-    private void HandleCommandTwenty(object? sender, EventArgs e) => OnStationFieldChanged();
-    private void HandleCommandTwentyOne(object? sender, EventArgs e) => OnStationFieldChanged();
-    private void HandleCommandTwentyTwo(object? sender, EventArgs e) => RefreshFormationOptions();
-    private void HandleCommandTwentyThree(object? sender, EventArgs e) => RefreshMemberOptions();
-    private void HandleCommandTwentyFour(object? sender, EventArgs e) => RefreshBedOptions();
-    private void HandleCommandTwentyFive(object? sender, EventArgs e) => RefreshEpochOptions();
-    private void HandleCommandTwentySix(object? sender, EventArgs e) => RefreshStageOptions();
+    private void OnTemperatureKnownChanged(object? sender, EventArgs e) => OnFieldValueChanged();
+    private void OnTemperatureChanged(object? sender, EventArgs e) => OnFieldValueChanged();
+    private void OnGroundConditionChanged(object? sender, EventArgs e) => OnFieldValueChanged();
+    private void OnRecentRainChanged(object? sender, EventArgs e) => OnFieldValueChanged();
+    private void OnAutoSyncSiteVisitChanged(object? sender, EventArgs e) => OnFieldValueChanged();
+    private void OnStationTextChanged(object? sender, EventArgs e) => OnStationFieldChanged();
+    private void OnStationComboTextChanged(object? sender, EventArgs e) => OnStationFieldChanged();
+    private void OnStationGroupChanged(object? sender, EventArgs e) => RefreshFormationOptions();
+    private void OnStationFormationChanged(object? sender, EventArgs e) => RefreshMemberOptions();
+    private void OnStationMemberChanged(object? sender, EventArgs e) => RefreshBedOptions();
+    private void OnStationPeriodChanged(object? sender, EventArgs e) => RefreshEpochOptions();
+    private void OnStationEpochChanged(object? sender, EventArgs e) => RefreshStageOptions();
 
     /// <summary>
     /// This must only be called while a session is selected.
@@ -417,7 +417,7 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
     private bool IsDefaultStation(FieldStationDefinition station) => string.Equals(station.Id, _current!.DefaultStationId, StringComparison.OrdinalIgnoreCase);
 
     private void HandlePositionBesideOwner(object? sender, EventArgs e) => PositionBesideOwner();
-    private void HandleCommandTwentySeven(object? sender, EventArgs e) => SaveSessions(false);
+    private void OnSaveSessionsClick(object? sender, EventArgs e) => SaveSessions(false);
     private void ShowSessionHelp(object? sender, EventArgs e) => HtmlHelpService.ShowContext(this, 9650);
 
     private void CloseForm(object? sender, EventArgs e)
@@ -446,19 +446,19 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         }
     }
 
-    private void HandleCommandTwentyEight(object? sender, EventArgs e) => CreateSession();
-    private void HandleCommandTwentyNine(object? sender, EventArgs e) => DuplicateSession();
-    private void HandleCommandThirty(object? sender, EventArgs e) => DeleteSession();
-    private void HandleCommandThirtyOne(object? sender, EventArgs e) => OnSessionSelectionChanged();
-    private void HandleCommandThirtyTwo(object? sender, EventArgs e) => CreateSpecimens();
-    private void HandleCommandThirtyThree(object? sender, EventArgs e) => LinkExistingSpecimens();
+    private void OnNewSessionClick(object? sender, EventArgs e) => CreateSession();
+    private void OnDuplicateSessionClick(object? sender, EventArgs e) => DuplicateSession();
+    private void OnDeleteSessionClick(object? sender, EventArgs e) => DeleteSession();
+    private void OnSessionListSelectionChanged(object? sender, EventArgs e) => OnSessionSelectionChanged();
+    private void OnCreateSpecimensClick(object? sender, EventArgs e) => CreateSpecimens();
+    private void OnLinkSpecimensClick(object? sender, EventArgs e) => LinkExistingSpecimens();
     private void OnRemoveSpecimenClick(object? sender, EventArgs e) => RemoveSpecimen();
     private void OnOpenRecordClick(object? sender, EventArgs e) => OpenSelectedRecord();
-    private void HandleCommandThirtyFour(object? sender, EventArgs e) => ApplyInheritedInformation();
+    private void OnApplyInheritedClick(object? sender, EventArgs e) => ApplyInheritedInformation();
     private void OnExportClick(object? sender, EventArgs e) => ExportSpecimenInventory();
-    private void HandleCommandThirtyFive(object? sender, EventArgs e) => OpenFollowedRecord();
+    private void OnSpecimenGallerySelectionChanged(object? sender, EventArgs e) => OpenFollowedRecord();
     private void OnOpenRecordMenuClick(object? sender, EventArgs e) => OpenSelectedRecord();
-    private void HandleCommandThirtySix(object? sender, EventArgs e) => SaveSpecimenDetails();
+    private void OnSaveSpecimenDetailsClick(object? sender, EventArgs e) => SaveSpecimenDetails();
 
     private void OpenChecklistRecord(object? sender, DataGridViewCellEventArgs e)
     {

@@ -344,7 +344,7 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         _summary.Dock = DockStyle.Fill; _summary.TextAlign = ContentAlignment.MiddleLeft; _summary.ForeColor = SystemColors.GrayText;
         var actions = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Dock = DockStyle.Fill, Anchor = AnchorStyles.Right };
         var save = new Button { Text = "Save", AutoSize = true }; var help = new Button { Text = "Help", AutoSize = true }; var close = new Button { Text = "Close", AutoSize = true };
-        save.Click += HandleCommandTwentySeven; help.Click += ShowSessionHelp; close.Click += CloseForm;
+        save.Click += OnSaveSessionsClick; help.Click += ShowSessionHelp; close.Click += CloseForm;
         actions.Controls.Add(save); actions.Controls.Add(help); actions.Controls.Add(close);
         // The actions column spans both header rows so that the buttons sit beside the title and
         // the summary.
@@ -368,10 +368,10 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         var panel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 0, 10, 0) };
         var label = new Label { Text = "Sessions", Dock = DockStyle.Top, Height = 34, Font = new Font(Font, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
         var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 78, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, Padding = new Padding(0, 8, 0, 0) };
-        var @new = new Button { Text = "New", AutoSize = true }; var duplicate = new Button { Text = "Duplicate", AutoSize = true }; var delete = new Button { Text = "Delete", AutoSize = true };
-        @new.Click += HandleCommandTwentyEight; duplicate.Click += HandleCommandTwentyNine; delete.Click += HandleCommandThirty;
-        actions.Controls.Add(@new); actions.Controls.Add(duplicate); actions.Controls.Add(delete);
-        _sessionList.SelectedIndexChanged += HandleCommandThirtyOne;
+        var newButton = new Button { Text = "New", AutoSize = true }; var duplicate = new Button { Text = "Duplicate", AutoSize = true }; var delete = new Button { Text = "Delete", AutoSize = true };
+        newButton.Click += OnNewSessionClick; duplicate.Click += OnDuplicateSessionClick; delete.Click += OnDeleteSessionClick;
+        actions.Controls.Add(newButton); actions.Controls.Add(duplicate); actions.Controls.Add(delete);
+        _sessionList.SelectedIndexChanged += OnSessionListSelectionChanged;
         // The filled list is added first so that the bottom actions and the top label claim their
         // edges before it fills what remains.
         panel.Controls.Add(_sessionList); panel.Controls.Add(actions); panel.Controls.Add(label);

@@ -51,7 +51,7 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         // The summary fills the stretching left column and the button keeps its natural width on
         // the right. TabStop is off so Tab goes straight to the button.
         grid.Controls.Add(_participantsSummary, 0, 0); grid.Controls.Add(_participantsButton, 1, 0);
-        _participantsButton.Click += HandleCommandOne;
+        _participantsButton.Click += OnParticipantsClick;
         return grid;
     }
 
@@ -92,11 +92,11 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         Button deleteStation = new System.Windows.Forms.Button { Text = "Delete", AutoSize = true };
         Button defaultStation = new System.Windows.Forms.Button { Text = "Set as default", AutoSize = true };
         Button openSite = new System.Windows.Forms.Button { Text = "Open Site record", AutoSize = true };
-        createStation.Click += HandleCommandTwo;
-        duplicateStation.Click += HandleCommandThree;
-        deleteStation.Click += HandleCommandFour;
-        defaultStation.Click += HandleCommandFive;
-        openSite.Click += HandleCommandSix;
+        createStation.Click += OnAddStationClick;
+        duplicateStation.Click += OnDuplicateStationClick;
+        deleteStation.Click += OnDeleteStationClick;
+        defaultStation.Click += OnDefaultStationClick;
+        openSite.Click += OnOpenSiteClick;
         stationTools.Controls.Add(createStation);
         stationTools.Controls.Add(duplicateStation);
         stationTools.Controls.Add(deleteStation);
@@ -113,9 +113,9 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         split.Controls.Add(_stationList, 0, 0);
         split.Controls.Add(BuildStationDetailsPanel(), 1, 0);
         root.Controls.Add(split, 0, 2);
-        _stationList.SelectedIndexChanged += HandleCommandSeven;
-        _stationChooseMeasuredPosition.Click += HandleCommandEight;
-        _stationClearMeasuredPosition.Click += HandleCommandNine;
+        _stationList.SelectedIndexChanged += OnStationSelectionChanged;
+        _stationChooseMeasuredPosition.Click += OnChooseMeasuredPositionClick;
+        _stationClearMeasuredPosition.Click += OnClearMeasuredPositionClick;
         tabHost.Controls.Add(root);
         return page;
     }
@@ -192,9 +192,9 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         Button remove = new System.Windows.Forms.Button { Text = "Remove", AutoSize = true };
         photos.Click += AddPhotoMedia;
         documents.Click += AddDocumentMedia;
-        edit.Click += HandleCommandTen;
-        open.Click += HandleCommandEleven;
-        remove.Click += HandleCommandTwelve;
+        edit.Click += OnEditMediaClick;
+        open.Click += OnOpenMediaClick;
+        remove.Click += OnRemoveMediaClick;
         buttons.Controls.Add(photos);
         buttons.Controls.Add(documents);
         buttons.Controls.Add(edit);
@@ -213,7 +213,7 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         _mediaList.Columns.Add("Scope", 160);
         _mediaList.Columns.Add("Caption", 380);
         _mediaList.Columns.Add("Date", 120);
-        _mediaList.DoubleClick += HandleCommandThirteen;
+        _mediaList.DoubleClick += OnMediaListDoubleClick;
         // _mediaList (Fill) is added before the Top button bar. WinForms docks the later-added
         // control first, so the bar claims the top strip and the list fills the rest. Reversing
         // the two adds would place the bar over the list.
@@ -237,13 +237,13 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
 
     private void WireEvents()
     {
-        foreach (System.Windows.Forms.ComboBox combo in new[] { _collector, _method, _legalStatus, _weather, _datum }) combo.TextChanged += HandleCommandFourteen;
+        foreach (System.Windows.Forms.ComboBox combo in new[] { _collector, _method, _legalStatus, _weather, _datum }) combo.TextChanged += OnDetailsComboTextChanged;
         _site.SelectedIndexChanged += OnSiteChanged;
-        _temperatureKnown.CheckedChanged += HandleCommandFifteen;
-        _temperature.ValueChanged += HandleCommandSixteen;
-        _groundCondition.TextChanged += HandleCommandSeventeen;
-        _recentRain.CheckedChanged += HandleCommandEighteen;
-        _autoSyncSiteVisit.CheckedChanged += HandleCommandNineteen;
+        _temperatureKnown.CheckedChanged += OnTemperatureKnownChanged;
+        _temperature.ValueChanged += OnTemperatureChanged;
+        _groundCondition.TextChanged += OnGroundConditionChanged;
+        _recentRain.CheckedChanged += OnRecentRainChanged;
+        _autoSyncSiteVisit.CheckedChanged += OnAutoSyncSiteVisitChanged;
         // Only TextBox and ComboBox are matched below. A control of any other type placed in this
         // array would receive no handler.
         foreach (Control control in new Control[]
@@ -255,16 +255,16 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
                 _stationExposureType, _stationNotes
             })
         {
-            if (control is TextBox textBox) textBox.TextChanged += HandleCommandTwenty;
-            if (control is System.Windows.Forms.ComboBox comboBox) comboBox.TextChanged += HandleCommandTwentyOne;
+            if (control is TextBox textBox) textBox.TextChanged += OnStationTextChanged;
+            if (control is System.Windows.Forms.ComboBox comboBox) comboBox.TextChanged += OnStationComboTextChanged;
         }
         // These five combos also get a selection handler on top of the TextChanged handler above.
         // Picking an item from the list therefore raises both.
-        _stationGroup.SelectedIndexChanged += HandleCommandTwentyTwo;
-        _stationFormation.SelectedIndexChanged += HandleCommandTwentyThree;
-        _stationMember.SelectedIndexChanged += HandleCommandTwentyFour;
-        _stationPeriod.SelectedIndexChanged += HandleCommandTwentyFive;
-        _stationEpoch.SelectedIndexChanged += HandleCommandTwentySix;
+        _stationGroup.SelectedIndexChanged += OnStationGroupChanged;
+        _stationFormation.SelectedIndexChanged += OnStationFormationChanged;
+        _stationMember.SelectedIndexChanged += OnStationMemberChanged;
+        _stationPeriod.SelectedIndexChanged += OnStationPeriodChanged;
+        _stationEpoch.SelectedIndexChanged += OnStationEpochChanged;
     }
 
     private void PopulateChoices()
