@@ -60,7 +60,7 @@ namespace CalteMex.Collections.Setup
                 return;
             }
 
-            await LookupSiteAsync2(row);
+            await LookupSiteAsync(row);
         }
 
         private async Task<bool> RunWithBusyStatusAsync(string initialMessage, Func<CancellationToken, Task> action, bool restoreStatusAfterwards = false)

@@ -77,7 +77,7 @@ public sealed partial class NewCollectionWizardForm : Form
         return true;
     }
 
-    private async Task LookupSiteAsync2(SiteRow row)
+    private async Task LookupSiteAsync(SiteRow row)
     {
         RefreshSiteGridLookups(row);
 
@@ -133,7 +133,7 @@ public sealed partial class NewCollectionWizardForm : Form
 
         SiteRow? focusedRow = GetCurrentSiteRow();
         if (focusedRow is not null)
-            await LookupSiteAsync2(focusedRow);
+            await LookupSiteAsync(focusedRow);
     }
 
     private async Task UpdateStateChoicesForCountryChangeAsync(SiteRow row)
@@ -170,7 +170,7 @@ public sealed partial class NewCollectionWizardForm : Form
         row.LookupStatus = $"Loading provinces/states for {country.Name}...";
         ClearPbdbPreview(row);
         // Dropping the cached lists makes the grid show no stale choices while loading, and lets
-        // LookupSiteAsync2 load them again.
+        // LookupSiteAsync load them again.
         _siteStateOptions.Remove(row);
         _siteFormationOptions.Remove(row);
 

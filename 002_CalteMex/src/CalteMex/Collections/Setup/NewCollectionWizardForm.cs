@@ -531,7 +531,7 @@ public sealed partial class NewCollectionWizardForm
         // the one mode that leaves Country and Province filled.
         if (_pages.SelectedIndex == 1 && _siteCountriesLoaded
             && selectedQuery.LocationMode == PbdbProfileLocationMode.PoliticalRegion)
-            BeginInvoke(new Action(async () => await LookupSiteAsync2(row)));
+            BeginInvoke(new Action(async () => await LookupSiteAsync(row)));
     }
 
     /// <summary>
