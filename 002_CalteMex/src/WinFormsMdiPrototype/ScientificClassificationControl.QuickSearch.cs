@@ -7,9 +7,8 @@ using CalteMex.Entities;
 namespace WinFormsMdiPrototype
 {
     /// <summary>
-    /// The members the other pieces of this control call and no piece declared: the quick-search
-    /// handlers, the restore after a load, and the joins between the dropdown/text caches, the
-    /// certainty boxes and the model.
+    /// The quick-search handlers, the restore after a load, and the joins between the
+    /// dropdown/text caches, the certainty boxes and the model.
     /// </summary>
     public partial class ScientificClassificationControl
     {

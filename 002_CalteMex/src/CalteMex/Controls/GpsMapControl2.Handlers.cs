@@ -12,9 +12,8 @@ using CalteMex.UI;
 namespace CalteMex.Controls
 {
     /// <summary>
-    /// Event handlers and helpers the other pieces of the map control call: the header and
-    /// full-screen buttons, hover, drag and drop, the service error banner, and the thumbnail
-    /// and layout helpers.
+    /// Event handlers and helpers of the map control: the header and full-screen buttons, hover,
+    /// drag and drop, the service error banner, and the thumbnail and layout helpers.
     /// </summary>
     public partial class GpsMapControl2
     {

@@ -78,7 +78,7 @@ namespace CalteMex.Controls
                 // Only the render path updates the current position used by BuildMapHtml.
                 _currentLat = lat; _currentLng = lng;
 
-                // Phase 1: Prepare metadata on the UI thread
+                // Prepare metadata on the UI thread
                 ctx.outputPath = ResolveThumbnailPath(record);
                 if (string.IsNullOrWhiteSpace(ctx.outputPath))
                 {
@@ -87,7 +87,7 @@ namespace CalteMex.Controls
                     throw new InvalidOperationException("Unable to determine the Google Map cache path for this record.");
                 }
 
-                // Phase 4: Native Renderer (no WebView2)
+                // Native renderer (no WebView2)
                 using (var bmp = await GoogleMapThumbnailRenderer.RenderAsync(lat, lng, _fixedZoom, new Size(640, 400)).ConfigureAwait(true))
                 {
                     // A null bitmap or a failed PNG save both switch to the browser map, which is
