@@ -397,9 +397,9 @@ namespace WinFormsMdiPrototype
         private static ChoiceSearchSource BuildLoadRequest(MuseumSpecimenRecord record, RecordSourceChangeInfo changeInfo)
         {
             string profile = GetTaxonomyProfileName(record);
-            string filePath = null;
-            long lastWriteUtcTicks = 0L;
-            long length = 0L;
+            string filePath;
+            long lastWriteUtcTicks;
+            long length;
             long collectionPathGeneration = CollectionDataPathProvider.Generation;
             RecordSourceSignature sourceSignature = changeInfo.Current;
             // The stored signature is used only when its profile matches the record's; a null
@@ -451,7 +451,7 @@ namespace WinFormsMdiPrototype
             // Built-in autocomplete is switched off; suggestions come only from the custom list.
             txtTaxonQuickSearch.AutoCompleteMode = AutoCompleteMode.None;
             txtTaxonQuickSearch.AutoCompleteSource = AutoCompleteSource.None;
-            txtTaxonQuickSearch.AutoCompleteCustomSource = (AutoCompleteStringCollection)null;
+            txtTaxonQuickSearch.AutoCompleteCustomSource = null;
             // The list is refreshed only while the box has focus, so it never pops up for a box
             // the user is not typing in.
             if (txtTaxonQuickSearch.Focused)

@@ -605,7 +605,7 @@ namespace WinFormsMdiPrototype
 
         private bool IsTaxonomyFileStale()
         {
-            string requestedProfileIdentifier = GetTaxonomyProfileName(Model as MuseumSpecimenRecord);
+            string requestedProfileIdentifier = GetTaxonomyProfileName(Model);
             string taxonomyFile = ResolveTaxonomyFile(requestedProfileIdentifier);
 
             if (!string.Equals(_loadedTaxonomyFile, taxonomyFile, StringComparison.OrdinalIgnoreCase))

@@ -55,7 +55,7 @@ namespace CalteMex.Controls
             }
 
             string existingConfiguredYearMapPath = null;
-            string configuredYearMapPath  = null;
+            string configuredYearMapPath;
 
             // The saved image path is accepted only when it resolves to a file that exists right
             // now.
