@@ -432,7 +432,7 @@ namespace WinFormsMdiPrototype
                 btn_AdditionalTaxa,
                 ToolTipTextFormatter.Wrap("View or edit intermediate ranks, clades, informal groups, and unranked classifications.", 72));
             CollectionReadOnlyUi.MarkViewOnly(btn_AdditionalTaxa);
-            HtmlHelpService.SetContext(btn_AdditionalTaxa, 4095);
+            HtmlHelpService.SetContext(btn_AdditionalTaxa, HelpContextIds.AdditionalTaxonomicRanksAndClades);
         }
 
         private void OpenAdditionalTaxaEditor(object? sender, EventArgs e)

@@ -298,7 +298,7 @@ namespace WinFormsMdiPrototype
                 _webSearchButton.Size = new Size(140, 28);
                 _webSearchButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
                 _webSearchButton.Enabled = false;
-                HtmlHelpService.SetContext(_webSearchButton, 5200);
+                HtmlHelpService.SetContext(_webSearchButton, HelpContextIds.FilteringAndSearchingTaxa);
 
                 _okButton.Text = "OK";
                 _okButton.DialogResult = DialogResult.OK;
@@ -323,7 +323,7 @@ namespace WinFormsMdiPrototype
                 Controls.Add(_webSearchButton);
                 Controls.Add(_okButton);
                 Controls.Add(_cancelButton);
-                HtmlHelpService.SetContext(this, 5200);
+                HtmlHelpService.SetContext(this, HelpContextIds.FilteringAndSearchingTaxa);
                 AcceptButton = _okButton;
                 CancelButton = _cancelButton;
 

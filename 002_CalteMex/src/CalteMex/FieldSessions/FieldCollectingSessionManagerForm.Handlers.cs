@@ -418,7 +418,7 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
 
     private void HandlePositionBesideOwner(object? sender, EventArgs e) => PositionBesideOwner();
     private void OnSaveSessionsClick(object? sender, EventArgs e) => SaveSessions(false);
-    private void ShowSessionHelp(object? sender, EventArgs e) => HtmlHelpService.ShowContext(this, 9650);
+    private void ShowSessionHelp(object? sender, EventArgs e) => HtmlHelpService.ShowContext(this, HelpContextIds.FieldCollectingSessions);
 
     private void CloseForm(object? sender, EventArgs e)
     {

@@ -248,7 +248,7 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
         KeyPreview = true;
 
         BuildHeaderLayout();
-        HtmlHelpService.SetContext(this, 9650);
+        HtmlHelpService.SetContext(this, HelpContextIds.FieldCollectingSessions);
         InitializeEditors();
         ApplicationThemeManager.Register(this);
         // Sessions are loaded only after every control has been built and registered for theming.
@@ -442,7 +442,7 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
 
     private int SelectedTabHelpId()
     {
-        return _tabs.SelectedTab?.Tag is int id ? id : 9650;
+        return _tabs.SelectedTab?.Tag is int id ? id : HelpContextIds.FieldCollectingSessions;
     }
 
     private Control BuildTabs()

@@ -388,7 +388,7 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
             Size = new Size(560, 360)
         };
         // Help context for this dialog.
-        HtmlHelpService.SetContext(form, 9654);
+        HtmlHelpService.SetContext(form, HelpContextIds.FieldCollectingMediaTab);
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(12), ColumnCount = 2, RowCount = 6 };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));

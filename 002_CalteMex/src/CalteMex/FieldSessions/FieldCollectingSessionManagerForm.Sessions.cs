@@ -669,7 +669,7 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
             MinimumSize = new Size(800, 600),
             Size = new Size(1000, 720)
         };
-        HtmlHelpService.SetContext(picker, 9653);
+        HtmlHelpService.SetContext(picker, HelpContextIds.FieldCollectingSpecimensTab);
         // WinForms docks the last-added control first, so adding the Fill list first lets it take
         // only the space left by the search box and buttons.
         picker.Controls.Add(list);

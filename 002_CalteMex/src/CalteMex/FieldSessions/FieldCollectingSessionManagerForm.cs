@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using CalteMex.Collections;
 using CalteMex.Entities;
+using CalteMex.Help.WinForms;
 using CalteMex.Storage;
 using System.Collections;
 using System.IO;
@@ -74,7 +75,7 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
     private TabPage BuildSiteGeologyTab()
     {
         TabPage page = new TabPage("Site & Geology") { Padding = new Padding(8) };
-        Panel tabHost = CreateTabPanel(page, "Site & Geology", 9652);
+        Panel tabHost = CreateTabPanel(page, "Site & Geology", HelpContextIds.FieldCollectingSiteGeologyTab);
         TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3 };
         // Row heights are: the inherited-site summary fixed at 230 px, the station tool strip
         // sized to its buttons, and the station list plus details taking the rest.
@@ -183,7 +184,7 @@ public sealed partial class FieldCollectingSessionManagerForm : Form
     private TabPage BuildFieldMediaTab()
     {
         TabPage page = new TabPage("Field Media") { Padding = new Padding(8) };
-        Control tabHost = CreateTabPanel(page, "Field Media", 9654);
+        Control tabHost = CreateTabPanel(page, "Field Media", HelpContextIds.FieldCollectingMediaTab);
         FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 44, WrapContents = false };
         Button photos = new System.Windows.Forms.Button { Text = "Add photographs...", AutoSize = true };
         Button documents = new System.Windows.Forms.Button { Text = "Add documents...", AutoSize = true };

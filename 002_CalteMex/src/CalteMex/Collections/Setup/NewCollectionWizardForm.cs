@@ -275,10 +275,10 @@ public sealed partial class NewCollectionWizardForm
     private static int GetHelpContextId(int pageIndex)
         => pageIndex switch
         {
-            0 => 9941,
-            1 => 9942,
-            2 => 9944,
-            _ => 9940
+            0 => HelpContextIds.NewCollectionWizardCollectionPage,
+            1 => HelpContextIds.NewCollectionWizardSitesPage,
+            2 => HelpContextIds.NewCollectionWizardReviewPage,
+            _ => HelpContextIds.NewCollectionWizard
         };
 
     private void GoBack()
