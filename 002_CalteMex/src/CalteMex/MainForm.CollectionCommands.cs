@@ -574,7 +574,7 @@ public partial class MainForm : Form
         }
         try
         {
-            using var by = new Phase6MigrationForm();
+            using var by = new LegacyStorageMigrationForm();
             CalteMex.Theming.ApplicationThemeManager.Register(by);
             by.ShowDialog(this);
             if (!by.MigrationRun)

@@ -44,7 +44,7 @@ namespace CalteMex
             // writing. A read-only or unlicensed collection is left untouched on disk.
             if (_activeCollectionAccess.CanWrite && CalteMexLicenseSession.Current.CanModify)
             {
-                global::CalteMex.Storage.Phase3CollectionStorageService.EnsureCollectionStorage(paths);
+                global::CalteMex.Storage.CollectionStorageService.EnsureCollectionStorage(paths);
                 global::PhoneScanner.LocationFolders.EnsureLocationsFolder(paths);
             }
 

@@ -161,7 +161,7 @@ namespace App.Dialogs
             {
                 // Must run before the shared resource migration below. If it fails, neither step
                 // starts.
-                try { Phase6StorageMigrationService.PrepareBeforePhase2Migration(false); }
+                try { LegacyStorageMigrationService.PrepareBeforeSharedStorageMigration(false); }
                 catch (Exception ex)
                 {
                     MessageBox.Show("CalteMex detected legacy storage but could not safely prepare storage migration. No legacy source files were deleted and shared migration was not started.\r\n\r\n" + ex.Message,
@@ -194,7 +194,7 @@ namespace App.Dialogs
                     if (canModify && !portableFreeMode)
                     {
                         UpgradeFreeCollections();
-                        Phase6StorageMigrationService.FinalizeForCurrentUser(false);
+                        LegacyStorageMigrationService.FinalizeForCurrentUser(false);
                     }
                 }
                 catch (Exception ex)
@@ -244,9 +244,9 @@ namespace App.Dialogs
                 if (canModify &&
                     !portableFreeMode &&
                     FeatureManager.IsAvailable(CalteMexFeature.StorageMigration) &&
-                    Phase6StorageMigrationService.ShouldShowAdministratorSummary())
+                    LegacyStorageMigrationService.ShouldShowAdministratorSummary())
                 {
-                    using var migrationNotice = new Phase6MigrationForm();
+                    using var migrationNotice = new LegacyStorageMigrationForm();
                     CalteMex.Theming.ApplicationThemeManager.Register(migrationNotice);
                     migrationNotice.ShowDialog();
                 }
@@ -291,7 +291,7 @@ namespace App.Dialogs
         {
             try
             {
-                Phase2StorageMigrationService.EnsureSharedResourcesMigrated();
+                SharedStorageMigrationService.EnsureSharedResourcesMigrated();
                 return true;
             }
             catch (Exception ex)

@@ -6,7 +6,7 @@ using CalteMex.Theming;
 namespace CalteMex.Storage;
 
 /// <summary>
-/// Phase 2 administrator dialog for the shared CalteMex data structure.
+/// Administrator dialog for the shared CalteMex data structure.
 /// The fixed bootstrap pointer remains on each PC; collection and security
 /// JSON files can then be shared from one structured location.
 /// </summary>
@@ -705,11 +705,11 @@ public sealed class StorageLocationsForm : Form
 
             // The order matters: the move is prepared while the old locations are still current,
             // then the new configuration is applied, then migration runs against the new paths.
-            Phase2StorageMigrationService.PrepareSharedResourceMove(
+            SharedStorageMigrationService.PrepareSharedResourceMove(
                 _initialSnapshot,
                 previewSnapshot);
             CalteMexStoragePaths.ApplyConfiguration(sharedText, systemText, configuration);
-            Phase2StorageMigrationService.EnsureSharedResourcesMigrated();
+            SharedStorageMigrationService.EnsureSharedResourcesMigrated();
 
             _initialSnapshot = CalteMexStoragePaths.Current;
             LoadFrom(_initialSnapshot);

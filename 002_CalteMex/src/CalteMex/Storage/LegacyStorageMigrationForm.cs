@@ -1,16 +1,16 @@
 namespace CalteMex.Storage;
 
 /// <summary>
-/// Administrator summary shown once after Phase 6 storage migration: each legacy item with its
+/// Administrator summary shown once after legacy storage migration: each legacy item with its
 /// disposition, the recovery archive, and any warnings or errors. Closing it acknowledges the
 /// summary so it is not shown again.
 /// </summary>
-public sealed class Phase6MigrationForm : Form
+public sealed class LegacyStorageMigrationForm : Form
 {
     /// <summary>True once the administrator ran the current user's migration step from this window.</summary>
     public bool MigrationRun { get; private set; }
 
-    public Phase6MigrationForm()
+    public LegacyStorageMigrationForm()
     {
         Text = "CalteMex Storage Migration Summary";
         StartPosition = FormStartPosition.CenterScreen;
@@ -25,8 +25,8 @@ public sealed class Phase6MigrationForm : Form
         list.Columns.Add("Destination", 220);
         list.Columns.Add("Note", 300);
 
-        Phase6MigrationState? state = Phase6StorageMigrationService.GetState();
-        foreach (Phase6MigrationItem item in state?.Items ?? new List<Phase6MigrationItem>())
+        LegacyStorageMigrationState? state = LegacyStorageMigrationService.GetState();
+        foreach (LegacyStorageMigrationItem item in state?.Items ?? new List<LegacyStorageMigrationItem>())
         {
             list.Items.Add(new ListViewItem(new[]
             {
@@ -63,7 +63,7 @@ public sealed class Phase6MigrationForm : Form
         {
             try
             {
-                Phase6StorageMigrationService.RunForCurrentUser();
+                LegacyStorageMigrationService.RunForCurrentUser();
                 MigrationRun = true;
                 DialogResult = DialogResult.OK;
             }
@@ -82,6 +82,6 @@ public sealed class Phase6MigrationForm : Form
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
         base.OnFormClosed(e);
-        Phase6StorageMigrationService.MarkSummaryAcknowledged();
+        LegacyStorageMigrationService.MarkSummaryAcknowledged();
     }
 }

@@ -4,7 +4,7 @@ using CalteMex.Collections;
 namespace CalteMex.Storage;
 
 /// <summary>Creates collection-scoped typed image folders and legacy compatibility paths.</summary>
-public static class Phase3CollectionStorageService
+public static class CollectionStorageService
 {
     /// <summary>
     /// Repeated calls are harmless: folder and copy failures are swallowed, so storage problems

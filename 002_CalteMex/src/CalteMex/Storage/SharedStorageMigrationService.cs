@@ -9,7 +9,7 @@ using FreePreview;
 namespace CalteMex.Storage;
 
 /// <summary>Migrates CalteMex from a Roaming last-used pointer to an administrator-configurable storage root.</summary>
-public static class Phase2StorageMigrationService
+public static class SharedStorageMigrationService
 {
     /// <summary>
     /// Serialises the shared migration and guards _sharedMigrationChecked, so only one thread runs
@@ -84,11 +84,11 @@ public static class Phase2StorageMigrationService
 
             // The legacy registry and users are merged only when needed. If either merge throws,
             // the applied mark is never reached.
-            if (Phase6StorageMigrationService.NeedsLegacySharedMigration())
+            if (LegacyStorageMigrationService.NeedsLegacySharedMigration())
             {
                 MigrateCollectionRegistry();
                 MigrateSharedUsersDatabase();
-                Phase6StorageMigrationService.MarkLegacySharedApplied();
+                LegacyStorageMigrationService.MarkLegacySharedApplied();
             }
 
             // This runs on every check, after the registry import, so an active collection id left

@@ -13,11 +13,11 @@ using CalteMex.Security;
 namespace CalteMex.Storage
 {
     /// <summary>
-    /// Phase 6 migration, repair, and archival coordinator.
+    /// Legacy storage migration, repair, and archival coordinator.
     ///
-    /// Collection and user-database integration is delegated to Phase 2.
+    /// Collection and user-database integration is delegated to SharedStorageMigrationService.
     /// </summary>
-    public static class Phase6StorageMigrationService
+    public static class LegacyStorageMigrationService
     {
         private const int StateSchemaVersion = 1;
         private const string MigrationFolderName = "Migration";
@@ -117,9 +117,9 @@ namespace CalteMex.Storage
         /// <summary>
         /// Prepares the legacy data before authentication: discovers it, creates a
         /// recovery archive and hands the application-folder registry and user
-        /// database to Phase 2.
+        /// database to SharedStorageMigrationService.
         /// </summary>
-        public static void PrepareBeforePhase2Migration(bool force = false)
+        public static void PrepareBeforeSharedStorageMigration(bool force = false)
         {
             lock (SyncRoot)
             {
@@ -153,7 +153,7 @@ namespace CalteMex.Storage
 
                 // An existing state is reused but reopened. Completion and acknowledgement are
                 // cleared, while PreparedUtc keeps the time of the first preparation.
-                var state = existing ?? new Phase6MigrationState();
+                var state = existing ?? new LegacyStorageMigrationState();
                 state.SchemaVersion = StateSchemaVersion;
                 state.Machine = Environment.MachineName;
                 state.PreparedUtc ??= DateTime.UtcNow;
@@ -171,7 +171,7 @@ namespace CalteMex.Storage
                      force) && discovered.Any(i => i.FileCount > 0))
                 {
                     // This throws when a critical source cannot be archived. That happens before
-                    // the Phase 2 imports and before the state is saved, so nothing is imported
+                    // the shared storage imports and before the state is saved, so nothing is imported
                     // and the prepared flag stays false.
                     state.RecoveryArchivePath = CreateRecoveryArchive(discovered, state.Warnings);
                 }
@@ -186,13 +186,13 @@ namespace CalteMex.Storage
                 if (File.Exists(legacyCollections) &&
                     !SameFile(legacyCollections, CalteMexStoragePaths.CollectionRegistryPath))
                 {
-                    Phase2StorageMigrationService.ImportLegacyCollectionRegistry(legacyCollections);
+                    SharedStorageMigrationService.ImportLegacyCollectionRegistry(legacyCollections);
                 }
 
                 if (File.Exists(legacyUsers) &&
                     !SameFile(legacyUsers, CalteMexStoragePaths.UserDatabasePath))
                 {
-                    Phase2StorageMigrationService.MergeLegacyUserDatabase(legacyUsers);
+                    SharedStorageMigrationService.MergeLegacyUserDatabase(legacyUsers);
                 }
 
                 // The state is saved only after both imports return. If an import throws, the flag
@@ -205,17 +205,17 @@ namespace CalteMex.Storage
         /// <summary>
         /// Completes migration for an authenticated user.
         /// </summary>
-        public static Phase6MigrationState FinalizeForCurrentUser(bool force = false)
+        public static LegacyStorageMigrationState FinalizeForCurrentUser(bool force = false)
         {
-            // Preparation and the Phase 2 steps run outside this method's lock, so the state is
+            // Preparation and the shared storage steps run outside this method's lock, so the state is
             // loaded again afterwards. Preparation takes SyncRoot itself.
-            PrepareBeforePhase2Migration(force);
-            Phase2StorageMigrationService.EnsureSharedResourcesMigrated();
-            Phase2StorageMigrationService.MigrateCurrentUserPortableData();
+            PrepareBeforeSharedStorageMigration(force);
+            SharedStorageMigrationService.EnsureSharedResourcesMigrated();
+            SharedStorageMigrationService.MigrateCurrentUserPortableData();
 
             lock (SyncRoot)
             {
-                var state = LoadStateForMaintenance() ?? new Phase6MigrationState
+                var state = LoadStateForMaintenance() ?? new LegacyStorageMigrationState
                 {
                     SchemaVersion = StateSchemaVersion,
                     Machine = Environment.MachineName,
@@ -230,10 +230,10 @@ namespace CalteMex.Storage
                 state.LastRunUtc = DateTime.UtcNow;
                 state.Errors ??= new List<string>();
                 state.Warnings ??= new List<string>();
-                state.Items ??= new List<Phase6MigrationItem>();
-                state.Users ??= new List<Phase6UserMigrationRecord>();
+                state.Items ??= new List<LegacyStorageMigrationItem>();
+                state.Users ??= new List<LegacyUserMigrationRecord>();
 
-                // Order matters. Destinations are resolved after Phase 2 has written the user
+                // Order matters. Destinations are resolved after SharedStorageMigrationService has written the user
                 // files, and backup history is copied before ClassifyDeferredData, which keeps
                 // Migrated only when that copy succeeded.
                 MigrateLegacyActiveCollection(state);
@@ -248,7 +248,7 @@ namespace CalteMex.Storage
                 if (!state.Users.Any(u => string.Equals(u.UserId, currentUser,
                     StringComparison.OrdinalIgnoreCase)))
                 {
-                    state.Users.Add(new Phase6UserMigrationRecord
+                    state.Users.Add(new LegacyUserMigrationRecord
                     {
                         UserId = currentUser,
                         CompletedUtc = DateTime.UtcNow
@@ -267,9 +267,9 @@ namespace CalteMex.Storage
         }
 
         /// <summary>
-        /// Runs the current user's Phase 6 step and verifies the recovery archive.
+        /// Runs the current user's legacy storage migration step and verifies the recovery archive.
         /// </summary>
-        public static Phase6MigrationState RunForCurrentUser()
+        public static LegacyStorageMigrationState RunForCurrentUser()
         {
             // The archive is verified after the state has been saved, so a damaged or altered
             // archive raises here even though finalization is already recorded.
@@ -284,7 +284,7 @@ namespace CalteMex.Storage
             return state;
         }
 
-        public static Phase6MigrationState? GetState() => LoadStateForMaintenance();
+        public static LegacyStorageMigrationState? GetState() => LoadStateForMaintenance();
 
         public static bool ShouldShowAdministratorSummary()
         {
@@ -315,7 +315,7 @@ namespace CalteMex.Storage
                 var state = LoadStateForMaintenance();
                 if (state is null)
                 {
-                    state = new Phase6MigrationState
+                    state = new LegacyStorageMigrationState
                     {
                         SchemaVersion = StateSchemaVersion,
                         Machine = Environment.MachineName,
@@ -345,9 +345,9 @@ namespace CalteMex.Storage
         /// <summary>
         /// Discovery alone takes no lock and saves nothing.
         /// </summary>
-        public static IReadOnlyList<Phase6MigrationItem> Discover() => DiscoverItems();
+        public static IReadOnlyList<LegacyStorageMigrationItem> Discover() => DiscoverItems();
 
-        private static List<Phase6MigrationItem> DiscoverItems()
+        private static List<LegacyStorageMigrationItem> DiscoverItems()
         {
             string localRoot = CalteMexStoragePaths.LegacyLocalDataRoot;
             string previousRoaming = Path.Combine(
@@ -355,42 +355,42 @@ namespace CalteMex.Storage
                 "CalteMex");
             string appRoot = CalteMexStoragePaths.ApplicationRoot;
 
-            var items = new List<Phase6MigrationItem>();
+            var items = new List<LegacyStorageMigrationItem>();
 
             AddItem(items, "Collection registry",
                 Path.Combine(localRoot, "collections.json"),
                 CalteMexStoragePaths.CollectionRegistryPath,
-                Phase6MigrationDisposition.Pending,
+                LegacyStorageMigrationDisposition.Pending,
                 "Legacy workstation collection registry; Phase 2 merges collections into the shared registry.");
 
             AddItem(items, "User database",
                 Path.Combine(localRoot, "Security", "users.json"),
                 CalteMexStoragePaths.UserDatabasePath,
-                Phase6MigrationDisposition.Pending,
+                LegacyStorageMigrationDisposition.Pending,
                 "Legacy workstation security database; conflicting databases are preserved for administrator review.");
 
             AddItem(items, "Portable preferences",
                 Path.Combine(previousRoaming, "user-preferences.json"),
                 CalteMexUserStorage.GetCurrentUserFilePath("user-preferences.json"),
-                Phase6MigrationDisposition.Pending,
+                LegacyStorageMigrationDisposition.Pending,
                 "Migrated after CalteMex user authentication.");
 
             AddItem(items, "Portable profiles",
                 Path.Combine(previousRoaming, "profiles.json"),
                 CalteMexUserStorage.GetCurrentUserFilePath("profiles.json"),
-                Phase6MigrationDisposition.Pending,
+                LegacyStorageMigrationDisposition.Pending,
                 "Migrated after CalteMex user authentication.");
 
             AddItem(items, "Application collection registry",
                 Path.Combine(appRoot, "collections.json"),
                 CalteMexStoragePaths.CollectionRegistryPath,
-                Phase6MigrationDisposition.Pending,
+                LegacyStorageMigrationDisposition.Pending,
                 "Very old application-folder registry; merged into the shared registry.");
 
             AddItem(items, "Application user database",
                 Path.Combine(appRoot, "Security", "users.json"),
                 CalteMexStoragePaths.UserDatabasePath,
-                Phase6MigrationDisposition.Pending,
+                LegacyStorageMigrationDisposition.Pending,
                 "Very old application-folder security database; migrated with conflict protection.");
 
             // The destination is a per-collection pattern, not a path. Deferred items are only
@@ -398,20 +398,20 @@ namespace CalteMex.Storage
             AddItem(items, "Macrostrat cache",
                 Path.Combine(localRoot, "MacrostratMapCache"),
                 "{Collection}\\Images\\Thumbnails\\Macrostrat",
-                Phase6MigrationDisposition.Deferred,
+                LegacyStorageMigrationDisposition.Deferred,
                 "Cache ownership is determined from each record. Existing previews migrate lazily when the record is opened.");
 
             AddItem(items, "Legacy drawings",
                 Path.Combine(localRoot, "Drawings"),
                 "{Collection}\\Images\\Drawings",
-                Phase6MigrationDisposition.Deferred,
+                LegacyStorageMigrationDisposition.Deferred,
                 "A workstation drawing folder can contain files from several collections, so CalteMex does not guess ownership.");
 
             // For retained items the source is also the destination, since they stay where they
             // are.
             string recordHistory = Path.Combine(localRoot, "RecordHistory");
             AddItem(items, "Record recovery history", recordHistory, recordHistory,
-                Phase6MigrationDisposition.Retained,
+                LegacyStorageMigrationDisposition.Retained,
                 "Existing recovery history remains readable and is included in the migration recovery archive.");
 
             // The destination is per machine, so several workstations never merge their histories
@@ -420,12 +420,12 @@ namespace CalteMex.Storage
                 Path.Combine(localRoot, "BackupHistory"),
                 Path.Combine(CalteMexStoragePaths.BackupRoot, "History", "Legacy",
                     CalteMexUserStorage.SanitizeUserKey(Environment.MachineName)),
-                Phase6MigrationDisposition.Pending,
+                LegacyStorageMigrationDisposition.Pending,
                 "Legacy history is copied into the shared Backup Root under History\\Legacy; the original remains untouched.");
 
             AddItem(items, "Theme assets", Path.Combine(localRoot, "Themes"),
                 Path.Combine(localRoot, "Themes"),
-                Phase6MigrationDisposition.Retained,
+                LegacyStorageMigrationDisposition.Retained,
                 "Theme assets are user/workstation preferences and remain local.");
 
             // Settings and templates are listed only alongside real legacy data, so a machine that
@@ -435,13 +435,13 @@ namespace CalteMex.Storage
                 AddItem(items, "Application settings",
                     Path.Combine(appRoot, "settings.json"),
                     Path.Combine(appRoot, "settings.json"),
-                    Phase6MigrationDisposition.Retained,
+                    LegacyStorageMigrationDisposition.Retained,
                     "Current application settings are preserved and included in the recovery archive.");
 
                 AddItem(items, "Built-in Word templates",
                     Path.Combine(appRoot, "Gabarit"),
                     CalteMexStoragePaths.SharedWordTemplatesRoot,
-                    Phase6MigrationDisposition.Pending,
+                    LegacyStorageMigrationDisposition.Pending,
                     "Missing templates are copied to the shared institutional template library.");
             }
 
@@ -449,11 +449,11 @@ namespace CalteMex.Storage
         }
 
         private static void AddItem(
-            ICollection<Phase6MigrationItem> items,
+            ICollection<LegacyStorageMigrationItem> items,
             string category,
             string? sourcePath,
             string destinationPath,
-            Phase6MigrationDisposition disposition,
+            LegacyStorageMigrationDisposition disposition,
             string message)
         {
             // Missing sources are left out, so Items lists only what actually exists on this
@@ -471,7 +471,7 @@ namespace CalteMex.Storage
             }
 
             var (files, bytes) = MeasurePath(sourcePath);
-            items.Add(new Phase6MigrationItem
+            items.Add(new LegacyStorageMigrationItem
             {
                 Category = category,
                 SourcePath = Path.GetFullPath(sourcePath),
@@ -512,7 +512,7 @@ namespace CalteMex.Storage
         }
 
         private static string CreateRecoveryArchive(
-            IReadOnlyCollection<Phase6MigrationItem> items,
+            IReadOnlyCollection<LegacyStorageMigrationItem> items,
             ICollection<string> warnings)
         {
             Directory.CreateDirectory(RecoveryDirectory);
@@ -530,7 +530,7 @@ namespace CalteMex.Storage
             {
                 CreatedUtc = DateTime.UtcNow,
                 Machine = Environment.MachineName,
-                ApplicationVersion = typeof(Phase6StorageMigrationService).Assembly.GetName().Version?.ToString() ?? "unknown",
+                ApplicationVersion = typeof(LegacyStorageMigrationService).Assembly.GetName().Version?.ToString() ?? "unknown",
                 SharedDataRoot = CalteMexStoragePaths.SharedDataRoot
             };
 
@@ -575,7 +575,7 @@ namespace CalteMex.Storage
                             warnings.Add(warning);
                             manifest.Warnings.Add(warning);
 
-                            // Only the sources Phase 2 rewrites abort the migration. Other
+                            // Only the sources SharedStorageMigrationService rewrites abort the migration. Other
                             // categories that cannot be archived are only recorded as warnings in
                             // the state and in the manifest.
                             if (IsCriticallyModifiedSource(source.Category))
@@ -716,7 +716,7 @@ namespace CalteMex.Storage
             }
         }
 
-        private static void ResolvePortableDataDestinations(Phase6MigrationState state)
+        private static void ResolvePortableDataDestinations(LegacyStorageMigrationState state)
         {
             string portableRoot = CalteMexUserStorage.GetUserRoot();
 
@@ -732,8 +732,8 @@ namespace CalteMex.Storage
 
                     item.DestinationPath = destination;
                     item.Disposition = File.Exists(destination)
-                        ? Phase6MigrationDisposition.Migrated
-                        : Phase6MigrationDisposition.Pending;
+                        ? LegacyStorageMigrationDisposition.Migrated
+                        : LegacyStorageMigrationDisposition.Pending;
                     item.Message = File.Exists(destination)
                         ? "Portable data is available in the authenticated CalteMex user's shared folder."
                         : "No portable destination file was produced; the legacy source remains untouched.";
@@ -747,14 +747,14 @@ namespace CalteMex.Storage
                     // The disposition depends only on whether the shared registry file exists, not
                     // on whether this particular source was merged into it.
                     item.Disposition = File.Exists(CalteMexStoragePaths.CollectionRegistryPath)
-                        ? Phase6MigrationDisposition.Migrated
-                        : Phase6MigrationDisposition.RecoveryOnly;
+                        ? LegacyStorageMigrationDisposition.Migrated
+                        : LegacyStorageMigrationDisposition.RecoveryOnly;
                 }
                 else if (item.Category is "User database" or "Application user database")
                 {
                     item.Disposition = File.Exists(CalteMexStoragePaths.UserDatabasePath)
-                        ? Phase6MigrationDisposition.Migrated
-                        : Phase6MigrationDisposition.RecoveryOnly;
+                        ? LegacyStorageMigrationDisposition.Migrated
+                        : LegacyStorageMigrationDisposition.RecoveryOnly;
                 }
                 else if (item.Category == "Built-in Word templates")
                 {
@@ -762,13 +762,13 @@ namespace CalteMex.Storage
                     // not searched.
                     item.Disposition = Directory.Exists(CalteMexStoragePaths.SharedWordTemplatesRoot) &&
                         Directory.EnumerateFiles(CalteMexStoragePaths.SharedWordTemplatesRoot).Any()
-                            ? Phase6MigrationDisposition.Migrated
-                            : Phase6MigrationDisposition.Pending;
+                            ? LegacyStorageMigrationDisposition.Migrated
+                            : LegacyStorageMigrationDisposition.Pending;
                 }
             }
         }
 
-        private static void MigrateLegacyActiveCollection(Phase6MigrationState state)
+        private static void MigrateLegacyActiveCollection(LegacyStorageMigrationState state)
         {
             // An active collection that is already chosen takes precedence. The old registry only
             // fills an empty choice.
@@ -806,7 +806,7 @@ namespace CalteMex.Storage
             }
         }
 
-        private static void RegisterSharedCollections(Phase6MigrationState state)
+        private static void RegisterSharedCollections(LegacyStorageMigrationState state)
         {
             try
             {
@@ -834,7 +834,7 @@ namespace CalteMex.Storage
                             continue;
                         }
 
-                        Phase3CollectionStorageService.EnsureCollectionStorage(new CollectionPaths(root));
+                        CollectionStorageService.EnsureCollectionStorage(new CollectionPaths(root));
                     }
                     catch (Exception ex) when (ex is IOException ||
                                                ex is UnauthorizedAccessException ||
@@ -858,7 +858,7 @@ namespace CalteMex.Storage
             }
         }
 
-        private static void MigrateLegacyBackupHistoryIfPossible(Phase6MigrationState state)
+        private static void MigrateLegacyBackupHistoryIfPossible(LegacyStorageMigrationState state)
         {
             var item = state.Items.FirstOrDefault(i =>
                 i.Category == "Legacy backup history");
@@ -872,18 +872,18 @@ namespace CalteMex.Storage
             try
             {
                 EnsureMissingFilesCopied(item.SourcePath, item.DestinationPath);
-                item.Disposition = Phase6MigrationDisposition.Migrated;
+                item.Disposition = LegacyStorageMigrationDisposition.Migrated;
                 item.Message = "Copied non-destructively into the shared Backup Root legacy-history folder.";
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException || ex is ArgumentException)
             {
-                item.Disposition = Phase6MigrationDisposition.RecoveryOnly;
+                item.Disposition = LegacyStorageMigrationDisposition.RecoveryOnly;
                 item.Message = "Could not copy legacy backup history; it remains preserved in the Phase 6 recovery archive.";
                 state.Warnings.Add("Legacy backup history could not be copied: " + ex.Message);
             }
         }
 
-        private static void ClassifyDeferredData(Phase6MigrationState state)
+        private static void ClassifyDeferredData(LegacyStorageMigrationState state)
         {
             foreach (var item in state.Items)
             {
@@ -891,34 +891,34 @@ namespace CalteMex.Storage
                 switch (item.Category)
                 {
                     case "Macrostrat cache":
-                        item.Disposition = Phase6MigrationDisposition.Deferred;
+                        item.Disposition = LegacyStorageMigrationDisposition.Deferred;
                         item.Message = "Preserved. Individual cached previews migrate to the owning collection when that record is displayed; no web request is required for migration.";
                         break;
 
                     case "Legacy drawings":
-                        item.Disposition = Phase6MigrationDisposition.Deferred;
+                        item.Disposition = LegacyStorageMigrationDisposition.Deferred;
                         item.Message = "Preserved because collection ownership cannot be inferred safely. New/edited drawings use the owning collection's Images\\Drawings folder.";
                         break;
 
                     case "Record recovery history":
                     case "Theme assets":
                     case "Application settings":
-                        item.Disposition = Phase6MigrationDisposition.Retained;
+                        item.Disposition = LegacyStorageMigrationDisposition.Retained;
                         break;
 
                     // Only a successful copy keeps Migrated. Every other outcome falls back to the
                     // recovery archive.
                     case "Legacy backup history":
-                        if (item.Disposition != Phase6MigrationDisposition.Migrated)
+                        if (item.Disposition != LegacyStorageMigrationDisposition.Migrated)
                         {
-                            item.Disposition = Phase6MigrationDisposition.RecoveryOnly;
+                            item.Disposition = LegacyStorageMigrationDisposition.RecoveryOnly;
                         }
                         break;
                 }
             }
         }
 
-        private static Phase6MigrationState? LoadStateForMaintenance()
+        private static LegacyStorageMigrationState? LoadStateForMaintenance()
         {
             // Even reading creates the shared state directory, so a missing or denied share fails
             // here before the file is checked.
@@ -938,7 +938,7 @@ namespace CalteMex.Storage
                 }
 
                 var state = JsonSerializer
-                    .Deserialize<Phase6MigrationState>(json ?? string.Empty, JsonOptions);
+                    .Deserialize<LegacyStorageMigrationState>(json ?? string.Empty, JsonOptions);
 
                 if (state is null)
                 {
@@ -950,8 +950,8 @@ namespace CalteMex.Storage
                 // A higher version found on disk is kept in memory, but SaveStateForMaintenance
                 // always writes StateSchemaVersion back.
                 state.SchemaVersion = Math.Max(StateSchemaVersion, state.SchemaVersion);
-                state.Items ??= new List<Phase6MigrationItem>();
-                state.Users ??= new List<Phase6UserMigrationRecord>();
+                state.Items ??= new List<LegacyStorageMigrationItem>();
+                state.Users ??= new List<LegacyUserMigrationRecord>();
                 state.Warnings ??= new List<string>();
                 state.Errors ??= new List<string>();
 
@@ -999,7 +999,7 @@ namespace CalteMex.Storage
             }
         }
 
-        private static void SaveStateForMaintenance(Phase6MigrationState state)
+        private static void SaveStateForMaintenance(LegacyStorageMigrationState state)
         {
             state.SchemaVersion = StateSchemaVersion;
             EnsureStateDirectory();

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace CalteMex.Storage
 {
-    public enum Phase6MigrationDisposition
+    public enum LegacyStorageMigrationDisposition
     {
         Pending,
         Migrated,
@@ -11,26 +11,26 @@ namespace CalteMex.Storage
         RecoveryOnly
     }
 
-    /// <summary>One legacy file or folder found on this machine and what Phase 6 does with it.</summary>
-    public sealed class Phase6MigrationItem
+    /// <summary>One legacy file or folder found on this machine and what the legacy storage migration does with it.</summary>
+    public sealed class LegacyStorageMigrationItem
     {
         public string Category { get; set; } = string.Empty;
         public string SourcePath { get; set; } = string.Empty;
         public string DestinationPath { get; set; } = string.Empty;
-        public Phase6MigrationDisposition Disposition { get; set; }
+        public LegacyStorageMigrationDisposition Disposition { get; set; }
         public int FileCount { get; set; }
         public long TotalBytes { get; set; }
         public string Message { get; set; } = string.Empty;
     }
 
-    public sealed class Phase6UserMigrationRecord
+    public sealed class LegacyUserMigrationRecord
     {
         public string UserId { get; set; } = string.Empty;
         public DateTime? CompletedUtc { get; set; }
     }
 
-    /// <summary>The per-machine Phase 6 state file.</summary>
-    public sealed class Phase6MigrationState
+    /// <summary>The per-machine legacy storage migration state file.</summary>
+    public sealed class LegacyStorageMigrationState
     {
         public int SchemaVersion { get; set; }
         public string Machine { get; set; } = string.Empty;
@@ -40,8 +40,8 @@ namespace CalteMex.Storage
         public bool LegacySharedSourcesApplied { get; set; }
         public bool SummaryAcknowledged { get; set; }
         public string? RecoveryArchivePath { get; set; }
-        public List<Phase6MigrationItem> Items { get; set; } = new();
-        public List<Phase6UserMigrationRecord> Users { get; set; } = new();
+        public List<LegacyStorageMigrationItem> Items { get; set; } = new();
+        public List<LegacyUserMigrationRecord> Users { get; set; } = new();
         public List<string> Errors { get; set; } = new();
         public List<string> Warnings { get; set; } = new();
 
