@@ -18,9 +18,9 @@ internal sealed class LoanEditorForm : Form
     private readonly DateTimePicker _dtSent = new(), _dtDue = new(), _dtReturned = new();
 
     /// <summary>
-    /// Build must run before Load2, because Load2 selects items that Build adds.
+    /// Build must run before LoadLoan, because LoadLoan selects items that Build adds.
     /// </summary>
-    public LoanEditorForm(CollectionLoan loan, CollectionLocationCatalog locations) { Loan = loan ?? throw new ArgumentNullException(nameof(loan)); _locations = locations ?? throw new ArgumentNullException(nameof(locations)); Text = loan.LoanId == Guid.Empty ? "Add Loan" : "Loan"; HtmlHelpService.SetContext(this, 9745); StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox=false; MinimizeBox=false; ShowInTaskbar=false; Width=720; Height=690; Build(); Load2(); ApplicationThemeManager.Register(this); }
+    public LoanEditorForm(CollectionLoan loan, CollectionLocationCatalog locations) { Loan = loan ?? throw new ArgumentNullException(nameof(loan)); _locations = locations ?? throw new ArgumentNullException(nameof(locations)); Text = loan.LoanId == Guid.Empty ? "Add Loan" : "Loan"; HtmlHelpService.SetContext(this, 9745); StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox=false; MinimizeBox=false; ShowInTaskbar=false; Width=720; Height=690; Build(); LoadLoan(); ApplicationThemeManager.Register(this); }
 
     private void Build()
     {
@@ -46,7 +46,7 @@ internal sealed class LoanEditorForm : Form
     /// A status outside the known list is shown as Draft. A stored destination that is inactive or
     /// not External is not in the list, so nothing is selected and saving clears it.
     /// </summary>
-    private void Load2(){_txtNumber.Text=Loan.LoanNumber;_cmbStatus.SelectedItem=CollectionLoanStatuses.All.Contains(Loan.Status)?Loan.Status:"Draft";_txtPurpose.Text=Loan.Purpose??"";_txtResponsible.Text=Loan.ResponsiblePerson??"";_txtEmail.Text=Loan.ContactEmail??"";_txtPhone.Text=Loan.ContactPhone??"";_txtNotes.Text=Loan.Notes??"";SetDate(_dtSent,Loan.SentDate);SetDate(_dtDue,Loan.ExpectedReturnDate);SetDate(_dtReturned,Loan.ReturnedDate);if(Loan.DestinationLocationId is{} id)for(int i=0;i<_cmbDestination.Items.Count;i++)if(_cmbDestination.Items[i] is LocationItem x&&x.Location.Id==id){_cmbDestination.SelectedIndex=i;break;}}
+    private void LoadLoan(){_txtNumber.Text=Loan.LoanNumber;_cmbStatus.SelectedItem=CollectionLoanStatuses.All.Contains(Loan.Status)?Loan.Status:"Draft";_txtPurpose.Text=Loan.Purpose??"";_txtResponsible.Text=Loan.ResponsiblePerson??"";_txtEmail.Text=Loan.ContactEmail??"";_txtPhone.Text=Loan.ContactPhone??"";_txtNotes.Text=Loan.Notes??"";SetDate(_dtSent,Loan.SentDate);SetDate(_dtDue,Loan.ExpectedReturnDate);SetDate(_dtReturned,Loan.ReturnedDate);if(Loan.DestinationLocationId is{} id)for(int i=0;i<_cmbDestination.Items.Count;i++)if(_cmbDestination.Items[i] is LocationItem x&&x.Location.Id==id){_cmbDestination.SelectedIndex=i;break;}}
     /// <summary>
     /// Each failed check shows a warning and returns, leaving the dialog open with nothing written
     /// to Loan. The return date must be strictly later than the sent date, so the same day is

@@ -107,7 +107,7 @@ namespace TaxonomyImpact
             return false;
         }
 
-        public static bool IsCollapsed2(Control control)
+        public static bool IsCollapsed(Control control)
         {
             if (control is global::CollapsibleSections.CollapsibleSectionPanel sectionPanel)
                 return sectionPanel.IsCollapsed;
@@ -121,7 +121,7 @@ namespace TaxonomyImpact
 
         public static void ApplyCollapsedState(Control? root)
         {
-            if (root is UserControl panel && IsCollapsed2(panel))
+            if (root is UserControl panel && IsCollapsed(panel))
                 SetCollapsedControlChromeVisible(panel, true);
         }
 
@@ -359,7 +359,7 @@ namespace TaxonomyImpact
         private static void SetButtonState(UserControl panel, Button button)
         {
             // ▶ means collapsed and ▼ means expanded.
-            bool collapsed = IsCollapsed2(panel);
+            bool collapsed = IsCollapsed(panel);
             button.Text = collapsed ? "▶" : "▼";
             button.AccessibleName = collapsed ? "Expand panel" : "Collapse panel";
         }

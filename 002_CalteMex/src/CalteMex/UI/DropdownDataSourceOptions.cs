@@ -15,7 +15,7 @@ namespace CalteMex.UI
 
         public string NestedRootKey { get; set; } = "RootKey";
 
-        public void Normalize2()
+        public void Normalize()
         {
             DropdownsPropertyName ??= "Dropdowns";
             ItemsPropertyName ??= "Items";
@@ -32,7 +32,7 @@ namespace CalteMex.UI
         /// </summary>
         public string BuildCacheSignature()
         {
-            Normalize2();
+            Normalize();
             return string.Join("|",
                 DropdownsPropertyName,
                 ItemsPropertyName,

@@ -959,19 +959,19 @@ namespace CalteMex.UI
             // The name is trimmed but can be an empty string. The optional fields below become
             // null when blank, and dates keep only the day.
             ex.Name = _txtName.Text.Trim();
-            ex.Location = Nza(_txtLocation.Text);
-            ex.Curator = Nza(_txtCurator.Text);
+            ex.Location = NullIfBlank(_txtLocation.Text);
+            ex.Curator = NullIfBlank(_txtCurator.Text);
             ex.Status = _cmbStatus.SelectedItem?.ToString() ?? "Draft";
             ex.StartDate = _dtStart.Checked ? _dtStart.Value.Date : null;
             ex.EndDate = _dtEnd.Checked ? _dtEnd.Value.Date : null;
-            ex.Notes = Nza(_txtNotes.Text);
+            ex.Notes = NullIfBlank(_txtNotes.Text);
         }
 
         /// <summary>
         /// Trims, and turns blank text into null. Example: "  Hall B " gives "Hall B", and "   "
         /// gives null.
         /// </summary>
-        private static string? Nza(string s)
+        private static string? NullIfBlank(string s)
         {
             s = s?.Trim() ?? "";
             return string.IsNullOrWhiteSpace(s) ? null : s;
@@ -1218,9 +1218,9 @@ namespace CalteMex.UI
             // The title is stored as typed, untrimmed and possibly empty. The other fields become
             // null when blank.
             s.Title = _secTitle.Text;
-            s.Subtitle = Nza(_secSubtitle.Text);
-            s.Description = Nza(_secDesc.Text);
-            s.PosterImagePath = Nza(_secPosterImagePath.Text);
+            s.Subtitle = NullIfBlank(_secSubtitle.Text);
+            s.Description = NullIfBlank(_secDesc.Text);
+            s.PosterImagePath = NullIfBlank(_secPosterImagePath.Text);
         }
 
         private void ClearSectionEditor()

@@ -41,7 +41,7 @@ namespace CalteMex.UI
             options ??= new DropdownDataSourceOptions();
             // Null names must be restored before the signature is built, or the cache key would
             // hold empty slots.
-            options.Normalize2();
+            options.Normalize();
 
             // Any failure yields an empty list and caches nothing. This includes read or parse
             // errors and a non-string value where text is expected.
