@@ -346,7 +346,7 @@ public sealed class TextBoxBinder<TRoot, TSection> where TRoot : class where TSe
             // Sparse Int -> blank if null
             foreach (var kv in _intTextAppliers)
             {
-                var value = s == null ? (int?)null : _intTextReaders[kv.Key](s);
+                var value = s == null ? null : _intTextReaders[kv.Key](s);
                 // Formatting uses the current culture so the text parses back to the same number
                 // in Apply.
                 SetText(kv.Key, value is int i ? i.ToString(System.Globalization.CultureInfo.CurrentCulture) : "");
@@ -355,7 +355,7 @@ public sealed class TextBoxBinder<TRoot, TSection> where TRoot : class where TSe
             // Sparse Double -> blank if null
             foreach (var kv in _doubleTextAppliers)
             {
-                var value = s == null ? (double?)null : _doubleTextReaders[kv.Key](s);
+                var value = s == null ? null : _doubleTextReaders[kv.Key](s);
                 SetText(kv.Key, value is double d ? d.ToString(System.Globalization.CultureInfo.CurrentCulture) : "");
             }
 
@@ -414,7 +414,7 @@ public sealed class TextBoxBinder<TRoot, TSection> where TRoot : class where TSe
 
                 if (val == null)
                 {
-                    var min = (decimal)kv.Key.Minimum;
+                    var min = kv.Key.Minimum;
                     if (kv.Key.Value != min) kv.Key.Value = min;
                     continue;
                 }
@@ -428,7 +428,7 @@ public sealed class TextBoxBinder<TRoot, TSection> where TRoot : class where TSe
                 }
                 catch
                 {
-                    v = (decimal)kv.Key.Minimum;
+                    v = kv.Key.Minimum;
                 }
 
                 if (v < kv.Key.Minimum) v = kv.Key.Minimum;

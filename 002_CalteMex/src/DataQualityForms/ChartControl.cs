@@ -184,7 +184,7 @@ internal sealed class ChartControl : Control
             graphics.DrawString(point.Label, selected ? selectedFont : textFont, textBrush, labelRect, format);
             // For barWidth 200, maximum 50 and value 10 the bar is 40 px wide. The 2 px minimum
             // keeps tiny values visible.
-            var width = Math.Max(2, barWidth * point.Value / (float)maximum);
+            var width = Math.Max(2, barWidth * point.Value / maximum);
             var barRect = new RectangleF(barLeft, top + 4, width, Math.Max(8, rowHeight - 8));
             using var barBrush = new SolidBrush(_palette[index % _palette.Length]);
             graphics.FillRectangle(barBrush, barRect);

@@ -448,7 +448,7 @@ internal sealed class WorkDashboardForm : Form
         // Completion counts completed items against all items, not only open ones. An empty list
         // gives 0 and avoids dividing by zero. Math.Round uses banker's rounding, so 1 of 8
         // completed (12.5) shows "12%", not "13%".
-        decimal percent = _workItems.Items.Count == 0 ? 0 : Math.Round(((decimal)completed * 100m) / _workItems.Items.Count, 0);
+        decimal percent = _workItems.Items.Count == 0 ? 0 : Math.Round((completed * 100m) / _workItems.Items.Count, 0);
 
         _kpis.SuspendLayout();
         _kpis.Controls.Clear();

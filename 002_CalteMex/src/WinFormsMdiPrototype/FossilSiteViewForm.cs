@@ -500,9 +500,7 @@ namespace WinFormsMdiPrototype
                 section.Tag,
                 section.HelpContextId);
 
-            // This is a direct cast. A section type that implements ISaveRequestingEditor but not
-            // IJsonSectionEditor throws InvalidCastException here.
-            ConnectEditorEvents((IJsonSectionEditor<MuseumSpecimenRecord>)editor);
+            ConnectEditorEvents(editor);
 
             // A newly created section reloads the whole record from LoadedPath only when no edits
             // are pending. That replaces _data and _record, clears the unsaved and discard flags,

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using CalteMex.Entities;
-using System.Linq.Expressions;
 
 namespace WinFormsMdiPrototype;
 //-------------------------------------------------
@@ -82,14 +81,14 @@ public override bool IsEditorEnabled => base.IsEditorEnabled;
         );
 
     /// <summary>
-    /// Each explicit cast makes its lambda an expression tree whose result is string?.
+    /// Each lambda becomes an expression tree whose result is string?.
     /// </summary>
     protected override void ConfigureBindings(TextBoxBinder<MuseumSpecimenRecord, SourceAndAssets> binder)  
     {
-            binder.Bind(val_SourceFileName,           (Expression<Func<SourceAndAssets, string?>>)(s => s.Source.FileName));
-            binder.Bind(val_SourcePrimaryId,          (Expression<Func<SourceAndAssets, string?>>)(s => s.Source.PrimaryId));
-            binder.Bind(val_ImageExtractedFile,       (Expression<Func<SourceAndAssets, string?>>)(s => s.Images.ExtractedFile));
-            binder.Bind(val_ImageMimeType,            (Expression<Func<SourceAndAssets, string?>>)(s => s.Images.MimeType));
+            binder.Bind(val_SourceFileName,           s => s.Source.FileName);
+            binder.Bind(val_SourcePrimaryId,          s => s.Source.PrimaryId);
+            binder.Bind(val_ImageExtractedFile,       s => s.Images.ExtractedFile);
+            binder.Bind(val_ImageMimeType,            s => s.Images.MimeType);
     }
 
     protected override void Dispose(bool disposing)

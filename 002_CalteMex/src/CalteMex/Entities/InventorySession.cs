@@ -147,7 +147,7 @@ public sealed class InventorySession
     [JsonIgnore]
     public decimal ProgressPercent => ExpectedCount == 0
         ? 0m
-        : Math.Round((decimal)ResolvedExpectedCount * 100m / ExpectedCount, 1);
+        : Math.Round(ResolvedExpectedCount * 100m / ExpectedCount, 1);
 
     /// <summary>
     /// In-memory lookup of items by specimen id.

@@ -782,7 +782,7 @@ public sealed class StratigraphicColumnCanvas : UserControl
             }
 
             graphics.DrawRectangle(bedPen, rect.X, rect.Y, rect.Width, rect.Height);
-            if (_selectedObject == (object)bed)
+            if (_selectedObject == bed)
             {
                 graphics.DrawRectangle(selectedPen, rect.X - 1.5F, rect.Y - 1.5F, rect.Width + 3F, rect.Height + 3F);
             }
@@ -797,7 +797,7 @@ public sealed class StratigraphicColumnCanvas : UserControl
                     continue;
                 }
 
-                var isSelected = _selectedObject == (object)horizon;
+                var isSelected = _selectedObject == horizon;
                 var pen = isSelected ? selectedHorizonPen : horizonPen;
                 graphics.DrawLine(pen, rect.Left, horizonY, rect.Right, horizonY);
 
@@ -966,7 +966,7 @@ public sealed class StratigraphicColumnCanvas : UserControl
         foreach (var group in _bedVisuals.GroupBy(x => x.Placement.Member))
         {
             var bounds = Union(group.Select(x => x.Rect));
-            DrawUnitBracket(graphics, 632F, bounds, _selectedObject == (object)group.Key ? selectedPen : memberPen);
+            DrawUnitBracket(graphics, 632F, bounds, _selectedObject == group.Key ? selectedPen : memberPen);
             var label = string.IsNullOrWhiteSpace(group.Key.Name) ? "Member" : group.Key.Name!.Trim();
             DrawRotatedLabel(graphics, label, memberFont, textBrush, 648F, bounds);
         }
@@ -974,7 +974,7 @@ public sealed class StratigraphicColumnCanvas : UserControl
         foreach (var group in _bedVisuals.GroupBy(x => x.Placement.Formation))
         {
             var bounds = Union(group.Select(x => x.Rect));
-            DrawUnitBracket(graphics, 712F, bounds, _selectedObject == (object)group.Key ? selectedPen : formationPen);
+            DrawUnitBracket(graphics, 712F, bounds, _selectedObject == group.Key ? selectedPen : formationPen);
             var label = string.IsNullOrWhiteSpace(group.Key.Name) ? "Formation" : group.Key.Name!.Trim();
             DrawRotatedLabel(graphics, label, formationFont, textBrush, 728F, bounds);
         }
