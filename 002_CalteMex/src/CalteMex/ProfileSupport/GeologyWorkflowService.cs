@@ -17,12 +17,11 @@ public static class GeologyWorkflowService
             return;
         }
 
-        var record2 = record;
         // The containers are created before any normalization step, because those steps
         // dereference them without null checks.
-        if (record2.RecordIdentity == null)
+        if (record.RecordIdentity == null)
         {
-            record2.RecordIdentity = new RecordIdentity();
+            record.RecordIdentity = new RecordIdentity();
         }
 
         // An id is assigned only when it is missing or Guid.Empty, so repeated calls keep the same
@@ -43,41 +42,34 @@ public static class GeologyWorkflowService
             record.RecordIdentity.GeologyProfile = NormalizeProfileIdentifier(record.RecordIdentity.GeologyProfile);
         }
 
-        record2 = record;
-        if (record2.GeologyAndContext == null)
+        if (record.GeologyAndContext == null)
         {
-            record2.GeologyAndContext = new GeologyAndContext();
+            record.GeologyAndContext = new GeologyAndContext();
         }
 
         if (record.GeologyAndContext.Lithostratigraphy == null)
         {
-            Lithostratigraphic lithostratigraphic;
-            record.GeologyAndContext.Lithostratigraphy = lithostratigraphic = new Lithostratigraphic();
+            record.GeologyAndContext.Lithostratigraphy = new Lithostratigraphic();
         }
 
         if (record.GeologyAndContext.GeologicalAge == null)
         {
-            GeologicalAge geologicalAge;
-            record.GeologyAndContext.GeologicalAge = geologicalAge = new GeologicalAge();
+            record.GeologyAndContext.GeologicalAge = new GeologicalAge();
         }
 
         if (record.GeologyAndContext.ObservedLithology == null)
         {
-            ObservedLithology observedLithology;
-            record.GeologyAndContext.ObservedLithology = observedLithology = new ObservedLithology();
+            record.GeologyAndContext.ObservedLithology = new ObservedLithology();
         }
 
         if (record.GeologyAndContext.GeologicalReferences == null)
         {
-            List<WinFormsMdiPrototype.DropdownValue2> list;
-            record.GeologyAndContext.GeologicalReferences = list = new List<WinFormsMdiPrototype.DropdownValue2>();
+            record.GeologyAndContext.GeologicalReferences = new List<WinFormsMdiPrototype.DropdownValue2>();
         }
 
-        record2 = record;
-        if (record2.Provenance == null)
+        if (record.Provenance == null)
         {
-            Provenance provenance;
-            record2.Provenance = provenance = new Provenance();
+            record.Provenance = new Provenance();
         }
 
         GeologyCatalog geologyCatalog = GeologyProfileResolver.LoadCatalog(record);

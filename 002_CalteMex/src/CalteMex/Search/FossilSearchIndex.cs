@@ -169,9 +169,9 @@ namespace CalteMex.Search
             string path,
             string json)
         {
-            string inv = "";
-            string tax = "";
-            string title = "";
+            string inv;
+            string tax;
+            string title;
 
             try
             {

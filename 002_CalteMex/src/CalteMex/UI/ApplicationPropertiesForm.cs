@@ -405,7 +405,7 @@ namespace CalteMex.UI
                     var k = de.Key?.ToString();
                     if (string.IsNullOrWhiteSpace(k)) continue;
 
-                    var v = false;
+                    bool v;
                     if (de.Value is bool vb) v = vb;
                     else bool.TryParse(de.Value?.ToString(), out v);
 

@@ -205,7 +205,7 @@ public sealed class CollectionRestoreService
         string backupPath = Path.GetFullPath(backupFile);
         string? stagingFolder = null;
         string? rollbackFolder = null;
-        string? safetyBackupPath = null;
+        string? safetyBackupPath;
         CollectionBackupManifest? manifest = null;
         var warnings = new List<string>();
 

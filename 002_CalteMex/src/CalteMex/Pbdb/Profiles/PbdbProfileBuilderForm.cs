@@ -969,7 +969,7 @@ namespace CalteMex.Pbdb.Profiles
         private PbdbProfileQuery CurrentQueryDraft()
         {
             PbdbProfileLocationMode mode = CurrentLocationMode();
-            string country = string.Empty;
+            string country;
             string countryName = string.Empty;
 
             if (_country.SelectedItem is PbdbCountryOption selectedCountry)

@@ -988,7 +988,7 @@ namespace CalteMex.UI.Geology
         {
             // Each new record gets a fresh GUID in hyphenated "D" form before the editor opens.
             var id = Guid.NewGuid().ToString("D");
-            string selectedId = null;
+            string selectedId;
             try
             {
                 switch (CurrentSection())
