@@ -46,7 +46,7 @@ namespace DataQualityForms
             _collection = collection;
 
             Text = "CalteMex — Print specimen QR stickers";
-            HtmlHelpService.SetContext(this, 9748);
+            HtmlHelpService.SetContext(this, HelpContextIds.QrStickerPrinting);
             StartPosition = FormStartPosition.CenterParent;
             MinimumSize = new Size(760, 540);
             Size = new Size(880, 620);

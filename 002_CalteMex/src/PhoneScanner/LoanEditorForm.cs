@@ -20,7 +20,7 @@ internal sealed class LoanEditorForm : Form
     /// <summary>
     /// Build must run before LoadLoan, because LoadLoan selects items that Build adds.
     /// </summary>
-    public LoanEditorForm(CollectionLoan loan, CollectionLocationCatalog locations) { Loan = loan ?? throw new ArgumentNullException(nameof(loan)); _locations = locations ?? throw new ArgumentNullException(nameof(locations)); Text = loan.LoanId == Guid.Empty ? "Add Loan" : "Loan"; HtmlHelpService.SetContext(this, 9745); StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox=false; MinimizeBox=false; ShowInTaskbar=false; Width=720; Height=690; Build(); LoadLoan(); ApplicationThemeManager.Register(this); }
+    public LoanEditorForm(CollectionLoan loan, CollectionLocationCatalog locations) { Loan = loan ?? throw new ArgumentNullException(nameof(loan)); _locations = locations ?? throw new ArgumentNullException(nameof(locations)); Text = loan.LoanId == Guid.Empty ? "Add Loan" : "Loan"; HtmlHelpService.SetContext(this, HelpContextIds.LoanManagement); StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox=false; MinimizeBox=false; ShowInTaskbar=false; Width=720; Height=690; Build(); LoadLoan(); ApplicationThemeManager.Register(this); }
 
     private void Build()
     {

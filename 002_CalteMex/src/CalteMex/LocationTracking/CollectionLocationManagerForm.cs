@@ -43,7 +43,7 @@ public sealed class CollectionLocationManagerForm : Form
         // cannot modify, whichever applies.
         _readOnly = readOnly || !Licensing.CalteMexLicenseSession.Current.CanModify;
         Text = "Collection Location Manager";
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, 9741);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, HelpContextIds.CollectionLocationManager);
         StartPosition = FormStartPosition.CenterParent;
         Width = 1080;
         Height = 720;

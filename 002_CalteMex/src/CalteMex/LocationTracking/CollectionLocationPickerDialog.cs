@@ -18,7 +18,7 @@ public sealed class CollectionLocationPickerDialog : Form
     {
         // A null catalogue is treated as an empty one, so the tree simply shows no nodes.
         _catalog = catalog ?? new CollectionLocationCatalog();
-        Text = title; Help.WinForms.HtmlHelpService.SetContext(this, title.Contains("Home", StringComparison.OrdinalIgnoreCase) ? 9757 : 9742); StartPosition = FormStartPosition.CenterParent; Width = 650; Height = 560; MinimizeBox = false; ShowInTaskbar = false;
+        Text = title; Help.WinForms.HtmlHelpService.SetContext(this, title.Contains("Home", StringComparison.OrdinalIgnoreCase) ? Help.WinForms.HelpContextIds.SelectHomeLocation : Help.WinForms.HelpContextIds.CollectionLocationEditor); StartPosition = FormStartPosition.CenterParent; Width = 650; Height = 560; MinimizeBox = false; ShowInTaskbar = false;
         var intro = new Label { Dock = DockStyle.Top, Height = 42, Padding = new Padding(10, 10, 10, 4), Text = "Select the exact physical location for this specimen. Inactive locations are shown but cannot be selected." };
         Controls.Add(intro);
         _pathLabel.Dock = DockStyle.Bottom; _pathLabel.Height = 42; _pathLabel.Padding = new Padding(10, 4, 10, 8); _pathLabel.AutoEllipsis = true; _pathLabel.Text = "Location: (none selected)";

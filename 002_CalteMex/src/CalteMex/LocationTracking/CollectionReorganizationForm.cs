@@ -58,7 +58,7 @@ public sealed class CollectionReorganizationForm : Form
             .ToList();
 
         Text = "Collection Reorganization";
-        Help.WinForms.HtmlHelpService.SetContext(this, 9746);
+        Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.CollectionReorganization);
         StartPosition = FormStartPosition.CenterParent;
         Width = 1220;
         Height = 820;

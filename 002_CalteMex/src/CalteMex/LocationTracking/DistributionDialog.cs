@@ -13,7 +13,7 @@ public sealed class DistributionDialog : Form
     public DistributionDialog(string areaPath, int specimenCount, int locationCount)
     {
         Text = "Sequential Distribution";
-        Help.WinForms.HtmlHelpService.SetContext(this, 9746);
+        Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.CollectionReorganization);
         StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MinimizeBox = false; MaximizeBox = false; ShowInTaskbar = false;
         ClientSize = new Size(520, 200);
         var root = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(14) };

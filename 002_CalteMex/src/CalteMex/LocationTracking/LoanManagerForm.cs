@@ -40,7 +40,7 @@ public sealed class LoanManagerForm : Form
         // case no loan can be added, edited, attached or detached.
         _readOnly = readOnly || !CalteMexLicenseSession.Current.CanModify || (!specimenId.HasValue && !LocationEditionPolicy.HasInstitutionalLoans);
         Text = specimenId.HasValue ? "Loans / External Custody — Current Specimen" : "Loan Manager";
-        HtmlHelpService.SetContext(this, 9745);
+        HtmlHelpService.SetContext(this, HelpContextIds.LoanManagement);
         StartPosition = FormStartPosition.CenterParent;
         Width = 1040;
         Height = 680;

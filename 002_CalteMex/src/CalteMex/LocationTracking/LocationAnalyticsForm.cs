@@ -18,7 +18,7 @@ public sealed class LocationAnalyticsForm : Form
     {
         _paths = paths ?? throw new ArgumentNullException(nameof(paths));
         Text = "Location Analytics & Health";
-        HtmlHelpService.SetContext(this, 9753);
+        HtmlHelpService.SetContext(this, HelpContextIds.LocationAnalytics);
         StartPosition = FormStartPosition.CenterParent;
         Width = 1160;
         Height = 760;

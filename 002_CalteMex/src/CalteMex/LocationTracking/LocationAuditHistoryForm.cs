@@ -13,7 +13,7 @@ public sealed class LocationAuditHistoryForm : Form
     {
         ArgumentNullException.ThrowIfNull(paths);
         Text = "Location Audit History";
-        Help.WinForms.HtmlHelpService.SetContext(this, 9752);
+        Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.LocationAuditHistory);
         StartPosition = FormStartPosition.CenterParent; Width = 980; Height = 620; MinimizeBox = false; ShowInTaskbar = false;
         _audits.Columns.Add("Audit", 130); _audits.Columns.Add("Location", 300); _audits.Columns.Add("Completed", 130);
         _audits.Columns.Add("Found", 70); _audits.Columns.Add("Missing", 70); _audits.Columns.Add("Unexpected", 80); _audits.Columns.Add("Auditor", 120);

@@ -25,7 +25,7 @@ public sealed class LocationHistoryForm : Form
         _tracking = tracking;
         Text = string.IsNullOrWhiteSpace(specimenLabel)
             ? "Location History" : $"Location History - {specimenLabel}";
-        HtmlHelpService.SetContext(this, 9744);
+        HtmlHelpService.SetContext(this, HelpContextIds.SpecimenLocationHistory);
         StartPosition = FormStartPosition.CenterParent;
         Width = 1050;
         Height = 650;

@@ -27,7 +27,7 @@ public sealed class LocationTrackingForm : Form
     {
         Configuration = LocationEditionPolicy.Clone(configuration ?? throw new ArgumentNullException(nameof(configuration)));
         Text = "Location Tracking Mode";
-        Help.WinForms.HtmlHelpService.SetContext(this, 9756);
+        Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.LocationTrackingMode);
         StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MinimizeBox = false; MaximizeBox = false; ShowInTaskbar = false;
         ClientSize = new Size(520, 420);
 

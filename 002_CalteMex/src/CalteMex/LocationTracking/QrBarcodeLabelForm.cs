@@ -21,7 +21,7 @@ public sealed class QrBarcodeLabelForm : Form
         _code = code ?? string.Empty;
         _qr = LabelImageFactory.CreateQrBitmap(_code, 8);
         Text = "QR Code — " + _caption;
-        Help.WinForms.HtmlHelpService.SetContext(this, 9747);
+        Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.QrBarcodeLabels);
         StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MinimizeBox = false; MaximizeBox = false; ShowInTaskbar = false;
         ClientSize = new Size(460, 560);
 

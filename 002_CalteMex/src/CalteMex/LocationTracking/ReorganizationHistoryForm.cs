@@ -20,7 +20,7 @@ public sealed class ReorganizationHistoryForm : Form
         _paths = paths ?? throw new ArgumentNullException(nameof(paths));
         _readOnly = readOnly;
         Text = "Reorganization History";
-        Help.WinForms.HtmlHelpService.SetContext(this, 9746);
+        Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.CollectionReorganization);
         StartPosition = FormStartPosition.CenterParent; Width = 1000; Height = 640; MinimizeBox = false; ShowInTaskbar = false;
 
         _operations.Columns.Add("Code", 130); _operations.Columns.Add("Performed", 130); _operations.Columns.Add("Title", 260);

@@ -45,7 +45,7 @@ public sealed class ScanMoveForm : Form
         // modify.
         _readOnly = readOnly || !CalteMexLicenseSession.Current.CanModify;
         Text = "Scan Specimen → Scan Location";
-        HtmlHelpService.SetContext(this, 9750);
+        HtmlHelpService.SetContext(this, HelpContextIds.ScanSpecimenToLocation);
         StartPosition = FormStartPosition.CenterParent; Width = 780; Height = 650;
         MinimumSize = new Size(700, 590);
         BuildUi();
