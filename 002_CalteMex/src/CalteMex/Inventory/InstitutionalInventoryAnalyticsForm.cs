@@ -18,7 +18,7 @@ public sealed class InstitutionalInventoryAnalyticsForm : Form
     {
         _paths = paths ?? throw new ArgumentNullException(nameof(paths));
         Text = "Inventory Analytics";
-        Help.WinForms.HtmlHelpService.SetContext(this, 9772);
+        Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.InstitutionalInventoryAnalytics);
         StartPosition = FormStartPosition.CenterParent; Width = 820; Height = 520; MinimizeBox = false; ShowInTaskbar = false;
         _contributors.Columns.Add("User", 220); _contributors.Columns.Add("Verified", 90);
         _contributors.Columns.Add("Exceptions resolved", 130); _contributors.Columns.Add("Last activity", 140);

@@ -23,7 +23,7 @@ public sealed class InventoryCycleSchedulesForm : Form
         _paths = paths ?? throw new ArgumentNullException(nameof(paths));
         _store = new InventoryCycleScheduleStore(paths);
         Text = "Inventory Cycle Schedules";
-        Help.WinForms.HtmlHelpService.SetContext(this, 9771);
+        Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.InventoryCycleSchedules);
         StartPosition = FormStartPosition.CenterParent; Width = 900; Height = 520; MinimizeBox = false; ShowInTaskbar = false;
         _list.Columns.Add("Name", 200); _list.Columns.Add("Scope", 260); _list.Columns.Add("Every", 90);
         _list.Columns.Add("Next due", 110); _list.Columns.Add("Last inventory", 120); _list.Columns.Add("Enabled", 70);

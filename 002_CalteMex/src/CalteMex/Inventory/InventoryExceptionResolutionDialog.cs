@@ -28,7 +28,7 @@ namespace CalteMex.Inventory
             _item = item ?? throw new ArgumentNullException(nameof(item));
 
             Text = "Resolve Inventory Exception";
-            HtmlHelpService.SetContext(this, 9767);
+            HtmlHelpService.SetContext(this, HelpContextIds.InventoryExceptionResolution);
             StartPosition = FormStartPosition.CenterParent;
             Size = new System.Drawing.Size(720, 590);
             MinimumSize = new System.Drawing.Size(640, 540);

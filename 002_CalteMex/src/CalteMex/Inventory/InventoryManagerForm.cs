@@ -31,7 +31,7 @@ public sealed class InventoryManagerForm : Form
         _readOnly = readOnly;
         _openSpecimen = openSpecimen!;
         Text = "Inventory Manager";
-        Help.WinForms.HtmlHelpService.SetContext(this, 9761);
+        Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.InventoryManager);
         StartPosition = FormStartPosition.CenterParent;
         Size = new Size(1460, 650);
         MinimumSize = new Size(920, 500);

@@ -14,7 +14,7 @@ public sealed class InventoryTeamForm : Form
     {
         ArgumentNullException.ThrowIfNull(session);
         Text = "Inventory Team — " + session.InventoryNumber;
-        Help.WinForms.HtmlHelpService.SetContext(this, 9770);
+        Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.InventoryTeam);
         StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MinimizeBox = false; MaximizeBox = false; ShowInTaskbar = false;
         ClientSize = new Size(420, 360);
         var intro = new Label { Dock = DockStyle.Top, Height = 40, Padding = new Padding(10, 10, 10, 0), Text = "Users assigned to this inventory, one per line." };

@@ -17,7 +17,7 @@ public sealed class SpecimenScanDialog : Form
     public SpecimenScanDialog(string title, string message)
     {
         Text = title;
-        Help.WinForms.HtmlHelpService.SetContext(this, 9765);
+        Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.InventoryQrBarcodeScanning);
         StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MinimizeBox = false; MaximizeBox = false; ShowInTaskbar = false;
         ClientSize = new Size(520, 200);
         var panel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12) };
