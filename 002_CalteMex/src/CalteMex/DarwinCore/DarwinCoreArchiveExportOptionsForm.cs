@@ -163,7 +163,7 @@ namespace CalteMex.DarwinCore
             // sets OK itself.
             createButton.Click += (_, _) => Accept();
             // Uses the same help context id as SetContext below. Keep the two values the same.
-            help.Click += (_, _) => HtmlHelpService.ShowContext(this, 9917);
+            help.Click += (_, _) => HtmlHelpService.ShowContext(this, HelpContextIds.DarwinCoreArchive);
             // RightToLeft flow puts Create at the far right, then Cancel, then help.
             buttons.Controls.Add(createButton);
             buttons.Controls.Add(cancel);
@@ -176,7 +176,7 @@ namespace CalteMex.DarwinCore
             Controls.Add(buttons);
             AcceptButton = createButton;
             CancelButton = cancel;
-            HtmlHelpService.SetContext(this, 9917);
+            HtmlHelpService.SetContext(this, HelpContextIds.DarwinCoreArchive);
         }
 
         /// <summary>

@@ -224,7 +224,7 @@ public sealed class DarwinCoreDataPackageExportOptionsForm : Form
         var cancel = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel };
         var help = new Button { Text = "?", AutoSize = true, Width = 34 };
         export.Click += (_, _) => Commit();
-        help.Click += (_, _) => HtmlHelpService.ShowContext(this, 9918);
+        help.Click += (_, _) => HtmlHelpService.ShowContext(this, HelpContextIds.InstitutionalPublishingDarwinCoreDataPackage);
         buttons.Controls.Add(export);
         buttons.Controls.Add(cancel);
         buttons.Controls.Add(help);
@@ -237,7 +237,7 @@ public sealed class DarwinCoreDataPackageExportOptionsForm : Form
         // Enter outside the description box runs Commit via the export button, and Escape cancels.
         AcceptButton = export;
         CancelButton = cancel;
-        HtmlHelpService.SetContext(this, 9918);
+        HtmlHelpService.SetContext(this, HelpContextIds.InstitutionalPublishingDarwinCoreDataPackage);
     }
 
     private static void AddRow(TableLayoutPanel table, int row, string label, Control input)

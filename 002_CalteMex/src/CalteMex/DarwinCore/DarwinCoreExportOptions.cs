@@ -201,7 +201,7 @@ public sealed class DarwinCoreExportOptionsForm : Form
         {
             // The help button uses the same context number the form registers below, so keep the
             // two in step.
-            CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, 9916);
+            CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, CalteMex.Help.WinForms.HelpContextIds.DarwinCoreExport);
         };
 
         // With right-to-left flow, the first button added sits rightmost: Export, then Cancel,
@@ -223,7 +223,7 @@ public sealed class DarwinCoreExportOptionsForm : Form
         AcceptButton = exportButton;
         CancelButton = cancelButton;
 
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, 9916);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, CalteMex.Help.WinForms.HelpContextIds.DarwinCoreExport);
     }
 
     private void Accept()

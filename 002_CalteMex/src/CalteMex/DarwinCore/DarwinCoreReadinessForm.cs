@@ -31,7 +31,7 @@ public sealed class DarwinCoreReadinessForm : Form
         BuildColumns();
         PopulateSpecimens();
         // The ? button opens the same help context, so change both numbers together.
-        HtmlHelpService.SetContext(this, 9915);
+        HtmlHelpService.SetContext(this, HelpContextIds.DarwinCoreReadiness);
     }
 
     private void BuildLayout()
@@ -93,7 +93,7 @@ public sealed class DarwinCoreReadinessForm : Form
         bottom.Controls.Add(_close);
         bottom.Controls.Add(_help);
         _close.Click += (_, _) => Close();
-        _help.Click += (_, _) => HtmlHelpService.ShowContext(this, 9915);
+        _help.Click += (_, _) => HtmlHelpService.ShowContext(this, HelpContextIds.DarwinCoreReadiness);
         // Mono's DataGridView clears its selection while the form is disposed, after the detail
         // grids have lost their columns; the details are not refreshed then.
         _specimens.SelectionChanged += (_, _) => { if (!Disposing) ShowSelectedRecord(); };

@@ -57,7 +57,7 @@ public sealed class InstitutionalPublishingForm : Form
         Height = 780;
         MinimumSize = new Size(880, 620);
         ShowInTaskbar = false;
-        HtmlHelpService.SetContext(this, 9918);
+        HtmlHelpService.SetContext(this, HelpContextIds.InstitutionalDarwinCorePublishing);
 
         // The first licence is the default and the fallback in ReadMetadata, so it must stay at
         // index 0.
@@ -78,7 +78,7 @@ public sealed class InstitutionalPublishingForm : Form
         _openOutput.Click += (_, _) => OpenOutputFolder();
         // This uses the same help context id as the one registered in the constructor; the two
         // must stay equal.
-        _help.Click += (_, _) => HtmlHelpService.ShowContext(this, 9918);
+        _help.Click += (_, _) => HtmlHelpService.ShowContext(this, HelpContextIds.InstitutionalDarwinCorePublishing);
         _close.Click += (_, _) => Close();
         // Closing always saves the metadata with showMessage false, so a failed save at this point
         // is silently dropped and never stops the dialog from closing.
