@@ -91,7 +91,7 @@ public sealed class RecordRecoveryForm : Form
 
         // The form and the "?" button use the same help context, so F1 and the button open the
         // same topic.
-        HtmlHelpService.SetContext(this, 8060);
+        HtmlHelpService.SetContext(this, HelpContextIds.OpeningTheRecoveryCenter);
 
         BuildLayout();
         LoadRecords(_startupFailurePaths);
@@ -273,9 +273,9 @@ public sealed class RecordRecoveryForm : Form
             TabStop = false
         };
         helpButton.Click += (_, _) =>
-            HtmlHelpService.ShowContext(this, 8060);
+            HtmlHelpService.ShowContext(this, HelpContextIds.OpeningTheRecoveryCenter);
 
-        HtmlHelpService.SetContext(helpButton, 8060);
+        HtmlHelpService.SetContext(helpButton, HelpContextIds.OpeningTheRecoveryCenter);
 
         bottomPanel.Controls.Add(helpButton, 5, 0);
 

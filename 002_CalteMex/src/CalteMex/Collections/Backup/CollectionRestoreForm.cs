@@ -80,7 +80,7 @@ public sealed class CollectionRestoreForm : Form
         Font = new Font("Segoe UI", 9F);
         ShowIcon = false;
         KeyPreview = true;
-        HtmlHelpService.SetContext(this, 8150);
+        HtmlHelpService.SetContext(this, HelpContextIds.RestoringAsANewCollection);
 
         BuildUi();
         // Preselects the given target for replace mode. Without one, or when its id is not in the
@@ -245,14 +245,14 @@ public sealed class CollectionRestoreForm : Form
         // Nothing else owns the tooltip, so it is disposed with its button.
         button.Disposed += (_, _) => toolTip.Dispose();
 
-        HtmlHelpService.SetContext(button, 8150);
+        HtmlHelpService.SetContext(button, HelpContextIds.RestoringAsANewCollection);
         return button;
     }
 
     private int CurrentHelpContext()
     {
         // Replace mode has its own topic; everything else uses the form's default.
-        return _replaceExistingRadio.Checked ? 8160 : 8150;
+        return _replaceExistingRadio.Checked ? HelpContextIds.ReplacingAnExistingCollection : HelpContextIds.RestoringAsANewCollection;
     }
 
     private void BuildNewCollectionPanel()
@@ -612,10 +612,10 @@ public sealed class CollectionRestoreForm : Form
         // mode-specific controls always keep their own topic.
         var helpContext = CurrentHelpContext();
         HtmlHelpService.SetContext(this, helpContext);
-        HtmlHelpService.SetContext(_restoreAsNewRadio, 8150);
-        HtmlHelpService.SetContext(_newCollectionPanel, 8150);
-        HtmlHelpService.SetContext(_replaceExistingRadio, 8160);
-        HtmlHelpService.SetContext(_replacePanel, 8160);
+        HtmlHelpService.SetContext(_restoreAsNewRadio, HelpContextIds.RestoringAsANewCollection);
+        HtmlHelpService.SetContext(_newCollectionPanel, HelpContextIds.RestoringAsANewCollection);
+        HtmlHelpService.SetContext(_replaceExistingRadio, HelpContextIds.ReplacingAnExistingCollection);
+        HtmlHelpService.SetContext(_replacePanel, HelpContextIds.ReplacingAnExistingCollection);
     }
 
     private void ChooseParentFolder()

@@ -50,7 +50,7 @@ public sealed class SafeRestructuringForm : Form
         Text = "Safe Restructuring — " + _collection.DisplayName;
         StartPosition = FormStartPosition.CenterParent;
         Size = new Size(1080, 780); MinimumSize = new Size(900, 620); Font = new Font("Segoe UI", 9F); ShowIcon = false;
-        HtmlHelpService.SetContext(this, 9970);
+        HtmlHelpService.SetContext(this, HelpContextIds.SafeRestructuring);
         // _snapshot must already be assigned here. BuildProfileTab selects the first kind, which
         // fires RefreshProfileChoices, and that reads _snapshot.
         BuildUi();
@@ -70,14 +70,14 @@ public sealed class SafeRestructuringForm : Form
         tabs.TabPages.Add(BuildProfileTab()); tabs.TabPages.Add(BuildSiteTab()); tabs.TabPages.Add(BuildAuditTab());
         ToolTabContextHelp.Configure(this, tabs, new Dictionary<string, ToolTabContextHelp.TabHelp>(StringComparer.Ordinal)
         {
-            ["Profile Migration / Repair"] = new(9971, "Profile Migration / Repair"),
-            ["Reapply Site Defaults"] = new(9972, "Reapply Site Defaults"),
-            ["Structure Audit"] = new(9973, "Structure Audit")
+            ["Profile Migration / Repair"] = new(HelpContextIds.SafeRestructuringProfileMigration, "Profile Migration / Repair"),
+            ["Reapply Site Defaults"] = new(HelpContextIds.SafeRestructuringSiteDefaults, "Reapply Site Defaults"),
+            ["Structure Audit"] = new(HelpContextIds.SafeRestructuringAudit, "Structure Audit")
         });
-        HtmlHelpService.SetContext(_includeLegacy, 9974);
-        HtmlHelpService.SetContext(_profileApply, 9975);
-        HtmlHelpService.SetContext(_siteApply, 9975);
-        HtmlHelpService.SetContext(_archiveApplyButton, 9975);
+        HtmlHelpService.SetContext(_includeLegacy, HelpContextIds.SafeRestructuringLegacyMatching);
+        HtmlHelpService.SetContext(_profileApply, HelpContextIds.SafeRestructuringTransactionBackup);
+        HtmlHelpService.SetContext(_siteApply, HelpContextIds.SafeRestructuringTransactionBackup);
+        HtmlHelpService.SetContext(_archiveApplyButton, HelpContextIds.SafeRestructuringTransactionBackup);
         var strip = new StatusStrip(); strip.Items.Add(_status);
         // Docking follows reverse add order. Tabs are added first so they fill whatever the top
         // note and the bottom status strip leave.
