@@ -61,7 +61,7 @@ internal sealed class WorkDashboardForm : Form
         MinimumSize = new(980, 700);
         BuildLayout();
         // The same context ID is used by the "?" button below, so both open the same help page.
-        HtmlHelpService.SetContext(this, 9783);
+        HtmlHelpService.SetContext(this, HelpContextIds.WorkDashboard);
         Load += delegate
         {
             Reload();
@@ -173,7 +173,7 @@ internal sealed class WorkDashboardForm : Form
         };
         help.Click += delegate
         {
-            HtmlHelpService.ShowContext(this, 9783);
+            HtmlHelpService.ShowContext(this, HelpContextIds.WorkDashboard);
         };
         header.Controls.Add(help, 3, 0);
 

@@ -91,7 +91,7 @@ public sealed class CollectionMatrixForm : Form
         MinimumSize = new Size(980, 600);
         Size = new Size(1320, 800);
         KeyPreview = true;
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, 9780);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, CalteMex.Help.WinForms.HelpContextIds.CollectionMatrix);
 
         // Order matters. The selectors are filled before the last state is applied, and events are
         // wired only afterwards. Restoring the state at startup therefore neither marks a view
@@ -337,7 +337,7 @@ public sealed class CollectionMatrixForm : Form
         _previewButton.Click += (_, _) => PreviewMatrix();
         _printButton.Click += (_, _) => PrintMatrix();
         _closeButton.Click += (_, _) => Close();
-        _helpButton.Click += (_, _) => CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, 9780);
+        _helpButton.Click += (_, _) => CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, CalteMex.Help.WinForms.HelpContextIds.CollectionMatrix);
         _rowSelector.SelectedIndexChanged += (_, _) => OnGenerationOptionsChanged();
         _columnSelector.SelectedIndexChanged += (_, _) => OnGenerationOptionsChanged();
         _countSelector.SelectedIndexChanged += (_, _) => OnGenerationOptionsChanged();
@@ -375,7 +375,7 @@ public sealed class CollectionMatrixForm : Form
             }
             else if (e.KeyCode == Keys.F1)
             {
-                CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, 9780);
+                CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, CalteMex.Help.WinForms.HelpContextIds.CollectionMatrix);
                 e.Handled = true;
             }
             else if (e.KeyCode == Keys.Enter && _grid.Focused && _grid.CurrentCell is not null)
@@ -959,7 +959,7 @@ public sealed class CollectionMatrixForm : Form
             ShowIcon = false,
             FormBorderStyle = FormBorderStyle.FixedDialog
         };
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(dialog, 9780);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(dialog, CalteMex.Help.WinForms.HelpContextIds.CollectionMatrix);
 
         var label = new Label { Text = "View name:", Left = 12, Top = 14, Width = 480 };
         var textBox = new TextBox { Left = 12, Top = 40, Width = 480, Text = existingValue ?? string.Empty, MaxLength = 80 };

@@ -55,7 +55,7 @@ public sealed class GraphicalCollectionForm : Form
         MinimumSize = new System.Drawing.Size(1050, 700);
         Size = new System.Drawing.Size(1450, 900);
         KeyPreview = true;
-        Help.WinForms.HtmlHelpService.SetContext(this, 9735);
+        Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.GraphicalCollection);
         BuildLayout();
         WireEvents();
         ApplicationThemeManager.Register(this);
@@ -117,8 +117,8 @@ public sealed class GraphicalCollectionForm : Form
         var buttons = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Dock = DockStyle.Fill, Anchor = AnchorStyles.Right };
         var close = new Button { Text = "Close", AutoSize = true, DialogResult = DialogResult.Cancel, Tag = "close" };
         var help = new Button { Text = "?", AutoSize = true, MinimumSize = new System.Drawing.Size(38, 30), AccessibleName = "Graphical Collection help", Tag = "help" };
-        Help.WinForms.HtmlHelpService.SetContext(help, 9735);
-        help.Click += delegate { Help.WinForms.HtmlHelpService.ShowContext(this, 9735); };
+        Help.WinForms.HtmlHelpService.SetContext(help, Help.WinForms.HelpContextIds.GraphicalCollection);
+        help.Click += delegate { Help.WinForms.HtmlHelpService.ShowContext(this, Help.WinForms.HelpContextIds.GraphicalCollection); };
         buttons.Controls.Add(_refresh);
         buttons.Controls.Add(close);
         buttons.Controls.Add(help);
@@ -160,10 +160,10 @@ public sealed class GraphicalCollectionForm : Form
         AddTab(GraphicalCollectionViewMode.Localities, "Localities");
         UI.ToolTabContextHelp.Configure(this, _tabs, new Dictionary<string, UI.ToolTabContextHelp.TabHelp>(StringComparer.OrdinalIgnoreCase)
         {
-            ["Taxonomy"] = new(9736, "Taxonomy"),
-            ["Geological Time"] = new(9737, "Geological Time"),
-            ["Stratigraphy"] = new(9738, "Stratigraphy"),
-            ["Localities"] = new(9739, "Localities")
+            ["Taxonomy"] = new(Help.WinForms.HelpContextIds.GraphicalCollectionTaxonomyTab, "Taxonomy"),
+            ["Geological Time"] = new(Help.WinForms.HelpContextIds.GraphicalCollectionGeologicalTimeTab, "Geological Time"),
+            ["Stratigraphy"] = new(Help.WinForms.HelpContextIds.GraphicalCollectionStratigraphyTab, "Stratigraphy"),
+            ["Localities"] = new(Help.WinForms.HelpContextIds.GraphicalCollectionLocalitiesTab, "Localities")
         });
 
         var bar = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 32, Padding = new Padding(10, 3, 10, 3), ColumnCount = 2 };
@@ -315,7 +315,7 @@ public sealed class GraphicalCollectionForm : Form
             return;
         }
         using var lineage = new DataQualityForms.CollectionAnalyticsForm(e.Node.Rank + ": " + e.Node.Label, e.Node.Records, _openRecord);
-        Help.WinForms.HtmlHelpService.SetContext(lineage, 9735);
+        Help.WinForms.HtmlHelpService.SetContext(lineage, Help.WinForms.HelpContextIds.GraphicalCollection);
         lineage.ShowDialog(this);
     }
 
