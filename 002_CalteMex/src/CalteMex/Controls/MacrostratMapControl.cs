@@ -955,7 +955,7 @@ public sealed class MacrostratMapControl : UserControl
             KeyPreview = true,
             ShowInTaskbar = false
         };
-        HtmlHelpService.SetContext(_fullScreenForm, 4155);
+        HtmlHelpService.SetContext(_fullScreenForm, HelpContextIds.MacrostratMap);
         _fullScreenForm.KeyDown += OnFullScreenFormKeyDown;
         _fullScreenForm.FormClosing += OnFullScreenFormClosing;
 

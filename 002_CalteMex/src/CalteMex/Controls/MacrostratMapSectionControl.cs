@@ -307,7 +307,7 @@ public sealed class MacrostratMapSectionControl : UserControl, ISaveRequestingEd
 
     private void Map_ContextualHelpRequested(object? sender, EventArgs e)
     {
-        HtmlHelpService.ShowContext(FindForm(), 4155);
+        HtmlHelpService.ShowContext(FindForm(), HelpContextIds.MacrostratMap);
     }
 
     private static bool TryReadAppletValues(string? value, out double latitude, out double longitude)

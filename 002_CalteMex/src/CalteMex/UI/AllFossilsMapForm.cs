@@ -58,7 +58,7 @@ namespace CalteMex.UI
             StartPosition = FormStartPosition.CenterParent;
             Size = new System.Drawing.Size(1150, 720);
             KeyPreview = true;
-            HtmlHelpService.SetContext(this, 7230);
+            HtmlHelpService.SetContext(this, HelpContextIds.MapTaxonSiteCode);
 
             var top = new Panel { Dock = DockStyle.Top, Height = 62, Padding = new Padding(10) };
 
@@ -90,7 +90,7 @@ namespace CalteMex.UI
             var helpTip = new ToolTip();
             helpTip.SetToolTip(info, ToolTipTextFormatter.Wrap("Help for Collection map", 72));
             info.Disposed += (_, _) => helpTip.Dispose();
-            info.Click += (_, _) => HtmlHelpService.ShowContext(this, 7230);
+            info.Click += (_, _) => HtmlHelpService.ShowContext(this, HelpContextIds.MapTaxonSiteCode);
 
             lblStatus = new Label { AutoSize = true, Location = new System.Drawing.Point(10, 38), Text = "Root: " + _collectionRoot };
 

@@ -70,13 +70,13 @@ namespace CalteMex.UI
             // KeyPreview lets the form see keys even when the help button has focus. Any key other
             // than F1 closes the view.
             KeyPreview = true;
-            CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, 7240);
+            CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, CalteMex.Help.WinForms.HelpContextIds.MosaicGalleryAndIdleDisplay);
 
             KeyDown += (_, e) =>
             {
                 if (e.KeyCode == Keys.F1)
                 {
-                    CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, 7240);
+                    CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, CalteMex.Help.WinForms.HelpContextIds.MosaicGalleryAndIdleDisplay);
                     e.Handled = true;
                     e.SuppressKeyPress = true;
                     return;
@@ -108,7 +108,7 @@ namespace CalteMex.UI
             _helpButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             _helpButton.TabStop = false;
             _helpButton.AccessibleName = "Mosaic Gallery help";
-            _helpButton.Click += (sender, e) => CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, 7240);
+            _helpButton.Click += (sender, e) => CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, CalteMex.Help.WinForms.HelpContextIds.MosaicGalleryAndIdleDisplay);
 
             var helpTip = new ToolTip();
             helpTip.SetToolTip(_helpButton, ToolTipTextFormatter.Wrap("Help for Mosaic Gallery", 72));

@@ -34,7 +34,7 @@ public sealed class SearchEngineForm : Form
         KeyPreview = true;
         // Context 7180 is also used by the help button, its click and the F1 handler, so change
         // all four together.
-        HtmlHelpService.SetContext(this, 7180);
+        HtmlHelpService.SetContext(this, HelpContextIds.FullTextSearchEngine);
         Tag = "CalteMex.NoFormHelpBadge";
 
         var top = new TableLayoutPanel
@@ -75,8 +75,8 @@ public sealed class SearchEngineForm : Form
         _btnHelp.TabStop = false;
         _btnHelp.AccessibleName = "Full-text Search help";
         _btnHelp.AccessibleDescription = "Open contextual help for the Full-text Search engine.";
-        HtmlHelpService.SetContext(_btnHelp, 7180);
-        _btnHelp.Click += (_, _) => HtmlHelpService.ShowContext(this, 7180);
+        HtmlHelpService.SetContext(_btnHelp, HelpContextIds.FullTextSearchEngine);
+        _btnHelp.Click += (_, _) => HtmlHelpService.ShowContext(this, HelpContextIds.FullTextSearchEngine);
 
         top.Controls.Add(_query, 0, 0);
         top.Controls.Add(_btnSearch, 1, 0);
@@ -110,7 +110,7 @@ public sealed class SearchEngineForm : Form
             if (e.KeyCode != Keys.F1)
                 return;
 
-            HtmlHelpService.ShowContext(this, 7180);
+            HtmlHelpService.ShowContext(this, HelpContextIds.FullTextSearchEngine);
             e.Handled = true;
             e.SuppressKeyPress = true;
         };
