@@ -14,7 +14,7 @@ public class Form2 : Form
 
         // Lets the form receive key events before the focused button does.
         KeyPreview = true;
-        HtmlHelpService.SetContext(this, 7390);
+        HtmlHelpService.SetContext(this, HelpContextIds.PrintingAvery5267Labels);
 
         // Label position grid
         SetupGrid();
@@ -30,9 +30,9 @@ public class Form2 : Form
             AccessibleName = "Avery start position help"
         };
 
-        helpButton.Click += (_, _) => HtmlHelpService.ShowContext(this, 7390);
+        helpButton.Click += (_, _) => HtmlHelpService.ShowContext(this, HelpContextIds.PrintingAvery5267Labels);
         // Same context id as the form and the click handler.
-        HtmlHelpService.SetContext(helpButton, 7390);
+        HtmlHelpService.SetContext(helpButton, HelpContextIds.PrintingAvery5267Labels);
         Controls.Add(helpButton);
     }
 

@@ -83,7 +83,7 @@ namespace CalteMex
             this.Height = 760;
             this.MinimumSize = new Size(980, 600);
 
-            CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, 7590);
+            CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, CalteMex.Help.WinForms.HelpContextIds.MonetaryValueSpreadsheet);
 
             this.InitializeLayout();
             this.InitializeGrid();
@@ -216,8 +216,8 @@ namespace CalteMex
                 Height = this._btnPrint.Height,
                 TabStop = false
             };
-            helpButton.Click += (_, _) => CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, 7590);
-            CalteMex.Help.WinForms.HtmlHelpService.SetContext(helpButton, 7590);
+            helpButton.Click += (_, _) => CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, CalteMex.Help.WinForms.HelpContextIds.MonetaryValueSpreadsheet);
+            CalteMex.Help.WinForms.HtmlHelpService.SetContext(helpButton, CalteMex.Help.WinForms.HelpContextIds.MonetaryValueSpreadsheet);
 
             this.AddLabeledControl(filterPanel, "Search", this._txtKeyword);
             this.AddLabeledControl(filterPanel, "Currency", this._cboCurrency);

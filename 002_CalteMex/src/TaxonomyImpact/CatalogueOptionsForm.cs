@@ -55,7 +55,7 @@ namespace TaxonomyImpact
             MaximizeBox = false;
             ShowInTaskbar = false;
             ClientSize = new Size(720, 600);
-            HtmlHelpService.SetContext(this, 9710);
+            HtmlHelpService.SetContext(this, HelpContextIds.SpecimenImagesCatalogueOptions);
             _folderText.Text = DefaultFolder(configuredFolder, outputKind);
             // The timestamp has second resolution, so repeated exports get different default
             // names.
@@ -154,7 +154,7 @@ namespace TaxonomyImpact
             // Create has no DialogResult, so Enter and clicks go through the Create validation.
             // Cancel closes directly.
             Button cancel = new Button { Text = "Cancel", Width = 92, DialogResult = DialogResult.Cancel }; Button create = new Button { Text = _previewMode ? "Close Preview" : "Create", Width = _previewMode ? 112 : 92 }; Button help = new Button { Text = "?", Width = 42, TabStop = false, AccessibleName = "Specimen Images Catalogue help" };
-            create.Click += Create; help.Click += ShowHelp; HtmlHelpService.SetContext(help, 9710);
+            create.Click += Create; help.Click += ShowHelp; HtmlHelpService.SetContext(help, HelpContextIds.SpecimenImagesCatalogueOptions);
             buttons.Controls.Add(cancel); buttons.Controls.Add(create);
             if (!_advancedFeaturesAllowed && !_previewMode)
             {
@@ -298,7 +298,7 @@ namespace TaxonomyImpact
 
         private void ShowHelp(object sender, EventArgs e)
         {
-            HtmlHelpService.ShowContext(this, 9710);
+            HtmlHelpService.ShowContext(this, HelpContextIds.SpecimenImagesCatalogueOptions);
         }
 
         private void OpenProPreview(object sender, EventArgs e)

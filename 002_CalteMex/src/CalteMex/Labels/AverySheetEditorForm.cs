@@ -31,7 +31,7 @@ public sealed class AverySheetEditorForm : Form
         }
 
         Text = loadAsCopy ? "Duplicate Label Sheet" : "Edit Label Sheet";
-        Help.WinForms.HtmlHelpService.SetContext(this, 7395);
+        Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.AdvancedLabelLibraryAveryCatalogue);
         StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MinimizeBox = false; MaximizeBox = false; ShowInTaskbar = false;
         ClientSize = new Size(560, 600);
 

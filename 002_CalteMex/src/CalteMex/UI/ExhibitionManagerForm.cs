@@ -2166,7 +2166,7 @@ namespace CalteMex.UI
                 MinimizeBox = false,
                 MaximizeBox = true
             };
-            HtmlHelpService.SetContext(dlg, 7570);
+            HtmlHelpService.SetContext(dlg, HelpContextIds.PreviewingAndPrintingPosters);
 
             var topBar = new FlowLayoutPanel
             {
@@ -2355,7 +2355,7 @@ namespace CalteMex.UI
                 MinimizeBox = false,
                 MaximizeBox = true
             };
-            HtmlHelpService.SetContext(dlg, 7580);
+            HtmlHelpService.SetContext(dlg, HelpContextIds.PreviewingAndPrintingSpecimenCards);
 
             var topBar = new FlowLayoutPanel
             {

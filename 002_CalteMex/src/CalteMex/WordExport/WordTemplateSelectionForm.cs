@@ -100,7 +100,7 @@ public sealed class WordTemplateSelectionForm : Form
         Height = 700;
         MinimumSize = new Size(860, 560);
         AutoScaleMode = AutoScaleMode.Dpi;
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, 7350);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, CalteMex.Help.WinForms.HelpContextIds.SelectingAWordTemplate);
 
         // BuildUi must run before PopulateTemplates because it sets the ImageList to 32-bit at 180
         // x 220. Changing those settings after images are added would discard the thumbnails.
@@ -381,8 +381,8 @@ public sealed class WordTemplateSelectionForm : Form
         _btnHelp.TabStop = false;
         _btnHelp.AccessibleName = "Word template selection help";
         _btnHelp.Anchor = AnchorStyles.Top | AnchorStyles.Left;
-        _btnHelp.Click += (_, _) => CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, 7350);
-        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_btnHelp, 7350);
+        _btnHelp.Click += (_, _) => CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, CalteMex.Help.WinForms.HelpContextIds.SelectingAWordTemplate);
+        CalteMex.Help.WinForms.HtmlHelpService.SetContext(_btnHelp, CalteMex.Help.WinForms.HelpContextIds.SelectingAWordTemplate);
 
         bottomPanel.Resize += (_, _) => PositionBottomButtons(bottomPanel);
         bottomPanel.Controls.Add(_btnOk);
