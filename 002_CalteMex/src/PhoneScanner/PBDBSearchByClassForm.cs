@@ -41,7 +41,7 @@ namespace PhoneScanner
             Font = new Font("Segoe UI", 9F);
             ControlBox = false;
 
-            HtmlHelpService.SetContext(this, 9980);
+            HtmlHelpService.SetContext(this, HelpContextIds.PbdbProfileGenerationProgress);
 
             TableLayoutPanel root = new TableLayoutPanel()
             {
@@ -103,11 +103,11 @@ namespace PhoneScanner
 
             help.Click += (_, __) => HtmlHelpService.ShowContext(
                 this,
-                9980);
+                HelpContextIds.PbdbProfileGenerationProgress);
 
             HtmlHelpService.SetContext(
                 help,
-                9980);
+                HelpContextIds.PbdbProfileGenerationProgress);
 
             ToolTip helpToolTip = new ToolTip();
 

@@ -99,8 +99,8 @@ public sealed class TaxonomicLineageEditorForm : Form
         };
         _helpButton.Click += ShowHelp;
 
-        HtmlHelpService.SetContext(this, 4095);
-        HtmlHelpService.SetContext(_editor, 4095);
+        HtmlHelpService.SetContext(this, HelpContextIds.AdditionalTaxonomicRanksAndClades);
+        HtmlHelpService.SetContext(_editor, HelpContextIds.AdditionalTaxonomicRanksAndClades);
         // The help button is the only footer button marked view-only.
         CollectionReadOnlyUi.MarkViewOnly(_helpButton);
 
@@ -178,6 +178,6 @@ public sealed class TaxonomicLineageEditorForm : Form
 
     private void ShowHelp(object? sender, EventArgs e)
     {
-        HtmlHelpService.ShowContext(this, 4095);
+        HtmlHelpService.ShowContext(this, HelpContextIds.AdditionalTaxonomicRanksAndClades);
     }
 }

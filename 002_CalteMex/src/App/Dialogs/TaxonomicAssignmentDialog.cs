@@ -45,7 +45,7 @@ internal sealed class TaxonomicAssignmentDialog : Form
         StartPosition = FormStartPosition.CenterParent;
         MinimizeBox = false; MaximizeBox = false; ShowInTaskbar = false;
         AutoScaleMode = AutoScaleMode.Dpi; ClientSize = new System.Drawing.Size(620, 390); MinimumSize = new(560, 380);
-        CreateLayout(); HtmlHelpService.SetContext(this, 9730);
+        CreateLayout(); HtmlHelpService.SetContext(this, HelpContextIds.TaxonomicAssignmentEditor);
         // Handlers are attached only after the existing values are loaded. Otherwise selecting the
         // stored type would run ApplyTypeRules and replace the stored rank with that type's
         // default rank.

@@ -1976,7 +1976,7 @@ namespace CalteMex.UI.Geology
                 MaximizeBox = false,
                 ShowIcon = false
             };
-            HtmlHelpService.SetContext(dlg, 6030);
+            HtmlHelpService.SetContext(dlg, HelpContextIds.CreatingRenamingDescribingAndDeletingProfiles);
             var box = new TextBox { Text = value, Dock = DockStyle.Top, Margin = new Padding(8) };
             var label = new Label { Text = prompt, Dock = DockStyle.Top, Height = 30, Padding = new Padding(0, 6, 0, 0) };
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
