@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using CalteMex.Help.WinForms;
 using CalteMex.UI.OptionsUI;
 using PhoneScanner;
 
@@ -220,7 +221,7 @@ public sealed class OptionsDialogVsStyle : Form
         Width = 1150;
         Height = 800;
         MinimumSize = new Size(950, 650);
-        Help.WinForms.HtmlHelpService.SetContext(this, 9030);
+        Help.WinForms.HtmlHelpService.SetContext(this, HelpContextIds.OptionsTree);
         Tag = "CalteMex.NoFormHelpBadge";
     }
 
@@ -678,7 +679,7 @@ public sealed class OptionsDialogVsStyle : Form
     {
         if (string.IsNullOrWhiteSpace(pageKey))
         {
-            return 9030;
+            return HelpContextIds.OptionsTree;
         }
 
         // The switch matches exact keys case-sensitively. Any other key falls back to a
@@ -687,82 +688,82 @@ public sealed class OptionsDialogVsStyle : Form
         // The "External Taxon Searches" literal must stay equal to ExternalTaxonSearchesPageKey.
         return pageKey switch
         {
-            "Appearance" => 9800,
-            "CalteMex" => 9801,
-            "CalteMex.General" => 9802,
-            "CalteMex.Dropdowns" => 9803,
-            "External Taxon Searches" => 5200,
-            "UserControlPanels" => 9804,
-            "UserControlPanels.TitleBar" => 9805,
-            "UserControlPanels.ImageSelectionControl" => 9806,
-            "UserControlPanels.ImageSelectionControl.Magnifier" => 9807,
-            "UserControlPanels.ImageSelectionControl.ScaleBar" => 9808,
-            "UserControlPanels.ImageSelectionControl.Slideshow" => 9809,
-            "UserControlPanels.ImageSelectionControl.FileSelection" => 9810,
-            "UserControlPanels.ImageSelectionControl.Appearance" => 9811,
-            "UserControlPanels.ImageSelectionControl.HoverBehavior" => 9812,
-            "UserControlPanels.ScientificClassification" => 9813,
-            "UserControlPanels.ScientificClassification.Appearance" => 9814,
-            "UserControlPanels.ScientificClassification.ToolTip" => 9815,
-            "UserControlPanels.RecordIdentity" => 9816,
-            "UserControlPanels.RecordIdentity.Appearance" => 9817,
-            "UserControlPanels.FormationDrawing" => 9818,
-            "UserControlPanels.FormationDrawing.Appearance" => 9818,
-            "UserControlPanels.AcquisitionDetails" => 9819,
-            "UserControlPanels.LabelAvery5267" => 9820,
-            "UserControlPanels.GpsForm" => 9821,
-            "UserControlPanels.CatalogueMetadata" => 9822,
-            "UserControlPanels.EstimatedMonetaryValue" => 9823,
-            "UserControlPanels.ObservedLithology" => 9824,
-            "UserControlPanels.TaxonomicIdentification" => 9825,
-            "UserControlPanels.PhysicalDescriptionGroup" => 9826,
-            "UserControlPanels.PhysicalDescription" => 9827,
-            "UserControlPanels.TaphonomySummary" => 9828,
-            "UserControlPanels.TaphonomyPreservation" => 9829,
-            "UserControlPanels.Preparation" => 9830,
-            "UserControlPanels.MatrixDescription1" => 9831,
-            "UserControlPanels.MatrixDescription2" => 9832,
-            "UserControlPanels.PaleoecologicalInterpretation" => 9833,
-            "UserControlPanels.Lithostratigraphic" => 9834,
-            "UserControlPanels.GeologicalAge" => 9835,
-            "UserControlPanels.MatrixSupport" => 9836,
-            "UserControlPanels.ConservationState" => 9837,
-            "UserControlPanels.ConservationRecommendations" => 9838,
-            "UserControlPanels.ConditionMonitoring" => 9839,
-            "UserControlPanels.HandlingAndTransport" => 9840,
-            "UserControlPanels.ArticleOrBookReferences" => 9841,
-            "UserControlPanels.WebsiteOrLocaldocReferences" => 9842,
-            "UserControlPanels.PublicExhibitLabel" => 9843,
-            "UserControlPanels.ChildrenExhibitLabel" => 9844,
-            "UserControlPanels.MuseumExibition" => 9845,
-            "UserControlPanels.ScientificValue" => 9846,
-            "UserControlPanels.DrawingColoring" => 9847,
-            "UserControlPanels.Provenance" => 9848,
-            "UserControlPanels.SiteVisit" => 9849,
-            "Tooltip" => 9850,
-            "Tooltip.Message" => 9851,
-            "Recovery" => 9852,
-            "Administration.Storage locations" => 9853,
-            "File locations" => 9854,
-            "hiddenSettings" => 9855,
-            "hiddenSettings.SitePanelOrder" => 9856,
+            "Appearance" => HelpContextIds.OptionsAppearance,
+            "CalteMex" => HelpContextIds.OptionsCalteMex,
+            "CalteMex.General" => HelpContextIds.OptionsCalteMexGeneral,
+            "CalteMex.Dropdowns" => HelpContextIds.OptionsCalteMexDropdowns,
+            "External Taxon Searches" => HelpContextIds.FilteringAndSearchingTaxa,
+            "UserControlPanels" => HelpContextIds.OptionsUserControlPanels,
+            "UserControlPanels.TitleBar" => HelpContextIds.OptionsTitleBars,
+            "UserControlPanels.ImageSelectionControl" => HelpContextIds.OptionsImageSelection,
+            "UserControlPanels.ImageSelectionControl.Magnifier" => HelpContextIds.OptionsImageSelectionMagnifier,
+            "UserControlPanels.ImageSelectionControl.ScaleBar" => HelpContextIds.OptionsImageSelectionScaleBar,
+            "UserControlPanels.ImageSelectionControl.Slideshow" => HelpContextIds.OptionsImageSelectionSlideshow,
+            "UserControlPanels.ImageSelectionControl.FileSelection" => HelpContextIds.OptionsImageSelectionFileSelection,
+            "UserControlPanels.ImageSelectionControl.Appearance" => HelpContextIds.OptionsImageSelectionAppearance,
+            "UserControlPanels.ImageSelectionControl.HoverBehavior" => HelpContextIds.OptionsImageSelectionHoverBehavior,
+            "UserControlPanels.ScientificClassification" => HelpContextIds.OptionsScientificClassification,
+            "UserControlPanels.ScientificClassification.Appearance" => HelpContextIds.OptionsScientificClassificationAppearance,
+            "UserControlPanels.ScientificClassification.ToolTip" => HelpContextIds.OptionsScientificClassificationToolTip,
+            "UserControlPanels.RecordIdentity" => HelpContextIds.OptionsRecordIdentity,
+            "UserControlPanels.RecordIdentity.Appearance" => HelpContextIds.OptionsRecordIdentityAppearance,
+            "UserControlPanels.FormationDrawing" => HelpContextIds.OptionsFormationDrawing,
+            "UserControlPanels.FormationDrawing.Appearance" => HelpContextIds.OptionsFormationDrawing,
+            "UserControlPanels.AcquisitionDetails" => HelpContextIds.OptionsAcquisitionDetails,
+            "UserControlPanels.LabelAvery5267" => HelpContextIds.OptionsLabelAvery5267,
+            "UserControlPanels.GpsForm" => HelpContextIds.OptionsGpsForm,
+            "UserControlPanels.CatalogueMetadata" => HelpContextIds.OptionsCatalogueMetadata,
+            "UserControlPanels.EstimatedMonetaryValue" => HelpContextIds.OptionsEstimatedMonetaryValue,
+            "UserControlPanels.ObservedLithology" => HelpContextIds.OptionsObservedLithology,
+            "UserControlPanels.TaxonomicIdentification" => HelpContextIds.OptionsTaxonomicIdentification,
+            "UserControlPanels.PhysicalDescriptionGroup" => HelpContextIds.OptionsPhysicalDescriptionGroup,
+            "UserControlPanels.PhysicalDescription" => HelpContextIds.OptionsPhysicalDescription,
+            "UserControlPanels.TaphonomySummary" => HelpContextIds.OptionsTaphonomySummary,
+            "UserControlPanels.TaphonomyPreservation" => HelpContextIds.OptionsTaphonomyPreservation,
+            "UserControlPanels.Preparation" => HelpContextIds.OptionsPreparation,
+            "UserControlPanels.MatrixDescription1" => HelpContextIds.OptionsMatrixDescription1,
+            "UserControlPanels.MatrixDescription2" => HelpContextIds.OptionsMatrixDescription2,
+            "UserControlPanels.PaleoecologicalInterpretation" => HelpContextIds.OptionsPaleoecologicalInterpretation,
+            "UserControlPanels.Lithostratigraphic" => HelpContextIds.OptionsLithostratigraphic,
+            "UserControlPanels.GeologicalAge" => HelpContextIds.OptionsGeologicalAge,
+            "UserControlPanels.MatrixSupport" => HelpContextIds.OptionsMatrixSupport,
+            "UserControlPanels.ConservationState" => HelpContextIds.OptionsConservationState,
+            "UserControlPanels.ConservationRecommendations" => HelpContextIds.OptionsConservationRecommendations,
+            "UserControlPanels.ConditionMonitoring" => HelpContextIds.OptionsConditionMonitoring,
+            "UserControlPanels.HandlingAndTransport" => HelpContextIds.OptionsHandlingAndTransport,
+            "UserControlPanels.ArticleOrBookReferences" => HelpContextIds.OptionsArticleOrBookReferences,
+            "UserControlPanels.WebsiteOrLocaldocReferences" => HelpContextIds.OptionsWebsiteOrLocaldocReferences,
+            "UserControlPanels.PublicExhibitLabel" => HelpContextIds.OptionsPublicExhibitLabel,
+            "UserControlPanels.ChildrenExhibitLabel" => HelpContextIds.OptionsChildrenExhibitLabel,
+            "UserControlPanels.MuseumExibition" => HelpContextIds.OptionsMuseumExibition,
+            "UserControlPanels.ScientificValue" => HelpContextIds.OptionsScientificValue,
+            "UserControlPanels.DrawingColoring" => HelpContextIds.OptionsDrawingColoring,
+            "UserControlPanels.Provenance" => HelpContextIds.OptionsProvenance,
+            "UserControlPanels.SiteVisit" => HelpContextIds.OptionsSiteVisit,
+            "Tooltip" => HelpContextIds.OptionsTooltip,
+            "Tooltip.Message" => HelpContextIds.OptionsLargeTooltipDescriptions,
+            "Recovery" => HelpContextIds.OptionsRecovery,
+            "Administration.Storage locations" => HelpContextIds.OptionsStorageLocations,
+            "File locations" => HelpContextIds.OptionsFileLocations,
+            "hiddenSettings" => HelpContextIds.OptionsHiddenSettings,
+            "hiddenSettings.SitePanelOrder" => HelpContextIds.OptionsSitePanelOrder,
             _ => pageKey.StartsWith("Appearance", StringComparison.OrdinalIgnoreCase)
-                ? 9800
+                ? HelpContextIds.OptionsAppearance
                 : pageKey.StartsWith("UserControlPanels", StringComparison.OrdinalIgnoreCase)
-                    ? 9804
+                    ? HelpContextIds.OptionsUserControlPanels
                     : pageKey.StartsWith("Tooltip", StringComparison.OrdinalIgnoreCase)
-                        ? 9850
+                        ? HelpContextIds.OptionsTooltip
                         : pageKey.StartsWith("Recovery", StringComparison.OrdinalIgnoreCase)
-                            ? 9852
+                            ? HelpContextIds.OptionsRecovery
                             : pageKey.StartsWith("Administration", StringComparison.OrdinalIgnoreCase)
-                                ? 9853
+                                ? HelpContextIds.OptionsStorageLocations
                                 : pageKey.StartsWith("File locations", StringComparison.OrdinalIgnoreCase)
-                                    ? 9854
+                                    ? HelpContextIds.OptionsFileLocations
                                     : pageKey.StartsWith("hiddenSettings", StringComparison.OrdinalIgnoreCase)
-                                        ? 9855
+                                        ? HelpContextIds.OptionsHiddenSettings
                                         : pageKey.StartsWith("CalteMex", StringComparison.OrdinalIgnoreCase)
-                                            ? 9801
-                                            : 9030
+                                            ? HelpContextIds.OptionsCalteMex
+                                            : HelpContextIds.OptionsTree
         };
     }
 

@@ -58,7 +58,7 @@ namespace CalteMex.Theming
                 .ToList();
 
             // The same context id is used by the footer help button; keep the two in step.
-            Help.WinForms.HtmlHelpService.SetContext(this, 9112);
+            Help.WinForms.HtmlHelpService.SetContext(this, Help.WinForms.HelpContextIds.CreatingAndEditingCustomThemes);
 
             InitializeFormShell();
             BuildInterface();
@@ -307,7 +307,7 @@ namespace CalteMex.Theming
             helpTip.SetToolTip(help, ToolTipTextFormatter.Wrap("Help for Theme Designer", 72));
             // The ToolTip is not owned by the form, so it is disposed together with its button.
             help.Disposed += delegate { helpTip.Dispose(); };
-            help.Click += delegate { Help.WinForms.HtmlHelpService.ShowContext(this, 9112); };
+            help.Click += delegate { Help.WinForms.HtmlHelpService.ShowContext(this, Help.WinForms.HelpContextIds.CreatingAndEditingCustomThemes); };
             var reset = new Button { Text = "Reset selected to default theme", Width = 230, Height = 32 };
             var apply = new Button { Text = "Apply", Width = 110, Height = 32 };
             var save = new Button { Text = "Save and close", Width = 130, Height = 32 };

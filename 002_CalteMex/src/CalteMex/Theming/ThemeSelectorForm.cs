@@ -38,7 +38,7 @@ namespace CalteMex.Theming
             _settings.Appearance ??= new ApplicationAppearanceSettings();
             _settings.Appearance.Normalize();
 
-            CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, 9111);
+            CalteMex.Help.WinForms.HtmlHelpService.SetContext(this, CalteMex.Help.WinForms.HelpContextIds.ChoosingAThemeFromThePreviewGallery);
             InitializeComponents();
             // The filter is synced first so the first gallery shows the corner style of the theme
             // in use. ApplyFilter(null) then falls back to the key from the saved settings.
@@ -228,7 +228,7 @@ namespace CalteMex.Theming
                 Height = 34,
                 AccessibleName = "Theme selection help"
             };
-            helpButton.Click += (_, _) => CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, 9111);
+            helpButton.Click += (_, _) => CalteMex.Help.WinForms.HtmlHelpService.ShowContext(this, CalteMex.Help.WinForms.HelpContextIds.ChoosingAThemeFromThePreviewGallery);
             ToolTip helpTip = new ToolTip();
             helpTip.SetToolTip(helpButton, CalteMex.UI.ToolTipTextFormatter.Wrap("Help for choosing a theme", 72));
             helpButton.Disposed += (_, _) => helpTip.Dispose();
