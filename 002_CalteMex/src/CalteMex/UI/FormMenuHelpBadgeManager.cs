@@ -37,16 +37,16 @@ public static class FormMenuHelpBadgeManager
     private static readonly IReadOnlyDictionary<string, MenuHelpEntry> ExplicitMappings =
         new Dictionary<string, MenuHelpEntry>(StringComparer.Ordinal)
         {
-            ["MainForm/_menu"] = new(9510, "the CalteMex main menu"),
-            ["DropdownManagerForm/_siteTool"] = new(5000, "site dropdown management"),
-            ["DropdownManagerForm/_leftTool"] = new(5040, "dropdown lists"),
-            ["DropdownManagerForm/_tool"] = new(5050, "dropdown values"),
-            ["GeologyManagerForm/_profileTool"] = new(6030, "geology profiles"),
-            ["GeologyManagerForm/_recordTool"] = new(6120, "geological records"),
-            ["ExhibitionManagerForm/_leftToolbar"] = new(7520, "exhibition list commands"),
-            ["ExhibitionManagerForm/_topToolbar"] = new(7530, "exhibition details and saving"),
-            ["TaxonomyManagerForm/_menu"] = new(5120, "Taxonomy Manager menus"),
-            ["TaxonomyManagerForm/_toolbar"] = new(5120, "Taxonomy Manager commands and search")
+            ["MainForm/_menu"] = new(HelpContextIds.MenuCommandReference, "the CalteMex main menu"),
+            ["DropdownManagerForm/_siteTool"] = new(HelpContextIds.DropdownManager, "site dropdown management"),
+            ["DropdownManagerForm/_leftTool"] = new(HelpContextIds.AddingRenamingAndDeletingLists, "dropdown lists"),
+            ["DropdownManagerForm/_tool"] = new(HelpContextIds.AddingAndEditingSimpleValues, "dropdown values"),
+            ["GeologyManagerForm/_profileTool"] = new(HelpContextIds.CreatingRenamingDescribingAndDeletingProfiles, "geology profiles"),
+            ["GeologyManagerForm/_recordTool"] = new(HelpContextIds.AddingEditingDuplicatingAndReorderingRecords, "geological records"),
+            ["ExhibitionManagerForm/_leftToolbar"] = new(HelpContextIds.CreatingDuplicatingDeletingAndOrderingExhibitions, "exhibition list commands"),
+            ["ExhibitionManagerForm/_topToolbar"] = new(HelpContextIds.ExhibitionDetails, "exhibition details and saving"),
+            ["TaxonomyManagerForm/_menu"] = new(HelpContextIds.OpeningTaxonomyManager, "Taxonomy Manager menus"),
+            ["TaxonomyManagerForm/_toolbar"] = new(HelpContextIds.OpeningTaxonomyManager, "Taxonomy Manager commands and search")
         };
 
     /// <summary>
@@ -236,7 +236,7 @@ public static class FormMenuHelpBadgeManager
         // This context is captured once, when the item is created. Unlike the other buttons, which
         // re-read the form context on every click, a later SetContext on the form does not reach
         // this item.
-        int helpContextId = isMainMenu ? 9510 : HtmlHelpService.GetContextId(form, form);
+        int helpContextId = isMainMenu ? HelpContextIds.MenuCommandReference : HtmlHelpService.GetContextId(form, form);
         help.ToolTipText = ToolTipTextFormatter.Wrap(
             isMainMenu
                 ? "Main menu command reference — what each menu item does and why it is included in CalteMex"
