@@ -29,22 +29,22 @@ public partial class MainForm : Form
         {
             // The clone is the pre-wizard active collection. SwitchActiveCollection gets it as the
             // fallback if activating the new collection does not succeed.
-            CollectionDefinition cb = CloneCollectionDefinition(_collectionContext.ActiveCollection);
+            CollectionDefinition previousCollection = CloneCollectionDefinition(_collectionContext.ActiveCollection);
             try
             {
-                CollectionCreationScope @do = new();
-                string ex;
+                CollectionCreationScope creation = new();
+                string collectionsRoot;
                 try
                 {
                     // Resolving the collections root can throw. The failure is swallowed so the
                     // wizard still opens, receiving an empty string instead.
-                    ex = CalteMexStoragePaths.CollectionsRoot;
+                    collectionsRoot = CalteMexStoragePaths.CollectionsRoot;
                 }
                 catch
                 {
-                    ex = string.Empty;
+                    collectionsRoot = string.Empty;
                 }
-                using NewCollectionWizardForm id = new(_collectionCatalog.Collections, ex);
+                using NewCollectionWizardForm id = new(_collectionCatalog.Collections, collectionsRoot);
                 if (id.ShowDialog(this) == DialogResult.OK)
                 {
                     CalteMex.Collections.Setup.CollectionSetupPlan @if = id.SetupPlan;
@@ -58,14 +58,14 @@ public partial class MainForm : Form
                         }
                         else
                         {
-                            CalteMex.Collections.Setup.CollectionSetupExecutionService @in = new(null, null, null);
+                            CalteMex.Collections.Setup.CollectionSetupExecutionService setupService = new(null, null, null);
                             // The plan is validated again against the current catalog because it
                             // may have changed while the wizard was open. Nothing is written when
                             // preflight fails.
-                            CalteMex.Collections.Setup.CollectionSetupPreflightResult @is = @in.Preflight(@if, id.ExecutionOptions, _collectionCatalog.Collections);
-                            if (!@is.IsValid)
+                            CalteMex.Collections.Setup.CollectionSetupPreflightResult preflight = setupService.Preflight(@if, id.ExecutionOptions, _collectionCatalog.Collections);
+                            if (!preflight.IsValid)
                             {
-                                MessageBox.Show(this, "The new collection could not be created because the setup changed after review:" + Environment.NewLine + Environment.NewLine + string.Join(Environment.NewLine, @is.Errors.Select(DelegateCache2.Instance.ToBulletText2)), "New Collection Wizard", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                                MessageBox.Show(this, "The new collection could not be created because the setup changed after review:" + Environment.NewLine + Environment.NewLine + string.Join(Environment.NewLine, preflight.Errors.Select(DelegateCache2.Instance.ToBulletText2)), "New Collection Wizard", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             }
                             else
                             {
@@ -73,21 +73,21 @@ public partial class MainForm : Form
                                 // Execute creates the folders, profiles and site files before the
                                 // collection is registered. The registry save further down can
                                 // therefore fail after data already exists.
-                                CalteMex.Collections.Setup.CollectionSetupExecutionResult it = @in.Execute(@if, id.ExecutionOptions, _collectionCatalog.Collections);
-                                GenerationResult je = null;
+                                CalteMex.Collections.Setup.CollectionSetupExecutionResult result = setupService.Execute(@if, id.ExecutionOptions, _collectionCatalog.Collections);
+                                GenerationResult pbdbResult = null;
                                 if (@if.Sites.Any(DelegateCache2.Instance.IsPbdbGenerationEnabled))
                                 {
                                     var sb = EntitlementAuthorization.Evaluate(CalteMexFeature.PbdbAdvancedTools, EntitlementOperation.Edit);
                                     if (!sb.IsAllowed)
                                     {
-                                        je = new();
-                                        foreach (var to in @if.Sites.Where(DelegateCache2.Instance.IsPbdbGenerationEnabled2))
+                                        pbdbResult = new();
+                                        foreach (var site in @if.Sites.Where(DelegateCache2.Instance.IsPbdbGenerationEnabled2))
                                         {
-                                            je.Sites.Add(new SiteResult
+                                            pbdbResult.Sites.Add(new SiteResult
                                             {
-                                                SiteName = to.SiteName,
-                                                RequestedGeology = to.PbdbGeneration.GenerateGeology,
-                                                RequestedTaxonomy = to.PbdbGeneration.GenerateTaxonomy,
+                                                SiteName = site.SiteName,
+                                                RequestedGeology = site.PbdbGeneration.GenerateGeology,
+                                                RequestedTaxonomy = site.PbdbGeneration.GenerateTaxonomy,
                                                 Error = sb.Message
                                             });
                                         }
@@ -95,37 +95,37 @@ public partial class MainForm : Form
                                     else
                                     {
                                         SetStatus("Generating PBDB geology/taxonomy profiles...");
-                                        using GenerationProgressForm @add = new(@if, it.Paths);
-                                        @add.ShowDialog(this);
-                                        je = @add.Result;
+                                        using GenerationProgressForm progressForm = new(@if, result.Paths);
+                                        progressForm.ShowDialog(this);
+                                        pbdbResult = progressForm.Result;
                                     }
                                 }
                                 // The collection is added to the catalog only after execution and
                                 // any PBDB generation have finished.
-                                @do.createdCollection = @if.Collection;
-                                _collectionCatalog.Collections.Add(@do.createdCollection);
+                                creation.createdCollection = @if.Collection;
+                                _collectionCatalog.Collections.Add(creation.createdCollection);
                                 try
                                 {
                                     _collectionStore.Save(_collectionCatalog);
                                 }
-                                catch (Exception age)
+                                catch (Exception saveError)
                                 {
                                     // If the registry save fails, the entry is taken back out of
                                     // the in-memory catalog so it matches what was persisted. The
                                     // folders, profiles and sites written by Execute stay on disk,
                                     // and the user is given their path to register later.
-                                    _collectionCatalog.Collections.RemoveAll(@do.MatchesCreatedCollection);
-                                    MessageBox.Show(this, "The collection folders, profiles, and site records were created successfully, but CalteMex could not save the collection registry." + Environment.NewLine + Environment.NewLine + "Your new collection data has been preserved at:" + Environment.NewLine + @do.createdCollection.DataFolder + Environment.NewLine + Environment.NewLine + "You can register that folder later with Collection Manager > Register existing." + Environment.NewLine + Environment.NewLine + age.Message, "Collection created but not registered", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                                    _collectionCatalog.Collections.RemoveAll(creation.MatchesCreatedCollection);
+                                    MessageBox.Show(this, "The collection folders, profiles, and site records were created successfully, but CalteMex could not save the collection registry." + Environment.NewLine + Environment.NewLine + "Your new collection data has been preserved at:" + Environment.NewLine + creation.createdCollection.DataFolder + Environment.NewLine + Environment.NewLine + "You can register that folder later with Collection Manager > Register existing." + Environment.NewLine + Environment.NewLine + saveError.Message, "Collection created but not registered", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                     SetStatus("Collection data created, but registry save failed");
                                     return;
                                 }
                                 // This stays false unless activation was requested and the switch
                                 // succeeded. It gates the Open Sites follow-up and picks the
                                 // status text.
-                                bool lv = false;
+                                bool activated = false;
                                 if (id.MakeCollectionActive)
                                 {
-                                    lv = SwitchActiveCollection(@do.createdCollection, cb, true);
+                                    activated = SwitchActiveCollection(creation.createdCollection, previousCollection, true);
                                 }
                                 else
                                 {
@@ -134,56 +134,56 @@ public partial class MainForm : Form
                                 RebuildCollectionMenu();
                                 // Three outcomes: activated, activation requested but the previous
                                 // collection kept, or activation not requested.
-                                string mi = id.MakeCollectionActive ? (lv ? "The new collection is now active." : "The collection was registered, but the previous active collection remains selected.") : "The collection was registered and the current active collection was left unchanged.";
-                                string on = string.Empty, op = string.Empty;
-                                var or = MessageBoxIcon.Information;
-                                if (je != null)
+                                string activationMessage = id.MakeCollectionActive ? (activated ? "The new collection is now active." : "The collection was registered, but the previous active collection remains selected.") : "The collection was registered and the current active collection was left unchanged.";
+                                string pbdbMessage = string.Empty, importMessage = string.Empty;
+                                var icon = MessageBoxIcon.Information;
+                                if (pbdbResult != null)
                                 {
-                                    if (je.WasCancelled)
+                                    if (pbdbResult.WasCancelled)
                                     {
-                                        on = $"PBDB profile generation was cancelled after {je.SuccessfulSites:N0} site(s). Completed profile changes were preserved.";
-                                        or = MessageBoxIcon.Warning;
+                                        pbdbMessage = $"PBDB profile generation was cancelled after {pbdbResult.SuccessfulSites:N0} site(s). Completed profile changes were preserved.";
+                                        icon = MessageBoxIcon.Warning;
                                     }
-                                    else if (je.HasFailures)
+                                    else if (pbdbResult.HasFailures)
                                     {
-                                        on = $"PBDB profile generation completed with {je.FailedSites:N0} site error(s). The collection itself was still created successfully.";
-                                        or = MessageBoxIcon.Warning;
+                                        pbdbMessage = $"PBDB profile generation completed with {pbdbResult.FailedSites:N0} site error(s). The collection itself was still created successfully.";
+                                        icon = MessageBoxIcon.Warning;
                                     }
                                     else
                                     {
-                                        on = $"PBDB profiles generated successfully for {je.SuccessfulSites:N0} site(s).";
+                                        pbdbMessage = $"PBDB profiles generated successfully for {pbdbResult.SuccessfulSites:N0} site(s).";
                                     }
-                                    if (je.Sites.Count > 0)
+                                    if (pbdbResult.Sites.Count > 0)
                                     {
-                                        var bed = new List<string>();
-                                        foreach (var ctx in je.Sites)
+                                        var importLines = new List<string>();
+                                        foreach (var siteResult in pbdbResult.Sites)
                                         {
                                             // Failed sites get a single line here. Their error
                                             // details appear in the separate details dialog shown
                                             // afterwards.
-                                            if (!ctx.Succeeded)
-                                                bed.Add("  " + ctx.SiteName + ": generation failed");
+                                            if (!siteResult.Succeeded)
+                                                importLines.Add("  " + siteResult.SiteName + ": generation failed");
                                             else
-                                                bed.Add($"  {ctx.SiteName}: {ctx.GeologicalCollections:N0} geology collection record(s); {ctx.TaxonomyOccurrences:N0} taxonomy occurrence record(s); {ctx.TaxonomyTaxa:N0} taxon row(s)");
+                                                importLines.Add($"  {siteResult.SiteName}: {siteResult.GeologicalCollections:N0} geology collection record(s); {siteResult.TaxonomyOccurrences:N0} taxonomy occurrence record(s); {siteResult.TaxonomyTaxa:N0} taxon row(s)");
                                         }
-                                        op = "PBDB records imported:" + Environment.NewLine + string.Join(Environment.NewLine, bed) + Environment.NewLine;
+                                        importMessage = "PBDB records imported:" + Environment.NewLine + string.Join(Environment.NewLine, importLines) + Environment.NewLine;
                                     }
                                 }
-                                bool lQ = ShowCollectionCreatedDialog(@do.createdCollection, it, mi, on, op, or);
+                                bool openSites = ShowCollectionCreatedDialog(creation.createdCollection, result, activationMessage, pbdbMessage, importMessage, icon);
                                 // Sites are opened only when the user chose Open Sites and the new
                                 // collection actually became active. FirstOrDefault yields null
                                 // when no site files were created.
-                                if (lQ & lv)
+                                if (openSites & activated)
                                 {
-                                    OpenSitesStart(it.CreatedSiteFiles.FirstOrDefault());
+                                    OpenSitesStart(result.CreatedSiteFiles.FirstOrDefault());
                                 }
                                 // The details dialog follows the created dialog and appears only
                                 // on cancellation or failures.
-                                if (je != null && (je.WasCancelled || je.HasFailures))
+                                if (pbdbResult != null && (pbdbResult.WasCancelled || pbdbResult.HasFailures))
                                 {
-                                    MessageBox.Show(this, je.BuildSummary(), "PBDB profile generation details", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                                    MessageBox.Show(this, pbdbResult.BuildSummary(), "PBDB profile generation details", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                 }
-                                SetStatus(lv ? "New collection created and activated: " + @do.createdCollection.DisplayName : "New collection created: " + @do.createdCollection.DisplayName);
+                                SetStatus(activated ? "New collection created and activated: " + creation.createdCollection.DisplayName : "New collection created: " + creation.createdCollection.DisplayName);
                             }
                         }
                     }
@@ -197,9 +197,9 @@ public partial class MainForm : Form
                     SetStatus("New collection wizard cancelled");
                 }
             }
-            catch (Exception doc)
+            catch (Exception error)
             {
-                MessageBox.Show(this, "The new collection could not be created." + Environment.NewLine + Environment.NewLine + doc.Message, "New Collection Wizard", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(this, "The new collection could not be created." + Environment.NewLine + Environment.NewLine + error.Message, "New Collection Wizard", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 SetStatus("New collection creation failed");
             }
         }
@@ -209,9 +209,9 @@ public partial class MainForm : Form
     /// Returns true only when the user picks Open Sites. Later, Escape or closing the window all
     /// return false.
     /// </summary>
-    private bool ShowCollectionCreatedDialog(CollectionDefinition by, CalteMex.Collections.Setup.CollectionSetupExecutionResult cb, string @do, string ex, string id, MessageBoxIcon @if)
+    private bool ShowCollectionCreatedDialog(CollectionDefinition collection, CalteMex.Collections.Setup.CollectionSetupExecutionResult result, string activationMessage, string pbdbMessage, string importMessage, MessageBoxIcon icon)
     {
-        using Form @in = new()
+        using Form dialog = new()
         {
             Text = "Collection Created — CalteMex",
             StartPosition = FormStartPosition.CenterParent,
@@ -223,7 +223,7 @@ public partial class MainForm : Form
             Padding = new(22),
             Font = Font
         };
-        var _tl = new TableLayoutPanel()
+        var layout = new TableLayoutPanel()
         {
             Dock = DockStyle.Fill,
             ColumnCount = 1,
@@ -233,11 +233,11 @@ public partial class MainForm : Form
         };
         // Fixed rows take 66 + 54 + 105 + 48 = 273 pixels. The client height of 535 minus 2 × 22
         // padding leaves 491, so the summary row gets about 218 pixels.
-        _tl.RowStyles.Add(new RowStyle(SizeType.Absolute, 66f));
-        _tl.RowStyles.Add(new RowStyle(SizeType.Absolute, 54f));
-        _tl.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-        _tl.RowStyles.Add(new RowStyle(SizeType.Absolute, 105f));
-        _tl.RowStyles.Add(new RowStyle(SizeType.Absolute, 48f));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 66f));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 54f));
+        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 105f));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 48f));
         var _lblTitle = new Label()
         {
             Dock = DockStyle.Fill,
@@ -249,7 +249,7 @@ public partial class MainForm : Form
         var _lblCollection = new Label()
         {
             Dock = DockStyle.Fill,
-            Text = by.DisplayName,
+            Text = collection.DisplayName,
             Font = new(Font.FontFamily, 11f, FontStyle.Bold),
             TextAlign = ContentAlignment.MiddleLeft,
             Padding = new(8, 0, 0, 0)
@@ -261,7 +261,7 @@ public partial class MainForm : Form
             BorderStyle = BorderStyle.FixedSingle,
             TabStop = false,
             DetectUrls = false,
-            Text = $"Sites created: {cb.CreatedSiteFiles.Count:N0}\r\n" + $"Profiles created: {cb.CreatedProfiles.Count:N0}\r\n" + (string.IsNullOrWhiteSpace(ex) ? string.Empty : ex + "\r\n") + (string.IsNullOrWhiteSpace(id) ? string.Empty : id + "\r\n") + "Data folder: " + cb.Paths.DataFolder + "\r\n\r\n" + @do
+            Text = $"Sites created: {result.CreatedSiteFiles.Count:N0}\r\n" + $"Profiles created: {result.CreatedProfiles.Count:N0}\r\n" + (string.IsNullOrWhiteSpace(pbdbMessage) ? string.Empty : pbdbMessage + "\r\n") + (string.IsNullOrWhiteSpace(importMessage) ? string.Empty : importMessage + "\r\n") + "Data folder: " + result.Paths.DataFolder + "\r\n\r\n" + activationMessage
         };
         var _pnlNext = new Panel()
         {
@@ -316,17 +316,17 @@ public partial class MainForm : Form
         // the right edge and Later to its left.
         _pnlActions.Controls.Add(_btnOpenSites);
         _pnlActions.Controls.Add(_btnLater);
-        _tl.Controls.Add(_lblTitle, 0, 0);
-        _tl.Controls.Add(_lblCollection, 0, 1);
-        _tl.Controls.Add(_txtSummary, 0, 2);
-        _tl.Controls.Add(_pnlNext, 0, 3);
-        _tl.Controls.Add(_pnlActions, 0, 4);
-        @in.Controls.Add(_tl);
+        layout.Controls.Add(_lblTitle, 0, 0);
+        layout.Controls.Add(_lblCollection, 0, 1);
+        layout.Controls.Add(_txtSummary, 0, 2);
+        layout.Controls.Add(_pnlNext, 0, 3);
+        layout.Controls.Add(_pnlActions, 0, 4);
+        dialog.Controls.Add(layout);
         // Enter chooses Open Sites, Escape chooses Later.
-        @in.AcceptButton = _btnOpenSites;
-        @in.CancelButton = _btnLater;
-        CalteMex.Theming.ApplicationThemeManager.Register(@in);
-        return @in.ShowDialog(this) == DialogResult.Yes;
+        dialog.AcceptButton = _btnOpenSites;
+        dialog.CancelButton = _btnLater;
+        CalteMex.Theming.ApplicationThemeManager.Register(dialog);
+        return dialog.ShowDialog(this) == DialogResult.Yes;
     }
 
     private void OpenCollectionStructureManager()
@@ -337,17 +337,17 @@ public partial class MainForm : Form
             return;
         if (!ConfirmPendingChangesBeforeSwitch("changing collection structure"))
             return;
-        var by = _collectionContext.ActiveCollection;
-        if (by == null)
+        var collection = _collectionContext.ActiveCollection;
+        if (collection == null)
         {
             MessageBox.Show(this, "Select an available collection before opening the Collection Structure Manager.", "Collection Structure Manager", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
         try
         {
-            using var cb = new CalteMex.Collections.Structure.CollectionStructureManagerForm(by, CloseDocumentsForPath);
-            cb.ShowDialog(this);
-            if (cb.StructureChanged)
+            using var manager = new CalteMex.Collections.Structure.CollectionStructureManagerForm(collection, CloseDocumentsForPath);
+            manager.ShowDialog(this);
+            if (manager.StructureChanged)
             {
                 // Cached geology profiles, the anatomy index, repository entries and the menu all
                 // derive from the structure, so each is rebuilt after a change.
@@ -381,24 +381,24 @@ public partial class MainForm : Form
         }
         // This pre-change snapshot restores the catalog entry if saving fails. It is also passed
         // as the previous collection when switching.
-        CollectionDefinition ex = CloneCollectionDefinition(by);
+        CollectionDefinition previousCollection = CloneCollectionDefinition(by);
         try
         {
-            using ModifyCollectionWizardForm id = new(by, _collectionCatalog.Collections);
-            if (id.ShowDialog(this) == DialogResult.OK)
+            using ModifyCollectionWizardForm wizard = new(by, _collectionCatalog.Collections);
+            if (wizard.ShowDialog(this) == DialogResult.OK)
             {
-                CalteMex.Collections.Setup.CollectionModificationPlan @if = id.ModificationPlan;
-                if (@if != null)
+                CalteMex.Collections.Setup.CollectionModificationPlan plan = wizard.ModificationPlan;
+                if (plan != null)
                 {
-                    CalteMex.Collections.Structure.CollectionStructureService @in = new(null, null);
+                    CalteMex.Collections.Structure.CollectionStructureService structureService = new(null, null);
                     // The structure is loaded before execution so Execute works from the current
                     // on-disk state.
-                    CalteMex.Collections.Structure.CollectionStructureSnapshot @is = @in.Load(by);
-                    CalteMex.Collections.Setup.CollectionModificationExecutionService img = new();
+                    CalteMex.Collections.Structure.CollectionStructureSnapshot snapshot = structureService.Load(by);
+                    CalteMex.Collections.Setup.CollectionModificationExecutionService executionService = new();
                     SetStatus("Applying collection changes...");
-                    CalteMex.Collections.Setup.CollectionModificationExecutionResult it = img.Execute(@is, @if);
-                    GenerationResult je = null;
-                    if (it.PbdbGenerationPlan.Sites.Count > 0)
+                    CalteMex.Collections.Setup.CollectionModificationExecutionResult result = executionService.Execute(snapshot, plan);
+                    GenerationResult pbdbResult = null;
+                    if (result.PbdbGenerationPlan.Sites.Count > 0)
                     {
                         EntitlementDecision on = EntitlementAuthorization.Evaluate(CalteMexFeature.PbdbAdvancedTools, EntitlementOperation.Edit);
                         if (!on.IsAllowed)
@@ -407,23 +407,23 @@ public partial class MainForm : Form
                             // written by Execute are rolled back, so a modification is never left
                             // half-applied. Creation instead keeps the collection and only records
                             // the PBDB sites as errors.
-                            img.Rollback(it);
+                            executionService.Rollback(result);
                             MessageBox.Show(this, on.Message, "PBDB refresh not authorized", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             SetStatus("Modify Collection rolled back");
                             return;
                         }
                         SetStatus("Refreshing PBDB geology/taxonomy profiles...");
-                        using GenerationProgressForm op = new(it.PbdbGenerationPlan, it.Paths);
-                        op.ShowDialog(this);
-                        je = op.Result;
+                        using GenerationProgressForm progressForm = new(result.PbdbGenerationPlan, result.Paths);
+                        progressForm.ShowDialog(this);
+                        pbdbResult = progressForm.Result;
                         // Any outcome short of a complete run (no result, cancelled, or even one
                         // failed Site) rolls back the whole modification. Creation behaves
                         // differently and keeps partial PBDB results.
-                        if (je == null || je.WasCancelled || je.HasFailures)
+                        if (pbdbResult == null || pbdbResult.WasCancelled || pbdbResult.HasFailures)
                         {
-                            img.Rollback(it);
-                            string oQ = je == null ? "PBDB generation did not complete." : (je.WasCancelled ? "PBDB generation was cancelled." : $"PBDB generation reported {je.FailedSites:N0} Site error(s).");
-                            MessageBox.Show(this, string.Concat(oQ, Environment.NewLine, Environment.NewLine, "CalteMex restored the Site/profile files from the Modify Collection transaction backup.", Environment.NewLine, it.TransactionBackupFolder), "Modify Collection rolled back", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                            executionService.Rollback(result);
+                            string failureReason = pbdbResult == null ? "PBDB generation did not complete." : (pbdbResult.WasCancelled ? "PBDB generation was cancelled." : $"PBDB generation reported {pbdbResult.FailedSites:N0} Site error(s).");
+                            MessageBox.Show(this, string.Concat(failureReason, Environment.NewLine, Environment.NewLine, "CalteMex restored the Site/profile files from the Modify Collection transaction backup.", Environment.NewLine, result.TransactionBackupFolder), "Modify Collection rolled back", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             SetStatus("Modify Collection rolled back");
                             return;
                         }
@@ -431,8 +431,8 @@ public partial class MainForm : Form
                     // The catalog entry is looked up again by Id because that entry, not the
                     // context's instance, is what gets saved. If it is gone, the exception reaches
                     // the outer handler.
-                    var by2 = _collectionCatalog.Find(by.Id);
-                    if (by2 == null)
+                    var registeredCollection = _collectionCatalog.Find(by.Id);
+                    if (registeredCollection == null)
                     {
                         throw new InvalidOperationException("The active collection is no longer registered.");
                     }
@@ -440,24 +440,24 @@ public partial class MainForm : Form
                     // throws, its properties are restored from the pre-change clone and the file
                     // changes are rolled back. The exception is then rethrown so the outer handler
                     // reports it.
-                    CopyCollectionProperties(@if.UpdatedCollection, by2);
+                    CopyCollectionProperties(plan.UpdatedCollection, registeredCollection);
                     try
                     {
                         _collectionStore.Save(_collectionCatalog);
                     }
                     catch
                     {
-                        CopyCollectionProperties(ex, by2);
-                        img.Rollback(it);
+                        CopyCollectionProperties(previousCollection, registeredCollection);
+                        executionService.Rollback(result);
                         throw;
                     }
-                    SwitchActiveCollection(by2, ex, true);
+                    SwitchActiveCollection(registeredCollection, previousCollection, true);
                     RebuildCollectionMenu();
                     RefreshCollectionView();
                     // The leading space lets this text append directly after the archived-site
                     // sentence.
-                    string mi = it.PbdbGenerationPlan.Sites.Count > 0 ? $" PBDB refreshed for {it.PbdbGenerationPlan.Sites.Count:N0} Site(s)." : string.Empty;
-                    MessageBox.Show(this, $"Collection updated successfully. {it.ChangedSiteCount:N0} Site change(s) applied; {it.ArchivedSiteCount:N0} Site(s) archived.{mi}" + Environment.NewLine + Environment.NewLine + "Recovery transaction backup:" + Environment.NewLine + it.TransactionBackupFolder, "Modify Collection", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    string pbdbSummary = result.PbdbGenerationPlan.Sites.Count > 0 ? $" PBDB refreshed for {result.PbdbGenerationPlan.Sites.Count:N0} Site(s)." : string.Empty;
+                    MessageBox.Show(this, $"Collection updated successfully. {result.ChangedSiteCount:N0} Site change(s) applied; {result.ArchivedSiteCount:N0} Site(s) archived.{pbdbSummary}" + Environment.NewLine + Environment.NewLine + "Recovery transaction backup:" + Environment.NewLine + result.TransactionBackupFolder, "Modify Collection", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     SetStatus("Collection updated");
                 }
                 else
@@ -470,9 +470,9 @@ public partial class MainForm : Form
                 SetStatus("Modify Collection cancelled");
             }
         }
-        catch (Exception add)
+        catch (Exception error)
         {
-            MessageBox.Show(this, add.Message, "Modify Collection", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(this, error.Message, "Modify Collection", MessageBoxButtons.OK, MessageBoxIcon.Error);
             SetStatus("Modify Collection failed");
         }
     }
@@ -481,18 +481,18 @@ public partial class MainForm : Form
     /// Copies descriptive metadata from the first argument onto the second. Id and DataFolder are
     /// not copied, so the target keeps its identity and location.
     /// </summary>
-    private static void CopyCollectionProperties(CollectionDefinition by, CollectionDefinition cb)
+    private static void CopyCollectionProperties(CollectionDefinition source, CollectionDefinition target)
     {
-        cb.Name = by.Name;
-        cb.CollectionCode = by.CollectionCode;
-        cb.Author = by.Author;
-        cb.Institution = by.Institution;
-        cb.OwnershipCategory = by.OwnershipCategory;
-        cb.Description = by.Description;
-        cb.ContactInformation = by.ContactInformation;
-        cb.AcquisitionDate = by.AcquisitionDate;
-        cb.ModifiedDateUtc = by.ModifiedDateUtc;
-        cb.IsReadOnly = by.IsReadOnly;
+        target.Name = source.Name;
+        target.CollectionCode = source.CollectionCode;
+        target.Author = source.Author;
+        target.Institution = source.Institution;
+        target.OwnershipCategory = source.OwnershipCategory;
+        target.Description = source.Description;
+        target.ContactInformation = source.ContactInformation;
+        target.AcquisitionDate = source.AcquisitionDate;
+        target.ModifiedDateUtc = source.ModifiedDateUtc;
+        target.IsReadOnly = source.IsReadOnly;
     }
 
     private void OpenCollectionManager()
@@ -502,49 +502,49 @@ public partial class MainForm : Form
         // A clone is taken before the manager opens because the manager works on the live catalog
         // and context. The snapshot is the baseline for change detection and for restoring. It and
         // its Id may be null when nothing was active.
-        CollectionDefinition by = CloneCollectionDefinition(_collectionContext.ActiveCollection);
-        var _guid = by?.Id;
+        CollectionDefinition previousCollection = CloneCollectionDefinition(_collectionContext.ActiveCollection);
+        var previousId = previousCollection?.Id;
         try
         {
-            using CollectionManagerForm ex = new(_collectionStore, _collectionCatalog, _collectionContext, CanProceedWithRestore, CanReplaceCollectionByName, CanReplaceActiveCollection);
-            ex.ShowDialog(this);
-            var id = _collectionCatalog.ActiveCollection;
-            bool tb;
+            using CollectionManagerForm manager = new(_collectionStore, _collectionCatalog, _collectionContext, CanProceedWithRestore, CanReplaceCollectionByName, CanReplaceActiveCollection);
+            manager.ShowDialog(this);
+            var active = _collectionCatalog.ActiveCollection;
+            bool needsSwitch;
             // A full switch is needed when the manager reports a change, the active Id differs,
             // the data folder differs, or the read-only flag differs. Otherwise the session takes
             // the catalog's entry (the manager saves an edit as a new object) and the view is
             // refreshed.
-            if (!ex.ActiveCollectionChanged && _guid == id?.Id && AreSameDataFolder(by, id))
+            if (!manager.ActiveCollectionChanged && previousId == active?.Id && AreSameDataFolder(previousCollection, active))
             {
-                var _bool = by?.IsReadOnly;
-                var _bool2 = id?.IsReadOnly;
+                var wasReadOnly = previousCollection?.IsReadOnly;
+                var isReadOnly = active?.IsReadOnly;
                 // Compares two nullable bools. They count as equal when both are null or both hold
                 // the same value. For example, false before and true after gives true, which
                 // forces a switch so write access is re-evaluated. Null on both sides gives false.
-                tb = !(_bool.GetValueOrDefault() == _bool2.GetValueOrDefault() & _bool.HasValue == _bool2.HasValue);
+                needsSwitch = !(wasReadOnly.GetValueOrDefault() == isReadOnly.GetValueOrDefault() & wasReadOnly.HasValue == isReadOnly.HasValue);
             }
             else
             {
-                tb = true;
+                needsSwitch = true;
             }
-            if (tb)
+            if (needsSwitch)
             {
                 // If the switch is refused or fails, the previous collection is put back and
                 // nothing else is updated.
-                if (!SwitchActiveCollection(id, by, true))
+                if (!SwitchActiveCollection(active, previousCollection, true))
                 {
-                    RestorePreviousCollection(by);
+                    RestorePreviousCollection(previousCollection);
                     SetStatus("Collection change cancelled.");
                     return;
                 }
             }
             else
             {
-                if (id != null)
-                    _collectionContext.SelectCollection(id);
+                if (active != null)
+                    _collectionContext.SelectCollection(active);
                 RefreshCollectionView();
             }
-            if (ex.RegistryChanged)
+            if (manager.RegistryChanged)
             {
                 SetStatus("Collection registry updated — " + BuildCollectionStatusText());
             }
@@ -553,9 +553,9 @@ public partial class MainForm : Form
                 SetStatus(BuildCollectionStatusText());
             }
         }
-        catch (Exception lv)
+        catch (Exception error)
         {
-            MessageBox.Show(this, "The Collection Manager could not be opened." + Environment.NewLine + Environment.NewLine + lv.Message, "Collection Manager", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(this, "The Collection Manager could not be opened." + Environment.NewLine + Environment.NewLine + error.Message, "Collection Manager", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 
@@ -574,10 +574,10 @@ public partial class MainForm : Form
         }
         try
         {
-            using var by = new LegacyStorageMigrationForm();
-            CalteMex.Theming.ApplicationThemeManager.Register(by);
-            by.ShowDialog(this);
-            if (!by.MigrationRun)
+            using var migrationForm = new LegacyStorageMigrationForm();
+            CalteMex.Theming.ApplicationThemeManager.Register(migrationForm);
+            migrationForm.ShowDialog(this);
+            if (!migrationForm.MigrationRun)
                 return;
             // Restart is offered, not forced. Declining keeps the current session running with the
             // registries it had loaded before migration.
@@ -587,9 +587,9 @@ public partial class MainForm : Form
                 Close();
             }
         }
-        catch (Exception cb)
+        catch (Exception error)
         {
-            MessageBox.Show(this, "Legacy Storage Migration could not be opened." + Environment.NewLine + Environment.NewLine + cb.Message, "Storage Migration", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(this, "Legacy Storage Migration could not be opened." + Environment.NewLine + Environment.NewLine + error.Message, "Storage Migration", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 
@@ -606,44 +606,44 @@ public partial class MainForm : Form
         }
         // The active Id is captured before the manager runs, because the manager can change the
         // catalog's active entry.
-        var by = _collectionCatalog.ActiveCollectionId;
+        var activeCollectionId = _collectionCatalog.ActiveCollectionId;
         try
         {
-            using var cb = new CalteMex.Collections.Backup.CalteMexBackupRestoreManagerForm(_collectionCatalog, _collectionStore, CanReplaceCollectionByName, CanReplaceActiveCollection);
-            cb.ShowDialog(this);
-            if (cb.RegistryChanged)
+            using var manager = new CalteMex.Collections.Backup.CalteMexBackupRestoreManagerForm(_collectionCatalog, _collectionStore, CanReplaceCollectionByName, CanReplaceActiveCollection);
+            manager.ShowDialog(this);
+            if (manager.RegistryChanged)
             {
                 CalteMex.Collections.Backup.CollectionRestoreResult _restored = null;
                 // When the active collection's data was replaced in place, a restore result is
                 // built that points at that same collection. Its original and restored Id are
                 // equal and ReplacedExistingCollection is set, so ApplyRestoreResult handles it as
                 // a restore over the active collection. With no active collection, null is passed.
-                if (cb.ActiveCollectionDataChanged)
+                if (manager.ActiveCollectionDataChanged)
                 {
-                    var _col = _collectionCatalog.ActiveCollection;
-                    if (_col != null)
+                    var active = _collectionCatalog.ActiveCollection;
+                    if (active != null)
                     {
                         _restored = new()
                         {
-                            RestoredCollection = _col,
-                            OriginalCollectionId = _col.Id,
-                            RestoredCollectionId = _col.Id,
-                            DestinationFolder = _col.DataFolder,
+                            RestoredCollection = active,
+                            OriginalCollectionId = active.Id,
+                            RestoredCollectionId = active.Id,
+                            DestinationFolder = active.DataFolder,
                             ReplacedExistingCollection = true
                         };
                     }
                 }
-                ApplyRestoreResult(_restored, by);
+                ApplyRestoreResult(_restored, activeCollectionId);
             }
-            if (cb.RequiresRestart && MessageBox.Show(this, "Shared CalteMex configuration, security, or portable user data was restored. Restart CalteMex now so all restored settings are reloaded?", "Restart CalteMex", MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
+            if (manager.RequiresRestart && MessageBox.Show(this, "Shared CalteMex configuration, security, or portable user data was restored. Restart CalteMex now so all restored settings are reloaded?", "Restart CalteMex", MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
             {
                 System.Windows.Forms.Application.Restart();
                 Close();
             }
         }
-        catch (Exception id)
+        catch (Exception error)
         {
-            MessageBox.Show(this, "Backup & Restore Manager could not be opened." + Environment.NewLine + Environment.NewLine + id.Message, "Backup & Restore", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(this, "Backup & Restore Manager could not be opened." + Environment.NewLine + Environment.NewLine + error.Message, "Backup & Restore", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 
@@ -652,8 +652,8 @@ public partial class MainForm : Form
         // The active collection is refreshed first so the availability check below uses current
         // access information.
         RefreshActiveCollection();
-        var by = _collectionContext.ActiveCollection;
-        if (by == null)
+        var collection = _collectionContext.ActiveCollection;
+        if (collection == null)
         {
             MessageBox.Show(this, "Select a collection before creating a backup.", "Backup Collection", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
@@ -666,11 +666,11 @@ public partial class MainForm : Form
         // Declining the pending-changes prompt cancels the backup.
         if (!ConfirmPendingChangesBeforeSwitch("creating the collection backup"))
             return;
-        using var cb = new CalteMex.Collections.Backup.CollectionBackupForm(by, null);
-        cb.ShowDialog(this);
-        if (cb.OperationSucceeded)
+        using var backupForm = new CalteMex.Collections.Backup.CollectionBackupForm(collection, null);
+        backupForm.ShowDialog(this);
+        if (backupForm.OperationSucceeded)
         {
-            SetStatus("Collection backup completed: " + cb.Result?.BackupFilePath);
+            SetStatus("Collection backup completed: " + backupForm.Result?.BackupFilePath);
         }
     }
 }
