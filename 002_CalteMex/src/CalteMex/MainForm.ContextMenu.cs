@@ -619,19 +619,19 @@ private void PublishInstitutionalDarwinCore()
                 "OpenRecord",
                 "Open specimen",
                 null,
-                OnBqMenuClicked);
+                OnOpenRecordClicked);
 
             _miAddFromExistingCtx = CreateMenuCommand(
                 "NewFromSelected",
                 "New specimen from this one...",
                 "+",
-                OnBkMenuClicked);
+                OnNewFromSelectedClicked);
 
             _miCompareSelectedCtx = CreateMenuCommand(
                 "Compare",
                 "Compare selected specimens...",
                 null,
-                OnKMenuClicked);
+                OnCompareSelectedClicked);
             // MarkMenuItem ties the item to its licensed feature. Items without such a call are
             // not tied to any feature.
             CalteMex.UI.FeatureUiManager.MarkMenuItem(_miCompareSelectedCtx, Licensing.CalteMexFeature.CompareSpecimens);
@@ -640,13 +640,13 @@ private void PublishInstitutionalDarwinCore()
                 "Catalogue",
                 "Create Specimen Images Catalogue...",
                 "▦",
-                OnLMenuClicked);
+                OnImagesCatalogueClicked);
 
             _miExportWordCtx = CreateMenuCommand(
                 "ExportWord",
                 "Export selected to Word...",
                 "⇩",
-                OnAzMenuClicked);
+                OnExportWordClicked);
 
             _miDarwinCoreReadinessCtx = CreateMenuCommand(
                 "DarwinCoreReadiness",
@@ -683,13 +683,13 @@ private void PublishInstitutionalDarwinCore()
                 "PrintLabels",
                 "Print specimen labels...",
                 "P",
-                OnBpLowerMenuClicked);
+                OnPrintLabelsClicked);
 
             _miSendToMobileCtx = CreateMenuCommand(
                 "SendMobile",
                 "Send selected to Fossils Mobile...",
                 "⇢",
-                OnBzMenuClickedAsync);
+                OnSendToMobileClickedAsync);
             CalteMex.UI.FeatureUiManager.MarkMenuItem(_miSendToMobileCtx, Licensing.CalteMexFeature.FossilsMobileTransfer);
 
             _miExportPrintCtxRoot = new ToolStripMenuItem("Export / Print");
@@ -708,7 +708,7 @@ private void PublishInstitutionalDarwinCore()
             var miLabelQr = new ToolStripMenuItem(
                 "Print QR specimen stickers...",
                 RenderGlyph("▣"),
-                OnBoMenuClicked);
+                OnPrintQrStickersClicked);
 
             CalteMex.UI.FeatureUiManager.MarkMenuItem(miLabelQr, Licensing.CalteMexFeature.QrBarcodeTracking);
 
@@ -719,14 +719,14 @@ private void PublishInstitutionalDarwinCore()
             _miShowClassifCtx = new ToolStripMenuItem(
                 "Classification",
                 null,
-                OnBwMenuClicked);
+                OnShowClassificationClicked);
 
             // Starts visible but disabled, so the entry shows without being clickable when the
             // menu is first built.
             _miAnatomyMorphologyCtx = new ToolStripMenuItem(
                 "Anatomy and morphology",
                 null,
-                OnZMenuClicked)
+                OnAnatomyMorphologyClicked)
             {
                 Visible = true,
                 Enabled = false
@@ -740,13 +740,13 @@ private void PublishInstitutionalDarwinCore()
                 "RecordBackup",
                 "Create backup of this record",
                 "↑",
-                OnBaMenuClicked);
+                OnRecordBackupClicked);
 
             _miRecordRestoreCtx = CreateMenuCommand(
                 "RecordRestore",
                 "Restore previous version...",
                 "↓",
-                OnBbMenuClicked);
+                OnRecordRestoreClicked);
 
             _miRecordHistoryCtxRoot = new ToolStripMenuItem("Record History");
             _miRecordHistoryCtxRoot.DropDownItems.AddRange(new ToolStripItem[]
@@ -759,19 +759,19 @@ private void PublishInstitutionalDarwinCore()
                 "OpenJson",
                 "Open JSON",
                 null,
-                OnBpUpperMenuClicked);
+                OnOpenJsonClicked);
 
             _miRevealCtx = CreateMenuCommand(
                 "Reveal",
                 "Show in Explorer",
                 null,
-                OnBwLowerMenuClicked);
+                OnRevealClicked);
 
             _miCopyPathCtx = CreateMenuCommand(
                 "CopyPath",
                 "Copy full path",
                 null,
-                OnBxMenuClicked);
+                OnCopyPathClicked);
 
             var fileMenu = new ToolStripMenuItem("File");
             fileMenu.DropDownItems.AddRange(new ToolStripItem[]
@@ -785,7 +785,7 @@ private void PublishInstitutionalDarwinCore()
                 "Delete",
                 "Delete specimen",
                 "×",
-                OnBlMenuClicked);
+                OnDeleteRecordClicked);
 
             cm.Items.Add(_miOpenRecordCtx);
             cm.Items.Add(_miAddFromExistingCtx);

@@ -108,11 +108,11 @@ namespace CalteMex
             return false;
         }
 
-        private void OnBqMenuClicked(object? sender, EventArgs e) => ActivateSelectedItem();
-        private void OnBkMenuClicked(object? sender, EventArgs e) => CreateFromSelected();
-        private void OnKMenuClicked(object? sender, EventArgs e) => CompareSelectedSpecimens();
-        private void OnLMenuClicked(object? sender, EventArgs e) => CreateSpecimenImagesCatalogue();
-        private void OnAzMenuClicked(object? sender, EventArgs e) => ExportWordDocuments();
+        private void OnOpenRecordClicked(object? sender, EventArgs e) => ActivateSelectedItem();
+        private void OnNewFromSelectedClicked(object? sender, EventArgs e) => CreateFromSelected();
+        private void OnCompareSelectedClicked(object? sender, EventArgs e) => CompareSelectedSpecimens();
+        private void OnImagesCatalogueClicked(object? sender, EventArgs e) => CreateSpecimenImagesCatalogue();
+        private void OnExportWordClicked(object? sender, EventArgs e) => ExportWordDocuments();
 
         private void OnDarwinCoreReadinessClicked(object? sender, EventArgs e)
         {
@@ -154,22 +154,22 @@ namespace CalteMex
                 CalteMex.Licensing.EntitlementOperation.Export);
         }
 
-        private void OnBpLowerMenuClicked(object? sender, EventArgs e) => PrintSpecimenLabels();
+        private void OnPrintLabelsClicked(object? sender, EventArgs e) => PrintSpecimenLabels();
 
-        private async void OnBzMenuClickedAsync(object? sender, EventArgs e)
+        private async void OnSendToMobileClickedAsync(object? sender, EventArgs e)
         {
             await SendSelectedToFossilsMobileAsync();
         }
 
-        private void OnBoMenuClicked(object? sender, EventArgs e) => PrintQrStickers();
-        private void OnBwMenuClicked(object? sender, EventArgs e) => ShowClassificationView();
-        private void OnZMenuClicked(object? sender, EventArgs e) => OpenAnatomyMorphologyReference();
-        private void OnBaMenuClicked(object? sender, EventArgs e) => CreateManualRecordBackup();
-        private void OnBbMenuClicked(object? sender, EventArgs e) => ViewRecordVersions();
-        private void OnBpUpperMenuClicked(object? sender, EventArgs e) => OpenSelectedItem();
-        private void OnBwLowerMenuClicked(object? sender, EventArgs e) => ShowEntryInExplorer();
-        private void OnBxMenuClicked(object? sender, EventArgs e) => CopyEntryPath();
-        private void OnBlMenuClicked(object? sender, EventArgs e) => DeleteSelectedRecords();
+        private void OnPrintQrStickersClicked(object? sender, EventArgs e) => PrintQrStickers();
+        private void OnShowClassificationClicked(object? sender, EventArgs e) => ShowClassificationView();
+        private void OnAnatomyMorphologyClicked(object? sender, EventArgs e) => OpenAnatomyMorphologyReference();
+        private void OnRecordBackupClicked(object? sender, EventArgs e) => CreateManualRecordBackup();
+        private void OnRecordRestoreClicked(object? sender, EventArgs e) => ViewRecordVersions();
+        private void OnOpenJsonClicked(object? sender, EventArgs e) => OpenSelectedItem();
+        private void OnRevealClicked(object? sender, EventArgs e) => ShowEntryInExplorer();
+        private void OnCopyPathClicked(object? sender, EventArgs e) => CopyEntryPath();
+        private void OnDeleteRecordClicked(object? sender, EventArgs e) => DeleteSelectedRecords();
 
         private void ReloadIndexes(object? sender, CancelEventArgs e) => UpdateRecordActions(null, true);
 
