@@ -495,7 +495,7 @@ private void PublishInstitutionalDarwinCore()
                 try
                 {
                     // Two selected files with the same base name map to the same output path.
-                    string baseName = SanitizeFileName2(json);
+                    string baseName = GetSafeBaseName(json);
                     string outWord = Path.Combine(outDir, baseName + ".docx");
 
                     if (templateKind == ExportMode.PlaceholderBased)
@@ -599,7 +599,7 @@ private void PublishInstitutionalDarwinCore()
         /// Takes the file name without its extension and replaces each character invalid in file
         /// names with '_'. For example, "...\Ammonite 12.json" becomes "Ammonite 12".
         /// </summary>
-        private static string SanitizeFileName2(string jsonPath)
+        private static string GetSafeBaseName(string jsonPath)
         {
             string baseName = Path.GetFileNameWithoutExtension(jsonPath);
             foreach (char ch in Path.GetInvalidFileNameChars())

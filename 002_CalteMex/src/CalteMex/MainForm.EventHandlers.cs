@@ -199,7 +199,7 @@ namespace CalteMex
             this._menu.Invalidate();
         }
 
-        private void OnRefreshRequested2(object sender, EventArgs e)
+        private void OnUpdateNotificationClick(object sender, EventArgs e)
         {
             this.PromptUpdateDownload();
         }
@@ -307,7 +307,7 @@ namespace CalteMex
             {
                 return;
             }
-            this.OpenSelectedItem2();
+            this.OpenSelectedItemInNewWindow();
         }
 
         private void OnIndexPreviewKeyDown(object sender, PreviewKeyDownEventArgs e)

@@ -82,11 +82,11 @@ namespace CalteMex
 
             internal void PositionDragGuide(int left)
             {
-                int num = Owner._menu.Height;
+                int top = Owner._menu.Height;
                 // Clamped at zero, so a window shorter than the menu plus the status strip gives
                 // an empty guide rather than a negative height.
-                int height = Math.Max(0, Owner.ClientSize.Height - num - Owner._status.Height);
-                dragGuide.Bounds = new Rectangle(left, num, dragGuide.Width, height);
+                int height = Math.Max(0, Owner.ClientSize.Height - top - Owner._status.Height);
+                dragGuide.Bounds = new Rectangle(left, top, dragGuide.Width, height);
                 // Brought to the front so the guide is drawn over the panels and the MDI area it
                 // crosses.
                 dragGuide.BringToFront();
@@ -119,22 +119,22 @@ namespace CalteMex
                 }
                 // Both the start and the current position are read in screen coordinates, so the
                 // delta does not depend on which control reports the mouse event.
-                int num = Cursor.Position.X - dragStartX;
+                int delta = Cursor.Position.X - dragStartX;
                 // Lower bound first: a drag far to the left still leaves the index at
                 // IndexMinWidth. For example, a start width of 300 with a delta of -250 gives
                 // IndexMinWidth, not 50.
-                int num2 = Math.Max(IndexMinWidth, startWidth + num);
+                int width = Math.Max(IndexMinWidth, startWidth + delta);
                 // Upper bound: the client width minus MdiMinWidth minus 6 more pixels, but never
                 // below IndexMinWidth. With a client width of 1000, MdiMinWidth 400 and
                 // IndexMinWidth 200, the cap is 594. In a window too narrow for both minimums the
                 // cap falls to IndexMinWidth, so the index keeps its minimum and the MDI area
                 // gives way.
-                num2 = Math.Min(Math.Max(IndexMinWidth, Owner.ClientSize.Width - MdiMinWidth - 6), num2);
+                width = Math.Min(Math.Max(IndexMinWidth, Owner.ClientSize.Width - MdiMinWidth - 6), width);
                 // The guide moves only when the clamped width actually changes. Moves that stay
                 // past a bound do not reposition it.
-                if (pendingWidth != num2)
+                if (pendingWidth != width)
                 {
-                    pendingWidth = num2;
+                    pendingWidth = width;
                     PositionDragGuide(pendingWidth);
                 }
             }

@@ -639,26 +639,26 @@ namespace CalteMex
         }
     }
 
-    private void UpdateIndexItem(ListViewItem lvi, IndexInfo it)
+    private void UpdateIndexItem(ListViewItem lvi, IndexInfo info)
     {
         // Selection and focus are saved because the text and tag updates are followed by restoring
         // them explicitly.
         var selected = lvi.Selected;
         var focused = lvi.Focused;
 
-        lvi.Text = it.DisplayLine1 ?? string.Empty;
+        lvi.Text = info.DisplayLine1 ?? string.Empty;
 
         // Padded to three sub-items so indices 1 and 2 exist before being written.
         while (lvi.SubItems.Count < 3)
             lvi.SubItems.Add(string.Empty);
 
-        lvi.SubItems[1].Text = it.DisplayLine2 ?? string.Empty;
-        lvi.SubItems[2].Text = it.FileName ?? string.Empty;
+        lvi.SubItems[1].Text = info.DisplayLine2 ?? string.Empty;
+        lvi.SubItems[2].Text = info.FileName ?? string.Empty;
 
         // The tag is always replaced with a file-on-disk entry, even if the item previously
         // pointed at an open window.
-        lvi.Tag = new IndexEntry { Kind = EntryKind.FileOnDisk, Path = it.Path };
-        ApplyStructureIndicators(lvi, it);
+        lvi.Tag = new IndexEntry { Kind = EntryKind.FileOnDisk, Path = info.Path };
+        ApplyStructureIndicators(lvi, info);
 
         lvi.Selected = selected;
         lvi.Focused = focused;

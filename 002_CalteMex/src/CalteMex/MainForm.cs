@@ -373,7 +373,7 @@ namespace CalteMex
                 Margin = new Padding(4, 1, 10, 1),
                 Visible = false
             };
-            _signedUpdateNotification.Click += OnRefreshRequested2;
+            _signedUpdateNotification.Click += OnUpdateNotificationClick;
             _status.Items.Add(_signedUpdateNotification);
             Controls.Add(_status);
             _status.Dock = DockStyle.Bottom;
