@@ -10,9 +10,8 @@ using TaxonomyImpact;
 namespace CalteMex
 {
     /// <summary>
-    /// Members the other MainForm pieces call and no piece declared: the menu command registry,
-    /// the sort menu, the folder and profile-name sequences (built on the iterators of
-    /// MainForm.20) and the window title and status texts.
+    /// The menu command registry, the sort menu, the folder and profile-name sequences and the
+    /// window title and status texts.
     /// </summary>
     public partial class MainForm : Form
     {

@@ -25,7 +25,7 @@ namespace CalteMex
         private bool _indexSelectionInitiatedByUser;
         private bool _suppressIndexSelectionOpen;
         
-        // === CADRE 2 : onglets catalogue / index ===
+        // === Onglets catalogue / index ===
         private CollectionKind _currentKind = CollectionKind.Specimens;
         private SortMode _currentSortMode;
 
@@ -41,7 +41,7 @@ namespace CalteMex
         /// </summary>
         private System.Collections.Generic.HashSet<string> _currentViewPaths = null;
 
-        // === Forms non-MDI (Cadre 2) ===
+        // === Forms non-MDI ===
         private MosaicGalleryForm _mosaic = null;
         private CalteMex.Analytics.CollectionAnalyticsDashboardForm _analyticsDashboard = null;
         private global::DataQualityForms.WorkDashboardForm _profileWorkDashboard = null;
@@ -69,7 +69,7 @@ namespace CalteMex
         private Guid? _demoGuidanceCollectionId;
         private bool _demoGuidancePromptShownThisSession;
 
-        // === File menu (éléments explicitement demandés) ===
+        // === File menu ===
         private int _docCount = 0;
 
         // marges / padding (tu peux les régler comme tu veux)
