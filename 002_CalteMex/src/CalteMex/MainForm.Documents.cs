@@ -638,7 +638,7 @@ namespace CalteMex
             {
                 ScientificClassificationViewForm view = EnsureClassificationView(path);
 
-                HtmlHelpService.SetContext(view, 7220);
+                HtmlHelpService.SetContext(view, HelpContextIds.OpenClassificationView);
                 view.LoadRecord(path);
                 view.Activate();
             }

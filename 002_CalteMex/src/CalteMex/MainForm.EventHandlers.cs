@@ -662,12 +662,12 @@ namespace CalteMex
 
         private void OpenRecordPaths(IReadOnlyList<string> paths, IWin32Window owner)
         {
-            this.ReorganizeSpecimenLocations((IEnumerable<string>)paths, owner);
+            this.ReorganizeSpecimenLocations(paths, owner);
         }
 
         private void OpenRecordPathsFromOwner(IReadOnlyList<string> paths, IWin32Window owner)
         {
-            this.PrintQrStickers((IEnumerable<string>)paths, owner);
+            this.PrintQrStickers(paths, owner);
         }
 
         private void OnIndexRebuildRequested(object sender, EventArgs e)

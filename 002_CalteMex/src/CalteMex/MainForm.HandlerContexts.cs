@@ -248,7 +248,7 @@ namespace CalteMex
                 };
                 try
                 {
-                    HtmlHelpService.SetContext(state.prompt, 3030);
+                    HtmlHelpService.SetContext(state.prompt, HelpContextIds.NewSiteSetupAndProfileSelection);
                     Label lblMessage = new Label { Left = 14, Top = 14, Width = 440, Height = 44, Text = message };
                     state.textBox = new TextBox { Left = 14, Top = 62, Width = 440, Text = initialValue ?? string.Empty };
                     Button btnOk = new Button { Text = "OK", Left = 254, Top = 112, Width = 95, Height = 30 };

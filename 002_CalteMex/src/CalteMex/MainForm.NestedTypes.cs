@@ -129,7 +129,7 @@ namespace CalteMex
                 // IndexMinWidth 200, the cap is 594. In a window too narrow for both minimums the
                 // cap falls to IndexMinWidth, so the index keeps its minimum and the MDI area
                 // gives way.
-                width = Math.Min(Math.Max(IndexMinWidth, Owner.ClientSize.Width - MdiMinWidth - 6), width);
+                width = Math.Min(Math.Max(IndexMinWidth, Owner.ClientSize.Width - MdiMinWidth - SplitterWidth), width);
                 // The guide moves only when the clamped width actually changes. Moves that stay
                 // past a bound do not reposition it.
                 if (pendingWidth != width)
@@ -975,7 +975,7 @@ namespace CalteMex
 
             internal void ReloadSpecimens()
             {
-                Owner.ReorganizeSpecimenLocations((IEnumerable<string>)null, (IWin32Window)null);
+                Owner.ReorganizeSpecimenLocations(null, null);
             }
 
             internal void EditQrBarcodeTracking(object sender, EventArgs e)

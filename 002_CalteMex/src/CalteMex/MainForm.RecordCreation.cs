@@ -476,7 +476,7 @@ namespace CalteMex
                 ShowInTaskbar = false,
                 ClientSize = new Size(850, 425)
             };
-            global::CalteMex.Help.WinForms.HtmlHelpService.SetContext(dlg, 3030);
+            global::CalteMex.Help.WinForms.HtmlHelpService.SetContext(dlg, global::CalteMex.Help.WinForms.HelpContextIds.NewSiteSetupAndProfileSelection);
 
             using var toolTips = new ToolTip
             {

@@ -275,7 +275,7 @@ namespace CalteMex
                     state.dlg.ShowInTaskbar = false;
                     state.dlg.ClientSize = new Size(700, 500);
 
-                    HtmlHelpService.SetContext(state.dlg, 3150);
+                    HtmlHelpService.SetContext(state.dlg, HelpContextIds.CreatingASpecimenFromASite);
 
                     var lbl = new Label
                     {
@@ -877,7 +877,7 @@ namespace CalteMex
 
             try
             {
-                HtmlHelpService.SetContext(state.dlg, 4020);
+                HtmlHelpService.SetContext(state.dlg, HelpContextIds.CreatingASpecimenFromASite4020);
 
                 Label label = new Label
                 {

@@ -466,7 +466,7 @@ namespace CalteMex
             _splitter = new Panel
             {
                 Dock = DockStyle.Left,
-                Width = 6,
+                Width = SplitterWidth,
                 Cursor = Cursors.VSplit,
                 BackColor = SystemColors.ControlDark
             };
