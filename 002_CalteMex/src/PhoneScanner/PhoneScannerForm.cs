@@ -53,10 +53,10 @@ internal sealed class PhoneScannerForm : Form
         _mobileAccessOnly = mobileAccessOnly;
         // Inventory mode takes precedence over mobileAccessOnly here and in the title.
         int baseHelpTopicId = _inventoryMode
-            ? 9765
+            ? HelpContextIds.InventoryQrBarcodeScanning
             : _mobileAccessOnly
-                ? 9930
-                : 9755;
+                ? HelpContextIds.SpecimenQrMobileAccess
+                : HelpContextIds.PhoneScannerFindSpecimen;
         HtmlHelpService.SetContext(this, baseHelpTopicId);
         Text = inventoryMode
             ? "CalteMex Phone Scanner — Inventory"
@@ -70,8 +70,8 @@ internal sealed class PhoneScannerForm : Form
 
         BuildLayout();
         int controlHelpTopicId = _mobileAccessOnly
-            ? 9930
-            : 9754;
+            ? HelpContextIds.SpecimenQrMobileAccess
+            : HelpContextIds.PhoneScannerPairing;
         HtmlHelpService.SetContext(_networkAddress, controlHelpTopicId);
         HtmlHelpService.SetContext(_pairingQr, controlHelpTopicId);
         HtmlHelpService.SetContext(_pairingLink, controlHelpTopicId);

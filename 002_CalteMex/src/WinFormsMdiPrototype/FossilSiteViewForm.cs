@@ -37,19 +37,19 @@ namespace WinFormsMdiPrototype
         /// </summary>
         private readonly List<SectionDescriptor> _sections = new()
         {            
-            new(typeof(ImageSelectionControl), "Image Selection", "ImageSelection", 3050),
-            new(typeof(RecordIdentityControl), "Record Identity", "RecordIdentity", 3060),
-            new(typeof(ProvenanceControl), "Provenance", "Provenance", 3070),
-            new(typeof(FormationDrawingControl), "Formation Drawing", "FormationDrawing", 3080),
-            new(typeof(LithostratigraphicControl), "Lithostratigraphic", "Lithostratigraphic", 3090),
-            new(typeof(StratigraphicColumnControl), "Stratigraphic Column", "StratigraphicColumn", 3090),
-            new(typeof(GpsMapControl2), "Gps Form", "GpsForm", 3100),
-            new(typeof(MacrostratMapSectionControl), "Macrostrat Geology Map", "MacrostratMap", 4155),
-            new(typeof(ObservedLithologyControl), "Observed Lithology", "ObservedLithology", 3110),
-            new(typeof(GeologicalAgeControl), "Geological Age", "GeologicalAge", 3120),
-            new(typeof(ArticleOrBookReferencesControl), "Article Or Book References", "ArticleOrBookReferences", 3130),
-            new(typeof(WebsiteOrLocaldocReferencesControl), "Website Or Localdoc References", "WebsiteOrLocaldocReferences", 3130),
-            new(typeof(SiteVisitControl), "Site Visit", "SiteVisit", 3140),
+            new(typeof(ImageSelectionControl), "Image Selection", "ImageSelection", HelpContextIds.SiteImageSelection),
+            new(typeof(RecordIdentityControl), "Record Identity", "RecordIdentity", HelpContextIds.SiteRecordIdentity),
+            new(typeof(ProvenanceControl), "Provenance", "Provenance", HelpContextIds.SiteProvenance),
+            new(typeof(FormationDrawingControl), "Formation Drawing", "FormationDrawing", HelpContextIds.SiteFormationDrawing),
+            new(typeof(LithostratigraphicControl), "Lithostratigraphic", "Lithostratigraphic", HelpContextIds.SiteLithostratigraphicInformation),
+            new(typeof(StratigraphicColumnControl), "Stratigraphic Column", "StratigraphicColumn", HelpContextIds.SiteLithostratigraphicInformation),
+            new(typeof(GpsMapControl2), "Gps Form", "GpsForm", HelpContextIds.SiteGpsMap),
+            new(typeof(MacrostratMapSectionControl), "Macrostrat Geology Map", "MacrostratMap", HelpContextIds.MacrostratMap),
+            new(typeof(ObservedLithologyControl), "Observed Lithology", "ObservedLithology", HelpContextIds.SiteObservedLithology),
+            new(typeof(GeologicalAgeControl), "Geological Age", "GeologicalAge", HelpContextIds.SiteGeologicalAge),
+            new(typeof(ArticleOrBookReferencesControl), "Article Or Book References", "ArticleOrBookReferences", HelpContextIds.SiteReferences),
+            new(typeof(WebsiteOrLocaldocReferencesControl), "Website Or Localdoc References", "WebsiteOrLocaldocReferences", HelpContextIds.SiteReferences),
+            new(typeof(SiteVisitControl), "Site Visit", "SiteVisit", HelpContextIds.SiteVisit),
         };
         private HashSet<string> _enabledSectionKeys =
             new(StringComparer.OrdinalIgnoreCase);
