@@ -660,12 +660,12 @@ namespace CalteMex
             this.OpenFile(path);
         }
 
-        private void OpenRecordPaths(IReadOnlyList<string> paths, IWin32Window owner)
+        private void ReorganizeLocationsForPaths(IReadOnlyList<string> paths, IWin32Window owner)
         {
             this.ReorganizeSpecimenLocations(paths, owner);
         }
 
-        private void OpenRecordPathsFromOwner(IReadOnlyList<string> paths, IWin32Window owner)
+        private void PrintQrStickersForPaths(IReadOnlyList<string> paths, IWin32Window owner)
         {
             this.PrintQrStickers(paths, owner);
         }

@@ -43,10 +43,10 @@ namespace CalteMex
                 useProPreview ? new Action<string>(ShowProPreviewNotice) : new Action<string>(OpenRecordPathDirect),
                 useProPreview,
                 !useProPreview && CanBulkMoveLocations()
-                    ? (paths, owner) => OpenRecordPaths(paths, owner)
+                    ? (paths, owner) => ReorganizeLocationsForPaths(paths, owner)
                     : null,
                 !useProPreview && IsQrBarcodeAvailable()
-                    ? (paths, owner) => OpenRecordPathsFromOwner(paths, owner)
+                    ? (paths, owner) => PrintQrStickersForPaths(paths, owner)
                     : null);
 
             try
