@@ -635,15 +635,25 @@ public sealed class HelpViewerForm : Form
 		}
 
 		// File links to registered topics are cancelled and rerouted through OpenTopic so history,
-		// the contents tree and the title stay in step. File links that aren't registered load in
-		// place and leave no history entry.
+		// the contents tree and the title stay in step; a link to a section of another topic then
+		// goes on to that section. Links to a section of the current topic and file links that
+		// aren't registered load in place and leave no history entry.
 		if (url.IsFile)
 		{
 			string fileName = Path.GetFileName(url.LocalPath);
+			if (url.Fragment.Length > 0 && string.Equals(fileName, _currentFile, StringComparison.OrdinalIgnoreCase))
+			{
+				return;
+			}
+
 			if (_repository.FindTopic(fileName) is not null)
 			{
 				e.Cancel = true;
 				OpenTopic(fileName);
+				if (url.Fragment.Length > 0)
+				{
+					_browser.Navigate(new Uri(new Uri(_repository.GetTopicPath(fileName)).AbsoluteUri + url.Fragment));
+				}
 			}
 
 			return;

@@ -1,3 +1,4 @@
+using System.Reflection;
 using CalteMex.Help.Core;
 using CalteMex.Help.WinForms;
 
@@ -31,6 +32,32 @@ public class HelpViewerLayoutTests
         ToolStripTextBox quickFind = strips.SelectMany(strip => strip.Items.OfType<ToolStripTextBox>()).Single();
         Assert.True(quickFind.Bounds.Width >= 100, quickFind.Bounds.ToString());
         Assert.All(quickFind.Owner.Items.Cast<ToolStripItem>().Where(item => item != quickFind), item => Assert.False(item.Bounds.IntersectsWith(quickFind.Bounds), item.Text));
+        viewer.Close();
+    }
+
+    [Fact]
+    public void A_link_to_a_section_stays_on_the_page_or_opens_its_topic()
+    {
+        using var package = new HelpPackageFixture();
+        using var viewer = new HelpViewerForm(HelpRepository.Load(package.Root, cacheRoot: package.CacheRoot), package.Root);
+        viewer.Show();
+        Pump(TimeSpan.FromMilliseconds(500));
+        WebBrowser browser = All(viewer).OfType<WebBrowser>().Single();
+
+        // Mono's WebBrowser loads nothing, so the end of the welcome page's load is raised here, and
+        // the user's clicks on links reach the viewer's Navigating handler as the control would send them.
+        typeof(WebBrowser).GetMethod("OnDocumentCompleted", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(browser, new object[] { new WebBrowserDocumentCompletedEventArgs(browser.Url) });
+        WebBrowserNavigatingEventArgs Click(string link)
+        {
+            var args = new WebBrowserNavigatingEventArgs(new Uri(new Uri(package.Root + Path.DirectorySeparatorChar).AbsoluteUri + link), "");
+            typeof(HelpViewerForm).GetMethod("BrowserOnNavigating", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(viewer, new object[] { browser, args });
+            return args;
+        }
+
+        Assert.False(Click("index.htm#welcome").Cancel);
+        Assert.Equal("index.htm", viewer.CurrentTopicFile);
+        Assert.True(Click("storage.htm#moving").Cancel);
+        Assert.Equal("storage.htm", viewer.CurrentTopicFile);
         viewer.Close();
     }
 }
