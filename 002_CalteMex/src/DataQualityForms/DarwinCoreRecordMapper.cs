@@ -529,7 +529,16 @@ namespace DataQualityForms
                 return yearMonth.ToString("yyyy-MM", CultureInfo.InvariantCulture);
             }
 
-            if (DateOnly.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var date))
+            // An ISO date reads the same in every culture and calendar. Other text is read in the
+            // current culture before the invariant one, so under en-GB "03/04/2020" gives
+            // "2020-04-03", as "25/12/2020" gives "2020-12-25".
+            if (DateTime.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var isoDate))
+            {
+                return isoDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            }
+
+            if (DateOnly.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces, out var date)
+                || DateOnly.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out date))
             {
                 return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }

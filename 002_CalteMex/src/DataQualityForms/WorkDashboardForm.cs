@@ -26,6 +26,8 @@ internal sealed class WorkDashboardForm : Form
     /// </summary>
     private const float AnalyticsExpandedHeight = 292F;
     private WorkQueueData _workItems = new();
+    /// <summary>Why the last load failed, or null after a successful load.</summary>
+    private string? _loadError;
     private readonly FlowLayoutPanel _cards = new();
     private readonly DataGridView _workGrid = new();
     private readonly Label _summary = new();
@@ -318,15 +320,18 @@ internal sealed class WorkDashboardForm : Form
 
     private void Reload()
     {
-        // Any load failure shows an empty queue instead of an error. Cards, charts and the grid
-        // are all built from that empty collection.
+        // A load failure shows an empty queue with the error in place of the empty-queue message.
+        // Cards, charts and the grid are all built from that empty collection, which
+        // SaveWorkItems never writes over the stored file.
         try
         {
             _workItems = _workItemService.Load();
+            _loadError = null;
         }
-        catch
+        catch (Exception exception)
         {
             _workItems = new();
+            _loadError = "The work items could not be loaded: " + exception.Message;
         }
 
         DashboardSummary summary = CollectionAnalytics.GetDashboardSummary(_paths, _workItems);
@@ -451,7 +456,7 @@ internal sealed class WorkDashboardForm : Form
         decimal percent = _workItems.Items.Count == 0 ? 0 : Math.Round((completed * 100m) / _workItems.Items.Count, 0);
 
         _kpis.SuspendLayout();
-        _kpis.Controls.Clear();
+        ClearPanels(_kpis);
         AddKpi("Open tasks", open.Count.ToString("N0"), delegate
         {
             ApplyDashboardFilter("Open work items", work => !IsCompleted(work));
@@ -540,6 +545,22 @@ internal sealed class WorkDashboardForm : Form
         panel.Controls.Add(valueControl);
         panel.Controls.Add(labelControl);
         _kpis.Controls.Add(panel);
+    }
+
+    /// <summary>
+    /// Removes the KPI or card panels of the last reload and disposes them with the fonts given to
+    /// their labels, so reloads do not pile up window and font handles.
+    /// </summary>
+    private static void ClearPanels(Control container)
+    {
+        Control[] panels = container.Controls.Cast<Control>().ToArray();
+        container.Controls.Clear();
+        foreach (Control panel in panels)
+        {
+            foreach (Control label in panel.Controls)
+                label.Font.Dispose();
+            panel.Dispose();
+        }
     }
 
     private static bool IsCompleted(WorkItem work)
@@ -680,7 +701,7 @@ internal sealed class WorkDashboardForm : Form
     private void BuildCards(DashboardSummary s)
     {
         _cards.SuspendLayout();
-        _cards.Controls.Clear();
+        ClearPanels(_cards);
         // LegacyProfile is nullable. A null profile and any unlisted profile fall to the default
         // card set.
         switch (_profile.LegacyProfile)
@@ -838,9 +859,9 @@ internal sealed class WorkDashboardForm : Form
         _workGrid.DataSource = null;
         _workGrid.DataSource = items;
         bool isEmpty = items.Count == 0;
-        _emptyQueueMessage.Text = _workFilter == null
+        _emptyQueueMessage.Text = _loadError ?? (_workFilter == null
             ? "No work items. Add a task to track preparation, conservation, imaging, loans, exhibitions, inventory, cataloguing, research, or other collection work."
-            : "No work items match the selected dashboard filter.";
+            : "No work items match the selected dashboard filter.");
         _emptyQueueMessage.Visible = isEmpty;
         // The empty message sits in row 1 of the body layout, which is 0 high until this sets it
         // to 44 when the list is empty. Moving the label to another row or parent breaks this
@@ -924,7 +945,9 @@ internal sealed class WorkDashboardForm : Form
     private void SaveWorkItems()
     {
         // Reload runs only after a successful save. If Save throws, the message is shown and the
-        // in-memory change stays until the next reload replaces the list from the service.
+        // in-memory change stays until the next reload replaces the list from the service. After
+        // a failed load nothing is saved, so the stored items are not replaced by the empty list.
+        if (_loadError != null) { MessageBox.Show(this, _loadError + " The change was not saved.", "Work Queue", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
         try { _workItemService.Save(_workItems); Reload(); }
         catch (Exception exception) { MessageBox.Show(this, exception.Message, "Work Queue", MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }

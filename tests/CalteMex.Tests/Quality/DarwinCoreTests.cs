@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using CalteMex.DarwinCore;
 
@@ -52,6 +53,25 @@ public class DarwinCoreTests
         DarwinCoreMappedRecord mapped = DataQualityForms.DarwinCoreRecordMapper.MapDarwinCoreRecord(file, collection.Definition, SensitiveLocalityPublishingMode.Publish);
 
         Assert.Equal("2020-05", mapped.EventDate);
+    }
+
+    [Fact]
+    public void An_event_date_written_day_first_is_read_day_first_under_a_day_first_culture()
+    {
+        using var collection = new TempCollection();
+        string file = Path.Combine(collection.Paths.FossilsFolder, "D-1.json");
+        File.WriteAllText(file, "{\"record_identity\":{\"inventory_number\":\"D-1\"},\"provenance\":{\"acquisition_details\":{\"date\":\"03/04/2020\"}}}");
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+        try
+        {
+            // 3 April 2020, as a British collector writes it.
+            Assert.Equal("2020-04-03", DataQualityForms.DarwinCoreRecordMapper.MapDarwinCoreRecord(file, collection.Definition, SensitiveLocalityPublishingMode.Publish).EventDate);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     /// <summary>The test project has no reference to System.IO.Compression, so the archive is unpacked through it by name.</summary>

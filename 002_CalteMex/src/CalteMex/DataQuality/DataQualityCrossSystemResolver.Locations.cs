@@ -1,3 +1,4 @@
+using System.Globalization;
 using CalteMex.Collections;
 using CalteMex.Entities;
 using CalteMex.LocationTracking;
@@ -70,8 +71,8 @@ public sealed partial class DataQualityCrossSystemResolver
                 ? (current == loan.DestinationLocationId.Value ? "Yes" : "No")
                 : string.Empty);
         context.SetValue("Loan.ResponsiblePerson", loan.ResponsiblePerson);
-        context.SetValue("Loan.SentDate", loan.SentDate?.ToString("yyyy-MM-dd"));
-        context.SetValue("Loan.ExpectedReturnDate", loan.ExpectedReturnDate?.ToString("yyyy-MM-dd"));
-        context.SetValue("Loan.ReturnedDate", loan.ReturnedDate?.ToString("yyyy-MM-dd"));
+        context.SetValue("Loan.SentDate", loan.SentDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+        context.SetValue("Loan.ExpectedReturnDate", loan.ExpectedReturnDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+        context.SetValue("Loan.ReturnedDate", loan.ReturnedDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
     }
 }

@@ -525,8 +525,10 @@ public static class DataQualityRuleEngine
     }
 
     /// <summary>
-    /// The invariant culture is tried first and the current culture only if that fails, so stored
-    /// JSON numbers and typed values go through the same path.
+    /// The invariant culture, without group separators, is tried first and the current culture
+    /// only if that fails. So a stored JSON number reads "1.5" as 1.5 in any culture, while a
+    /// decimal comma, as in "1,5" under de-DE, is not taken for a group separator and reads 1.5 in
+    /// the current culture.
     /// </summary>
     private static bool TryParseNumber(string? value, out double number)
     {
@@ -535,7 +537,7 @@ public static class DataQualityRuleEngine
         // Treat stored JSON numbers and user-entered values consistently.
         return double.TryParse(
                    value,
-                   NumberStyles.Float | NumberStyles.AllowThousands,
+                   NumberStyles.Float,
                    CultureInfo.InvariantCulture,
                    out number)
                || double.TryParse(
@@ -550,15 +552,25 @@ public static class DataQualityRuleEngine
         text = (text ?? string.Empty).Trim();
 
         // AssumeLocal gives offset-less text the local offset, and both sides are parsed the same
-        // way. A date-only value becomes local midnight.
-        return DateTimeOffset.TryParse(
+        // way. A date-only value becomes local midnight. ISO dates, as records and the
+        // cross-system fields store them, are read invariantly first, so a culture with another
+        // calendar (th-TH) does not shift their year. Other text is read in the current culture
+        // before the invariant one, so under en-GB "03/04/2020" is 3 April, as "25/12/2020" is
+        // 25 December.
+        return DateTimeOffset.TryParseExact(
                    text,
+                   new[] { "yyyy-MM-dd", "yyyy-MM-dd HH:mm" },
                    CultureInfo.InvariantCulture,
                    DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeLocal,
                    out date)
                || DateTimeOffset.TryParse(
                    text,
                    CultureInfo.CurrentCulture,
+                   DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeLocal,
+                   out date)
+               || DateTimeOffset.TryParse(
+                   text,
+                   CultureInfo.InvariantCulture,
                    DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeLocal,
                    out date);
     }
