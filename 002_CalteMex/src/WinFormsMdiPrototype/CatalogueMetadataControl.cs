@@ -159,8 +159,8 @@ namespace WinFormsMdiPrototype
                 }
                 else
                 {
-                    dtp_CataloguingDate.Checked = false;
                     dtp_CataloguingDate.Value = DateTime.Today;
+                    dtp_CataloguingDate.Checked = false;
                 }
 
                 txt_LastModifiedBy.Text =

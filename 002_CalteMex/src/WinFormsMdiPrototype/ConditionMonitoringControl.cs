@@ -992,8 +992,8 @@ namespace WinFormsMdiPrototype
                 }
                 else
                 {
-                    dtp_LastConditionCheck.Checked = false;
                     dtp_LastConditionCheck.Value = DateTime.Today;
+                    dtp_LastConditionCheck.Checked = false;
                 }
             }
             finally

@@ -404,8 +404,8 @@ namespace WinFormsMdiPrototype
                 {
                     // Today only fills the unchecked picker; nothing is stored while Checked is
                     // false.
-                    dtp_AssessmentDate.Checked = false;
                     dtp_AssessmentDate.Value = DateTime.Today;
+                    dtp_AssessmentDate.Checked = false;
                 }
             }
             finally

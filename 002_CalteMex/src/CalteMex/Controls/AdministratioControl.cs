@@ -140,8 +140,8 @@ namespace CalteMex.Controls {
                 else {
                     // An empty, unparseable or out-of-range date leaves the picker unchecked. Today is only a
                     // display value and is not saved while unchecked.
-                    dtp_Date.Checked = false;
                     dtp_Date.Value = DateTime.Today;
+                    dtp_Date.Checked = false;
                 }
             }
             finally {
