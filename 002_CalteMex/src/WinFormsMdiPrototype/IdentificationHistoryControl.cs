@@ -639,8 +639,9 @@ public sealed class IdentificationHistoryControl : SectionEditorControlBase<Muse
 
     private static string FormatDate(IdentificationHistoryEntry entry)
     {
-        // The approximate flag wins over any stored date. An unset date shows a dash.
-        if (entry.IdentificationDateIsApproximate) return "Not recorded";
+        // A stored approximate date is marked with "~"; an approximate entry without a date shows
+        // "Not recorded". An unset date shows a dash.
+        if (entry.IdentificationDateIsApproximate) return entry.IdentificationDate == default ? "Not recorded" : "~" + entry.IdentificationDate.ToString("yyyy-MM-dd");
         return entry.IdentificationDate == default ? "—" : entry.IdentificationDate.ToString("yyyy-MM-dd");
     }
 

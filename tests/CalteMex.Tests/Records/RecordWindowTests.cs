@@ -192,6 +192,20 @@ public class RecordWindowTests
         Assert.Equal("superfamily", dialog.Assignment?.RankKey);
     }
 
+    [Fact]
+    public void An_identification_with_an_approximate_date_shows_that_date_when_compared()
+    {
+        var approximate = new CalteMex.Entities.IdentificationHistoryEntry { Identification = "Dactylioceras", IdentificationDate = new DateTime(1998, 6, 1), IdentificationDateIsApproximate = true };
+        var current = new CalteMex.Entities.IdentificationHistoryEntry { Identification = "Dactylioceras commune", IdentificationDate = new DateTime(2020, 3, 4), IsCurrent = true };
+
+        using var compare = new App.Dialogs.CompareIdentificationsForm(approximate, current);
+        compare.Show();
+
+        DataGridView grid = All(compare).OfType<DataGridView>().Single();
+        Assert.Equal("~1998-06-01", grid.Columns[1].HeaderText);
+        Assert.Equal("~1998-06-01", grid.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells[0].Value == "Date").Cells[1].Value);
+    }
+
     private static Button Button(Control parent, string text) => All(parent).OfType<Button>().First(button => button.Text == text);
 
     /// <summary>Closes any modal box the window opens, so a test never waits on one.</summary>

@@ -118,11 +118,10 @@ namespace App.Dialogs
 
         private static string FormatHistoryDate(IdentificationHistoryEntry entry)
         {
-            // The approximate flag takes precedence, so a stored date is hidden when it is set.
-            // Two approximate entries therefore show the same Date text and are never bolded as
-            // different.
+            // A stored approximate date is marked with "~"; an approximate entry without a date
+            // shows "Date not recorded".
             if (entry.IdentificationDateIsApproximate)
-                return "Date not recorded";
+                return entry.IdentificationDate != default ? "~" + entry.IdentificationDate.ToString("yyyy-MM-dd") : "Date not recorded";
 
             // An unset DateTime (default) shows "—". Only the day is shown, so two dates that
             // differ only in time of day compare equal.
