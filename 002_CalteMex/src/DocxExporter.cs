@@ -28,6 +28,22 @@ public static class DocxExporter
         // here.
         mainPart.Document = new Document(new Body());
 
+        // Heading() refers to the style ids Heading1..Heading3, which only render as headings when
+        // the package defines them.
+        mainPart.AddNewPart<StyleDefinitionsPart>().Styles = new Styles(
+            new Style(
+                new StyleName { Val = "Normal" }
+            )
+            {
+                Type = StyleValues.Paragraph,
+                StyleId = "Normal",
+                Default = true
+            },
+            HeadingStyle(1, "32"),
+            HeadingStyle(2, "28"),
+            HeadingStyle(3, "24")
+        );
+
         // The Body was just created above, so the null-forgiving operator holds.
         Body body = mainPart.Document.Body!;
 
@@ -354,6 +370,28 @@ public static class DocxExporter
                 }
             )
         );
+    }
+
+    /// <summary>
+    /// A bold paragraph style based on Normal; the size is in half-points.
+    /// </summary>
+    private static Style HeadingStyle(
+        int level,
+        string size
+    )
+    {
+        return new Style(
+            new StyleName { Val = $"heading {level}" },
+            new BasedOn { Val = "Normal" },
+            new StyleRunProperties(
+                new Bold(),
+                new FontSize { Val = size }
+            )
+        )
+        {
+            Type = StyleValues.Paragraph,
+            StyleId = $"Heading{level}"
+        };
     }
 
     /// <summary>

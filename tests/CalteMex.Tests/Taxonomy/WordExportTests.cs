@@ -68,6 +68,31 @@ public class WordExportTests
         }
     }
 
+    [Fact]
+    public void IdentificationReportDefinesTheHeadingStylesItsHeadingsUse()
+    {
+        string folder = NewFolder();
+        try
+        {
+            string json = Path.Combine(folder, "A-17.json");
+            File.WriteAllText(json, "{\"2_identification_et_classification\":{\"determinations\":[{\"groupe\":\"Échinoderme\"}]}}");
+            string output = Path.Combine(folder, "A-17.docx");
+
+            DocxExporter.ExportIdentificationEtPaleoecologie(json, output);
+
+            using var document = WordprocessingDocument.Open(output, false);
+            string[] used = document.MainDocumentPart!.Document.Body!.Descendants<ParagraphStyleId>().Select(id => id.Val!.Value!).Distinct().ToArray();
+            Style[] defined = document.MainDocumentPart.StyleDefinitionsPart?.Styles?.Elements<Style>().ToArray() ?? [];
+            Assert.Equal(new[] { "Heading1", "Heading2", "Heading3" }, used.OrderBy(id => id));
+            foreach (string id in used)
+                Assert.NotNull(defined.Single(style => style.StyleId == id).StyleRunProperties?.Bold);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
     private static string NewFolder()
     {
         string folder = Path.Combine(Path.GetTempPath(), "p7-export-" + Guid.NewGuid().ToString("N"));
