@@ -177,6 +177,74 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [Fact]
+    public void A_double_click_on_a_mosaic_gallery_tile_opens_its_record_and_a_single_press_still_closes_the_gallery()
+    {
+        string fossils = _folder.Combine("JC", "Fossils");
+        Directory.CreateDirectory(fossils);
+        string picture = Path.Combine(fossils, "JC-001.png");
+        using (var bitmap = new Bitmap(120, 90))
+            bitmap.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
+        string record = Path.Combine(fossils, "JC-001.json");
+        File.WriteAllText(record, "{\"taxonomy_and_identification\":{\"scientific_classification\":{\"genus\":\"Dactylioceras\"}}," +
+            "\"source_and_assets\":{\"images\":{\"extracted_file\":\"" + picture.Replace("\\", "\\\\") + "\"}}}");
+        var opened = new List<string>();
+        SynchronizationContext? context = SynchronizationContext.Current;
+        try
+        {
+            // The one record fills the only tile.
+            using var doubleClicked = ShowGallery(fossils, opened);
+            Control canvas = Canvas(doubleClicked);
+            Press(canvas, "OnMouseDown", 1);
+            Press(canvas, "OnMouseDown", 2);
+            Press(canvas, "OnMouseDoubleClick", 2);
+            Pump(TimeSpan.FromMilliseconds(SystemInformation.DoubleClickTime + 300));
+
+            Assert.Equal(new[] { record }, opened);
+            Assert.True(doubleClicked.IsDisposed);
+
+            using var pressed = ShowGallery(fossils, opened);
+            Press(Canvas(pressed), "OnMouseDown", 1);
+            Pump(TimeSpan.FromMilliseconds(SystemInformation.DoubleClickTime + 300));
+
+            Assert.True(pressed.IsDisposed);
+            Assert.Single(opened);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
+    }
+
+    /// <summary>
+    /// Shows the gallery as the main window does, which hands LoadFileIfExists in as OpenRecordPath,
+    /// and lets it load. Mono posts Windows Forms continuations to the first thread that used Windows
+    /// Forms in the process (see PbdbServiceRootTests), so the gallery's load resumes on its own thread.
+    /// </summary>
+    private static CalteMex.UI.MosaicGalleryForm ShowGallery(string folder, List<string> opened)
+    {
+        var gallery = new CalteMex.UI.MosaicGalleryForm(folder, false) { OpenRecordPath = opened.Add };
+        SynchronizationContext.SetSynchronizationContext(new ResumeOn(gallery));
+        gallery.Show();
+        Pump(TimeSpan.FromSeconds(1));
+        return gallery;
+    }
+
+    private sealed class ResumeOn(Control control) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) => control.BeginInvoke(callback, state);
+    }
+
+    private static Control Canvas(Form gallery)
+        => gallery.Controls.Cast<Control>().Single(control => control is not Button);
+
+    /// <summary>A left button press of the user on the gallery's canvas, raised through the canvas's own handlers.</summary>
+    private static void Press(Control canvas, string handler, int clicks)
+    {
+        typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(canvas, new object[] { new MouseEventArgs(MouseButtons.Left, clicks, 20, 20, 0) });
+    }
+
+    [Fact]
     public void The_starter_guide_that_the_Help_menu_opens_ships_beside_the_program()
     {
         // MainForm.OpenStarterGuide opens Help/CalteMex Starter Guide.pdf from the program's folder.

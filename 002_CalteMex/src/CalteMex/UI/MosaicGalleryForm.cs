@@ -54,6 +54,7 @@ namespace CalteMex.UI
         private readonly Button _helpButton = new Button();
         private CancellationTokenSource? _cts;
         private Point? _mouseStart = null;
+        private readonly System.Windows.Forms.Timer _pressCloseTimer = new System.Windows.Forms.Timer { Interval = SystemInformation.DoubleClickTime };
 
         // ---------- Ctor ----------
 
@@ -118,17 +119,30 @@ namespace CalteMex.UI
             _helpButton.BringToFront();
 
             // The canvas fills the form and receives its own mouse events, so the same close
-            // handlers are attached to both the form and the canvas.
-            MouseDown += (_, _) => Close();
+            // handlers are attached to both the form and the canvas. A single press closes the
+            // view once the double-click time has passed; the second press of a double-click
+            // stops that close, and the double-click closes the view (on a tile the canvas
+            // closes it and then opens the tile's record).
+            _pressCloseTimer.Tick += (_, _) => Close();
+            Disposed += (_, _) => _pressCloseTimer.Dispose();
+            MouseDown += OnMousePress;
+            MouseDoubleClick += (_, _) => Close();
             MouseWheel += (_, _) => Close();
             MouseMove += OnMouseMove;
 
-            _canvas.MouseDown += (_, _) => Close();
+            _canvas.MouseDown += OnMousePress;
+            _canvas.MouseDoubleClick += (_, _) => Close();
             _canvas.MouseWheel += (_, _) => Close();
             _canvas.MouseMove += OnMouseMove;
 
             Shown += async (_, _) => await LoadAsync();
             FormClosing += (_, _) => Cleanup();
+        }
+
+        private void OnMousePress(object? sender, MouseEventArgs e)
+        {
+            if (e.Clicks > 1) _pressCloseTimer.Stop();
+            else _pressCloseTimer.Start();
         }
 
         /// <summary>
@@ -1091,6 +1105,9 @@ namespace CalteMex.UI
                 var item = GetItem(itemIdx);
                 if (item == null) return;
 
+                // The topmost gallery closes before the record opens, so the record window and any
+                // message it shows are not hidden behind it.
+                FindForm()?.Close();
                 if (!string.IsNullOrWhiteSpace(item.JsonPath))
                     OpenRecordPath?.Invoke(item.JsonPath);
             }
